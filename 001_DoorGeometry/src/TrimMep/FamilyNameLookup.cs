@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace TrimMep;
+
+/// <summary>
+/// Base for wall commands; subclasses supply the command text and may switch on the pick tool.
+/// </summary>
+public abstract class FamilyNameLookup : global::App.Commands.RevitCommandBase
+{
+    private const double DefaultGrid = 1.0;
+
+    protected abstract string CommandText { get; }
+
+    protected virtual bool UsesPickTool
+    {
+        get { return false; }
+    }
+
+    protected virtual void PrepareContext(global::App.Commands.PointCloudContext context)
+    {
+    }
+
+    protected virtual void FinishContext(global::App.Commands.PointCloudContext context)
+    {
+    }
+
+    /// <summary>
+    /// Names are sorted alphabetically, so list order does not follow element ids.
+    /// </summary>
+    internal static List<string> GetWallTypeNames(Document doc)
+    {
+        return new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().Select((WallType wallType) => wallType.Name).OrderBy((string name) => name)
+            .ToList();
+    }
+
+    /// <summary>
+    /// Levels are ordered by elevation, lowest first, not by name.
+    /// </summary>
+    internal static List<string> GetLevelNames(Document doc)
+    {
+        return (from level in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
+                orderby level.Elevation
+                select level.Name).ToList();
+    }
+
+    internal static WallType FindWallType(Document doc, string name)
+    {
+        List<WallType> list = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().ToList();
+        // An empty name skips the lookup and its log line and goes straight to the default type.
+        WallType wallType = ((name == "") ? null : list.FirstOrDefault((WallType wt) => wt.Name == name));
+        if (wallType == null && name != "")
+        {
+            global::WindowGeometry.Log.Info("Walls: wall type '" + name + "' not found; the default is used");
+        }
+
+        // Fallback order: named type, then the document's default wall type, then the first basic
+        // wall with a compound structure.
+        wallType = wallType ?? (doc.GetElement(doc.GetDefaultElementTypeId(ElementTypeGroup.WallType)) as WallType) ?? list.FirstOrDefault((WallType wt) => wt.Kind == WallKind.Basic && wt.GetCompoundStructure() != null);
+        if (wallType == null)
+        {
+            throw new global::App.Commands.UtilityException("The project has no wall type.");
+        }
+
+        return wallType;
+    }
+
+    /// <summary>
+    /// Returns an existing basic type of the same name and a width within 0.5 mm, else duplicates a
+    /// base type to that width; note is empty only when a type is reused.
+    /// </summary>
+    internal static WallType GetOrCreateWallType(Document doc, WallType baseType, string typeName, double width, out string note)
+    {
+        List<WallType> list = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().ToList();
+        double num = global::App.Commands.UnitConversion.ToInternalMillimeters(0.5);
+        string name = typeName;
+        // On a name clash with an unusable type, tries "name (2)", "name (3)" and so on until a
+        // free or matching name is found.
+        for (int i = 2; list.FirstOrDefault((WallType wt) => wt.Name == name) is WallType wallType; i++)
+        {
+            if (wallType.Kind == WallKind.Basic && Math.Abs(wallType.Width - width) <= num)
+            {
+                note = "";
+                return wallType;
+            }
+
+            name = typeName + " (" + i + ")";
+        }
+
+        // Only basic walls with a compound structure can have their layer widths changed, so other
+        // kinds are swapped for the first basic one.
+        if (baseType.Kind != WallKind.Basic || baseType.GetCompoundStructure() == null)
+        {
+            global::WindowGeometry.Log.Info("Walls: '" + baseType.Name + "' is not a basic wall; a basic one is copied");
+            baseType = list.FirstOrDefault((WallType wt) => wt.Kind == WallKind.Basic && wt.GetCompoundStructure() != null) ?? throw new global::App.Commands.UtilityException("The project has no Basic Wall type to start from.");
+        }
+
+        WallType wallType2 = (WallType)baseType.Duplicate(name);
+        CompoundStructure compoundStructure = wallType2.GetCompoundStructure();
+        IList<CompoundStructureLayer> layers = compoundStructure.GetLayers();
+        // Picks the structural layer first and the widest among equals; with no structural layer,
+        // the widest layer of any function.
+        int layerNo = Enumerable.Range(0, layers.Count).OrderByDescending((int i) => ((layers[i].Function == MaterialFunctionAssignment.Structure) ? 1 : 0)).ThenByDescending((int i) => layers[i].Width)
+            .First();
+        double num2 = layers.Where((CompoundStructureLayer layer, int i) => i != layerNo).Sum((CompoundStructureLayer layer) => layer.Width);
+        // Example: 200 mm requested with 30 mm of other layers gives a 170 mm core; under 1 mm
+        // left, the type becomes a single structural layer of the full width.
+        if (width - num2 >= global::App.Commands.UnitConversion.ToInternalMillimeters(1.0))
+        {
+            compoundStructure.SetLayerWidth(layerNo, width - num2);
+        }
+        else
+        {
+            compoundStructure = CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, width, layers[layerNo].MaterialId);
+        }
+
+        wallType2.SetCompoundStructure(compoundStructure);
+        note = " (new, from '" + baseType.Name + "')";
+        return wallType2;
+    }
+
+    /// <summary>The cut height of a view - the top of an active section box of a 3D view, or the view
+    /// range's cut plane of a plan. Null otherwise.</summary>
+    internal static double? GetCutPlaneElevation(Document doc, View view)
+    {
+        if (view is View3D view3D)
+        {
+            if (!view3D.IsSectionBoxActive)
+            {
+                return null;
+            }
+
+            BoundingBoxXYZ sectionBox = view3D.GetSectionBox();
+            // The box top is taken at its centre and moved through the box transform, so a raised
+            // or moved box gives a model elevation.
+            return sectionBox.Transform.OfPoint(new XYZ((sectionBox.Min.X + sectionBox.Max.X) / 2.0, (sectionBox.Min.Y + sectionBox.Max.Y) / 2.0, sectionBox.Max.Z)).Z;
+        }
+
+        if (view is ViewPlan viewPlan)
+        {
+            PlanViewRange viewRange = viewPlan.GetViewRange();
+            // Falls back to the plan's own level when the cut plane's level id does not resolve to
+            // a Level.
+            Level level = doc.GetElement(viewRange.GetLevelId(PlanViewPlane.CutPlane)) as Level ?? viewPlan.GenLevel;
+            double? result = ((level != null) ? (level.Elevation + viewRange.GetOffset(PlanViewPlane.CutPlane)) : null);
+            return result;
+        }
+
+        return null;
+    }
+
+    /// <summary>The value snapped to a grid of the given step, or itself with none.</summary>
+    internal static double Snap(double value, double step)
+    {
+        // Also catches NaN, since a NaN step fails the comparison.
+        if (!(step > 0.0))
+        {
+            return value;
+        }
+
+        // Math.Round uses banker's rounding, so a value exactly halfway snaps to the even
+        // multiple: 2.5 with step 1 gives 2.
+        return Math.Round(value / step) * step;
+    }
+
+    private static XYZ Flatten(XYZ point)
+    {
+        return new XYZ(point.X, point.Y, 0.0);
+    }
+}
