@@ -50,7 +50,7 @@ namespace QuateRix.Mcp
             int pid;
             // An explicit "revit" argument takes priority, even when only one session runs; it is
             // checked against the running list below.
-            if (req.Has("revit")) pid = (int)req.Num("revit");
+            if (req.Has("revit")) pid = (int)req.Num("revit", 0);
             else if (sessions.Count == 1) pid = sessions[0];
             else
             {

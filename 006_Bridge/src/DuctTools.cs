@@ -24,7 +24,7 @@ static class DuctTools
 
       var kind = (x.Get("kind") ?? "rect duct").Trim().ToLowerInvariant();
       bool round = kind is "round duct" or "conduit";
-      double insulation = x.Num("insulation");
+      double insulation = x.Num("insulation", 0);
 
       var order = new RunOrder
       {
@@ -44,8 +44,8 @@ static class DuctTools
             throw new ArgumentException($"run {nr}: use {shape} [| ins=25] [| up=0,0,1] [| name=...] [| est]");
          var line = new RunLine
          {
-            Start = Units.ToPoint(nums[0], nums[1], nums[2]),
-            End = Units.ToPoint(nums[3], nums[4], nums[5]),
+            A = Units.ToPoint(nums[0], nums[1], nums[2]),
+            B = Units.ToPoint(nums[3], nums[4], nums[5]),
             Insulation = Units.ToFeet(insulation),
          };
          if (round) line.Diameter = Units.ToFeet(nums[6]);
@@ -71,7 +71,7 @@ static class DuctTools
             else if (what is "est" or "estimated") names.Add("estimated");
             else throw new ArgumentException($"run {nr}: unknown option '{o}' (ins=, up=, exact, name=, est)");
          }
-         if (line.Start.DistanceTo(line.End) < Units.ToFeet(50))
+         if (line.A.DistanceTo(line.B) < Units.ToFeet(50))
             throw new ArgumentException($"run {nr} is shorter than 50 mm");
          double scanned = round ? line.Diameter : Math.Min(line.Width, line.Height);
          if (scanned - 2 * line.Insulation < Units.ToFeet(10))

@@ -35,8 +35,8 @@ internal static class MakeCommands
         var watch = Stopwatch.StartNew();
 
         // Base and top for all walls are optional here. Each wall must still end up with both.
-        double? commonBase = req.Get("base") != null ? req.Num("base") : (double?)null;
-        double? commonTop = req.Get("top") != null ? req.Num("top") : (double?)null;
+        double? commonBase = req.Get("base") != null ? req.Num("base", 0) : (double?)null;
+        double? commonTop = req.Get("top") != null ? req.Num("top", 0) : (double?)null;
 
         // A blank or missing type name becomes null rather than an empty string.
         var order = new WallOrder { WallType = Trimmed(req.Get("wallType")) };
@@ -54,8 +54,8 @@ internal static class MakeCommands
             double? b = commonBase, t = commonTop;
             var w = new WallLine
             {
-                Start = Units.ToPoint(start[0], start[1], 0),
-                End = Units.ToPoint(start[2], start[3], 0),
+                A = Units.ToPoint(start[0], start[1], 0),
+                B = Units.ToPoint(start[2], start[3], 0),
                 Thickness = Units.ToFeet(start[4]),
             };
             var notes = new List<string>();
@@ -82,7 +82,7 @@ internal static class MakeCommands
             // The top must be at least 100 mm above the base. A smaller gap or an inverted pair is
             // rejected.
             if (t - b < 100) throw new ArgumentException($"wall {n}: its top is not above its base");
-            if (w.Start.DistanceTo(w.End) < Units.ToFeet(50)) throw new ArgumentException($"wall {n} is shorter than 50 mm");
+            if (w.A.DistanceTo(w.B) < Units.ToFeet(50)) throw new ArgumentException($"wall {n} is shorter than 50 mm");
             // The thickness bounds are checked in mm, before conversion to feet.
             if (start[4] < 30 || start[4] > 1500)
                 throw new ArgumentException($"wall {n}: thickness {start[4]:0} mm is out of 30..1500");

@@ -42,8 +42,8 @@ internal static class MakePipeCommand
 
             var pipe = new PipeLine
             {
-                Start = Units.ToPoint(numbers[0], numbers[1], numbers[2]),
-                End = Units.ToPoint(numbers[3], numbers[4], numbers[5]),
+                A = Units.ToPoint(numbers[0], numbers[1], numbers[2]),
+                B = Units.ToPoint(numbers[3], numbers[4], numbers[5]),
                 Outside = Units.ToFeet(numbers[6]),
                 Insulation = Units.ToFeet(insDefault)
             };
@@ -62,7 +62,7 @@ internal static class MakePipeCommand
                 else throw new ArgumentException($"pipe {idx}: unknown option '{option}' (ins=, dn=, name=, est)");
             }
             // Runs shorter than 20 mm are refused before anything is built.
-            if (pipe.Start.DistanceTo(pipe.End) < Units.ToFeet(20)) throw new ArgumentException($"pipe {idx} is shorter than 20 mm");
+            if (pipe.A.DistanceTo(pipe.B) < Units.ToFeet(20)) throw new ArgumentException($"pipe {idx} is shorter than 20 mm");
             // Insulation is taken off both sides: 60 mm outside with ins=30 leaves 0 and is
             // refused, since at least 6 mm of pipe must remain.
             if (pipe.Outside - 2 * pipe.Insulation < Units.ToFeet(6))

@@ -148,9 +148,9 @@ internal static class ModelReports
             BuiltInParameter.RBS_CALCULATED_SIZE);
         // Cable trays and conduits are picked out by category id rather than by class, and their
         // type names are read through the type element.
-        CensusRuns(body, "cableTrays", modelElements.Where(e => Units.CategoryOf(e.Category) == -2008130),
+        CensusRuns(body, "cableTrays", modelElements.Where(e => (int)Units.CategoryOf(e.Category) == -2008130),
             e => model.GetElement(e.GetTypeId())?.Name, BuiltInParameter.RBS_CALCULATED_SIZE);
-        CensusRuns(body, "conduits", modelElements.Where(e => Units.CategoryOf(e.Category) == -2008132), e => model.GetElement(e.GetTypeId())?.Name,
+        CensusRuns(body, "conduits", modelElements.Where(e => (int)Units.CategoryOf(e.Category) == -2008132), e => model.GetElement(e.GetTypeId())?.Name,
             BuiltInParameter.RBS_CALCULATED_SIZE);
 
         body.BeginArray("systems");

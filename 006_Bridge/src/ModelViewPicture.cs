@@ -129,7 +129,7 @@ namespace Bridge
             foreach (Category c in doc.Settings.Categories)
                 if (c.CategoryType == CategoryType.Model)
                 {
-                    bool pointCloudCat = Units.CategoryOf(c) == (long)BuiltInCategory.OST_PointClouds;
+                    bool pointCloudCat = Units.CategoryOf(c) == BuiltInCategory.OST_PointClouds;
                     bool off = pointCloudCat ? !scanOn : !modelOn;
                     try { if (off && view.CanCategoryBeHidden(c.Id)) view.SetCategoryHidden(c.Id, true); } catch { }
                 }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
+using RevitBoard.Checks;
 
 namespace QuateRix.Core
 {

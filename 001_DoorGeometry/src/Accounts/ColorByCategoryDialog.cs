@@ -178,7 +178,7 @@ internal sealed class ColorByCategoryDialog : Window {
         }
         // A colour with nothing ticked in it would apply no change, so the dialog stays open
         // instead of closing.
-        if (this.GetView().IsDefault()) {
+        if (this.GetView().IsDefault) {
             MessageBox.Show(this, "Nothing is ticked in the colour: tick at least one row.", Title);
             return false;
         }

@@ -10,6 +10,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Framing;
 using WindowGeometry;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Accounts;
 

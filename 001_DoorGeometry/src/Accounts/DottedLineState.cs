@@ -145,6 +145,12 @@ public sealed partial class ColumnFitOptions
         return step > 0 ? Math.Round(size / step) * step : Math.Round(size, 1);
     }
 
+    /// <summary>A size in millimetres as a type name writes it: in the name's unit (mm, cm or m), or in
+    /// inches.</summary>
+    private string FormatSize(double size) => UseInches
+        ? (size / 25.4).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\""
+        : (NameUnit == "cm" ? size / 10 : NameUnit == "m" ? size / 1000 : size).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+
     /// <summary>
     /// This is a shallow copy, but every field is a value type or a string, so the clone shares
     /// nothing that can be changed.

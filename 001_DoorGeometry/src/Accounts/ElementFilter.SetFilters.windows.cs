@@ -9,6 +9,7 @@ using System.Windows.Media;
 using Framing;
 using WindowGeometry;
 using Color = System.Windows.Media.Color;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Accounts
 {
@@ -215,7 +216,7 @@ namespace Accounts
                     // Dropping the stored name stops ApplyFilters from putting the typed name back
                     // after the next switch of filter set.
                     NameOverrides.Remove(group.Description);
-                    group.Notes = group.DisplayName();
+                    group.Notes = group.DisplayName;
                 }
                 RefreshFilterList();
             };
@@ -240,7 +241,7 @@ namespace Accounts
         private static string N(List<OverrideEntry> filterSet)
         {
             // Shows the first proposed group as an example, or "-" when the set is empty.
-            return filterSet.Count == 0 ? "-" : "\"" + filterSet[0].DisplayName() + "\"";
+            return filterSet.Count == 0 ? "-" : "\"" + filterSet[0].DisplayName + "\"";
         }
 
         private static ToggleButton VisibleCheck(string Title, string Hint, TextBlock HintBlock)
@@ -345,7 +346,7 @@ namespace Accounts
                 {
                     Width = 44,
                     Height = 22,
-                    Background = FitSettingsPanel.ToBrush(group.Overrides.PrimaryColor()),
+                    Background = FitSettingsPanel.ToBrush(group.Overrides.PrimaryColor),
                     BorderBrush = Brushes.Gray,
                     ToolTip = "Choose this group's colour",
                     HorizontalAlignment = HorizontalAlignment.Left
@@ -354,9 +355,9 @@ namespace Accounts
                 {
                     // The new colour goes into every layer of the group's override, keeping each
                     // layer's other settings as they were.
-                    if (FitSettingsPanel.ShowColorDialog(group.Overrides.PrimaryColor(), out var RbgColor))
+                    if (FitSettingsPanel.ShowColorDialog(group.Overrides.PrimaryColor, out var RbgColor))
                     {
-                        foreach (LayerOverride layer in group.Overrides.Layers())
+                        foreach (LayerOverride layer in group.Overrides.Layers)
                         {
                             layer.Color = RbgColor;
                         }
@@ -458,7 +459,7 @@ namespace Accounts
                     var ColorButton = Container.Children.OfType<Button>().FirstOrDefault();
                     if (ColorButton != null)
                     {
-                        ColorButton.Background = FitSettingsPanel.ToBrush(FastFilter.Overrides.PrimaryColor());
+                        ColorButton.Background = FitSettingsPanel.ToBrush(FastFilter.Overrides.PrimaryColor);
                     }
                 }
             }
@@ -473,7 +474,7 @@ namespace Accounts
         private void RefreshColorEditor()
         {
             OverrideEntry selectedFilter = SelectedFilter();
-            ColorGroupInfo.Text = ((selectedFilter == null) ? "" : string.Concat("Colour of: ", selectedFilter.DisplayName(), " (", selectedFilter.Comment, ")"));
+            ColorGroupInfo.Text = ((selectedFilter == null) ? "" : string.Concat("Colour of: ", selectedFilter.DisplayName, " (", selectedFilter.Comment, ")"));
             // With nothing selected the editor is disabled, so no change can reach a group that is
             // not there.
             ColorPick.IsEnabled = selectedFilter != null;
@@ -496,7 +497,7 @@ namespace Accounts
             }
             // An override with nothing ticked would create a filter that changes nothing, so every
             // kept group needs one.
-            if (list.Any(filter => filter.Overrides.IsDefault()))
+            if (list.Any(filter => filter.Overrides.IsDefault))
             {
                 MessageBox.Show(this, "A group has nothing ticked in its colour: tick at least one row.", Title);
                 return false;
@@ -514,7 +515,7 @@ namespace Accounts
                 // name would say nothing; it is not added to seen.
                 if (string.IsNullOrWhiteSpace(group.Notes))
                 {
-                    list2.Add(group.DisplayName() + ": the name is empty");
+                    list2.Add(group.DisplayName + ": the name is empty");
                 }
                 else if (!seen.Add(Name))
                 {

@@ -8,6 +8,7 @@ using Framing;
 using Autodesk.Revit.UI;
 using WindowGeometry;
 using Color = Autodesk.Revit.DB.Color;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Accounts
 {
@@ -52,12 +53,12 @@ namespace Accounts
             // redraws all rows; cancelling the dialog leaves everything as it was.
             oneColour.Click += (_, _) =>
             {
-                if (!ShowColorDialog(overrides.PrimaryColor(), out var colour))
+                if (!ShowColorDialog(overrides.PrimaryColor, out var colour))
                 {
                     return;
                 }
 
-                foreach (var layer in overrides.Layers())
+                foreach (var layer in overrides.Layers)
                 {
                     layer.Color = colour;
                 }

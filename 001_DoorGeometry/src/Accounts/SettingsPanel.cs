@@ -7,6 +7,8 @@ using System.Windows.Media;
 using RevitBoard.Storage;
 using RevitBoard.Ui;
 using WindowGeometry;
+using Orientation = System.Windows.Controls.Orientation;
+using Log = WindowGeometry.Log;
 
 namespace Accounts
 {

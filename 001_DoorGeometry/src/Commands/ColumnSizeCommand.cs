@@ -4,8 +4,10 @@ using System.Linq;
 using Accounts;
 using App.Commands;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using DoorGeometry;
 using Framing;
+using TormeTia.Revit.Infrastructure;
 using WindowGeometry;
 
 namespace Commands
@@ -17,7 +19,154 @@ namespace Commands
     /// </summary>
     public abstract class ColumnSizeCommand : RevitCommandBase
     {
-        protected abstract string CommandText();
+        protected abstract string CommandText { get; }
+
+        /// <summary>
+        /// Keeps placing columns until Esc or the panel's Finish: Fast Column reads the outline
+        /// around a click in a view from above cut through the columns; Pick to Column takes the
+        /// outline drawn by three clicks (two opposite corners and a third, or three points of a
+        /// round column's edge). A type or size asked for in the panel ends the pick with Esc and
+        /// is applied to the last column before picking goes on.
+        /// </summary>
+        protected override Result ExecuteCore(UIApplication app)
+        {
+            UIDocument uiDocument = app.ActiveUIDocument;
+            Document doc = uiDocument.Document;
+            FitSettings settings = FitSettings.Load();
+            List<PointCloudInstance> clouds = PipeFitPicker.GetPointCloudInstances(doc, uiDocument.ActiveView);
+            if (clouds.Count == 0)
+            {
+                throw new UtilityException(CommandText + ": this view shows no point cloud.");
+            }
+            double cut = TrimMep.FamilyNameLookup.GetCutPlaneElevation(doc, uiDocument.ActiveView)
+                ?? throw new UtilityException(CommandText + ": seen from above, cut the view through the columns (a plan, or a 3D view with its Section Box).");
+            ColumnPanel.Show(app, settings, CommandText);
+            PointSampler sampler = PipeFitPicker.CreateSampler(clouds, settings);
+            using (PipeFitPicker.PickSession session = PipeFitPicker.StartPickSession(uiDocument, clouds, settings))
+            {
+                while (true)
+                {
+                    try
+                    {
+                        ColumnFitOptions options = ColumnPanel.GetCurrentSettings();
+                        BoxFitting.ScanReport report = ReadColumn(uiDocument, session, options, cut, sampler, settings, CommandText);
+                        ElementId columnId = PlaceColumn(doc, report, options, CommandText, out ColumnPanel.PanelPlacement placement, out string description);
+                        Family family = ((FamilyInstance)doc.GetElement(columnId)).Symbol.Family;
+                        ColumnPanel.Bind(doc, columnId, placement, description,
+                            ListSymbolSizes(doc, family, options, placement.IsMirrored, placement.Width, placement.Height, null).Take(12).ToList(), "");
+                    }
+                    catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+                    {
+                        // Esc with a panel request pending applies it and picks on; a plain Esc ends.
+                        if (!ColumnPanel.TryBuildDescription(doc, out _))
+                        {
+                            return Result.Succeeded;
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads one column: the outline around a click, or the one drawn by three clicks for Pick
+        /// to Column. Refuses a click on no column.
+        /// </summary>
+        internal static BoxFitting.ScanReport ReadColumn(UIDocument uiDocument, PipeFitPicker.PickSession session, ColumnFitOptions options, double cut, PointSampler sampler, FitSettings settings, string commandName)
+        {
+            BoxFitting.DetectionThresholds thresholds = new BoxFitting.DetectionThresholds
+            {
+                MaxAngle = settings.ColumnReadRadiusMm / 1000.0,
+                MinWidth = settings.ColumnReadDepthMm / 1000.0,
+                StepSize = settings.ColumnFaceToleranceMm / 1000.0,
+                MaxRange = settings.ColumnMaxSizeMm / 1000.0,
+                MinDepth = settings.ColumnVerticalGapMm / 1000.0,
+                EdgeMargin = settings.ColumnDrawSnapMm / 1000.0
+            };
+            BoxFitting.ScanReport report;
+            if (commandName == "Pick to Column")
+            {
+                bool round = options.IsRound();
+                Vector3D[] clicks = new Vector3D[3];
+                string[] prompts = round ? new[] { "Click a point of the column's edge", "Click a second point of the edge", "Click a third point of the edge" }
+                    : new[] { "Click a corner of the column", "Click the opposite corner", "Click one of the other two corners" };
+                for (int i = 0; i < 3; i++)
+                {
+                    XYZ click = PipeFitPicker.PickPoint(uiDocument, session, commandName + "  ·  " + prompts[i] + " (Esc to stop)");
+                    clicks[i] = PipeFitPicker.ToMetres(new XYZ(click.X, click.Y, cut));
+                }
+                report = BoxFitting.ColumnFitter.FitClickedShape(clicks[0], clicks[1], clicks[2], round ? BoxFitting.ProfileMode.Alternate : BoxFitting.ProfileMode.Standard, true, sampler, thresholds);
+            }
+            else
+            {
+                XYZ click = PipeFitPicker.PickPoint(uiDocument, session, commandName + "  ·  Click inside a column's outline of points (Esc to stop)");
+                report = BoxFitting.ColumnFitter.FindColumnAtClick(PipeFitPicker.ToMetres(new XYZ(click.X, click.Y, cut)), sampler, thresholds);
+            }
+            Log.Info(commandName + ": " + string.Join(" | ", report.Messages));
+            if (!report.IsValid)
+            {
+                throw new UtilityException(report.Label);
+            }
+            return report;
+        }
+
+        /// <summary>
+        /// Places a column of the panel's family for a measured outline: the nearest existing type
+        /// within the suggestion tolerance, else a type of the rounded size; turned to the measured
+        /// angle, base and top on the levels with offsets from the scan.
+        /// </summary>
+        internal static ElementId PlaceColumn(Document doc, BoxFitting.ScanReport report, ColumnFitOptions options, string commandName,
+            out ColumnPanel.PanelPlacement placement, out string description)
+        {
+            Family family = GetColumnFamilies(doc, options.IsStructural).FirstOrDefault(m => m.Name == options.Family)
+                ?? throw new UtilityException("Choose the column family in the panel.");
+            options.UseInches = UnitConversion.IsImperialDocument(doc);
+            // The report's sizes are filled by position: Rotation the width, Width the depth, Depth
+            // the diameter of a round column, Top the angle.
+            bool isRound = report.Spec == BoxFitting.ProfileMode.Alternate;
+            double width = options.RoundSize((isRound ? report.Depth : report.Rotation) * 1000.0);
+            double depth = isRound ? width : options.RoundSize(report.Width * 1000.0);
+            placement = new ColumnPanel.PanelPlacement { OffsetX = report.Top, Width = width, Height = depth, IsMirrored = isRound };
+            List<Level> levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(m => m.Elevation).ToList();
+            double bottom = UnitConversion.ToInternalMeters(report.Bottom);
+            double top = UnitConversion.ToInternalMeters(report.Height);
+            ColumnSpec spec = new ColumnSpec();
+            spec.BaseLevel = levels.FirstOrDefault(m => m.Name == options.BaseLevel) ?? LevelFinder.FindLevelByElevation(doc, bottom);
+            spec.TopLevel = levels.FirstOrDefault(m => m.Name == options.TopLevel) ?? levels.FirstOrDefault(m => m.Elevation > spec.BaseLevel.Elevation + LevelFinder.ElevationTolerance)
+                ?? throw new UtilityException("The project has no level above '" + spec.BaseLevel.Name + "' for the column's top.");
+            spec.BaseOffset = options.BaseFromScan ? bottom - spec.BaseLevel.Elevation : UnitConversion.ToInternalMillimeters(options.BaseOffsetMm);
+            spec.TopOffset = options.TopFromScan ? top - spec.TopLevel.Elevation : UnitConversion.ToInternalMillimeters(options.TopOffsetMm);
+            spec.Location = new XYZ(UnitConversion.ToInternalMeters(report.Origin.X), UnitConversion.ToInternalMeters(report.Origin.Y), spec.BaseLevel.Elevation);
+            ElementSizing sizing = options.SuggestEnabled
+                ? ListSymbolSizes(doc, family, options, isRound, width, depth, commandName).FirstOrDefault(m => m.Depth <= options.SuggestToleranceMm)
+                : null;
+            FamilyInstance column;
+            using (Transaction transaction = new Transaction(doc, "TormeTia: " + commandName))
+            {
+                transaction.Start();
+                try
+                {
+                    FamilySymbol symbol = sizing != null ? FindSymbol(doc, family, sizing.Name)
+                        : FamilySymbolPlacer.GetOrCreateSymbol(doc, family, options.BuildName(width, depth, isRound), BuildSizeParameters(options, isRound, width, depth), out _);
+                    description = string.Format("✓ Column '{0}' ({1}){2}", symbol.Name,
+                        isRound ? "D " + LengthUnits.FormatMillimetres(width, "0.#") : LengthUnits.FormatLength(width) + " x " + LengthUnits.FormatMillimetres(depth, "0.#"),
+                        report.Complete ? "" : ", height not measured");
+                    // A type matched with its sides swapped takes a further quarter turn.
+                    column = ColumnPlacer.PlaceColumn(doc, commandName, spec, family, symbol, options.IsStructural,
+                        report.Top + (sizing != null && sizing.Rounded ? Math.PI / 2 : 0), isRound, new Dictionary<string, double>(), description, report.Status);
+                }
+                catch (UtilityException)
+                {
+                    transaction.RollBack();
+                    throw;
+                }
+                if (transaction.Commit() != TransactionStatus.Committed)
+                {
+                    throw new UtilityException("Revit did not accept the column.");
+                }
+            }
+            Log.Info(commandName + ": " + description);
+            return column.Id;
+        }
 
         internal static string ApplyColumnSize(Document doc, ElementId columnId, ColumnPanel.PanelPlacement placement, ColumnFitOptions options, string typeName, double[] sizes, string commandName,
             out IList<ElementSizing> sizings, out string symbolName)
@@ -117,7 +266,7 @@ namespace Commands
                     }
                     symbolName = symbol.Name;
                     result = string.Format("✓ Column {0} is now '{1}'{2}",
-                        RevitHelpers.FormatId(column.Id), symbol.Name,
+                        RevitHelpers.GetIdValue(column.Id), symbol.Name,
                         sizes != null ? string.Format(" ({0})",
                             isRound ? "D " + LengthUnits.FormatMillimetres(sizes[0], "0.#") : LengthUnits.FormatLength(sizes[0]) + " x " + LengthUnits.FormatMillimetres(sizes[1], "0.#"))
                         : !double.IsNaN(sizing.Depth) ? string.Format(" ({0} from the scan)", LengthUnits.FormatMillimetres(sizing.Depth, "0.#")) : "");

@@ -61,7 +61,7 @@ namespace Commands
             {
                 return ui.Selection.PickObject(ObjectType.Element, filter, prompt);
             }
-            catch (OperationCanceledException)
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
                 return null;
             }
@@ -103,7 +103,7 @@ namespace Commands
                     if (transition == null) { t.RollBack(); return "Revit placed no transition between these ends."; }
                     t.Commit();
                 }
-                catch (ApplicationException ex)
+                catch (Autodesk.Revit.Exceptions.ApplicationException ex)
                 {
                     // The transaction may already be committed or rolled back when Revit throws,
                     // and rolling back an ended transaction throws again.
@@ -112,7 +112,7 @@ namespace Commands
                     return "Revit could not place a transition here: " + ex.Message
                         + "\n\nThe two ends should face each other on one line, with room between them, and the routing preferences of the type need a transition.";
                 }
-                catch (ArgumentException ex)
+                catch (Autodesk.Revit.Exceptions.ArgumentException ex)
                 {
                     if (t.HasStarted() && !t.HasEnded()) t.RollBack();
                     Log.Warn("Connect Duct: Revit refused the transition: " + ex.Message);
@@ -121,7 +121,7 @@ namespace Commands
                 }
             }
             // Only reached after Commit, so transition is always assigned here.
-            Log.Info("Connect Duct: transition " + transition.Id.ToLong() + " placed");
+            Log.Info("Connect Duct: transition " + transition.Id.Value + " placed");
             return null;
         }
 
@@ -169,7 +169,7 @@ namespace Commands
                 ? "D" + UnitConversion.FromInternalMillimeters(connector.Radius * 2).ToString("0")
                 : connector.Shape == ConnectorProfileType.Invalid
                     ? "?" : UnitConversion.FromInternalMillimeters(connector.Width).ToString("0") + "x" + UnitConversion.FromInternalMillimeters(connector.Height).ToString("0");
-            return $"{element.Category?.Name} {element.Id.ToLong()} ({size})";
+            return $"{element.Category?.Name} {element.Id.Value} ({size})";
         }
 
         /// <summary>Lets only elements with an open duct or pipe end be picked.</summary>

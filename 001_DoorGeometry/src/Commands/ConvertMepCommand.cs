@@ -186,7 +186,7 @@ namespace Commands
 				// Every element here passed the surface filter, so the kind is known to have a
 				// value.
 				SurfaceKind kind = SurfaceEditor.GetSurfaceKind(element).Value;
-				string label = string.Format("{0} '{1}' {2}", kind, SurfaceEditor.GetTypeName(element), RevitHelpers.FormatId(element.Id));
+				string label = string.Format("{0} '{1}' {2}", kind, SurfaceEditor.GetTypeName(element), RevitHelpers.GetIdValue(element.Id));
 				// Elements already of the target kind are counted and skipped, not converted
 				// again.
 				if (kind == choice.GetSurface())

@@ -15,6 +15,53 @@ namespace Commands
     {
         private const string ToolName = "DIM Point";
 
+        /// <summary>Pairs of clicks on the point cloud, each distance shown in the view until the tool ends; Esc stops.</summary>
+        protected override Autodesk.Revit.UI.Result ExecuteCore(Autodesk.Revit.UI.UIApplication app)
+        {
+            Autodesk.Revit.UI.UIDocument uidoc = app.ActiveUIDocument ?? throw new UtilityException("Open a project first.");
+            if (uidoc.ActiveView is not View3D view)
+                throw new UtilityException("Open a 3D view that shows the point cloud, then run DIM Point.");
+            var clouds = DoorGeometry.PipeFitPicker.GetPointCloudInstances(uidoc.Document, view);
+            if (clouds.Count == 0)
+                throw new UtilityException("The current view shows no point cloud.");
+            var settings = TormeTia.Revit.Infrastructure.FitSettings.Load();
+            Accounts.DimPointServer server = Accounts.DimPointServer.Attach(uidoc);
+            int measured = 0;
+            using (var session = DoorGeometry.PipeFitPicker.StartPickSession(uidoc, clouds, settings))
+            {
+                try
+                {
+                    while (true)
+                    {
+                        XYZ start = DoorGeometry.PipeFitPicker.PickFitPoint(uidoc, clouds, settings, ToolName + "  ·  Click point 1 (Esc to stop)", 1, session);
+                        XYZ end = DoorGeometry.PipeFitPicker.PickFitPoint(uidoc, clouds, settings, ToolName + "  ·  Click point 2 (Esc to stop)", 2, session);
+                        string label = FormatLength(uidoc.Document, start.DistanceTo(end));
+                        Log.Info(ToolName + ": " + label);
+                        measured++;
+                        // Without the 3-D preview service the distance is shown in a dialog instead.
+                        if (server == null)
+                            Autodesk.Revit.UI.TaskDialog.Show(ToolName, label);
+                        else
+                        {
+                            server.AddSegment(start, end, label);
+                            Accounts.DimPointServer.RefreshView(uidoc);
+                        }
+                    }
+                }
+                catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+                {
+                    // Esc ends the tool; the measurements go with it.
+                }
+                finally
+                {
+                    server?.Clear();
+                    if (server != null)
+                        Accounts.DimPointServer.RefreshView(uidoc);
+                }
+            }
+            return measured > 0 ? Autodesk.Revit.UI.Result.Succeeded : Autodesk.Revit.UI.Result.Cancelled;
+        }
+
         /// <summary>Formats a length in internal units: in millimetres unless the unit mode is 'Auto', otherwise with the project's length format, adding a unit symbol when the project shows none.</summary>
         internal static string FormatLength(Document d, double length)
         {
@@ -76,12 +123,12 @@ namespace FittingKinds
     [Transaction(TransactionMode.Manual)]
     public class TeeFitting : CustomFitCommandBase
     {
-        protected override MepKind GetMepKind() => MepKind.Duct;
+        protected override MepKind GetMepKind() => MepKind.RoundDuct;
     }
 
     [Transaction(TransactionMode.Manual)]
     public class TapFitting : CustomFitCommandBase
     {
-        protected override MepKind GetMepKind() => MepKind.CableTray;
+        protected override MepKind GetMepKind() => MepKind.Conduit;
     }
 }

@@ -103,7 +103,7 @@ namespace Commands
 
                 changed++;
                 Log.Info(string.Format("{0}: support {1} '{2}' -> '{3}'",
-                    ToolName, RevitHelpers.IdValue(inst.Id), oldAssembly.Description, newAssembly.Description));
+                    ToolName, RevitHelpers.GetIdValue(inst.Id), oldAssembly.Description, newAssembly.Description));
             }
 
             Log.Info($"{ToolName}: {changed} support(s) changed");

@@ -20,7 +20,7 @@ namespace Commands
             FamilyInstance door = uidoc.Selection.GetElementIds()
                 .Select(id => uidoc.Document.GetElement(id))
                 .OfType<FamilyInstance>()
-                .FirstOrDefault(f => f.Category != null && RevitHelpers.IdValue(f.Category) == (long)BuiltInCategory.OST_Doors);
+                .FirstOrDefault(f => f.Category != null && RevitHelpers.GetIdValue(f.Category) == (long)BuiltInCategory.OST_Doors);
             if (door == null)
             {
                 try

@@ -64,7 +64,7 @@ namespace Commands
 			// Without a host wall the panel gets a 150 mm wall width; otherwise the wall's width
 			// is converted from internal units to millimetres.
 			double wallWidth = ((wall != null) ? UnitConversion.FromInternalMillimeters(wall.Width) : 150.0);
-			Log.Info($"{"Fast Door"}: Edit Door {RevitHelpers.A(door.Id)} '{door.Symbol.FamilyName} : {door.Symbol.Name}' ({(isFastDoor ? "a Fast Door family" : "another family: Width / Height and the name only")}): {doorSizes}");
+			Log.Info($"{"Fast Door"}: Edit Door {RevitHelpers.GetIdValue(door.Id)} '{door.Symbol.FamilyName} : {door.Symbol.Name}' ({(isFastDoor ? "a Fast Door family" : "another family: Width / Height and the name only")}): {doorSizes}");
 			// Only a Fast Door carries a design key; other families clear doorKind so stale values
 			// from an earlier edit are not kept.
 			DoorPanelController.doorKind = (isFastDoor ? doorSizes.DesignKey : null);
@@ -107,7 +107,7 @@ namespace Commands
 				if (element is FamilyInstance && element.Category != null)
 				{
 					// Only family instances whose category id matches this value are pickable.
-					return RevitHelpers.A(element.Category) == -2000023L;
+					return RevitHelpers.GetIdValue(element.Category) == -2000023L;
 				}
 				return false;
 			}
@@ -148,7 +148,7 @@ namespace FamilyTransfer
 	{
 		protected override MepKind GetFittingKind()
 		{
-			return MepKind.a;
+			return MepKind.Pipe;
 		}
 	}
 
@@ -157,7 +157,7 @@ namespace FamilyTransfer
 	{
 		protected override MepKind GetFittingKind()
 		{
-			return MepKind.f;
+			return MepKind.RoundDuct;
 		}
 	}
 
@@ -166,7 +166,7 @@ namespace FamilyTransfer
 	{
 		protected override MepKind GetFittingKind()
 		{
-			return MepKind.b;
+			return MepKind.Conduit;
 		}
 	}
 
@@ -175,7 +175,7 @@ namespace FamilyTransfer
 	{
 		protected override MepKind GetFittingKind()
 		{
-			return MepKind.g;
+			return MepKind.RectangularDuct;
 		}
 	}
 
@@ -184,7 +184,7 @@ namespace FamilyTransfer
 	{
 		protected override MepKind GetFittingKind()
 		{
-			return MepKind.c;
+			return MepKind.CableTray;
 		}
 	}
 }

@@ -174,7 +174,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
         var level = doc.GetElement(pipe.ReferenceLevel?.Id ?? global::Autodesk.Revit.DB.ElementId.InvalidElementId) as global::Autodesk.Revit.DB.Level ?? global::DoorGeometry.BeamSectionHelpers.FindLevelAtElevation(doc, point.Z);
         #endregion
 
-        global::WindowGeometry.Log.Info($"{"Fast Valve"}: pipe {global::App.Commands.RevitHelpers.FormatId(pipe.Id)} Ø{FromInternalMm(diameter):0.#} mm ({FromInternalMm(length):0} mm long), click {FromInternalMm(along):0} mm along it -> type '{symbol.Name}' ({labelStyle}, {connection}, {op}{(flipped ? ", flipped" : "")})");
+        global::WindowGeometry.Log.Info($"{"Fast Valve"}: pipe {global::App.Commands.RevitHelpers.GetIdValue(pipe.Id)} Ø{FromInternalMm(diameter):0.#} mm ({FromInternalMm(length):0} mm long), click {FromInternalMm(along):0} mm along it -> type '{symbol.Name}' ({labelStyle}, {connection}, {op}{(flipped ? ", flipped" : "")})");
 
         global::Autodesk.Revit.DB.Transaction transaction = new global::Autodesk.Revit.DB.Transaction(doc, "TormeTia: Fast Valve");
         using (transaction)
@@ -286,7 +286,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
                 }
             }
 
-            instance.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set($"TormeTia Fast Valve: {family.Name} {symbol.Name} on pipe {global::App.Commands.RevitHelpers.FormatId(pipe.Id)}");
+            instance.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set($"TormeTia Fast Valve: {family.Name} {symbol.Name} on pipe {global::App.Commands.RevitHelpers.GetIdValue(pipe.Id)}");
 
             // A commit can fail without throwing, for example when Revit rejects the result; that
             // is reported as nothing changed.
@@ -298,7 +298,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
             }
 
             string systemName = pipe.MEPSystem?.Name ?? "no system";
-            global::WindowGeometry.Log.Info($"{"Fast Valve"}: valve {global::App.Commands.RevitHelpers.FormatId(instance.Id)} '{family.Name} : {symbol.Name}' at {global::DoorGeometry.BeamSectionHelpers.FormatPointMm(point)}, pipe now {global::App.Commands.RevitHelpers.FormatId(pipe.Id)} + {global::App.Commands.RevitHelpers.FormatId(newPipe.Id)}, connected ({systemName}){insulationNote}");
+            global::WindowGeometry.Log.Info($"{"Fast Valve"}: valve {global::App.Commands.RevitHelpers.GetIdValue(instance.Id)} '{family.Name} : {symbol.Name}' at {global::DoorGeometry.BeamSectionHelpers.FormatPointMm(point)}, pipe now {global::App.Commands.RevitHelpers.GetIdValue(pipe.Id)} + {global::App.Commands.RevitHelpers.GetIdValue(newPipe.Id)}, connected ({systemName}){insulationNote}");
             // The user's connection or operator choice is noted only when one was made (not 0) and
             // the size forced a different one.
             string changes = (endConnection != connection && endConnection != 0 ? $"; {endConnection} is not made in {size.Format(labelStyle)}: {connection}" : "") + ((operatorType != op && operatorType != 0) ? $"; {operatorType} is not made in {size.Format(labelStyle)}: {op}" : "");

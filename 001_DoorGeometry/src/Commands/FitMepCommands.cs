@@ -1,5 +1,7 @@
 using App.Commands;
 using Autodesk.Revit.Attributes;
+using Autodesk.Revit.UI;
+using DoorGeometry;
 using TormeTia.Core.Fitting;
 using TormeTia.Revit.Infrastructure;
 using Framing;
@@ -13,6 +15,24 @@ public abstract class MepCommandBase : RevitCommandBase
     /// Each derived command returns one fixed kind, which decides the segment type it fits.
     /// </summary>
     protected abstract MepKind GetMepKind();
+
+    /// <summary>
+    /// Pick to: two clicks on the scan; the section is measured between them and the run created
+    /// with the default type (or the run options panel's choice). Keeps clicking until Esc.
+    /// </summary>
+    protected override Result ExecuteCore(UIApplication app)
+    {
+        return RunPickTo(app, GetMepKind());
+    }
+
+    internal static Result RunPickTo(UIApplication app, MepKind kind)
+    {
+        FitSettings settings = FitSettings.Load();
+        string title = "Pick to " + MepHelpers.GetMepKindLabel(kind);
+        if (settings.ChooseMepOptions)
+            RunPanelState.OpenPanel(app, kind, title, settings);
+        return MepHelpers.RunClicks(app.ActiveUIDocument, kind, settings, title, false);
+    }
 }
 
 /// <summary>
@@ -31,8 +51,15 @@ public class PickToPipeCommand : RevitCommandBase
     /// </summary>
     private static void RememberTypes(FitSettings settings, FittingWindow pa)
     {
-        settings.LastPipeTypeName = pa.SelectedFitting().GetName();
-        settings.LastSystemTypeName = pa.SelectedReference().GetName();
+        settings.LastPipeTypeName = pa.SelectedFitting.Name();
+        settings.LastSystemTypeName = pa.SelectedReference.Name;
         settings.Save();
+    }
+
+    protected override Result ExecuteCore(UIApplication app)
+    {
+        if (PipeSelection.CreateDefault(app.ActiveUIDocument.Document) == null)
+            throw new UtilityException(LMissing);
+        return MepCommandBase.RunPickTo(app, MepKind.Pipe);
     }
 }

@@ -23,7 +23,37 @@ public class PointInfoTools : RevitCommandBase
     /// <summary>How far around the picked point scanned points are searched.</summary>
     const double SearchRadiusMillimetres = 30;
 
-    static PointRecord DescribePoint(Document document, List<PointCloudInstance> clouds, XYZ point, int pointNumber)
+    /// <summary>Each click on the point cloud opens the point's values; Esc stops.</summary>
+    protected override Autodesk.Revit.UI.Result ExecuteCore(Autodesk.Revit.UI.UIApplication app)
+    {
+        var uidoc = app.ActiveUIDocument ?? throw new UtilityException("Open a project first.");
+        if (uidoc.ActiveView is not View3D view)
+            throw new UtilityException("Open a 3D view that shows the point cloud, then run Point Info.");
+        var clouds = DoorGeometry.PipeFitPicker.GetPointCloudInstances(uidoc.Document, view);
+        if (clouds.Count == 0)
+            throw new UtilityException("The current view shows no point cloud.");
+        var settings = TormeTia.Revit.Infrastructure.FitSettings.Load();
+        int number = 0;
+        using (var session = DoorGeometry.PipeFitPicker.StartPickSession(uidoc, clouds, settings))
+        {
+            try
+            {
+                while (true)
+                {
+                    XYZ point = DoorGeometry.PipeFitPicker.PickFitPoint(uidoc, clouds, settings, CommandName + "  ·  Click a point on the point cloud (Esc to stop)", number + 1, session);
+                    number++;
+                    PointInfoWindow.Show(app.MainWindowHandle, uidoc.Document, DescribePoint(uidoc.Document, clouds, point, number), settings);
+                }
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                // Esc ends the tool.
+            }
+        }
+        return number > 0 ? Autodesk.Revit.UI.Result.Succeeded : Autodesk.Revit.UI.Result.Cancelled;
+    }
+
+    internal static PointRecord DescribePoint(Document document, List<PointCloudInstance> clouds, XYZ point, int pointNumber)
     {
         var record = new PointRecord { PointNumber = pointNumber, InternalOrigin = point };
         record.SurveyCoordinates = document.ActiveProjectLocation.GetTotalTransform().Inverse.OfPoint(point);
@@ -102,7 +132,7 @@ public class PointInfoTools : RevitCommandBase
             try
             {
                 var path = cloudType?.GetPath();
-                record.FilePath = path != null ? ModelPathUtils.ConvertModelPathToUserVisiblePath(path) : null;
+                record.FilePath = path;
             }
             catch (Exception)
             {

@@ -57,16 +57,16 @@ namespace Commands
                 return Result.Cancelled;
             List<ElementLevelAccessor> accessors = picked.Select(e => ElementLevelAccessor.Create(document, e)).ToList();
             Log.Info(
-                $"{CommandName}: {accessors.Count} element(s) selected, {accessors.Count(a => a.Label() == null)} can change level; levels: {string.Join(", ", levels.Select(l => l.Name + " " + UnitConversion.FromInternalMillimeters(l.Elevation).ToString("0")))}"
+                $"{CommandName}: {accessors.Count} element(s) selected, {accessors.Count(a => a.Label == null)} can change level; levels: {string.Join(", ", levels.Select(l => l.Name + " " + UnitConversion.FromInternalMillimeters(l.Elevation).ToString("0")))}"
             );
-            foreach (ElementLevelAccessor skippedAccessor in accessors.Where(a => a.Label() != null))
-                Log.Info($"{CommandName}: {skippedAccessor.Describe()} skipped: {skippedAccessor.Label()}");
+            foreach (ElementLevelAccessor skippedAccessor in accessors.Where(a => a.Label != null))
+                Log.Info($"{CommandName}: {skippedAccessor.Describe()} skipped: {skippedAccessor.Label}");
             // If every element carries a label there is nothing to change, so up to six distinct
             // reasons are shown.
-            if (accessors.All(a => a.Label() != null))
+            if (accessors.All(a => a.Label != null))
                 throw new UtilityException(
                     "None of the selected elements can change level here:\n"
-                        + string.Join("\n", accessors.Select(a => a.Label()).Distinct().Take(6))
+                        + string.Join("\n", accessors.Select(a => a.Label).Distinct().Take(6))
                 );
             LevelSwitchWindow window = LevelSwitchWindow.ShowModal(app.MainWindowHandle, accessors, levels);
             if (window == null)
@@ -99,11 +99,11 @@ namespace Commands
                 // Commit can still fail after every sub-transaction succeeded; the failure handler
                 // holds the reason Revit gave.
                 if (transaction.Commit() != TransactionStatus.Committed)
-                    throw new UtilityException($"Revit did not accept the change{(failureHandler.LastError() != null ? ": " + failureHandler.LastError() : ".")}");
+                    throw new UtilityException($"Revit did not accept the change{(failureHandler.LastError != null ? ": " + failureHandler.LastError : ".")}");
             }
             // Skipped elements are those whose label is non-null; they were never offered for the
             // change.
-            int skipped = accessors.Count(a => a.Label() != null);
+            int skipped = accessors.Count(a => a.Label != null);
             Log.Info($"{CommandName}: done: {changed} changed, {failures.Count} failed, {skipped} skipped");
             // A summary is shown only when something failed or was skipped; a clean run finishes
             // silently.
@@ -120,8 +120,8 @@ namespace Commands
                         "\n\nSkipped: "
                         + string.Join(
                             "; ",
-                            accessors.Where(a => a.Label() != null)
-                                .GroupBy(a => a.Label())
+                            accessors.Where(a => a.Label != null)
+                                .GroupBy(a => a.Label)
                                 .Select(g => g.Count() + " " + g.Key)
                         );
                 Log.Info("Message to the user: " + message);
@@ -134,9 +134,9 @@ namespace Commands
         /// Sets the new level on one element and compensates any jump, first through its offset and then
         /// by moving it back; returns why the change was undone, or null when it was kept.
         /// </summary>
-        private static string? SwitchElement(Document document, ElementLevelAccessor accessor, Level target)
+        internal static string? SwitchElement(Document document, ElementLevelAccessor accessor, Level target)
         {
-            Element element = accessor.Element();
+            Element element = accessor.Element;
             List<Element> connected = ConnectedElements(element);
             // The geometry is captured before any change, keyed by id, so every later comparison
             // refers to the original positions.
@@ -183,7 +183,7 @@ namespace Commands
                     Element? movedNeighbour = connected.FirstOrDefault(e => before[e.Id].MaxDistanceTo(ElementGeometry.FromElement(e)) > Tolerance);
                     ElementId levelId = accessor.GetLevelId();
                     Log.Info(
-                        $"{CommandName}: {accessor.Describe()}: level '{accessor.Level()?.Name ?? "?"}' -> '{target.Name}' (now {(levelId == target.Id ? "set" : "NOT set")}), jump {UnitConversion.FromInternalMillimeters(jump):0.0} mm, {action}; offset {FormatOffset(accessor.Elevation())} -> {FormatOffset(accessor.ReadFirstValue())}; moved {UnitConversion.FromInternalMillimeters(moved):0.00} mm{(movedNeighbour == null ? "" : ", connected " + movedNeighbour.Id + " moved " + UnitConversion.FromInternalMillimeters(before[movedNeighbour.Id].MaxDistanceTo(ElementGeometry.FromElement(movedNeighbour))).ToString("0.0") + " mm")}"
+                        $"{CommandName}: {accessor.Describe()}: level '{accessor.Level?.Name ?? "?"}' -> '{target.Name}' (now {(levelId == target.Id ? "set" : "NOT set")}), jump {UnitConversion.FromInternalMillimeters(jump):0.0} mm, {action}; offset {FormatOffset(accessor.Elevation)} -> {FormatOffset(accessor.ReadFirstValue())}; moved {UnitConversion.FromInternalMillimeters(moved):0.00} mm{(movedNeighbour == null ? "" : ", connected " + movedNeighbour.Id + " moved " + UnitConversion.FromInternalMillimeters(before[movedNeighbour.Id].MaxDistanceTo(ElementGeometry.FromElement(movedNeighbour))).ToString("0.0") + " mm")}"
                     );
                     // Order matters: a level that did not change is reported first, then the
                     // element's own move, then a neighbour's move; only the first that applies is

@@ -21,10 +21,10 @@ namespace Commands
             // no transfer.
             if (context == null) return RC.Result.Cancelled;
 
-            lines.Add($"{Name}: '{context.FamilyDefinition.Name}' (instance {RevitHelpers.IdValue(context.Instance.Id)}) -> '{context.FamilyName}', category {context.SelectedTemplate.CategoryLabel()}");
+            lines.Add($"{Name}: '{context.FamilyDefinition.Name}' (instance {RevitHelpers.GetIdValue(context.Instance.Id)}) -> '{context.FamilyName}', category {context.SelectedTemplate.Name}");
             // The transfer is only started here, and Succeeded is returned whether or not it later
             // completes.
-            PasteTransfer.StartTransfer(app, context.Instance.Id, context.Bounds, context.Origin, context.LevelId, context.TemplatePath, context.SelectedTemplate.Category(), context.FamilyName, context.DeleteInPlace, Name, lines);
+            PasteTransfer.StartTransfer(app, context.Instance.Id, context.Bounds, context.Origin, context.LevelId, context.TemplatePath, context.SelectedTemplate.Category, context.FamilyName, context.DeleteInPlace, Name, lines);
 
             return RC.Result.Succeeded;
         }

@@ -38,7 +38,7 @@ namespace Commands
 
 			List<TransferViewDialog.ViewItem> items = views.Select( view =>
 			    new TransferViewDialog.ViewItem {
-			        Id = RevitHelpers.A( view.Id ),
+			        Id = RevitHelpers.GetIdValue( view.Id ),
 			        Group = GetTypeLabel( view ), Name = view.Name,
 			        TemplateName = view.ViewTemplateId
 			            != ElementId.InvalidElementId
@@ -48,16 +48,16 @@ namespace Commands
 			View activeView = uiDoc.ActiveView ;
 			TransferViewDialog dialog = TransferViewDialog.Show(
 			    app.MainWindowHandle, items,
-			    ViewCopier.IsCopyableView( activeView ) ? RevitHelpers.A( activeView.Id ) : 0L ) ;
+			    ViewCopier.IsCopyableView( activeView ) ? RevitHelpers.GetIdValue( activeView.Id ) : 0L ) ;
 			if ( dialog == null )
 				return Result.Cancelled ;
 
 			// The selected source id is matched against the same filtered list, so the source is
 			// always a copyable view.
-			View source = views.First( view => RevitHelpers.A( view.Id )
+			View source = views.First( view => RevitHelpers.GetIdValue( view.Id )
 			    == dialog.SelectedSourceId() ) ;
 			ViewCopier.CopyOptions options = dialog.BuildCopyOptions() ;
-			List<View> targets = views.Where( view => dialog.CheckedViewIds().Contains( RevitHelpers.A( view.Id ) ) ).ToList() ;
+			List<View> targets = views.Where( view => dialog.CheckedViewIds().Contains( RevitHelpers.GetIdValue( view.Id ) ) ).ToList() ;
 
 			Log.Info( CommandName + ": from '" + source.Name + "' (" + GetTypeLabel( source ) + ") to "
 			    + targets.Count + " view(s); categories " + options.CopyCategories + ", filters " + options.CopyFilters
@@ -73,14 +73,14 @@ namespace Commands
 				{
 					ViewCopier.CopyResult result = ViewCopier.CopyViewSettings( doc, source, target, options ) ;
 					string line = GetTypeLabel( target ) + " '" + target.Name + "': " + result.CategoriesCopied + " categories, "
-					    + result.env + " filters, " + result.ParametersCopied + " settings, " + result.LinksCopied
+					    + result.FiltersCopied + " filters, " + result.ParametersCopied + " settings, " + result.LinksCopied
 					    + " links, " + result.WorksetsCopied + " worksets"
 					    + ( result.ErrorCount > 0 ? ", " + result.ErrorCount + " not taken" : "" )
 					    + ( result.Messages.Count > 0 ? " (" + string.Join( "; ", result.Messages ) + ")" : "" ) ;
 					Log.Info( "TransferView: " + line ) ;
 					// A view counts as changed only if at least one item of any kind was copied;
 					// error counts and messages alone do not count.
-					if ( result.CategoriesCopied + result.env + result.ParametersCopied + result.LinksCopied + result.WorksetsCopied > 0 )
+					if ( result.CategoriesCopied + result.FiltersCopied + result.ParametersCopied + result.LinksCopied + result.WorksetsCopied > 0 )
 						changedCount++ ;
 					report.AppendLine( "• " + line ) ;
 				}
@@ -103,7 +103,7 @@ namespace Commands
 			ViewType.FloorPlan => "Floor plan", ViewType.CeilingPlan => "Ceiling plan",
 			ViewType.Detail => "Detail", ViewType.Elevation => "Elevation",
 			ViewType.ThreeD => "3D view", ViewType.Section => "Section",
-			ViewType.AreaPlan => "Area plan", ViewType.StructuralPlan => "Structural plan",
+			ViewType.AreaPlan => "Area plan", ViewType.EngineeringPlan => "Structural plan",
 			_ => view.ViewType.ToString()
 		} ;
 	}

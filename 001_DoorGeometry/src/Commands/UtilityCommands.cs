@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using App.Commands;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;

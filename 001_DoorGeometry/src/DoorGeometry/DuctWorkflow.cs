@@ -3,8 +3,10 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.UI;
 using QuateRix.Revit;
 using TormeTia.Core.Fitting;
+using TormeTia.Revit.Infrastructure;
 
 namespace DoorGeometry
 {
@@ -16,6 +18,76 @@ namespace DoorGeometry
   internal static class DuctWorkflow
   {
     private const string Mark = "QuateRix ducts";
+
+    /// <summary>
+    /// QuateRix make_duct: creates the ordered runs of the named kind with the named type and (for
+    /// ducts) system, else the project's defaults, sized as given when Exact and as Settings say
+    /// otherwise, the sides turned so the height runs along Up; then the elbows and tees, the
+    /// comments and the insulation. One Undo.
+    /// </summary>
+    public static PipeOutcome BuildRuns(UIDocument uidoc, RunOrder order)
+    {
+      Document doc = uidoc.Document;
+      MepKind kind = Kind(order.Kind);
+      FittingType defaults = FittingType.CreateForKind(doc, kind);
+      ElementType type = order.Type == null
+        ? defaults.ElementType
+        : Types(doc, kind).FirstOrDefault(delegate (ElementType t) { return string.Equals(t.Name, order.Type, System.StringComparison.OrdinalIgnoreCase); })
+          ?? throw new global::App.Commands.UtilityException("the project has no " + MepHelpers.GetMepKindLabel(kind) + " type '" + order.Type + "'");
+      NamedTypeId system = defaults.SystemType;
+      if (order.System != null && system != null)
+      {
+        Element named = new FilteredElementCollector(doc).OfClass(typeof(MechanicalSystemType))
+          .FirstOrDefault(delegate (Element e) { return string.Equals(e.Name, order.System, System.StringComparison.OrdinalIgnoreCase); })
+          ?? throw new global::App.Commands.UtilityException("the project has no duct system '" + order.System + "'");
+        system = new NamedTypeId(named.Name, named.Id);
+      }
+      FittingType fittingType = defaults.WithOverrides(type, system);
+      FitSettings settings = FitSettings.Load();
+      PipeOutcome outcome = new PipeOutcome { PipeType = type.Name, System = system?.Name };
+      using (TransactionGroup group = new TransactionGroup(doc, "TormeTia: " + Mark))
+      {
+        group.Start();
+        for (int k = 0; k < order.Runs.Count; k++)
+        {
+          RunLine line = order.Runs[k];
+          try
+          {
+            XYZ axis = (line.B - line.A).Normalize();
+            MepHelpers.MeasuredRun run = new MepHelpers.MeasuredRun { Start = line.A, End = line.B, Diameter = line.Diameter, Width = line.Width, Height = line.Height };
+            if (line.Up != null && !MepHelpers.IsRound(kind))
+              run.WidthDirection = line.Up.CrossProduct(axis).Normalize();
+            ElementId id = MepHelpers.CreateRun(doc, kind, fittingType, run, settings, Mark, line.Exact).Id;
+            outcome.Ids.Add(id);
+            if (!string.IsNullOrEmpty(line.Comment))
+              Note(doc, id, line.Comment);
+          }
+          catch (System.Exception ex) when (ex is Autodesk.Revit.Exceptions.ApplicationException or System.ArgumentException or global::App.Commands.UtilityException)
+          {
+            if (outcome.Ids.Count == k)
+              outcome.Ids.Add(null);
+            outcome.Lines.Add(string.Format("run {0}: not made ({1})", k + 1, ex.Message));
+          }
+        }
+        foreach (int[] pair in order.Elbows)
+        {
+          MEPCurve a = At(doc, outcome.Ids, pair[0]);
+          MEPCurve b = At(doc, outcome.Ids, pair[1]);
+          Step(outcome, a == null || b == null ? "a run was not made" : MepHelpers.JoinRuns(doc, a, b, Mid(b), Mid(a), null),
+            ref outcome.Elbows, string.Format("elbow {0}-{1}", pair[0] + 1, pair[1] + 1));
+        }
+        foreach (int[] pair in order.Tees)
+        {
+          MEPCurve main = At(doc, outcome.Ids, pair[0]);
+          MEPCurve branch = At(doc, outcome.Ids, pair[1]);
+          Step(outcome, main == null || branch == null ? "a run was not made" : MepHelpers.JoinRuns(doc, main, branch, null, null, Near(main, branch)),
+            ref outcome.Tees, string.Format("tee {0}-{1}", pair[0] + 1, pair[1] + 1));
+        }
+        Plan(doc, order, outcome);
+        group.Assimilate();
+      }
+      return outcome;
+    }
     /// <summary>
     /// Case and outer spaces are ignored ("  Cable Tray " gives CableTray). Null is read as empty
     /// and rejected. "pipe" is not accepted here.

@@ -259,7 +259,7 @@ public static partial class FastSurfaceOperation
 			}
 		}
 		Log.Info(string.Format("Fast Surface timing: apply {0:0} ms", stopwatch.Elapsed.TotalMilliseconds));
-		return string.Format("{0} '{1}' (id {2}) reshaped: {3} corners + {4} points inside, within {5} of the scanned ground", text, SurfaceEditor.GetTypeName(topoSurface), RevitHelpers.Identity(topoSurface.Id), req.Corners.Count, req.InsidePoints.Count, LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(req.D().b())), "0"));
+		return string.Format("{0} '{1}' (id {2}) reshaped: {3} corners + {4} points inside, within {5} of the scanned ground", text, SurfaceEditor.GetTypeName(topoSurface), RevitHelpers.GetIdValue(topoSurface.Id), req.Corners.Count, req.InsidePoints.Count, LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(req.D().b())), "0"));
 	}
 
 	private static void RollBack(TransactionGroup group)
@@ -325,7 +325,7 @@ public static partial class FastSurfaceOperation
 				{
 					surface.DeletePoints(deleted);
 				}
-				Log.Info(string.Format("Fast Surface: toposurface id {0}: {1} point(s) re-heighted, {2} added, {3} deleted", RevitHelpers.Identity(surface.Id), reheighted.Count, added.Count, deleted.Count));
+				Log.Info(string.Format("Fast Surface: toposurface id {0}: {1} point(s) re-heighted, {2} added, {3} deleted", RevitHelpers.GetIdValue(surface.Id), reheighted.Count, added.Count, deleted.Count));
 				transaction.Commit();
 			}
 			editScope.Commit(failures);

@@ -16,7 +16,7 @@ public static class FamilySymbolPlacer {
   /// Half a millimetre in internal units; values closer than this count as equal, which absorbs
   /// unit-conversion rounding.
   /// </summary>
-  static readonly double SizeTolerance = FamilyMatchPair.MillimetersToInternal(0.5);
+  static readonly double SizeTolerance = UnitConversion.ToInternalMillimeters(0.5);
 
   /// <summary>
   /// Returns the family's type whose size parameters already hold the requested

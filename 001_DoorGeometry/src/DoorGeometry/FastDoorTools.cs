@@ -114,7 +114,7 @@ internal static class FastDoorTools
             aa.flipHand();
         }
 
-        Log.Info(string.Format("Fast Door: door {0} facing ({1:0.00}, {2:0.00}), hand flipped {3}", RevitHelpers.IdValue(((Element)aa).Id), aa.FacingOrientation.X, aa.FacingOrientation.Y, aa.HandFlipped));
+        Log.Info(string.Format("Fast Door: door {0} facing ({1:0.00}, {2:0.00}), hand flipped {3}", RevitHelpers.GetIdValue(((Element)aa).Id), aa.FacingOrientation.X, aa.FacingOrientation.Y, aa.HandFlipped));
     }
 
     ////////////////////////////////////////////////////////////////////////////
@@ -250,7 +250,7 @@ internal static class FastDoorTools
             ae.Commit();
         }
 
-        Log.Info("Fast Door: door " + RevitHelpers.IdValue(((Element)ad).Id) + (ac ? " facing flipped" : " hand flipped"));
+        Log.Info("Fast Door: door " + RevitHelpers.GetIdValue(((Element)ad).Id) + (ac ? " facing flipped" : " hand flipped"));
         if (ac)
         {
             return "✓ Facing flipped";
@@ -337,7 +337,7 @@ internal static class FastDoorTools
 
         //////////////////////////////////////////////////////////////////////
         // category check, return
-        if (v.FamilyCategory == null || (long)RevitHelpers.IdValue(v.FamilyCategory) != (long)BuiltInCategory.OST_Doors)
+        if (v.FamilyCategory == null || (long)RevitHelpers.GetIdValue(v.FamilyCategory) != (long)BuiltInCategory.OST_Doors)
         {
             Log.Warn("Fast Door: the family's category is " + v.FamilyCategory?.Name + ", not Doors");
         }

@@ -37,7 +37,7 @@ public sealed partial class FittingType
 	public static FittingType CreateForKind(Document doc, MepKind kind)
 	{
 		FittingType defaults = CreateDefault(doc, kind);
-		PipeEndMove run = RunPanelState.GetCurrentRun();
+		PipeEndMove run = RunPanelState.GetCurrentRun;
 		if (run == null)
 		{
 			return defaults;
@@ -64,6 +64,12 @@ public sealed partial class FittingType
 	{
 		switch (kind)
 		{
+		case MepKind.Pipe:
+		{
+			// Pipes take the default pipe type and the system of the newest pipe.
+			PipeSelection selection = PipeSelection.CreateDefault(doc) ?? throw new global::App.Commands.UtilityException("The project has no Pipe Type or Piping System. Use a template with MEP (e.g. Plumbing) or Transfer Project Standards.");
+			return new FittingType((ElementType)doc.GetElement(selection.PipeType().Id()), selection.PipingSystem());
+		}
 		case MepKind.RoundDuct:
 		case MepKind.RectangularDuct:
 			return CreateDuctDefault(doc, (kind == MepKind.RoundDuct) ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular);

@@ -4,7 +4,7 @@ namespace DoorGeometry;
 
 public static class LevelFinder
 {
-	public static readonly double ElevationTolerance = global::Accounts.FamilyMatchPair.MillimetersToInternal(0.3);
+	public static readonly double ElevationTolerance = global::App.Commands.UnitConversion.ToInternalMillimeters(0.3);
 
 	public static Level FindLevelByElevation(Document doc, double elevation)
 	{

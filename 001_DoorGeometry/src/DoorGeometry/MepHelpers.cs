@@ -5,7 +5,7 @@ using TormeTia.Core.Fitting;
 
 namespace DoorGeometry;
 
-public static class MepHelpers
+public static partial class MepHelpers
 {
 	private const double Tolerance = 10d;
 

@@ -77,7 +77,7 @@ internal static class PasteTransfer
             //  ids start low, so the cutoff keeps anything already in it
             maxId = new FilteredElementCollector(familyDoc).WhereElementIsNotElementType().ToElementIds()
                 .Concat(new FilteredElementCollector(familyDoc).WhereElementIsElementType().ToElementIds())
-                .Max(id => RevitHelpers.A(id));
+                .Max(id => RevitHelpers.GetIdValue(id));
             familyDoc.SaveAs(familyPath, new SaveAsOptions { OverwriteExistingFile = true });
         }
         finally

@@ -52,18 +52,18 @@ public sealed class PipeSelection
     if (pipe != null)
     {
       ElementId systemTypeId = pipe.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)?.AsElementId() ?? ElementId.InvalidElementId;
-      selectedSystem = list2.FirstOrDefault((NamedTypeId entry) => entry.TypeId() == systemTypeId);
+      selectedSystem = list2.FirstOrDefault((NamedTypeId entry) => entry.TypeId == systemTypeId);
     }
     // Falls back to the first system when there are no pipes or the newest pipe's system is not in
     // the list.
     selectedSystem = selectedSystem ?? list2[0];
-    PipeEndMove lastRun = RunPanelState.GetCurrentRun();
+    PipeEndMove lastRun = RunPanelState.GetCurrentRun;
     if (lastRun != null)
     {
       // Each field of the last run overrides only when it is set and still names an existing
       // entry.
-      selectedType = list.FirstOrDefault((PipeTypeEntry entry) => lastRun.Start != null && entry.Id() == lastRun.Start.Id()) ?? selectedType;
-      selectedSystem = list2.FirstOrDefault((NamedTypeId entry) => lastRun.Finish != null && entry.TypeId() == lastRun.Finish.TypeId()) ?? selectedSystem;
+      selectedType = list.FirstOrDefault((PipeTypeEntry entry) => lastRun.Start != null && entry.Id() == lastRun.Start.TypeId) ?? selectedType;
+      selectedSystem = list2.FirstOrDefault((NamedTypeId entry) => lastRun.Finish != null && entry.TypeId == lastRun.Finish.TypeId) ?? selectedSystem;
     }
     return new PipeSelection(selectedType, selectedSystem);
   }

@@ -29,7 +29,7 @@ public static partial class PipeTypeCatalog
       return new NamedTypeId(element.Name, element.Id);
     }).OrderBy(delegate (NamedTypeId entry)
     {
-      return entry.Name();
+      return entry.Name;
     }).ToList();
   }
 }

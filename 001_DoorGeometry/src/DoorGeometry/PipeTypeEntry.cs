@@ -11,6 +11,15 @@ public sealed class PipeTypeEntry
 
   private readonly ElementId id;
 
+  private readonly string info;
+
+  public PipeTypeEntry(string name, ElementId id, string info)
+  {
+    this.name = name;
+    this.id = id;
+    this.info = info;
+  }
+
   public string Name()
   {
     return name;
@@ -19,6 +28,12 @@ public sealed class PipeTypeEntry
   public ElementId Id()
   {
     return id;
+  }
+
+  /// <summary>The type's pipe segment, as the lists describe it.</summary>
+  public string Info()
+  {
+    return info;
   }
 
   public override string ToString()

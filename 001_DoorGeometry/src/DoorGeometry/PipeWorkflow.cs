@@ -4,7 +4,10 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
 using QuateRix.Revit;
+using TormeTia.Core.Fitting;
+using TormeTia.Revit.Infrastructure;
 
 namespace DoorGeometry
 {
@@ -16,6 +19,70 @@ namespace DoorGeometry
   internal static class PipeWorkflow
   {
     private const string Mark = "QuateRix pipes";
+
+    /// <summary>
+    /// QuateRix make_pipe: creates the ordered pipes with the named pipe type and system (else the
+    /// project's defaults; a named system that is missing is copied from the ordered class), sized
+    /// from the scanned outside less the insulation (or the nominal size given), then the elbows
+    /// and tees, the comments and the insulation. One Undo.
+    /// </summary>
+    public static PipeOutcome BuildPipes(UIDocument uidoc, PipeOrder order)
+    {
+      Document doc = uidoc.Document;
+      FittingType defaults = FittingType.CreateForKind(doc, MepKind.Pipe);
+      PipeTypeEntry type = order.PipeType == null
+        ? PipeTypeCatalog.GetPipeTypes(doc).First(t => t.Id() == defaults.ElementType.Id)
+        : PipeTypeCatalog.GetPipeTypes(doc).FirstOrDefault(t => string.Equals(t.Name(), order.PipeType, StringComparison.OrdinalIgnoreCase))
+          ?? throw new global::App.Commands.UtilityException("the project has no pipe type '" + order.PipeType + "'");
+      FitSettings settings = FitSettings.Load();
+      PipeOutcome outcome = new PipeOutcome();
+      using (TransactionGroup group = new TransactionGroup(doc, "TormeTia: " + Mark))
+      {
+        group.Start();
+        NamedTypeId system = order.System == null
+          ? defaults.SystemType
+          : PipeTypeCatalog.GetPipingSystemTypes(doc).FirstOrDefault(delegate (NamedTypeId x) { return string.Equals(x.Name, order.System, StringComparison.OrdinalIgnoreCase); })
+            ?? System(doc, order.System, order.SystemClass ?? order.System);
+        outcome.PipeType = type.Name();
+        outcome.System = system.Name;
+        FittingType fittingType = defaults.WithOverrides((ElementType)doc.GetElement(type.Id()), system);
+        for (int k = 0; k < order.Pipes.Count; k++)
+        {
+          PipeLine line = order.Pipes[k];
+          try
+          {
+            MepHelpers.MeasuredRun run = new MepHelpers.MeasuredRun { Start = line.A, End = line.B, Diameter = line.Nominal > 0 ? line.Nominal : line.Outside - 2 * line.Insulation };
+            ElementId id = MepHelpers.CreateRun(doc, MepKind.Pipe, fittingType, run, settings, Mark, line.Nominal > 0).Id;
+            outcome.Ids.Add(id);
+            if (!string.IsNullOrEmpty(line.Comment))
+              Note(doc, id, line.Comment);
+          }
+          catch (Exception ex) when (ex is Autodesk.Revit.Exceptions.ApplicationException or ArgumentException or global::App.Commands.UtilityException)
+          {
+            if (outcome.Ids.Count == k)
+              outcome.Ids.Add(null);
+            outcome.Lines.Add(string.Format("pipe {0}: not made ({1})", k + 1, ex.Message));
+          }
+        }
+        foreach (int[] pair in order.Elbows)
+        {
+          MEPCurve a = At(doc, outcome.Ids, pair[0]);
+          MEPCurve b = At(doc, outcome.Ids, pair[1]);
+          Step(outcome, a == null || b == null ? "a pipe was not made" : MepHelpers.JoinRuns(doc, a, b, Mid(b), Mid(a), null),
+            ref outcome.Elbows, string.Format("elbow {0}-{1}", pair[0] + 1, pair[1] + 1));
+        }
+        foreach (int[] pair in order.Tees)
+        {
+          MEPCurve main = At(doc, outcome.Ids, pair[0]);
+          MEPCurve branch = At(doc, outcome.Ids, pair[1]);
+          Step(outcome, main == null || branch == null ? "a pipe was not made" : MepHelpers.JoinRuns(doc, main, branch, null, null, Near(main, branch)),
+            ref outcome.Tees, string.Format("tee {0}-{1}", pair[0] + 1, pair[1] + 1));
+        }
+        Plan(doc, order, outcome, new FilteredElementCollector(doc).OfClass(typeof(PipeInsulationType)).FirstElementId());
+        group.Assimilate();
+      }
+      return outcome;
+    }
 
     /// <summary>
     /// Copies a piping system type under the given name. The source is the first type whose

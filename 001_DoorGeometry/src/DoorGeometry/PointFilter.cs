@@ -194,9 +194,9 @@ public sealed class PointFilter
 
     public int ApplyFilter(Document document, PointCloudInstance cloud, PointFilterMode mode, double copyOffset = 0)
     {
-        // Highlight (mode a) and the other mode that is not B both use a single filter on the
-        // region itself. Only mode B hides the region by splitting the rest into pieces.
-        if (mode != PointFilterMode.B)
+        // Highlight and Isolate both use a single filter on the
+        // region itself. Only Hide hides the region by splitting the rest into pieces.
+        if (mode != PointFilterMode.Hide)
         {
             PointCloudFilter filter = CreateFilter(cloud, planes);
             if (filter == null)
@@ -204,8 +204,8 @@ public sealed class PointFilter
                 return -1;
             }
             cloud.SetSelectionFilter(filter);
-            cloud.FilterAction = (mode == PointFilterMode.a) ? SelectionFilterAction.Highlight : SelectionFilterAction.Isolate;
-            Log.Info($"Filter Point: cloud {RevitHelpers.A(cloud.Id)} set to {cloud.FilterAction} ({mode}), {GetStatus()}");
+            cloud.FilterAction = (mode == PointFilterMode.Highlight) ? SelectionFilterAction.Highlight : SelectionFilterAction.Isolate;
+            Log.Info($"Filter Point: cloud {RevitHelpers.GetIdValue(cloud.Id)} set to {cloud.FilterAction} ({mode}), {GetStatus()}");
             return CountPoints(cloud, filter);
         }
 
@@ -267,7 +267,7 @@ public sealed class PointFilter
             target.FilterAction = SelectionFilterAction.Isolate;
             total += CountPoints(target, filters[index]);
         }
-        Log.Info($"Filter Point: cloud {RevitHelpers.A(cloud.Id)} hides the region: {filters.Count} piece(s), the original and {filters.Count - 1} copy(ies), {GetStatus()}");
+        Log.Info($"Filter Point: cloud {RevitHelpers.GetIdValue(cloud.Id)} hides the region: {filters.Count} piece(s), the original and {filters.Count - 1} copy(ies), {GetStatus()}");
         return total;
     }
 

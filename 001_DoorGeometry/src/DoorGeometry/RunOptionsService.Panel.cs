@@ -72,7 +72,7 @@ public static partial class RunPanelState
                     // Set returning false is treated like a read-only parameter, so the whole
                     // transaction is rolled back.
                     if (asked == null || asked.IsReadOnly || !asked.Set(sizes[i]))
-                        throw new InvalidOperationException("the size of " + curve.Id.Value() + " cannot be set (" + parameters[i] + ")");
+                        throw new InvalidOperationException("the size of " + curve.Id.Value + " cannot be set (" + parameters[i] + ")");
                 }
                 tx.Commit();
             }
@@ -87,7 +87,7 @@ public static partial class RunPanelState
                 return true;
             }
         }
-        Log.Info(SessionTitle + ": the last run " + curve.Id.Value() + " resized to " + happened + " mm from the panel");
+        Log.Info(SessionTitle + ": the last run " + curve.Id.Value + " resized to " + happened + " mm from the panel");
         ForgeTypeId unit = UnitConversion.GetSizeSpec(SessionLastCurveKind);
         string newSize = string.Join(" x ", sizes.Select(s => LengthUnits.FormatForSpec(unit, UnitConversion.FromInternalMillimeters(s)))) + LengthUnits.UnitSuffix(unit);
         outcome = "✓ Size changed to " + newSize;

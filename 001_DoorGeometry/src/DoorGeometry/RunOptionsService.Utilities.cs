@@ -44,7 +44,7 @@ public static partial class RunPanelState
             Log.Info(string.Format("  run options: Comments '{0}', Mark '{1}' set on {2}",
                 element.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString(),
                 element.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString(),
-                element.Id.Value()));
+                element.Id.Value));
     }
 
     private static void SetText(Element element, BuiltInParameter parameter, string? value)

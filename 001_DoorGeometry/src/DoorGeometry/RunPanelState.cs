@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using Accounts;
 using Framing;
 using WindowGeometry;

@@ -40,7 +40,7 @@ internal static class CurtainProfiles
 
             // A same-named family of the profile category already in the project is reused,
             // so repeated runs build it only once.
-            Family family = new FilteredElementCollector(document).OfClass(typeof(Family)).Cast<Family>().FirstOrDefault(existing => existing.Name == profile.Describe() && existing.FamilyCategory != null && RevitHelpers.IdValue(existing.FamilyCategory) == -2003000L)
+            Family family = new FilteredElementCollector(document).OfClass(typeof(Family)).Cast<Family>().FirstOrDefault(existing => existing.Name == profile.Describe() && existing.FamilyCategory != null && RevitHelpers.GetIdValue(existing.FamilyCategory) == -2003000L)
                 ?? BuildProfileFamily(document, profile);
             // The map is keyed by the profile code, so callers look up types with ToCode rather
             // than the description.

@@ -21,9 +21,9 @@ namespace DoorGeometry {
       double roundMm = inch ? f.FastWallThicknessRoundInches * 25.4 : f.FastWallThicknessRoundMm;
       // The requested thickness is rounded to the settings step, converted from inches for
       // imperial documents, e.g. 0.5 in gives a 12.7 mm step.
-      double target = UnitConversion.ToInternalMillimeters(FamilyNameLookup.RoundTo(UnitConversion.FromInternalMillimeters(order.Thickness), roundMm));
+      double target = UnitConversion.ToInternalMillimeters(FamilyNameLookup.Snap(UnitConversion.FromInternalMillimeters(order.Thickness), roundMm));
       var trial = new FailureHandler("QuateRix walls");
-      trial.SetCanUnjoin(true);
+      trial.CanUnjoin = true;
       string wtName;
       using (var t = new Transaction(doc, "TormeTia: QuateRix wall moved")) {
         trial.Attach(t);
@@ -33,7 +33,7 @@ namespace DoorGeometry {
         // width.
         if (Math.Abs(w.Width - target) > UnitConversion.ToInternalMillimeters(0.5)) {
           var baseType = FamilyNameLookup.FindWallType(doc, plan.SourceType);
-          w.WallType = FamilyNameLookup.FitWallType(doc, baseType, plan.TypeNameFor(UnitConversion.FromInternalMillimeters(target), inch), target, out _);
+          w.WallType = FamilyNameLookup.GetOrCreateWallType(doc, baseType, plan.TypeNameFor(UnitConversion.FromInternalMillimeters(target), inch), target, out _);
         }
 
         wtName = w.WallType.Name;
@@ -76,11 +76,97 @@ namespace DoorGeometry {
 
         if (!String.IsNullOrEmpty(order.Comment)) w.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(order.Comment);
         if (t.Commit() != TransactionStatus.Committed)
-          throw new UtilityException("Revit refused the change" + (trial.LastError() != null ? ": " + trial.LastError() : "."));
+          throw new UtilityException("Revit refused the change" + (trial.LastError != null ? ": " + trial.LastError : "."));
       }
-      var result = $"QuateRix walls: wall {RevitHelpers.IdText(w.Id)} moved to ({UnitConversion.FromInternalMillimeters(order.A.X):0}, {UnitConversion.FromInternalMillimeters(order.A.Y):0}) - ({UnitConversion.FromInternalMillimeters(order.B.X):0}, {UnitConversion.FromInternalMillimeters(order.B.Y):0}), type '{wtName}'";
+      var result = $"QuateRix walls: wall {RevitHelpers.GetIdValue(w.Id)} moved to ({UnitConversion.FromInternalMillimeters(order.A.X):0}, {UnitConversion.FromInternalMillimeters(order.A.Y):0}) - ({UnitConversion.FromInternalMillimeters(order.B.X):0}, {UnitConversion.FromInternalMillimeters(order.B.Y):0}), type '{wtName}'";
       Log.Info(result);
-      return $"wall {RevitHelpers.IdText(w.Id)} moved / resized, '{wtName}', {LengthUnits.FormatMetres(order.A.DistanceTo(order.B))}";
+      return $"wall {RevitHelpers.GetIdValue(w.Id)} moved / resized, '{wtName}', {LengthUnits.FormatMetres(order.A.DistanceTo(order.B))}";
+    }
+
+    /// <summary>
+    /// Creates a wall on a <see cref="WallLine"/> (Fast Wall's and QuateRix's): a Basic Wall of the
+    /// rounded thickness (Settings > Wall), base on the level under its bottom, top on the level
+    /// above, both offsets from the line and snapped to the levels within the snap distance.
+    /// </summary>
+    internal static Wall CreateWall(Document doc, WallLine order, FitSettings f, WallFitOptions plan, out string note) {
+      bool inch = UnitConversion.IsImperialDocument(doc);
+      double roundMm = inch ? f.FastWallThicknessRoundInches * 25.4 : f.FastWallThicknessRoundMm;
+      double target = UnitConversion.ToInternalMillimeters(FamilyNameLookup.Snap(UnitConversion.FromInternalMillimeters(order.Thickness), roundMm));
+      var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
+      var level = levels.FirstOrDefault(l => l.Name == f.FastWallBaseLevel) ?? LevelFinder.FindLevelByElevation(doc, order.Bottom + UnitConversion.ToInternalMillimeters(f.FastWallSnapLevelMm));
+      // "Unconnected" leaves the top free; an empty name means the level above the base.
+      var topLevel = f.FastWallTopLevel == "Unconnected" ? null
+        : levels.FirstOrDefault(l => l.Name == f.FastWallTopLevel) ?? levels.FirstOrDefault(l => l.Elevation > level.Elevation + LevelFinder.ElevationTolerance);
+      var snap = UnitConversion.ToInternalMillimeters(f.FastWallSnapLevelMm);
+      var bottomOffset = order.Bottom - level.Elevation;
+      if (Math.Abs(bottomOffset) <= snap) bottomOffset = 0;
+      var trial = new FailureHandler("Walls");
+      Wall wall;
+      using (var t = new Transaction(doc, "TormeTia: wall")) {
+        trial.Attach(t);
+        t.Start();
+        var baseType = FamilyNameLookup.FindWallType(doc, plan.SourceType);
+        note = "";
+        // Fixed keeps the chosen type as it is; otherwise a type of the measured thickness.
+        var type = f.FastWallTypeMode == "Fixed" ? baseType
+          : FamilyNameLookup.GetOrCreateWallType(doc, baseType, plan.TypeNameFor(UnitConversion.FromInternalMillimeters(target), inch), target, out note);
+        var height = order.Top - (level.Elevation + bottomOffset);
+        wall = Wall.Create(doc, Line.CreateBound(new XYZ(order.A.X, order.A.Y, level.Elevation), new XYZ(order.B.X, order.B.Y, level.Elevation)),
+          type.Id, level.Id, height, bottomOffset, false, f.FastWallStructural);
+        if (topLevel != null) {
+          var topOffset = order.Top - topLevel.Elevation;
+          wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)?.Set(topLevel.Id);
+          wall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET)?.Set(Math.Abs(topOffset) <= snap ? 0 : topOffset);
+        }
+        var comment = !String.IsNullOrEmpty(order.Comment) ? order.Comment : f.FastWallComments;
+        if (!String.IsNullOrEmpty(comment)) wall.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(comment);
+        if (t.Commit() != TransactionStatus.Committed)
+          throw new UtilityException("Revit refused the wall" + (trial.LastError != null ? ": " + trial.LastError : "."));
+      }
+      return wall;
+    }
+
+    /// <summary>
+    /// Builds an order's walls, each in its own transaction inside one transaction group: a line
+    /// with an existing wall's id moves and resizes that wall, the others are new walls.
+    /// </summary>
+    public static BuildOutcome BuildWalls(UIDocument ui, WallOrder order) {
+      License.RequireLicense();
+      var doc = ui.Document;
+      var f = FitSettings.Load();
+      var plan = WallFitOptions.FromSettings(f);
+      if (order.WallType != null) plan.SourceType = order.WallType;
+      var outcome = new BuildOutcome();
+      Log.Info($"QuateRix walls: {order.Walls.Count} wall(s), source type '{plan.SourceType}'");
+      using (var group = new TransactionGroup(doc, "TormeTia: QuateRix walls")) {
+        group.Start();
+        for (var i = 0; i < order.Walls.Count; i++) {
+          var line = order.Walls[i];
+          ElementId created = null;
+          string message;
+          try {
+            if (line.Existing > 0) {
+              var existing = doc.GetElement(RevitHelpers.ToElementId(line.Existing)) as Wall
+                ?? throw new UtilityException($"element {line.Existing} is not a wall.");
+              message = ApplyWall(doc, existing, line, f, plan);
+              created = existing.Id;
+            }
+            else {
+              var wall = CreateWall(doc, line, f, plan, out var note);
+              created = wall.Id;
+              message = $"wall {i + 1}: '{wall.WallType.Name}'{note}, {LengthUnits.FormatMetres(line.A.DistanceTo(line.B))}";
+            }
+          }
+          catch (Exception ex) when (ex is Autodesk.Revit.Exceptions.ApplicationException || ex is UtilityException) {
+            message = $"wall {i + 1}: not made: {ex.Message}";
+          }
+          outcome.Ids.Add(created);
+          outcome.Lines.Add(message);
+        }
+        group.Assimilate();
+      }
+      Log.Info("QuateRix walls: " + String.Join(" | ", outcome.Lines));
+      return outcome;
     }
 
     /// <summary>
@@ -141,7 +227,7 @@ namespace DoorGeometry {
               // beside its message.
               if (tx.Commit() != TransactionStatus.Committed) {
                 created = null;
-                message = $"floor {i + 1}: not made: Revit refused it{(trial.LastError() == null ? "" : ": " + trial.LastError())}";
+                message = $"floor {i + 1}: not made: Revit refused it{(trial.LastError == null ? "" : ": " + trial.LastError)}";
               }
             }
             catch (Exception ex) when (ex is Autodesk.Revit.Exceptions.ApplicationException || ex is UtilityException) {

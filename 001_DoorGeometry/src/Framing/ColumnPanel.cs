@@ -93,7 +93,7 @@ namespace Framing
                     ClosePanel();
                 }
                 ColumnOptionsWindow window = ColumnOptionsWindow.Open(uiApp.MainWindowHandle, GetColumns(),
-                    FamilyNameLookup.GetFamilyNames(doc), ColumnFitOptions.FromSettings(settings), left, top);
+                    FamilyNameLookup.GetLevelNames(doc), ColumnFitOptions.FromSettings(settings), left, top);
                 panel = window;
                 panelDocument = doc;
                 // A new window starts with no fitted column. Placement and family are filled again
@@ -107,7 +107,7 @@ namespace Framing
                 // saved, but only a change of these three is logged.
                 string lastKey = GetCurrentSettings().Family + "|" + GetCurrentSettings().WidthParam + "|"
                     + GetCurrentSettings().DepthParam;
-                window.AddSettingsChanged(changed =>
+                window.SettingsChanged += changed =>
                 {
                     SetCurrentSettings(changed);
                     PersistSettings(changed);
@@ -117,8 +117,8 @@ namespace Framing
                         lastKey = key;
                         Log.Info(commandTitle + ": panel: " + changed);
                     }
-                });
-                window.AddTypeRequested(typeName =>
+                };
+                window.TypeChosen += typeName =>
                 {
                     // A type and a size request exclude each other: setting one always clears the
                     // other, so at most one is applied.
@@ -127,23 +127,23 @@ namespace Framing
                     Log.Info(string.Format("{0}: panel: type '{1}' asked for the last column", commandTitle,
                         typeName));
                     ApplyRequest();
-                });
-                window.AddSizeRequested((width, depth) =>
+                };
+                window.SizeApplied += (width, depth) =>
                 {
                     requestedSize = new[] { width, depth };
                     requestedType = null;
                     Log.Info(string.Format("{0}: panel: size {1:0.#} x {2:0.#} mm asked for the last column",
                         commandTitle, width, depth));
                     ApplyRequest();
-                });
-                window.AddPickRequested(() =>
+                };
+                window.PickRequested += () =>
                 {
                     Log.Info(commandTitle + ": Pick in the panel: the tool starts again");
                     // The restart itself runs in the external event handler, because starting a
                     // tool needs Revit's API context.
                     restartRequested = true;
                     panelEvent?.Raise();
-                });
+                };
                 window.Closed += (_, _) =>
                 {
                     // A window replaced by a newer one may close later. Only the window still held

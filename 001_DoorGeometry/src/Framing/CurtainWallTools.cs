@@ -225,7 +225,7 @@ internal static class CurtainWallTools
       catch (System.Exception exception)
       {
         global::WindowGeometry.Log.Info(
-            $"Fast Curtain: mullion {(global::App.Commands.RevitHelpers.A(mullionId))} under a door kept ({exception.Message})");
+            $"Fast Curtain: mullion {(global::App.Commands.RevitHelpers.GetIdValue(mullionId))} under a door kept ({exception.Message})");
       }
     }
 

@@ -97,7 +97,7 @@ internal static class DialogHelpers
     }
 
     /// <summary>Display with one decimal (Revit internal length → display value).</summary>
-    public static string FormatOneDecimal(double value) => WindowGeometry.LengthUnits.FormatMillimetres(Accounts.FamilyMatchPair.InternalToMillimetres(value), "0.0");
+    public static string FormatOneDecimal(double value) => WindowGeometry.LengthUnits.FormatMillimetres(App.Commands.UnitConversion.FromInternalMillimeters(value), "0.0");
 
     /// <summary>Input field string (comma or period as the decimal separator) → decimal value.</summary>
     public static bool TryParseDecimal(string text, out double value)

@@ -52,7 +52,7 @@ internal static class JoinHelper
 
         // Bounding boxes are grown by this amount so that members whose faces only touch a host
         // still get found as candidates.
-        var nudge = FamilyMatchPair.ToInternalLength(1); // tolerance for touching faces
+        var nudge = UnitConversion.ToInternalMillimeters(1); // tolerance for touching faces
         using (var tx = new Transaction(doc, "TormeTia: Batch " + mode))
         {
             var failureOptions = tx.GetFailureHandlingOptions();
@@ -161,7 +161,7 @@ internal static class JoinHelper
     /// <summary>Order-independent key of a member/host pair.</summary>
     private static long PairKey(ElementId a, ElementId b)
     {
-        long aId = RevitHelpers.ToLong(a), bId = RevitHelpers.ToLong(b);
+        long aId = RevitHelpers.GetIdValue(a), bId = RevitHelpers.GetIdValue(b);
         // Sorting the ids first gives the same key for (a, b) and (b, a); for example ids 5 and 3
         // both give 3 × 1000000007 + 5.
         return aId < bId ? aId * 1000000007 + bId : bId * 1000000007 + aId;

@@ -483,8 +483,8 @@ namespace Framing
             // items.
             combo.SelectedItem = target == null
                 ? list.FirstOrDefault()
-                : list.FirstOrDefault(item => object.Equals(item.TypeId(), target.TypeId()) && (item.TypeId() != null || item.Name() == target.Name()))
-                    ?? list.FirstOrDefault(item => item.Name() == target.Name())
+                : list.FirstOrDefault(item => object.Equals(item.TypeId, target.TypeId) && (item.TypeId != null || item.Name == target.Name))
+                    ?? list.FirstOrDefault(item => item.Name == target.Name)
                     ?? list.FirstOrDefault();
         }
 
@@ -542,7 +542,7 @@ namespace Framing
             // The "Auto (level below)" row has a null id and is read back as a null Reference.
             // That keeps auto level distinct from a picked level, and ApplyOptions maps a null
             // Reference back onto the first row.
-            options.Reference = ((levelCombo.SelectedItem as NamedTypeId)?.TypeId() == null ? null : levelCombo.SelectedItem as NamedTypeId);
+            options.Reference = ((levelCombo.SelectedItem as NamedTypeId)?.TypeId == null ? null : levelCombo.SelectedItem as NamedTypeId);
             options.StartLabel = (sizeModeCombo?.SelectedItem is ComboBoxItem modeItem ? modeItem.Tag : null) as string;
             options.Description = commentsBox.Text.Trim();
             options.Label = markBox.Text.Trim();

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using App.Commands;
 using TormeTia.Revit.Infrastructure;
 using WindowGeometry;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Framing;
 

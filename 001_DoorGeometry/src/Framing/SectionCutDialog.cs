@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using WindowGeometry;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Framing;
 

@@ -9,6 +9,8 @@ using WindowGeometry;
 
 namespace Framing;
 
+using Geometry = System.Windows.Media.Geometry;
+
 internal sealed class SectionView : FrameworkElement
 	{
 		private enum ElementKind

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using WindowGeometry;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Framing;
 

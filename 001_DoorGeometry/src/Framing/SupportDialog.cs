@@ -7,6 +7,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using TormeTia.Revit.Infrastructure;
 using WindowGeometry;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Framing
 {

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using WindowGeometry;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Framing;
 

@@ -9,6 +9,7 @@ using App.Commands;
 using TormeTia.Revit.Services;
 using TormeTia.Revit.Views;
 using WindowGeometry;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Framing;
 

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using WindowGeometry;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace Framing;
 
@@ -79,7 +80,7 @@ internal sealed class ViewRangeWindow : Window
         section = new SectionView(settings);
         // Dragging a line in the picture changes settings directly. This callback re-syncs the
         // fields, error text and Apply button.
-        section.AddChanged(OnSectionChanged);
+        section.Changed += OnSectionChanged;
         StackPanel stackPanel = new StackPanel();
         stackPanel.Margin = new Thickness(12.0, 12.0, 14.0, 12.0);
         StackPanel stackPanel2 = stackPanel;
@@ -271,7 +272,7 @@ internal sealed class ViewRangeWindow : Window
         CheckBox checkBox3 = checkBox2;
         checkBox3.Click += delegate
         {
-            section.ShowOutlines(checkBox3.IsChecked == true);
+            section.ShowOutlines = checkBox3.IsChecked == true;
         };
         DockPanel dockPanel = new DockPanel();
         dockPanel.Margin = new Thickness(12.0);

@@ -52,47 +52,47 @@ using Autodesk.Revit.UI;
     { protected override
 RevitBoard.Addin.App.Tool SelectedTool()
 {
-return RevitBoard.Addin.App.Tool.CheckUndefinedFamilyTypes; } }
+return RevitBoard.Addin.App.Tool.Board; } }
 
    [Autodesk.Revit.Attributes.TransactionAttribute(Autodesk.Revit.Attributes.TransactionMode.Manual)]
    public class SecondToolCommand : global::RevitCommands.ToolCommandBase
     { protected override
 RevitBoard.Addin.App.Tool SelectedTool()
 {
-return RevitBoard.Addin.App.Tool.CheckSystemElements; } }
+return RevitBoard.Addin.App.Tool.Tracker; } }
 
    [Autodesk.Revit.Attributes.TransactionAttribute(Autodesk.Revit.Attributes.TransactionMode.Manual)]
    public class ThirdToolCommand : global::RevitCommands.ToolCommandBase
     { protected override
 RevitBoard.Addin.App.Tool SelectedTool()
-{ return RevitBoard.Addin.App.Tool.CheckImports; } }
+{ return RevitBoard.Addin.App.Tool.CeilingGaps; } }
 
    [Autodesk.Revit.Attributes.TransactionAttribute(Autodesk.Revit.Attributes.TransactionMode.Manual)]
    public class FourthToolCommand : global::RevitCommands.ToolCommandBase
     { protected override
 RevitBoard.Addin.App.Tool SelectedTool()
-{ return RevitBoard.Addin.App.Tool.CheckWorkshared; } }
+{ return RevitBoard.Addin.App.Tool.Clash; } }
 
    [Autodesk.Revit.Attributes.TransactionAttribute(Autodesk.Revit.Attributes.TransactionMode.Manual)]
    public class FifthToolCommand : global::RevitCommands.ToolCommandBase
     { protected override
 RevitBoard.Addin.App.Tool SelectedTool()
-{ return RevitBoard.Addin.App.Tool.CheckFamiliesInProject; } }
+{ return RevitBoard.Addin.App.Tool.Deviation; } }
 
    [Autodesk.Revit.Attributes.TransactionAttribute(Autodesk.Revit.Attributes.TransactionMode.Manual)]
    public class SixthToolCommand : global::RevitCommands.ToolCommandBase
     { protected override
-        RevitBoard.Addin.App.Tool SelectedTool() { return RevitBoard.Addin.App.Tool.ManageViewports; } }
+        RevitBoard.Addin.App.Tool SelectedTool() { return RevitBoard.Addin.App.Tool.Pano360; } }
 
    [Autodesk.Revit.Attributes.TransactionAttribute(Autodesk.Revit.Attributes.TransactionMode.Manual)]
    public class SeventhToolCommand : global::RevitCommands.ToolCommandBase
     { protected override
-        RevitBoard.Addin.App.Tool SelectedTool() { return RevitBoard.Addin.App.Tool.CheckTypeElementSizes; } }
+        RevitBoard.Addin.App.Tool SelectedTool() { return RevitBoard.Addin.App.Tool.CloudColours; } }
 
    [Autodesk.Revit.Attributes.TransactionAttribute(Autodesk.Revit.Attributes.TransactionMode.Manual)]
    public class EighthToolCommand : global::RevitCommands.ToolCommandBase
     { protected override
-        RevitBoard.Addin.App.Tool SelectedTool() { return RevitBoard.Addin.App.Tool.CheckPlates; } }
+        RevitBoard.Addin.App.Tool SelectedTool() { return RevitBoard.Addin.App.Tool.CloudFilter; } }
 }
 
 namespace Commands

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Accounts;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using QuateRix.Revit;
+using TormeTia.Revit.Infrastructure;
 
 namespace TrimMep;
 
@@ -25,6 +29,128 @@ public abstract class FamilyNameLookup : global::App.Commands.RevitCommandBase
 
     protected virtual void FinishContext(global::App.Commands.PointCloudContext context)
     {
+    }
+
+    /// <summary>
+    /// Keeps placing walls until Esc: Fast Wall reads the whole wall around one click (on a face
+    /// in a view from the side, in the gap between the faces in a view from above cut through the
+    /// walls); the pick tool reads it between two clicks in the gap at its ends.
+    /// </summary>
+    protected override Result ExecuteCore(UIApplication app)
+    {
+        UIDocument uiDocument = app.ActiveUIDocument;
+        global::App.Commands.PointCloudContext context = new global::App.Commands.PointCloudContext
+        {
+            UiApplication = app,
+            ActiveDocument = uiDocument,
+            Document = uiDocument.Document,
+            ActiveView = uiDocument.ActiveView,
+            FitSettings = FitSettings.Load(),
+            IsEnabled = true
+        };
+        context.PointClouds = global::DoorGeometry.PipeFitPicker.GetPointCloudInstances(context.Document, context.ActiveView);
+        if (context.PointClouds.Count == 0)
+        {
+            throw new global::App.Commands.UtilityException(CommandText + ": this view shows no point cloud.");
+        }
+        context.CloudFitState = WallFitOptions.FromSettings(context.FitSettings);
+        PrepareContext(context);
+        try
+        {
+            using (context.CloudViewState = global::DoorGeometry.PipeFitPicker.StartPickSession(uiDocument, context.PointClouds, context.FitSettings))
+            {
+                while (context.IsEnabled)
+                {
+                    PlaceWall(context);
+                }
+            }
+        }
+        catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+        {
+            // Esc ends the series; the walls placed stay.
+        }
+        finally
+        {
+            FinishContext(context);
+        }
+        return Result.Succeeded;
+    }
+
+    private void PlaceWall(global::App.Commands.PointCloudContext context)
+    {
+        FitSettings settings = context.FitSettings;
+        // The fitters read the cloud at the wall's own point spacing.
+        FitSettings reading = FitSettings.Load();
+        reading.PointSpacingMm = settings.FastWallPointSpacingMm;
+        PointSampler sampler = global::DoorGeometry.PipeFitPicker.CreateSampler(context.PointClouds, reading);
+        Geometry.Tolerances tolerances = ToTolerances(settings);
+        XYZ viewDirection = context.ActiveView.ViewDirection;
+        bool fromAbove = Math.Abs(viewDirection.Z) > 0.7;
+        double? cut = GetCutPlaneElevation(context.Document, context.ActiveView);
+        if ((UsesPickTool || fromAbove) && cut == null)
+        {
+            throw new global::App.Commands.UtilityException(CommandText + ": seen from above, cut the view through the walls (a plan, or a 3D view with its Section Box).");
+        }
+        Geometry.FitReport report;
+        context.Timer.Restart();
+        if (UsesPickTool)
+        {
+            XYZ first = global::DoorGeometry.PipeFitPicker.PickPoint(context.ActiveDocument, context.CloudViewState, CommandText + "  ·  Click in the gap between the faces at one end of the wall (Esc to stop)");
+            XYZ second = global::DoorGeometry.PipeFitPicker.PickPoint(context.ActiveDocument, context.CloudViewState, CommandText + "  ·  Click in the gap at the other end (Esc to stop)");
+            report = Geometry.WallFitter.FitWallBetweenClicks(ToMetres(Flatten(first), cut.Value), ToMetres(Flatten(second), cut.Value), sampler, tolerances);
+        }
+        else
+        {
+            XYZ click = global::DoorGeometry.PipeFitPicker.PickPoint(context.ActiveDocument, context.CloudViewState, CommandText + "  ·  Click on a wall (Esc to stop)");
+            report = fromAbove
+                ? Geometry.WallFitter.FitWallInGap(ToMetres(Flatten(click), cut.Value), sampler, tolerances)
+                : Geometry.WallFitter.FitWallAtClick(global::DoorGeometry.PipeFitPicker.ToMetres(click), global::DoorGeometry.PipeFitPicker.ToMetres(viewDirection.Negate()), sampler, tolerances);
+        }
+        context.ReadTimeMs = context.Timer.Elapsed.TotalMilliseconds;
+        global::WindowGeometry.Log.Info(CommandText + ": " + string.Join(" | ", report.messages));
+        if (!report.isSelected)
+        {
+            throw new global::App.Commands.UtilityException(report.label);
+        }
+        WallLine line = new WallLine
+        {
+            A = global::DoorGeometry.PipeFitPicker.ToModel(report.origin),
+            B = global::DoorGeometry.PipeFitPicker.ToModel(report.target),
+            Bottom = global::App.Commands.UnitConversion.ToInternalMeters(report.minValue),
+            Top = global::App.Commands.UnitConversion.ToInternalMeters(report.maxValue),
+            Thickness = global::App.Commands.UnitConversion.ToInternalMeters(report.threshold),
+            OneSided = report.isFlagged
+        };
+        Wall wall = global::DoorGeometry.WallFloorBuilder.CreateWall(context.Document, line, settings, context.CloudFitState, out string note);
+        global::WindowGeometry.Log.Info(string.Format("{0}: wall {1}, '{2}'{3}, {4:0} mm long{5} ({6:0} ms)", CommandText, wall.Id.Value, wall.WallType.Name, note,
+            global::App.Commands.UnitConversion.FromInternalMillimeters(line.A.DistanceTo(line.B)), report.isFlagged ? ", one face scanned: default thickness" : "", context.ReadTimeMs));
+    }
+
+    /// <summary>The Wall settings (mm) as the wall fitter's thresholds (m), each by its role.</summary>
+    private static Geometry.Tolerances ToTolerances(FitSettings settings)
+    {
+        return new Geometry.Tolerances
+        {
+            angleTolerance = settings.FastWallFaceToleranceMm / 1000.0,
+            planeTolerance = settings.FastWallMinThicknessMm / 1000.0,
+            scaleFactor = settings.FastWallMaxThicknessMm / 1000.0,
+            minCoverage = settings.FastWallDefaultThicknessMm / 1000.0,
+            maxPlaneDistance = settings.FastWallMaxGapMm / 1000.0,
+            maxViewAngle = settings.FastWallMaxLengthMm / 1000.0,
+            extentLimit = settings.FastWallMaxTiltDegrees,
+            convergence = settings.FastWallGapReadDepthMm / 1000.0,
+            stopThreshold = settings.FastWallClickClearanceMm / 1000.0,
+            maxIterations = settings.FastWallFaceMinPoints,
+            weight = settings.FastWallSeedRadiusMm / 1000.0,
+            smoothing = settings.FastWallVerticalGapMm / 1000.0,
+            damping = settings.FastWallMinFaceHeightMm / 1000.0
+        };
+    }
+
+    /// <summary>A plan point at the cut height, in metres.</summary>
+    private static Vector3D ToMetres(XYZ planPoint, double cut)
+    {
+        return global::DoorGeometry.PipeFitPicker.ToMetres(planPoint + new XYZ(0.0, 0.0, cut));
     }
 
     /// <summary>

@@ -70,7 +70,7 @@ public class ViewRangeCommand : RevitCommandBase
         string value = "";
         for (int i = 0; i < 4; i++)
         {
-            value = value + PlanViewRangeSettings.PlaneNames[i] + " " + settings.Ranges[i].LevelName + ((settings.Ranges[i].LevelName == "unlimited") ? "" : (" " + settings.Ranges[i].Offset.ToString("0"))) + ((i < 3) ? ", " : "");
+            value = value + PlanViewRangeSettings.PlaneNames[i] + " " + settings.Ranges[i].LevelKind + ((settings.Ranges[i].LevelKind == "unlimited") ? "" : (" " + settings.Ranges[i].Offset.ToString("0"))) + ((i < 3) ? ", " : "");
         }
         return value;
     }

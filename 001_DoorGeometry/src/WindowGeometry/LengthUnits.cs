@@ -90,7 +90,9 @@ public static class LengthUnits {
 
     /// <summary>Any unit-typed quantity, in the active unit system.</summary>
     public static string FormatForSpec(ForgeTypeId spec, double value) =>
-        UnitConversion.ToInternalLength(IsImperialFor(null, spec), UnitConversion.ToInternalMillimeters(value));
+        !IsImperialFor(null, spec) ? value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
+            : UnitFormatUtils.Format(UnitMode() == AutoMode && ResolveDocument(null) is Document document && UnitConversion.IsImperialSpec(document, spec)
+                ? document.GetUnits() : new Units(UnitSystem.Imperial), spec, UnitConversion.ToInternalMillimeters(value), false);
 
     /// <summary>The user's text in their system back into millimetres (see `TryParseDisplay` above).</summary>
     public static bool TryParseForSpec(ForgeTypeId spec, string? text, out double value) {

@@ -193,7 +193,7 @@ namespace WindowGeometry
             if (!signedIn) throw new UtilityException("TormeTia is not signed in on this computer: open TormeTia > Account.");
         }
 
-        private static string LicenseFilePath => Path.Combine(StoragePaths.PanelDataFolder, "license.txt");
+        private static string LicenseFilePath => Path.Combine(StoragePaths.PanelDataFolder(), "license.txt");
 
         public static string MachineId
         {
@@ -574,7 +574,7 @@ namespace WindowGeometry
                     license = _licenseData;
                     seen = _seenAt;
                 }
-                Directory.CreateDirectory(StoragePaths.PanelDataFolder);
+                Directory.CreateDirectory(StoragePaths.PanelDataFolder());
                 var inner = "device=" + device + "\nlicense=" + license + "\nseen=" + seen.ToString(CultureInfo.InvariantCulture);
                 File.WriteAllText(LicenseFilePath, "# TormeTia sign-in on this computer (encrypted for this Windows user). Use Account > Sign out in TormeTia to move to another computer.\r\nemail=" + email + "\r\ndata=" + Protect(inner) + "\r\n");
             }

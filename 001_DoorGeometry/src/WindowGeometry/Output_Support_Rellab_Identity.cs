@@ -10,7 +10,7 @@ namespace WindowGeometry
     {
         private static readonly object WriteLock = new object();
 
-        public static string LogFilePath => Path.Combine(StoragePaths.LogFolder, "TormeTia-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+        public static string LogFilePath => Path.Combine(StoragePaths.LogFolder(), "TormeTia-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
 
         public static void Info(string message) { Write("INFO", message); }
 
@@ -28,7 +28,7 @@ namespace WindowGeometry
             {
                 lock (WriteLock)
                 {
-                    Directory.CreateDirectory(StoragePaths.LogFolder);
+                    Directory.CreateDirectory(StoragePaths.LogFolder());
                     File.AppendAllText(LogFilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + level + "] " + message + Environment.NewLine);
                 }
             }

@@ -129,13 +129,13 @@ namespace WindowGeometry
       PlanViewRangeSettings r2=new PlanViewRangeSettings{
         ViewName=sourceView.Name,
         IsFloorPlanView=sourceView.ViewType==global::Autodesk.Revit.DB.ViewType.CeilingPlan,
-        GenLevelId=global::App.Commands.RevitHelpers.A(sourceView.GenLevel?.Id ?? global::Autodesk.Revit.DB.ElementId.InvalidElementId)
+        GenLevelId=global::App.Commands.RevitHelpers.GetIdValue(sourceView.GenLevel?.Id ?? global::Autodesk.Revit.DB.ElementId.InvalidElementId)
       };
       // Levels are sorted lowest first, which GetAboveLevel's lookup does not rely on but
       // DescribeRange lists follow.
       r2.Levels=global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.OrderBy(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Cast<global::Autodesk.Revit.DB.Level>(new global::Autodesk.Revit.DB.FilteredElementCollector(document).OfClass(typeof(global::Autodesk.Revit.DB.Level))), level => new LevelInfo
       {
-        Id=global::App.Commands.RevitHelpers.A(level.Id),
+        Id=global::App.Commands.RevitHelpers.GetIdValue(level.Id),
         Name=level.Name,
         Elevation=elevationConverter(level.ProjectElevation)
       }), level => level.Elevation));
@@ -149,7 +149,7 @@ namespace WindowGeometry
       foreach (global::Autodesk.Revit.DB.ViewPlan item in global::System.Linq.Enumerable.ThenBy(global::System.Linq.Enumerable.OrderBy(global::System.Linq.Enumerable.Where(global::System.Linq.Enumerable.Cast<global::Autodesk.Revit.DB.ViewPlan>(new global::Autodesk.Revit.DB.FilteredElementCollector(document).OfClass(typeof(global::Autodesk.Revit.DB.ViewPlan))), plan => !plan.IsTemplate && plan.ViewType==sourceView.ViewType && plan.GenLevel!=null), plan => plan.GenLevel.ProjectElevation), plan => plan.Name))
       {
         r2.Views.Add(new ViewEntry{
-          ElementId=global::App.Commands.RevitHelpers.A(item.Id),
+          ElementId=global::App.Commands.RevitHelpers.GetIdValue(item.Id),
           Name=item.Name,
           LevelName=item.GenLevel.Name,
           TemplateName=GetEffectiveTemplate(document, item)?.Name,
@@ -178,7 +178,7 @@ namespace WindowGeometry
       }
       else
       {
-        text=global::App.Commands.RevitHelpers.A(levelId).ToString();
+        text=global::App.Commands.RevitHelpers.GetIdValue(levelId).ToString();
       }
       string text2=text;
       return new PlaneRangeSetting
@@ -215,7 +215,7 @@ namespace WindowGeometry
       foreach (long item2 in viewIds)
       {
         // Ids that no longer resolve to a plan view are skipped without being counted as refused.
-        if (!(document.GetElement(global::App.Commands.RevitHelpers.A(item2)) is global::Autodesk.Revit.DB.ViewPlan viewPlan))
+        if (!(document.GetElement(global::App.Commands.RevitHelpers.ToElementId(item2)) is global::Autodesk.Revit.DB.ViewPlan viewPlan))
         {
           continue;
         }
@@ -225,7 +225,7 @@ namespace WindowGeometry
         global::Autodesk.Revit.DB.ViewPlan viewPlan2=(view as global::Autodesk.Revit.DB.ViewPlan) ?? viewPlan;
         // Each template is written once, however many selected views share it. Views without a
         // controlling template are never deduplicated.
-        if ((object)view!=null && !hashSet.Add(global::App.Commands.RevitHelpers.A(view.Id)))
+        if ((object)view!=null && !hashSet.Add(global::App.Commands.RevitHelpers.GetIdValue(view.Id)))
         {
           continue;
         }
@@ -236,7 +236,7 @@ namespace WindowGeometry
           {
             PlaneRangeSetting range=Ranges[i];
             // A specific level is turned back from the id text stored in LevelKind.
-            global::Autodesk.Revit.DB.ElementId elementId = ((range.LevelKind=="current") ? global::Autodesk.Revit.DB.PlanViewRange.Current : ((range.LevelKind=="above") ? global::Autodesk.Revit.DB.PlanViewRange.LevelAbove : ((range.LevelKind==UnlimitedMarker) ? global::Autodesk.Revit.DB.PlanViewRange.Unlimited : global::App.Commands.RevitHelpers.A(long.Parse(range.LevelKind)))));
+            global::Autodesk.Revit.DB.ElementId elementId = ((range.LevelKind=="current") ? global::Autodesk.Revit.DB.PlanViewRange.Current : ((range.LevelKind=="above") ? global::Autodesk.Revit.DB.PlanViewRange.LevelAbove : ((range.LevelKind==UnlimitedMarker) ? global::Autodesk.Revit.DB.PlanViewRange.Unlimited : global::App.Commands.RevitHelpers.ToElementId(long.Parse(range.LevelKind)))));
             viewRange.SetLevelId(PlaneOrder[i], elementId);
             // Unlimited planes have no offset to set.
             if (range.LevelKind!=UnlimitedMarker)

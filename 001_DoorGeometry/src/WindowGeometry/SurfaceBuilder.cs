@@ -99,7 +99,7 @@ namespace WindowGeometry
                     createdId = created.Id;
                     Log.Info(string.Format(
                         "Pick to Surface: {0} created, id {1}, type '{2}', level '{3}', {4} points ({5} on the boundary, {6} inside, {7} duplicate click(s) left out)",
-                        kind, RevitHelpers.Describe(createdId), type.Name(), level.Name, plan.GetPoints().Count,
+                        kind, RevitHelpers.GetIdValue(createdId), type.Name(), level.Name, plan.GetPoints().Count,
                         plan.GetHullPoints().Count, plan.GetEdgePoints().Count, plan.GetRowCount()));
                     // Commit can still return a status other than Committed when Revit rejects the
                     // element at commit time. Failures are collected by the attached handler, and

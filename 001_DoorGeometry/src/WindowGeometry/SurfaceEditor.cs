@@ -272,7 +272,7 @@ public static partial class SurfaceEditor
 
         Log.Info(string.Format("Edit Surface timing: {0:0} ms in all", stopwatch.Elapsed.TotalMilliseconds));
         return string.Format("{0} '{1}' (id {2}) {3}, {4} points, {5:0.0} m2", kindName,
-            GetTypeName(document.GetElement(elementId)), RevitHelpers.A(elementId), outcome, points.GetPoints().Count, points.GetTolerance() * Math.Pow(UnitConversion.FromInternalMeters(1), 2));
+            GetTypeName(document.GetElement(elementId)), RevitHelpers.GetIdValue(elementId), outcome, points.GetPoints().Count, points.GetTolerance() * Math.Pow(UnitConversion.FromInternalMeters(1), 2));
     }
 
     /// <summary>
@@ -379,7 +379,7 @@ public static partial class SurfaceEditor
             SurfaceBuilder.VerifyTopFace(element, points, kind, fitSettings);
             Log.Info(string.Format(
                 "Edit Surface: {0} id {1} reshaped, {2} points ({3} on the boundary, {4} inside, {5} duplicate click(s), {6} too close to the edge left out)",
-                kind, RevitHelpers.A(element.Id), points.GetPoints().Count, points.GetHullPoints().Count, points.GetEdgePoints().Count, points.GetRowCount(), points.GetColumnCount()));
+                kind, RevitHelpers.GetIdValue(element.Id), points.GetPoints().Count, points.GetHullPoints().Count, points.GetEdgePoints().Count, points.GetRowCount(), points.GetColumnCount()));
             CommitOrThrow(shapeTransaction, failureHandler, kind, "shaping it");
         }
 
@@ -474,7 +474,7 @@ public static partial class SurfaceEditor
         SurfaceBuilder.VerifyTopFace(newRoof, points, SurfaceKind.B, fitSettings);
         Log.Info(string.Format(
             "Edit Surface: roof id {0} made again as id {1} (type '{2}', level '{3}', {4} parameter(s) copied)",
-            RevitHelpers.A(oldId), RevitHelpers.A(newRoof.Id), symbol.Name(), level.Name, copied));
+            RevitHelpers.GetIdValue(oldId), RevitHelpers.GetIdValue(newRoof.Id), symbol.Name(), level.Name, copied));
         CommitOrThrow(transaction, failureHandler, SurfaceKind.B, "making it again");
         return newRoof.Id;
     }
@@ -579,7 +579,7 @@ public static partial class SurfaceEditor
 
             Log.Info(string.Format(
                 "Edit Surface: toposurface id {0}: {1} point(s) kept and moved, {2} added, {3} deleted",
-                RevitHelpers.A(surface.Id), kept.Count, added.Count, deleted.Count));
+                RevitHelpers.GetIdValue(surface.Id), kept.Count, added.Count, deleted.Count));
             transaction.Commit();
         }
 

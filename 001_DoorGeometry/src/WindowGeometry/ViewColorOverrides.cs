@@ -69,7 +69,7 @@ public static class ViewColorOverrides
                     PatternId = element.Category.Id,
                     Comment = element.Category.Name,
                 };
-                group.Notes = group.DisplayName();
+                group.Notes = group.DisplayName;
                 accumulators[key] = group;
             }
 
@@ -80,7 +80,7 @@ public static class ViewColorOverrides
         // current culture.
         var groups = accumulators
             .Values.OrderBy(g => g.Comment)
-            .ThenBy(g => g.DisplayName(), System.StringComparer.CurrentCultureIgnoreCase)
+            .ThenBy(g => g.DisplayName, System.StringComparer.CurrentCultureIgnoreCase)
             .ToList();
         foreach (var column in groups)
         {

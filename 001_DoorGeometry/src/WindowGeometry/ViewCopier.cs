@@ -85,11 +85,11 @@ public static class ViewCopier
             // A template parameter counts as controlled only when it is absent from the
             // non-controlled list; this set is compared by long value because ids are compared as
             // numbers throughout.
-            HashSet<long> nonControlledIds = new(sourceTemplate.GetNonControlledTemplateParameterIds().Select(RevitHelpers.IdToLong));
+            HashSet<long> nonControlledIds = new(sourceTemplate.GetNonControlledTemplateParameterIds().Select(RevitHelpers.GetIdValue));
             foreach (ElementId id in sourceTemplate.GetTemplateParameterIds())
             {
-                if (!nonControlledIds.Contains(RevitHelpers.IdToLong(id)))
-                    controlledParameterIds.Add(RevitHelpers.IdToLong(id));
+                if (!nonControlledIds.Contains(RevitHelpers.GetIdValue(id)))
+                    controlledParameterIds.Add(RevitHelpers.GetIdValue(id));
             }
         }
 
@@ -253,9 +253,9 @@ public static class ViewCopier
     {
         // The source's own template parameters are combined with the template's, so the parameter
         // set is the same whether or not the source has a template.
-        HashSet<long> parameterIds = new(source.GetTemplateParameterIds().Select(RevitHelpers.IdToLong));
+        HashSet<long> parameterIds = new(source.GetTemplateParameterIds().Select(RevitHelpers.GetIdValue));
         if (sourceTemplate is not null)
-            parameterIds.UnionWith(sourceTemplate.GetTemplateParameterIds().Select(RevitHelpers.IdToLong));
+            parameterIds.UnionWith(sourceTemplate.GetTemplateParameterIds().Select(RevitHelpers.GetIdValue));
         foreach (long parameterId in parameterIds)
         {
             // Built-in parameters have negative ids. Those handled elsewhere (view range, phase,
@@ -325,7 +325,7 @@ public static class ViewCopier
         if (parameterId < 0 && Enum.IsDefined(typeof(BuiltInParameter), (int)parameterId))
             return view.get_Parameter((BuiltInParameter)(int)parameterId);
         foreach (Parameter parameter in view.Parameters)
-            if (RevitHelpers.IdToLong(parameter.Id) == parameterId) return parameter;
+            if (RevitHelpers.GetIdValue(parameter.Id) == parameterId) return parameter;
         return null;
     }
 

@@ -225,7 +225,7 @@ namespace Cancellation
       double scale = 0;
       PanoFrame f = PanoFrame.FromPlacement(id, name,
         new double[] { bx.X, bx.Y, bx.Z }, new double[] { by.X, by.Y, by.Z }, new double[] { bz.X, bz.Y, bz.Z },
-        p.X, p.Y, p.Z, ref scale);
+        p.X, p.Y, p.Z, out scale);
       // FromPlacement reports the scale it removed from the basis; anything other than 1 is
       // logged.
       if (Math.Abs(scale - 1) > 1e-6) Log.Write(string.Format("360 view: {0} placement scaled {1:0.#####} (taken out)", name, scale));

@@ -28,7 +28,7 @@ namespace Cancellation
         {
             switch (mode)
             {
-                case CloudColourMode.Fixed:
+                case CloudColourMode.Single:
                     return PointCloudColorMode.FixedColor;
                 case CloudColourMode.Elevation:
                     return PointCloudColorMode.Elevation;
@@ -46,7 +46,7 @@ namespace Cancellation
             switch (mode)
             {
                 case PointCloudColorMode.FixedColor:
-                    return CloudColourMode.Fixed;
+                    return CloudColourMode.Single;
                 case PointCloudColorMode.Elevation:
                     return CloudColourMode.Elevation;
                 case PointCloudColorMode.Intensity:
@@ -54,7 +54,7 @@ namespace Cancellation
                 case PointCloudColorMode.Normals:
                     return CloudColourMode.Normals;
                 default:
-                    return CloudColourMode.None;
+                    return CloudColourMode.AsScanned;
             }
         }
 
@@ -71,7 +71,7 @@ namespace Cancellation
             catch { }
             foreach (PointCloudInstance cloud in new FilteredElementCollector(doc, view.Id).OfClass(typeof(PointCloudInstance)).Cast<PointCloudInstance>())
             {
-                CloudColourMode mode = CloudColourMode.None;
+                CloudColourMode mode = CloudColourMode.AsScanned;
                 try { if (overrides != null) mode = ToCloudColourMode(overrides.GetPointCloudScanOverrideSettings(cloud.Id).ColorMode); }
                 catch { }
                 clouds.Add(new CloudInfo
@@ -122,7 +122,7 @@ namespace Cancellation
                         // counted in the log below.
                         if (!cloud.SupportsOverrides) continue;
                         PointCloudOverrideSettings settings = new PointCloudOverrideSettings { ColorMode = ToRevitColourMode(request.Mode), Visible = true };
-                        if (request.Mode == CloudColourMode.Fixed)
+                        if (request.Mode == CloudColourMode.Single)
                         {
                             // A single colour is set as both ends of the range, so the fixed
                             // colouring is uniform.
@@ -378,7 +378,7 @@ namespace Cancellation
                 $"{result.Good} within ±{request.GoodMm} mm, {result.Warn} within ±{request.WarnMm} mm, {result.Bad} beyond, {result.Inside} inside; " +
                 $"mean {result.MeanMm:0.0} (either way {result.MeanAbsMm:0.0}) mm, {result.MinMm:0.0} .. {result.MaxMm:0.0} mm; " +
                 $"{(request.Heat ? $"heat ±{request.HeatRangeMm} mm, {result.FarShown} far points grey (1 per {request.FarSpacingMm} mm)" : missingMode ? $"missing: {result.Missing} points farther than {request.MissingMm} mm" : "bands")}; " +
-                $"places: {result.Regions.Count(r => r.Kind == RegionKind.Red)} red, {result.Regions.Count(r => r.Kind == RegionKind.Warn)} yellow+red, " +
+                $"places: {result.Regions.Count(r => r.Kind == RegionKind.Red)} red, {result.Regions.Count(r => r.Kind == RegionKind.YellowRed)} yellow+red, " +
                 $"{result.Regions.Count(r => r.Kind == RegionKind.Missing)} missing; {result.Milliseconds} ms; \"{mapName}\" {path}");
             foreach (ElementDeviation deviation in result.PerElement.Take(30))
                 Log.Write($"deviation map:   {deviation.Category} {deviation.Id} '{deviation.Type}': {deviation.Points} points, {deviation.GoodPercent:0}% within {request.GoodMm} mm, mean {deviation.MeanMm:0.0}, max {deviation.MaxMm:0.0} mm");

@@ -274,7 +274,8 @@ namespace Cancellation
             var write = (CloudPoint*)buffer.ToPointer();
             int sent = 0;
             var blocks = cloud.blocks;
-            while (sent < bufferSize)
+            // Once past the last block every later call reads nothing: 0 tells Revit the points are done.
+            while (sent < bufferSize && blockIndex < blocks.Count)
             {
                 // Moving to the next block also happens when the last block was skipped, because
                 // skipping sets pointIndex to pointLimit.

@@ -31,8 +31,8 @@ namespace Cancellation
                 // Esc counts only while held down (high bit 0x8000 of the key state) and only when
                 // the foreground window belongs to this process, so Esc pressed in another
                 // application is ignored. Checking the flag first skips both native calls once a
-                // stop is raised.
-                if (!_requested && (GetAsyncKeyState(27 /*VK_ESCAPE*/) & 0x8000) != 0 && RevitHasFocus())
+                // stop is raised. Off Windows (the tests) there is no key state to read.
+                if (!_requested && OperatingSystem.IsWindows() && (GetAsyncKeyState(27 /*VK_ESCAPE*/) & 0x8000) != 0 && RevitHasFocus())
                 {
                     _requested = true;
                 }

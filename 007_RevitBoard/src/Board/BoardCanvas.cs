@@ -73,7 +73,7 @@ namespace RevitBoard.Board
         private Point? _cursorScreen;      // last known pointer position (screen), for hover/paste feedback
 
         // Inline note editing.
-        private NoteView _editingView;
+        private NoteItemView _editingView;
         private string _editSnapshot;
         private string _editOriginalText = "";
         private bool _editIsNew;
@@ -289,7 +289,7 @@ namespace RevitBoard.Board
         private void AddView(BoardItem item)
         {
             var view = ItemView.Create(item, _images);
-            if (view is NoteView note) note.HeightChanged += (s, e) => UpdateAdorners();
+            if (view is NoteItemView note) note.HeightChanged += (s, e) => UpdateAdorners();
             // The view map is keyed by item reference, so items restored from snapshots always
             // need a rebuild.
             _views[item] = view;
@@ -625,7 +625,7 @@ namespace RevitBoard.Board
         public void BeginEdit(NoteItem note, bool isNew = false)
         {
             EndEdit();
-            if (!_views.TryGetValue(note, out var view) || !(view is NoteView nv)) return;
+            if (!_views.TryGetValue(note, out var view) || !(view is NoteItemView nv)) return;
             _editingView = nv;
             _editIsNew = isNew;
             _editSnapshot = Snap();
@@ -644,7 +644,7 @@ namespace RevitBoard.Board
             if (_editingView == null) return;
             var view = _editingView;
             _editingView = null;
-            view.CommitEdit();
+            view.EndEdit();
 
             var note = (NoteItem)view.Item;
             // An empty new note is removed entirely, while an existing note emptied by editing is

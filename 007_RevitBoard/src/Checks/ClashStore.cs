@@ -102,7 +102,7 @@ namespace RevitBoard.Checks
                 c.Id = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6);
             // The folder must exist before the shot and xml are written into it.
             Directory.CreateDirectory(Path.Combine(Root, c.Id));
-            if (shot != null) ViewpointStore.Save(ShotPath(c), shot);
+            if (shot != null) ViewpointStore.AtomicWrite(ShotPath(c), shot);
             Save(c);
             // Contains guards against adding the same instance twice when Add is called again for
             // an issue already in the list.
@@ -114,7 +114,7 @@ namespace RevitBoard.Checks
             var dir = Path.Combine(Root, c.Id);
             Directory.CreateDirectory(dir);
             var xml = Path.Combine(dir, Xml);
-            ViewpointStore.Save(xml, Serialize(IssueSerializer, c));
+            ViewpointStore.AtomicWrite(xml, Serialize(IssueSerializer, c));
         }
 
         public bool Delete(ClashIssue c)
@@ -170,7 +170,7 @@ namespace RevitBoard.Checks
         {
             if (shot == null) return;
             Directory.CreateDirectory(Path.Combine(Root, c.Id));
-            ViewpointStore.Save(ShotPath(c), shot);
+            ViewpointStore.AtomicWrite(ShotPath(c), shot);
         }
 
         /// <summary>Набор проверок. tests.xml; если его ещё нет — матрица старой версии (0.8),
@@ -213,7 +213,7 @@ namespace RevitBoard.Checks
         public void SaveSetup(ClashSetup setup)
         {
             Directory.CreateDirectory(Root);
-            ViewpointStore.Save(Path.Combine(Root, TestsXml), Serialize(SetupSerializer, setup));
+            ViewpointStore.AtomicWrite(Path.Combine(Root, TestsXml), Serialize(SetupSerializer, setup));
         }
 
         /// <summary>Текст о последнем запуске (last-run.txt).</summary>
@@ -228,7 +228,7 @@ namespace RevitBoard.Checks
             {
                 // A null value is written as an empty file. Write errors are swallowed, so losing
                 // this text never stops a run.
-                try { Directory.CreateDirectory(Root); ViewpointStore.Save(Path.Combine(Root, "last-run.txt"), new UTF8Encoding(false).GetBytes(value ?? "")); }
+                try { Directory.CreateDirectory(Root); ViewpointStore.AtomicWrite(Path.Combine(Root, "last-run.txt"), new UTF8Encoding(false).GetBytes(value ?? "")); }
                 catch { }
             }
         }

@@ -89,7 +89,7 @@ namespace RevitBoard.Checks
             if (context != null) ClashWindow.context = context;
             // Only the single persistent window reads and writes its placement; other windows
             // start from default preferences.
-            windowPrefs = persist ? PlacementStore.Read("clash-window", 1100) : new GapPrefs();
+            windowPrefs = persist ? BoundarySettings.Load("clash-window", 1100) : new GapPrefs();
             boardSettings = BoardSettings.Load();
             if (persist) single = this;
             ApplyToolTheme();
@@ -1265,7 +1265,7 @@ namespace RevitBoard.Checks
             windowPrefs.Height = rect.Height;
             windowPrefs.Maximized = fit.IsFilled;
             windowPrefs.Topmost = Topmost;
-            PlacementStore.Write("clash-window", windowPrefs);
+            BoundarySettings.Save("clash-window", windowPrefs);
         }
 
         private void Pin(object sender, RoutedEventArgs e) => Topmost = PinButton.IsChecked == true;

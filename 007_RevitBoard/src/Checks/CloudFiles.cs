@@ -1,3 +1,4 @@
+using System.IO;
 using System.Xml.Serialization;
 using RevitBoard.Storage;
 using RevitBoard.Ui;

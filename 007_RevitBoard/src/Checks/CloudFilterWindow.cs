@@ -65,19 +65,19 @@ namespace RevitBoard.Checks
 
         private static readonly Dictionary<ObjectKind, string> KindTips = new Dictionary<ObjectKind, string>
         {
-            [ObjectKind.Columns] = "Standing most of the storey, at most 1.5 m across",
-            [ObjectKind.Walls] = "Upright flat surfaces 1.5 m high and 0.9 m long or more",
-            [ObjectKind.Ceilings] = "Large level surfaces in the upper half of the storey",
-            [ObjectKind.Floors] = "Large level surfaces in the lower half of the storey",
-            [ObjectKind.Pipes] = "Round runs up to 250 mm across (risers too)",
-            [ObjectKind.Ducts] = "Round runs over 250 mm, rectangular runs 1.5 m or more above the floor",
-            [ObjectKind.CableTrays] = "Flat runs at most 160 mm high and 1.5 times as wide, 1.5 m or more above the floor",
-            [ObjectKind.Stairs] = "Three treads or more rising 110-230 mm each, and what is under them",
-            [ObjectKind.Railings] = "Thin see-through rails from the floor or stair up to 0.7-1.35 m, handrails",
-            [ObjectKind.Lights] = "On the ceilings: lit fittings, round downlights 70-300 mm, 600 x 600 / 1200 x 300 panels and strips level with the ceiling",
-            [ObjectKind.AirTerminals] = "On the ceilings: grilles and diffusers 150-1300 mm (openings, louvres, cones), slot diffusers",
-            [ObjectKind.Sprinklers] = "On the ceilings: small heads up to 75-95 mm hanging below it",
-            [ObjectKind.Detectors] = "On the ceilings: round domes 75-180 mm (smoke / heat detectors), speakers, cameras",
+            [ObjectKind.Column] = "Standing most of the storey, at most 1.5 m across",
+            [ObjectKind.Wall] = "Upright flat surfaces 1.5 m high and 0.9 m long or more",
+            [ObjectKind.Ceiling] = "Large level surfaces in the upper half of the storey",
+            [ObjectKind.Floor] = "Large level surfaces in the lower half of the storey",
+            [ObjectKind.Pipe] = "Round runs up to 250 mm across (risers too)",
+            [ObjectKind.Duct] = "Round runs over 250 mm, rectangular runs 1.5 m or more above the floor",
+            [ObjectKind.CableTray] = "Flat runs at most 160 mm high and 1.5 times as wide, 1.5 m or more above the floor",
+            [ObjectKind.Stair] = "Three treads or more rising 110-230 mm each, and what is under them",
+            [ObjectKind.Railing] = "Thin see-through rails from the floor or stair up to 0.7-1.35 m, handrails",
+            [ObjectKind.Light] = "On the ceilings: lit fittings, round downlights 70-300 mm, 600 x 600 / 1200 x 300 panels and strips level with the ceiling",
+            [ObjectKind.AirTerminal] = "On the ceilings: grilles and diffusers 150-1300 mm (openings, louvres, cones), slot diffusers",
+            [ObjectKind.Sprinkler] = "On the ceilings: small heads up to 75-95 mm hanging below it",
+            [ObjectKind.Detector] = "On the ceilings: round domes 75-180 mm (smoke / heat detectors), speakers, cameras",
         };
 
         public CloudFilterWindow(bool persist, IViewpointHost host = null, ModelContext context = null)

@@ -71,7 +71,7 @@ namespace RevitBoard.Checks
             if (string.IsNullOrEmpty(g.Id)) g.Id = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-"
                 + Guid.NewGuid().ToString("N").Substring(0, 6);
             Directory.CreateDirectory(Path.Combine(Root, g.Id));
-            if (shot != null) ViewpointStore.Write(ShotPath(g), shot);
+            if (shot != null) ViewpointStore.AtomicWrite(ShotPath(g), shot);
             Save(g);
             // The issue is added to the list only once, even when Add is called again for it.
             if (!Issues.Contains(g)) Issues.Add(g);
@@ -87,7 +87,7 @@ namespace RevitBoard.Checks
                 // UTF-8 is written without a byte order mark.
                 using (var writer = new StreamWriter(ms, new UTF8Encoding(false)))
                     Serializer.Serialize(writer, g);
-                ViewpointStore.Write(Path.Combine(Root, g.Id, DescriptionName), ms.ToArray());
+                ViewpointStore.AtomicWrite(Path.Combine(Root, g.Id, DescriptionName), ms.ToArray());
             }
         }
 
@@ -112,7 +112,7 @@ namespace RevitBoard.Checks
                     Directory.CreateDirectory(Root);
                     // Null is stored as an empty file, which reads back as "" and not null. Write
                     // errors are ignored.
-                    ViewpointStore.Write(Path.Combine(Root, "last-check.txt"), new UTF8Encoding(false).GetBytes(value ?? ""));
+                    ViewpointStore.AtomicWrite(Path.Combine(Root, "last-check.txt"), new UTF8Encoding(false).GetBytes(value ?? ""));
                 }
                 catch { }
             }
@@ -124,7 +124,7 @@ namespace RevitBoard.Checks
             // A null shot leaves any existing screenshot in place.
             if (shot == null) return;
             Directory.CreateDirectory(Path.Combine(Root, g.Id));
-            ViewpointStore.Write(ShotPath(g), shot);
+            ViewpointStore.AtomicWrite(ShotPath(g), shot);
         }
     }
 }

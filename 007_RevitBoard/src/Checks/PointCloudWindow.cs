@@ -1,8 +1,6 @@
-using LorreNia.Core;
 using RevitBoard.Checks;
 using RevitBoard.Storage;
 using RevitBoard.Ui;
-using RevitBoard.View;
 using RevitBoard.Viewpoints;
 using System.Windows;
 using System.Windows.Controls;

@@ -37,7 +37,7 @@ public static class Theme
     }
 
     /// <summary>The canvas colour of the dark or the light look.</summary>
-    public static Windows.Media.Color CanvasColor(bool dark) =>
+    public static System.Windows.Media.Color CanvasColor(bool dark) =>
         dark ? Color(0x2B, 0x2B, 0x2B) : Color(0xEC, 0xEC, 0xEC);
 
     /// <summary>
@@ -62,17 +62,17 @@ public static class Theme
     }
 
     /// <summary>Sets one frozen brush in the element's own resources.</summary>
-    private static void Set(FrameworkElement root, string key, Windows.Media.Color color)
+    private static void Set(FrameworkElement root, string key, System.Windows.Media.Color color)
     {
-        var brush = new Windows.Media.SolidColorBrush(color);
+        var brush = new System.Windows.Media.SolidColorBrush(color);
         // A frozen brush cannot be changed, so a new look always replaces the brush. Replacing the
         // resource entry is what updates the DynamicResource users.
         brush.Freeze();
         root.Resources[key] = brush;
     }
 
-    private static Windows.Media.Color Color(byte r, byte g, byte b) =>
-        Windows.Media.Color.FromRgb(r, g, b);
+    private static System.Windows.Media.Color Color(byte r, byte g, byte b) =>
+        System.Windows.Media.Color.FromRgb(r, g, b);
 
     // -----------------------------------------------------------------------------------------
     //  The refreshed Revit-plugin look: a Light or Dark choice that the

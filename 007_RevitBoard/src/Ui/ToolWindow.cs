@@ -39,7 +39,7 @@ public class ToolWindow : Window
         // the handlers twice.
         Theme.ToolThemeChanged += ApplyTheme;
 
-        _prefs = persist ? GapPrefsStore.Load(placeName, width) : new GapPrefs { Width = width, Height = height };
+        _prefs = persist ? BoundarySettings.Load(placeName, width) : new GapPrefs { Width = width, Height = height };
         _fit = new WindowFit(this);
         // A saved width of 400 or less, or a height of 300 or less, falls back to the given size.
         // A saved height is used only when the place persists.
@@ -68,7 +68,7 @@ public class ToolWindow : Window
         _prefs.Height = normal.Height;
         _prefs.Maximized = _fit.IsFilled;
         _prefs.Topmost = Topmost;
-        GapPrefsStore.Save(_placeName, _prefs);
+        BoundarySettings.Save(_placeName, _prefs);
     }
 
     /// <summary>The tool-wide theme drives the window's own look.</summary>

@@ -285,7 +285,7 @@ namespace RevitBoard.Viewpoints
             var xml = Path.Combine(folder, XmlFile);
             // The lock result is not checked here, so on a timeout the write still happens. The
             // server's copy is applied regardless.
-            using (var lk = FileLock.Acquire(xml + ".lock", TimeSpan.FromSeconds(3)))
+            using (var lk = AtomicLock.Acquire(xml + ".lock", TimeSpan.FromSeconds(3)))
                 AtomicWrite(xml, Serialise(VpSerializer, vp));
         }
 
@@ -317,7 +317,7 @@ namespace RevitBoard.Viewpoints
         public void Update(ViewpointEntry e, Action<Viewpoint> change, string byName)
         {
             var path = Path.Combine(e.Folder, XmlFile);
-            using (var lk = FileLock.Acquire(path + ".lock", TimeSpan.FromSeconds(3)))
+            using (var lk = AtomicLock.Acquire(path + ".lock", TimeSpan.FromSeconds(3)))
             {
                 if (lk == null) throw new IOException("Someone else is saving this viewpoint: try again in a moment.");
                 // Falling back to the cached data lets a save still succeed when the file cannot

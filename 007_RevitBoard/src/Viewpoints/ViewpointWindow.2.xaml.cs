@@ -79,18 +79,18 @@ namespace RevitBoard.Viewpoints
             WireUp();
             BuildStatusFilter();
 
-            sm.StrokeCollected += OnStrokeCollected;
-            sm.StrokeErased += OnStrokeErased;
+            sm.StrokeCollected += A;
+            sm.StrokeErased += U;
 
-            Activated += OnActivated;
-            Closing += PersistWindow;
-            Closed += OnWindowClosed;
+            Activated += C;
+            Closing += B;
+            Closed += b;
 
             pu = new DispatcherTimer { Interval = pn };
             pu.Tick += OnRefreshTick;
             pv = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
-            pv.Tick += OnClockTick;
-            Loaded += OnLoaded;
+            pv.Tick += c;
+            Loaded += u;
         }
 
         private DataGridTemplateColumn TemplateColumn(string resourceKey, string sortPath)
@@ -110,12 +110,12 @@ namespace RevitBoard.Viewpoints
             {
                 case "Check":
                     var check = new DataGridCheckBoxColumn();
-                    check.Binding = new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Converter = new CheckConverter() };
+                    check.Binding = new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Converter = new aw() };
                     check.SortMemberPath = path;
                     return check;
                 case "Date":
                     var picker = new FrameworkElementFactory(typeof(DatePicker));
-                    picker.SetBinding(DatePicker.SelectedDateProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Converter = new DateConverter() });
+                    picker.SetBinding(DatePicker.SelectedDateProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Converter = new ax() });
                     picker.SetValue(Control.BorderThicknessProperty, new Thickness(0));
                     var dateColumn = new DataGridTemplateColumn();
                     dateColumn.CellTemplate = new DataTemplate { VisualTree = picker };
@@ -182,7 +182,7 @@ namespace RevitBoard.Viewpoints
             // Columns are taken in the grid's current display order, so the sheet matches what the
             // user sees after dragging columns. Headers that are not HeaderTag are skipped.
             List<ColumnDef> columns = rl.Columns.OrderBy(c => c.DisplayIndex).Select(c => c.Header)
-                .OfType<HeaderTag>().Select(h => h.Def).ToList();
+                .OfType<av>().Select(h => h.A).ToList();
             // If the grid yields no tagged columns, the export falls back to the table's visible
             // column definitions in their stored order.
             if (columns.Count == 0) columns = ow.Columns.Where(c => c.Visible).ToList();
@@ -313,11 +313,11 @@ namespace RevitBoard.Viewpoints
         private void WireUp()
         {
             ph = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
-            ph.Tick += OnFocusTimerTick;
+            ph.Tick += a;
             PreviewGotKeyboardFocus += OnFocusIn;
             PreviewLostKeyboardFocus += OnFocusOut;
-            rw.SelectionChanged += List_SelectionChanged;
-            rl.SelectionChanged += Grid_SelectionChanged;
+            rw.SelectionChanged += D;
+            rl.SelectionChanged += d;
             Closed += OnPresenceClosed;
         }
 
@@ -351,7 +351,7 @@ namespace RevitBoard.Viewpoints
                 pg.Created += OnFolderChanged;
                 pg.Deleted += OnFolderChanged;
                 pg.Renamed += OnFolderChanged;
-                pg.Error += OnWatchError;
+                pg.Error += A;
                 pg.EnableRaisingEvents = true;
             }
             catch (Exception ex)
@@ -461,7 +461,7 @@ namespace RevitBoard.Viewpoints
             rd.ToolTip = others.Count == 0 ? null : string.Join("\n", others.Select(x =>
                 (x.Row == null ? x.Name : x.Name + " is on " + KindWord + " " + RowLabel(x.Row)) +
                 (x.Editing ? " and editing it" : "")));
-            foreach (RowVm row in rows) row.SetPresence(PresentOn(row.Id));
+            foreach (RowVm row in rows) row.a(PresentOn(row.Id));
             // The presence names of the other users on the open entry are appended after the
             // label, separated by a dot.
             if (pz != null) sd.Text = PresentOn(pz.Id) is string names ? $"{RowLabel(pz)}   ·   {names}" : RowLabel(pz);

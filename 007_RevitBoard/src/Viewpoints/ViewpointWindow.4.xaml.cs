@@ -17,23 +17,23 @@ namespace RevitBoard.Viewpoints
     {
         private void D(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            a(false);
+            WritePresence(false);
         }
 
         private void d(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            a(false);
+            WritePresence(false);
         }
 
         private void a(object s, EventArgs x)
         {
-            A(true);
-            a();
+            WritePresence(true);
+            SyncPresence();
         }
 
         private void A(object x, System.IO.RenamedEventArgs y)
         {
-            A(x, (FileSystemEventArgs)y);
+            OnFolderChanged(x, y);
         }
 
         private void A(object x, ErrorEventArgs y)
@@ -51,31 +51,31 @@ namespace RevitBoard.Viewpoints
         /// <summary>Says who a teammate is and which row they are on, if any.</summary>
         private string A(PresenceInfo x)
         {
-            return x.Name + (x.RowId == null ? ""
-                : (x.Editing ? " is editing " : " is looking at ") + b(x.RowId));
+            return x.Name + (x.Row == null ? ""
+                : (x.Editing ? " is editing " : " is looking at ") + RowLabel(x.Row));
         }
 
         private void A(object x, System.Windows.Controls.InkCanvasStrokeCollectedEventArgs y)
         {
-            P();
+            SaveMarkup();
         }
 
         private void U(object x, RoutedEventArgs y)
         {
-            P();
+            SaveMarkup();
         }
 
         private void B(object s, EventArgs x)
         {
-            if (pz != null && b(pz))
+            if (pz != null && DetailsChanged(pz))
             {
-                L();
+                SaveCurrent();
             }
         }
 
         private void b(object s, EventArgs x)
         {
-            RevitBoard.Ui.Theme.ToolThemeChanged -= q;
+            RevitBoard.Ui.Theme.ToolThemeChanged -= ApplyTheme;
             if (object.ReferenceEquals(po, this))
             {
                 po = null;
@@ -84,18 +84,18 @@ namespace RevitBoard.Viewpoints
 
         private void C(object s, EventArgs x)
         {
-            j();
+            MarkRead();
         }
 
         private void c(object s, EventArgs x)
         {
             pv.Stop();
-            p();
+            UpdateHeader();
         }
 
         private void u(object x, RoutedEventArgs y)
         {
-            i();
+            EnsureModeContext();
             if (pr)
             {
                 pu.Start();
@@ -109,15 +109,15 @@ namespace RevitBoard.Viewpoints
 
         private void a(CaptureResult x)
         {
-            ViewpointEntry e = A(x, ow?.Id ?? pd, true);
+            ViewpointEntry e = StoreRow(x, ow?.Id ?? pd, true);
             RevitBoard.Ui.Log.Write($"viewpoint saved {e.Id} \"{e.Data.Name}\" view=\"{x.Camera?.SourceViewName}\" persp={x.Camera?.IsPerspective} shot={x.Shot?.Length ?? 0} bytes");
-            F("View saved as an issue of this tracker.");
+            Notify("View saved as an issue of this tracker.");
         }
 
         private void g(string x)
         {
             qy.IsEnabled = pq.CanGoBack;
-            F(x ?? "Previous camera put back.");
+            Notify(x ?? "Previous camera put back.");
             if (x != null)
             {
                 RevitBoard.Ui.Log.Write("back not done: " + x);
@@ -253,7 +253,7 @@ namespace RevitBoard.Viewpoints
 
             private void Edit(System.Action<Viewpoint> x)
             {
-                _window.A(this, x);
+                _window.EditRow(this, x);
             }
 
             internal string Sig
@@ -268,7 +268,7 @@ namespace RevitBoard.Viewpoints
             /// </summary>
             internal static string A(ViewpointEntry x)
             {
-                return x.A.Ticks + "|" + x.nd + "|" + WriteTicks(x.ShotPath) + "|" + WriteTicks(x.MarkupPath);
+                return x.Stamp.Ticks + "|" + x.CommentSig + "|" + WriteTicks(x.ShotPath) + "|" + WriteTicks(x.MarkupPath);
             }
 
             private static long WriteTicks(string x)
@@ -352,8 +352,8 @@ namespace RevitBoard.Viewpoints
                 {
                     if (_thumb == null)
                     {
-                        XlsxPicture p = HasView ? _window.A(Entry, 192, 120) : null;
-                        _thumb = p == null ? null : ViewpointWindow.A(p.Bytes, 0);
+                        XlsxPicture p = HasView ? _window.ViewPicture(Entry, 192, 120) : null;
+                        _thumb = p == null ? null : ViewpointWindow.LoadBitmap(p.Bytes, 0);
                     }
 
                     return _thumb;
@@ -708,7 +708,7 @@ namespace RevitBoard.Viewpoints
             private RowImage LoadImage(string x)
             {
                 string p = ViewpointStore.ImagePath(Entry, x);
-                return new RowImage { Name = x, Path = p, Source = ViewpointWindow.A(ViewpointWindow.a(p), 220) };
+                return new RowImage { Name = x, Path = p, Source = ViewpointWindow.LoadBitmap(ViewpointWindow.ReadBytes(p), 220) };
             }
         }
     }

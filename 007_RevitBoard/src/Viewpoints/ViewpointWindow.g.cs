@@ -35,7 +35,7 @@ namespace RevitBoard.Viewpoints
             {
                 return row.Id == yd.Id;
             }
-            internal bool A(RevitBoard.Viewpoints.ViewpointWindow.be item)
+            internal bool A(RevitBoard.Viewpoints.ViewpointEntry item)
             {
                 return item.Id == yd.Id;
             }
@@ -80,7 +80,7 @@ namespace RevitBoard.Viewpoints
             }
             internal System.Windows.Media.Imaging.BitmapSource A()
             {
-                return RevitBoard.Viewpoints.ViewpointWindow.A(RevitBoard.Viewpoints.ViewpointWindow.a(yh.Path), 0) ?? yh.Source;
+                return RevitBoard.Viewpoints.ViewpointWindow.LoadBitmap(RevitBoard.Viewpoints.ViewpointWindow.ReadBytes(yh.Path), 0) ?? yh.Source;
             }
         }
         private sealed class cp
@@ -103,7 +103,7 @@ namespace RevitBoard.Viewpoints
             }
             internal void A(string message)
             {
-                yj.F(message ?? string.Concat("Element ", yk.Id, " selected in Revit."));
+                yj.Notify(message ?? string.Concat("Element ", yk.Id, " selected in Revit."));
             }
         }
         private sealed class cr
@@ -115,7 +115,7 @@ namespace RevitBoard.Viewpoints
             }
             internal void A(string message)
             {
-                yl.F(message ?? $"{ym.Entry.Data.Elements.Count} element(s) of row #{ym.Number} selected in Revit.");
+                yl.Notify(message ?? $"{ym.Entry.Data.Elements.Count} element(s) of row #{ym.Number} selected in Revit.");
             }
         }
         private sealed class cs
@@ -131,16 +131,16 @@ namespace RevitBoard.Viewpoints
                 update.yp = selection;
                 if (update.yp.Error != null)
                 {
-                    yn.F(update.yp.Error);
+                    yn.Notify(update.yp.Error);
                     return;
                 }
                 if (update.yp.Elements.Count == 0)
                 {
-                    yn.F("Nothing is selected in Revit: select the elements, then press  From selection  again.");
+                    yn.Notify("Nothing is selected in Revit: select the elements, then press  From selection  again.");
                     return;
                 }
-                yn.A(yo, new System.Action<RevitBoard.Viewpoints.Viewpoint>(update.A));
-                yn.F($"Row #{yo.Number}: {update.yp.Elements.Count} element(s) taken from the Revit selection.");
+                yn.EditRow(yo, new System.Action<RevitBoard.Viewpoints.Viewpoint>(update.A));
+                yn.Notify($"Row #{yo.Number}: {update.yp.Elements.Count} element(s) taken from the Revit selection.");
             }
         }
         private sealed class V
@@ -194,17 +194,17 @@ namespace RevitBoard.Viewpoints
             }
             internal void A()
             {
-                ys.C(yt.Entry);
+                ys.GoTo(yt.Entry);
             }
             internal void a()
             {
-                byte[] picture = RevitBoard.Viewpoints.ViewpointWindow.F();
+                byte[] picture = RevitBoard.Viewpoints.ViewpointWindow.ClipboardPicture();
                 if (picture != null)
                 {
                     ys.AddPicture(yt, picture);
                     return;
                 }
-                ys.F("No picture on the clipboard.");
+                ys.Notify("No picture on the clipboard.");
             }
             internal void B()
             {
@@ -225,12 +225,12 @@ namespace RevitBoard.Viewpoints
                 try
                 {
                     ys.py.Delete(yt.Entry, ys.pt.EffectiveDisplayName);
-                    ys.qi = ys.K();
-                    ys.E();
-                    ys.F("Row deleted.");
+                    ys.knownComments = ys.CountComments();
+                    ys.FillList();
+                    ys.Notify("Row deleted.");
                 } catch (System.Exception ex)
                 {
-                    ys.F(string.Concat("Not deleted: ", ex.Message));
+                    ys.Notify(string.Concat("Not deleted: ", ex.Message));
                 }
             }
         }
@@ -254,9 +254,9 @@ namespace RevitBoard.Viewpoints
             }
             internal void A(object sender, System.Windows.RoutedEventArgs e)
             {
-                yx.ys.A(yx.yt.Entry, yw.Id);
-                yx.ys.E();
-                yx.ys.F(string.Concat("Row moved to \"", yw.Name, "\"."));
+                yx.ys.MoveToTable(yx.yt.Entry, yw.Id);
+                yx.ys.FillList();
+                yx.ys.Notify(string.Concat("Row moved to \"", yw.Name, "\"."));
             }
         }
     }

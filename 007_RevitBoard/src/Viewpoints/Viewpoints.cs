@@ -148,7 +148,7 @@ namespace RevitBoard.Viewpoints {
             get { return Path.Combine(Folder, "markup.isf"); }
         }
         public List<Comment> Comments = new List<Comment>();
-        internal DateTime _shotTime = DateTime.MinValue;
-        internal string _commentsKey = "";
+        internal DateTime Stamp = DateTime.MinValue;
+        internal string CommentSig = "";
     }
 }

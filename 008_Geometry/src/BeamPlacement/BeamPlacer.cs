@@ -380,7 +380,7 @@ namespace BeamPlacement {
                     };
                 }
                 Vector3D across;
-                Vector3D cross = Vector3D.UnitZ();
+                Vector3D cross = Vector3D.UnitZ;
                 cross = cross.Cross(along);
                 across = cross.Normalized();
                 BeamFrame frame = new BeamFrame() {

@@ -21,7 +21,7 @@ namespace BeamPlacement
             var outline = new Outline { Name = name, Source = source };
             // Segments shorter than 1e-7 are dropped so a zero-length piece cannot join a chain in
             // either direction.
-            var open = new List<Vector2D[]>(segments.Where(s => (s[1] - s[0]).Length() > 1e-7));
+            var open = new List<Vector2D[]>(segments.Where(s => (s[1] - s[0]).Length > 1e-7));
             var rings = new List<Vector2D[]>();
             while (open.Count > 0)
             {
@@ -30,7 +30,7 @@ namespace BeamPlacement
                 var grown = true;
                 // Growth stops once the chain's end returns to its start, or when a full scan
                 // finds no segment to attach.
-                while (grown && (chain[chain.Count - 1] - chain[0]).Length() > 0.0002)
+                while (grown && (chain[chain.Count - 1] - chain[0]).Length > 0.0002)
                 {
                     grown = false;
                     var end = chain[chain.Count - 1];
@@ -38,9 +38,9 @@ namespace BeamPlacement
                     {
                         // A segment can attach by either end, so reversed input segments are
                         // flipped to follow the chain. The first match wins and the scan restarts.
-                        if ((open[i][0] - end).Length() <= 0.0002)
+                        if ((open[i][0] - end).Length <= 0.0002)
                             chain.Add(open[i][1]);
-                        else if ((open[i][1] - end).Length() <= 0.0002)
+                        else if ((open[i][1] - end).Length <= 0.0002)
                             chain.Add(open[i][0]);
                         else
                             continue;
@@ -51,7 +51,7 @@ namespace BeamPlacement
                 }
                 // A closed chain repeats its first point at the end, so at least 4 points means at
                 // least 3 distinct corners.
-                if ((chain[chain.Count - 1] - chain[0]).Length() <= 0.0002 && chain.Count >= 4)
+                if ((chain[chain.Count - 1] - chain[0]).Length <= 0.0002 && chain.Count >= 4)
                 {
                     // Drops the duplicate closing point, so each ring lists every corner once.
                     chain.RemoveAt(chain.Count - 1);

@@ -131,7 +131,7 @@ namespace BoxFitting
             // The cross product is only unit length when the axis is a unit vector perpendicular
             // to UnitZ. Otherwise the thickness offset is scaled by the sine of the angle between
             // them times the axis length.
-            var halfAcross = Vector3D.UnitZ().Cross(Axis()) * (Thickness() / 2.0);
+            var halfAcross = Vector3D.UnitZ.Cross(Axis()) * (Thickness() / 2.0);
 
             return new[]
             {
@@ -223,7 +223,7 @@ namespace BoxFitting
             var halfU = Region().Axis() * (SpanU() / 2.0);
             // V is always measured along world UnitZ, whatever PlaneNormal is. Changing this makes
             // the corners disagree with Midpoint.
-            var halfV = Vector3D.UnitZ() * (SpanV() / 2.0);
+            var halfV = Vector3D.UnitZ * (SpanV() / 2.0);
 
             return new[]
             {
@@ -484,7 +484,7 @@ namespace BoxFitting
         /// </summary>
         public Vector3D Midpoint()
         {
-            return Center() + (Axis() * ((MinU() + MaxU()) / 2.0)) + (Vector3D.UnitZ() * ((MinV() + MaxV()) / 2.0));
+            return Center() + (Axis() * ((MinU() + MaxU()) / 2.0)) + (Vector3D.UnitZ * ((MinV() + MaxV()) / 2.0));
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Geometry;
 
 namespace BoxFitting {
@@ -192,6 +193,63 @@ namespace BoxFitting {
 			centreX = solution [0];
 			centreZ = solution [1];
 			radius = solution [2];
+		}
+
+		/// <summary>
+		/// The circle through three plan points; false when they lie (nearly) in a line.
+		/// </summary>
+		public static bool TryCircleFromThreePoints (Vector2D a, Vector2D b, Vector2D c, out Circle circle) {
+			circle = null;
+			if (!circleThrough (a.X, a.Y, b.X, b.Y, c.X, c.Y, out double cx, out double cy, out double radius))
+				return false;
+			circle = new Circle (cx, cy, radius);
+			return true;
+		}
+
+		/// <summary>
+		/// RANSAC circle: seeded three-point draws whose diameter stays within maxDiameter, scored by the points within
+		/// tolerance, then refined on the best draw's inliers. Null when no draw makes a circle.
+		/// </summary>
+		public static CircleFitResult FitCircleRansac (List<Vector2D> points, double tolerance, int iterations, int seed, double maxDiameter) {
+			if (points.Count < 3)
+				return null;
+			var random = new Random (seed);
+			double bestX = 0, bestY = 0, bestR = 0;
+			int bestCount = -1;
+			for (int i = 0; i < iterations; i++) {
+				Vector2D a = points [random.Next (points.Count)], b = points [random.Next (points.Count)], c = points [random.Next (points.Count)];
+				if (!circleThrough (a.X, a.Y, b.X, b.Y, c.X, c.Y, out double cx, out double cy, out double r) || 2 * r > maxDiameter)
+					continue;
+				int count = inliersOf (points, cx, cy, r, tolerance).Count;
+				if (count > bestCount) {
+					bestCount = count; bestX = cx; bestY = cy; bestR = r;
+				}
+			}
+			if (bestCount < 3)
+				return null;
+			var inliers = inliersOf (points, bestX, bestY, bestR, tolerance);
+			var xs = inliers.ConvertAll (i => points [i].X).ToArray ();
+			var ys = inliers.ConvertAll (i => points [i].Y).ToArray ();
+			refine (xs, ys, xs.Length, ref bestX, ref bestY, ref bestR);
+			var final = inliersOf (points, bestX, bestY, bestR, tolerance);
+			if (final.Count < 3)
+				final = inliers;
+			double sum = 0;
+			foreach (int i in final) {
+				double d = Math.Sqrt ((points [i].X - bestX) * (points [i].X - bestX) + (points [i].Y - bestY) * (points [i].Y - bestY)) - bestR;
+				sum += d * d;
+			}
+			return new CircleFitResult { Circle = new Circle (bestX, bestY, bestR), Inliers = final, RmsError = Math.Sqrt (sum / final.Count) };
+		}
+
+		static List<int> inliersOf (List<Vector2D> points, double cx, double cy, double r, double tolerance) {
+			var list = new List<int> ();
+			for (int i = 0; i < points.Count; i++) {
+				double dx = points [i].X - cx, dy = points [i].Y - cy;
+				if (Math.Abs (Math.Sqrt (dx * dx + dy * dy) - r) <= tolerance)
+					list.Add (i);
+			}
+			return list;
 		}
 	}
 }

@@ -508,7 +508,7 @@ namespace BoxFitting
 
             public double Span
             {
-                get { return (Tuning - LowerBound).Length; }
+                get { return (Tuning - LowerBound).Length(); }
             }
         }
 

@@ -139,8 +139,8 @@ namespace BoxFitting {
 			result.Notes.Add($"outer edges: left {leftNote}, right {rightNote}, top {topNote}; floor {floorNote}");
 			// A fit this small usually means the edge search stopped at the wrong face, so it is
 			// rejected.
-			if(result.OuterWidth() < (options.IsLocked ? 0.15 : 0.3) || result.OuterHeight() < (options.IsLocked ? 0.15 : 0.5)) {
-				result.Reason = $"The door found is only {result.OuterWidth() * 1000.0:0} x {result.OuterHeight() * 1000.0:0} mm: click the frame's outer corners.";
+			if(result.OuterWidth < (options.IsLocked ? 0.15 : 0.3) || result.OuterHeight < (options.IsLocked ? 0.15 : 0.5)) {
+				result.Reason = $"The door found is only {result.OuterWidth * 1000.0:0} x {result.OuterHeight * 1000.0:0} mm: click the frame's outer corners.";
 				return result;
 			}
 			// The heights are stored relative to the floor found. CutAgain adds Bottom back before
@@ -148,7 +148,7 @@ namespace BoxFitting {
 			foreach(var point in framePoints) if(point.X > result.Left - 0.15 && point.X < result.Right + 0.15) result.CornerPoints.Add(new Vector3D(point.X, point.Y - result.Bottom, point.Z)); // the frame's points, heights from the floor found
 			// When locked, the cut is taken at half the outer height. Otherwise it uses the height
 			// from the options.
-			Cut(result, framePoints, options.IsLocked ? result.OuterHeight() / 2.0 : options.ScaleFactor, options);
+			Cut(result, framePoints, options.IsLocked ? result.OuterHeight / 2.0 : options.ScaleFactor, options);
 			result.IsValid = true;
 			return result;
 		}
@@ -172,7 +172,7 @@ namespace BoxFitting {
 			foreach (var jambHeight in JambHeights) {
 				// Heights within 0.3 m of the head are skipped. For a 2.0 m door, all five
 				// heights, 0.5 to 1.5 m, are used.
-				if(jambHeight > frame.OuterHeight() - 0.3) continue;
+				if(jambHeight > frame.OuterHeight - 0.3) continue;
 				// Each call overwrites the frame's section fields. The real cut at "height" must
 				// therefore come after this loop, so its RightEdges and OneLeafOpen are the ones
 				// kept.
@@ -208,7 +208,7 @@ namespace BoxFitting {
 			if(!frame.OneLeafOpen && !double.IsNaN(frame.LeafFace)) {
 				// The rail scan stops four bins below the clear top, so the four-bin look-ahead
 				// stays inside the profile. It starts at bin 20, which skips the floor zone.
-				var end = (int)((double.IsNaN(clearTop) ? frame.OuterHeight() : clearTop) / step) - 4;
+				var end = (int)((double.IsNaN(clearTop) ? frame.OuterHeight : clearTop) / step) - 4;
 				var previous = false;
 				for(var index = 20; index < end; index++) {
 					var offPlane = true;
@@ -230,7 +230,7 @@ namespace BoxFitting {
 			var slice = points.Where(p => Math.Abs(p.X - x) <= options.CoarseStep && p.Z > depthLow && p.Z < depthHigh).Select(p => new Vector2D(p.Y - frame.Bottom, p.Z)).ToList(); // the points this section uses
 			// The profile is indexed by height above the floor, with one bin per FineStep, up to
 			// the outer height.
-			var count = (int)Math.Ceiling(frame.OuterHeight() / step);
+			var count = (int)Math.Ceiling(frame.OuterHeight / step);
 			profile = Bin(slice, 0, step, count);
 			if(frame.OneLeafOpen) { // An open door: the top of the empty run in the upper half
 				var run = 0;
@@ -254,7 +254,7 @@ namespace BoxFitting {
 			frame.RightEdges = points.Where(p => Math.Abs(p.Y - cutHeight) <= options.CoarseStep).Select(p => new Vector2D(p.X, p.Z)).ToList(); // the section at the cutting height
 			var wallPoints = frame.RightEdges.Where(p => p.Y > depthLow && p.Y < depthHigh).ToList(); // the ones within the wall's depth
 			wallCount = wallPoints.Count;
-			var count = (int)Math.Ceiling(frame.OuterWidth() / step);
+			var count = (int)Math.Ceiling(frame.OuterWidth / step);
 			var profile = Bin(wallPoints, frame.Left, step, count);
 			// Each section starts again from NaN, one leaf and closed, because Cut calls this
 			// several times on the same frame.

@@ -17,12 +17,12 @@ namespace BoxFitting
         /// </summary>
         public Vector3D Displacement
         {
-            get { return (Destination - Origin).Normalized; }
+            get { return (Destination - Origin).Normalized(); }
         }
 
         public double Distance
         {
-            get { return (Destination - Origin).Length; }
+            get { return (Destination - Origin).Length(); }
         }
     }
 }

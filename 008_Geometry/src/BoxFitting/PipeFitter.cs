@@ -13,7 +13,7 @@ namespace BoxFitting
         internal const double VoxelRadiusFactor = 4.0;
         internal const double NormalFlatnessRatio = 0.25;
 
-        public static FitReport FitPipe(IReadOnlyList<Vector3D> points, Vector3D startClick, Vector3D endClick, FitConfig config, IList<string> timings = null)
+        public static PipeResult FitPipe(IReadOnlyList<Vector3D> points, Vector3D startClick, Vector3D endClick, FitConfig config, IList<string> timings = null)
         {
             // When timings is null, the stage timer still runs but nothing is recorded; each mark
             // adds the time since the previous mark, then restarts the timer.
@@ -145,7 +145,7 @@ namespace BoxFitting
                 CenterX = fit.InlierRatio(),
                 CenterY = fit.Rms,
                 SweepAngle = model.Radius,
-                Radius = envelope.HasValue ? envelope.Value.Span() : 0.0,
+                Radius = envelope.HasValue ? envelope.Value.Span : 0.0,
                 Rms = CircleFitting.AngleBetween(fittedAxis, axisDirection),
                 Tolerance = radialSpread,
                 StartAngle = sectors.SpreadEstimate,
@@ -185,10 +185,10 @@ namespace BoxFitting
             // Shape failures reject the fit but keep all the measurements filled in above.
             if (failures.Count > 0) return Reject(diag, failures.ToArray());
 
-            return new FitReport
+            return new PipeResult
             {
                 Kind = "pipeFit",
-                Version = 1,
+                SchemaVersion = 1,
                 Units = "meters",
                 Status = "ok",
                 Reasons = new List<string>(),
@@ -343,7 +343,7 @@ namespace BoxFitting
             };
             if (points.Length >= 3)
             {
-                candidates.Add(new KeyValuePair<string, Vector3D>("pca", AxisAnalyzer.Analyze(points).Axes()[0]));
+                candidates.Add(new KeyValuePair<string, Vector3D>("pca", AxisAnalyzer.Analyze(points).Axes[0]));
             }
             if (normals.Length >= config.MinPoints)
             {
@@ -359,9 +359,9 @@ namespace BoxFitting
                 // On a cylinder the normals lie roughly in a plane across the axis. When the
                 // smallest spread is under a quarter of the middle one, the smallest direction is
                 // taken as the axis.
-                if (frame.Lengths()[2] < NormalFlatnessRatio * frame.Lengths()[1])
+                if (frame.Lengths[2] < NormalFlatnessRatio * frame.Lengths[1])
                 {
-                    candidates.Add(new KeyValuePair<string, Vector3D>("normals", frame.Axes()[2]));
+                    candidates.Add(new KeyValuePair<string, Vector3D>("normals", frame.Axes[2]));
                 }
             }
 
@@ -384,12 +384,12 @@ namespace BoxFitting
             return seeds;
         }
 
-        static FitReport Reject(FitDiagnostics diag, params string[] reasons)
+        static PipeResult Reject(FitDiagnostics diag, params string[] reasons)
         {
-            return new FitReport
+            return new PipeResult
             {
                 Kind = "pipeFit",
-                Version = 1,
+                SchemaVersion = 1,
                 Units = "meters",
                 Status = "rejected",
                 Reasons = new List<string>(reasons),

@@ -75,7 +75,7 @@ namespace BoxFitting
 				else
 				{
 					Vector3D tip = end.Value ? run.Destination : run.Origin;
-					Vector3D outward = end.Value ? run.Displacement() : -run.Displacement();
+					Vector3D outward = end.Value ? run.Displacement : -run.Displacement;
 					List<ProbeHit> hits = ProbeEnd(tip, outward, run, unclaimed, config, search, options, route.Annotations, name);
 					JoinHits(route, end.Key, end.Value, tip, outward, hits, ends, options, name);
 				}
@@ -114,7 +114,7 @@ namespace BoxFitting
 
 			// Builds a vector across the run from Z. When outward is near vertical, that vector
 			// would nearly vanish, so X is used instead.
-			Vector3D across = Math.Abs(outward.Z) < 0.9 ? (Vector3D.UnitZ() - outward * outward.Z).Normalized() : (Vector3D.UnitX() - outward * outward.X).Normalized();
+			Vector3D across = Math.Abs(outward.Z) < 0.9 ? (Vector3D.UnitZ - outward * outward.Z).Normalized() : (Vector3D.UnitX() - outward * outward.X).Normalized();
 			Vector3D other = outward.Cross(across);
 			string[] directions = new string[] { "up", "up-side", "side", "down-side", "down", "down-other side", "other side", "up-other side" };
 
@@ -405,10 +405,10 @@ namespace BoxFitting
 				bool claimed = false;
 				foreach (Movement run in runs)
 				{
-					Vector3D direction = run.Displacement();
+					Vector3D direction = run.Displacement;
 					double along = (point - run.Origin).Dot(direction);
 					// Only points between the run's two ends are tested against its radius.
-					if (!(along < 0d) && !(along > run.Distance()))
+					if (!(along < 0d) && !(along > run.Distance))
 					{
 						if ((point - run.Origin - direction * along).Length() <= run.Weight + margin)
 						{

@@ -266,7 +266,7 @@ namespace BoxFitting
 
             // Picking the axis with the smallest normal component keeps the cross product far from
             // zero length before normalizing.
-            Vector3D reference = (absX <= absY && absX <= absZ) ? Vector3D.UnitX() : (absY <= absZ ? Vector3D.UnitY() : Vector3D.UnitZ());
+            Vector3D reference = (absX <= absY && absX <= absZ) ? Vector3D.UnitX() : (absY <= absZ ? Vector3D.UnitY() : Vector3D.UnitZ);
 
             // crossProduct(referenceAxis, normal): gives first tangent
             axisU = reference.Cross(normal).Normalized();

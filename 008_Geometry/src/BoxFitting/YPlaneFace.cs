@@ -53,20 +53,20 @@ namespace BoxFitting {
 			Vector3D along;
 			// A known wall direction takes precedence over the direction between the clicks; only
 			// its horizontal part is used.
-			if (prefs.WallAnchor.Length > 1e-9)
-				along = new Vector3D (prefs.WallAnchor.X, prefs.WallAnchor.Y, 0).Normalized;
+			if (prefs.WallAnchor.Length() > 1e-9)
+				along = new Vector3D (prefs.WallAnchor.X, prefs.WallAnchor.Y, 0).Normalized();
 			else
-				along = clicked.Length > 1e-6 ? clicked.Normalized : Vector3D.Zero;
+				along = clicked.Length() > 1e-6 ? clicked.Normalized() : Vector3D.Zero();
 			// A zero vector here means the clicks lie vertically one above the other, so no wall
 			// direction can be derived from them.
-			if (along.Length < 0.5)
+			if (along.Length() < 0.5)
 				return refuse (result, "The two clicks are one above the other: click two OPPOSITE corners (bottom left and top right).");
 			// Orientation follows WallDirection when it is set, otherwise the click order, so x
 			// grows from the first click towards the second.
-			if (prefs.WallDirection.Length > 1e-9 ? along.Dot (prefs.WallDirection) < 0 : clicked.Dot (along) < 0)
+			if (prefs.WallDirection.Length() > 1e-9 ? along.Dot (prefs.WallDirection) < 0 : clicked.Dot (along) < 0)
 				along = -along;
 			// The horizontal normal to the wall, giving depth across the face.
-			var normal = Vector3D.UnitZ.Cross (along).Normalized;
+			var normal = Vector3D.UnitZ.Cross (along).Normalized();
 
 			var widthSigned = clicked.Dot (along);
 			var width = Math.Abs (widthSigned);
@@ -85,7 +85,7 @@ namespace BoxFitting {
 			var clickDepth = (depth1 + depth2) / 2;
 			result.Messages.Add (string.Format (CultureInfo.InvariantCulture,
 				"plane: along ({0:0.000}, {1:0.000}){2}, width {3:0} mm, height {4:0} mm, clicks {5:0} mm apart in depth",
-				along.X, along.Y, prefs.WallAnchor.Length > 1e-9 ? " (the wall)" : " (the clicks)",
+				along.X, along.Y, prefs.WallAnchor.Length() > 1e-9 ? " (the wall)" : " (the clicks)",
 				width * 1000, (top - horizontalOffset) * 1000, Math.Abs (depth2 - depth1) * 1000));
 
 			// Points inside the rectangle (less a small margin) and near the clicks' plane.

@@ -21,7 +21,7 @@ namespace Geometry
 
 		public double Length
 		{
-			get { return (this.target - this.origin).Length; }
+			get { return (this.target - this.origin).Length(); }
 		}
 
 		public double Span

@@ -17,10 +17,10 @@ namespace Geometry
 		public static RefinementResult Refine(Vector3D rayOrigin, Vector3D rayDirection, Vector3D hit,
 			Func<Vector3D, double, IReadOnlyList<Vector3D>> neighbours, FitSettings settings)
 		{
-			rayDirection = rayDirection.Normalized;
+			rayDirection = rayDirection.Normalized();
 			var result = new RefinementResult();
 			result.Seed = hit;
-			result.Normal = Vector3D.Zero;
+			result.Normal = Vector3D.Zero();
 			result.Status = "not refined";
 			Vector3D current = hit;
 
@@ -29,7 +29,7 @@ namespace Geometry
 				// Refilters to the radius because the neighbour callback may return points beyond
 				// it.
 				List<Vector3D> nearby = neighbours(current, settings.SearchRadius)
-					.Where(p => (p - current).Length <= settings.SearchRadius).ToList();
+					.Where(p => (p - current).Length() <= settings.SearchRadius).ToList();
 				result.NeighborCount = nearby.Count;
 				if (nearby.Count < settings.MaxIterations)
 				{
@@ -73,19 +73,19 @@ namespace Geometry
 				Vector3D intersection = rayOrigin + rayDirection * along;
 				// A jump beyond MaxSpan from the first hit leaves the seed at the hit with no
 				// shift.
-				if ((intersection - hit).Length > settings.MaxSpan)
+				if ((intersection - hit).Length() > settings.MaxSpan)
 				{
 					result.Status = string.Format("the ray meets the fitted plane {0:0} units from the first hit: not believed",
-						(intersection - hit).Length);
+						(intersection - hit).Length());
 					result.Seed = hit;
 					result.Shift = 0.0;
 					return result;
 				}
 
-				double moved = (intersection - current).Length;
+				double moved = (intersection - current).Length();
 				current = intersection;
 				result.Seed = current;
-				result.Shift = (current - hit).Length;
+				result.Shift = (current - hit).Length();
 				result.Status = "refined on the fitted plane";
 				// Stops once a pass moves the point less than MinSpacing.
 				if (moved < settings.MinSpacing)

@@ -44,7 +44,7 @@ namespace Geometry
 			double extension, double minLength)
 		{
 			Vector3D delta = end - start;
-			double length = delta.Length;
+			double length = delta.Length();
 			if (!(length >= minLength) || !(length > 0.0))
 				return null;
 			Vector3D axis = delta / length;

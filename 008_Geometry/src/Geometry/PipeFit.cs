@@ -32,12 +32,12 @@ namespace Geometry
 
 		public double Length
 		{
-			get { return (this.End - this.Start).Length; }
+			get { return (this.End - this.Start).Length(); }
 		}
 
 		public Vector3D Direction
 		{
-			get { return (this.End - this.Start).Normalized; }
+			get { return (this.End - this.Start).Normalized(); }
 		}
 	
 		/// <summary>
@@ -100,8 +100,8 @@ namespace Geometry
 			var segment = new PipeFit();
 			segment.Kind = kind;
 			segment.IsAccepted = true;
-			segment.Start = Units.ToMetres(fit.Circle.Start, toMetres);
-			segment.End = Units.ToMetres(fit.Circle.End, toMetres);
+			segment.Start = UnitConverter.ToVector3(fit.Circle.Start, toMetres);
+			segment.End = UnitConverter.ToVector3(fit.Circle.End, toMetres);
 			segment.Width = fit.Circle.Radius * toMetres;
 			segment.Scale = fit.Circle.RadiusB;
 			return segment;
@@ -120,12 +120,12 @@ namespace Geometry
 			var segment = new PipeFit();
 			segment.Kind = kind;
 			segment.IsAccepted = false;
-			segment.Start = Units.ToMetres(section.Start, toMetres);
-			segment.End = Units.ToMetres(section.End, toMetres);
+			segment.Start = UnitConverter.ToVector3(section.Start, toMetres);
+			segment.End = UnitConverter.ToVector3(section.End, toMetres);
 			segment.Height = section.Width * toMetres;
 			segment.Depth = section.Height * toMetres;
-			segment.StartOffset = Units.ToMetres(section.WidthDirection, 1.0);
-			segment.EndOffset = Units.ToMetres(section.HeightDirection, 1.0);
+			segment.StartOffset = UnitConverter.ToVector3(section.WidthDirection, 1.0);
+			segment.EndOffset = UnitConverter.ToVector3(section.HeightDirection, 1.0);
 			segment.Scale = section.Confidence;
 			return segment;
 		}

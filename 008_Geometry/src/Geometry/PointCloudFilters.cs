@@ -97,7 +97,7 @@ namespace Geometry {
             var normals = new Vector3D[points.Length];
             Parallel.For<NeighborWorkspace>(0, points.Length, () => new NeighborWorkspace(NormalNeighborCount), (idx, state, ws) => { int found = index.FindNearest(points[idx], NormalNeighborCount, radius, ws.Distances, ws.Indices);
                 // Fewer than 3 neighbors cannot define a plane; +Z is used as a fallback normal.
-                if (found < 3) { normals[idx] = Vector3D.UnitZ(); return ws; }
+                if (found < 3) { normals[idx] = Vector3D.UnitZ; return ws; }
                 double cx = 0, cy = 0, cz = 0; for (int n = 0; n < found; n++) { Vector3D p = points[ws.Indices[n]]; cx += p.X; cy += p.Y; cz += p.Z; }
                 cx /= found; cy /= found; cz /= found; double xx = 0, xy = 0, xz = 0, yy = 0, yz = 0, zz = 0;
                 for (int n = 0; n < found; n++) { Vector3D p = points[ws.Indices[n]]; double dx = p.X - cx, dy = p.Y - cy, dz = p.Z - cz; xx += dx * dx; xy += dx * dy; xz += dx * dz; yy += dy * dy; yz += dy * dz; zz += dz * dz; }

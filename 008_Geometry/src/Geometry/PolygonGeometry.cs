@@ -34,7 +34,7 @@ namespace Geometry
             double reach)
         {
             int n = poly.Count;
-            var a = poly[edge]; var B1 = poly[(edge + n - 1) % n], B2 = poly[(edge + 1) % n];
+            var a = poly[edge]; Vector3D B1 = poly[(edge + n - 1) % n], B2 = poly[(edge + 1) % n];
             double dx = B2.X - B1.X, dy = B2.Y - B1.Y;
             double len = Math.Sqrt(dx * dx + dy * dy);
             // Coincident neighbours give no line to offset across.

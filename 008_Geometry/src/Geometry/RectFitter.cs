@@ -64,7 +64,7 @@ namespace Geometry {
             RectFitResult result = FitRectangleCore(loadPoints(options.MinWidthRatio), start, end, options, log);
             // The wider read is tried only for a rejection that lists PROFILE_CUT, and only when a
             // wider radius is configured. The second result is returned whatever it is.
-            if (result.IsOk() || !result.Reasons.Contains("PROFILE_CUT") || options.MaxWidthRatio <= options.MinWidthRatio) {
+            if (result.IsOk || !result.Reasons.Contains("PROFILE_CUT") || options.MaxWidthRatio <= options.MinWidthRatio) {
                 return result;
             }
             // A clone is used so the caller's options keep the narrow read radius.
@@ -159,7 +159,7 @@ namespace Geometry {
             double[] along = new double[count];
             bool[] sideNormal = new bool[count];
             bool[] levelNormal = new bool[count];
-            double cosTilt = options.CosineOfTilt();
+            double cosTilt = options.CosineOfTilt;
             double cosRoll = Math.Cos(options.MaxRollDeg * Math.PI / 180);
             bool[] strictSide = new bool[count];
             bool[] strictLevel = new bool[count];
@@ -541,14 +541,14 @@ namespace Geometry {
                 // spreads are strong and the third is weak. When the second spread is at least 5%
                 // of the first and the third is under a quarter of the second, the third axis is
                 // taken as the run.
-                if (frame.Lengths()[1] >= SmallMargin * frame.Lengths()[0] && frame.Lengths()[2] < InlierWeight * frame.Lengths()[1]) {
-                    Vector3D candidate = Orient(frame.Axes()[2], pickDirection);
+                if (frame.Lengths[1] >= SmallMargin * frame.Lengths[0] && frame.Lengths[2] < InlierWeight * frame.Lengths[1]) {
+                    Vector3D candidate = Orient(frame.Axes[2], pickDirection);
                     if (CircleFitting.AngleBetween(candidate, pickDirection) <= options.MaxTiltDeg) {
                         source = "normals";
                         return candidate;
                     }
-                } else if (frame.Lengths()[1] < SmallMargin * frame.Lengths()[0]) {
-                    Vector3D faceNormal = frame.Axes()[0];
+                } else if (frame.Lengths[1] < SmallMargin * frame.Lengths[0]) {
+                    Vector3D faceNormal = frame.Axes[0];
                     Vector3D inPlane = pickDirection - faceNormal * pickDirection.Dot(faceNormal);
                     if (inPlane.Length() > 0.5) {
                         source = "picks on the face";
@@ -559,7 +559,7 @@ namespace Geometry {
             // Next comes the principal direction of the points themselves. It is kept only within
             // MaxTiltDeg of the picks, and the pick direction is the last resort.
             if (points.Length >= 3) {
-                Vector3D principal = Orient(AxisAnalyzer.Analyze(points).Axes()[0], pickDirection);
+                Vector3D principal = Orient(AxisAnalyzer.Analyze(points).Axes[0], pickDirection);
                 if (CircleFitting.AngleBetween(principal, pickDirection) <= options.MaxTiltDeg) {
                     source = "pca";
                     return principal;
@@ -783,7 +783,7 @@ namespace Geometry {
             // This removes the axis component from world Z to get "up" in the section plane. For a
             // near-vertical axis the result is shorter than MinHorizontalLength, so world Y is
             // used instead and the cross product below stays defined.
-            Vector3D vertical = Vector3D.UnitZ() - axis * axis.Z;
+            Vector3D vertical = Vector3D.UnitZ - axis * axis.Z;
             if (vertical.Length() < MinHorizontalLength) {
                 vertical = Vector3D.UnitY() - axis * axis.Y;
             }
@@ -1440,7 +1440,7 @@ namespace Geometry {
         private static void GrowClusters(Vector3D[] points, int[] labels, HashSet<int> chosen, Vector3D direction, double gap, double maxSize) {
             // A near-vertical direction uses X as the reference instead of Z, which keeps the
             // cross product nonzero.
-            Vector3D side = !(Math.Abs(direction.Z) < MaxVerticalComponent) ? Vector3D.UnitX().Cross(direction).Normalized() : Vector3D.UnitZ().Cross(direction).Normalized();
+            Vector3D side = !(Math.Abs(direction.Z) < MaxVerticalComponent) ? Vector3D.UnitX().Cross(direction).Normalized() : Vector3D.UnitZ.Cross(direction).Normalized();
             Vector3D up = direction.Cross(side).Normalized();
             var boxes = new Dictionary<int, double[]>();
             for (int k = 0; k < points.Length; k++) {

@@ -17,7 +17,7 @@ namespace Geometry
 			bool found = false;
 			foreach (Vector3D point in points)
 			{
-				double distance = (point - target).Length;
+				double distance = (point - target).Length();
 				if (!(distance > best))
 				{
 					best = distance;
@@ -36,13 +36,13 @@ namespace Geometry
 			Vector3D direction, double radius, double window, int minCount, out Vector3D result)
 		{
 			result = origin;
-			Vector3D axis = direction.Normalized;
+			Vector3D axis = direction.Normalized();
 			var candidates = new List<KeyValuePair<double, Vector3D>>();
 			foreach (Vector3D point in points)
 			{
 				Vector3D offset = point - origin;
 				double along = offset.Dot(axis);
-				if ((offset - axis * along).Length <= radius)
+				if ((offset - axis * along).Length() <= radius)
 					candidates.Add(new KeyValuePair<double, Vector3D>(along, point));
 			}
 

@@ -22,7 +22,7 @@ namespace Geometry
         public int probeCount;
         public int pointCount;
         public int fitCount;
-        public double Extent { get { return (end - start).Length; } }
+        public double Extent { get { return (end - start).Length(); } }
         public string status = "", label = "";
         public List<string> notes = new List<string>();
     }

@@ -27,7 +27,7 @@ namespace Geometry
             report.count += points.Count;
             // The seed is the ball of radius settings.weight around the click. Only the seed is
             // searched for the plane, so nearby objects and other walls don't take part.
-            List<Vector3D> seed = points.Where(p => (p - click).Length <= settings.weight).ToList();
+            List<Vector3D> seed = points.Where(p => (p - click).Length() <= settings.weight).ToList();
             report.messages.Add(string.Format("seed: {0} points read, {1} within {2:0} mm of the click", points.Count, seed.Count, settings.weight * 1000));
             // FindVerticalPlaneNormal samples three points at a time and needs at least 30
             // inliers. With fewer seed points it can't succeed, so this fails early.
@@ -54,14 +54,14 @@ namespace Geometry
                 normal = fitted;
             // Walls are taken as vertical: Z is dropped and the normal is rescaled to unit length
             // in plan.
-            normal = new Vector3D(normal.X, normal.Y, 0).Normalized;
+            normal = new Vector3D(normal.X, normal.Y, 0).Normalized();
             // The normal is turned to face the viewer, so "near face" is the side that was clicked
             // and depths behind it come out positive.
             if (normal.Dot(viewDirection) > 0)
                 normal = -normal;
             // Up × normal gives the horizontal direction along the wall, at right angles to the
             // normal.
-            Vector3D tangent = up.Cross(normal).Normalized;
+            Vector3D tangent = up.Cross(normal).Normalized();
 
             List<Vector3D> face = points.Where(p => Math.Abs((p - click).Dot(normal)) <= settings.angleTolerance * 2).ToList();
             // The median of the face points' offsets is the face position, so a few stray points
@@ -111,7 +111,7 @@ namespace Geometry
             IReadOnlyList<Vector3D> points = sampler.Invoke(click - up * settings.convergence, click - up * 0.02, radius);
             report.count += points.Count;
             // Distance is measured in plan, so the slab's height doesn't shrink the radius.
-            List<Vector3D> near = points.Where(p => Flatten(p - click).Length <= radius).ToList();
+            List<Vector3D> near = points.Where(p => Flatten(p - click).Length() <= radius).ToList();
             report.messages.Add(string.Format("gap seed: {0} points read, {1} within {2:0} mm of the click (seen from above), {3:0.000} .. {4:0.000} m high",
                 points.Count, near.Count, radius * 1000, click.Z - settings.convergence, click.Z - 0.02));
             if (near.Count < 30)
@@ -123,7 +123,7 @@ namespace Geometry
             // wins over any one-face result.
             foreach (Vector3D direction in FindLineDirections(near, settings, report.messages))
             {
-                Vector3D normal = up.Cross(direction).Normalized;
+                Vector3D normal = up.Cross(direction).Normalized();
                 // A band 1 m long along the candidate direction, centred on the click, so walls
                 // meeting at a corner farther along don't give false faces.
                 List<Vector3D> band = near.Where(p => Math.Abs((p - click).Dot(direction)) <= 0.5).ToList();
@@ -218,9 +218,9 @@ namespace Geometry
                     Vector3D direction = Flatten(remaining[random.Next(remaining.Count)] - anchor);
                     // Pairs closer than 100 mm in plan are skipped, since their direction would be
                     // set mostly by noise.
-                    if (direction.Length < 0.1)
+                    if (direction.Length() < 0.1)
                         continue;
-                    direction = direction.Normalized;
+                    direction = direction.Normalized();
                     Vector3D across = new Vector3D(-direction.Y, direction.X, 0);
                     int count = remaining.Count(p => Math.Abs((p - anchor).Dot(across)) <= settings.angleTolerance);
                     if (count > bestCount)
@@ -284,7 +284,7 @@ namespace Geometry
                 if (distance > settings.stopThreshold && distance <= settings.scaleFactor)
                     bins[(int)(distance / 0.005)]++;
             }
-            Vector3D along = Vector3D.UnitZ.Cross(normal).Normalized;
+            Vector3D along = Vector3D.UnitZ.Cross(normal).Normalized();
             for (int i = 1; i < binCount - 1; i++)
             {
                 // Three neighbouring bins must together hold at least 15 points. The first such
@@ -327,7 +327,7 @@ namespace Geometry
         {
             Vector3D up = Vector3D.UnitZ;
             Vector3D start = new Vector3D(click.X, click.Y, baseHeight);
-            Vector3D direction = up.Cross(normal).Normalized;
+            Vector3D direction = up.Cross(normal).Normalized();
             report.probePoint = normal;
             report.alignPoint = direction;
             double width = Math.Max(settings.searchWindow, report.threshold + 0.3);
@@ -362,12 +362,12 @@ namespace Geometry
                 // wall.
                 AxisFrame frame = AxisAnalyzer.Analyze(nearPoints.Select(p => Flatten(p - nearCentre))
                     .Concat(report.isFlagged ? Enumerable.Empty<Vector3D>() : farPoints.Select(p => Flatten(p - farCentre))).ToList());
-                Vector3D along = Flatten(frame.Axes[Array.IndexOf(frame.Lengths, frame.Lengths.Max())]).Normalized;
+                Vector3D along = Flatten(frame.Axes[Array.IndexOf(frame.Lengths, frame.Lengths.Max())]).Normalized();
                 // The signs are lined up with the old direction and normal, so the ends and the
                 // near/far sides keep their meaning.
                 if (along.Dot(direction) < 0)
                     along = -along;
-                Vector3D refitNormal = up.Cross(along).Normalized;
+                Vector3D refitNormal = up.Cross(along).Normalized();
                 if (refitNormal.Dot(normal) < 0)
                     refitNormal = -refitNormal;
                 double turned = Vector3D.AngleBetween(direction, along) * 180 / Math.PI;
@@ -403,7 +403,7 @@ namespace Geometry
         {
             FitReport report = new FitReport();
             Vector3D span = Flatten(secondClick - firstClick);
-            double length = span.Length;
+            double length = span.Length();
             // Clicks under 200 mm apart in plan give no usable direction.
             if (length < 0.2)
                 return Fail(report, "The two clicks are under 200 mm apart: click the wall's two ends.");
@@ -422,7 +422,7 @@ namespace Geometry
                 .Select(d => d.Dot(direction) < 0 ? -d : d)
                 .DefaultIfEmpty(direction)
                 .First();
-            Vector3D normal = Vector3D.UnitZ.Cross(along).Normalized;
+            Vector3D normal = Vector3D.UnitZ.Cross(along).Normalized();
             double front, back;
             int frontCount, backCount;
             bool hasFront = FindFace(points, firstClick, normal, 1, settings, out front, out frontCount);
@@ -497,7 +497,7 @@ namespace Geometry
             Vector3D secondCentre = Vector3D.Centroid(secondPoints);
             AxisFrame frame = AxisAnalyzer.Analyze(firstPoints.Select(p => Flatten(p - firstCentre))
                 .Concat(secondPoints.Select(p => Flatten(p - secondCentre))).ToList());
-            Vector3D along = Flatten(frame.Axes[Array.IndexOf(frame.Lengths, frame.Lengths.Max())]).Normalized;
+            Vector3D along = Flatten(frame.Axes[Array.IndexOf(frame.Lengths, frame.Lengths.Max())]).Normalized();
             if (along.Dot(direction) < 0)
                 along = -along;
             double turned = Vector3D.AngleBetween(direction, along) * 180 / Math.PI;
@@ -506,7 +506,7 @@ namespace Geometry
                 messages.Add(string.Format("  refit turned {0:0.0} deg: not used", turned));
                 return;
             }
-            Vector3D refitNormal = Vector3D.UnitZ.Cross(along).Normalized;
+            Vector3D refitNormal = Vector3D.UnitZ.Cross(along).Normalized();
             if (refitNormal.Dot(normal) < 0)
                 refitNormal = -refitNormal;
             double refitFirst = Median(firstPoints.Select(p => p.Dot(refitNormal)));
@@ -642,11 +642,11 @@ namespace Geometry
                 Vector3D secondCentre = twoSided ? Vector3D.Centroid(secondPoints) : firstCentre;
                 AxisFrame frame = AxisAnalyzer.Analyze(firstPoints.Select(p => Flatten(p - firstCentre))
                     .Concat(secondPoints.Select(p => Flatten(p - secondCentre))).ToList());
-                Vector3D along = Flatten(frame.Axes[Array.IndexOf(frame.Lengths, frame.Lengths.Max())]).Normalized;
+                Vector3D along = Flatten(frame.Axes[Array.IndexOf(frame.Lengths, frame.Lengths.Max())]).Normalized();
                 if (along.Dot(fitDirection) < 0)
                     along = -along;
                 fitDirection = along;
-                fitNormal = Vector3D.UnitZ.Cross(fitDirection).Normalized;
+                fitNormal = Vector3D.UnitZ.Cross(fitDirection).Normalized();
                 if (fitNormal.Dot(normal) < 0)
                     fitNormal = -fitNormal;
                 fitFirst = Median(firstPoints.Select(p => p.Dot(fitNormal)));
@@ -728,9 +728,9 @@ namespace Geometry
                 Vector3D third = points[random.Next(points.Count)];
                 Vector3D candidate = (second - origin).Cross(third - origin);
                 // Collinear or repeated samples give no plane.
-                if (candidate.Length < 1e-9)
+                if (candidate.Length() < 1e-9)
                     continue;
-                candidate = candidate.Normalized;
+                candidate = candidate.Normalized();
                 if (Math.Abs(candidate.Z) > maxTilt)
                     continue;
                 // The plane must pass within 30 mm of the click. Otherwise a plane of nearby

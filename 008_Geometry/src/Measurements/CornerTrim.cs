@@ -20,8 +20,8 @@ namespace Measurements
         {
             var first = firstEnd - firstStart;
             var second = secondEnd - secondStart;
-            double firstLength = first.Length;
-            double secondLength = second.Length;
+            double firstLength = first.Length();
+            double secondLength = second.Length();
             var firstDirection = first / firstLength;
             var secondDirection = second / secondLength;
             double angle = Vector3D.AngleBetween(firstDirection, secondDirection);
@@ -83,14 +83,14 @@ namespace Measurements
 
             var result = new TrimResult(
                 CornerTrimProblem.NoProblem, corner, firstFrom, firstTo, keepFirstStart,
-                secondFrom, secondTo, keepSecondStart, (corner - secondCorner).Length,
+                secondFrom, secondTo, keepSecondStart, (corner - secondCorner).Length(),
                 clearanceFirst, clearanceSecond, angle, minimumGap);
             // Center is set after construction because the constructor takes no slot for it;
             // WithProblem copies it over.
             result.Center = secondCorner;
             // A kept part shorter than minimumLength still returns the full geometry, just flagged
             // as a gap.
-            if ((firstTo - firstFrom).Length < minimumLength || (secondTo - secondFrom).Length < minimumLength)
+            if ((firstTo - firstFrom).Length() < minimumLength || (secondTo - secondFrom).Length() < minimumLength)
                 return result.WithProblem(CornerTrimProblem.Gap);
             return result;
         }
@@ -132,7 +132,7 @@ namespace Measurements
                 return false;
 
             var segment = end - start;
-            double length = segment.Length;
+            double length = segment.Length();
             var direction = segment / length;
             double along = (point - start).Dot(direction);
             // A point closer than margin to either end never counts as a hit, whatever other is.
@@ -167,8 +167,8 @@ namespace Measurements
 
         private static double AngleOrZero(Vector3D first, Vector3D second)
         {
-            double firstLength = first.Length;
-            double secondLength = second.Length;
+            double firstLength = first.Length();
+            double secondLength = second.Length();
             if (firstLength < 1e-12 || secondLength < 1e-12)
                 return 0;
             // The cosine is clamped to [-1, 1] because rounding can push it just outside, where

@@ -171,11 +171,11 @@ namespace Measurements {
 				double bestFactor = 1d;
 				for (int layer = 0; layer < context.Items.Count; layer++) {
 					// Layers with a zero or negative thickness are never matched.
-					if (usedLayers.Contains(layer) || context.Items[layer].MetricMm <= 0d) {
+					if (usedLayers.Contains(layer) || context.Items[layer].Quantity <= 0d) {
 						continue;
 					}
-					double? factor = matchScale(segment, context.Items[layer].MetricMm);
-					if (factor.HasValue && (bestLayer < 0 || context.Items[layer].IsPrimary && !context.Items[bestLayer].IsPrimary)) {
+					double? factor = matchScale(segment, context.Items[layer].Quantity);
+					if (factor.HasValue && (bestLayer < 0 || context.Items[layer].IsIncluded && !context.Items[bestLayer].IsIncluded)) {
 						bestLayer = layer;
 						bestFactor = factor.Value;
 					}
@@ -199,13 +199,13 @@ namespace Measurements {
          public int ChooseLayerIndex() {
              var layers = Segments.Select(s => s.LayerNumber()).Where(i => i >= 0).ToList();
              if (layers.Count > 0) {
-                 return layers.OrderByDescending(i => Source.Items[i].IsPrimary).ThenByDescending(i => Source.Items[i].MetricMm).First();
+                 return layers.OrderByDescending(i => Source.Items[i].IsIncluded).ThenByDescending(i => Source.Items[i].Quantity).First();
              }
              if (Source.Items.Count == 0) {
                  return -1;
              }
 
-             return Enumerable.Range(0, Source.Items.Count).OrderByDescending(i => Source.Items[i].IsPrimary).ThenByDescending(i => Source.Items[i].MetricMm).First();
+             return Enumerable.Range(0, Source.Items.Count).OrderByDescending(i => Source.Items[i].IsIncluded).ThenByDescending(i => Source.Items[i].Quantity).First();
          }
 
          public string JoinLabels() {
@@ -227,7 +227,7 @@ namespace Measurements {
                     double customMetricMm = unitMaskUnits[trN] == "Total"
                         ? Source.Subtotal
                         : item.LayerNumber() >= 0 && item.LayerNumber() < Source.Items.Count
-                        ? Source.Items[item.LayerNumber()].MetricMm
+                        ? Source.Items[item.LayerNumber()].Quantity
                         : double.NaN
                         ;
                     // A bare metric number gets the unit that brings its value nearest to the

@@ -164,16 +164,16 @@ namespace Measurements
         /// other than 1, units other than meters or an unknown status. On success, errors,
         /// diagnostics and diagnostics notes are never null.
         /// </summary>
-        public static PipeFitResult ReadFitResult(Stream stream)
+        public static PipeResult ReadFitResult(Stream stream)
         {
             var serializer =
-                new DataContractJsonSerializer(typeof(PipeFitResult));
-            PipeFitResult result;
+                new DataContractJsonSerializer(typeof(PipeResult));
+            PipeResult result;
             try
             {
                 // The stream is read from its current position and left open; closing it is the
                 // caller's job.
-                result = (PipeFitResult)serializer.ReadObject(stream);
+                result = (PipeResult)serializer.ReadObject(stream);
             }
             catch (SerializationException ex)
             {
@@ -186,53 +186,53 @@ namespace Measurements
                 throw new InvalidDataException("Empty pipe fit result.");
             }
             // The match is ordinal and case-sensitive, while units below ignore case.
-            if (result.kind != "pipeFit")
+            if (result.Kind != "pipeFit")
             {
                 throw new InvalidDataException(
-                    "Not a pipe fit result (kind '" + result.kind + "').");
+                    "Not a pipe fit result (kind '" + result.Kind + "').");
             }
             // Any version but 1 is refused, newer ones included, so a schema bump needs matching
             // code here.
-            if (result.schemaVersion != 1)
+            if (result.SchemaVersion != 1)
             {
                 throw new InvalidDataException(
-                    $"Pipe fit result schema v{result.schemaVersion} is not " +
+                    $"Pipe fit result schema v{result.SchemaVersion} is not " +
                     $"supported (expected v1). " +
                     $"Update the add-in or the engine.");
             }
-            if (!string.Equals(result.units, "meters",
+            if (!string.Equals(result.Units, "meters",
                     StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException(
-                    "Unsupported units '" + result.units + "'.");
+                    "Unsupported units '" + result.Units + "'.");
             }
             // A rejected result passes this check and is returned to the caller rather than
             // thrown.
-            if (result.status != "ok" && result.status != "rejected")
+            if (result.Status != "ok" && result.Status != "rejected")
             {
                 throw new InvalidDataException(
-                    "Unknown pipe fit status '" + result.status + "'.");
+                    "Unknown pipe fit status '" + result.Status + "'.");
             }
             // Missing lists and diagnostics are filled with empty objects, so callers can read
             // them without null checks.
-            if (result.errors == null)
+            if (result.Reasons == null)
             {
-                result.errors = new List<string>();
+                result.Reasons = new List<string>();
             }
-            if (result.diagnostics == null)
+            if (result.Diagnostics == null)
             {
-                result.diagnostics = new FitDiagnostics();
+                result.Diagnostics = new FitDiagnostics();
             }
-            if (result.diagnostics.Notes == null)
+            if (result.Diagnostics.Notes == null)
             {
-                result.diagnostics.Notes = new List<string>();
+                result.Diagnostics.Notes = new List<string>();
             }
 
             // The pipe geometry is checked only when the status is ok; a rejected result may carry
             // no fit at all.
             if (result.IsOk)
             {
-                var fit = result.fit;
+                var fit = result.Pipe;
                 if (fit == null)
                 {
                     throw new InvalidDataException(
@@ -254,7 +254,7 @@ namespace Measurements
             return result;
         }
 
-        public static PipeFitResult ReadFitResultFromFile(string path)
+        public static PipeResult ReadFitResultFromFile(string path)
         {
             using (var stream = File.OpenRead(path))
             {
@@ -266,7 +266,7 @@ namespace Measurements
         /// The text is encoded as UTF-8 before parsing, which is the encoding the JSON serializer
         /// reads by default.
         /// </summary>
-        public static PipeFitResult ParseFitResult(string json)
+        public static PipeResult ParseFitResult(string json)
         {
             using (var stream =
                    new MemoryStream(Encoding.UTF8.GetBytes(json)))

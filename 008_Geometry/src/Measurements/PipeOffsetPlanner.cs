@@ -13,9 +13,9 @@ namespace Measurements
         public double Height;
 
         /// <summary>The direction of travel from <see cref="Start"/> to <see cref="End"/>.</summary>
-        public Vector3D Direction => (End - Start).Normalized;
+        public Vector3D Direction => (End - Start).Normalized();
 
-        public double Length => (End - Start).Length;
+        public double Length => (End - Start).Length();
 
         /// <summary>Half of the section's extent, measured across <paramref name="direction"/>.</summary>
         public double DistanceTo(Vector3D direction)
@@ -26,9 +26,9 @@ namespace Measurements
             var axis = Direction;
             // The up vector is projected off the axis and normalised, so it must not be parallel
             // to the run.
-            var across = (this.UpVector - axis * this.UpVector.Dot(axis)).Normalized;
+            var across = (this.UpVector - axis * this.UpVector.Dot(axis)).Normalized();
             var depth = axis.Cross(across);
-            var stride = (direction - axis * direction.Dot(axis)).Normalized;
+            var stride = (direction - axis * direction.Dot(axis)).Normalized();
             // Half of the rectangle's extent along stride; for example, stride along across with
             // Width 0.4 gives 0.2.
             return Math.Abs(stride.Dot(across)) * Width / 2 + Math.Abs(stride.Dot(depth)) * Height / 2;
@@ -39,7 +39,7 @@ namespace Measurements
         /// <summary>
         /// UnitX is the default; a run along X has to set another up vector.
         /// </summary>
-        public Vector3D UpVector = Vector3D.UnitX;
+        public Vector3D UpVector = Vector3D.UnitX();
     }
 
     /// <summary>One candidate connection, together with whether it can be built.</summary>
@@ -120,10 +120,10 @@ namespace Measurements
             var meets = main.Start + axisA * t;
             var ends = branch.Start + axisB * u;
             var offset = ends - meets;
-            result.Gap = offset.Length;
+            result.Gap = offset.Length();
             // When the axes actually cross, the gap is zero, so the common normal of the two axes
             // stands in as the direction.
-            result.BranchDirection = result.Gap > 1e-9 ? offset / result.Gap : axisA.Cross(axisB).Normalized;
+            result.BranchDirection = result.Gap > 1e-9 ? offset / result.Gap : axisA.Cross(axisB).Normalized();
 
             // How far along the main run the branch is taken off, measured from the run's start.
             result.RelativePosition = t / main.Length;
@@ -145,8 +145,8 @@ namespace Measurements
             var kept = result.BranchIsBefore ? branch.Start : branch.End;
 
             var keptPart = ends - kept;
-            var toward = keptPart.Normalized;
-            if (keptPart.Length < tolerances.MinimumLength)
+            var toward = keptPart.Normalized();
+            if (keptPart.Length() < tolerances.MinimumLength)
             {
                 result.Message = "The branch's kept part would be too short: click the part to keep, away from the main run.";
                 return result;
@@ -255,10 +255,10 @@ namespace Measurements
         public static ElbowResult SolveElbow(Vector3D firstEnd, Vector3D firstDirection, Vector3D secondEnd, Vector3D secondDirection, double snapDistance, double offsetAngle, double minimumLeg)
         {
             var result = new ElbowResult();
-            var backB = firstDirection.Normalized;
-            var backC = secondDirection.Normalized;
+            var backB = firstDirection.Normalized();
+            var backC = secondDirection.Normalized();
             var delta = secondEnd - firstEnd;
-            result.EndDistance = delta.Length;
+            result.EndDistance = delta.Length();
 
             var cos = backB.Dot(-backC);
             // The first direction and the negated second are within one degree of each other, so
@@ -268,7 +268,7 @@ namespace Measurements
                 // The ends face each other: the axes are parallel, possibly with an offset between them.
                 var along = delta.Dot(backB);
                 var gap = delta - backB * along;
-                result.Gap = gap.Length;
+                result.Gap = gap.Length();
                 if (along <= 0)
                 {
                     result.Message = "The ends point away from each other (they overlap): shorten one first.";
@@ -326,7 +326,7 @@ namespace Measurements
                 return result;
             }
 
-            result.Gap = (ends - meets).Length;
+            result.Gap = (ends - meets).Length();
             if (result.Gap <= snapDistance)
             {
                 result.Result = FitOutcome.Plane;
@@ -393,7 +393,7 @@ namespace Measurements
 
             // Eigenvalues are sorted descending, so the largest spread comes first.
             var order = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Range(0, 3), r => diagonal[r]));
-            var axes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(order, r => new Vector3D(vectors[0, r], vectors[1, r], vectors[2, r]).Normalized));
+            var axes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(order, r => new Vector3D(vectors[0, r], vectors[1, r], vectors[2, r]).Normalized()));
             // Each length is an eigenvalue of the covariance (a variance), not a distance.
             var stride = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(order, r => diagonal[r]));
             return new AxisFrame(centroid, axes, stride);

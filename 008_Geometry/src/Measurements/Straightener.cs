@@ -36,7 +36,7 @@ namespace Measurements
             var result = new RouteConnection { Start = start, End = end };
 
             var d = end - start;
-            var length = d.Length;
+            var length = d.Length();
             // A near-zero length has no direction to straighten along; the line is returned
             // unchanged but still gets a frame.
             if (length < 1e-9)
@@ -57,7 +57,7 @@ namespace Measurements
                 for (int i = 0; i < neighbours.Count; i++)
                 {
                     var (n0, n1) = neighbours[i];
-                    double nlen = (n1 - n0).Length;
+                    double nlen = (n1 - n0).Length();
                     // A degenerate neighbour has no axis to follow and would divide by zero.
                     if (nlen < 1e-9) continue;
                     var nd = (n1 - n0) / nlen;
@@ -67,8 +67,8 @@ namespace Measurements
 
                     // The nearest pair of ends, and the farthest either end of the
                     // line stands off the neighbour's axis.
-                    var neighbourReach = Math.Min(Math.Min((n0 - start).Length, (n0 - end).Length),
-                                                  Math.Min((n1 - start).Length, (n1 - end).Length));
+                    var neighbourReach = Math.Min(Math.Min((n0 - start).Length(), (n0 - end).Length()),
+                                                  Math.Min((n1 - start).Length(), (n1 - end).Length()));
                     // The farther end decides, so a line touching the axis at one end but leaning
                     // away at the other is not taken.
                     double off = Math.Max(DevFromLine(start, n0, nd), DevFromLine(end, n0, nd));
@@ -151,7 +151,7 @@ namespace Measurements
                     && Math.Abs(angle - rounded) > 1e-9)
                 {
                     var mid = (A + B) / 2.0;
-                    double halfLength = ld.Length / 2.0;
+                    double halfLength = ld.Length() / 2.0;
                     double radians = rounded * Math.PI / 180.0;
                     var axis = new Vector3D(Math.Cos(radians), Math.Sin(radians), 0.0);
                     A = mid - axis * halfLength;
@@ -235,7 +235,7 @@ namespace Measurements
         static double DevFromLine(Vector3D p, Vector3D a, Vector3D axis)
         {
             var ap = p - a;
-            return (ap - axis * ap.Dot(axis)).Length;
+            return (ap - axis * ap.Dot(axis)).Length();
         }
     }
 }

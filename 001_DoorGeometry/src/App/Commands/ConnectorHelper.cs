@@ -73,7 +73,7 @@ namespace App.Commands
                 ? "D" + UnitConversion.FromInternalMillimeters(connector.Radius * 2).ToString("0")
                 : connector.Shape == ConnectorProfileType.Invalid
                     ? "?" : UnitConversion.FromInternalMillimeters(connector.Width).ToString("0") + "x" + UnitConversion.FromInternalMillimeters(connector.Height).ToString("0");
-            return $"{element.Category?.Name} {element.Id.ToLong()} ({size})";
+            return $"{element.Category?.Name} {element.Id.Value} ({size})";
         }
 
         /// <summary>Lets only elements with a connector that matches the predicate be picked.</summary>

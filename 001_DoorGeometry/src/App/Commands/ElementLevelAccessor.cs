@@ -14,7 +14,7 @@ namespace App.Commands
     /// </summary>
     public sealed class ElementLevelAccessor
     {
-        private static readonly BuiltInCategory[] categories;
+        private static readonly BuiltInCategory[] categories = { BuiltInCategory.OST_Walls, BuiltInCategory.OST_Columns, BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_Stairs, BuiltInCategory.OST_StairsRailing };
         private readonly Document doc;
         private Parameter levelParameter;
         private readonly Element element;
@@ -28,6 +28,35 @@ namespace App.Commands
         {
             this.doc = doc;
             this.element = element;
+        }
+
+        /// <summary>
+        /// reads the element's level and elevation parameters; the label says why it cannot
+        /// change level here, null when it can.
+        /// </summary>
+        public static ElementLevelAccessor Create(Document doc, Element element)
+        {
+            ElementLevelAccessor accessor = new ElementLevelAccessor(doc, element) { Title = $"{element.Category?.Name} '{element.Name}'" };
+            if (element is MEPCurve curve)
+            {
+                accessor.Level = curve.ReferenceLevel;
+                accessor.AcceptElevation(BuiltInParameter.RBS_OFFSET_PARAM);
+            }
+            else
+            {
+                accessor.levelParameter = IdParameter(element, BuiltInParameter.FAMILY_LEVEL_PARAM) ?? IdParameter(element, BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM)
+                    ?? IdParameter(element, BuiltInParameter.LEVEL_PARAM) ?? IdParameter(element, BuiltInParameter.SCHEDULE_LEVEL_PARAM);
+                accessor.Level = doc.GetElement(accessor.levelParameter?.AsElementId() ?? ElementId.InvalidElementId) as Level;
+                accessor.AcceptElevation(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM, BuiltInParameter.INSTANCE_ELEVATION_PARAM, BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
+            }
+            accessor.Elevation = accessor.ReadFirstValue();
+            if (element.Category != null && categories.Contains(element.Category.BuiltInCategory))
+                return accessor.Labelled("walls, columns, stairs and railings: change them in Revit");
+            if (element is FamilyInstance instance && instance.Host != null)
+                return accessor.Labelled("hosted: it follows its host");
+            if (accessor.levelParameter == null && element is not MEPCurve)
+                return accessor.Labelled("no level that can be changed");
+            return accessor;
         }
 
         /// <summary>the element itself.</summary>
@@ -62,7 +91,7 @@ namespace App.Commands
         }
 
         /// <summary>human readable: the element id followed by the title.</summary>
-        public string Describe() => RevitHelpers.IdValue(Element.Id).ToString() + " " + Title;
+        public string Describe() => RevitHelpers.GetIdValue(Element.Id).ToString() + " " + Title;
 
         /// <summary>elevation relative to a level - the elevation plus the element's level, in revit units.</summary>
         public double? ElevationRelativeTo(Level reference)

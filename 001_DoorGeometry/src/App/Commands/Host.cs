@@ -56,7 +56,7 @@ namespace App.Commands
 
         private static string QueueFilePath
         {
-            get { return Path.Combine(StoragePaths.PanelDataFolder, "telemetry-queue.jsonl"); }
+            get { return Path.Combine(StoragePaths.PanelDataFolder(), "telemetry-queue.jsonl"); }
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace App.Commands
                 {
                     return;
                 }
-                Directory.CreateDirectory(StoragePaths.PanelDataFolder);
+                Directory.CreateDirectory(StoragePaths.PanelDataFolder());
                 File.WriteAllLines(QueueFilePath, lines);
             }
             catch

@@ -38,10 +38,10 @@ namespace App.Commands
             string name = TormeTia.Revit.App.CommandName(GetType());
             // The folder and settings commands stay usable while locked, so the user can still
             // reach logs and settings.
-            if (LicenseChecker.IsLocked() && GetType() != typeof(OpenFolderCommand) && GetType() != typeof(ShowSettingsCommand))
+            if (LicenseChecker.IsLocked && GetType() != typeof(OpenFolderCommand) && GetType() != typeof(ShowSettingsCommand))
             {
                 Host.Track("command", new object[] { "name", name, "result", "Locked" });
-                TaskDialog.Show("TormeTia", LicenseChecker.Message());
+                TaskDialog.Show("TormeTia", LicenseChecker.Message);
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
             // Upgrade gate commands skip the pre-tool licence check.
@@ -51,21 +51,21 @@ namespace App.Commands
             }
             if (!License.IsFeatureAllowed(GetType()))
             {
-                if (!License.IsSignedIn())
+                if (!License.IsSignedIn)
                 {
-                    AccountWindow.ShowAccountDialog(app.MainWindowHandle, License.Message() ?? "Start a free 14-day trial or sign in to use this tool.");
+                    AccountWindow.ShowAccountDialog(app.MainWindowHandle, License.Message ?? "Start a free 14-day trial or sign in to use this tool.");
                 }
                 // Asked again because the sign-in dialog above may have granted the feature.
                 if (!License.IsFeatureAllowed(GetType()))
                 {
                     bool isPro = LicenseGate.IsProType(GetType());
-                    Host.Track("command", new object[] { "name", name, "result", !License.IsSignedIn() ? "Unlicensed" : isPro ? "UltraOnly" : "ProOnly" });
+                    Host.Track("command", new object[] { "name", name, "result", !License.IsSignedIn ? "Unlicensed" : isPro ? "UltraOnly" : "ProOnly" });
                     // Signed-in users get the upgrade prompt; the others have just seen the sign-in dialog.
-                    if (License.IsSignedIn() && isPro)
+                    if (License.IsSignedIn && isPro)
                     {
                         LicensePrompts.OpenUltraPricing(TormeTia.Revit.App.CommandText(GetType()));
                     }
-                    else if (License.IsSignedIn())
+                    else if (License.IsSignedIn)
                     {
                         LicensePrompts.ShowProToolPrompt(app, TormeTia.Revit.App.CommandText(GetType()));
                     }
@@ -77,7 +77,7 @@ namespace App.Commands
             LicensePrompts.ShowTrialPrompt(app);
             // Set before the body runs so tracking during the command records the view; cleared in
             // the finally block.
-            Host.SetCurrentView(DescribeView(app));
+            Host.CurrentView = DescribeView(app);
             System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
             try
             {
@@ -104,7 +104,7 @@ namespace App.Commands
                 // points to the log file.
                 Host.Track("command", new object[] { "name", name, "result", "Failed", "ms", stopwatch.Elapsed.TotalMilliseconds });
                 Log.LogError(ex, GetType().Name);
-                TaskDialog.Show("TormeTia", "Error: " + ex.Message + "\n\nDetails in the log: " + Log.LogFilePath());
+                TaskDialog.Show("TormeTia", "Error: " + ex.Message + "\n\nDetails in the log: " + Log.LogFilePath);
                 return Autodesk.Revit.UI.Result.Failed;
             }
             finally
@@ -117,7 +117,7 @@ namespace App.Commands
                 DoorPanelController.ClearState();
                 PanelController.ClearMode();
                 CurtainPanelHost.ResetState();
-                Host.SetCurrentView(null);
+                Host.CurrentView = null;
             }
         }
 

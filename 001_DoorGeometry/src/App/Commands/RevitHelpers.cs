@@ -11,6 +11,11 @@ namespace App.Commands
             return id.Value;
         }
 
+        public static long GetIdValue(Category category)
+        {
+            return category.Id.Value;
+        }
+
         public static ElementId ToElementId(long value)
         {
             return new ElementId(value);

@@ -9,36 +9,36 @@ namespace App.Imports;
 public class MepKindOneCommand : MepCommandBase
 {
     /// <summary>
-    /// Pipe kind.
+    /// Round duct kind.
     /// </summary>
-    protected override MepKind GetMepKind() => MepKind.Pipe;
+    protected override MepKind GetMepKind() => MepKind.RoundDuct;
 }
 
 [Transaction(TransactionMode.Manual)]
 public class MepKindTwoCommand : MepCommandBase
 {
     /// <summary>
-    /// Duct kind.
+    /// Conduit kind.
     /// </summary>
-    protected override MepKind GetMepKind() => MepKind.Duct;
+    protected override MepKind GetMepKind() => MepKind.Conduit;
 }
 
 [Transaction(TransactionMode.Manual)]
 public class MepKindThreeCommand : MepCommandBase
 {
     /// <summary>
-    /// Cable tray kind.
+    /// Rectangular duct kind.
     /// </summary>
-    protected override MepKind GetMepKind() => MepKind.CableTray;
+    protected override MepKind GetMepKind() => MepKind.RectangularDuct;
 }
 
 [Transaction(TransactionMode.Manual)]
 public class MepKindFourCommand : MepCommandBase
 {
     /// <summary>
-    /// Conduit kind.
+    /// Cable tray kind.
     /// </summary>
-    protected override MepKind GetMepKind() => MepKind.Conduit;
+    protected override MepKind GetMepKind() => MepKind.CableTray;
 }
 
 /// <summary>Fits a door opening.</summary>

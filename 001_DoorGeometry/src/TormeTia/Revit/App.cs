@@ -31,10 +31,10 @@ public class App : IExternalApplication
     {
         try { application.CreateRibbonTab(ProductName); }        // the tab already exists
         catch (ArgumentException) { }
-        // Host.Initialize runs before LicenseChecker.Start, because Start takes Host.EndpointUrl()
-        // and Host.ApiKey(), which are read from Host at that moment.
+        // Host.Initialize runs before LicenseChecker.Start, because Start takes Host.EndpointUrl
+        // and Host.ApiKey, which are read from Host at that moment.
         Host.Initialize(application.ControlledApplication.VersionNumber);
-        LicenseChecker.Start(Host.EndpointUrl(), Host.ApiKey());
+        LicenseChecker.Start(Host.EndpointUrl, Host.ApiKey);
         WindowGeometry.License.Start(application.ControlledApplication.VersionNumber);
         UpdateNotice.Start();
 

@@ -7,7 +7,11 @@ public enum PointFilterMode
 {
     All,
     Ground,
-    AboveGround
+    AboveGround,
+    // Filter Point: show only the region, hide it (the cloud split into pieces), or highlight it.
+    Isolate,
+    Hide,
+    Highlight
 }
 
 public enum SurfaceKind

@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using Geometry;
+
+namespace BoxFitting
+{
+	/// <summary>The measurements of a pipe fit that FitScoring grades; fields are used by role, as PipeFitter fills them.</summary>
+	internal sealed class FitResult
+	{
+		public int IterationCount, InlierCount, SampleCount;
+		public double CenterX, CenterY, SweepAngle, Radius, Rms, Tolerance;
+		public double? StartAngle, EndAngle;
+	}
+
+	/// <summary>A circle fitted in plan: centre and radius.</summary>
+	public sealed class Circle
+	{
+		public Circle(double centerX, double centerY, double radius) { CenterX = centerX; CenterY = centerY; Radius = radius; }
+		public double CenterX { get; }
+		public double CenterY { get; }
+		public double Radius { get; }
+	}
+
+	/// <summary>A RANSAC circle: the circle, the indices of the points on it and their rms distance from it.</summary>
+	public sealed class CircleFitResult
+	{
+		public Circle Circle;
+		public List<int> Inliers = new List<int>();
+		public double RmsError;
+	}
+
+	/// <summary>A circle fit's result packed as bounds: centre (MinX, MinY), radius (MaxX), rms (MaxY).</summary>
+	public struct Bounds2D
+	{
+		public double MinX, MinY, MaxX, MaxY;
+		public double Radius => MaxX;
+	}
+
+	/// <summary>One bin of a profile along a pipe: where it starts, the value it reached and how many samples it held.</summary>
+	public sealed class ArcSample
+	{
+		public double ArcStart, ArcEnd;
+		public int SegmentCount;
+	}
+
+	/// <summary>Whether a column's section is rectangular (Standard) or round (Alternate).</summary>
+	public enum ProfileMode { Standard, Alternate }
+
+	/// <summary>How two runs of a route join: Inner an elbow, Outer a tee.</summary>
+	public enum WallSide { Inner, Outer }
+
+	/// <summary>A scan segment's place along its run; ScanSettings2 carries it and nothing reads it yet.</summary>
+	public enum SegmentPosition { }
+}

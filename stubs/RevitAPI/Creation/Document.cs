@@ -1,0 +1,86 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+
+namespace Autodesk.Revit.Creation;
+
+/// <summary>The document's factory: each New method adds the element to the document.</summary>
+public class Document
+{
+	readonly Autodesk.Revit.DB.Document document;
+
+	internal Document(Autodesk.Revit.DB.Document document) { this.document = document; }
+
+	public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
+		NewFamilyInstance(location, symbol, (Level)null, structuralType);
+
+	/// <summary>An elbow where the two runs' lines meet: both ends are moved there and connected to it.</summary>
+	public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
+	{
+		XYZ corner = Meeting(connector1, connector2) ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The elbow could not be made: the runs are parallel.");
+		return NewFitting(PartType.Elbow, corner, connector1, connector2);
+	}
+
+	/// <summary>A tee where the two parts of a main meet, the branch's end brought onto it.</summary>
+	public FamilyInstance NewTeeFitting(Connector connector1, Connector connector2, Connector connector3)
+	{
+		if (connector1.Origin.DistanceTo(connector2.Origin) > 1e-6) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The tee could not be made: the main's ends do not meet.");
+		if (Meeting(connector1, connector3) == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The tee could not be made: the branch is parallel to the main.");
+		return NewFitting(PartType.Tee, connector1.Origin, connector1, connector2, connector3);
+	}
+
+	/// <summary>Where the two runs' lines come nearest (the middle of the shortest segment between them), or null when they are parallel.</summary>
+	static XYZ Meeting(Connector a, Connector b)
+	{
+		Curve ca = ((LocationCurve)a.Owner.Location).Curve, cb = ((LocationCurve)b.Owner.Location).Curve;
+		XYZ p = ca.GetEndPoint(0), u = ca.GetEndPoint(1) - p, q = cb.GetEndPoint(0), v = cb.GetEndPoint(1) - q, w = p - q;
+		double uu = u.DotProduct(u), uv = u.DotProduct(v), vv = v.DotProduct(v), d = uu * vv - uv * uv;
+		if (d < 1e-9 * uu * vv) return null;
+		double s = (uv * v.DotProduct(w) - vv * u.DotProduct(w)) / d, t = (uu * v.DotProduct(w) - uv * u.DotProduct(w)) / d;
+		return ((p + u * s) + (q + v * t)) / 2;
+	}
+
+	FamilyInstance NewFitting(PartType part, XYZ at, params Connector[] ends)
+	{
+		foreach (Connector end in ends)
+		{
+			if (end.Owner is not MEPCurve || end.IsConnected) throw new Autodesk.Revit.Exceptions.ArgumentException("A connector is not a free end of a run.");
+			LocationCurve location = (LocationCurve)end.Owner.Location;
+			location.Curve = end.Id == 0 ? Line.CreateBound(at, location.Curve.GetEndPoint(1)) : Line.CreateBound(location.Curve.GetEndPoint(0), at);
+		}
+		BuiltInCategory category = ends[0].Owner.Category?.BuiltInCategory switch
+		{
+			BuiltInCategory.OST_PipeCurves => BuiltInCategory.OST_PipeFitting,
+			BuiltInCategory.OST_DuctCurves => BuiltInCategory.OST_DuctFitting,
+			BuiltInCategory.OST_Conduit => BuiltInCategory.OST_ConduitFitting,
+			_ => BuiltInCategory.OST_CableTrayFitting,
+		};
+		FamilyInstance fitting = document.AddElement(new FamilyInstance { LevelId = ends[0].Owner.LevelId });
+		fitting.Category = Category.GetCategory(document, category);
+		fitting.SetTransform(Transform.CreateTranslation(at));
+		fitting.AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+		fitting.AddParameter("Mark", StorageType.String, null, BuiltInParameter.ALL_MODEL_MARK);
+		int n = 0;
+		List<Connector> own = ends.Select(end =>
+		{
+			Curve c = ((LocationCurve)end.Owner.Location).Curve;
+			XYZ toward = c.GetEndPoint(1 - end.Id) - at;
+			return new Connector(fitting, () => at, () => toward, end.Domain, end.Shape, end.Radius) { Id = ++n };
+		}).ToList();
+		fitting.SetMEPModel(new MechanicalFitting(new ConnectorManager(fitting, own), part));
+		for (int i = 0; i < ends.Length; i++) ends[i].ConnectTo(own[i]);
+		return fitting;
+	}
+
+	/// <summary>An instance of the type at the point, on the level (when given), with the type's connectors.</summary>
+	public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType)
+	{
+		if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
+		FamilyInstance instance = document.AddElement(new FamilyInstance { StructuralType = structuralType, LevelId = level?.Id ?? ElementId.InvalidElementId });
+		instance.Symbol = symbol;
+		instance.SetTransform(Transform.CreateTranslation(location));
+		instance.AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+		instance.AddParameter("Mark", StorageType.String, null, BuiltInParameter.ALL_MODEL_MARK);
+		return instance;
+	}
+}

@@ -1,0 +1,6 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+public class FailureMessageKey
+{
+}

@@ -1,0 +1,69 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+/// <summary>A pipe, duct, tray or conduit along a line: a connector at each end.</summary>
+public class MEPCurve : Element
+{
+	ConnectorManager connectors;
+
+	public MEPCurve() { }
+
+	protected virtual Domain ConnectorDomain => Domain.DomainPiping;
+	protected virtual ConnectorProfileType ConnectorShape => Diameter > 0 ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular;
+
+	public double Diameter { get => Sized(field, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM); set => field = Resize(value, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM); }
+	public double Width { get => Sized(field, BuiltInParameter.RBS_CURVE_WIDTH_PARAM, BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM); set => field = Resize(value, BuiltInParameter.RBS_CURVE_WIDTH_PARAM, BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM); }
+	public double Height { get => Sized(field, BuiltInParameter.RBS_CURVE_HEIGHT_PARAM, BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM); set => field = Resize(value, BuiltInParameter.RBS_CURVE_HEIGHT_PARAM, BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM); }
+
+	/// <summary>Where the element has a size parameter (the Create methods give one), it holds the size.</summary>
+	double Sized(double own, params BuiltInParameter[] sizes) => sizes.Select(get_Parameter).FirstOrDefault(p => p != null)?.AsDouble() ?? own;
+
+	double Resize(double value, params BuiltInParameter[] sizes)
+	{
+		sizes.Select(get_Parameter).FirstOrDefault(p => p != null)?.Set(value);
+		return value;
+	}
+
+	/// <summary>Off Revit: what a Create method does: the type, level, line, Comments, Mark and the size parameters (each at the size given).</summary>
+	protected T Made<T>(Document document, ElementId typeId, ElementId levelId, XYZ start, XYZ end, BuiltInCategory category, double size, params BuiltInParameter[] sizes) where T : MEPCurve
+	{
+		if (document.GetElement(typeId) is not ElementType) throw new Autodesk.Revit.Exceptions.ArgumentException("The type id is not valid.");
+		if (document.GetElement(levelId) is not Level) throw new Autodesk.Revit.Exceptions.ArgumentException("The level id is not valid.");
+		document.AddElement(this);
+		ChangeTypeId(typeId);
+		LevelId = levelId;
+		Location = new LocationCurve(Line.CreateBound(start, end));
+		Category = Category.GetCategory(document, category);
+		AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+		AddParameter("Mark", StorageType.String, null, BuiltInParameter.ALL_MODEL_MARK);
+		foreach (BuiltInParameter p in sizes)
+			AddParameter(p.ToString(), StorageType.Double, SpecTypeId.Length, p).Set(size);
+		return (T)this;
+	}
+	public Level ReferenceLevel
+	{
+		get => Document?.GetElement(LevelId) as Level;
+		set => LevelId = value?.Id ?? ElementId.InvalidElementId;
+	}
+
+	Curve Curve => (Location as LocationCurve)?.Curve;
+
+	public ConnectorManager ConnectorManager => connectors ??= new ConnectorManager(this, new List<Connector>
+	{
+		new Connector(this, () => Curve.GetEndPoint(0), () => Curve.GetEndPoint(0) - Curve.GetEndPoint(1), ConnectorDomain, ConnectorShape, Diameter / 2) { Id = 0 },
+		new Connector(this, () => Curve.GetEndPoint(1), () => Curve.GetEndPoint(1) - Curve.GetEndPoint(0), ConnectorDomain, ConnectorShape, Diameter / 2) { Id = 1 }
+	});
+
+	/// <summary>The line's box grown by the section's half size.</summary>
+	public override BoundingBoxXYZ get_BoundingBox(View view)
+	{
+		if (Curve == null) return null;
+		XYZ a = Curve.GetEndPoint(0), b = Curve.GetEndPoint(1);
+		double r = Math.Max(Diameter, Math.Max(Width, Height)) / 2;
+		return new BoundingBoxXYZ
+		{
+			Min = new XYZ(Math.Min(a.X, b.X) - r, Math.Min(a.Y, b.Y) - r, Math.Min(a.Z, b.Z) - r),
+			Max = new XYZ(Math.Max(a.X, b.X) + r, Math.Max(a.Y, b.Y) + r, Math.Max(a.Z, b.Z) + r)
+		};
+	}
+}

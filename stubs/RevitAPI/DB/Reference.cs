@@ -1,0 +1,12 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+/// <summary>A picked element, and the point on it where it was picked.</summary>
+public class Reference
+{
+	public Reference(Element element) { ElementId = element.Id; }
+
+	public ElementId ElementId { get; }
+	public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
+	public XYZ GlobalPoint { get; set; }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+public enum StorageType
+{
+	None = 0,
+	Integer = 1,
+	Double = 2,
+	String = 3,
+	ElementId = 4
+}

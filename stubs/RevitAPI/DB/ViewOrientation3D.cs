@@ -1,0 +1,14 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+public class ViewOrientation3D
+{
+	public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)
+	{
+		EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection;
+	}
+
+	public XYZ EyePosition { get; }
+	public XYZ UpDirection { get; }
+	public XYZ ForwardDirection { get; }
+}

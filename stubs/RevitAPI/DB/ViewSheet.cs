@@ -1,0 +1,9 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+public class ViewSheet : View
+{
+	public ViewSheet() { ViewType = ViewType.DrawingSheet; }
+
+	public string SheetNumber { get; set; } = "";
+}

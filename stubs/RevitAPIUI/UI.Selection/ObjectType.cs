@@ -1,0 +1,4 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.UI.Selection;
+
+public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }

@@ -1,0 +1,9 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI;
+
+public interface IExternalCommandAvailability
+{
+	bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+}
