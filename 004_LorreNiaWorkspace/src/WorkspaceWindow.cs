@@ -266,7 +266,7 @@ namespace LorreNia.Workspace
 						if(s==null) {Say("No station "+id+".");break;}
 						GoTo(s);
 						break;
-					case "free": atStation=null;sphereGroup.Children.Clear();modelGroup.Children.Clear();foreach(var g in elements.Values) modelGroup.Children.Add(g);camera.FieldOfView=70;break;
+					case "free": atStation=null;sphereGroup.Children.Clear();camera.FieldOfView=70;break;
 					case "frame": Frame();break;
 					case "look":
 						var look=doc.RootElement.GetProperty("look");

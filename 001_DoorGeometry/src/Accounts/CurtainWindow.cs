@@ -481,7 +481,7 @@ internal sealed partial class CurtainWindow:Window
       // The owner is set from the native handle so the window stays above the host window.
       new WindowInteropHelper(window).Owner=owner;
       // Starts Idle, so Stop is disabled until picking begins.
-      window.UpdateScanState(DoorAction.Idle);
+      window.UpdateScanState(DoorAction.None);
       window.Show();
       return window;
    }
@@ -983,7 +983,7 @@ internal sealed partial class CurtainWindow:Window
       this.scanButton.Background=(picking?accentBrush:idleBrush);
       this.scanButton.Foreground=(picking?Brushes.White:Brushes.Black);
       // Stop is enabled in every state except Idle.
-      this.stopButton.IsEnabled=(state!=DoorAction.Idle);
+      this.stopButton.IsEnabled=(state!=DoorAction.None);
    }
 
    /// <summary>

@@ -364,7 +364,7 @@ namespace Accounts
 				double max = sweep.MaxCoord();
 				// Leaves start 10 above the floor, so this is the mid-height of the leaf itself.
 				double midHeight = (door.Height + 10.0) / 2.0;
-				bool isWing = sweep.Source.Kind == "Wing";
+				bool isWing = sweep.Source.OpenMode == "Wing";
 				if (isWing)
 				{
 					// A wing is drawn foreshortened by the cosine of its angle; when it is nearly
@@ -379,7 +379,7 @@ namespace Accounts
 				else
 				{
 					this.DrawBox(dc, DoorSectionView.leafBrush, DoorSectionView.outlinePen, min, 10.0, max, door.Height);
-					bool isRoll = sweep.Source.Kind == "Roll";
+					bool isRoll = sweep.Source.OpenMode == "Roll";
 					if (isRoll)
 					{
 						// Slat lines every 100, starting 100 above the leaf bottom.
@@ -395,24 +395,24 @@ namespace Accounts
 					}
 					else
 					{
-						double[] glass = DoorLayout.GlassRegion(door, min, max, sweep.Source.Mirrored);
+						double[] glass = DoorLayout.GlassRegion(door, min, max, sweep.Source.Reversed);
 						bool hasGlass = glass != null;
 						if (hasGlass)
 						{
 							this.DrawBox(dc, (door.Infill == "Louver") ? DoorSectionView.louverBrush : DoorSectionView.glassBrush, DoorSectionView.outlinePen, glass[0], glass[2], glass[1], glass[3]);
 						}
-						foreach (double[] bar in DoorLayout.MullionBars(door, glass, sweep.Source.Mirrored))
+						foreach (double[] bar in DoorLayout.MullionBars(door, glass, sweep.Source.Reversed))
 						{
 							this.DrawBox(dc, DoorSectionView.leafBrush, DoorSectionView.outlinePen, bar[0], bar[2], bar[1], bar[3]);
 						}
-						bool isSliding = sweep.Source.IsSliding();
+						bool isSliding = sweep.Source.IsSlide();
 						if (isSliding)
 						{
 							this.DrawSlideArrow(dc, (min + max) / 2.0, midHeight, Math.Sign(start - end), Math.Min(300.0, (max - min) / 2.0));
 						}
 						else
 						{
-							bool isPivot = sweep.Source.Kind == "Pivot";
+							bool isPivot = sweep.Source.OpenMode == "Pivot";
 							if (isPivot)
 							{
 								// A pivot well away from the start edge (over 200) swings both
@@ -437,7 +437,7 @@ namespace Accounts
 								dc.DrawLine(DoorSectionView.swingPen, this.ToScreen(start, midHeight), this.ToScreen(end, door.Height));
 							}
 						}
-						bool hasHandle = sweep.Source.HasHandle;
+						bool hasHandle = sweep.Source.IsTerminal;
 						if (hasHandle)
 						{
 							this.DrawElevationHandle(dc, door, start, end);
@@ -552,7 +552,7 @@ namespace Accounts
 					this.DrawBox(dc, DoorSectionView.frameBrush, DoorSectionView.outlinePen, halfWall, height, halfWall + Math.Max(DoorLayout.ArchitraveOffset(door) + leafThickness + 20.0, 300.0), height + 300.0);
 				}
 				// Roll leaves have no glazing in section.
-				double[] leafSpan = (first.Source.Kind == "Roll") ? null : DoorLayout.GlassRegion(door, first.MinCoord(), first.MaxCoord(), first.Source.Mirrored);
+				double[] leafSpan = (first.Source.OpenMode == "Roll") ? null : DoorLayout.GlassRegion(door, first.MinCoord(), first.MaxCoord(), first.Source.Reversed);
 				bool hasGlass = leafSpan != null;
 				if (hasGlass)
 				{
@@ -561,7 +561,7 @@ namespace Accounts
 					this.DrawBox(dc, (door.Infill == "Louver") ? DoorSectionView.louverBrush : DoorSectionView.glassBrush, DoorSectionView.outlinePen, leafFace - leafThickness / 2.0 - infillThickness / 2.0, leafSpan[2], leafFace - leafThickness / 2.0 + infillThickness / 2.0, leafSpan[3]);
 					// Only bars spanning the full glass width (within 0.1) are horizontal rails
 					// that cut this section, so only those are drawn.
-					foreach (double[] bar in from bounds in DoorLayout.MullionBars(door, leafSpan, first.Source.Mirrored)
+					foreach (double[] bar in from bounds in DoorLayout.MullionBars(door, leafSpan, first.Source.Reversed)
 					where bounds[0] <= leafSpan[0] + 0.1 && bounds[1] >= leafSpan[1] - 0.1
 					select bounds)
 					{

@@ -244,16 +244,88 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
     // ---------- templates
 
     /// <summary>
+    /// Shows a door's sizes in the boxes (a scanned opening, or a door to edit) with the wall's
+    /// thickness. A door of another family shows its width, height and name only: its design
+    /// boxes stay as they were.
+    /// </summary>
+    public void LoadDoor(DoorSizes door, bool isFastDoor, double wallThickness)
+    {
+        silentRead = true;
+        widthBox.Text = LengthUnits.FormatLength(door.Width);
+        heightBox.Text = LengthUnits.FormatLength(door.Height);
+        roughWidthBox.Text = LengthUnits.FormatLength(door.RoughWidth > 0d ? door.RoughWidth : door.Width);
+        roughHeightBox.Text = LengthUnits.FormatLength(door.RoughHeight > 0d ? door.RoughHeight : door.Height);
+        wallThicknessBox.Text = LengthUnits.FormatLength(wallThickness);
+        WallHeight = wallThickness;
+        nameBox.Text = door.Name ?? "";
+        if (isFastDoor)
+        {
+            leafThicknessBox.Text = LengthUnits.FormatLength(door.LeafThickness);
+            leafOffsetBox.Text = LengthUnits.FormatLength(door.LeafOffset);
+            columnsBox.Text = door.Columns.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            rowsBox.Text = door.Rows.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var typeName = names.FirstOrDefault(name => ExtractDoorCode(name) == door.Code);
+            if (typeName != null)
+            {
+                SelectType(typeName);
+            }
+            flipFacing = door.FlipFacing;
+            flipHand = door.FlipHand;
+        }
+        silentRead = false;
+        RedrawViews(true);
+    }
+
+    /// <summary>Every element of the type inside the element (its logical tree), the element itself included.</summary>
+    private static System.Collections.Generic.IEnumerable<T> Descendants<T>(System.Windows.DependencyObject element) where T : System.Windows.DependencyObject
+    {
+        if (element is T found)
+        {
+            yield return found;
+        }
+        foreach (var child in System.Windows.LogicalTreeHelper.GetChildren(element).OfType<System.Windows.DependencyObject>())
+        {
+            foreach (var inner in Descendants<T>(child))
+            {
+                yield return inner;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Draws the door the boxes now describe in both views (each flipped as the panel shows it);
+    /// with resetView their zoom and pan go back to the start. Boxes that do not read leave the
+    /// views as they were.
+    /// </summary>
+    private void RedrawViews(bool resetView)
+    {
+        silentRead = true;
+        var door = CurrentDoorSizes;
+        silentRead = false;
+        if (door == null)
+        {
+            return;
+        }
+        previewView.SetDoor(door, WallHeight, false);
+        sectionView.SetDoor(door, WallHeight, sectionView.ViewMode != "Vertical");
+        if (resetView)
+        {
+            previewView.ResetView();
+            sectionView.ResetView();
+        }
+    }
+
+    /// <summary>
     /// Sets everything inside the element in semi-bold and tints its text boxes.
     /// </summary>
     private static System.Windows.FrameworkElement Emphasize(System.Windows.FrameworkElement element)
     {
-        foreach (var text in A<Wpf::TextBlock>(element))
+        foreach (var text in Descendants<Wpf::TextBlock>(element))
         {
             text.FontWeight = System.Windows.FontWeights.SemiBold;
         }
 
-        foreach (var control in A<Wpf::Control>(element))
+        foreach (var control in Descendants<Wpf::Control>(element))
         {
             control.FontWeight = System.Windows.FontWeights.SemiBold;
 
@@ -332,13 +404,13 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
     private void SetSectionMode(string mode)
     {
         sectionView.ViewMode = mode;
-        sectionView.C();
+        sectionView.ZoomOut();
         sectionView.ResetView();
-        this.a(false);
+        this.RedrawViews(false);
         var door = CurrentDoorSizes;
         if (door != null)
         {
-            sectionView.A(door, WallHeight, mode == "Vertical" ? azz : azy);
+            sectionView.SetDoor(door, WallHeight, mode != "Vertical");
         }
     }
 
@@ -489,7 +561,7 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
 
         // The thickness shown is the one passed in, in the form FormatLength gives it.
         dialog.wallThicknessBox.Text = LengthUnits.FormatLength(wallThickness);
-        dialog.SetActionState(DoorAction.A);
+        dialog.SetActionState(DoorAction.None);
         dialog.Show();
         return dialog;
     }
@@ -499,10 +571,10 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
     /// </summary>
     public void SetActionState(DoorAction state)
     {
-        var active = state == DoorAction.a;
+        var active = state == DoorAction.Pick;
         actionButton.Background = active ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 110, 230)) : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(240, 242, 245));
         actionButton.Foreground = active ? System.Windows.Media.Brushes.White : System.Windows.Media.Brushes.Black;
-        cancelActionButton.IsEnabled = state != DoorAction.A;
+        cancelActionButton.IsEnabled = state != DoorAction.None;
     }
 
     /// <summary>
@@ -747,9 +819,9 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
     /// </summary>
     private void Release()
     {
-        bas = null;
-        previewView.a();
-        sectionView.a();
+        detectedOpening = null;
+        previewView.Clear();
+        sectionView.Clear();
     }
 
     #region Small helpers
@@ -826,13 +898,13 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
         // error line instead.
         if (this.CurrentDoorSizes != null)
         {
-            ActionRequested?.Invoke(DoorAction.b);
+            ActionRequested?.Invoke(DoorAction.Apply);
         }
     }
 
     private void OnActionClick(object sender, System.Windows.RoutedEventArgs e)
     {
-        ActionRequested?.Invoke(DoorAction.a);
+        ActionRequested?.Invoke(DoorAction.Pick);
     }
 
     private void OnPickClick(object sender, System.Windows.RoutedEventArgs e)
@@ -842,7 +914,7 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
 
     private void OnCancelActionClick(object sender, System.Windows.RoutedEventArgs e)
     {
-        ActionRequested?.Invoke(DoorAction.B);
+        ActionRequested?.Invoke(DoorAction.Finish);
     }
 
     // ---------- UI costs
@@ -851,7 +923,7 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
     {
         if (e.Key == System.Windows.Input.Key.Enter)
         {
-            ActionRequested?.Invoke(DoorAction.B);
+            ActionRequested?.Invoke(DoorAction.Finish);
         }
     }
 
@@ -894,17 +966,17 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
         }
         DoorTypeChanged?.Invoke(SelectedDoorType);
 
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnRedrawChecked(object sender, System.Windows.RoutedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnRedrawUnchecked(object sender, System.Windows.RoutedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnInfillSelectionChanged(object sender, Wpf::SelectionChangedEventArgs e)
@@ -929,7 +1001,7 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
             smallMarginTopBox.Text = marginTopBox.Text;
         }
 
-        a(false);
+        RedrawViews(false);
     }
 
     // ---------- frame
@@ -1025,42 +1097,42 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
 
     private void OnLeafOptionChecked(object sender, System.Windows.RoutedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnLeafOptionUnchecked(object sender, System.Windows.RoutedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnFrameAlignChanged(object sender, Wpf::SelectionChangedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnStopFlushChanged(object sender, Wpf::SelectionChangedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnDimensionTextChanged(object sender, Wpf::TextChangedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnArchitraveChecked(object sender, System.Windows.RoutedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnArchitraveUnchecked(object sender, System.Windows.RoutedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnDetailTextChanged(object sender, Wpf::TextChangedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     /// <summary>
@@ -1083,14 +1155,14 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
 
     private void OnViewsStepClick(object sender, System.Windows.RoutedEventArgs e)
     {
-        previewView.b();
-        sectionView.b();
+        previewView.ZoomIn();
+        sectionView.ZoomIn();
     }
 
     private void OnViewsAltStepClick(object sender, System.Windows.RoutedEventArgs e)
     {
-        previewView.C();
-        sectionView.C();
+        previewView.ZoomOut();
+        sectionView.ZoomOut();
     }
 
     private void OnResetViewsClick(object sender, System.Windows.RoutedEventArgs e)
@@ -1112,16 +1184,16 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
             flipHand = !flipHand;
         }
 
-        a(false);
+        RedrawViews(false);
 
         // The flag is toggled and the view refreshed before the host is told, so the host's
         // handler sees the new flip.
-        ActionRequested?.Invoke(facing ? DoorAction.C : DoorAction.c);
+        ActionRequested?.Invoke(facing ? DoorAction.FlipFacing : DoorAction.FlipHand);
     }
 
     private void OnFlipClick(object sender, System.Windows.RoutedEventArgs e)
     {
-        ActionRequested?.Invoke(DoorAction.D);
+        ActionRequested?.Invoke(DoorAction.Flip);
     }
 
     private void OnResetNameClick(object sender, System.Windows.RoutedEventArgs e)
@@ -1142,12 +1214,12 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
 
     private void OnHandleChanged(object sender, Wpf::SelectionChangedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnHandleTextChanged(object sender, Wpf::TextChangedEventArgs e)
     {
-        a(false);
+        RedrawViews(false);
     }
 
     private void OnWindowClosed(object sender, System.EventArgs e)

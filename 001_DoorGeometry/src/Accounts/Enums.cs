@@ -6,6 +6,7 @@ namespace Accounts;
 /// </summary>
 public enum BeamPanelCommand
 {
+    None,
     Place,
     Pick,
     Move,
@@ -13,16 +14,26 @@ public enum BeamPanelCommand
     Flip,
     Align,
     Undo,
-    Close
+    Close,
+    Preview,
+    Publish,
+    Apply
 }
 
 public enum DoorAction
 {
+    None,
     Open,
     Close,
     Flip,
     Mirror,
     Rotate,
     Move,
-    Delete
+    Delete,
+    Pick,
+    Apply,
+    Load,
+    Finish,
+    FlipFacing,
+    FlipHand
 }

@@ -93,6 +93,9 @@ namespace Accounts
             // code. Only choices the user makes are reported.
             _suppressSelection = true;
             _combo.ItemsSource = keys.ToList();
+            // The families of the listed types ("Family : Type"), for a new type's family.
+            _families.ItemsSource = keys.Select(key => key.Split(new[] { " : " }, 2, StringSplitOptions.None)[0]).Distinct().ToList();
+            if (_families.SelectedItem == null) _families.SelectedIndex = _families.Items.Count > 0 ? 0 : -1;
             // Falls back to the first key when selectKey is absent; with an empty list nothing
             // ends up selected.
             _combo.SelectedItem = keys.Contains(selectKey) ? selectKey : keys.FirstOrDefault();

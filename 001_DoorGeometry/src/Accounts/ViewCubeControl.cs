@@ -8,6 +8,7 @@ using System.Windows.Media.Media3D;
 
 using System.Windows.Input;
 namespace Accounts;
+using Vector3D = System.Windows.Media.Media3D.Vector3D;
 
 /// <summary>
 /// A WPF control showing a 3D preview that the user can orbit, pan and zoom

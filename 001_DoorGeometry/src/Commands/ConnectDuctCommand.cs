@@ -112,7 +112,7 @@ namespace Commands
                     return "Revit could not place a transition here: " + ex.Message
                         + "\n\nThe two ends should face each other on one line, with room between them, and the routing preferences of the type need a transition.";
                 }
-                catch (Autodesk.Revit.Exceptions.ArgumentException ex)
+                catch (System.ArgumentException ex)
                 {
                     if (t.HasStarted() && !t.HasEnded()) t.RollBack();
                     Log.Warn("Connect Duct: Revit refused the transition: " + ex.Message);

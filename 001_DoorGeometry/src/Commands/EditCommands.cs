@@ -278,8 +278,8 @@ namespace Commands
                         null);
                     // The main segment is passed in, and its kind is named in the prompt.
                     branch = TrimMepCommand.PickSegment(uidoc,
-                        "Extend MEP  ·  Click the branch " + MoveMepCommand.DescribeKind(main.Segment()) + " on the part to keep: it is extended to the main with a tee or a tap; Esc to cancel",
-                        main.Segment());
+                        "Extend MEP  ·  Click the branch " + MoveMepCommand.DescribeKind(main.Segment) + " on the part to keep: it is extended to the main with a tee or a tap; Esc to cancel",
+                        main.Segment);
                 }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException)
                 {

@@ -24,6 +24,119 @@ namespace Commands
 
 		public DoorAction Settings;
 
+		/// <summary>
+		/// Runs the door panel's request: Pick scans a door (or, editing, picks the door to edit),
+		/// Apply makes the door of the panel's sizes in the scanned wall (or, editing, gives the door
+		/// a type of those sizes), FlipFacing / FlipHand flip the last door.
+		/// </summary>
+		protected override Result ExecuteCore(UIApplication app)
+		{
+			UIDocument uiDocument = app.ActiveUIDocument ?? throw new UtilityException("Open a project first.");
+			DoorPanelController.SetState(Settings);
+			switch (Settings)
+			{
+				case DoorAction.Pick:
+					return DoorPanelController.Panel?.IsSyncing == true ? PickAndEditDoor(uiDocument) : ScanDoor(uiDocument);
+				case DoorAction.Apply:
+					return ApplyDoor(uiDocument.Document);
+				case DoorAction.FlipFacing:
+				case DoorAction.FlipHand:
+					DoorPanelController.SendInput(FastDoorTools.FlipDoorFacingOrHand(uiDocument.Document, DoorPanelController.selectedTypeId, Settings == DoorAction.FlipFacing), false);
+					return Result.Succeeded;
+				default:
+					return Result.Cancelled;
+			}
+		}
+
+		// Scan: two clicks on the frame's outer corners (bottom, then the opposite top) read the
+		// opening from the scan; its sizes go to the panel and its wall is kept for Apply.
+		private static Result ScanDoor(UIDocument uiDocument)
+		{
+			Document document = uiDocument.Document;
+			TormeTia.Revit.Infrastructure.FitSettings settings = TormeTia.Revit.Infrastructure.FitSettings.Load();
+			System.Collections.Generic.List<PointCloudInstance> clouds = PipeFitPicker.GetPointCloudInstances(document, uiDocument.ActiveView);
+			if (clouds.Count == 0)
+			{
+				throw new UtilityException("The current view shows no point cloud. Open a view where the scan is visible.");
+			}
+			XYZ low;
+			XYZ high;
+			using (PipeFitPicker.PickSession session = PipeFitPicker.StartPickSession(uiDocument, clouds, settings))
+			{
+				low = PipeFitPicker.PickFitPoint(uiDocument, clouds, settings, ToolName + "  ·  Click the frame's outer corner at the bottom (Esc to stop)", 1, session);
+				high = PipeFitPicker.PickFitPoint(uiDocument, clouds, settings, ToolName + "  ·  Click the opposite outer corner at the top (Esc to stop)", 2, session);
+			}
+			Vector3D first = PipeFitPicker.ToMetres(low);
+			Vector3D second = PipeFitPicker.ToMetres(high);
+			BoxFitting.WindowFrame frame = BoxFitting.DoorFinder.FindDoor(first, second, PipeFitPicker.CreateSampler(clouds, settings)(first, second, (second - first).Length() / 2.0 + 0.5));
+			Log.Info(ToolName + ": " + frame + (frame.Notes.Count > 0 ? " | " + string.Join(" | ", frame.Notes) : ""));
+			if (!frame.IsValid)
+			{
+				throw new UtilityException(frame.Reason);
+			}
+			// The host is the straight basic wall nearest the opening's centre in plan, within its
+			// thickness; failing that, the user picks it.
+			XYZ centre = (low + high) / 2.0;
+			Wall wall = new FilteredElementCollector(document).OfClass(typeof(Wall)).Cast<Wall>()
+				.Where(w => new StraightWallSelectionFilter().AllowElement(w))
+				.Select(w => new { Wall = w, Distance = ((Line)((LocationCurve)w.Location).Curve).Project(new XYZ(centre.X, centre.Y, ((LocationCurve)w.Location).Curve.GetEndPoint(0).Z)).Distance })
+				.Where(m => m.Distance <= m.Wall.Width / 2.0 + UnitConversion.ToInternalMillimeters(100.0))
+				.OrderBy(m => m.Distance).Select(m => m.Wall).FirstOrDefault()
+				?? (Wall)document.GetElement(uiDocument.Selection.PickObject(ObjectType.Element, new StraightWallSelectionFilter(), ToolName + "  ·  Click the wall the door goes in (Esc to stop)"));
+			Line line = (Line)((LocationCurve)wall.Location).Curve;
+			DoorSizes sizes = new DoorSizes
+			{
+				Width = Math.Round(frame.ClearWidth * 1000.0),
+				Height = Math.Round(frame.ClearHeight * 1000.0),
+				RoughWidth = Math.Round(frame.OuterWidth * 1000.0),
+				RoughHeight = Math.Round(frame.OuterHeight * 1000.0)
+			};
+			DoorPanelController.selectedTypeId = null;
+			DoorPanelController.selectedHostId = wall.Id;
+			DoorPanelController.selectedElementId = wall.Id;
+			// The door goes on the wall's centre line below the opening's centre, at the bottom click.
+			XYZ onLine = line.Project(new XYZ(centre.X, centre.Y, line.GetEndPoint(0).Z)).XYZPoint;
+			DoorPanelController.selectedLocation = new XYZ(onLine.X, onLine.Y, low.Z);
+			DoorPanelController.selectedPoint = PipeFitPicker.ToModel(frame.Normal).Normalize();
+			DoorPanelController.isSnapped = true;
+			DoorPanelController.Panel?.LoadDoor(sizes, true, UnitConversion.FromInternalMillimeters(wall.Width));
+			DoorPanelController.SendInput(ToolName + ": " + sizes.Width + " x " + sizes.Height + " mm read from the scan in wall " + RevitHelpers.GetIdValue(wall.Id) + ". Check the sizes, then Apply.", true);
+			return Result.Succeeded;
+		}
+
+		// Apply: editing, the door gets a type of the panel's sizes; else the door of those sizes
+		// is made (its family found or built) and placed in the scanned wall, flipped as shown.
+		private static Result ApplyDoor(Document document)
+		{
+			DoorSizes sizes = DoorPanelController.Panel?.CurrentDoorSizes ?? throw new UtilityException("The panel's sizes do not read: correct them first.");
+			if (DoorPanelController.selectedTypeId != null && document.GetElement(DoorPanelController.selectedTypeId) is FamilyInstance edited)
+			{
+				FamilySymbol type = FastDoorTools.EditDoorType(document, edited, sizes);
+				DoorPanelController.SendInput("✓ Door " + RevitHelpers.GetIdValue(edited.Id) + " is now '" + type.Name + "'.", true);
+				return Result.Succeeded;
+			}
+			Wall wall = (DoorPanelController.selectedHostId == null ? null : document.GetElement(DoorPanelController.selectedHostId) as Wall)
+				?? throw new UtilityException("Scan the door first: its wall is not known.");
+			DoorFrameModel model = new DoorFrameModel { Sizes = sizes, DefaultWallThickness = UnitConversion.FromInternalMillimeters(wall.Width) };
+			FamilySymbol symbol = DoorBuilder.FindOrCreateDoorSymbol(document, model, out string outcome);
+			FamilyInstance door;
+			using (Transaction transaction = new Transaction(document, "TormeTia: Fast Door"))
+			{
+				transaction.Start();
+				if (!symbol.IsActive)
+				{
+					symbol.Activate();
+				}
+				door = document.Create.NewFamilyInstance(DoorPanelController.selectedLocation, symbol, wall, document.GetElement(wall.LevelId) as Level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+				transaction.Commit();
+			}
+			FastDoorTools.FlipDoor(document, door, sizes, DoorPanelController.selectedPoint);
+			DoorPanelController.selectedTypeId = door.Id;
+			Log.Info(ToolName + ": door " + RevitHelpers.GetIdValue(door.Id) + " '" + symbol.FamilyName + " : " + symbol.Name + "' (" + outcome + ")");
+			DoorPanelController.SendInput("✓ Door " + RevitHelpers.GetIdValue(door.Id) + ": " + symbol.Name + " (" + outcome + ").", true);
+			return Result.Succeeded;
+		}
+
 		// Click one door in the active view; Esc cancels.
 		private static Result PickAndEditDoor(UIDocument uiDocument)
 		{
@@ -54,9 +167,9 @@ namespace Commands
 			// Host is not always a Wall, so wall may be null; the selected element id and wall
 			// width both fall back for that case.
 			Wall wall = door.Host as Wall;
-			DoorPanelController.dlh = null;
+			DoorPanelController.selectedHostId = null;
 			DoorPanelController.selectedTypeId = door.Id;
-			DoorPanelController.dlk = null;
+			DoorPanelController.selectedLocation = null;
 			DoorPanelController.selectedElementId = wall?.Id;
 			DoorPanelController.selectedPoint = door.FacingOrientation;
 			DoorPanelController.isSnapped = true;
@@ -68,7 +181,7 @@ namespace Commands
 			// Only a Fast Door carries a design key; other families clear doorKind so stale values
 			// from an earlier edit are not kept.
 			DoorPanelController.doorKind = (isFastDoor ? doorSizes.DesignKey : null);
-			DoorPanelController.Panel()?.A(doorSizes, isFastDoor, wallWidth);
+			DoorPanelController.Panel?.LoadDoor(doorSizes, isFastDoor, wallWidth);
 			DoorPanelController.SendInput(isFastDoor ? ("Editing " + door.Symbol.FamilyName + " : " + door.Symbol.Name + ". Change it, then Apply.") : ("Editing " + door.Symbol.FamilyName + " (not a Fast Door): Width, Height and the name only."), true);
 		}
 

@@ -24,6 +24,8 @@ internal static partial class DoorPanelController {
   public static bool isSnapped;
   public static bool isPreviewing;
   public static string doorKind;
+  public static ElementId selectedHostId;
+  public static XYZ selectedLocation;
 
   /// <summary>
   /// Opens the door panel. If it is already open in the same mode, it stays
@@ -43,19 +45,19 @@ internal static partial class DoorPanelController {
     var s = FitSettings.Load();
     var dialog = DoorSizeDialog.OpenDialog(app.MainWindowHandle, s.LastDoorKind, s.DoorCutHeightMm, retry);
     _dialog = dialog;
-    dialog.AddActionRequested(OnActionRequested);
-    dialog.AddActionRequested(() => {
+    dialog.ActionRequested += OnActionRequested;
+    dialog.PickRequested += () => {
       Log.Info("Fast Door: Stop in the panel");
       _pending = DoorAction.None;
       // Stop clears the waiting request before Esc, so ClearState finds nothing to raise once the
       // running command ends.
       if (_workingFor != DoorAction.None) dialog.SendEscapeKey();
-    });
-    dialog.AddActionRequested((string kind) => {
+    };
+    dialog.DoorTypeChanged += (string kind) => {
       var t = FitSettings.Load();
       t.LastDoorKind = kind; t.Save();
       Log.Info("Fast Door: panel: kind " + kind);
-    });
+    };
     // Dismissed: forget it and its selection, and end a command that still waits on it.
     dialog.Closed += (_, _) => {
       // A replaced panel closes after the new one is set; without this check it would wipe the new

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Accounts;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -34,6 +35,64 @@ internal static class BeamPanelController
         _externalEvent?.Raise();
     }
     
+    /// <summary>
+    /// Opens the Fast Beam panel on the project's framing types (the last one chosen selected), or
+    /// refreshes the open one and brings it forward.
+    /// </summary>
+    public static void OpenPanel(UIApplication app)
+    {
+        var doc = app.ActiveUIDocument?.Document ?? throw new App.Commands.UtilityException("Open a project first.");
+        // One handler for the session, so every Raise goes to the same queue.
+        _externalEvent ??= ExternalEvent.Create(new PanelEventHandler());
+        var settings = FitSettings.Load();
+        var keys = DoorGeometry.BeamSectionHelpers.GetFramingSymbols(doc).Select(GetTypeLabel).ToList();
+        if (_panel != null && _document == doc)
+        {
+            _panel.LoadFamilies(keys, _panel.SelectedFamily);
+            _panel.Activate();
+            return;
+        }
+        ClosePanel();
+        var panel = SectionEditorWindow.Launch(app.MainWindowHandle, keys, settings.LastBeamTypeName, settings.BeamDisallowJoin);
+        _panel = panel;
+        _document = doc;
+        panel.ModeRequested += RequestCommand;
+        panel.CancelRequested += () =>
+        {
+            _pendingCommand = BeamPanelCommand.None;
+            if (_activeState != BeamPanelCommand.None) _panel?.SendEscape();
+        };
+        panel.FamilySelected += key =>
+        {
+            var s = FitSettings.Load();
+            s.LastBeamTypeName = key;
+            s.Save();
+        };
+        panel.MarkingChanged += on =>
+        {
+            var s = FitSettings.Load();
+            s.BeamDisallowJoin = on;
+            s.Save();
+        };
+        // A replaced panel closing late must not clear the new one.
+        panel.Closed += (_, _) =>
+        {
+            if (!ReferenceEquals(_panel, panel)) return;
+            _panel = null;
+            _document = null;
+        };
+        Log.Info("Fast Beam: panel opened, " + keys.Count + " framing type(s)");
+    }
+
+    /// <summary>Lists a type just made and makes it the panel's chosen type.</summary>
+    public static void ApplyType(Document document, FamilySymbol symbol)
+    {
+        _panel?.LoadFamilies(DoorGeometry.BeamSectionHelpers.GetFramingSymbols(document).Select(GetTypeLabel).ToList(), GetTypeLabel(symbol));
+        var settings = FitSettings.Load();
+        settings.LastBeamTypeName = GetTypeLabel(symbol);
+        settings.Save();
+    }
+
     public static bool HasPendingCommand => _pendingCommand != BeamPanelCommand.None;
     
     public static void SetActiveState(BeamPanelCommand state)
@@ -57,12 +116,12 @@ internal static class BeamPanelController
     /// <summary>
     /// With the panel closed, the saved setting decides; otherwise the panel's pinned state does.
     /// </summary>
-    public static bool GetDisallowJoin => _panel?.IsPinned() ?? FitSettings.Load().BeamDisallowJoin;
+    public static bool GetDisallowJoin => _panel?.IsPinned ?? FitSettings.Load().BeamDisallowJoin;
     
     /// <summary>
     /// Auto-join counts as on when no panel is open.
     /// </summary>
-    public static bool IsAutoJoinEnabled => _panel?.IsLocked() ?? true;
+    public static bool IsAutoJoinEnabled => _panel?.IsLocked ?? true;
     
     public static void ShowMessage(string text)
     {

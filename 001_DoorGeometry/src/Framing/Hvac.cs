@@ -25,7 +25,7 @@ namespace Framing
         /// Crée une poutre structurelle entre le point de début et de fin appliquée sur le type et le niveau souhaité.
         /// </summary>
         /// <returns>La poutre qui a été placée dans le document.</returns>
-        private static FamilyInstance CreateBeam(Document document, FamilySymbol symbol, Level level, XYZ start, XYZ end, double rotation, bool disallowJoins)
+        internal static FamilyInstance CreateBeam(Document document, FamilySymbol symbol, Level level, XYZ start, XYZ end, double rotation, bool disallowJoins)
         {
             // Revit refuses to place an instance of a family symbol that is not active, so the
             // symbol is activated before the beam is created.
@@ -83,6 +83,47 @@ namespace Framing
             }
 
             return beam;
+        }
+
+        /// <summary>
+        /// A new type of the template's family with the section sizes given (internal units) under the name;
+        /// null with the reason when the family cannot take them (the name taken, no depth or width parameter
+        /// that can be set). The message names the sizes the family has no parameter for.
+        /// </summary>
+        internal static FamilySymbol CreateBeamType(Document document, FamilySymbol template, string[] parameterNames, string name, double depth, double width, double web, double flange, out string message)
+        {
+            if (template.Family.GetFamilySymbolIds().Select(document.GetElement).Any(type => type.Name == name))
+            {
+                message = "'" + template.FamilyName + "' already has a type named '" + name + "': give the new size another name.";
+                return null;
+            }
+            double[] sizes = { depth, width, web, flange };
+            string[] roles = { "depth", "width", "web", "flange" };
+            List<string> skipped = new List<string>();
+            using (Transaction transaction = new Transaction(document, "TormeTia: Fast Beam type"))
+            {
+                transaction.Start();
+                FamilySymbol type = (FamilySymbol)template.Duplicate(name);
+                for (int i = 0; i < 4; i++)
+                {
+                    Autodesk.Revit.DB.Parameter parameter = parameterNames[i] == null ? null : type.LookupParameter(parameterNames[i]);
+                    if (parameter != null && !parameter.IsReadOnly && parameter.Set(sizes[i]))
+                    {
+                        continue;
+                    }
+                    // Depth and width make the size: without them the type is not made.
+                    if (i < 2)
+                    {
+                        transaction.RollBack();
+                        message = "The type '" + template.Name + "' has no " + roles[i] + " parameter that can be set: no type was made.";
+                        return null;
+                    }
+                    skipped.Add(roles[i]);
+                }
+                transaction.Commit();
+                message = skipped.Count == 0 ? null : "'" + template.FamilyName + "' has no " + string.Join(" or ", skipped) + " parameter: the new type keeps those of '" + template.Name + "'.";
+                return type;
+            }
         }
 
         public static string FormatMillimeters(double value)

@@ -91,7 +91,7 @@ public class BatchJoinCommand : RevitCommandBase
         var verb = dialog.GetOperation() == Framing.JoinHelper.JoinAction.Join ? "joined"
             : dialog.GetOperation() == Framing.JoinHelper.JoinAction.Unjoin ? "unjoined" : "order switched";
         var lines = string.Join("\n", results.Select(summary => "• " + summary.CategoryLabel + " | " + summary.OtherLabel
-            + ": " + summary.ChangedCount + " " + verb
+            + ": " + summary.DoneCount + " " + verb
             + (summary.AlreadyJoinedCount > 0 ? ", " + summary.AlreadyJoinedCount + " already joined" : "")
             + (dialog.GetOperation() == Framing.JoinHelper.JoinAction.Join && summary.OrderSwitchedCount > 0
                  ? ", " + summary.OrderSwitchedCount + " turned so the left one cuts" : "")

@@ -28,7 +28,7 @@ public Accounts.BeamPanelCommand BeamOptions;
     {
       // A null spec means no panel is open or nothing usable was read, and it is treated as a
       // cancel.
-      var spec = Framing.BeamPanelController.GetPanel()?.ReadSpec();
+      var spec = Framing.BeamPanelController.GetPanel?.GetEditedType;
       if (spec == null) { return Result.Cancelled; }
 
       // The type to copy is taken from the chosen family, picking the closest candidate. Position
@@ -48,14 +48,14 @@ public Accounts.BeamPanelCommand BeamOptions;
       // and written to the log.
       if (newType == null)
       {
-        Framing.BeamPanelController.GetPanel()?.SetStatus(message);
+        Framing.BeamPanelController.GetPanel?.ShowStatus(message);
         WindowGeometry.Log.Info("Message to the user: " + message);
         return Result.Cancelled;
       }
 
       Framing.BeamPanelController.ApplyType(document, newType);
       // A null message clears any earlier status text.
-      Framing.BeamPanelController.GetPanel()?.SetStatus(message ?? "");
+      Framing.BeamPanelController.GetPanel?.ShowStatus(message ?? "");
       Framing.BeamPanelController.ShowMessage("✓ Type " + newType.Name + " made", true);
       return Result.Succeeded;
     }

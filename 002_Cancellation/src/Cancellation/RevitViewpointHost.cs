@@ -18,7 +18,8 @@ namespace Cancellation
     /// </summary>
     internal sealed class RevitViewpointHost : IViewpointHost, IExternalEventHandler
     {
-        internal static readonly RevitViewpointHost Instance = new RevitViewpointHost();
+        private static RevitViewpointHost instance;
+        internal static RevitViewpointHost Instance => instance ??= new RevitViewpointHost();
 
         private const string NoModel = "Open a project model first.";
         private readonly ConcurrentQueue<Action<UIApplication>> jobs = new ConcurrentQueue<Action<UIApplication>>();
@@ -300,6 +301,7 @@ namespace Cancellation
                 .Where(g => g.Curve is Line)
                 .Select(g => (grid: g, direction: ((Line)g.Curve).Direction, distance: DistanceInPlan(((Line)g.Curve), point)))
                 .GroupBy(g => Math.Abs(g.direction.X) >= Math.Abs(g.direction.Y))
+                .OrderBy(side => side.Key)            // the grids running north-south first
                 .Select(side => side.OrderBy(g => g.distance).First().grid.Name)
                 .ToList();
             return nearest.Count == 0 ? null : "Grid " + string.Join(" / ", nearest);

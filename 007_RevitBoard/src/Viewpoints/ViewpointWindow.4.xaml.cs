@@ -27,7 +27,7 @@ namespace RevitBoard.Viewpoints
 
         private void a(object s, EventArgs x)
         {
-            WritePresence(true);
+            FocusSettled(true);
             SyncPresence();
         }
 

@@ -76,12 +76,7 @@ namespace RevitBoard.Viewpoints
 
         // ---------- window life ----------
 
-        private void OnRefreshTick(object sender, EventArgs e)
-        {
-            pu.Stop();
-            Refresh();
-            pu.Start();
-        }
+        private void OnRefreshTick(object sender, EventArgs e) => Refresh();
 
         /// <summary>A picture from its bytes, decoded to the given width (0: full size); null when it is not one.</summary>
         private static BitmapSource LoadBitmap(byte[] bytes, int width)
@@ -99,6 +94,13 @@ namespace RevitBoard.Viewpoints
                 return image;
             }
             catch { return null; }
+        }
+
+        /// <summary>The focus has settled (the timer ran out once): where it is now is written as presence.</summary>
+        private void FocusSettled(bool force)
+        {
+            ph.Stop();
+            WritePresence(force);
         }
 
         private void OnFocusIn(object sender, KeyboardFocusChangedEventArgs e) => s();

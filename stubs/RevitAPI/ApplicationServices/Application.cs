@@ -9,10 +9,8 @@ public class Application
 {
 	public List<Document> Documents { get; } = new();
 	public string VersionNumber { get; set; } = "2025";
-	public string VersionName { get; set; } = "Autodesk Revit 2025";
 	public string VersionBuild { get; set; } = "";
 	public string Username { get; set; } = Environment.UserName;
-	public string Language => "English_USA";
 
 	public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
 	public event EventHandler<DocumentOpeningEventArgs> DocumentOpening;
@@ -57,8 +55,6 @@ public class Application
 		FailuresProcessing?.Invoke(this, args);
 		return args.GetProcessingResult();
 	}
-
-	public Document NewProjectDocument(string templateFileName) => new Document(this);
 
 	/// <summary>Opens a file saved by Document.SaveAs: a family document for an .rfa, else a project, titled after the file.</summary>
 	public Document OpenDocumentFile(string fileName)

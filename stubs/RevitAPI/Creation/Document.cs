@@ -29,6 +29,27 @@ public class Document
 		return NewFitting(PartType.Tee, connector1.Origin, connector1, connector2, connector3);
 	}
 
+	/// <summary>A transition between two ends on one line that face each other (of other sizes); the runs stay where they are.</summary>
+	public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2)
+	{
+		XYZ gap = connector2.Origin - connector1.Origin;
+		XYZ out1 = connector1.CoordinateSystem.BasisZ, out2 = connector2.CoordinateSystem.BasisZ;
+		bool inLine = out1.DotProduct(out2) < -0.9999 && (gap.GetLength() < 1e-9 || (gap.Normalize().DotProduct(out1) > 0.9999));
+		if (!inLine) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transition could not be made: the ends are not in line, facing each other.");
+		if (connector1.Owner is not MEPCurve || connector2.Owner is not MEPCurve || connector1.IsConnected || connector2.IsConnected)
+			throw new Autodesk.Revit.Exceptions.ArgumentException("A connector is not a free end of a run.");
+		FamilyInstance fitting = Fitting(connector1, (connector1.Origin + connector2.Origin) / 2);
+		List<Connector> own = new[] { connector1, connector2 }.Select((end, i) =>
+		{
+			XYZ at = end.Origin, toward = end.CoordinateSystem.BasisZ.Negate();
+			return new Connector(fitting, () => at, () => toward, end.Domain, end.Shape, end.Radius) { Id = i + 1 };
+		}).ToList();
+		fitting.SetMEPModel(new MechanicalFitting(new ConnectorManager(fitting, own), PartType.Transition));
+		connector1.ConnectTo(own[0]);
+		connector2.ConnectTo(own[1]);
+		return fitting;
+	}
+
 	/// <summary>Where the two runs' lines come nearest (the middle of the shortest segment between them), or null when they are parallel.</summary>
 	static XYZ Meeting(Connector a, Connector b)
 	{
@@ -48,18 +69,7 @@ public class Document
 			LocationCurve location = (LocationCurve)end.Owner.Location;
 			location.Curve = end.Id == 0 ? Line.CreateBound(at, location.Curve.GetEndPoint(1)) : Line.CreateBound(location.Curve.GetEndPoint(0), at);
 		}
-		BuiltInCategory category = ends[0].Owner.Category?.BuiltInCategory switch
-		{
-			BuiltInCategory.OST_PipeCurves => BuiltInCategory.OST_PipeFitting,
-			BuiltInCategory.OST_DuctCurves => BuiltInCategory.OST_DuctFitting,
-			BuiltInCategory.OST_Conduit => BuiltInCategory.OST_ConduitFitting,
-			_ => BuiltInCategory.OST_CableTrayFitting,
-		};
-		FamilyInstance fitting = document.AddElement(new FamilyInstance { LevelId = ends[0].Owner.LevelId });
-		fitting.Category = Category.GetCategory(document, category);
-		fitting.SetTransform(Transform.CreateTranslation(at));
-		fitting.AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
-		fitting.AddParameter("Mark", StorageType.String, null, BuiltInParameter.ALL_MODEL_MARK);
+		FamilyInstance fitting = Fitting(ends[0], at);
 		int n = 0;
 		List<Connector> own = ends.Select(end =>
 		{
@@ -70,6 +80,62 @@ public class Document
 		fitting.SetMEPModel(new MechanicalFitting(new ConnectorManager(fitting, own), part));
 		for (int i = 0; i < ends.Length; i++) ends[i].ConnectTo(own[i]);
 		return fitting;
+	}
+
+	/// <summary>A fitting instance at the point, of the fitting category that goes with the run's.</summary>
+	FamilyInstance Fitting(Connector end, XYZ at)
+	{
+		BuiltInCategory category = end.Owner.Category?.BuiltInCategory switch
+		{
+			BuiltInCategory.OST_PipeCurves => BuiltInCategory.OST_PipeFitting,
+			BuiltInCategory.OST_DuctCurves => BuiltInCategory.OST_DuctFitting,
+			BuiltInCategory.OST_Conduit => BuiltInCategory.OST_ConduitFitting,
+			_ => BuiltInCategory.OST_CableTrayFitting,
+		};
+		FamilyInstance fitting = document.AddElement(new FamilyInstance { LevelId = end.Owner.LevelId });
+		fitting.Category = Category.GetCategory(document, category);
+		fitting.SetTransform(Transform.CreateTranslation(at));
+		fitting.AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+		fitting.AddParameter("Mark", StorageType.String, null, BuiltInParameter.ALL_MODEL_MARK);
+		return fitting;
+	}
+
+	/// <summary>A hosted instance (a door, a window) of the type at the point in the host, on the level, facing the host's side.</summary>
+	public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType)
+	{
+		FamilyInstance instance = NewFamilyInstance(location, symbol, level, structuralType);
+		instance.Host = host;
+		if (host?.Location is LocationCurve { Curve: Line line })
+		{
+			Transform placement = Transform.CreateTranslation(location);
+			placement.BasisX = line.Direction;
+			placement.BasisY = XYZ.BasisZ.CrossProduct(line.Direction);
+			placement.BasisZ = XYZ.BasisZ;
+			instance.SetTransform(placement);
+		}
+		return instance;
+	}
+
+	/// <summary>A curve-based instance (a beam, a brace) of the type along the curve, on the level.</summary>
+	public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType)
+	{
+		if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
+		FamilyInstance instance = document.AddElement(new FamilyInstance { StructuralType = structuralType, LevelId = level?.Id ?? ElementId.InvalidElementId });
+		instance.Symbol = symbol;
+		XYZ start = curve.GetEndPoint(0), along = (curve.GetEndPoint(1) - start).Normalize();
+		XYZ across = XYZ.BasisZ.CrossProduct(along);
+		Transform placement = Transform.CreateTranslation(start);
+		if (across.GetLength() > 1e-9)
+		{
+			placement.BasisX = along;
+			placement.BasisY = across.Normalize();
+			placement.BasisZ = along.CrossProduct(placement.BasisY);
+		}
+		instance.SetTransform(placement);
+		instance.Location = new LocationCurve(curve);
+		instance.AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+		instance.AddParameter("Mark", StorageType.String, null, BuiltInParameter.ALL_MODEL_MARK);
+		return instance;
 	}
 
 	/// <summary>An instance of the type at the point, on the level (when given), with the type's connectors.</summary>

@@ -5,6 +5,8 @@ public class Duct : MEPCurve
 {
 	public Duct() { }
 
+	public bool IsPlaceholder { get; set; }
+
 	/// <summary>A duct of the type and system between the points, on the level: round types get a diameter, the others width and height.</summary>
 	public static Duct Create(Document document, ElementId systemTypeId, ElementId ductTypeId, ElementId levelId, XYZ point1, XYZ point2)
 	{

@@ -5,6 +5,8 @@ public class Pipe : MEPCurve
 {
 	public Pipe() { }
 
+	public bool IsPlaceholder { get; set; }
+
 	/// <summary>A pipe of the type and piping system between the points, on the level.</summary>
 	public static Pipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint)
 	{

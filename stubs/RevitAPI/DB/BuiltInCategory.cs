@@ -59,5 +59,6 @@ public enum BuiltInCategory
 	OST_SecurityDevices = -2008079,
 	OST_Planting = -2001360,
 	OST_Site = -2001260,
-	OST_PointClouds = -2010001
+	OST_PointClouds = -2010001,
+	OST_RasterImages = -2000560
 }

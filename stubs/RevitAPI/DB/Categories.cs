@@ -11,9 +11,6 @@ public class Categories : IEnumerable<Category>
 	internal Categories(Document document) { this.document = document; }
 
 	public int Size => All().Count();
-	public Category get_Item(BuiltInCategory category) => Category.GetCategory(document, category);
-	public Category get_Item(string name) => All().FirstOrDefault(c => c.Name == name);
-	public bool Contains(string name) => get_Item(name) != null;
 
 	IEnumerable<Category> All() => Enum.GetValues<BuiltInCategory>().Where(c => c != BuiltInCategory.INVALID).Select(c => Category.GetCategory(document, c));
 	public IEnumerator<Category> GetEnumerator() => All().GetEnumerator();

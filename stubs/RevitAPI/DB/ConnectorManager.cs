@@ -7,6 +7,5 @@ public class ConnectorManager
 
 	public Element Owner { get; }
 	public ConnectorSet Connectors { get; }
-	public ConnectorSet UnusedConnectors => new ConnectorSet(Connectors.Where(c => !c.IsConnected));
 	public Connector Lookup(int index) => Connectors.FirstOrDefault(c => c.Id == index);
 }

@@ -20,10 +20,7 @@ public class DirectShape : Element
 		return shape;
 	}
 
-	public static bool IsValidCategoryId(ElementId categoryId, Document document) => Category.GetCategory(document, categoryId) != null;
-
 	public void SetShape(IList<GeometryObject> geometry) => shape = geometry.ToList();
-	public void AppendShape(IList<GeometryObject> geometry) => shape.AddRange(geometry);
 	public void SetName(string name) => Name = name;
 
 	public override GeometryElement get_Geometry(Options options) => new GeometryElement(shape);

@@ -26,8 +26,8 @@ public class Document : IDisposable
 	public string PathName { get; set; } = "";
 	public bool IsFamilyDocument { get; set; }
 	public bool IsReadOnly { get; set; }
-	public bool IsValidObject => Application.Documents.Contains(this);
 	public bool IsModified { get; internal set; }
+	public bool IsValidObject => Application.Documents.Contains(this);
 	public bool IsModifiable => OpenTransaction != null;
 	public View ActiveView { get; set; }
 	internal Transaction OpenTransaction { get; set; }

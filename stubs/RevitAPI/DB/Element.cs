@@ -73,7 +73,7 @@ public class Element : IDisposable
 	/// <summary>Off Revit: gives the element a parameter (the Revit host defines them).</summary>
 	public Parameter AddParameter(string name, StorageType storage, ForgeTypeId dataType = null, BuiltInParameter builtIn = BuiltInParameter.INVALID, bool readOnly = false)
 	{
-		Parameter p = new Parameter(this, new Definition(name, dataType ?? new ForgeTypeId("")), storage, builtIn, readOnly);
+		Parameter p = new Parameter(this, new InternalDefinition(name, dataType ?? new ForgeTypeId(""), builtIn), storage, builtIn, readOnly);
 		parameters.Add(p);
 		return p;
 	}

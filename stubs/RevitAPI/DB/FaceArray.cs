@@ -11,7 +11,6 @@ public class FaceArray : IEnumerable<Face>
 
 	public int Size => items.Count;
 	public bool IsEmpty => items.Count == 0;
-	public Face get_Item(int index) => items[index];
 	public IEnumerator<Face> GetEnumerator() => items.GetEnumerator();
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -19,7 +19,6 @@ public class FailuresAccessor
 		if (message.GetSeverity() != FailureSeverity.Warning) throw new ArgumentException("Only warnings can be deleted.");
 		messages.Remove(message);
 	}
-	public void DeleteAllWarnings() => messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
 	/// <summary>Applies the message's chosen resolution: the failure is gone from the list.</summary>
 	public void ResolveFailure(FailureMessageAccessor message) => messages.Remove(message);
 }

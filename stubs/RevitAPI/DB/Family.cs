@@ -7,6 +7,8 @@ public class Family : Element
 
 	public Category FamilyCategory { get => Category; set => Category = value; }
 	public bool IsInPlace { get; set; }
+	/// <summary>The material of a structural family (off Revit: set by the test).</summary>
+	public Autodesk.Revit.DB.Structure.StructuralMaterialType StructuralMaterialType { get; set; }
 	/// <summary>How the family is placed (off Revit: set by whoever makes it).</summary>
 	public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
 

@@ -21,9 +21,9 @@ public class FamilyInstance : Element
 	}
 
 	public Element Host { get; set; }
+	public Element SuperComponent { get; set; }
 	public StructuralType StructuralType { get; set; }
 	public XYZ FacingOrientation => placement.BasisY;
-	public XYZ HandOrientation => placement.BasisX;
 
 	public Transform GetTransform() => new Transform(placement);
 

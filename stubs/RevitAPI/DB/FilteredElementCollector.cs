@@ -30,7 +30,6 @@ public class FilteredElementCollector : IEnumerable<Element>
 
 	public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
 	public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category != null && e.Category.BuiltInCategory == category);
-	public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category != null && e.Category.Id == categoryId);
 	public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
 	public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
 	public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => !e.ViewSpecific);
@@ -44,7 +43,6 @@ public class FilteredElementCollector : IEnumerable<Element>
 	public Element FirstElement() => Matches().FirstOrDefault();
 	public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
 	public int GetElementCount() => Matches().Count();
-	public IEnumerator<Element> GetElementIterator() => GetEnumerator();
 	public IEnumerator<Element> GetEnumerator() => Matches().GetEnumerator();
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

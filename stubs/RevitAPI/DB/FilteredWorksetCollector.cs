@@ -12,7 +12,6 @@ public class FilteredWorksetCollector : IEnumerable<Workset>
 	FilteredWorksetCollector(IEnumerable<Workset> worksets) { this.worksets = worksets; }
 
 	public FilteredWorksetCollector OfKind(WorksetKind kind) => new FilteredWorksetCollector(worksets.Where(w => w.Kind == kind).ToList());
-	public IList<Workset> ToWorksets() => worksets.ToList();
 	public IEnumerator<Workset> GetEnumerator() => worksets.GetEnumerator();
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -11,7 +11,4 @@ public abstract class InsulationLiningBase : Element
 
 	public static IList<ElementId> GetInsulationIds(Document document, ElementId hostId) =>
 		document.AllElements.OfType<InsulationLiningBase>().Where(i => i.HostElementId == hostId && i.Category?.BuiltInCategory is BuiltInCategory.OST_PipeInsulations or BuiltInCategory.OST_DuctInsulations).Select(i => i.Id).ToList();
-
-	public static IList<ElementId> GetLiningIds(Document document, ElementId hostId) =>
-		document.AllElements.OfType<InsulationLiningBase>().Where(i => i.HostElementId == hostId && i.Category?.BuiltInCategory == BuiltInCategory.OST_DuctLinings).Select(i => i.Id).ToList();
 }

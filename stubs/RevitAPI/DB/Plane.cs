@@ -18,7 +18,6 @@ public class Plane
 	public XYZ YVec { get; }
 
 	public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane(normal, origin);
-	public static Plane CreateByThreePoints(XYZ a, XYZ b, XYZ c) => new Plane((b - a).CrossProduct(c - a), a);
 
 	/// <summary>The signed distance of the point from the plane, positive on the normal's side.</summary>
 	public double SignedDistanceTo(XYZ point) => (point - Origin).DotProduct(Normal);

@@ -7,7 +7,6 @@ public class Solid : GeometryObject
 	public Solid(IEnumerable<Face> faces) { Faces = new FaceArray(faces); }
 
 	public FaceArray Faces { get; }
-	public double SurfaceArea => Faces.Sum(f => f.Area);
 
 	/// <summary>The faces' outlines: the sides of each face's triangles that no other triangle of the face shares, each once.</summary>
 	public EdgeArray Edges

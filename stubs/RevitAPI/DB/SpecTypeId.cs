@@ -5,7 +5,6 @@ public static class SpecTypeId
 {
 	public static ForgeTypeId Length => new("autodesk.spec.aec:length-2.0.0");
 	public static ForgeTypeId Angle => new("autodesk.spec.aec:angle-2.0.0");
-	public static ForgeTypeId Area => new("autodesk.spec.aec:area-2.0.0");
 	public static ForgeTypeId Volume => new("autodesk.spec.aec:volume-2.0.0");
 	public static ForgeTypeId Number => new("autodesk.spec:number-2.0.0");
 	public static ForgeTypeId PipeSize => new("autodesk.spec.aec.piping:pipeSize-2.0.0");

@@ -14,12 +14,10 @@ public class TessellatedShapeBuilder : IDisposable
 
 	public TessellatedShapeBuilderTarget Target { get; set; } = TessellatedShapeBuilderTarget.Solid;
 	public TessellatedShapeBuilderFallback Fallback { get; set; } = TessellatedShapeBuilderFallback.Mesh;
-	public bool LogString { get; set; }
 
 	public void OpenConnectedFaceSet(bool isSolid) => open = new List<TessellatedFace>();
 	public void AddFace(TessellatedFace face) => (open ?? throw new InvalidOperationException("No face set is open.")).Add(face);
 	public void CloseConnectedFaceSet() { sets.Add(open); open = null; }
-	public bool DoesFaceHaveEnoughLoopsAndVertices(TessellatedFace face) => face.Vertices.Count >= 3;
 
 	public void Build()
 	{

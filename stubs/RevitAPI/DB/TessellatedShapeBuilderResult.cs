@@ -8,6 +8,5 @@ public class TessellatedShapeBuilderResult
 	internal TessellatedShapeBuilderResult(TessellatedShapeBuilderOutcome outcome, List<GeometryObject> objects) { Outcome = outcome; this.objects = objects; }
 
 	public TessellatedShapeBuilderOutcome Outcome { get; }
-	public bool HasInvalidData => false;
 	public IList<GeometryObject> GetGeometricalObjects() => objects;
 }

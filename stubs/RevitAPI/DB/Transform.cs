@@ -23,7 +23,6 @@ public class Transform
 	public double Determinant => BasisX.TripleProduct(BasisY, BasisZ);
 	public double Scale => BasisX.GetLength();
 	public bool HasReflection => Determinant < 0;
-	public bool IsConformal => Math.Abs(BasisX.DotProduct(BasisY)) < 1e-9 && Math.Abs(BasisY.DotProduct(BasisZ)) < 1e-9 && Math.Abs(BasisX.DotProduct(BasisZ)) < 1e-9;
 
 	public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
 	public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
@@ -60,8 +59,6 @@ public class Transform
 		t.Origin = origin - t.OfVector(origin);
 		return t;
 	}
-
-	public Transform ScaleBasis(double k) => new Transform(Origin, BasisX * k, BasisY * k, BasisZ * k);
 
 	public bool AlmostEqual(Transform o) => Origin.IsAlmostEqualTo(o.Origin) && BasisX.IsAlmostEqualTo(o.BasisX) && BasisY.IsAlmostEqualTo(o.BasisY) && BasisZ.IsAlmostEqualTo(o.BasisZ);
 

@@ -4,8 +4,6 @@ namespace Autodesk.Revit.DB;
 public class UV
 {
 	public static UV Zero => new UV(0, 0);
-	public static UV BasisU => new UV(1, 0);
-	public static UV BasisV => new UV(0, 1);
 
 	public UV() { }
 	public UV(double u, double v) { U = u; V = v; }

@@ -27,8 +27,6 @@ public class XYZ
 	public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
 	public double DistanceTo(XYZ o) => Subtract(o).GetLength();
 	public XYZ Normalize() { double l = GetLength(); return l == 0 ? new XYZ(0, 0, 0) : Divide(l); }
-	public bool IsZeroLength() => GetLength() == 0;
-	public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
 	public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
 	public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
 	public double AngleTo(XYZ o)

@@ -9,5 +9,4 @@ public class ExternalCommandData
 
 	public UIApplication Application { get; }
 	public View View => Application.ActiveUIDocument?.Document.ActiveView;
-	public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
 }

@@ -18,8 +18,6 @@ public class ExternalEvent : IDisposable
 	[ThreadStatic] static UIApplication host;
 	internal static UIApplication Host { get => host; set => host = value; }
 
-	public bool IsPending => false;
-
 	public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler ?? throw new ArgumentNullException(nameof(handler)));
 
 	public ExternalEventRequest Raise()

@@ -16,18 +16,11 @@ public class TaskDialog
 	public string Title { get; set; }
 	public string MainInstruction { get; set; }
 	public string MainContent { get; set; }
-	public string ExpandedContent { get; set; }
-	public string FooterText { get; set; }
-	public string VerificationText { get; set; }
-	public bool AllowCancellation { get; set; }
-	public bool TitleAutoPrefix { get; set; } = true;
 	public TaskDialogCommonButtons CommonButtons { get; set; }
 	public TaskDialogResult DefaultButton { get; set; }
-	public TaskDialogIcon MainIcon { get; set; }
 
 	public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => links.Add(id);
 	public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent) => links.Add(id);
-	public bool WasVerificationChecked() => false;
 
 	public TaskDialogResult Show()
 	{

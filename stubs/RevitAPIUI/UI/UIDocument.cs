@@ -16,7 +16,6 @@ public class UIDocument
 		get => Document.ActiveView;
 		set => Document.ActiveView = value;
 	}
-	public View ActiveGraphicalView => Document.ActiveView;
 	public void RefreshActiveView() { }
 
 	readonly List<UIView> openViews = new();

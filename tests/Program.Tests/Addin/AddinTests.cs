@@ -14,14 +14,13 @@ public sealed class AddinTests : IDisposable
 {
     const double Mm = 1 / 304.8;
     // One Revit session, as in Revit: the host's external event belongs to it; each test opens its own model.
-    static readonly UIApplication session = Start();
+    static readonly UIApplication session = new UIApplication(new Application { Username = "ann" });
+    static readonly RevitViewpointHost host = Start();
 
-    static UIApplication Start()
+    static RevitViewpointHost Start()
     {
-        var session = new UIApplication(new Application { Username = "ann" });
         RevitBoard.Addin.App.Startup(new UIControlledApplication(session));      // registers the .fcdev engine
-        RevitViewpointHost.Instance.ListClashCategories(_ => { });
-        return session;
+        return RevitViewpointHost.Instance;
     }
 
     readonly string dir = Directory.CreateTempSubdirectory("addin-").FullName;
@@ -29,7 +28,6 @@ public sealed class AddinTests : IDisposable
     readonly UIDocument ui;
     Level level = null!;
     View3D view = null!;
-    readonly RevitViewpointHost host = RevitViewpointHost.Instance;
 
     public AddinTests()
     {
@@ -126,6 +124,14 @@ public sealed class AddinTests : IDisposable
         Assert.True(view.IsSectionBoxActive && view.GetSectionBox().Max.IsAlmostEqualTo(box.Max));
         Assert.True(host.CanGoBack);
 
+        // The marker a picture shows: a ball in the box, gone again with null.
+        Vec V(double x, double y, double z) => new Vec(x, y, z);
+        host.ShowMarker(new Box { Origin = V(5, 5, 5), BasisX = V(1, 0, 0), BasisY = V(0, 1, 0), BasisZ = V(0, 0, 1), Min = V(-1, -1, -1), Max = V(1, 1, 1) }, null, true);
+        var ball = (Solid)((DirectShape)new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Single()).get_Geometry(new Options()).Single();
+        Assert.InRange(ball.Volume, 3.9, 4.19);                                      // 4/3 π, faceted
+        host.ShowMarker(null, null);
+        Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)));
+
         Assert.Null(Ask<string>(host.Back));
         Assert.Equal(plan.Id, ui.ActiveView.Id);
         Assert.False(host.CanGoBack);
@@ -139,6 +145,7 @@ public sealed class AddinTests : IDisposable
         Box(BuiltInCategory.OST_DuctCurves, new XYZ(5, -2, 3), new XYZ(6, 2, 4));                 // through the wall
         Box(BuiltInCategory.OST_DuctCurves, new XYZ(5, 3, 3), new XYZ(6, 5, 4));                  // clear of it
         var near = Box(BuiltInCategory.OST_DuctCurves, new XYZ(10, 130 * Mm, 3), new XYZ(11, 2, 4));   // 30 mm off its face
+        Change(() => { Grid.Create(doc, Line.CreateBound(new XYZ(5.5, -10, 0), new XYZ(5.5, 10, 0))); Grid.Create(doc, Line.CreateBound(new XYZ(-5, 1, 0), new XYZ(25, 1, 0))); });
 
         var categories = Ask<List<ClashCategory>>(host.ListClashCategories);
         Assert.Equal(ClashGroups.Hvac, categories.Single(c => c.Id == (long)BuiltInCategory.OST_DuctCurves).Group);
@@ -147,6 +154,14 @@ public sealed class AddinTests : IDisposable
         var found = Assert.Single(hard.Found);
         Assert.Equal((3, 1), (hard.ElementsA, hard.ElementsB));
         Assert.InRange(found.Center.X, 5, 6);
+        Assert.Equal("Grid 1 / 2", found.Location);
+
+        // The window's Select button, and what Revit then reports as selected.
+        Assert.Null(Ask<string>(done => host.SelectElements(new[] { found.A.UniqueId, found.B.UniqueId }, done)));
+        var selected = Ask<SelectionInfo>(host.ReadSelection);
+        Assert.Equal(new[] { found.A.Id, found.B.Id }, selected.Elements.Select(e => e.Id));
+        Assert.Equal(level.Name, selected.Level);
+        Assert.NotNull(Ask<string>(done => host.SelectElements(new[] { "gone" }, done)));
 
         test.Kind = ClashKind.Clearance;
         var clearance = Ask<ClashCellResult>(done => host.RunClashTest(test, 100, done));
@@ -186,9 +201,10 @@ public sealed class AddinTests : IDisposable
             for (double z = 1; z < 2.5; z += 0.1)
                 points.Add(new XYZ(x, -(100 + (x > 7 ? 40 : 3)) * Mm, z));     // off the south face: 3 mm, 40 mm past x = 7
         Scan(points);
+        string me = RevitBoard.Storage.BoardSettings.Load().EffectiveDisplayName;
         var request = new DeviationRequest
         {
-            Folder = dir, Author = "Ann", Mode = DeviationMode.Bands, GoodMm = 10, WarnMm = 25, SearchMm = 100, SpacingMm = 1,
+            Folder = dir, Author = me, Mode = DeviationMode.Bands, GoodMm = 10, WarnMm = 25, SearchMm = 100, SpacingMm = 1,
             MaxPoints = 100_000, GoodColour = 0x00FF00, WarnColour = 0xFFFF00, BadColour = 0xFF0000, HeatRangeMm = 50
         };
 
@@ -210,8 +226,12 @@ public sealed class AddinTests : IDisposable
         Assert.True(DeviationFile.Read(heat.FilePath, out _, out _, out _, out _, out int[] colours));
         Assert.DoesNotContain(request.GoodColour, colours);                          // heat colours, not bands
 
+        // A sync with central warns of one's own map and, answered by default, goes ahead.
+        Assert.False(session.Application.RaiseDocumentSynchronizingWithCentral(doc, true));
+        lock (TaskDialog.Shown) Assert.Contains(TaskDialog.Shown, text => text.Contains("You still have 1 TormeTia check point cloud(s)"));
+
         Assert.Null(Ask<string>(done => host.RemoveLorreNiaClouds(new[] { heat.MapId }, done)));
-        Assert.Empty(CloudChecks.ListLorreNiaCloudTypes(doc, "Ann"));
+        Assert.Empty(CloudChecks.ListLorreNiaCloudTypes(doc, me));
     }
 
     [Fact]
@@ -236,6 +256,22 @@ public sealed class AddinTests : IDisposable
         Assert.True(DeviationFile.Read(result.FilePath, out _, out _, out _, out _, out int[] kept, out _, out byte[] kinds, out _));
         Assert.All(kinds, k => Assert.Equal((byte)ObjectKind.Column, k));
         Assert.Equal(result.Kept, kept.Length);
+    }
+
+    [Fact]
+    public void The_360_link_meshes_the_model_round_its_centre_and_lists_the_frames_of_the_scans()
+    {
+        Wall wall = Wall(0, 0, 10, 0);
+        PointCloudInstance cloud = Scan(new List<XYZ> { XYZ.Zero, new XYZ(1, 1, 1) });
+        XYZ origin = ElementMeshBuilder.ComputeCentroid(doc);
+        Assert.True(origin.IsAlmostEqualTo(new XYZ(5, 0, 1500 * Mm)));
+        var builder = new ElementMeshBuilder(doc, origin);
+        foreach (Element e in ElementMeshBuilder.GetModelElements(doc)) builder.AddElement(e);
+        var mesh = builder.ExportMesh(Path.Combine(dir, "mesh-1.bin"));
+        Assert.Equal((24, 36), (mesh.VertexCount, mesh.IndexCount));            // six faces, two triangles each
+        Assert.Equal(wall.Id.Value, Assert.Single(mesh.Elements).Id);
+        Assert.True(File.Exists(mesh.File));
+        Assert.Equal(new[] { cloud.Id.ToString(), "internal" }, PanoFrameFactory.CollectPanoFrames(doc).Select(f => f.Id));
     }
 
     [Fact]

@@ -1,0 +1,120 @@
+using System;
+using System.Linq;
+using App.Commands;
+using Autodesk.Revit.DB;
+using TormeTia.Revit.Infrastructure;
+using WindowGeometry;
+
+namespace TrimMep;
+
+public partial class TrimMepCommand
+{
+    /// <summary>One trim: the second segment is shifted square to its axis (at most Settings' trim
+    ///  shift) so that its axis meets the first one's, each is cut or stretched to that corner on the
+    ///  side that was clicked, its section rolled to the first one's, and an elbow joins them. Null
+    ///  when done, else the reason; nothing is changed then.</summary>
+    private static string? Trim(Document document, PickedSegment first, PickedSegment second, FitSettings settings, out string? notice)
+    {
+        MEPCurve keeper = first.Segment;
+        MEPCurve adjusted = second.Segment;
+        TrimOutcome outcome = RunInTransaction(document, result =>
+        {
+            Line keep = (Line)((LocationCurve)keeper.Location).Curve;
+            Line move = (Line)((LocationCurve)adjusted.Location).Curve;
+            XYZ u = keep.Direction;
+            XYZ v = move.Direction;
+            XYZ w = keep.GetEndPoint(0) - move.GetEndPoint(0);
+            double b = u.DotProduct(v);
+            // Nearly parallel axes never meet at a corner.
+            if (1 - b * b < 1e-6)
+                return "The two segments are parallel: there is no corner to trim them to.";
+            double s = (b * v.DotProduct(w) - u.DotProduct(w)) / (1 - b * b);
+            double t = (v.DotProduct(w) - b * u.DotProduct(w)) / (1 - b * b);
+            XYZ corner = keep.GetEndPoint(0) + u * s;
+            XYZ shift = corner - (move.GetEndPoint(0) + v * t);
+            if (shift.GetLength() > UnitConversion.ToInternalMillimeters(settings.TrimShiftMaxMm))
+                return string.Format("The axes pass {0:0} mm apart, more than the {1:0} mm Trim MEP may shift a segment (Settings > MEP tools).", ToMm(shift.GetLength()), settings.TrimShiftMaxMm);
+            if (shift.GetLength() > 1e-9)
+            {
+                ElementTransformUtils.MoveElement(document, adjusted.Id, shift);
+                Log.Info($"Trim MEP: {adjusted.Id} shifted {ToMm(shift.GetLength()):0.0} mm so its axis meets {keeper.Id}'s");
+            }
+            result.FirstDistance = CutTo(keeper, first.ClickPoint, corner);
+            result.SecondDistance = CutTo(adjusted, second.ClickPoint, corner);
+            if (Math.Min(result.FirstDistance, result.SecondDistance) < UnitConversion.ToInternalMillimeters(MinimumRemainderMm))
+                return $"Less than {MinimumRemainderMm:0} mm of a segment would be left at the corner {FormatPoint(corner)}: click the parts to keep.";
+            document.Regenerate();
+            XYZ far = ((LocationCurve)adjusted.Location).Curve.GetEndPoint(0).DistanceTo(corner) > 1e-9
+                ? ((LocationCurve)adjusted.Location).Curve.GetEndPoint(0) : ((LocationCurve)adjusted.Location).Curve.GetEndPoint(1);
+            RotateToCommonPlane(document, keeper, adjusted, corner, far);
+            DisconnectFromEverything(keeper, MatchingSide(keeper, corner));
+            DisconnectFromEverything(adjusted, MatchingSide(adjusted, corner));
+            FamilyInstance elbow = document.Create.NewElbowFitting(MatchingSide(keeper, corner), MatchingSide(adjusted, corner));
+            Log.Info($"Trim MEP: elbow {elbow.Id} at {FormatPoint(corner)} between {keeper.Id} and {adjusted.Id}");
+            return null;
+        });
+        notice = outcome.Message is null ? $"Trimmed: {ToMm(outcome.FirstDistance):0} + {ToMm(outcome.SecondDistance):0} mm to the corner" : null;
+        return outcome.Message;
+    }
+
+    /// <summary>Brings the segment's end on the corner's side to the corner, keeping the part that was
+    ///  clicked (the longer one without a click); returns the length left.</summary>
+    private static double CutTo(MEPCurve segment, XYZ? click, XYZ corner)
+    {
+        Line line = (Line)((LocationCurve)segment.Location).Curve;
+        XYZ[] ends = { line.GetEndPoint(0), line.GetEndPoint(1) };
+        XYZ toward = click is null ? null! : click - corner;
+        // The kept end lies on the clicked side of the corner; without a click, it is the farther end.
+        XYZ kept = click is null || Math.Abs(ends[0].DistanceTo(ends[1])) < 1e-9
+            ? ends.OrderByDescending(e => e.DistanceTo(corner)).First()
+            : ends.OrderByDescending(e => (e - corner).DotProduct(toward)).First();
+        double left = kept.DistanceTo(corner);
+        // Too short a remainder is left as it is: the caller refuses the trim.
+        if (left >= UnitConversion.ToInternalMillimeters(MinimumRemainderMm))
+            ((LocationCurve)segment.Location).Curve = kept == ends[0] ? Line.CreateBound(kept, corner) : Line.CreateBound(corner, kept);
+        return left;
+    }
+
+    /// <summary>Extend MEP: the branch is shifted square to its axis (at most Settings' trim shift) so
+    ///  that its axis meets the main's, its end on that side is brought to the main, the main is broken
+    ///  there and a tee joins the three ends. Null when done, else the reason; nothing is changed then.</summary>
+    internal static string? ExtendToMain(Document document, PickedSegment main, PickedSegment branch, FitSettings settings, out string? notice)
+    {
+        MEPCurve mainSegment = main.Segment;
+        MEPCurve branchSegment = branch.Segment;
+        TrimOutcome outcome = RunInTransaction(document, result =>
+        {
+            Line run = (Line)((LocationCurve)mainSegment.Location).Curve;
+            Line side = (Line)((LocationCurve)branchSegment.Location).Curve;
+            XYZ u = run.Direction;
+            XYZ v = side.Direction;
+            XYZ w = run.GetEndPoint(0) - side.GetEndPoint(0);
+            double b = u.DotProduct(v);
+            if (1 - b * b < 1e-6)
+                return "The branch is parallel to the main: it cannot be extended to it.";
+            double s = (b * v.DotProduct(w) - u.DotProduct(w)) / (1 - b * b);
+            double t = (v.DotProduct(w) - b * u.DotProduct(w)) / (1 - b * b);
+            // The tee must sit on the main, clear of its ends.
+            double margin = UnitConversion.ToInternalMillimeters(MinimumRemainderMm);
+            if (s < margin || s > run.Length - margin)
+                return "The branch's axis meets the main's line beyond its ends: pick a main that runs past the branch.";
+            XYZ at = run.GetEndPoint(0) + u * s;
+            XYZ shift = at - (side.GetEndPoint(0) + v * t);
+            if (shift.GetLength() > UnitConversion.ToInternalMillimeters(settings.TrimShiftMaxMm))
+                return string.Format("The axes pass {0:0} mm apart, more than the {1:0} mm Extend MEP may shift a branch (Settings > MEP tools).", ToMm(shift.GetLength()), settings.TrimShiftMaxMm);
+            if (shift.GetLength() > 1e-9)
+                ElementTransformUtils.MoveElement(document, branchSegment.Id, shift);
+            result.SecondDistance = CutTo(branchSegment, branch.ClickPoint, at);
+            if (result.SecondDistance < margin)
+                return $"Less than {MinimumRemainderMm:0} mm of the branch would be left: click the part to keep.";
+            DisconnectFromEverything(branchSegment, MatchingSide(branchSegment, at));
+            MEPCurve rest = BreakAt(document, mainSegment, at);
+            document.Regenerate();
+            FamilyInstance tee = document.Create.NewTeeFitting(MatchingSide(mainSegment, at), MatchingSide(rest, at), MatchingSide(branchSegment, at));
+            Log.Info($"Extend MEP: tee {tee.Id} at {FormatPoint(at)}: main {mainSegment.Id} + {rest.Id}, branch {branchSegment.Id}");
+            return null;
+        });
+        notice = outcome.Message is null ? $"Extended: {ToMm(outcome.SecondDistance):0} mm of branch to the main" : null;
+        return outcome.Message;
+    }
+}
