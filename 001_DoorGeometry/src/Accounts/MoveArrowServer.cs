@@ -66,7 +66,7 @@ namespace Accounts
         public static readonly ColorWithTransparency PlaneColor = new ColorWithTransparency(255u, 40u, 40u, 0u);
         public static readonly ColorWithTransparency AxisColor = new ColorWithTransparency(190u, 60u, 255u, 0u);
         private static readonly ColorWithTransparency MiddleMarkerColor = new ColorWithTransparency(255u, 255u, 255u, 0u);
-        private static readonly AdjustDirection[] Directions = new AdjustDirection[] { AdjustDirection.Extend, AdjustDirection.Retract, AdjustDirection.Up, AdjustDirection.Down, AdjustDirection.Left, AdjustDirection.Right };
+        private static readonly AdjustDirection[] Directions = new AdjustDirection[] { AdjustDirection.Forward, AdjustDirection.Backward, AdjustDirection.Up, AdjustDirection.Down, AdjustDirection.Left, AdjustDirection.Right };
         private static readonly ColorWithTransparency OutlineColor = new ColorWithTransparency(15u, 15u, 15u, 0u);
         private static readonly ColorWithTransparency EndMarkerColor = new ColorWithTransparency(255u, 210u, 0u, 0u);
         #endregion
@@ -272,9 +272,9 @@ namespace Accounts
             XYZ order = index == 0 ? -along : along;
             switch (direction)
             {
-                case AdjustDirection.Extend:
+                case AdjustDirection.Forward:
                     return order;
-                case AdjustDirection.Retract:
+                case AdjustDirection.Backward:
                     return -order;
                 case AdjustDirection.Up:
                     return up;
@@ -330,7 +330,7 @@ namespace Accounts
                     // The middle group uses the second end's frame, so its "extend" points
                     // start→end.
                     XYZ axis = ArrowDirection(startPoint, endPoint, end == 2 ? 1 : end, direction);
-                    bool t = direction == AdjustDirection.Extend || direction == AdjustDirection.Retract;
+                    bool t = direction == AdjustDirection.Forward || direction == AdjustDirection.Backward;
                     // Side arrows start at the pipe surface (radius) plus 3 px. Extend and retract
                     // start 3 px from the end point itself. Each arrow is 32 px long at its own
                     // depth.
@@ -554,7 +554,7 @@ namespace Accounts
             {
                 // Extend and retract are green, up and down blue, the two turns purple, and left
                 // and right red.
-                ColorWithTransparency color = target.Direction == AdjustDirection.Extend || target.Direction == AdjustDirection.Retract ? ArrowColor : target.Direction == AdjustDirection.Up || target.Direction == AdjustDirection.Down ? ShaftColor : target.Direction == AdjustDirection.Clockwise || target.Direction == AdjustDirection.CounterClockwise ? AxisColor : PlaneColor;
+                ColorWithTransparency color = target.Direction == AdjustDirection.Forward || target.Direction == AdjustDirection.Backward ? ArrowColor : target.Direction == AdjustDirection.Up || target.Direction == AdjustDirection.Down ? ShaftColor : target.Direction == AdjustDirection.Clockwise || target.Direction == AdjustDirection.CounterClockwise ? AxisColor : PlaneColor;
                 if (target.Points != null)
                 {
                     // Curved arrow: a ribbon along the polyline.
@@ -569,7 +569,7 @@ namespace Accounts
             }
             // The Extend arrow is taken as the one entry per group, so each group gets exactly one
             // marker.
-            foreach (AdjustmentState target in targets.Where(t => t.Direction == AdjustDirection.Extend))
+            foreach (AdjustmentState target in targets.Where(t => t.Direction == AdjustDirection.Forward))
             {
                 // A marker where each group of arrows stands.
                 double scale = target.Distance;

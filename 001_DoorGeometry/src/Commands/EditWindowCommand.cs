@@ -20,6 +20,123 @@ public class EditWindowCommand : RevitCommandBase
     public DoorAction EditSettings;
 
     /// <summary>
+    /// Runs the window panel's request: Load reads the opening clicked in the scan, Apply makes the window of
+    /// the panel's sizes in that wall (or, editing, gives the window a type of those sizes), Finish ends the
+    /// edit, FlipFacing / FlipHand flip the last window.
+    /// </summary>
+    protected override Autodesk.Revit.UI.Result ExecuteCore(Autodesk.Revit.UI.UIApplication uiApp)
+    {
+        var uiDoc = uiApp.ActiveUIDocument ?? throw new UtilityException("Open a project first.");
+        var document = uiDoc.Document;
+        PanelController.SetMode(EditSettings);
+        try
+        {
+            switch (EditSettings)
+            {
+                case DoorAction.Load:
+                    var sizes = PanelController.CurrentWindow()?.BuildWindowSizes ?? new WindowSizes();
+                    var wall = LoadOpening(uiDoc, sizes);
+                    PanelController.CurrentWindow()?.LoadSizes(sizes, true, UnitConversion.FromInternalMillimeters(wall.Width));
+                    PanelController.SendMessage(Caption + ": " + sizes.RoughWidth + " x " + sizes.RoughHeight + " mm read from the scan in wall " + RevitHelpers.GetIdValue(wall.Id) + ". Check the sizes, then make the window.", true);
+                    return Autodesk.Revit.UI.Result.Succeeded;
+                case DoorAction.Apply:
+                    var wanted = PanelController.CurrentWindow()?.BuildWindowSizes ?? throw new UtilityException("The panel's sizes do not read: correct them first.");
+                    if (PanelController.secondaryElementId != null && document.GetElement(PanelController.secondaryElementId) is FamilyInstance edited)
+                    {
+                        var type = WindowHelpers.ApplyWindowSizes(document, edited, wanted);
+                        PanelController.SendMessage("✓ Window " + RevitHelpers.GetIdValue(edited.Id) + " is now '" + type.Name + "'.", true);
+                        return Autodesk.Revit.UI.Result.Succeeded;
+                    }
+                    var host = (PanelController.pendingPreview == null ? null : document.GetElement(PanelController.pendingPreview) as Wall)
+                        ?? throw new UtilityException("Load the opening from the scan first: its wall is not known.");
+                    var window = PlaceWindow(document, wanted, host, PanelController.pendingState, PanelController.originPoint, out var outcome);
+                    PanelController.secondaryElementId = window.Id;
+                    PanelController.SendMessage("✓ Window " + RevitHelpers.GetIdValue(window.Id) + ": " + window.Symbol.Name + " (" + outcome + ").", true);
+                    return Autodesk.Revit.UI.Result.Succeeded;
+                case DoorAction.FlipFacing:
+                case DoorAction.FlipHand:
+                    if (PanelController.secondaryElementId == null || document.GetElement(PanelController.secondaryElementId) is not FamilyInstance last)
+                        throw new UtilityException("There is no window to flip yet.");
+                    var flipped = PanelController.CurrentWindow()?.BuildWindowSizes ?? WindowHelpers.ReadWindowSizes(last, out _);
+                    WindowHelpers.FlipWindow(document, last, flipped, PanelController.originPoint);
+                    return Autodesk.Revit.UI.Result.Succeeded;
+                case DoorAction.Finish:
+                    PanelController.secondaryElementId = null;
+                    PanelController.SendMessage("Done.", true);
+                    return Autodesk.Revit.UI.Result.Succeeded;
+                default:
+                    return Autodesk.Revit.UI.Result.Cancelled;
+            }
+        }
+        finally
+        {
+            PanelController.ClearMode();
+        }
+    }
+
+    /// <summary>
+    /// Load: one click on the opening in the scan; the opening found there gives the rough size and the sill,
+    /// its wall is kept for Apply (with the point on the wall's line below the opening, and the facing). An
+    /// opening that is in no straight wall is refused.
+    /// </summary>
+    internal static Wall LoadOpening(Autodesk.Revit.UI.UIDocument uiDoc, WindowSizes sizes)
+    {
+        var document = uiDoc.Document;
+        var settings = TormeTia.Revit.Infrastructure.FitSettings.Load();
+        var clouds = PipeFitPicker.GetPointCloudInstances(document, uiDoc.ActiveView);
+        if (clouds.Count == 0)
+            throw new UtilityException("The current view shows no point cloud. Open a view where the scan is visible.");
+        XYZ click;
+        using (var session = PipeFitPicker.StartPickSession(uiDoc, clouds, settings))
+            click = PipeFitPicker.PickFitPoint(uiDoc, clouds, settings, Caption + "  ·  Click inside the window opening (Esc to stop)", 1, session);
+        var at = PipeFitPicker.ToMetres(click);
+        var found = BoxFitting.OpeningDetector.Detect(at, PipeFitPicker.CreateSampler(clouds, settings)(at, at, 2.5));
+        Log.Info(Caption + ": opening " + (found.Found ? found.OpeningWidth.ToString("0.000") + " x " + found.OpeningHeight.ToString("0.000") + " m" : found.ProblemText) + " | " + string.Join(" | ", found.Notes));
+        if (!found.Found)
+            throw new UtilityException(found.ProblemText);
+        var centre = PipeFitPicker.ToModel(found.OpeningCenter);
+        var wall = new FilteredElementCollector(document).OfClass(typeof(Wall)).Cast<Wall>()
+            .Where(w => w.WallType?.Kind == WallKind.Basic && (w.Location as LocationCurve)?.Curve is Line)
+            .Select(w => new { Wall = w, Line = (Line)((LocationCurve)w.Location).Curve })
+            .Select(m => new { m.Wall, m.Line, Distance = m.Line.Project(new XYZ(centre.X, centre.Y, m.Line.GetEndPoint(0).Z))?.Distance ?? double.MaxValue })
+            .Where(m => m.Distance <= m.Wall.Width / 2 + UnitConversion.ToInternalMillimeters(100d))
+            .OrderBy(m => m.Distance).FirstOrDefault()
+            ?? throw new UtilityException("The opening is not in a wall of the model: draw the wall first, then load the opening.");
+        var level = document.GetElement(wall.Wall.LevelId) as Level;
+        sizes.RoughWidth = Math.Round(found.OpeningWidth * 1000d);
+        sizes.RoughHeight = Math.Round(found.OpeningHeight * 1000d);
+        sizes.Width = sizes.RoughWidth - sizes.FrameLeft - sizes.FrameRight;
+        sizes.Height = sizes.RoughHeight - sizes.FrameTop - sizes.FrameBottom;
+        sizes.Sill = Math.Round(found.BottomZ * 1000d - UnitConversion.FromInternalMillimeters(level?.Elevation ?? 0d));
+        var onLine = wall.Line.Project(new XYZ(centre.X, centre.Y, wall.Line.GetEndPoint(0).Z)).XYZPoint;
+        PanelController.pendingPreview = wall.Wall.Id;
+        PanelController.pendingState = new XYZ(onLine.X, onLine.Y, UnitConversion.ToInternalMeters(found.BottomZ));
+        PanelController.originPoint = PipeFitPicker.ToModel(found.WallNormal).Normalize();
+        PanelController.secondaryElementId = null;
+        return wall.Wall;
+    }
+
+    /// <summary>
+    /// The window of the sizes (its family found or built, a type per size and wall) placed in the wall at the
+    /// point, turned to the facing.
+    /// </summary>
+    internal static FamilyInstance PlaceWindow(Document document, WindowSizes sizes, Wall wall, XYZ location, XYZ facing, out string outcome)
+    {
+        var symbol = WindowFamilies.FindOrCreateWindowType(document, sizes, UnitConversion.FromInternalMillimeters(wall.Width), out outcome);
+        FamilyInstance window;
+        using (var transaction = new Transaction(document, "TormeTia: Fast Window"))
+        {
+            transaction.Start();
+            if (!symbol.IsActive) symbol.Activate();
+            window = document.Create.NewFamilyInstance(location, symbol, wall, document.GetElement(wall.LevelId) as Level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            transaction.Commit();
+        }
+        WindowHelpers.FlipWindow(document, window, sizes, facing);
+        Log.Info(Caption + ": window " + RevitHelpers.GetIdValue(window.Id) + " '" + symbol.FamilyName + " : " + symbol.Name + "' (" + outcome + ")");
+        return window;
+    }
+
+    /// <summary>
     /// Matches any family instance in the Windows category, not only Fast Window families; the
     /// selection filter below uses it, so other windows stay pickable too.
     /// </summary>

@@ -30,9 +30,9 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
         global::WindowGeometry.ValveLibraryLauncher.ShowMessage("Click pipes where the valves go. Change the valve in the library at any time; Stop or Esc to finish.", true);
         // The loop runs only while the library panel is open; closing it ends the session even
         // between clicks.
-        while (global::WindowGeometry.ValveLibraryLauncher.Panel() != null)
+        while (global::WindowGeometry.ValveLibraryLauncher.Panel != null)
         {
-            global::WindowGeometry.ExportRequest valve = global::WindowGeometry.ValveLibraryLauncher.Panel().SelectedValve();
+            global::WindowGeometry.ExportRequest valve = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedValve();
             global::Autodesk.Revit.DB.Reference reference;
 
             try
@@ -42,7 +42,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
                 reference = uiDoc.Selection.PickObject(
                     global::Autodesk.Revit.UI.Selection.ObjectType.Element,
                     new PipeSelectionFilter(),
-                    string.Format("{0} (Beta) · {1} ({2}{3}): click a pipe where it goes ({4} made; Esc to finish)", "Fast Valve", valve.Name, global::WindowGeometry.ValveLibraryLauncher.Panel().SelectedLabelStyle(), global::WindowGeometry.ValveLibraryLauncher.Panel().IsFlowFlipped() ? ", flipped" : "", placed)
+                    string.Format("{0} (Beta) · {1} ({2}{3}): click a pipe where it goes ({4} made; Esc to finish)", "Fast Valve", valve.Name, global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedLabelStyle(), global::WindowGeometry.ValveLibraryLauncher.Panel.IsFlowFlipped() ? ", flipped" : "", placed)
                 );
             }
             catch (global::Autodesk.Revit.Exceptions.OperationCanceledException)
@@ -52,14 +52,14 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
 
             // The panel may have been closed or changed while the user was picking, so it is
             // checked and the valve read again after the click.
-            if (global::WindowGeometry.ValveLibraryLauncher.Panel() == null)
+            if (global::WindowGeometry.ValveLibraryLauncher.Panel == null)
                 break;
-            valve = global::WindowGeometry.ValveLibraryLauncher.Panel().SelectedValve();
+            valve = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedValve();
 
-            global::WindowGeometry.EndConnection endConnection = global::WindowGeometry.ValveLibraryLauncher.Panel().SelectedEndConnection();
-            global::WindowGeometry.OperatorType operatorType = global::WindowGeometry.ValveLibraryLauncher.Panel().SelectedOperator();
-            global::WindowGeometry.LabelStyle labelStyle = global::WindowGeometry.ValveLibraryLauncher.Panel().SelectedLabelStyle();
-            bool flipped = global::WindowGeometry.ValveLibraryLauncher.Panel().IsFlowFlipped();
+            global::WindowGeometry.EndConnection endConnection = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedEndConnection();
+            global::WindowGeometry.OperatorType operatorType = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedOperator();
+            global::WindowGeometry.LabelStyle labelStyle = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedLabelStyle();
+            bool flipped = global::WindowGeometry.ValveLibraryLauncher.Panel.IsFlowFlipped();
             // Only UtilityException is caught here, so a refused pipe shows its message and the
             // loop carries on to the next click; any other exception ends the command.
             try
@@ -114,23 +114,23 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
         if (FromInternalMm(diameter) > largest.Number * 1.1 || FromInternalMm(diameter) < smallest.Number * 0.8)
             throw new global::App.Commands.UtilityException(string.Format("The valve library goes from {0} to {1}: this pipe is {2}. Nothing was created.", smallest.Format(labelStyle), largest.Format(labelStyle), global::WindowGeometry.LengthUnits.FormatDisplayWithUnit(doc, FromInternalMm(diameter))));
 
-        global::WindowGeometry.LabelFormatter size = global::WindowGeometry.ValveLibrary.SizeFor(FromInternalMm(diameter));
+        global::WindowGeometry.LabelFormatter size = global::WindowGeometry.ValveLibrary.NearestSize(FromInternalMm(diameter));
         // A valve's Priority is compared with the size's Style and used as an index into Sizes, so
         // sizes below that index are refused for this valve.
         if (size.Style < valve.Priority)
             throw new global::App.Commands.UtilityException(string.Format("{0}s start at {1}: this pipe is {2}. Choose another valve. Nothing was created.", valve.Name, global::WindowGeometry.ValveLibrary.Sizes[valve.Priority].Format(labelStyle), size.Format(labelStyle)));
 
-        global::WindowGeometry.EndConnection connection = global::WindowGeometry.ValveLibrary.ResolveEndConnection(valve, labelStyle, endConnection, size.Style);
+        global::WindowGeometry.EndConnection connection = global::WindowGeometry.ValveLibrary.ResolveConnection(valve, labelStyle, endConnection, size.Style);
         #endregion
 
         #region A type where the family makes one, name by class and type
         // When this size is not made with the resolved connection, the message lists the sizes
         // made with any of the valve's connection steps, taking the first and last as the range.
-        if (!global::WindowGeometry.ValveLibrary.IsMade(valve, labelStyle, connection, size))
+        if (!global::WindowGeometry.ValveLibrary.IsAvailable(valve, labelStyle, connection, size))
         {
             var available = new List<global::WindowGeometry.LabelFormatter>(global::WindowGeometry.ValveLibrary.Sizes.Where(delegate (global::WindowGeometry.LabelFormatter candidate)
             {
-                return valve.Steps.Any((global::WindowGeometry.EndConnection step) => global::WindowGeometry.ValveLibrary.IsMade(valve, labelStyle, step, candidate));
+                return valve.Steps.Any((global::WindowGeometry.EndConnection step) => global::WindowGeometry.ValveLibrary.IsAvailable(valve, labelStyle, step, candidate));
             }));
             throw new global::App.Commands.UtilityException((available.Count == 0) ? $"{valve.Name}s are not made in {size.Format(labelStyle)}. Choose another valve. Nothing was created." : $"{valve.Name}s are made from {available[0].Format(labelStyle)} to {available[available.Count - 1].Format(labelStyle)}: this pipe is {size.Format(labelStyle)}. Choose another valve. Nothing was created.");
         }
@@ -141,7 +141,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
         #region Check that the valve fits on the pipe
         // ValveLength is in millimetres: it is halved in internal units for the fit test, but the
         // message formats it as it stands.
-        double valveLength = global::WindowGeometry.ValveLibrary.ValveLength(valve, labelStyle, connection, size);
+        double valveLength = global::WindowGeometry.ValveLibrary.GetLength(valve, labelStyle, connection, size);
         double halfLength = ToInternalMm(valveLength / 2d);
         double clearance = ToInternalMm(20d);
         // The valve needs 20 mm clear of each pipe end. A 200 mm valve on a 1000 mm pipe fits only
@@ -174,7 +174,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
         var level = doc.GetElement(pipe.ReferenceLevel?.Id ?? global::Autodesk.Revit.DB.ElementId.InvalidElementId) as global::Autodesk.Revit.DB.Level ?? global::DoorGeometry.BeamSectionHelpers.FindLevelAtElevation(doc, point.Z);
         #endregion
 
-        global::WindowGeometry.Log.Info($"{"Fast Valve"}: pipe {global::App.Commands.RevitHelpers.GetIdValue(pipe.Id)} Ø{FromInternalMm(diameter):0.#} mm ({FromInternalMm(length):0} mm long), click {FromInternalMm(along):0} mm along it -> type '{symbol.Name}' ({labelStyle}, {connection}, {op}{(flipped ? ", flipped" : "")})");
+        global::WindowGeometry.Log.Info($"{"Fast Valve"}: pipe {(global::App.Commands.RevitHelpers.GetIdValue(pipe.Id))} Ø{FromInternalMm(diameter):0.#} mm ({FromInternalMm(length):0} mm long), click {FromInternalMm(along):0} mm along it -> type '{symbol.Name}' ({labelStyle}, {connection}, {op}{(flipped ? ", flipped" : "")})");
 
         global::Autodesk.Revit.DB.Transaction transaction = new global::Autodesk.Revit.DB.Transaction(doc, "TormeTia: Fast Valve");
         using (transaction)
@@ -286,7 +286,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
                 }
             }
 
-            instance.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set($"TormeTia Fast Valve: {family.Name} {symbol.Name} on pipe {global::App.Commands.RevitHelpers.GetIdValue(pipe.Id)}");
+            instance.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set($"TormeTia Fast Valve: {family.Name} {symbol.Name} on pipe {(global::App.Commands.RevitHelpers.GetIdValue(pipe.Id))}");
 
             // A commit can fail without throwing, for example when Revit rejects the result; that
             // is reported as nothing changed.
@@ -298,7 +298,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
             }
 
             string systemName = pipe.MEPSystem?.Name ?? "no system";
-            global::WindowGeometry.Log.Info($"{"Fast Valve"}: valve {global::App.Commands.RevitHelpers.GetIdValue(instance.Id)} '{family.Name} : {symbol.Name}' at {global::DoorGeometry.BeamSectionHelpers.FormatPointMm(point)}, pipe now {global::App.Commands.RevitHelpers.GetIdValue(pipe.Id)} + {global::App.Commands.RevitHelpers.GetIdValue(newPipe.Id)}, connected ({systemName}){insulationNote}");
+            global::WindowGeometry.Log.Info($"{"Fast Valve"}: valve {(global::App.Commands.RevitHelpers.GetIdValue(instance.Id))} '{family.Name} : {symbol.Name}' at {(global::DoorGeometry.BeamSectionHelpers.FormatPointMm(point))}, pipe now {(global::App.Commands.RevitHelpers.GetIdValue(pipe.Id))} + {(global::App.Commands.RevitHelpers.GetIdValue(newPipe.Id))}, connected ({systemName}){insulationNote}");
             // The user's connection or operator choice is noted only when one was made (not 0) and
             // the size forced a different one.
             string changes = (endConnection != connection && endConnection != 0 ? $"; {endConnection} is not made in {size.Format(labelStyle)}: {connection}" : "") + ((operatorType != op && operatorType != 0) ? $"; {operatorType} is not made in {size.Format(labelStyle)}: {op}" : "");

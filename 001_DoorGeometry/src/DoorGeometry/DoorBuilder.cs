@@ -518,7 +518,7 @@ static class DoorBuilder
 		double face = DoorLayout.ResolveLeafPosition (model.Sizes, sweep.Source, wall, thickness);
 		int direction = Math.Sign (end - start);
 		double left = Math.Min (start, end), right = Math.Max (start, end);
-		var opening = sweep.Source.Kind == "Roll" ? null : DoorLayout.GlassRegion (model.Sizes, left, right, sweep.Source.IsSmallLeaf);
+		var opening = sweep.Source.OpenMode == "Roll" ? null : DoorLayout.GlassRegion (model.Sizes, left, right, sweep.Source.Reversed);
 		// createdSolids is reset for each leaf so that a wing rotation moves only the solids of
 		// that leaf.
 		createdSolids = new List<ElementId> ();
@@ -530,7 +530,7 @@ static class DoorBuilder
 		else if (opening != null)
 		{
 			AddBox (familyDoc, ElevationPlane (familyDoc, face - thickness / 2 - 3), opening [0], opening [1], opening [2], opening [3], 6, subcategories, "Glass");
-			foreach (var bar in DoorLayout.MullionBars (model.Sizes, opening, sweep.Source.IsSmallLeaf))
+			foreach (var bar in DoorLayout.MullionBars (model.Sizes, opening, sweep.Source.Reversed))
 				AddBox (familyDoc, ElevationPlane (familyDoc, face - thickness * .8), bar [0], bar [1], bar [2], bar [3], thickness * .6, subcategories, "Panel");
 		}
 		var sizes = model.Sizes;
@@ -543,7 +543,7 @@ static class DoorBuilder
 			false
 		})
 		{
-			if (sizes.Handle == "None" || !sweep.Source.HasHandle)
+			if (sizes.Handle == "None" || !sweep.Source.IsTerminal)
 				continue;
 			if (sizes.HandleSides == "Front" && !front || sizes.HandleSides == "Back" && front)
 				continue;
@@ -572,11 +572,11 @@ static class DoorBuilder
 		}
 		var planPlane = SketchPlane.Create (familyDoc, Plane.CreateByNormalAndOrigin (XYZ.BasisZ, XYZ.Zero));
 		double swing = Math.Abs (end - start);
-		if (sweep.Source.IsSliding ())
+		if (sweep.Source.IsSlide ())
 			DrawSlidingSwing (familyDoc, model, subcategories, planPlane, left, right, face, -direction);
-		else if (sweep.Source.Kind == "Roll")
+		else if (sweep.Source.OpenMode == "Roll")
 			DrawRollSwing (familyDoc, model, subcategories, planPlane, left, right, face);
-		else if (sweep.Source.Kind == "Wing")
+		else if (sweep.Source.OpenMode == "Wing")
 		{
 			double angle = sweep.Angle * Math.PI / 180;
 			// Wing leaves are drawn flat and then rotated about the vertical axis through the
@@ -585,9 +585,9 @@ static class DoorBuilder
 				ElementTransformUtils.RotateElements (familyDoc, createdSolids, Line.CreateBound (XYZ.Zero, XYZ.BasisZ), angle);
 			AddSymbolicLine (familyDoc, planPlane, Line.CreateBound (XYZ.Zero, new XYZ (toInternal (right * Math.Cos (angle)), toInternal (right * Math.Sin (angle)), 0)), subcategories, "Plan Swing");
 		}
-		else if (sweep.Source.Kind == "Pivot")
+		else if (sweep.Source.OpenMode == "Pivot")
 			DrawPivotSwing (familyDoc, model, subcategories, planPlane, sweep, face);
-		else if (sweep.Source.Kind == "Fold")
+		else if (sweep.Source.OpenMode == "Fold")
 		{
 			var elevationPlane = ElevationPlane (familyDoc, face);
 			var bottom = new XYZ (toInternal (end), toInternal (face), toInternal (model.GetMinimumMargin ()));

@@ -369,7 +369,7 @@ internal static class DoorFamilyBuilder3
                 profile.Append(Line.CreateBound(corner2, corner3));
                 profile.Append(Line.CreateBound(corner3, corner0));
                 CurveArrArray profiles = [];
-                _ = profiles.Append(profile);
+                profiles.Append(profile);
                 SketchPlane sketchPlane = SketchPlane.Create(familyDocument,
                     Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero));
                 // Only the Void part is a void extrusion. Every other part is solid. The profile

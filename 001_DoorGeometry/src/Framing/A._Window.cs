@@ -217,7 +217,7 @@ namespace Framing
             arrangement.Columns = columns;
             for (var i = 0; i < columns; i++)
             {
-                var box = new ComboBox { ItemsSource = WindowLayout2.TypeLabels, Margin = new Thickness(2), FontSize = 12 };
+                var box = new ComboBox { ItemsSource = WindowLayout2.GridDesignLabels, Margin = new Thickness(2), FontSize = 12 };
                 // A kind not found in TypeCodes gives -1, which Math.Max turns into the first
                 // entry.
                 box.SelectedIndex = Math.Max(0, Array.IndexOf(WindowLayout2.TypeCodes, i < kinds.Length ? kinds[i] : "FIX"));

@@ -27,7 +27,7 @@ internal static class IconRenderer
         EndConnection normalizedDirection = ValveLibrary.ResolveConnection(model, position, direction, normalizedLayout.Style);
         OperatorType normalizedHidDirection = ValveLibrary.ResolveOperator(model, hidDirection, normalizedLayout.Style);
 
-        List<Orientation> items = ValveLibrary.GetRenderItems(model, position, normalizedDirection, normalizedHidDirection, normalizedLayout, true);
+        List<Orientation> items = ValveLibrary.BuildShapes(model, position, normalizedDirection, normalizedHidDirection, normalizedLayout, true);
 
         Rect bounds = Rect.Empty;
         foreach (Orientation item in items)
@@ -78,18 +78,18 @@ internal static class IconRenderer
     {
         // The target number is never below the formatter for model.Priority, so asking for a
         // smaller resolution still aims at least that high.
-        LabelFormatter targetLayout = ValveLibrary.ForNumber(
-            Math.Max(logicalResolution, ValveLibrary.Formatters[model.Priority].Number));
+        LabelFormatter targetLayout = ValveLibrary.NearestSize(
+            Math.Max(logicalResolution, ValveLibrary.Sizes[model.Priority].Number));
         // Candidates are ranked by Style distance from the target. On a tie the larger Style comes
         // first.
-        IOrderedEnumerable<LabelFormatter> orderedLayouts = ValveLibrary.Formatters
+        IOrderedEnumerable<LabelFormatter> orderedLayouts = ValveLibrary.Sizes
             .OrderBy(item => Math.Abs(item.Style - targetLayout.Style))
             .ThenByDescending(item => item.Style);
 
         foreach (LabelFormatter layout in orderedLayouts)
         {
             EndConnection visual = ValveLibrary.ResolveConnection(model, position, direction, layout.Style);
-            if (!ValveLibrary.CanRender(model, position, visual, layout))
+            if (!ValveLibrary.IsAvailable(model, position, visual, layout))
             {
                 continue;
             }
@@ -111,7 +111,7 @@ internal static class IconRenderer
 
         // If no layout keeps the requested directions, the nearest renderable layout is used while
         // ignoring direction. If none can render, the target layout is returned unchecked.
-        return orderedLayouts.FirstOrDefault(layout => ValveLibrary.CanRender(
+        return orderedLayouts.FirstOrDefault(layout => ValveLibrary.IsAvailable(
                    model,
                    position,
                    ValveLibrary.ResolveConnection(model, position, direction, layout.Style),

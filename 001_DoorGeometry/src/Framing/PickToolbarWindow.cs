@@ -224,7 +224,7 @@ public sealed class PickToolbarWindow : System.Windows.Window
 	/// <summary>Removes the last entered point.</summary>
 	private void OnRemoveLastClicked(object sender, RoutedEventArgs e)
 	{
-		Choose(PickToolbarAction.UndoLast);
+		Choose(PickToolbarAction.Undo);
 	}
 
 	private void OnCancelClicked(object sender, RoutedEventArgs e)

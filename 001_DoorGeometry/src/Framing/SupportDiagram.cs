@@ -142,7 +142,7 @@ namespace Framing
             }
 
             var runs = new List<Rect>();
-            var round = Hanger.Shape == ClampStyle.PipeOrRoundDuct;
+            var round = Hanger.Shape == ClampStyle.Round;
             if (!multiple) {
                 runs.Add(round
                     ? new Rect(state.CenterX - radius,

@@ -74,7 +74,7 @@ namespace Framing
 
             var left = new StackPanel { Margin = new Thickness(20, 14, 16, 16) };
             left.Children.Add(BuildStepHeader("1", "System"));
-            left.Children.Add(BuildChoiceRow(systemCards, new object[] { ClampStyle.PipeOrRoundDuct, ClampStyle.RectangularDuct }, new[] { "Pipe / round duct", "Rectangular duct / cable tray" }, OnSystemPicked));
+            left.Children.Add(BuildChoiceRow(systemCards, new object[] { ClampStyle.Round, ClampStyle.Rectangular }, new[] { "Pipe / round duct", "Rectangular duct / cable tray" }, OnSystemPicked));
             left.Children.Add(BuildStepHeader("2", "Hanging or standing"));
             left.Children.Add(BuildChoiceRow(kindCards, new object[] { BundleKind.Hanging, BundleKind.Standing }, new[] { "Hanging · rods to the structure above", "Standing · from the floor" }, OnKindPicked));
             left.Children.Add(BuildStepHeader("3", "Support type"));
@@ -95,7 +95,7 @@ namespace Framing
             // The steel choice is restored from its saved text form; Prompt writes it back with
             // ToString.
             steelSelector.SetSelection(SupportDimensions.Parse(settings.SupportSteel));
-            steelSelector.AddChanged(OnSteelChanged);
+            steelSelector.Changed += OnSteelChanged;
             bundleCheck.IsChecked = settings.SupportBundle;
             right.Children.Add(uBoltCheck);
             right.Children.Add(topPlateCheck);
@@ -135,7 +135,7 @@ namespace Framing
             grid.Children.Add(rightBorder);
             Content = grid;
             // An empty or unknown saved text falls back to pipe / round duct.
-            system = Enum.TryParse(settings.SupportSystem, out ClampStyle parsedSystem) ? parsedSystem : ClampStyle.PipeOrRoundDuct;
+            system = Enum.TryParse(settings.SupportSystem, out ClampStyle parsedSystem) ? parsedSystem : ClampStyle.Round;
             // An empty or unknown saved text falls back to hanging.
             kind = Enum.TryParse(settings.SupportKind, out BundleKind parsedKind) ? parsedKind : BundleKind.Hanging;
             Rebuild(settings.SupportType);

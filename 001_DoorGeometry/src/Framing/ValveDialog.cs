@@ -29,7 +29,7 @@ internal sealed class ValveDialog : Window
   /// These statics outlive a single window, so a new dialog opened in the same session starts with
   /// the last valve, system, flip state and per-valve choices.
   /// </summary>
-  private static ExportFormat lastValve = ExportFormat.a;
+  private static ExportFormat lastValve = ExportFormat.BallValve;
   private static LabelStyle? lastSystem;
   private static bool lastFlip;
   private static readonly Dictionary<ExportFormat, EndConnection> lastEnds = new Dictionary<ExportFormat, EndConnection>();
@@ -66,7 +66,7 @@ internal sealed class ValveDialog : Window
     get
     {
       ComboBoxItem selectedItem = this.endCombo.SelectedItem as ComboBoxItem;
-      return selectedItem != null ? (EndConnection)selectedItem.Tag : EndConnection.A;
+      return selectedItem != null ? (EndConnection)selectedItem.Tag : EndConnection.None;
     }
   }
 
@@ -75,7 +75,7 @@ internal sealed class ValveDialog : Window
     get
     {
       ComboBoxItem selectedItem = this.operatorCombo.SelectedItem as ComboBoxItem;
-      return selectedItem != null ? (OperatorType)selectedItem.Tag : OperatorType.A;
+      return selectedItem != null ? (OperatorType)selectedItem.Tag : OperatorType.None;
     }
   }
 
@@ -117,10 +117,10 @@ internal sealed class ValveDialog : Window
     // The window opens without taking focus, so keyboard focus stays with the owner.
     this.ShowActivated = false;
     this.groupList.Items.Add(new ListBoxItem { Content = "All valves", Tag = null, Padding = new Thickness(8.0, 6.0, 8.0, 6.0) });
-    foreach (string group in ValveLibrary.eix)
+    foreach (string group in ValveLibrary.Categories)
     {
       string categoryName = group;
-      int num = ValveLibrary.eiz.Count(v => v.Path == categoryName);
+      int num = ValveLibrary.Valves.Count(v => v.Path == categoryName);
       this.groupList.Items.Add(new ListBoxItem
       {
         Content = $"{categoryName}  ({num})",
@@ -187,8 +187,8 @@ internal sealed class ValveDialog : Window
       VerticalAlignment = VerticalAlignment.Center,
       FontWeight = FontWeights.SemiBold
     });
-    this.metricButton.Content = ValveLibrary.A(LabelStyle.A);
-    this.imperialButton.Content = ValveLibrary.A(LabelStyle.a);
+    this.metricButton.Content = ValveLibrary.StandardLabel(LabelStyle.Metric);
+    this.imperialButton.Content = ValveLibrary.StandardLabel(LabelStyle.Imperial);
     this.imperialButton.Margin = new Thickness(6.0, 0.0, 0.0, 0.0);
     stackPanel3.Children.Add(this.metricButton);
     stackPanel3.Children.Add(this.imperialButton);
@@ -226,9 +226,9 @@ internal sealed class ValveDialog : Window
     // Selecting index 0 ("All valves") raises OnGroupChanged, which builds the cards before
     // SelectValve highlights and updates one of them.
     this.groupList.SelectedIndex = 0;
-    // lastValve starts at ExportFormat.a, so a library lookup for it must succeed on first
+    // lastValve starts at ExportFormat.BallValve, so a library lookup for it must succeed on first
     // opening.
-    this.SelectValve(ValveLibrary.A(lastValve));
+    this.SelectValve(ValveLibrary.Get(lastValve));
     this.ShowStatus("Choose a valve, then Place and click pipes in the model. The size follows each pipe.");
   }
 
@@ -277,8 +277,8 @@ internal sealed class ValveDialog : Window
 
   private void UpdateSystemButtons()
   {
-    this.metricButton.IsChecked = new bool?(this.SelectedSystem == LabelStyle.A);
-    this.imperialButton.IsChecked = new bool?(this.SelectedSystem == LabelStyle.a);
+    this.metricButton.IsChecked = new bool?(this.SelectedSystem == LabelStyle.Metric);
+    this.imperialButton.IsChecked = new bool?(this.SelectedSystem == LabelStyle.Imperial);
     foreach (ToggleButton toggleButton in new ToggleButton[] { this.metricButton, this.imperialButton })
     {
       bool isChecked = toggleButton.IsChecked.GetValueOrDefault();
@@ -296,7 +296,7 @@ internal sealed class ValveDialog : Window
     string selectedGroup = (this.groupList.SelectedItem as ListBoxItem)?.Tag as string;
     this.valvePanel.Children.Clear();
     this.valveCards.Clear();
-    foreach (string group in ValveLibrary.eix.Where(g => selectedGroup == null || g == selectedGroup))
+    foreach (string group in ValveLibrary.Categories.Where(g => selectedGroup == null || g == selectedGroup))
     {
       string groupName = group;
       this.valvePanel.Children.Add(new TextBlock
@@ -307,9 +307,9 @@ internal sealed class ValveDialog : Window
         Width = 2000.0,
         Margin = new Thickness(2.0, 6.0, 0.0, 4.0)
       });
-      foreach (ExportRequest valve in ValveLibrary.eiz.Where(v => v.Path == groupName))
+      foreach (ExportRequest valve in ValveLibrary.Valves.Where(v => v.Path == groupName))
         this.valvePanel.Children.Add(this.CreateCard(valve));
-      foreach ((string, string) upcoming in ValveLibrary.eja.Where(c => c.Item2 == groupName))
+      foreach ((string, string) upcoming in ValveLibrary.PlannedValves.Where(c => c.Item2 == groupName))
         this.valvePanel.Children.Add(ValveDialog.CreateComingSoonCard(upcoming.Item1));
     }
     this.HighlightSelection();
@@ -324,7 +324,7 @@ internal sealed class ValveDialog : Window
     // when none is stored.
     content.Children.Add(new Image
     {
-      Source = IconRenderer.RenderIcon(valve, this.SelectedSystem, lastEnds.TryGetValue(valve.Mode, out end) ? end : EndConnection.A, lastOperators.TryGetValue(valve.Mode, out op) ? op : OperatorType.A, 80),
+      Source = IconRenderer.RenderIcon(valve, this.SelectedSystem, lastEnds.TryGetValue(valve.Mode, out end) ? end : EndConnection.None, lastOperators.TryGetValue(valve.Mode, out op) ? op : OperatorType.None, 80),
       Width = 130.0,
       Height = 80.0,
       Stretch = Stretch.Uniform
@@ -338,7 +338,7 @@ internal sealed class ValveDialog : Window
     });
     content.Children.Add(new TextBlock
     {
-      Text = ValveLibrary.A(valve, this.SelectedSystem),
+      Text = ValveLibrary.SourceLabel(valve, this.SelectedSystem),
       FontSize = 10.5,
       Foreground = MutedBrush,
       TextAlignment = TextAlignment.Center,
@@ -416,31 +416,31 @@ internal sealed class ValveDialog : Window
     this.endCombo.Items.Clear();
     this.endCombo.Items.Add(new ComboBoxItem
     {
-      Content = ValveLibrary.A(EndConnection.A),
-      Tag = EndConnection.A
+      Content = ValveLibrary.ConnectionLabel(EndConnection.None),
+      Tag = EndConnection.None
     });
     foreach (EndConnection step in valve.Steps)
     {
       this.endCombo.Items.Add(new ComboBoxItem
       {
-        Content = ValveLibrary.A(step),
+        Content = ValveLibrary.ConnectionLabel(step),
         Tag = step
       });
     }
     this.operatorCombo.Items.Clear();
-    // The EndConnection.A entry for operators is only offered when the valve has a choice; with
+    // The EndConnection.None entry for operators is only offered when the valve has a choice; with
     // one operator that operator is the first item, and the combo is disabled below.
     if (valve.Items.Length > 1)
       this.operatorCombo.Items.Add(new ComboBoxItem
       {
-        Content = ValveLibrary.A(OperatorType.A),
-        Tag = OperatorType.A
+        Content = ValveLibrary.OperatorLabel(OperatorType.None),
+        Tag = OperatorType.None
       });
     foreach (OperatorType item in valve.Items)
     {
       this.operatorCombo.Items.Add(new ComboBoxItem
       {
-        Content = ValveLibrary.A(item),
+        Content = ValveLibrary.OperatorLabel(item),
         Tag = item
       });
     }
@@ -449,11 +449,11 @@ internal sealed class ValveDialog : Window
     // Each valve type keeps its own end connection and operator across openings, because lastEnds
     // and lastOperators are static and keyed by the valve's Mode.
     if (!lastEnds.TryGetValue(valve.Mode, out lastEnd))
-      lastEnd = EndConnection.A;
+      lastEnd = EndConnection.None;
     if (!lastOperators.TryGetValue(valve.Mode, out lastOperator))
-      lastOperator = OperatorType.A;
+      lastOperator = OperatorType.None;
     // If the remembered value is not offered by this valve, the first item is taken instead, which
-    // for ends is always the EndConnection.A entry added above.
+    // for ends is always the EndConnection.None entry added above.
     this.endCombo.SelectedItem = this.endCombo.Items.Cast<ComboBoxItem>().FirstOrDefault(c => (EndConnection)c.Tag == lastEnd) ?? this.endCombo.Items[0];
     this.operatorCombo.SelectedItem = this.operatorCombo.Items.Cast<ComboBoxItem>().FirstOrDefault(c => (OperatorType)c.Tag == lastOperator) ?? this.operatorCombo.Items[0];
     this.operatorCombo.IsEnabled = valve.Items.Length > 1;
@@ -467,7 +467,7 @@ internal sealed class ValveDialog : Window
   private void RefreshDetails()
   {
     // Skipped during SelectValve's refill; otherwise a half-built combo would store
-    // EndConnection.A or OperatorType.A as this valve's remembered choice.
+    // EndConnection.None or OperatorType.None as this valve's remembered choice.
     if (this.updating || this.SelectedValve == null)
       return;
     // Remembering happens here, so every path that changes a selection and calls this method
@@ -475,13 +475,13 @@ internal sealed class ValveDialog : Window
     lastEnds[this.SelectedValve.Mode] = this.EndConnection;
     lastOperators[this.SelectedValve.Mode] = this.Operator;
     this.previewImage.Source = IconRenderer.RenderIcon(this.SelectedValve, this.SelectedSystem, this.EndConnection, this.Operator, 80);
-    this.subtitleText.Text = this.SelectedValve.Path + " · " + ValveLibrary.A(this.SelectedValve, this.SelectedSystem);
-    // The hint only appears when the valve is left on EndConnection.A and could become
-    // EndConnection.B, and names the size threshold in the chosen system; ExportFormat.B uses a
+    this.subtitleText.Text = this.SelectedValve.Path + " · " + ValveLibrary.SourceLabel(this.SelectedValve, this.SelectedSystem);
+    // The hint only appears when the valve is left on EndConnection.None and could become
+    // EndConnection.Threaded, and names the size threshold in the chosen system; ExportFormat.ButterflyValve uses a
     // higher lever limit below (DN150 or 6" instead of DN100 or 4").
-    string hint = this.EndConnection == EndConnection.A && this.SelectedValve.Steps.Contains(EndConnection.B) ? (this.SelectedSystem == LabelStyle.a ? " Auto: threaded up to 2\", flanged above." : " Auto: threaded up to DN50, flanged above.") : "";
-    if (this.Operator == OperatorType.A && this.SelectedValve.Items.Contains(OperatorType.b))
-      hint += this.SelectedValve.Mode == ExportFormat.B ? (this.SelectedSystem == LabelStyle.a ? " Lever up to 6\", gear above." : " Lever up to DN150, gear above.") : (this.SelectedSystem == LabelStyle.a ? " Lever up to 4\", gear above." : " Lever up to DN100, gear above.");
+    string hint = this.EndConnection == EndConnection.None && this.SelectedValve.Steps.Contains(EndConnection.Threaded) ? (this.SelectedSystem == LabelStyle.Imperial ? " Auto: threaded up to 2\", flanged above." : " Auto: threaded up to DN50, flanged above.") : "";
+    if (this.Operator == OperatorType.None && this.SelectedValve.Items.Contains(OperatorType.Gear))
+      hint += this.SelectedValve.Mode == ExportFormat.ButterflyValve ? (this.SelectedSystem == LabelStyle.Imperial ? " Lever up to 6\", gear above." : " Lever up to DN150, gear above.") : (this.SelectedSystem == LabelStyle.Imperial ? " Lever up to 4\", gear above." : " Lever up to DN100, gear above.");
     this.descriptionText.Text = this.SelectedValve.Description + hint;
     LabelFormatter label = IconRenderer.ChooseCandidate(this.SelectedValve, this.SelectedSystem, this.EndConnection, this.Operator, 80);
     TextBlock description = this.descriptionText;
@@ -513,12 +513,12 @@ internal sealed class ValveDialog : Window
 
   private void OnMetricClick(object sender, RoutedEventArgs e)
   {
-    this.SetSystem(LabelStyle.A);
+    this.SetSystem(LabelStyle.Metric);
   }
 
   private void OnImperialClick(object sender, RoutedEventArgs e)
   {
-    this.SetSystem(LabelStyle.a);
+    this.SetSystem(LabelStyle.Imperial);
   }
 
   private void OnEndChanged(object sender, SelectionChangedEventArgs e)

@@ -319,7 +319,7 @@ internal sealed partial class WindowGridDialog : Window
         for (int i = 0; i < WindowLayout2.TypeCodes.Length; i++)
         {
             string kind = WindowLayout2.TypeCodes[i];
-            string label = WindowLayout2.TypeLabels[i];
+            string label = WindowLayout2.GridDesignLabels[i];
             var card = new StackPanel { Width = 64 };
             ImageSource picture = KindPicture(kind);
             if (picture != null)
@@ -475,7 +475,7 @@ internal sealed partial class WindowGridDialog : Window
         LayoutNode area = _shownArea;
         // An unknown kind code gives index -1, which is clamped so the first label is shown
         // instead.
-        Section("Sash", WindowLayout2.TypeLabels[Math.Max(0, Array.IndexOf(WindowLayout2.TypeCodes, area.CellKindOrDefault()))]);
+        Section("Sash", WindowLayout2.GridDesignLabels[Math.Max(0, Array.IndexOf(WindowLayout2.TypeCodes, area.CellKindOrDefault))]);
         _properties.Children.Add(Measure("Sash frame width" + _unitSuffix + " (empty: the window's, " + LengthUnits.FormatLength(_sizes.SashWidth) + ")",
                                          area.SashWidth > 0 ? LengthUnits.FormatLength(area.SashWidth) : "",
                                          v => Edit(() => area.SashWidth = v), allowEmpty: true));
@@ -782,6 +782,23 @@ internal sealed partial class WindowGridDialog : Window
     private static readonly Pen Crosshatch = Freeze(new Pen(new SolidColorBrush(Color.FromRgb(90, 90, 90)), 0.8) { DashStyle = DashStyles.Dash });
     private static readonly Pen Selection = Freeze(new Pen(BlueBrush, 2.2));
     private static readonly Dictionary<string, ImageSource> Pictures = new Dictionary<string, ImageSource>();
+
+    /// <summary>A small picture of one cell of the kind: its outline and opening lines (z drawn up), made once.</summary>
+    private static ImageSource KindPicture(string kind)
+    {
+        if (Pictures.TryGetValue(kind, out ImageSource cached)) return cached;
+        var cell = new WindowSizes { Width = 600, Height = 600, RoughWidth = 600, RoughHeight = 600, Rows = 1, RowColumns = "1", Cells = kind };
+        WindowLayout2.ApplyParameters(cell, 200);
+        var group = new GeometryGroup();
+        foreach (WindowLayout2.CellRect area in WindowLayout2.BuildCells(cell))
+            group.Children.Add(new RectangleGeometry(new Rect(new Point(area.Left.Value, -area.Bottom.Value), new Point(area.Right.Value, -area.Top.Value))));
+        WindowLayout2.BuildOpeningLines(cell, out List<double[]> lines, out _);
+        foreach (double[] line in lines)
+            group.Children.Add(new LineGeometry(new Point(line[0], -line[1]), new Point(line[2], -line[3])));
+        var picture = new DrawingImage(new GeometryDrawing(GlassBrush, Freeze(new Pen(OtherBrush, 14)), group));
+        picture.Freeze();
+        return Pictures[kind] = picture;
+    }
 
     // --- Keyboard ---------------------------------------------------------
 

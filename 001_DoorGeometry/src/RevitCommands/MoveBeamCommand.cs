@@ -162,7 +162,7 @@ public class MoveBeamCommand : RevitCommandBase
             {
                 // PickPoint ends with the same cancel exception for Esc and for a panel button.
                 // The panel's current action tells them apart, and None means Esc.
-                var action = toolbar?.CurrentAction() ?? PickToolbarAction.None;
+                var action = toolbar?.CurrentAction ?? PickToolbarAction.None;
                 Log.Info(
                     $"Move Beam: pick ended ({(action == PickToolbarAction.None ? "Esc key" : "panel: " + action)})");
 
@@ -237,10 +237,10 @@ public class MoveBeamCommand : RevitCommandBase
             double scale = shift ? ShiftStepFraction : 1.0;
             // Clockwise is a positive angle and anticlockwise a negative one. For example, with a
             // 15° setting, Shift + clockwise rolls +1.5°.
-            prompt = arrow.Direction == AdjustDirection.RollClockwise
-                     || arrow.Direction == AdjustDirection.RollAnticlockwise
+            prompt = arrow.Direction == AdjustDirection.Clockwise
+                     || arrow.Direction == AdjustDirection.CounterClockwise
                 ? session.RollBeam(
-                    (arrow.Direction == AdjustDirection.RollClockwise ? 1 : -1)
+                    (arrow.Direction == AdjustDirection.Clockwise ? 1 : -1)
                     * settings.AdjustBeamRollDegrees * scale)
                 : session.AdjustBeam(
                     arrow.Index, arrow.Direction, UnitConversion.ToInternalMillimeters(settings.AdjustBeamStepMm * scale));

@@ -157,7 +157,7 @@ public class MoveMepCommand : RevitCommandBase
                 // Without the panel the only way to end a pick is Esc, and that counts as Finish.
                 var action = panel is null
                     ? PickToolbarAction.Finish
-                    : panel.CurrentAction();
+                    : panel.CurrentAction;
                 Log.Info(
                     $"Move MEP: pick ended ({(action == PickToolbarAction.Finish
                         ? "Esc key" : "panel: " + action)})");

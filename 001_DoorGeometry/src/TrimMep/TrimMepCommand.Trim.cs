@@ -13,7 +13,7 @@ public partial class TrimMepCommand
     ///  shift) so that its axis meets the first one's, each is cut or stretched to that corner on the
     ///  side that was clicked, its section rolled to the first one's, and an elbow joins them. Null
     ///  when done, else the reason; nothing is changed then.</summary>
-    private static string? Trim(Document document, PickedSegment first, PickedSegment second, FitSettings settings, out string? notice)
+    internal static string? Trim(Document document, PickedSegment first, PickedSegment second, FitSettings settings, out string? notice)
     {
         MEPCurve keeper = first.Segment;
         MEPCurve adjusted = second.Segment;

@@ -3,7 +3,9 @@ namespace WindowGeometry;
 public enum BundleKind
 {
     Single,
-    Grouped
+    Grouped,
+    Hanging,
+    Standing
 }
 
 /// <summary>
@@ -39,7 +41,36 @@ internal enum ExportFormat
     GeoJson,
     Pcd,
     Asc,
-    Pod
+    Pod,
+    GateValve,
+    BallValve,
+    ButterflyValve,
+    SwingCheckValve,
+    GlobeValve,
+    YStrainer,
+    GateValveNrs,
+    PlugValve,
+    DualPlateCheckValve,
+    LiftCheckValve,
+    BalancingValve,
+    PressureReducingValve,
+    MotorizedControlValve,
+    BasketStrainer,
+    KnifeGateValve,
+    BackflowPreventer,
+    TripleDutyValve,
+    SolenoidValve,
+    DuplexStrainer,
+    FlexibleConnector,
+    WaterMeter,
+    Picv,
+    SilentCheckValve,
+    DiaphragmValve,
+    NeedleValve,
+    MotorizedValve,
+    PneumaticControlValve,
+    AlarmValve,
+    DelugeValve
 }
 
 internal enum EndConnection
@@ -48,7 +79,9 @@ internal enum EndConnection
     Flanged,
     Threaded,
     Welded,
-    Socket
+    Socket,
+    Wafer,
+    Lug
 }
 
 internal enum Axis
@@ -56,19 +89,27 @@ internal enum Axis
     X,
     Y,
     Z,
-    Normal
+    Normal,
+    Hid,
+    Copper,
+    Component,
+    Silkscreen
 }
 
 public enum ClampStyle
 {
     Single,
-    Double
+    Double,
+    Round,
+    Rectangular
 }
 
 internal enum LabelStyle
 {
     Short,
-    Long
+    Long,
+    Metric,
+    Imperial
 }
 
 internal enum OperatorType
@@ -77,7 +118,9 @@ internal enum OperatorType
     Lever,
     Gear,
     Electric,
-    Pneumatic
+    Pneumatic,
+    Handwheel,
+    NoOperator
 }
 
 internal enum ShapeKind
@@ -89,5 +132,13 @@ internal enum ShapeKind
     Angle,
     Channel,
     Beam,
-    Tee
+    Tee,
+    Resistor,
+    Diode,
+    Hole,
+    Solder,
+    ResistorCap,
+    Via,
+    Fiducial,
+    Arrow
 }

@@ -9,11 +9,11 @@ namespace WindowGeometry
         public Orientation Rotated() =>
             Kind switch
             {
-                ShapeKind.A or ShapeKind.a => new(Kind, Direction, -(X + Y), Y, this.Length, this.Angle, this.Depth, this.Elevation),
-                ShapeKind.B                => new(Kind, Direction, X, Y, this.Length, -this.Angle, this.Depth, this.Elevation),
-                ShapeKind.b                => new(Kind, Direction, -Y, -X, this.Length, this.Angle, this.Depth, this.Elevation),
-                ShapeKind.C or ShapeKind.c => new(Kind, Direction, -X, Y, this.Length, this.Angle, this.Depth, this.Elevation),
-                ShapeKind.D                => new(Kind, Direction, X, Y, this.Length, 180.0 - this.Angle, this.Depth, this.Elevation),
+                ShapeKind.Resistor or ShapeKind.Diode => new(Kind, Direction, -(X + Y), Y, this.Length, this.Angle, this.Depth, this.Elevation),
+                ShapeKind.Hole                => new(Kind, Direction, X, Y, this.Length, -this.Angle, this.Depth, this.Elevation),
+                ShapeKind.Solder                => new(Kind, Direction, -Y, -X, this.Length, this.Angle, this.Depth, this.Elevation),
+                ShapeKind.ResistorCap or ShapeKind.Via => new(Kind, Direction, -X, Y, this.Length, this.Angle, this.Depth, this.Elevation),
+                ShapeKind.Fiducial                => new(Kind, Direction, X, Y, this.Length, 180.0 - this.Angle, this.Depth, this.Elevation),
                 _                          => new(Kind, Direction, -X, -Y, this.Length, this.Angle, this.Depth, this.Elevation)
             };
         /// <summary>
@@ -26,10 +26,10 @@ namespace WindowGeometry
             {
                 return Kind switch
                 {
-                    ShapeKind.A or ShapeKind.a => System.Math.Abs(X + X + Y) < 0.5,
-                    ShapeKind.B                => System.Math.Abs(this.Angle) < 0.5,
-                    ShapeKind.b                => System.Math.Abs(X + Y) < 0.5,
-                    ShapeKind.C or ShapeKind.c => System.Math.Abs(X) < 0.5,
+                    ShapeKind.Resistor or ShapeKind.Diode => System.Math.Abs(X + X + Y) < 0.5,
+                    ShapeKind.Hole                => System.Math.Abs(this.Angle) < 0.5,
+                    ShapeKind.Solder                => System.Math.Abs(X + Y) < 0.5,
+                    ShapeKind.ResistorCap or ShapeKind.Via => System.Math.Abs(X) < 0.5,
                     _                          => false
                 };
             }
@@ -64,7 +64,7 @@ namespace WindowGeometry
         {
             return style switch
             {
-                LabelStyle.a => Text + "\"",
+                LabelStyle.Imperial => Text + "\"",
                 _            => "DN" + Number
             };
         }

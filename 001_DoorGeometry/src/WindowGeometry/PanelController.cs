@@ -31,6 +31,8 @@ internal static partial class PanelController {
     private static DoorAction pickAction = DoorAction.None;
     public static ElementId? primaryElementId;
     public static ElementId? secondaryElementId;
+    public static ElementId? pendingPreview;
+    public static XYZ? pendingState;
     public static XYZ? originPoint;
     public static bool isAligned;
     public static bool isLocked;
@@ -45,26 +47,26 @@ internal static partial class PanelController {
         externalEvent ??= ExternalEvent.Create(new PanelEventHandler());
         // Same mode: bring it forward. Other mode: close the old one first so only one panel
         // exists.
-        if (panelWindow != null && panelWindow.IsEditMode() == editMode)
+        if (panelWindow != null && panelWindow.IsEditMode == editMode)
             panelWindow.Activate();
         else {
             panelWindow?.Close();
             OpeningWindow window = panelWindow = OpeningWindow.OpenWindow(uiApp.MainWindowHandle, editMode);
             // The delegate is cached so every panel registers the same handler instance.
-            window.AddActionRequested(PanelCallbacks.Handler ??= OnPanelAction);
+            window.ActionRequested += PanelCallbacks.Handler ??= OnPanelAction;
             // Registered after the main handler, so it runs second and clears the choice that was
             // just stored.
-            window.AddActionRequested(() => {
+            window.FlipLengthwiseOrdered += () => {
                 pendingAction = DoorAction.None;
                 if (pickAction != DoorAction.None)
                     window.CloseWithEscape();
-            });
+            };
             window.Closed += (sender, e) => {
                 // A window replaced by a newer one must not wipe the state the newer one now owns.
                 if (!ReferenceEquals(panelWindow, window)) return;
                 panelWindow = null;
-                etb = null;
-                eta = null;
+                pendingPreview = null;
+                pendingState = null;
                 originPoint = null;
                 primaryElementId = secondaryElementId = null;
                 isAligned = isLocked = false;

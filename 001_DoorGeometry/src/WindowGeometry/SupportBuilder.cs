@@ -135,6 +135,17 @@ namespace WindowGeometry {
       return cloudHeight;
     }
 
+    // The nearest cloud surface straight above or below the point: the lowest cloud point above it
+    // or the highest below it, within cloudRange of the vertical and SurfaceSearchMetres of it.
+    private static double? FindCloudSurfaceHeight(List<PointCloudInstance> clouds, XYZ point, bool upward, double cloudRange) {
+      XYZ far = point + (upward ? XYZ.BasisZ : -XYZ.BasisZ) * UnitConversion.ToInternalMeters(SurfaceSearchMetres);
+      TormeTia.Revit.Infrastructure.FitSettings settings = TormeTia.Revit.Infrastructure.FitSettings.Load();
+      List<double> heights = clouds.SelectMany(cloud => PipeFitPicker.ReadPoints(cloud, point, far, cloudRange, settings)).Select(p => p.Z).ToList();
+      if(heights.Count == 0)
+        return null;
+      return upward ? heights.Min() : heights.Max();
+    }
+
     public static double ChooseStrutSize(SizedMepCurve run) {
       bool roundPipe = !run.IsInsulated && run.Profile == ClampStyle.Round;
       // Round pipes are sized on their bare diameter: insulation was added to HalfWidth in

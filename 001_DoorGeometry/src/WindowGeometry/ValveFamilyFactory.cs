@@ -25,7 +25,7 @@ internal static class ValveFamilyFactory {
 	/// <summary>
 	/// The C dimension set is left out of the name, so it needs no suffix.
 	/// </summary>
-	public static string BuildDisplayName(ExportRequest type, LabelStyle sizing, EndConnection dn, OperatorType dimensions) => ValveMarkerName + " - " + type.Name.Replace(" Valve", "") + " - " + dn.ToString() + (dimensions is OperatorType.C ? "" : " - " + dimensions.ToString()) + " - " + sizing.ToString();
+	public static string BuildDisplayName(ExportRequest type, LabelStyle sizing, EndConnection dn, OperatorType dimensions) => ValveMarkerName + " - " + type.Name.Replace(" Valve", "") + " - " + dn.ToString() + (dimensions is OperatorType.NoOperator ? "" : " - " + dimensions.ToString()) + " - " + sizing.ToString();
 
 	/// <summary>
 	/// Converts millimetres to Revit's internal length unit.
@@ -66,7 +66,7 @@ internal static class ValveFamilyFactory {
 		string template = DoorGeometry.TransferHelpers.FindGenericModelTemplate(uiapp) ?? throw new App.Commands.UtilityException("No Generic Model family template was found (Revit's family templates are not installed). Nothing was created.");
 		// types[0] is used as the first, current type below, so at least one library size must
 		// match this request.
-		LabelFormatter[] types = ValveLibrary.eiy.Where(type_ => ValveLibrary.A(type, sizing, dn, type_)).ToArray();
+		LabelFormatter[] types = ValveLibrary.Sizes.Where(type_ => ValveLibrary.IsAvailable(type, sizing, dn, type_)).ToArray();
 		Document family_doc = uiapp.NewFamilyDocument(template);
 		// The folder name uses 8 hex digits of a new GUID, so builds running side by side do not
 		// share files.
@@ -98,7 +98,7 @@ internal static class ValveFamilyFactory {
 				fm.Set(flow, 0);
 				string marked = string.Format("{0}; {1}; {2}; {3}; {4}", type.Name, sizing, dn, dimensions, FamilyVersionSentinel);
 				fm.Set(line, types[0].Number);
-				fm.Set(footprint, Ft(ValveLibrary.B(type, sizing, dn, types[0])));
+				fm.Set(footprint, Ft(ValveLibrary.GetLength(type, sizing, dn, types[0])));
 				// The nominal diameter is the DN number taken as millimetres. It is an instance
 				// parameter because it drives both connector diameters.
 				fm.Set(nominal, Ft(types[0].Number));
@@ -113,7 +113,7 @@ internal static class ValveFamilyFactory {
 				FamilyParameter coefficientSource = fm.AddParameter(CoefficientSource, GroupTypeId.Mechanical, SpecTypeId.String.Text, false);
 				FamilyParameter ifcName = fm.AddParameter("IfcExportAs", GroupTypeId.Ifc, SpecTypeId.String.Text, false);
 				FamilyParameter ifcType = fm.AddParameter("IfcExportType", GroupTypeId.Ifc, SpecTypeId.String.Text, false);
-				(string ifcMember, string ifcKind) = ValveLibrary.B(type.Mode);
+				(string ifcMember, string ifcKind) = ValveLibrary.IfcClass(type.Mode);
 				// The +X connector is called end and the -X one back. Flow direction and linking
 				// below rely on this pairing.
 				ConnectorElement end = FrontEnd(family_doc, fm, half, nominal, XYZ.BasisX, gaps);
@@ -136,7 +136,7 @@ internal static class ValveFamilyFactory {
 					gaps.Add("connectors not linked (" + ex.Message.Split('\n')[0] + ")");
 				}
 				foreach (LabelFormatter size in types) {
-					List<Orientation> shapes = ValveLibrary.A(type, sizing, dn, dimensions, size, false);
+					List<Orientation> shapes = ValveLibrary.BuildShapes(type, sizing, dn, dimensions, size, false);
 					string frameName = "Shape " + size.Number.ToString();
 					// Each size gets its own instance Yes/No parameter driven by "DN = n", so only
 					// the solids of the current type's size are visible.
@@ -146,12 +146,12 @@ internal static class ValveFamilyFactory {
 					// A shape that is not aligned is placed twice: once as is, shown while Flip
 					// Flow is off, and once rotated, shown while it is on. Only one copy is
 					// visible for a given DN.
-					if (shapes.Any(shape_ => !shape_.IsAligned())) {
+					if (shapes.Any(shape_ => !shape_.IsAligned)) {
 						oneSidedCondition = Visibility(fm, "Shape " + size.Number.ToString() + " Flow", "and(DN = " + size.Number.ToString() + ", not(" + FlipFlowName + "))");
 						flippedCondition = Visibility(fm, "Shape " + size.Number.ToString() + " Flipped", "and(DN = " + size.Number.ToString() + ", " + FlipFlowName + ")");
 					}
 					foreach (Orientation shape in shapes) {
-						if (shape.IsAligned()) {
+						if (shape.IsAligned) {
 							solids += Add(family_doc, fm, shape, shapeCondition, size, gaps);
 						} else {
 							solids += Add(family_doc, fm, shape, oneSidedCondition, size, gaps);
@@ -166,11 +166,11 @@ internal static class ValveFamilyFactory {
 						fm.NewType(size.Format(sizing));
 					}
 					fm.Set(line, size.Number);
-					fm.Set(footprint, Ft(ValveLibrary.B(type, sizing, dn, size)));
+					fm.Set(footprint, Ft(ValveLibrary.GetLength(type, sizing, dn, size)));
 					fm.Set(mark, marked);
-					fm.Set(dimensionsSource, ValveLibrary.a(type, sizing, dn, size).eiv);
-					double loss = ValveLibrary.A(type.Mode, size);
-					fm.Set(kFactor, ValveLibrary.a(type.Mode));
+					fm.Set(dimensionsSource, ValveLibrary.GetDimensions(type, sizing, dn, size).Label);
+					double loss = ValveLibrary.FlowCoefficient(type.Mode, size);
+					fm.Set(kFactor, ValveLibrary.LossCoefficient(type.Mode));
 					fm.Set(kv, loss);
 					// Cv is 1.156 times Kv, rounded to one decimal. For example, Kv 10 gives Cv
 					// 11.6.
@@ -282,19 +282,19 @@ internal static class ValveFamilyFactory {
 
 	private static Extrusion Build(Document family_doc, Orientation frame) {
 		switch (frame.Kind) {
-		case ShapeKind.A:
+		case ShapeKind.Resistor:
 			return Prism(family_doc, Ring(new XYZ(Ft(frame.X), 0, 0), XYZ.BasisX, Ft(frame.Length)), XYZ.BasisX, new XYZ(Ft(frame.X), 0, 0), frame.Y);
-		case ShapeKind.a: {
+		case ShapeKind.Diode: {
 			XYZ vertex = new XYZ(Ft(frame.X), 0, 0);
 			List<XYZ> vertices = Enumerable.Range(0, 6).Select(i_ => vertex + new XYZ(0, System.Math.Cos(i_ * System.Math.PI / 3), System.Math.Sin(i_ * System.Math.PI / 3)) * Ft(frame.Length)).ToList();
 			return Prism(family_doc, Loop(vertices), XYZ.BasisX, vertex, frame.Y);
 		}
-		case ShapeKind.B: {
+		case ShapeKind.Hole: {
 			XYZ foot = new XYZ(Ft(frame.Angle), 0, Ft(frame.X));
 			// A kind B extrusion rises along Z from height X to height Y.
 			return Prism(family_doc, Ring(foot, XYZ.BasisZ, Ft(frame.Length)), XYZ.BasisZ, foot, frame.Y - frame.X);
 		}
-		case ShapeKind.b: {
+		case ShapeKind.Solder: {
 			double indent = Ft(frame.Depth);
 			List<XYZ> vertices = new List<XYZ> {
 				new XYZ(Ft(frame.X), Ft(frame.Length), indent),
@@ -304,7 +304,7 @@ internal static class ValveFamilyFactory {
 			};
 			return Prism(family_doc, Loop(vertices), XYZ.BasisZ, new XYZ(0, 0, indent), frame.Elevation - frame.Depth);
 		}
-		case ShapeKind.C: {
+		case ShapeKind.ResistorCap: {
 			XYZ centre = new XYZ(Ft(frame.X), 0, Ft(frame.Y));
 			CurveArrArray loops = Ring(centre, XYZ.BasisZ, Ft(frame.Length));
 			// A positive Angle adds an inner circle, which leaves a hole of that radius.
@@ -313,7 +313,7 @@ internal static class ValveFamilyFactory {
 			}
 			return Prism(family_doc, loops, XYZ.BasisZ, centre, frame.Depth);
 		}
-		case ShapeKind.c: {
+		case ShapeKind.Via: {
 			XYZ centre = new XYZ(Ft(frame.X), Ft(frame.Depth), Ft(frame.Y));
 			CurveArrArray loops = Ring(centre, XYZ.BasisY, Ft(frame.Length));
 			if (frame.Angle > 0) {
@@ -321,7 +321,7 @@ internal static class ValveFamilyFactory {
 			}
 			return Prism(family_doc, loops, XYZ.BasisY, centre, frame.Elevation);
 		}
-		case ShapeKind.D: {
+		case ShapeKind.Fiducial: {
 			double angle = frame.Angle * System.Math.PI / 180;
 			XYZ axis = new XYZ(System.Math.Cos(angle), 0, -System.Math.Sin(angle));
 			XYZ throat = axis * Ft(frame.Y);

@@ -40,291 +40,291 @@ namespace WindowGeometry
 	    {
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.A,
+	            Mode        = ExportFormat.GateValve,
 	            Name        = "Gate Valve",
 	            Path        = Categories[0],
 	            Description = "On / off, full bore. Outside screw & yoke (flanged), rising stem, handwheel.",
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.a }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.Handwheel }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.a,
+	            Mode        = ExportFormat.BallValve,
 	            Name        = "Ball Valve",
 	            Path        = Categories[0],
 	            Description = "Quarter-turn on / off, full bore. Lever; gear operator on large sizes.",
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[2] { OperatorType.B, OperatorType.b }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[2] { OperatorType.Lever, OperatorType.Gear }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.B,
+	            Mode        = ExportFormat.ButterflyValve,
 	            Name        = "Butterfly Valve",
 	            Path        = Categories[0],
 	            Description = "Quarter-turn, short body between flanges (DN50 / 2\" and up). Lever or gear.",
-	            Steps       = new EndConnection[3] { EndConnection.b, EndConnection.C, EndConnection.a },
-	            Items       = new OperatorType[2] { OperatorType.B, OperatorType.b }, 
+	            Steps       = new EndConnection[3] { EndConnection.Wafer, EndConnection.Lug, EndConnection.Flanged },
+	            Items       = new OperatorType[2] { OperatorType.Lever, OperatorType.Gear }, 
 	            Priority    = 5
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.b,
+	            Mode        = ExportFormat.SwingCheckValve,
 	            Name        = "Swing Check Valve",
 	            Path        = Categories[1],
 	            Description = "Lets flow one way only (arrow = flow; Flip turns it).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.C,
+	            Mode        = ExportFormat.GlobeValve,
 	            Name        = "Globe Valve",
 	            Path        = Categories[2],
 	            Description = "Throttles and regulates flow. Rising stem, handwheel.",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.a }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.Handwheel }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.c,
+	            Mode        = ExportFormat.YStrainer,
 	            Name        = "Y-Strainer",
 	            Path        = Categories[3],
 	            Description = "Screens debris; the screen leg points down and downstream.",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.D,
+	            Mode        = ExportFormat.GateValveNrs,
 	            Name        = "Gate Valve NRS",
 	            Path        = Categories[0],
 	            Description = "Gate valve, inside screw, non-rising stem: lower, for tight spaces and buried lines.",
-	            Steps       = new EndConnection[1] { EndConnection.a },
-	            Items       = new OperatorType[1] { OperatorType.a }, 
+	            Steps       = new EndConnection[1] { EndConnection.Flanged },
+	            Items       = new OperatorType[1] { OperatorType.Handwheel }, 
 	            Priority    = 4
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.d,
+	            Mode        = ExportFormat.PlugValve,
 	            Name        = "Plug Valve",
 	            Path        = Categories[0],
 	            Description = "Quarter-turn lubricated plug; wrench, gear operator on large sizes (proportions estimated).",
-	            Steps       = new EndConnection[1] { EndConnection.a },
-	            Items       = new OperatorType[2] { OperatorType.B, OperatorType.b }, 
+	            Steps       = new EndConnection[1] { EndConnection.Flanged },
+	            Items       = new OperatorType[2] { OperatorType.Lever, OperatorType.Gear }, 
 	            Priority    = 5
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.E,
+	            Mode        = ExportFormat.DualPlateCheckValve,
 	            Name        = "Dual-plate Check Valve",
 	            Path        = Categories[1],
 	            Description = "Wafer check with two spring-loaded plates, between flanges; very short.",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[1] { EndConnection.b },
-	            Items       = new OperatorType[1] { OperatorType.C }, 
+	            Steps       = new EndConnection[1] { EndConnection.Wafer },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }, 
 	            Priority    = 4
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.e,
+	            Mode        = ExportFormat.LiftCheckValve,
 	            Name        = "Lift Check Valve",
 	            Path        = Categories[1],
 	            Description = "Check valve with a lifting disc in a globe body; horizontal lines (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.F,
+	            Mode        = ExportFormat.BalancingValve,
 	            Name        = "Balancing Valve",
 	            Path        = Categories[2],
 	            Description = "Manual balancing with a handwheel and two test points (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.a }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.Handwheel }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.f,
+	            Mode        = ExportFormat.PressureReducingValve,
 	            Name        = "Pressure Reducing Valve",
 	            Path        = Categories[2],
 	            Description = "Spring-loaded pressure reducing valve, gauge port downstream (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.G,
+	            Mode        = ExportFormat.MotorizedControlValve,
 	            Name        = "Motorized Control Valve",
 	            Path        = Categories[2],
 	            Description = "Two-way globe control valve with its actuator on a yoke (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.g,
+	            Mode        = ExportFormat.BasketStrainer,
 	            Name        = "Basket Strainer",
 	            Path        = Categories[3],
 	            Description = "Upright basket chamber with a bolted cover on top (proportions estimated).",
-	            Steps       = new EndConnection[1] { EndConnection.a },
-	            Items       = new OperatorType[1] { OperatorType.C }, 
+	            Steps       = new EndConnection[1] { EndConnection.Flanged },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }, 
 	            Priority    = 5
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.H,
+	            Mode        = ExportFormat.KnifeGateValve,
 	            Name        = "Knife Gate Valve",
 	            Path        = Categories[0],
 	            Description = "Thin gate for slurry and wastewater, between flanges; rising stem, handwheel (MSS SP-81 lengths).",
-	            Steps       = new EndConnection[2] { EndConnection.b, EndConnection.C },
-	            Items       = new OperatorType[1] { OperatorType.a }, 
+	            Steps       = new EndConnection[2] { EndConnection.Wafer, EndConnection.Lug },
+	            Items       = new OperatorType[1] { OperatorType.Handwheel }, 
 	            Priority    = 5
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.K,
+	            Mode        = ExportFormat.BackflowPreventer,
 	            Name        = "Backflow Preventer (RPZ)",
 	            Path        = Categories[1],
 	            Description = "Reduced pressure zone assembly: two checks, relief valve below (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.i,
+	            Mode        = ExportFormat.TripleDutyValve,
 	            Name        = "Triple Duty Valve",
 	            Path        = Categories[2],
 	            Description = "Pump discharge: shut-off, check and balancing in one body, two gauge ports (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[1] { EndConnection.a },
-	            Items       = new OperatorType[1] { OperatorType.C }, 
+	            Steps       = new EndConnection[1] { EndConnection.Flanged },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }, 
 	            Priority    = 5
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.J,
+	            Mode        = ExportFormat.SolenoidValve,
 	            Name        = "Solenoid Valve",
 	            Path        = Categories[2],
 	            Description = "Electrically operated on / off valve, coil on top (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.h,
+	            Mode        = ExportFormat.DuplexStrainer,
 	            Name        = "Duplex Strainer",
 	            Path        = Categories[3],
 	            Description = "Two basket chambers and a change-over handle: clean one while the other runs (proportions estimated).",
-	            Steps       = new EndConnection[1] { EndConnection.a },
-	            Items       = new OperatorType[1] { OperatorType.C }, 
+	            Steps       = new EndConnection[1] { EndConnection.Flanged },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }, 
 	            Priority    = 2
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.I,
+	            Mode        = ExportFormat.FlexibleConnector,
 	            Name        = "Flexible Connector",
 	            Path        = Categories[4],
 	            Description = "Rubber single-sphere expansion joint between flanges, against vibration (typical lengths).",
-	            Steps       = new EndConnection[1] { EndConnection.a },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[1] { EndConnection.Flanged },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.j,
+	            Mode        = ExportFormat.WaterMeter,
 	            Name        = "Water Meter",
 	            Path        = Categories[4],
 	            Description = "Multi-jet (threaded) or Woltman (flanged) meter, register on top (ISO 4064 lengths).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.k,
+	            Mode        = ExportFormat.Picv,
 	            Name        = "PICV",
 	            Path        = Categories[2],
 	            Description = "Pressure independent control valve: flow set on a dial, actuator on top, two test points (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.B, EndConnection.a },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Threaded, EndConnection.Flanged },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.L,
+	            Mode        = ExportFormat.SilentCheckValve,
 	            Name        = "Silent Check Valve",
 	            Path        = Categories[1],
 	            Description = "Spring-loaded globe-style check: closes before flow reverses, no slam (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.l,
+	            Mode        = ExportFormat.DiaphragmValve,
 	            Name        = "Diaphragm Valve",
 	            Path        = Categories[0],
 	            Description = "Weir-type diaphragm valve: rubber diaphragm, wide bonnet, handwheel (proportions estimated).",
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.a }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.Handwheel }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.M,
+	            Mode        = ExportFormat.NeedleValve,
 	            Name        = "Needle Valve",
 	            Path        = Categories[2],
 	            Description = "Small fine-throttling valve for instruments and gauges, T-handle; DN15-25 threaded (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[1] { EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.a }
+	            Steps       = new EndConnection[1] { EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.Handwheel }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.m,
+	            Mode        = ExportFormat.MotorizedValve,
 	            Name        = "Motorized Valve",
 	            Path        = Categories[0],
 	            Description = "On / off ball valve with an electric actuator on a bracket (proportions estimated).",
-	            Steps       = new EndConnection[2] { EndConnection.B, EndConnection.a },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Threaded, EndConnection.Flanged },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.N,
+	            Mode        = ExportFormat.PneumaticControlValve,
 	            Name        = "Pneumatic Control Valve",
 	            Path        = Categories[2],
 	            Description = "Globe control valve with a pneumatic diaphragm actuator on a yoke (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[2] { EndConnection.a, EndConnection.B },
-	            Items       = new OperatorType[1] { OperatorType.C }
+	            Steps       = new EndConnection[2] { EndConnection.Flanged, EndConnection.Threaded },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.n,
+	            Mode        = ExportFormat.AlarmValve,
 	            Name        = "Alarm Valve",
 	            Path        = Categories[5],
 	            Description = "Wet sprinkler alarm check valve with its trim and gauges, DN65-200 (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[1] { EndConnection.a },
-	            Items       = new OperatorType[1] { OperatorType.C }, 
+	            Steps       = new EndConnection[1] { EndConnection.Flanged },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }, 
 	            Priority    = 6
 	        },
 	        new ExportRequest
 	        {
-	            Mode        = ExportFormat.O,
+	            Mode        = ExportFormat.DelugeValve,
 	            Name        = "Deluge Valve",
 	            Path        = Categories[5],
 	            Description = "Deluge valve: diaphragm chamber on top, trim with solenoid release, DN65-200 (proportions estimated).",
 	            IsEnabled   = true,
-	            Steps       = new EndConnection[1] { EndConnection.a },
-	            Items       = new OperatorType[1] { OperatorType.C }, 
+	            Steps       = new EndConnection[1] { EndConnection.Flanged },
+	            Items       = new OperatorType[1] { OperatorType.NoOperator }, 
 	            Priority    = 6
 	        }
         };
@@ -1031,85 +1031,85 @@ namespace WindowGeometry
 	
 	    private static SizeTable GetTable(ExportFormat kind, LabelStyle standard, EndConnection connection)
 	    {
-	        // Only LabelStyle.a counts as imperial; every other value reads as metric. Only
-	        // EndConnection.B counts as threaded.
-	        bool imperial = standard == LabelStyle.a;
-	        bool threaded = connection == EndConnection.B;
+	        // Only LabelStyle.Imperial counts as imperial; every other value reads as metric. Only
+	        // EndConnection.Threaded counts as threaded.
+	        bool imperial = standard == LabelStyle.Imperial;
+	        bool threaded = connection == EndConnection.Threaded;
 	        switch (kind)
 	        {
-	            case ExportFormat.A:
+	            case ExportFormat.GateValve:
 	                return threaded ? GateThreaded : (imperial ? GateImperial : GateMetric);
-	            case ExportFormat.C:
+	            case ExportFormat.GlobeValve:
 	                return threaded ? GlobeThreaded : (imperial ? GlobeImperial : GlobeMetric);
-	            case ExportFormat.b:
+	            case ExportFormat.SwingCheckValve:
 	                return threaded ? CheckThreaded : (imperial ? CheckImperial : CheckMetric);
-	            case ExportFormat.c:
+	            case ExportFormat.YStrainer:
 	                return threaded ? StrainerThreaded : (imperial ? StrainerImperial : StrainerMetric);
-	            case ExportFormat.a:
+	            case ExportFormat.BallValve:
 	                return threaded ? BallThreaded : (imperial ? BallImperial : BallMetric);
-	            case ExportFormat.D:
+	            case ExportFormat.GateValveNrs:
 	                // Some kinds ignore the connection, and some ignore the standard too. For
 	                // example, Plug, KnifeGate, TripleDuty, Needle, AlarmValve and DelugeValve
 	                // return one table for every input.
 	                return imperial ? GateNrsImperial : GateNrsMetric;
-	            case ExportFormat.d:
+	            case ExportFormat.PlugValve:
 	                return Plug;
-	            case ExportFormat.E:
+	            case ExportFormat.DualPlateCheckValve:
 	                return imperial ? DualCheckImperial : DualCheckMetric;
-	            case ExportFormat.e:
+	            case ExportFormat.LiftCheckValve:
 	                return threaded ? LiftCheckThreaded : (imperial ? LiftCheckImperial : LiftCheckMetric);
-	            case ExportFormat.F:
+	            case ExportFormat.BalancingValve:
 	                return threaded ? BalancingThreaded : (imperial ? BalancingImperial : BalancingMetric);
-	            case ExportFormat.f:
+	            case ExportFormat.PressureReducingValve:
 	                return threaded ? PrvThreaded : (imperial ? PrvImperial : PrvMetric);
-	            case ExportFormat.G:
+	            case ExportFormat.MotorizedControlValve:
 	                return threaded ? ControlThreaded : (imperial ? ControlImperial : ControlMetric);
-	            case ExportFormat.g:
+	            case ExportFormat.BasketStrainer:
 	                return imperial ? BasketImperial : BasketMetric;
-	            case ExportFormat.H:
+	            case ExportFormat.KnifeGateValve:
 	                return KnifeGate;
-	            case ExportFormat.K:
+	            case ExportFormat.BackflowPreventer:
 	                return threaded ? RpzThreaded : RpzFlanged;
-	            case ExportFormat.i:
+	            case ExportFormat.TripleDutyValve:
 	                return TripleDuty;
-	            case ExportFormat.J:
+	            case ExportFormat.SolenoidValve:
 	                return threaded ? SolenoidThreaded : SolenoidFlanged;
-	            case ExportFormat.h:
+	            case ExportFormat.DuplexStrainer:
 	                return DuplexStrainer;
-	            case ExportFormat.I:
+	            case ExportFormat.FlexibleConnector:
 	                return FlexibleConnector;
-	            case ExportFormat.j:
+	            case ExportFormat.WaterMeter:
 	                return threaded ? MeterThreaded : MeterFlanged;
-	            case ExportFormat.k:
+	            case ExportFormat.Picv:
 	                return threaded ? PicvThreaded : (imperial ? PicvImperial : PicvMetric);
-	            case ExportFormat.L:
+	            case ExportFormat.SilentCheckValve:
 	                return threaded ? SilentCheckThreaded : (imperial ? SilentCheckImperial : SilentCheckMetric);
-	            case ExportFormat.l:
+	            case ExportFormat.DiaphragmValve:
 	                return threaded ? DiaphragmThreaded : (imperial ? DiaphragmImperial : DiaphragmMetric);
-	            case ExportFormat.M:
+	            case ExportFormat.NeedleValve:
 	                return Needle;
-	            case ExportFormat.m:
+	            case ExportFormat.MotorizedValve:
 	                return threaded ? MotorizedThreaded : (imperial ? MotorizedImperial : MotorizedMetric);
-	            case ExportFormat.N:
+	            case ExportFormat.PneumaticControlValve:
 	                return threaded ? PneumaticThreaded : (imperial ? PneumaticImperial : PneumaticMetric);
-	            case ExportFormat.n:
+	            case ExportFormat.AlarmValve:
 	                return AlarmValve;
-	            case ExportFormat.O:
+	            case ExportFormat.DelugeValve:
 	                return DelugeValve;
 	            default:
 	                // Any kind not matched above gets the butterfly tables. A new kind left out of
 	                // this switch silently takes butterfly dimensions instead of failing. Flanged
 	                // (a) uses the longer S13 lengths; every other connection uses the wafer or
 	                // lug tables for the chosen standard.
-	                return connection == EndConnection.a ? ButterflyFlanged : (imperial ? ButterflyImperial : ButterflyMetric);
+	                return connection == EndConnection.Flanged ? ButterflyFlanged : (imperial ? ButterflyImperial : ButterflyMetric);
 	        }
 	    }
 	
 	    public static string StandardLabel(LabelStyle standard)
 	    {
-	        // Any value other than LabelStyle.a is labelled metric, matching the standard test in
+	        // Any value other than LabelStyle.Imperial is labelled metric, matching the standard test in
 	        // GetTable.
-	        if (standard != LabelStyle.a)
+	        if (standard != LabelStyle.Imperial)
 	        {
 	            return "Metric · DN · JIS 10K / EN 558";
 	        }
@@ -1118,12 +1118,12 @@ namespace WindowGeometry
 	
 	    public static string SourceLabel(ExportRequest valve, LabelStyle standard)
 	    {
-	        bool imperial = standard == LabelStyle.a;
+	        bool imperial = standard == LabelStyle.Imperial;
 	        // These labels only name the source for display. The dimensions come from GetTable,
 	        // and a kind not listed here falls to the butterfly label.
 	        switch (valve.Mode)
 	        {
-	            case ExportFormat.A:
+	            case ExportFormat.GateValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1131,7 +1131,7 @@ namespace WindowGeometry
 	                    }
 	                    return "KITZ 125FCL · AK125M";
 	                }
-	            case ExportFormat.C:
+	            case ExportFormat.GlobeValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1139,7 +1139,7 @@ namespace WindowGeometry
 	                    }
 	                    return "KITZ 125FCJ · AKA";
 	                }
-	            case ExportFormat.b:
+	            case ExportFormat.SwingCheckValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1147,7 +1147,7 @@ namespace WindowGeometry
 	                    }
 	                    return "KITZ 125FCO · AKR";
 	                }
-	            case ExportFormat.c:
+	            case ExportFormat.YStrainer:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1155,7 +1155,7 @@ namespace WindowGeometry
 	                    }
 	                    return "KITZ 125FCYU · AKYU";
 	                }
-	            case ExportFormat.a:
+	            case ExportFormat.BallValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1163,7 +1163,7 @@ namespace WindowGeometry
 	                    }
 	                    return "KITZ 125FCTB · NIBCO T-585";
 	                }
-	            case ExportFormat.D:
+	            case ExportFormat.GateValveNrs:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1171,7 +1171,7 @@ namespace WindowGeometry
 	                    }
 	                    return "KITZ 125FCWI · 125FCHI";
 	                }
-	            case ExportFormat.E:
+	            case ExportFormat.DualPlateCheckValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1179,7 +1179,7 @@ namespace WindowGeometry
 	                    }
 	                    return "KITZ 7022 · Class 125/150";
 	                }
-	            case ExportFormat.d:
+	            case ExportFormat.PlugValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1187,7 +1187,7 @@ namespace WindowGeometry
 	                    }
 	                    return "ASME B16.10 · estimated";
 	                }
-	            case ExportFormat.e:
+	            case ExportFormat.LiftCheckValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1195,7 +1195,7 @@ namespace WindowGeometry
 	                    }
 	                    return "Globe body (KITZ) · est.";
 	                }
-	            case ExportFormat.F:
+	            case ExportFormat.BalancingValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1203,7 +1203,7 @@ namespace WindowGeometry
 	                    }
 	                    return "Globe pattern · estimated";
 	                }
-	            case ExportFormat.f:
+	            case ExportFormat.PressureReducingValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1211,7 +1211,7 @@ namespace WindowGeometry
 	                    }
 	                    return "Globe pattern · estimated";
 	                }
-	            case ExportFormat.G:
+	            case ExportFormat.MotorizedControlValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1219,7 +1219,7 @@ namespace WindowGeometry
 	                    }
 	                    return "Globe + actuator · est.";
 	                }
-	            case ExportFormat.g:
+	            case ExportFormat.BasketStrainer:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1227,9 +1227,9 @@ namespace WindowGeometry
 	                    }
 	                    return "Class 125 · estimated";
 	                }
-	            case ExportFormat.H:
+	            case ExportFormat.KnifeGateValve:
 	                return "MSS SP-81 · estimated";
-	            case ExportFormat.K:
+	            case ExportFormat.BackflowPreventer:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1237,9 +1237,9 @@ namespace WindowGeometry
 	                    }
 	                    return "ASSE 1013 · estimated";
 	                }
-	            case ExportFormat.i:
+	            case ExportFormat.TripleDutyValve:
 	                return "Straight pattern · estimated";
-	            case ExportFormat.J:
+	            case ExportFormat.SolenoidValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1247,13 +1247,13 @@ namespace WindowGeometry
 	                    }
 	                    return "NPT / Class 125 · est.";
 	                }
-	            case ExportFormat.h:
+	            case ExportFormat.DuplexStrainer:
 	                return "Class 125 / PN16 · est.";
-	            case ExportFormat.I:
+	            case ExportFormat.FlexibleConnector:
 	                return "Single sphere · typical";
-	            case ExportFormat.j:
+	            case ExportFormat.WaterMeter:
 	                return "ISO 4064 lengths";
-	            case ExportFormat.k:
+	            case ExportFormat.Picv:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1261,7 +1261,7 @@ namespace WindowGeometry
 	                    }
 	                    return "NPT / Class 125 · est.";
 	                }
-	            case ExportFormat.L:
+	            case ExportFormat.SilentCheckValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1269,7 +1269,7 @@ namespace WindowGeometry
 	                    }
 	                    return "Globe style · estimated";
 	                }
-	            case ExportFormat.l:
+	            case ExportFormat.DiaphragmValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1277,9 +1277,9 @@ namespace WindowGeometry
 	                    }
 	                    return "Weir type · estimated";
 	                }
-	            case ExportFormat.M:
+	            case ExportFormat.NeedleValve:
 	                return "Instrument · estimated";
-	            case ExportFormat.m:
+	            case ExportFormat.MotorizedValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1287,7 +1287,7 @@ namespace WindowGeometry
 	                    }
 	                    return "Ball + actuator · est.";
 	                }
-	            case ExportFormat.N:
+	            case ExportFormat.PneumaticControlValve:
 	                {
 	                    if (!imperial)
 	                    {
@@ -1295,9 +1295,9 @@ namespace WindowGeometry
 	                    }
 	                    return "Globe + diaphragm · est.";
 	                }
-	            case ExportFormat.n:
+	            case ExportFormat.AlarmValve:
 	                return "UL / EN 12259-2 · est.";
-	            case ExportFormat.O:
+	            case ExportFormat.DelugeValve:
 	                return "UL / EN 12259-9 · est.";
 	            default:
 	                {
@@ -1331,7 +1331,7 @@ namespace WindowGeometry
 	        // otherwise b if listed; otherwise B for size index 5 (DN50) and smaller if listed;
 	        // otherwise the first listed connection. For example, a Gate Valve at DN32 (index 3)
 	        // with A requested has no b, so it gets B.
-	        EndConnection chosen = (requested != EndConnection.A && valve.Steps.Contains(requested)) ? requested : (valve.Steps.Contains(EndConnection.b) ? EndConnection.b : ((sizeIndex <= 5 && valve.Steps.Contains(EndConnection.B)) ? EndConnection.B : valve.Steps[0]));
+	        EndConnection chosen = (requested != EndConnection.None && valve.Steps.Contains(requested)) ? requested : (valve.Steps.Contains(EndConnection.Wafer) ? EndConnection.Wafer : ((sizeIndex <= 5 && valve.Steps.Contains(EndConnection.Threaded)) ? EndConnection.Threaded : valve.Steps[0]));
 	        if (HasSize(valve.Mode, standard, chosen, sizeIndex))
 	        {
 	            return chosen;
@@ -1356,20 +1356,20 @@ namespace WindowGeometry
 	        // An explicit request for b on a Ball (a) or Plug (d) valve smaller than index 8
 	        // (DN100) is turned into B. This check runs before the "requested and supported" check
 	        // on purpose; otherwise the listed b would be accepted at every size.
-	        if (requested == OperatorType.b && ((valve.Mode == ExportFormat.a || valve.Mode == ExportFormat.d) && sizeIndex < 8))
+	        if (requested == OperatorType.Gear && ((valve.Mode == ExportFormat.BallValve || valve.Mode == ExportFormat.PlugValve) && sizeIndex < 8))
 	        {
-	            return OperatorType.B;
+	            return OperatorType.Lever;
 	        }
-	        if (requested != OperatorType.A && valve.Items.Contains(requested))
+	        if (requested != OperatorType.None && valve.Items.Contains(requested))
 	        {
 	            return requested;
 	        }
 	        // With A (auto) or an unsupported request, b is used only above a size threshold. The
 	        // threshold is index 8 for most kinds, so b starts at DN125, and index 10 for B and d,
 	        // so b starts at DN200. Below the threshold the first listed operator is used.
-	        if (valve.Items.Contains(OperatorType.b) && sizeIndex > ((valve.Mode != ExportFormat.B && valve.Mode != ExportFormat.d) ? 8 : 10))
+	        if (valve.Items.Contains(OperatorType.Gear) && sizeIndex > ((valve.Mode != ExportFormat.ButterflyValve && valve.Mode != ExportFormat.PlugValve) ? 8 : 10))
 	        {
-	            return OperatorType.b;
+	            return OperatorType.Gear;
 	        }
 	        return valve.Items[0];
 	    }
@@ -1377,7 +1377,7 @@ namespace WindowGeometry
 	    public static string ConnectionLabel(EndConnection connection)
 	    {
 	        // A (auto) gets a readable label; every other connection shows its enum member name.
-	        if (connection != EndConnection.A)
+	        if (connection != EndConnection.None)
 	        {
 	            return connection.ToString();
 	        }
@@ -1390,9 +1390,9 @@ namespace WindowGeometry
 	        // choice handled in ResolveOperator.
 	        return operatorType switch
 	        {
-	            OperatorType.C => 
+	            OperatorType.NoOperator => 
 	            "None", 
-	            OperatorType.A => 
+	            OperatorType.None => 
 	            "Auto (by size)", 
 	            _ => 
 	            operatorType.ToString(), 
@@ -1417,7 +1417,7 @@ namespace WindowGeometry
 	        // Sizes.
 	        int index = size.Style;
 	        SizeTable table = GetTable(valve.Mode, standard, connection);
-	        bool imperial = standard == LabelStyle.a;
+	        bool imperial = standard == LabelStyle.Imperial;
 	        ViewBounds result = new ViewBounds();
 	        // These field names do not match what they hold: MinX is the face-to-face length, MaxX
 	        // the height, MinY the width (handwheel, lever or actuator), MaxZ the body diameter,
@@ -1465,14 +1465,14 @@ namespace WindowGeometry
 	        // The hex size grows with the nominal size. Example: DN25 gives (25 * 1.25 + 14) /
 	        // sqrt(3) = 45.25 / 1.732, about 26.1.
 	        double hexAcross = (diameter * 1.25 + 14.0) / Math.Sqrt(3.0);
-	        bool threaded = connection == EndConnection.B;
-	        bool flanged = connection == EndConnection.a;
+	        bool threaded = connection == EndConnection.Threaded;
+	        bool flanged = connection == EndConnection.Flanged;
 	        double endLength = 0.0;
 	        if (flanged)
 	        {
 	            endLength = dims.MinZ;
-	            shapes.Add(new Orientation(ShapeKind.A, Axis.A, -length / 2.0, endLength, flangeDiameter / 2.0));
-	            shapes.Add(new Orientation(ShapeKind.A, Axis.A, length / 2.0 - endLength, endLength, flangeDiameter / 2.0));
+	            shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Copper, -length / 2.0, endLength, flangeDiameter / 2.0));
+	            shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Copper, length / 2.0 - endLength, endLength, flangeDiameter / 2.0));
 	        }
 	        else if (threaded)
 	        {
@@ -1480,8 +1480,8 @@ namespace WindowGeometry
 	            // threaded Gate at DN25 is 66 long, so each end is 13.2 and the body between them
 	            // is 66 - 26.4 = 39.6.
 	            endLength = Math.Max(10.0, length * 0.2);
-	            shapes.Add(new Orientation(ShapeKind.a, Axis.A, -length / 2.0, endLength, hexAcross));
-	            shapes.Add(new Orientation(ShapeKind.a, Axis.A, length / 2.0 - endLength, endLength, hexAcross));
+	            shapes.Add(new Orientation(ShapeKind.Diode, Axis.Copper, -length / 2.0, endLength, hexAcross));
+	            shapes.Add(new Orientation(ShapeKind.Diode, Axis.Copper, length / 2.0 - endLength, endLength, hexAcross));
 	        }
 	        // The valve is centred on the origin along its length. The body starts just inside the
 	        // left end fitting, so ends and body together span exactly -length/2 to +length/2.
@@ -1492,14 +1492,14 @@ namespace WindowGeometry
 	        double stemRadius = Math.Max(4.0, diameter * 0.06);
 	        switch (valve.Mode)
 	        {
-	            case ExportFormat.A:
-	            case ExportFormat.C:
+	            case ExportFormat.GateValve:
+	            case ExportFormat.GlobeValve:
 	                {
-	                    bool globe = valve.Mode == ExportFormat.C;
+	                    bool globe = valve.Mode == ExportFormat.GlobeValve;
 	                    // Threaded bodies are sized from the hex and flanged bodies from the
 	                    // flange diameter, with globes drawn fuller than gates in both cases.
 	                    double bodyRadius = (threaded ? (hexAcross * (globe ? 1.25 : 1.05)) : (flangeDiameter * (globe ? 0.42 : 0.36)));
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
 	                    double wheelThickness = Math.Max(5.0, width * 0.06);
 	                    // Flanged gates and globes leave room under the wheel for the yoke.
 	                    // Threaded ones put the wheel right at the top of the height.
@@ -1508,51 +1508,51 @@ namespace WindowGeometry
 	                    // The bonnet is capped at 45% of the body length, so it never overhangs
 	                    // the end fittings on short bodies.
 	                    double bonnetRadius = Math.Min(bodyRadius * 0.72, bodyLength * 0.45);
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, bonnetTop, bonnetRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, bonnetTop, bonnetRadius));
 	                    if (flanged)
 	                    {
 	                        double flangeThickness = Math.Max(6.0, height * 0.035);
 	                        // The bonnet flange ends exactly at bonnetTop, and the yoke legs start
 	                        // there.
-	                        shapes.Add(new Orientation(ShapeKind.C, Axis.a, 0.0, bonnetTop - flangeThickness, Math.Min(bodyRadius * 0.95, bodyLength * 0.5), 0.0, flangeThickness));
+	                        shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Component, 0.0, bonnetTop - flangeThickness, Math.Min(bodyRadius * 0.95, bodyLength * 0.5), 0.0, flangeThickness));
 	                        double yokeOffset = bonnetRadius * 0.75;
 	                        double yokeHalfWidth = Math.Max(4.0, bonnetRadius * 0.18);
 	                        double yokeHalfDepth = Math.Max(6.0, bonnetRadius * 0.35);
 	                        // The yoke stops below the wheel by at least 6, so the wheel rim does
 	                        // not overlap the crossbar.
 	                        double yokeTop = wheelHeight - Math.Max(6.0, height * 0.03);
-	                        shapes.Add(new Orientation(ShapeKind.b, Axis.a, -yokeOffset - yokeHalfWidth, -yokeOffset + yokeHalfWidth, -yokeHalfDepth, yokeHalfDepth, bonnetTop, yokeTop));
-	                        shapes.Add(new Orientation(ShapeKind.b, Axis.a, yokeOffset - yokeHalfWidth, yokeOffset + yokeHalfWidth, -yokeHalfDepth, yokeHalfDepth, bonnetTop, yokeTop));
-	                        shapes.Add(new Orientation(ShapeKind.b, Axis.a, -yokeOffset - yokeHalfWidth, yokeOffset + yokeHalfWidth, -yokeHalfDepth, yokeHalfDepth, yokeTop - Math.Max(6.0, height * 0.04), yokeTop));
+	                        shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -yokeOffset - yokeHalfWidth, -yokeOffset + yokeHalfWidth, -yokeHalfDepth, yokeHalfDepth, bonnetTop, yokeTop));
+	                        shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, yokeOffset - yokeHalfWidth, yokeOffset + yokeHalfWidth, -yokeHalfDepth, yokeHalfDepth, bonnetTop, yokeTop));
+	                        shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -yokeOffset - yokeHalfWidth, yokeOffset + yokeHalfWidth, -yokeHalfDepth, yokeHalfDepth, yokeTop - Math.Max(6.0, height * 0.04), yokeTop));
 	                    }
 	                    else
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.B, Axis.a, bonnetTop, height * 0.62, bonnetRadius * 0.62));
+	                        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, bonnetTop, height * 0.62, bonnetRadius * 0.62));
 	                    }
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.B, bonnetTop, height, stemRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, bonnetTop, height, stemRadius));
 	                    AddHandwheel(shapes, wheelHeight, width / 2.0, stemRadius, wheelThickness);
 	                    break;
 	                }
-	            case ExportFormat.b:
+	            case ExportFormat.SwingCheckValve:
 	                {
 	                    double bodyRadius = (threaded ? (hexAcross * 1.1) : (flangeDiameter * 0.36));
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
 	                    double capThickness = Math.Max(5.0, height * 0.08);
 	                    // The cover cap sits in the top capThickness of the height, and the bonnet
 	                    // below stops where the cap begins.
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, height - capThickness, Math.Min(bodyRadius * 0.95, bodyLength * 0.42)));
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.a, 0.0, height - capThickness, Math.Min(bodyRadius * 1.1, bodyLength * 0.48), 0.0, capThickness));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, height - capThickness, Math.Min(bodyRadius * 0.95, bodyLength * 0.42)));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Component, 0.0, height - capThickness, Math.Min(bodyRadius * 1.1, bodyLength * 0.48), 0.0, capThickness));
 	                    double hingeRadius = Math.Max(5.0, bodyRadius * 0.18);
 	                    // The hinge boss is offset sideways by at most half the body length minus
 	                    // its own radius, which keeps it within the body.
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, bodyRadius * 0.3, height * 0.72, hingeRadius, -Math.Min(bodyLength * 0.5 - hingeRadius, bodyRadius * 1.05)));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, bodyRadius * 0.3, height * 0.72, hingeRadius, -Math.Min(bodyLength * 0.5 - hingeRadius, bodyRadius * 1.05)));
 	                    AddFlowArrow(shapes, bodyLength, bodyRadius);
 	                    break;
 	                }
-	            case ExportFormat.c:
+	            case ExportFormat.YStrainer:
 	                {
 	                    double bodyRadius = (threaded ? hexAcross : (flangeDiameter * 0.33));
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
 	                    double legRadius = (threaded ? (hexAcross * 0.85) : (flangeDiameter * 0.26));
 	                    double capRadius = legRadius * 1.2;
 	                    double capLength = Math.Max(5.0, height * 0.06);
@@ -1570,60 +1570,60 @@ namespace WindowGeometry
 	                    // least bodyRadius, the angle stays above zero.
 	                    legLength -= Math.Max(0.0, legLength * Math.Sin(angle) + capRadius * Math.Cos(angle) - height) / Math.Sin(angle);
 	                    double angleDegrees = angle * 180.0 / Math.PI;
-	                    shapes.Add(new Orientation(ShapeKind.D, Axis.a, legRadius, 0.0, legLength - capLength, angleDegrees));
-	                    shapes.Add(new Orientation(ShapeKind.D, Axis.A, capRadius, legLength - capLength, legLength, angleDegrees));
+	                    shapes.Add(new Orientation(ShapeKind.Fiducial, Axis.Component, legRadius, 0.0, legLength - capLength, angleDegrees));
+	                    shapes.Add(new Orientation(ShapeKind.Fiducial, Axis.Copper, capRadius, legLength - capLength, legLength, angleDegrees));
 	                    AddFlowArrow(shapes, bodyLength, bodyRadius);
 	                    break;
 	                }
-	            case ExportFormat.a:
+	            case ExportFormat.BallValve:
 	                {
 	                    // On threaded balls the body is at least 27% of the length, because the
 	                    // hex alone is too slim for a ball body.
 	                    double bodyRadius = (threaded ? Math.Max(hexAcross * 1.15, length * 0.27) : (flangeDiameter * 0.42));
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
-	                    if (operatorType == OperatorType.b)
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
+	                    if (operatorType == OperatorType.Gear)
 	                    {
 	                        AddGearOperator(shapes, bodyRadius, height, flangeDiameter, stemRadius);
 	                        break;
 	                    }
 	                    double leverThickness = Math.Max(4.0, width * 0.03);
 	                    double leverWidth = Math.Max(14.0, width * 0.09);
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, bodyRadius * 0.8, height - leverThickness, stemRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, bodyRadius * 0.8, height - leverThickness, stemRadius));
 	                    // A threaded lever runs from the left end out to width measured from
 	                    // there. A flanged lever runs out to 85% of width from the stem.
 	                    double leverEnd = (threaded ? (-length / 2.0 + width) : (width * 0.85));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.B, -Math.Max(stemRadius * 2.5, width * 0.12), leverEnd, -leverWidth / 2.0, leverWidth / 2.0, height - leverThickness, height));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -Math.Max(stemRadius * 2.5, width * 0.12), leverEnd, -leverWidth / 2.0, leverWidth / 2.0, height - leverThickness, height));
 	                    break;
 	                }
-	            case ExportFormat.B:
+	            case ExportFormat.ButterflyValve:
 	                {
 	                    // dims.MaxZ is the body diameter, read from the butterfly tables; other
 	                    // kinds leave it 0.
 	                    double bodyRadius = dims.MaxZ / 2.0;
 	                    if (flanged)
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, Math.Min(bodyRadius, flangeDiameter * 0.45)));
+	                        shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, Math.Min(bodyRadius, flangeDiameter * 0.45)));
 	                    }
-	                    else if (connection == EndConnection.C)
+	                    else if (connection == EndConnection.Lug)
 	                    {
 	                        // For C (lug) the body spans the full length, with a wider ring at the
 	                        // middle 70% for the lugs. The ring is at least 48% of the flange
 	                        // diameter.
-	                        shapes.Add(new Orientation(ShapeKind.A, Axis.a, -length / 2.0, length, bodyRadius));
-	                        shapes.Add(new Orientation(ShapeKind.A, Axis.A, -length / 2.0 + length * 0.15, length * 0.7, Math.Max(bodyRadius, flangeDiameter * 0.48)));
+	                        shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, -length / 2.0, length, bodyRadius));
+	                        shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Copper, -length / 2.0 + length * 0.15, length * 0.7, Math.Max(bodyRadius, flangeDiameter * 0.48)));
 	                    }
 	                    else
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.A, Axis.a, -length / 2.0, length, bodyRadius));
+	                        shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, -length / 2.0, length, bodyRadius));
 	                    }
 	                    double neckRadius = Math.Max(12.0, dims.MaxZ * 0.09);
 	                    double padThickness = Math.Max(8.0, height * 0.05);
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, bodyRadius * 0.9, height - padThickness, neckRadius));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, -dims.OffsetY / 2.0, dims.OffsetY / 2.0, -dims.OffsetY / 2.0, dims.OffsetY / 2.0, height - padThickness, height));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, bodyRadius * 0.9, height - padThickness, neckRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -dims.OffsetY / 2.0, dims.OffsetY / 2.0, -dims.OffsetY / 2.0, dims.OffsetY / 2.0, height - padThickness, height));
 	                    // The lower trunnion runs from depth (OffsetX) below the centre up into
 	                    // the body.
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, -dims.OffsetX, -bodyRadius * 0.9, neckRadius * 0.8));
-	                    if (operatorType == OperatorType.b)
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, -dims.OffsetX, -bodyRadius * 0.9, neckRadius * 0.8));
+	                    if (operatorType == OperatorType.Gear)
 	                    {
 	                        // The gear box sits directly on the top pad: boxBase is given, so
 	                        // AddGearOperator draws no shaft of its own.
@@ -1634,12 +1634,12 @@ namespace WindowGeometry
 	                    double leverWidth = Math.Max(25.0, width * 0.1);
 	                    // The lever sits 25 above the pad, on a short neck.
 	                    double leverBase = height + 25.0;
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, height, leverBase, Math.Max(8.0, neckRadius * 0.5)));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.B, -width * 0.15, width * 0.85, -leverWidth / 2.0, leverWidth / 2.0, leverBase, leverBase + leverThickness));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, height, leverBase, Math.Max(8.0, neckRadius * 0.5)));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -width * 0.15, width * 0.85, -leverWidth / 2.0, leverWidth / 2.0, leverBase, leverBase + leverThickness));
 	                    break;
 	                }
 	        }
-	        if (valve.Mode == ExportFormat.C)
+	        if (valve.Mode == ExportFormat.GlobeValve)
 	        {
 	            AddFlowArrow(shapes, bodyLength, threaded ? (hexAcross * 1.25) : (flangeDiameter * 0.42));
 	        }
@@ -1647,16 +1647,16 @@ namespace WindowGeometry
 	        // above draws only A, C, b, c, a and B; every other kind gets its body from
 	        // AddExtraShapes. Reordering the enum members changes which kinds reach this call, and
 	        // a kind drawn in both places would get two bodies.
-	        if (valve.Mode >= ExportFormat.D)
+	        if (valve.Mode >= ExportFormat.GateValveNrs)
 	        {
 	            AddExtraShapes(shapes, valve, dims, threaded, bodyStart, bodyLength, hexAcross, stemRadius, operatorType, size.Style, connection);
 	        }
 	        if (!includeDetails)
 	        {
-	            // Only shapes on Axis.b are stripped. AddFlowArrow is the one helper here that
-	            // adds Axis.b shapes, so turning details off removes the flow arrows and nothing
+	            // Only shapes on Axis.Silkscreen are stripped. AddFlowArrow is the one helper here that
+	            // adds Axis.Silkscreen shapes, so turning details off removes the flow arrows and nothing
 	            // else.
-	            shapes.RemoveAll((Orientation p) => p.Direction == Axis.b);
+	            shapes.RemoveAll((Orientation p) => p.Direction == Axis.Silkscreen);
 	        }
 	        return shapes;
 	    }
@@ -1672,7 +1672,7 @@ namespace WindowGeometry
 	        double bodyRadius = (threaded ? (hexAcross * 1.25) : (flangeDiameter * 0.42));
 	        switch (valve.Mode)
 	        {
-	            case ExportFormat.D:
+	            case ExportFormat.GateValveNrs:
 	                {
 	                    double casingRadius = flangeDiameter * 0.36;
 	                    double wheelThickness = Math.Max(5.0, width * 0.06);
@@ -1681,24 +1681,24 @@ namespace WindowGeometry
 	                    double wheelHeight = height - wheelThickness;
 	                    double bonnetTop = height * 0.55;
 	                    double bonnetRadius = Math.Min(casingRadius * 0.72, bodyLength * 0.45);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, bonnetTop, bonnetRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, bonnetTop, bonnetRadius));
 	                    double flangeThickness = Math.Max(6.0, height * 0.035);
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.a, 0.0, bonnetTop - flangeThickness, Math.Min(casingRadius * 0.95, bodyLength * 0.5), 0.0, flangeThickness));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, bonnetTop, wheelHeight, bonnetRadius * 0.45));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.B, wheelHeight - 10.0, height, stemRadius));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Component, 0.0, bonnetTop - flangeThickness, Math.Min(casingRadius * 0.95, bodyLength * 0.5), 0.0, flangeThickness));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, bonnetTop, wheelHeight, bonnetRadius * 0.45));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, wheelHeight - 10.0, height, stemRadius));
 	                    AddHandwheel(shapes, wheelHeight, width / 2.0, stemRadius, wheelThickness);
 	                    break;
 	                }
-	            case ExportFormat.d:
+	            case ExportFormat.PlugValve:
 	                {
 	                    double casingRadius = flangeDiameter * 0.36;
 	                    double plugRadius = Math.Min(bodyLength * 0.48, flangeDiameter * 0.42);
 	                    double headHalf = flangeDiameter * 0.17;
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, -flangeDiameter * 0.42, height * 0.62, plugRadius));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, -headHalf, headHalf, -headHalf, headHalf, height * 0.62, height * 0.78));
-	                    if (operatorType == OperatorType.b)
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, -flangeDiameter * 0.42, height * 0.62, plugRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -headHalf, headHalf, -headHalf, headHalf, height * 0.62, height * 0.78));
+	                    if (operatorType == OperatorType.Gear)
 	                    {
 	                        // The plug's gear box starts on the plug head at 78% of height, so no
 	                        // separate shaft is drawn.
@@ -1707,67 +1707,67 @@ namespace WindowGeometry
 	                    }
 	                    double wrenchThickness = Math.Max(6.0, width * 0.03);
 	                    double wrenchWidth = Math.Max(20.0, width * 0.08);
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, height * 0.78, height - wrenchThickness, stemRadius * 1.3));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.B, -width * 0.12, width * 0.88, -wrenchWidth / 2.0, wrenchWidth / 2.0, height - wrenchThickness, height));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, height * 0.78, height - wrenchThickness, stemRadius * 1.3));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -width * 0.12, width * 0.88, -wrenchWidth / 2.0, wrenchWidth / 2.0, height - wrenchThickness, height));
 	                    break;
 	                }
-	            case ExportFormat.E:
+	            case ExportFormat.DualPlateCheckValve:
 	                {
 	                    // Dual checks have no heights or widths, so everything is sized from the
 	                    // body diameter and length.
 	                    double discRadius = dims.MaxZ / 2.0;
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, -length / 2.0, length, discRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, discRadius * 0.9, discRadius + 8.0, Math.Max(6.0, length * 0.12)));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, -length / 2.0, length, discRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, discRadius * 0.9, discRadius + 8.0, Math.Max(6.0, length * 0.12)));
 	                    // From index 10 (DN150) up, a lifting eye is added on top.
 	                    if (sizeIndex >= 10)
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.B, Axis.a, discRadius + 8.0, discRadius + 25.0, 7.0));
-	                        shapes.Add(new Orientation(ShapeKind.c, Axis.a, 0.0, discRadius + 40.0, 16.0, 9.0, -4.0, 8.0));
+	                        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, discRadius + 8.0, discRadius + 25.0, 7.0));
+	                        shapes.Add(new Orientation(ShapeKind.Via, Axis.Component, 0.0, discRadius + 40.0, 16.0, 9.0, -4.0, 8.0));
 	                    }
 	                    break;
 	                }
-	            case ExportFormat.e:
+	            case ExportFormat.LiftCheckValve:
 	                {
 	                    double capThickness = Math.Max(5.0, height * 0.1);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, height - capThickness, Math.Min(bodyRadius * 0.7, bodyLength * 0.42)));
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.a, 0.0, height - capThickness, Math.Min(bodyRadius * 0.85, bodyLength * 0.48), 0.0, capThickness));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, height - capThickness, Math.Min(bodyRadius * 0.7, bodyLength * 0.42)));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Component, 0.0, height - capThickness, Math.Min(bodyRadius * 0.85, bodyLength * 0.48), 0.0, capThickness));
 	                    break;
 	                }
-	            case ExportFormat.F:
+	            case ExportFormat.BalancingValve:
 	                {
 	                    double wheelThickness = Math.Max(8.0, width * 0.18);
 	                    double bonnetRadius = Math.Min(bodyRadius * 0.6, bodyLength * 0.4);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, height - wheelThickness, bonnetRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, height - wheelThickness, bonnetRadius));
 	                    // A thick, flat handwheel disc of the full width sits on the bonnet.
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.B, 0.0, height - wheelThickness, width / 2.0, 0.0, wheelThickness));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Hid, 0.0, height - wheelThickness, width / 2.0, 0.0, wheelThickness));
 	                    double portRadius = Math.Max(4.0, bodyRadius * 0.12);
 	                    // The two test points sit symmetrically, at 32% of the body length each
 	                    // side of the centre.
 	                    foreach (double offset in new double[2] { -bodyLength * 0.32, bodyLength * 0.32 })
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.B, Axis.B, bodyRadius * 0.6, bodyRadius * 1.25, portRadius, offset));
+	                        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, bodyRadius * 0.6, bodyRadius * 1.25, portRadius, offset));
 	                    }
 	                    break;
 	                }
-	            case ExportFormat.f:
+	            case ExportFormat.PressureReducingValve:
 	                {
 	                    double springRadius = width / 2.0;
 	                    double springTop = height * 0.72;
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, bodyRadius * 1.1, Math.Min(bodyRadius * 0.8, bodyLength * 0.45)));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, bodyRadius * 1.1, Math.Min(bodyRadius * 0.8, bodyLength * 0.45)));
 	                    // The spring housing takes the full width as its radius and runs to 72% of
 	                    // height; the adjusting cap and screw fill the rest.
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, bodyRadius * 1.1, springTop, springRadius));
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.a, 0.0, springTop, springRadius * 0.8, 0.0, (height - springTop) * 0.6));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.B, springTop, height, Math.Max(4.0, springRadius * 0.15)));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, bodyRadius * 1.1, springTop, springRadius));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Component, 0.0, springTop, springRadius * 0.8, 0.0, (height - springTop) * 0.6));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, springTop, height, Math.Max(4.0, springRadius * 0.15)));
 	                    // The gauge port sits downstream, on the positive side at 33% of the body
 	                    // length.
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, bodyRadius * 0.5, bodyRadius * 1.2, Math.Max(5.0, bodyRadius * 0.14), bodyLength * 0.33));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, bodyRadius * 0.5, bodyRadius * 1.2, Math.Max(5.0, bodyRadius * 0.14), bodyLength * 0.33));
 	                    break;
 	                }
-	            case ExportFormat.G:
+	            case ExportFormat.MotorizedControlValve:
 	                {
 	                    double actuatorWidth = width;
 	                    double actuatorHeight = width * 0.75;
@@ -1775,17 +1775,17 @@ namespace WindowGeometry
 	                    // heights it can fall below the body top; nothing here clamps it.
 	                    double yokeBase = height - actuatorHeight - Math.Max(40.0, actuatorHeight * 0.5);
 	                    double bonnetRadius = Math.Min(bodyRadius * 0.6, bodyLength * 0.4);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, yokeBase, bonnetRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, yokeBase, bonnetRadius));
 	                    double yokeOffset = bonnetRadius * 0.8;
 	                    double yokeHalf = Math.Max(4.0, bonnetRadius * 0.18);
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, -yokeOffset - yokeHalf, -yokeOffset + yokeHalf, -yokeHalf * 1.5, yokeHalf * 1.5, yokeBase, height - actuatorHeight));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, yokeOffset - yokeHalf, yokeOffset + yokeHalf, -yokeHalf * 1.5, yokeHalf * 1.5, yokeBase, height - actuatorHeight));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, yokeBase, height - actuatorHeight, stemRadius));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.B, -actuatorWidth / 2.0, actuatorWidth / 2.0, -actuatorWidth * 0.4, actuatorWidth * 0.4, height - actuatorHeight, height));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -yokeOffset - yokeHalf, -yokeOffset + yokeHalf, -yokeHalf * 1.5, yokeHalf * 1.5, yokeBase, height - actuatorHeight));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, yokeOffset - yokeHalf, yokeOffset + yokeHalf, -yokeHalf * 1.5, yokeHalf * 1.5, yokeBase, height - actuatorHeight));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, yokeBase, height - actuatorHeight, stemRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -actuatorWidth / 2.0, actuatorWidth / 2.0, -actuatorWidth * 0.4, actuatorWidth * 0.4, height - actuatorHeight, height));
 	                    break;
 	                }
-	            case ExportFormat.H:
+	            case ExportFormat.KnifeGateValve:
 	                {
 	                    double lugRadius = flangeDiameter * 0.5;
 	                    double wheelThickness = Math.Max(6.0, width * 0.06);
@@ -1793,75 +1793,75 @@ namespace WindowGeometry
 	                    double gateTop = flangeDiameter * 0.62;
 	                    // C (lug) bodies are drawn as a ring half the flange diameter wide; other
 	                    // connections get a body 40% of the flange diameter.
-	                    shapes.Add(new Orientation(ShapeKind.A, (connection == EndConnection.C) ? Axis.A : Axis.a, -length / 2.0, length, (connection == EndConnection.C) ? lugRadius : (flangeDiameter * 0.4)));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, -length / 2.0, length / 2.0, -flangeDiameter * 0.36, flangeDiameter * 0.36, 0.0, gateTop));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, -length * 0.7, length * 0.7, -flangeDiameter * 0.3, flangeDiameter * 0.3, gateTop, gateTop + Math.Max(10.0, length * 0.3)));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, (connection == EndConnection.Lug) ? Axis.Copper : Axis.Component, -length / 2.0, length, (connection == EndConnection.Lug) ? lugRadius : (flangeDiameter * 0.4)));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -length / 2.0, length / 2.0, -flangeDiameter * 0.36, flangeDiameter * 0.36, 0.0, gateTop));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -length * 0.7, length * 0.7, -flangeDiameter * 0.3, flangeDiameter * 0.3, gateTop, gateTop + Math.Max(10.0, length * 0.3)));
 	                    double postOffset = flangeDiameter * 0.25;
 	                    double postHalf = Math.Max(5.0, length * 0.12);
 	                    foreach (double offset in new double[2] { -postOffset, postOffset })
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.b, Axis.a, -postHalf, postHalf, offset - postHalf, offset + postHalf, gateTop, wheelHeight - 15.0));
+	                        shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -postHalf, postHalf, offset - postHalf, offset + postHalf, gateTop, wheelHeight - 15.0));
 	                    }
 	                    // The crossbar joins both posts just below the wheel.
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, -postHalf * 1.5, postHalf * 1.5, -postOffset - postHalf, postOffset + postHalf, wheelHeight - 25.0, wheelHeight - 10.0));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.B, gateTop, height, stemRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -postHalf * 1.5, postHalf * 1.5, -postOffset - postHalf, postOffset + postHalf, wheelHeight - 25.0, wheelHeight - 10.0));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, gateTop, height, stemRadius));
 	                    AddHandwheel(shapes, wheelHeight, width / 2.0, stemRadius, wheelThickness);
 	                    break;
 	                }
-	            case ExportFormat.K:
+	            case ExportFormat.BackflowPreventer:
 	                {
 	                    double casingRadius = (threaded ? (hexAcross * 1.2) : (flangeDiameter * 0.36));
 	                    double checkRadius = Math.Min(bodyLength * 0.16, casingRadius * 0.9);
 	                    double capThickness = Math.Max(5.0, casingRadius * 0.15);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
 	                    // The two checks sit off-centre, at -27% and +22% of the body length; the
 	                    // relief valve hangs below between them.
 	                    foreach (double offset in new double[2] { -bodyLength * 0.27, bodyLength * 0.22 })
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, casingRadius * 1.45, checkRadius, offset));
-	                        shapes.Add(new Orientation(ShapeKind.C, Axis.a, offset, casingRadius * 1.45, checkRadius * 1.15, 0.0, capThickness));
+	                        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, casingRadius * 1.45, checkRadius, offset));
+	                        shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Component, offset, casingRadius * 1.45, checkRadius * 1.15, 0.0, capThickness));
 	                    }
 	                    double reliefRadius = Math.Max(10.0, casingRadius * 0.45);
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, -casingRadius * 2.2, 0.0, reliefRadius, -bodyLength * 0.02));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.A, -casingRadius * 2.6, -casingRadius * 2.2, reliefRadius * 0.6, -bodyLength * 0.02));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, -casingRadius * 2.2, 0.0, reliefRadius, -bodyLength * 0.02));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Copper, -casingRadius * 2.6, -casingRadius * 2.2, reliefRadius * 0.6, -bodyLength * 0.02));
 	                    // There are three test cocks: upstream, between the checks and downstream.
 	                    foreach (double offset in new double[3] { -bodyLength * 0.42, -bodyLength * 0.05, bodyLength * 0.4 })
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.B, Axis.B, casingRadius * 0.7, casingRadius * 1.25, Math.Max(3.0, casingRadius * 0.08), offset));
+	                        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, casingRadius * 0.7, casingRadius * 1.25, Math.Max(3.0, casingRadius * 0.08), offset));
 	                    }
 	                    break;
 	                }
-	            case ExportFormat.i:
+	            case ExportFormat.TripleDutyValve:
 	                {
 	                    double casingRadius = flangeDiameter * 0.44;
 	                    double bonnetRadius = Math.Min(casingRadius * 0.6, bodyLength * 0.35);
 	                    double capHeight = Math.Max(15.0, height * 0.08);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, height - capHeight, bonnetRadius));
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.B, 0.0, height - capHeight, bonnetRadius * 0.75, 0.0, capHeight));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, height - capHeight, bonnetRadius));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Hid, 0.0, height - capHeight, bonnetRadius * 0.75, 0.0, capHeight));
 	                    foreach (double offset in new double[2] { -bodyLength * 0.36, bodyLength * 0.36 })
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.B, Axis.B, casingRadius * 0.6, casingRadius * 1.25, Math.Max(4.0, casingRadius * 0.08), offset));
+	                        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, casingRadius * 0.6, casingRadius * 1.25, Math.Max(4.0, casingRadius * 0.08), offset));
 	                    }
 	                    // The drain or inlet boss below sits on the downstream side, at 20% of the
 	                    // body length.
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, -casingRadius * 1.2, 0.0, Math.Max(8.0, casingRadius * 0.2), bodyLength * 0.2));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, -casingRadius * 1.2, 0.0, Math.Max(8.0, casingRadius * 0.2), bodyLength * 0.2));
 	                    break;
 	                }
-	            case ExportFormat.J:
+	            case ExportFormat.SolenoidValve:
 	                {
 	                    double casingRadius = (threaded ? (hexAcross * 1.15) : (flangeDiameter * 0.4));
 	                    double tubeRadius = Math.Max(8.0, width * 0.18);
 	                    double coilHeight = width * 0.9;
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, height - coilHeight, tubeRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, height - coilHeight, tubeRadius));
 	                    // The coil is a square block of the full width and 90% of its height; the
 	                    // small box beside it is the connector.
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.B, -width / 2.0, width / 2.0, -width / 2.0, width / 2.0, height - coilHeight, height));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, width / 2.0, width / 2.0 + Math.Max(10.0, width * 0.2), -width * 0.12, width * 0.12, height - coilHeight * 0.6, height - coilHeight * 0.3));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -width / 2.0, width / 2.0, -width / 2.0, width / 2.0, height - coilHeight, height));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, width / 2.0, width / 2.0 + Math.Max(10.0, width * 0.2), -width * 0.12, width * 0.12, height - coilHeight * 0.6, height - coilHeight * 0.3));
 	                    break;
 	                }
-	            case ExportFormat.h:
+	            case ExportFormat.DuplexStrainer:
 	                {
 	                    // The chambers and cover are placed by flange diameter, not height: the
 	                    // duplex table's heights are all zeros.
@@ -1870,26 +1870,26 @@ namespace WindowGeometry
 	                    double chamberRadius = Math.Min(bodyLength * 0.22, flangeDiameter * 0.45);
 	                    double coverThickness = Math.Max(10.0, flangeDiameter * 0.08);
 	                    double chamberOffset = bodyLength * 0.25;
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, flangeDiameter * 0.36));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, flangeDiameter * 0.36));
 	                    foreach (double offset in new double[2] { -chamberOffset, chamberOffset })
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.B, Axis.a, -chamberBottom, chamberTop - coverThickness, chamberRadius, offset));
-	                        shapes.Add(new Orientation(ShapeKind.C, Axis.A, offset, chamberTop - coverThickness, chamberRadius * 1.12, 0.0, coverThickness));
+	                        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, -chamberBottom, chamberTop - coverThickness, chamberRadius, offset));
+	                        shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Copper, offset, chamberTop - coverThickness, chamberRadius * 1.12, 0.0, coverThickness));
 	                    }
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, flangeDiameter * 0.36, chamberTop * 0.85, Math.Max(8.0, flangeDiameter * 0.06)));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, flangeDiameter * 0.36, chamberTop * 0.85, Math.Max(8.0, flangeDiameter * 0.06)));
 	                    // The change-over handle is at least 150 long, whatever the size.
 	                    double handleLength = Math.Max(150.0, flangeDiameter * 1.2);
 	                    double handleWidth = Math.Max(20.0, flangeDiameter * 0.08);
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.B, -handleWidth / 2.0, handleWidth / 2.0, -handleLength * 0.15, handleLength * 0.85, chamberTop * 0.85, chamberTop * 0.85 + Math.Max(8.0, handleWidth * 0.4)));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -handleWidth / 2.0, handleWidth / 2.0, -handleLength * 0.15, handleLength * 0.85, chamberTop * 0.85, chamberTop * 0.85 + Math.Max(8.0, handleWidth * 0.4)));
 	                    break;
 	                }
-	            case ExportFormat.I:
+	            case ExportFormat.FlexibleConnector:
 	                // The connector is drawn as its body plus a wider sphere over the middle 60%
 	                // of its length.
-	                shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, flangeDiameter * 0.4));
-	                shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart + bodyLength * 0.2, bodyLength * 0.6, flangeDiameter * 0.46));
+	                shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, flangeDiameter * 0.4));
+	                shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart + bodyLength * 0.2, bodyLength * 0.6, flangeDiameter * 0.46));
 	                break;
-	            case ExportFormat.j:
+	            case ExportFormat.WaterMeter:
 	                {
 	                    double casingRadius = (threaded ? (hexAcross * 1.1) : (flangeDiameter * 0.36));
 	                    // Threaded meters size the register from their length and table height.
@@ -1898,12 +1898,12 @@ namespace WindowGeometry
 	                    double registerRadius = (threaded ? Math.Max(30.0, length * 0.22) : Math.Min(bodyLength * 0.3, flangeDiameter * 0.42));
 	                    double registerTop = (threaded ? height : (flangeDiameter * 0.95));
 	                    double lidThickness = Math.Max(5.0, registerRadius * 0.12);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, registerTop - lidThickness, registerRadius));
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.B, 0.0, registerTop - lidThickness, registerRadius * 1.05, 0.0, lidThickness));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, registerTop - lidThickness, registerRadius));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Hid, 0.0, registerTop - lidThickness, registerRadius * 1.05, 0.0, lidThickness));
 	                    break;
 	                }
-	            case ExportFormat.g:
+	            case ExportFormat.BasketStrainer:
 	                {
 	                    // Basket heights are zeros, so the chamber is placed from the flange
 	                    // diameter: 0.9 of it below the centre, the cover top at 1.3.
@@ -1911,13 +1911,13 @@ namespace WindowGeometry
 	                    double coverTop = flangeDiameter * 1.3;
 	                    double basketBottom = flangeDiameter * 0.9;
 	                    double coverThickness = Math.Max(10.0, flangeDiameter * 0.08);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, flangeDiameter * 0.36));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, -basketBottom, coverTop - coverThickness, basketRadius));
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.A, 0.0, coverTop - coverThickness, basketRadius * 1.15, 0.0, coverThickness));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.A, -basketBottom - 20.0, -basketBottom, Math.Max(10.0, basketRadius * 0.15)));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, flangeDiameter * 0.36));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, -basketBottom, coverTop - coverThickness, basketRadius));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Copper, 0.0, coverTop - coverThickness, basketRadius * 1.15, 0.0, coverThickness));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Copper, -basketBottom - 20.0, -basketBottom, Math.Max(10.0, basketRadius * 0.15)));
 	                    break;
 	                }
-	            case ExportFormat.k:
+	            case ExportFormat.Picv:
 	                {
 	                    double actuatorWidth = width;
 	                    // The actuator is at least 30% of the height, so short valves still show a
@@ -1925,26 +1925,26 @@ namespace WindowGeometry
 	                    double actuatorHeight = Math.Max(actuatorWidth * 0.9, height * 0.3);
 	                    double bonnetRadius = Math.Min(bodyRadius * 0.6, bodyLength * 0.4);
 	                    double dialThickness = Math.Max(6.0, actuatorWidth * 0.12);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, height - actuatorHeight - dialThickness, bonnetRadius));
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.a, 0.0, height - actuatorHeight - dialThickness, Math.Min(actuatorWidth * 0.5, bonnetRadius * 1.4), 0.0, dialThickness));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.B, -actuatorWidth / 2.0, actuatorWidth / 2.0, -actuatorWidth * 0.4, actuatorWidth * 0.4, height - actuatorHeight, height));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, height - actuatorHeight - dialThickness, bonnetRadius));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Component, 0.0, height - actuatorHeight - dialThickness, Math.Min(actuatorWidth * 0.5, bonnetRadius * 1.4), 0.0, dialThickness));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -actuatorWidth / 2.0, actuatorWidth / 2.0, -actuatorWidth * 0.4, actuatorWidth * 0.4, height - actuatorHeight, height));
 	                    double portRadius = Math.Max(4.0, bodyRadius * 0.12);
 	                    foreach (double offset in new double[2] { -bodyLength * 0.34, bodyLength * 0.34 })
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.B, Axis.B, bodyRadius * 0.6, bodyRadius * 1.25, portRadius, offset));
+	                        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, bodyRadius * 0.6, bodyRadius * 1.25, portRadius, offset));
 	                    }
 	                    break;
 	                }
-	            case ExportFormat.L:
+	            case ExportFormat.SilentCheckValve:
 	                {
 	                    double casingRadius = (threaded ? (hexAcross * 1.05) : (flangeDiameter * 0.38));
 	                    double bulgeRadius = (threaded ? (hexAcross * 1.3) : (flangeDiameter * 0.47));
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart + bodyLength * 0.12, bodyLength * 0.62, bulgeRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart + bodyLength * 0.12, bodyLength * 0.62, bulgeRadius));
 	                    break;
 	                }
-	            case ExportFormat.l:
+	            case ExportFormat.DiaphragmValve:
 	                {
 	                    double casingRadius = (threaded ? (hexAcross * 1.05) : (flangeDiameter * 0.36));
 	                    // The square bonnet is capped at 42% of the body length, and its top is at
@@ -1953,39 +1953,39 @@ namespace WindowGeometry
 	                    double bonnetTop = Math.Max(casingRadius * 1.6, height * 0.45);
 	                    double wheelThickness = Math.Max(5.0, width * 0.06);
 	                    double wheelHeight = height - wheelThickness;
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, -bonnetHalf, bonnetHalf, -bonnetHalf, bonnetHalf, casingRadius * 0.6, bonnetTop));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, bonnetTop, wheelHeight, Math.Max(stemRadius * 1.6, bonnetHalf * 0.35)));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.B, wheelHeight - 5.0, height, stemRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -bonnetHalf, bonnetHalf, -bonnetHalf, bonnetHalf, casingRadius * 0.6, bonnetTop));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, bonnetTop, wheelHeight, Math.Max(stemRadius * 1.6, bonnetHalf * 0.35)));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, wheelHeight - 5.0, height, stemRadius));
 	                    AddHandwheel(shapes, wheelHeight, width / 2.0, stemRadius, wheelThickness);
 	                    break;
 	                }
-	            case ExportFormat.M:
+	            case ExportFormat.NeedleValve:
 	                {
 	                    double bonnetRadius = hexAcross * 0.7;
 	                    double handleWidth = Math.Max(5.0, width * 0.14);
 	                    // The needle valve body is a hex bar, since its table holds only threaded
 	                    // sizes DN15 to DN25.
-	                    shapes.Add(new Orientation(ShapeKind.a, Axis.a, bodyStart, bodyLength, hexAcross * 1.05));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, height * 0.55, bonnetRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.B, height * 0.55, height - handleWidth, Math.Max(3.0, stemRadius * 0.8)));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.B, -width / 2.0, width / 2.0, -handleWidth / 2.0, handleWidth / 2.0, height - handleWidth, height));
+	                    shapes.Add(new Orientation(ShapeKind.Diode, Axis.Component, bodyStart, bodyLength, hexAcross * 1.05));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, height * 0.55, bonnetRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, height * 0.55, height - handleWidth, Math.Max(3.0, stemRadius * 0.8)));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -width / 2.0, width / 2.0, -handleWidth / 2.0, handleWidth / 2.0, height - handleWidth, height));
 	                    break;
 	                }
-	            case ExportFormat.m:
+	            case ExportFormat.MotorizedValve:
 	                {
 	                    double casingRadius = (threaded ? Math.Max(hexAcross * 1.15, length * 0.27) : (flangeDiameter * 0.42));
 	                    double actuatorWidth = width;
 	                    // The actuator takes at least 80% of the width in height, or 55% of the
 	                    // space above the body if that is more.
 	                    double actuatorHeight = Math.Max(actuatorWidth * 0.8, (height - casingRadius) * 0.55);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, casingRadius * 0.8, height - actuatorHeight, Math.Max(stemRadius * 1.5, actuatorWidth * 0.18)));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, -actuatorWidth * 0.35, actuatorWidth * 0.35, -actuatorWidth * 0.3, actuatorWidth * 0.3, height - actuatorHeight - Math.Max(6.0, actuatorHeight * 0.12), height - actuatorHeight));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.B, -actuatorWidth / 2.0, actuatorWidth / 2.0, -actuatorWidth * 0.4, actuatorWidth * 0.4, height - actuatorHeight, height));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, casingRadius * 0.8, height - actuatorHeight, Math.Max(stemRadius * 1.5, actuatorWidth * 0.18)));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -actuatorWidth * 0.35, actuatorWidth * 0.35, -actuatorWidth * 0.3, actuatorWidth * 0.3, height - actuatorHeight - Math.Max(6.0, actuatorHeight * 0.12), height - actuatorHeight));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -actuatorWidth / 2.0, actuatorWidth / 2.0, -actuatorWidth * 0.4, actuatorWidth * 0.4, height - actuatorHeight, height));
 	                    break;
 	                }
-	            case ExportFormat.N:
+	            case ExportFormat.PneumaticControlValve:
 	                {
 	                    double diaphragmRadius = width / 2.0;
 	                    double diaphragmHeight = Math.Max(30.0, width * 0.32);
@@ -1994,39 +1994,39 @@ namespace WindowGeometry
 	                    // when the diaphragm case is close to the body.
 	                    double yokeBase = Math.Max(bodyRadius * 1.5, diaphragmBase - Math.Max(60.0, height * 0.3));
 	                    double bonnetRadius = Math.Min(bodyRadius * 0.6, bodyLength * 0.4);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, bodyRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, yokeBase, bonnetRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, bodyRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, yokeBase, bonnetRadius));
 	                    double yokeOffset = bonnetRadius * 0.8;
 	                    double yokeHalf = Math.Max(4.0, bonnetRadius * 0.18);
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, -yokeOffset - yokeHalf, -yokeOffset + yokeHalf, -yokeHalf * 1.5, yokeHalf * 1.5, yokeBase, diaphragmBase));
-	                    shapes.Add(new Orientation(ShapeKind.b, Axis.a, yokeOffset - yokeHalf, yokeOffset + yokeHalf, -yokeHalf * 1.5, yokeHalf * 1.5, yokeBase, diaphragmBase));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, yokeBase, diaphragmBase, stemRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -yokeOffset - yokeHalf, -yokeOffset + yokeHalf, -yokeHalf * 1.5, yokeHalf * 1.5, yokeBase, diaphragmBase));
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, yokeOffset - yokeHalf, yokeOffset + yokeHalf, -yokeHalf * 1.5, yokeHalf * 1.5, yokeBase, diaphragmBase));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, yokeBase, diaphragmBase, stemRadius));
 	                    // The diaphragm case is built from three stacked discs (45%, 20% and 35%
 	                    // of its height), with the middle one widest.
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.B, 0.0, diaphragmBase, diaphragmRadius * 0.85, 0.0, diaphragmHeight * 0.45));
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.B, 0.0, diaphragmBase + diaphragmHeight * 0.45, diaphragmRadius, 0.0, diaphragmHeight * 0.2));
-	                    shapes.Add(new Orientation(ShapeKind.C, Axis.B, 0.0, diaphragmBase + diaphragmHeight * 0.65, diaphragmRadius * 0.85, 0.0, diaphragmHeight * 0.35));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Hid, 0.0, diaphragmBase, diaphragmRadius * 0.85, 0.0, diaphragmHeight * 0.45));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Hid, 0.0, diaphragmBase + diaphragmHeight * 0.45, diaphragmRadius, 0.0, diaphragmHeight * 0.2));
+	                    shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Hid, 0.0, diaphragmBase + diaphragmHeight * 0.65, diaphragmRadius * 0.85, 0.0, diaphragmHeight * 0.35));
 	                    break;
 	                }
-	            case ExportFormat.n:
-	            case ExportFormat.O:
+	            case ExportFormat.AlarmValve:
+	            case ExportFormat.DelugeValve:
 	                {
-	                    bool deluge = valve.Mode == ExportFormat.O;
+	                    bool deluge = valve.Mode == ExportFormat.DelugeValve;
 	                    // Alarm and deluge valves share one body. The deluge valve gets a taller
 	                    // diaphragm chamber and a release box; the alarm valve gets a flat cover.
 	                    double casingRadius = flangeDiameter * 0.5;
 	                    double chamberRadius = Math.Min(bodyLength * 0.32, casingRadius * 0.8);
 	                    double chamberTop = casingRadius * 1.25;
 	                    double coverThickness = Math.Max(8.0, casingRadius * 0.12);
-	                    shapes.Add(new Orientation(ShapeKind.A, Axis.a, bodyStart, bodyLength, casingRadius));
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, 0.0, chamberTop - coverThickness, chamberRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, casingRadius));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, 0.0, chamberTop - coverThickness, chamberRadius));
 	                    if (deluge)
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.C, Axis.B, 0.0, chamberTop - coverThickness, chamberRadius * 1.25, 0.0, coverThickness * 2.5));
+	                        shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Hid, 0.0, chamberTop - coverThickness, chamberRadius * 1.25, 0.0, coverThickness * 2.5));
 	                    }
 	                    else
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.C, Axis.A, 0.0, chamberTop - coverThickness, chamberRadius * 1.15, 0.0, coverThickness));
+	                        shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Copper, 0.0, chamberTop - coverThickness, chamberRadius * 1.15, 0.0, coverThickness));
 	                    }
 	                    double pipeRadius = Math.Max(8.0, casingRadius * 0.1);
 	                    double gaugeRadius = Math.Max(22.0, casingRadius * 0.3);
@@ -2035,14 +2035,14 @@ namespace WindowGeometry
 	                    // their dials at the top of the height.
 	                    foreach (double offset in new double[2] { -bodyLength * 0.38, bodyLength * 0.38 })
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.B, Axis.a, casingRadius * 0.5, height - gaugeDepth - gaugeRadius * 0.4, pipeRadius, offset));
-	                        shapes.Add(new Orientation(ShapeKind.C, Axis.B, offset, height - gaugeDepth, gaugeRadius, 0.0, gaugeDepth));
+	                        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, casingRadius * 0.5, height - gaugeDepth - gaugeRadius * 0.4, pipeRadius, offset));
+	                        shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Hid, offset, height - gaugeDepth, gaugeRadius, 0.0, gaugeDepth));
 	                    }
 	                    if (deluge)
 	                    {
-	                        shapes.Add(new Orientation(ShapeKind.b, Axis.B, -bodyLength * 0.38 - gaugeRadius * 0.8, -bodyLength * 0.38 + gaugeRadius * 0.8, -gaugeRadius * 0.6, gaugeRadius * 0.6, height * 0.55, height * 0.55 + gaugeRadius * 1.2));
+	                        shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -bodyLength * 0.38 - gaugeRadius * 0.8, -bodyLength * 0.38 + gaugeRadius * 0.8, -gaugeRadius * 0.6, gaugeRadius * 0.6, height * 0.55, height * 0.55 + gaugeRadius * 1.2));
 	                    }
-	                    shapes.Add(new Orientation(ShapeKind.B, Axis.a, -casingRadius * 1.3, -casingRadius * 0.5, Math.Max(10.0, casingRadius * 0.15), bodyLength * 0.2));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, -casingRadius * 1.3, -casingRadius * 0.5, Math.Max(10.0, casingRadius * 0.15), bodyLength * 0.2));
 	                    break;
 	                }
 	        }
@@ -2055,63 +2055,63 @@ namespace WindowGeometry
 	        // to 3.0.
 	        return kind switch
 	        {
-	            ExportFormat.a => 
+	            ExportFormat.BallValve => 
 	            0.05, 
-	            ExportFormat.m => 
+	            ExportFormat.MotorizedValve => 
 	            0.05, 
-	            ExportFormat.A => 
+	            ExportFormat.GateValve => 
 	            0.15, 
-	            ExportFormat.D => 
+	            ExportFormat.GateValveNrs => 
 	            0.15, 
-	            ExportFormat.H => 
+	            ExportFormat.KnifeGateValve => 
 	            0.2, 
-	            ExportFormat.d => 
+	            ExportFormat.PlugValve => 
 	            0.3, 
-	            ExportFormat.B => 
+	            ExportFormat.ButterflyValve => 
 	            0.6, 
-	            ExportFormat.I => 
+	            ExportFormat.FlexibleConnector => 
 	            0.1, 
-	            ExportFormat.E => 
+	            ExportFormat.DualPlateCheckValve => 
 	            1.5, 
-	            ExportFormat.g => 
+	            ExportFormat.BasketStrainer => 
 	            1.5, 
-	            ExportFormat.b => 
+	            ExportFormat.SwingCheckValve => 
 	            2.0, 
-	            ExportFormat.h => 
+	            ExportFormat.DuplexStrainer => 
 	            2.0, 
-	            ExportFormat.l => 
+	            ExportFormat.DiaphragmValve => 
 	            2.3, 
-	            ExportFormat.c => 
+	            ExportFormat.YStrainer => 
 	            3.0, 
-	            ExportFormat.n => 
+	            ExportFormat.AlarmValve => 
 	            3.0, 
-	            ExportFormat.O => 
+	            ExportFormat.DelugeValve => 
 	            3.0, 
-	            ExportFormat.J => 
+	            ExportFormat.SolenoidValve => 
 	            4.0, 
-	            ExportFormat.L => 
+	            ExportFormat.SilentCheckValve => 
 	            4.0, 
-	            ExportFormat.F => 
+	            ExportFormat.BalancingValve => 
 	            5.0, 
-	            ExportFormat.j => 
+	            ExportFormat.WaterMeter => 
 	            5.0, 
-	            ExportFormat.C => 
+	            ExportFormat.GlobeValve => 
 	            6.0, 
-	            ExportFormat.G => 
+	            ExportFormat.MotorizedControlValve => 
 	            6.0, 
-	            ExportFormat.i => 
+	            ExportFormat.TripleDutyValve => 
 	            6.0, 
-	            ExportFormat.N => 
+	            ExportFormat.PneumaticControlValve => 
 	            6.0, 
-	            ExportFormat.k => 
+	            ExportFormat.Picv => 
 	            8.0, 
-	            ExportFormat.e => 
+	            ExportFormat.LiftCheckValve => 
 	            10.0, 
-	            ExportFormat.f => 
+	            ExportFormat.PressureReducingValve => 
 	            10.0, 
-	            ExportFormat.K => 
+	            ExportFormat.BackflowPreventer => 
 	            12.0, 
-	            ExportFormat.M => 
+	            ExportFormat.NeedleValve => 
 	            20.0, 
 	            _ => 
 	            3.0, 
@@ -2133,45 +2133,45 @@ namespace WindowGeometry
 	        // the motorized and NRS gates, are all exported as ISOLATING.
 	        return kind switch
 	        {
-	            ExportFormat.j => 
+	            ExportFormat.WaterMeter => 
 	            ("IfcFlowMeter", "WATERMETER"), 
-	            ExportFormat.g => 
+	            ExportFormat.BasketStrainer => 
 	            ("IfcFilter", "STRAINER"), 
-	            ExportFormat.I => 
+	            ExportFormat.FlexibleConnector => 
 	            ("IfcPipeSegment", "FLEXIBLESEGMENT"), 
-	            ExportFormat.b => 
+	            ExportFormat.SwingCheckValve => 
 	            ("IfcValve", "CHECK"), 
-	            ExportFormat.E => 
+	            ExportFormat.DualPlateCheckValve => 
 	            ("IfcValve", "DOUBLECHECK"), 
-	            ExportFormat.f => 
+	            ExportFormat.PressureReducingValve => 
 	            ("IfcValve", "PRESSUREREDUCING"), 
-	            ExportFormat.F => 
+	            ExportFormat.BalancingValve => 
 	            ("IfcValve", "DOUBLEREGULATING"), 
-	            ExportFormat.C => 
+	            ExportFormat.GlobeValve => 
 	            ("IfcValve", "REGULATING"),
-	            ExportFormat.G => 
+	            ExportFormat.MotorizedControlValve => 
 	            ("IfcValve", "REGULATING"), 
-	            ExportFormat.i => 
+	            ExportFormat.TripleDutyValve => 
 	            ("IfcValve", "REGULATING"), 
-	            ExportFormat.k => 
+	            ExportFormat.Picv => 
 	            ("IfcValve", "REGULATING"), 
-	            ExportFormat.L => 
+	            ExportFormat.SilentCheckValve => 
 	            ("IfcValve", "CHECK"), 
-	            ExportFormat.M => 
+	            ExportFormat.NeedleValve => 
 	            ("IfcValve", "REGULATING"), 
-	            ExportFormat.N => 
+	            ExportFormat.PneumaticControlValve => 
 	            ("IfcValve", "REGULATING"), 
-	            ExportFormat.O => 
+	            ExportFormat.DelugeValve => 
 	            ("IfcValve", "USERDEFINED"), 
-	            ExportFormat.n => 
+	            ExportFormat.AlarmValve => 
 	            ("IfcValve", "CHECK"),
-	            ExportFormat.c => 
+	            ExportFormat.YStrainer => 
 	            ("IfcFilter", "STRAINER"), 
-	            ExportFormat.e => 
+	            ExportFormat.LiftCheckValve => 
 	            ("IfcValve", "CHECK"), 
-	            ExportFormat.h => 
+	            ExportFormat.DuplexStrainer => 
 	            ("IfcFilter", "STRAINER"), 
-	            ExportFormat.K => 
+	            ExportFormat.BackflowPreventer => 
 	            ("IfcValve", "DOUBLECHECK"), 
 	            _ => 
 	            ("IfcValve", "ISOLATING"), 
@@ -2182,11 +2182,11 @@ namespace WindowGeometry
 	    {
 	        // The rim is a ring whose inner radius is 84% of its outer radius. The two spokes
 	        // cross at right angles, and the hub is at least twice the stem radius.
-	        shapes.Add(new Orientation(ShapeKind.C, Axis.B, 0.0, wheelHeight, radius, radius * 0.84, thickness));
+	        shapes.Add(new Orientation(ShapeKind.ResistorCap, Axis.Hid, 0.0, wheelHeight, radius, radius * 0.84, thickness));
 	        double spokeWidth = Math.Max(4.0, radius * 0.07);
-	        shapes.Add(new Orientation(ShapeKind.b, Axis.B, -radius * 0.9, radius * 0.9, -spokeWidth / 2.0, spokeWidth / 2.0, wheelHeight, wheelHeight + thickness * 0.7));
-	        shapes.Add(new Orientation(ShapeKind.b, Axis.B, -spokeWidth / 2.0, spokeWidth / 2.0, -radius * 0.9, radius * 0.9, wheelHeight, wheelHeight + thickness * 0.7));
-	        shapes.Add(new Orientation(ShapeKind.B, Axis.B, wheelHeight - thickness * 0.4, wheelHeight + thickness, Math.Max(stemRadius * 2.0, radius * 0.16)));
+	        shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -radius * 0.9, radius * 0.9, -spokeWidth / 2.0, spokeWidth / 2.0, wheelHeight, wheelHeight + thickness * 0.7));
+	        shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -spokeWidth / 2.0, spokeWidth / 2.0, -radius * 0.9, radius * 0.9, wheelHeight, wheelHeight + thickness * 0.7));
+	        shapes.Add(new Orientation(ShapeKind.Hole, Axis.Hid, wheelHeight - thickness * 0.4, wheelHeight + thickness, Math.Max(stemRadius * 2.0, radius * 0.16)));
 	    }
 	
 	    private static void AddGearOperator(List<Orientation> shapes, double shaftStart, double top, double scale, double shaftRadius, double boxBase = double.NaN)
@@ -2199,24 +2199,24 @@ namespace WindowGeometry
 	        double boxBottom = (double.IsNaN(boxBase) ? (top - boxHeight) : boxBase);
 	        if (double.IsNaN(boxBase))
 	        {
-	            shapes.Add(new Orientation(ShapeKind.B, Axis.a, shaftStart * 0.8, boxBottom, shaftRadius * 1.4));
+	            shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, shaftStart * 0.8, boxBottom, shaftRadius * 1.4));
 	        }
-	        shapes.Add(new Orientation(ShapeKind.b, Axis.B, -boxLength / 2.0, boxLength / 2.0, -boxWidth / 2.0, boxWidth / 2.0, boxBottom, boxBottom + boxHeight));
+	        shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -boxLength / 2.0, boxLength / 2.0, -boxWidth / 2.0, boxWidth / 2.0, boxBottom, boxBottom + boxHeight));
 	        // The handwheel radius is never below 40, because its diameter is at least 80.
 	        double wheelRadius = Math.Max(80.0, scale * 0.45) / 2.0;
 	        // The input shaft sticks out 30 from the side of the box at mid-height, and the wheel
 	        // sits at its end.
-	        shapes.Add(new Orientation(ShapeKind.b, Axis.B, -shaftRadius, shaftRadius, boxWidth / 2.0, boxWidth / 2.0 + 30.0, boxBottom + boxHeight / 2.0 - shaftRadius, boxBottom + boxHeight / 2.0 + shaftRadius));
-	        shapes.Add(new Orientation(ShapeKind.c, Axis.B, 0.0, boxBottom + boxHeight / 2.0, wheelRadius, wheelRadius * 0.82, boxWidth / 2.0 + 30.0, Math.Max(6.0, wheelRadius * 0.12)));
+	        shapes.Add(new Orientation(ShapeKind.Solder, Axis.Hid, -shaftRadius, shaftRadius, boxWidth / 2.0, boxWidth / 2.0 + 30.0, boxBottom + boxHeight / 2.0 - shaftRadius, boxBottom + boxHeight / 2.0 + shaftRadius));
+	        shapes.Add(new Orientation(ShapeKind.Via, Axis.Hid, 0.0, boxBottom + boxHeight / 2.0, wheelRadius, wheelRadius * 0.82, boxWidth / 2.0 + 30.0, Math.Max(6.0, wheelRadius * 0.12)));
 	    }
 	
 	    private static void AddFlowArrow(List<Orientation> shapes, double bodyLength, double bodyRadius)
 	    {
 	        // The arrow is between 12 and 35% of the body length long on each side, capped at 0.9
-	        // of the body radius. It is drawn on Axis.b, so it is removed when includeDetails is
+	        // of the body radius. It is drawn on Axis.Silkscreen, so it is removed when includeDetails is
 	        // false.
 	        double halfLength = Math.Max(12.0, Math.Min(bodyLength * 0.35, bodyRadius * 0.9));
-	        shapes.Add(new Orientation(ShapeKind.d, Axis.b, -halfLength, halfLength, 0.0, bodyRadius - 1.0, Math.Max(8.0, bodyRadius * 0.3)));
+	        shapes.Add(new Orientation(ShapeKind.Arrow, Axis.Silkscreen, -halfLength, halfLength, 0.0, bodyRadius - 1.0, Math.Max(8.0, bodyRadius * 0.3)));
 	    }
 	
 	    /// <summary>

@@ -315,7 +315,7 @@ internal static class WindowLayout2
     {
         // A missing node or fill means glass. "Empty" adds nothing, and "Solid" adds a 20-thick
         // panel with no grille.
-        string kind = meta?.FillKindOrGlass() ?? "Glass";
+        string kind = meta?.FillKindOrGlass ?? "Glass";
         if (kind == "Empty") return;
         if (kind == "Solid")
         {
@@ -484,9 +484,9 @@ internal static class WindowLayout2
     {
         var positions = new ColumnPositions();
         // A leaf node becomes one cell. Column holds its order of discovery and Row is always 0.
-        if (zone.IsEmpty())
+        if (zone.IsEmpty)
         {
-            d.Cells.Add(new CellRect { Kind = zone.CellKindOrDefault(), Left = xL, Right = xR, Bottom = yB, Top = yT, Column = d.Cells.Count, Row = 0, Cell = zone });
+            d.Cells.Add(new CellRect { Kind = zone.CellKindOrDefault, Left = xL, Right = xR, Bottom = yB, Top = yT, Column = d.Cells.Count, Row = 0, Cell = zone });
             return;
         }
         int n = zone.Children.Count;

@@ -26,7 +26,7 @@ internal static class ValveLibraryLauncher
     // Only one panel exists at a time. A second open brings the existing one forward.
     if (panel is not null) { panel.Activate(); return; }
     ValveDialog dialog = panel = ValveDialog.Open(uiApp.MainWindowHandle, LengthUnits.IsImperial(uiApp.ActiveUIDocument.Document) ? LabelStyle.Imperial : LabelStyle.Metric);
-    dialog.AddPlaceRequested(() =>
+    dialog.PlaceRequested += (() =>
     {
       // A Place click during an active placement is ignored rather than queued.
       if (placing) return;
@@ -34,7 +34,7 @@ internal static class ValveLibraryLauncher
       placePending = true;
       externalEvent.Raise();
     });
-    dialog.AddValveChanged(() =>
+    dialog.ValveChanged += (() =>
     {
       // Only an active placement is interrupted. A valve change while idle just updates the
       // selection.
@@ -42,7 +42,7 @@ internal static class ValveLibraryLauncher
       resumePending = true;
       dialog.SendEscape();
     });
-    dialog.AddStopRequested(delegate
+    dialog.StopRequested += (delegate
     {
       placePending = false;
       resumePending = false;

@@ -29,6 +29,9 @@ public class Arc : Curve
 		return new Arc(center, a.DistanceTo(center), x, y, 0, Angle(c));
 	}
 
+	public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
+		new Arc(center, radius, xAxis, yAxis, startAngle, endAngle);
+
 	public static Arc Create(Plane plane, double radius, double startAngle, double endAngle) =>
 		new Arc(plane.Origin, radius, plane.XVec, plane.YVec, startAngle, endAngle);
 

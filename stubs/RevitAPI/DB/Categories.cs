@@ -14,5 +14,14 @@ public class Categories : IEnumerable<Category>
 
 	IEnumerable<Category> All() => Enum.GetValues<BuiltInCategory>().Where(c => c != BuiltInCategory.INVALID).Select(c => Category.GetCategory(document, c));
 	public IEnumerator<Category> GetEnumerator() => All().GetEnumerator();
+
+	/// <summary>A new subcategory of the category; its name must be new there.</summary>
+	public Category NewSubcategory(Category parentCategory, string name)
+	{
+		if (parentCategory.SubCategories.Contains(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The subcategory '" + name + "' already exists.");
+		Category subcategory = new Category(parentCategory, name);
+		parentCategory.SubCategories.Insert(subcategory);
+		return subcategory;
+	}
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -13,9 +13,33 @@ public class Category
 	public ElementId Id { get; }
 	public Material Material { get; set; }
 	public Color LineColor { get; set; } = new Color(0, 0, 0);
+
+	readonly Dictionary<GraphicsStyleType, int> lineWeights = new() { [GraphicsStyleType.Projection] = 1 };
+	readonly Dictionary<GraphicsStyleType, ElementId> linePatterns = new();
+	/// <summary>The pen weight of the category's lines, seen or cut; null where it has no such style (off Revit a cut weight exists once set).</summary>
+	public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => lineWeights.TryGetValue(graphicsStyleType, out int weight) ? weight : null;
+	public void SetLineWeight(int lineWeight, GraphicsStyleType graphicsStyleType)
+	{
+		if (lineWeight < 1 || lineWeight > 16) throw new Autodesk.Revit.Exceptions.ArgumentException("A line weight is from 1 to 16.");
+		lineWeights[graphicsStyleType] = lineWeight;
+	}
+	public ElementId GetLinePatternId(GraphicsStyleType graphicsStyleType) => linePatterns.TryGetValue(graphicsStyleType, out ElementId id) ? id : ElementId.InvalidElementId;
+	public void SetLinePatternId(ElementId linePatternId, GraphicsStyleType graphicsStyleType) => linePatterns[graphicsStyleType] = linePatternId;
 	public string Name { get; }
 	public BuiltInCategory BuiltInCategory { get; }
-	public Category Parent => null;
+	public Category Parent { get; }
+
+	/// <summary>A subcategory of the parent, under the name (made by Categories.NewSubcategory).</summary>
+	internal Category(Category parent, string name)
+	{
+		Parent = parent;
+		BuiltInCategory = BuiltInCategory.INVALID;
+		Id = new ElementId(-3000000L - 1000L * ((long)parent.BuiltInCategory % 1000L) - parent.SubCategories.Size);
+		Name = name;
+	}
+
+	/// <summary>The style the category's lines are drawn in, seen or cut.</summary>
+	public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => new GraphicsStyle { GraphicsStyleType = graphicsStyleType, GraphicsStyleCategory = this, Name = Name };
 	public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
 	public bool IsCuttable => CategoryType == CategoryType.Model;
 	public bool AllowsBoundParameters => CategoryType == CategoryType.Model;

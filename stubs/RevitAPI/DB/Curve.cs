@@ -6,6 +6,8 @@ public abstract class Curve
 	public abstract XYZ GetEndPoint(int index);
 	public abstract double Length { get; }
 	public bool IsBound { get; protected set; } = true;
+	/// <summary>The curve of a curve element refers to that element (set when the element is made).</summary>
+	public Reference Reference { get; internal set; }
 
 	/// <summary>The point at a parameter: normalized 0..1 from start to end, or a raw length along the curve.</summary>
 	public abstract XYZ Evaluate(double parameter, bool normalized);

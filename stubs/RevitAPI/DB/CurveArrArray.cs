@@ -10,7 +10,7 @@ public class CurveArrArray : IEnumerable<CurveArray>
 	public int Size => items.Count;
 	public bool IsEmpty => items.Count == 0;
 	public void Append(CurveArray curves) => items.Add(curves);
-	public CurveArray get_Item(int index) => items[index];
+	public CurveArray this[int index] => items[index];
 	public IEnumerator<CurveArray> GetEnumerator() => items.GetEnumerator();
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -85,6 +85,11 @@ public class Document : IDisposable
 	public Element GetElement(Reference reference) => GetElement(reference?.ElementId);
 
 	Family ownerFamily;
+	FamilyManager familyManager;
+
+	/// <summary>The parameters and types of a family document; null in a project.</summary>
+	public FamilyManager FamilyManager => IsFamilyDocument ? familyManager ??= new FamilyManager() : null;
+	public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => IsFamilyDocument ? new Autodesk.Revit.Creation.FamilyItemFactory(this) : null;
 
 	/// <summary>The family a family document defines, named after the document; null in a project.</summary>
 	public Family OwnerFamily => IsFamilyDocument ? ownerFamily ??= AddElement(new Family { Name = Title }) : null;
@@ -106,12 +111,25 @@ public class Document : IDisposable
 		family ??= targetDocument.AddElement(new Family { Name = owner.Name });
 		family.Category = owner.Category == null ? null : Category.GetCategory(targetDocument, owner.Category.BuiltInCategory);
 		List<FamilySymbol> symbols = targetDocument.AllElements.OfType<FamilySymbol>().Where(t => t.Family == family).ToList();
-		if (symbols.Count == 0) symbols.Add(targetDocument.AddElement(new FamilySymbol { Family = family, Name = owner.Name, FamilyName = owner.Name }));
+		if (symbols.Count == 0 && (familyManager == null || familyManager.Types.Count == 0)) symbols.Add(targetDocument.AddElement(new FamilySymbol { Family = family, Name = owner.Name, FamilyName = owner.Name }));
+		// Each type of the family comes as a project type of its name, with the family parameters' values.
+		foreach (FamilyType type in familyManager?.Types ?? new List<FamilyType>())
+		{
+			FamilySymbol symbol = symbols.FirstOrDefault(s => s.Name == type.Name);
+			if (symbol == null) symbols.Add(symbol = targetDocument.AddElement(new FamilySymbol { Family = family, Name = type.Name, FamilyName = owner.Name }));
+			foreach (FamilyParameter p in familyManager.Parameters.Where(p => !p.IsInstance))
+			{
+				Parameter q = symbol.LookupParameter(p.Definition.Name) ?? symbol.AddParameter(p.Definition.Name, p.StorageType, p.Definition.GetDataType());
+				if (type.Values.TryGetValue(p, out object v)) { if (v is double d) q.Set(d); else if (v is int i) q.Set(i); else if (v is string text) q.Set(text); }
+			}
+		}
 		foreach (FamilySymbol symbol in symbols)
 		{
 			symbol.Category = family.Category;
 			symbol.Geometry.Clear();
 			symbol.Geometry.AddRange(forms);
+			symbol.ConnectorDefinitions.Clear();
+			symbol.ConnectorDefinitions.AddRange(elements.Values.OfType<ConnectorElement>().Select(c => (c.Origin, c.Direction, c.get_Parameter(BuiltInParameter.CONNECTOR_DIAMETER).AsDouble() / 2, c.Domain)));
 		}
 		targetDocument.IsModified = true;
 		return family;

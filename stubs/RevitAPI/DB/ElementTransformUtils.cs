@@ -9,6 +9,11 @@ public static class ElementTransformUtils
 	public static void RotateElement(Document document, ElementId elementId, Line axis, double angle) =>
 		Apply(document, elementId, Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
 
+	public static void RotateElements(Document document, ICollection<ElementId> elementIds, Line axis, double angle)
+	{
+		foreach (ElementId id in elementIds) RotateElement(document, id, axis, angle);
+	}
+
 	/// <summary>Copies a run (its class, type, level, category and parameters) moved by the translation.</summary>
 	public static ICollection<ElementId> CopyElement(Document document, ElementId elementId, XYZ translation)
 	{
@@ -38,6 +43,7 @@ public static class ElementTransformUtils
 		switch (e)
 		{
 			case FamilyInstance fi: fi.SetTransform(t.Multiply(fi.GetTransform())); break;
+			case Extrusion x: x.Placement = t.Multiply(x.Placement); break;
 			case Element when e.Location is LocationCurve lc: lc.Curve = lc.Curve.CreateTransformed(t); break;
 			case Element when e.Location is LocationPoint lp:
 				lp.Point = t.OfPoint(lp.Point);

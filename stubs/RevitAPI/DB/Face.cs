@@ -10,6 +10,8 @@ public class Face : GeometryObject
 
 	public Mesh Triangulate() => mesh;
 	public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+	/// <summary>Set when the geometry was asked for with ComputeReferences.</summary>
+	public Reference Reference { get; internal set; }
 
 	/// <summary>The face's own UV: lengths along its first triangle's first edge and across it, from its first corner.</summary>
 	(XYZ origin, XYZ u, XYZ v) Frame()

@@ -24,6 +24,29 @@ public class FamilyInstance : Element
 	public Element SuperComponent { get; set; }
 	public StructuralType StructuralType { get; set; }
 	public XYZ FacingOrientation => placement.BasisY;
+	public XYZ HandOrientation => placement.BasisX;
+
+	/// <summary>A hosted instance (a door, a window) can be turned to face the host's other side, and mirrored left to right.</summary>
+	public bool CanFlipFacing => Host != null;
+	public bool CanFlipHand => Host != null;
+	public bool FacingFlipped { get; private set; }
+	public bool HandFlipped { get; private set; }
+
+	public bool flipFacing()
+	{
+		if (!CanFlipFacing) return false;
+		placement.BasisY = placement.BasisY.Negate();
+		FacingFlipped = !FacingFlipped;
+		return true;
+	}
+
+	public bool flipHand()
+	{
+		if (!CanFlipHand) return false;
+		placement.BasisX = placement.BasisX.Negate();
+		HandFlipped = !HandFlipped;
+		return true;
+	}
 
 	public Transform GetTransform() => new Transform(placement);
 

@@ -8,6 +8,9 @@ public class MEPCurve : Element
 
 	public MEPCurve() { }
 
+	/// <summary>The system the run belongs to; off Revit, the one it was given (none by default).</summary>
+	public MEPSystem MEPSystem { get; set; }
+
 	protected virtual Domain ConnectorDomain => Domain.DomainPiping;
 	protected virtual ConnectorProfileType ConnectorShape => Diameter > 0 ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular;
 

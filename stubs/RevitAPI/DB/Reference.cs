@@ -9,4 +9,7 @@ public class Reference
 	public ElementId ElementId { get; }
 	public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
 	public XYZ GlobalPoint { get; set; }
+
+	/// <summary>Off Revit: the face this reference names, when it names one.</summary>
+	internal Face Face { get; init; }
 }

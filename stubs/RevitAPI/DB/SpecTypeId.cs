@@ -11,4 +11,19 @@ public static class SpecTypeId
 	public static ForgeTypeId DuctSize => new("autodesk.spec.aec.hvac:ductSize-2.0.0");
 	public static ForgeTypeId CableTraySize => new("autodesk.spec.aec.electrical:cableTraySize-2.0.0");
 	public static ForgeTypeId ConduitSize => new("autodesk.spec.aec.electrical:conduitSize-2.0.0");
+
+	public static class String
+	{
+		public static ForgeTypeId Text => new("autodesk.spec:string.text-2.0.0");
+	}
+
+	public static class Boolean
+	{
+		public static ForgeTypeId YesNo => new("autodesk.spec:bool-1.0.0");
+	}
+
+	public static class Int
+	{
+		public static ForgeTypeId Integer => new("autodesk.spec:int.integer-2.0.0");
+	}
 }

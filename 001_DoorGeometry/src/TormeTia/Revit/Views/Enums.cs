@@ -47,7 +47,10 @@ public enum PickToolbarAction
     Redo,
     Finish,
     Cancel,
-    Settings
+    Settings,
+    None,
+    ToggleMode,
+    RemoveArea
 }
 
 public enum SurfaceDialogChoice

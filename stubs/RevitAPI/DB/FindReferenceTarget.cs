@@ -1,0 +1,12 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+public enum FindReferenceTarget
+{
+	Element,
+	Mesh,
+	Edge,
+	Curve,
+	Face,
+	All
+}
