@@ -420,8 +420,8 @@ internal sealed partial class CurtainWindow:Window
             pickStateRequested?.Invoke(DoorAction.Apply);
          }
       };
-      this.planView.AddSelectionChanged(new Action(this.OnSelectionChanged));
-      this.planView.AddDimensionsChanged(new Action(this.LoadFromGrid));
+      this.planView.SelectionChanged+=new Action(this.OnSelectionChanged);
+      this.planView.DimensionsChanged+=new Action(this.LoadFromGrid);
       widthBox.TextChanged+=(sender, e)=>ApplySize();
       heightBox.TextChanged+=(sender, e)=>ApplySize();
       faceOffsetBox.TextChanged+=(sender, e)=>

@@ -3,6 +3,7 @@ using App.Commands;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Selection;
+using DoorGeometry;
 using TormeTia.Revit.Services;
 using WindowGeometry;
 

@@ -32,7 +32,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
         // between clicks.
         while (global::WindowGeometry.ValveLibraryLauncher.Panel != null)
         {
-            global::WindowGeometry.ExportRequest valve = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedValve();
+            global::WindowGeometry.ExportRequest valve = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedValve;
             global::Autodesk.Revit.DB.Reference reference;
 
             try
@@ -42,7 +42,7 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
                 reference = uiDoc.Selection.PickObject(
                     global::Autodesk.Revit.UI.Selection.ObjectType.Element,
                     new PipeSelectionFilter(),
-                    string.Format("{0} (Beta) · {1} ({2}{3}): click a pipe where it goes ({4} made; Esc to finish)", "Fast Valve", valve.Name, global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedLabelStyle(), global::WindowGeometry.ValveLibraryLauncher.Panel.IsFlowFlipped() ? ", flipped" : "", placed)
+                    string.Format("{0} (Beta) · {1} ({2}{3}): click a pipe where it goes ({4} made; Esc to finish)", "Fast Valve", valve.Name, global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedSystem, global::WindowGeometry.ValveLibraryLauncher.Panel.IsFlipped ? ", flipped" : "", placed)
                 );
             }
             catch (global::Autodesk.Revit.Exceptions.OperationCanceledException)
@@ -54,12 +54,12 @@ public class FastValveCommand : global::App.Commands.RevitCommandBase
             // checked and the valve read again after the click.
             if (global::WindowGeometry.ValveLibraryLauncher.Panel == null)
                 break;
-            valve = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedValve();
+            valve = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedValve;
 
-            global::WindowGeometry.EndConnection endConnection = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedEndConnection();
-            global::WindowGeometry.OperatorType operatorType = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedOperator();
-            global::WindowGeometry.LabelStyle labelStyle = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedLabelStyle();
-            bool flipped = global::WindowGeometry.ValveLibraryLauncher.Panel.IsFlowFlipped();
+            global::WindowGeometry.EndConnection endConnection = global::WindowGeometry.ValveLibraryLauncher.Panel.EndConnection;
+            global::WindowGeometry.OperatorType operatorType = global::WindowGeometry.ValveLibraryLauncher.Panel.Operator;
+            global::WindowGeometry.LabelStyle labelStyle = global::WindowGeometry.ValveLibraryLauncher.Panel.SelectedSystem;
+            bool flipped = global::WindowGeometry.ValveLibraryLauncher.Panel.IsFlipped;
             // Only UtilityException is caught here, so a refused pipe shows its message and the
             // loop carries on to the next click; any other exception ends the command.
             try

@@ -5,7 +5,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
-using LorreNia.UI;
 using TormeTia.Revit.Infrastructure;
 using TormeTia.Revit.Services;
 using App.Commands;

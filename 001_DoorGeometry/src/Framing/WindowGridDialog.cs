@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Point = System.Windows.Point;
+using Orientation = System.Windows.Controls.Orientation;
 using TormeTia.Revit.Services;
 using DoorGeometry;
 using WindowGeometry;
@@ -140,7 +141,7 @@ internal sealed partial class WindowGridDialog : Window
         PreviewKeyDown += OnPreviewKeyDown;
         // The dialog opens with the first undivided cell of the tree selected, so the panel on the
         // right is never blank at start.
-        Pick(GridMode.Cell, _grid.Root.Descendants().First(n => n.IsEmpty()));
+        Pick(GridMode.Cell, _grid.Root.Descendants().First(n => n.IsEmpty));
     }
 
     /// <summary>Lets the beginner work on the cell layout. Returns the edited
@@ -187,7 +188,7 @@ internal sealed partial class WindowGridDialog : Window
         _sizes.FrameBottom = frame[3];
         // Undo replaces the whole node tree, so any selected node now belongs to a discarded tree.
         // The selection therefore starts again on the first undivided cell.
-        Pick(GridMode.Cell, _grid.Root.Descendants().First(n => n.IsEmpty()));
+        Pick(GridMode.Cell, _grid.Root.Descendants().First(n => n.IsEmpty));
     }
 
     private void Reset()
@@ -220,7 +221,7 @@ internal sealed partial class WindowGridDialog : Window
         {
             // the shown area went away when its split was removed
             _mode = GridMode.Cell;
-            _shownArea = _grid.Root.Descendants().First(n => n.IsEmpty());
+            _shownArea = _grid.Root.Descendants().First(n => n.IsEmpty);
         }
         _view.InvalidateVisual();
         ShowProperties();
@@ -328,7 +329,7 @@ internal sealed partial class WindowGridDialog : Window
 
             // The default kind is used when a cell has none, so a fresh cell still shows a
             // selected card.
-            bool current = area.CellKindOrDefault() == kind;
+            bool current = area.CellKindOrDefault == kind;
             var border = new Border
             {
                 Child = card,
@@ -353,7 +354,7 @@ internal sealed partial class WindowGridDialog : Window
             var radio = new RadioButton
             {
                 Content = fill,
-                IsChecked = area.FillKindOrGlass() == fill,
+                IsChecked = area.FillKindOrGlass == fill,
                 Margin = new Thickness(0, 0, 14, 0),
                 GroupName = "infill",
             };
@@ -365,7 +366,7 @@ internal sealed partial class WindowGridDialog : Window
         _properties.Children.Add(fills);
 
         // Glazing bars apply only to glass, so their fields are hidden for solid or empty infill.
-        if (area.FillKindOrGlass() == "Glass")
+        if (area.FillKindOrGlass == "Glass")
             _properties.Children.Add(Pair(
                 NumberField("Glazing bars standing", area.BorderX, n => Edit(() => area.BorderX = n)),
                 NumberField("Glazing bars lying", area.BorderY, n => Edit(() => area.BorderY = n))));
@@ -387,7 +388,7 @@ internal sealed partial class WindowGridDialog : Window
         {
             // Only undivided cells receive the values. The values are copied as stored, so a null
             // kind or infill stays null and falls back to the default.
-            foreach (LayoutNode other in _grid.Root.Descendants().Where(n => n.IsEmpty() && !ReferenceEquals(n, area)))
+            foreach (LayoutNode other in _grid.Root.Descendants().Where(n => n.IsEmpty && !ReferenceEquals(n, area)))
             {
                 other.CellKind = area.CellKind;
                 other.FillKind = area.FillKind;
@@ -430,7 +431,7 @@ internal sealed partial class WindowGridDialog : Window
         {
             // Every child after the first has a line in front of it, so Skip(1) reaches each
             // mullion and transom exactly once.
-            foreach (LayoutNode container in _grid.Root.Descendants().Where(n => !n.IsEmpty()))
+            foreach (LayoutNode container in _grid.Root.Descendants().Where(n => !n.IsEmpty))
                 foreach (LayoutNode l in container.Children.Skip(1))
                 {
                     l.LineWidth = child.LineWidth;
@@ -503,7 +504,7 @@ internal sealed partial class WindowGridDialog : Window
         }
         every.Click += (s, e) => Edit(() =>
         {
-            foreach (LayoutNode other in _grid.Root.Descendants().Where(n => n.IsEmpty() && !ReferenceEquals(n, area)))
+            foreach (LayoutNode other in _grid.Root.Descendants().Where(n => n.IsEmpty && !ReferenceEquals(n, area)))
             {
                 other.SashWidth = area.SashWidth;
                 other.StileWidth = area.StileWidth;
@@ -579,7 +580,7 @@ internal sealed partial class WindowGridDialog : Window
         LayoutNode left = parent.Children[i - 1];
         LayoutNode right = parent.Children[i];
         // Only two undivided cells can be merged. Otherwise the tree is left unchanged.
-        if (!left.IsEmpty() || !right.IsEmpty())
+        if (!left.IsEmpty || !right.IsEmpty)
         {
             _hint.Text = "A side of this line is split itself: remove the lines inside it first.";
             return;
@@ -640,7 +641,7 @@ internal sealed partial class WindowGridDialog : Window
     private static bool HoldsSash(LayoutNode area)
     {
         // Every kind except fixed and louver holds a sash.
-        return area.CellKindOrDefault() != "FIX" && area.CellKindOrDefault() != "LV";
+        return area.CellKindOrDefault != "FIX" && area.CellKindOrDefault != "LV";
     }
 
     // --- Small controls ---------------------------------------------------

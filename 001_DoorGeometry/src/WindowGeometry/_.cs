@@ -30,7 +30,7 @@ internal static class ValveLibraryLauncher
     {
       // A Place click during an active placement is ignored rather than queued.
       if (placing) return;
-      Log.Info("Fast Valve: Place (" + dialog.SelectedValve!.SymbolName + ", " + dialog.EndConnection.ToString() + ", " + dialog.Operator.ToString() + ")");
+      Log.Info("Fast Valve: Place (" + dialog.SelectedValve!.Name + ", " + dialog.EndConnection.ToString() + ", " + dialog.Operator.ToString() + ")");
       placePending = true;
       externalEvent.Raise();
     });

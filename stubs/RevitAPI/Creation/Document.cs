@@ -147,6 +147,7 @@ public class Document
 		instance.SetTransform(Transform.CreateTranslation(location));
 		instance.AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
 		instance.AddParameter("Mark", StorageType.String, null, BuiltInParameter.ALL_MODEL_MARK);
+		if (level != null) instance.AddParameter("Elevation from Level", StorageType.Double, SpecTypeId.Length, BuiltInParameter.INSTANCE_ELEVATION_PARAM).Set(location.Z - level.Elevation);
 		return instance;
 	}
 }

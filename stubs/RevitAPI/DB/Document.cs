@@ -139,6 +139,9 @@ public class Document : IDisposable
 	public void SaveAs(string filepath, SaveAsOptions options)
 	{
 		if (File.Exists(filepath) && !options.OverwriteExistingFile) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The file " + filepath + " already exists.");
+		// As in Revit, the document (and the family it defines) takes the file's name.
+		Title = Path.GetFileNameWithoutExtension(filepath);
+		if (ownerFamily != null) ownerFamily.Name = Title;
 		File.WriteAllText(filepath, Title);
 		PathName = filepath;
 		IsModified = false;

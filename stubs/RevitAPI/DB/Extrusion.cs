@@ -2,7 +2,7 @@
 namespace Autodesk.Revit.DB;
 
 /// <summary>A solid or void of a family: its profile loops drawn on a sketch plane, pushed along the plane's normal from the start to the end offset.</summary>
-public class Extrusion : Element
+public class Extrusion : GenericForm
 {
 	public Extrusion() { }
 

@@ -12,6 +12,8 @@ public class FamilyParameter
 	public Definition Definition { get; }
 	public StorageType StorageType { get; }
 	public bool IsInstance { get; }
+	/// <summary>A reporting parameter reads its value from the geometry; off Revit none is.</summary>
+	public bool IsReporting { get; set; }
 	public string Formula { get; internal set; }
 	public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
 

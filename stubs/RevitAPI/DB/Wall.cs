@@ -14,6 +14,16 @@ public class Wall : Element
 
 	public double Width => WallType?.Width ?? 0;
 	public bool Flipped { get; private set; }
+
+	/// <summary>The wall's exterior side: square to its line, on the left of its direction (the other way when flipped).</summary>
+	public XYZ Orientation
+	{
+		get
+		{
+			XYZ side = Location is LocationCurve { Curve: Line line } ? XYZ.BasisZ.CrossProduct(line.Direction).Normalize() : XYZ.BasisY;
+			return Flipped ? side.Negate() : side;
+		}
+	}
 	public bool StructuralUsage { get; private set; }
 
 	/// <summary>A wall of the type on the curve; base on the level plus the offset, unconnected height.</summary>

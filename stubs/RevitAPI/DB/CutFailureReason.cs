@@ -1,0 +1,10 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+public enum CutFailureReason
+{
+	CutAllowed,
+	CutSolidIsNotVoid,
+	CutElementNotInSameDocument,
+	CutNotPossible
+}

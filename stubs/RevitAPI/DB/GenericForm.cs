@@ -1,0 +1,8 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+/// <summary>A form of a family (extrusion, blend, sweep…).</summary>
+public class GenericForm : Element
+{
+	public GenericForm() { }
+}

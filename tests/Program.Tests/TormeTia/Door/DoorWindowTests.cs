@@ -1,0 +1,68 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using DoorGeometry;
+using TormeTia.Revit.Services;
+using Xunit;
+using static Program.Tests.TormeTia.Door.Site;
+
+namespace Program.Tests.TormeTia.Door;
+
+public class DoorWindowTests
+{
+    [Fact]
+    public void FastDoorBuildsAFamilyOfTheKindWithATypePerSizeAndWallAndPlacesItInTheWall()
+    {
+        Document doc = Project(out Wall wall);
+        DoorFrameModel model = new DoorFrameModel { Sizes = new DoorSizes { Leaves = 2, Width = 1600, Height = 2100, RoughWidth = 1700, RoughHeight = 2150, Infill = "Glass", Columns = 2 }, DefaultWallThickness = 200 };
+
+        FamilySymbol first = DoorBuilder.FindOrCreateDoorSymbol(doc, model, out string made);
+        model.Sizes.Width = 1400;
+        FamilySymbol second = DoorBuilder.FindOrCreateDoorSymbol(doc, model, out string added);
+        FamilySymbol again = DoorBuilder.FindOrCreateDoorSymbol(doc, model, out string reused);
+        using (Transaction t = new Transaction(doc, "door"))
+        {
+            t.Start();
+            second.Activate();
+            FamilyInstance door = doc.Create.NewFamilyInstance(new XYZ(2 / Ft, 0, 0), second, wall, null, StructuralType.NonStructural);
+            t.Commit();
+            Assert.Same(wall, door.Host);
+        }
+
+        Assert.StartsWith("new family FP_Door_SW2", made);
+        Assert.StartsWith("new type", added);
+        Assert.StartsWith("type", reused);
+        Assert.Same(second, again);
+        Assert.Same(first.Family, second.Family);
+        Assert.Equal(new[] { "1400 x 2100", "1600 x 2100" }, first.Family.GetFamilySymbolIds().Select(id => doc.GetElement(id).Name).OrderBy(n => n));
+        Assert.Equal(200, App.Commands.UnitConversion.FromInternalMillimeters(second.LookupParameter("Wall_Thickness").AsDouble()), 6);
+        // The frame, the two glazed leaves and their handles are solids of the family.
+        Assert.True(first.Geometry.OfType<Solid>().Count() > 10);
+    }
+
+    [Fact]
+    public void FastWindowBuildsTheGridLayoutAndPlacesItInTheWallFacingTheScan()
+    {
+        Document doc = Project(out Wall wall);
+        WindowSizes sizes = new WindowSizes { RoughWidth = 1800, RoughHeight = 1500, Width = 1680, Height = 1380, FrameLeft = 60, FrameRight = 60, FrameTop = 60, FrameBottom = 60, Kind = "TR2", Rows = 2, RowColumns = "1,2", Cells = "FIX,CSL,CSR" };
+
+        FamilySymbol type = WindowGeometry.WindowFamilies.FindOrCreateWindowType(doc, sizes, 200, out string outcome);
+        FamilyInstance window;
+        using (Transaction t = new Transaction(doc, "window"))
+        {
+            t.Start();
+            type.Activate();
+            window = doc.Create.NewFamilyInstance(new XYZ(3 / Ft, 0, 0.9 / Ft), type, wall, null, StructuralType.NonStructural);
+            t.Commit();
+        }
+        WindowGeometry.WindowHelpers.FlipWindow(doc, window, sizes, XYZ.BasisY.Negate());
+
+        Assert.StartsWith("new family FP_Window_TR2", outcome);
+        Assert.Same(wall, window.Host);
+        Assert.True(window.FacingOrientation.IsAlmostEqualTo(XYZ.BasisY.Negate()));
+        Assert.Equal(sizes.DesignKey + ";R1", window.Symbol.LookupParameter("FastWindow_Key").AsString());
+        Assert.Equal("FIX,CSL,CSR", window.Symbol.LookupParameter("Window_Cells").AsString());
+        // Three cells: the frame, two sashes and their glass all stand between 0 and the rough height.
+        BoundingBoxXYZ box = window.get_BoundingBox(null);
+        Assert.Equal(1.5, (box.Max.Z - box.Min.Z) * Ft, 3);
+    }
+}
