@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using QuateRix.Core;
+using RevitBoard.Checks;
 using QuateRix.Protocol;
 using N = System.String;
 using V = System.InvalidOperationException;

@@ -1,4 +1,5 @@
 using System;
+using RevitBoard.Checks;
 
 namespace QuateRix.Core
 {

@@ -89,7 +89,9 @@ namespace QuateRix.Core
 
         PanoStation Keep(string path, PanoFrame frame, string user, string name, double x, double y, double z, double[] rotation, byte[] picture, string format)
         {
-            var at = frame.Apply(x * FeetPerMetre, y * FeetPerMetre, z * FeetPerMetre);
+            double[] r = frame.Rotation;
+            x *= FeetPerMetre; y *= FeetPerMetre; z *= FeetPerMetre;
+            var at = new[] { frame.Ox + r[0] * x + r[1] * y + r[2] * z, frame.Oy + r[3] * x + r[4] * y + r[5] * z, frame.Oz + r[6] * x + r[7] * y + r[8] * z };
             var station = new PanoStation
             {
                 Name = name, Source = path, X = at[0], Y = at[1], Z = at[2], Placed = true, Author = user, Store = Name,

@@ -387,6 +387,125 @@ namespace Commands
         private const int MaxUserElements = 800000;
 
         public DoorAction Settings;
+
+        /// <summary>
+        /// Runs the curtain panel's request: Pick reads the curtain between two clicked corners of the scan and
+        /// hands its grid to the panel; Apply makes the curtain wall of the panel's grid there (editing, in the
+        /// place of the wall being edited).
+        /// </summary>
+        protected override Result ExecuteCore(UIApplication app)
+        {
+            UIDocument uidoc = app.ActiveUIDocument ?? throw new UtilityException("Open a project first.");
+            Document doc = uidoc.Document;
+            CurtainPanelHost.SetCurrentState(Settings);
+            try
+            {
+                switch (Settings)
+                {
+                    case DoorAction.Pick:
+                        FacadeGrid scanned = ScanCurtain(uidoc);
+                        CurtainPanelHost.GetPanel()?.LoadScan(scanned);
+                        CurtainPanelHost.SendMessage(ToolName + ": " + scanned.ColumnCount() + " x " + scanned.RowCount() + " cells read from the scan. Use the grid, then Create.", false);
+                        return Result.Succeeded;
+                    case DoorAction.Apply:
+                        FacadeGrid facade = CurtainPanelHost.GetPanel()?.GetValidatedCurtain() ?? throw new UtilityException("The panel's grid does not read: correct it first.");
+                        Wall wall = ApplyCurtain(doc, facade);
+                        CurtainPanelHost.SendMessage("✓ Curtain wall " + RevitHelpers.GetIdValue(wall.Id) + ": " + CurtainWallTools.LastMessage, false);
+                        return Result.Succeeded;
+                    default:
+                        return Result.Cancelled;
+                }
+            }
+            finally
+            {
+                CurtainPanelHost.ResetState();
+            }
+        }
+
+        /// <summary>
+        /// Two clicks on opposite corners of the curtain (bottom first) read its face and mullions from the scan:
+        /// the grid, and where it stands (its start, direction and level) for Apply.
+        /// </summary>
+        internal static FacadeGrid ScanCurtain(UIDocument uidoc)
+        {
+            Document doc = uidoc.Document;
+            FitSettings settings = FitSettings.Load();
+            List<PointCloudInstance> clouds = PipeFitPicker.GetPointCloudInstances(doc, uidoc.ActiveView);
+            if (clouds.Count == 0)
+            {
+                throw new UtilityException("The current view shows no point cloud. Open a view where the scan is visible.");
+            }
+            XYZ first;
+            XYZ second;
+            using (PipeFitPicker.PickSession session = PipeFitPicker.StartPickSession(uidoc, clouds, settings))
+            {
+                first = PipeFitPicker.PickFitPoint(uidoc, clouds, settings, ToolName + "  ·  Click the curtain's bottom corner (Esc to stop)", 1, session);
+                second = PipeFitPicker.PickFitPoint(uidoc, clouds, settings, ToolName + "  ·  Click the opposite top corner (Esc to stop)", 2, session);
+            }
+            Vector3D low = PipeFitPicker.ToMetres(first);
+            Vector3D high = PipeFitPicker.ToMetres(second);
+            List<Vector3D> points = PipeFitPicker.CreateSampler(clouds, settings)(low, high, (high - low).Length() / 2.0 + 0.5).ToList();
+            // The sample is capped so a dense scan stays quick; every n-th point is kept.
+            int stride = Math.Max(1, points.Count / MaxUserElements + 1);
+            BoxFitting.CurtainResult scan = BoxFitting.CurtainDetector.DetectCurtain(low, high, points.Where((point, index) => index % stride == 0).ToArray());
+            Log.Info(ToolName + ": " + (scan.IsOk ? "" : scan.Reason + " | ") + string.Join(" | ", scan.Messages));
+            if (!scan.IsOk)
+            {
+                throw new UtilityException(scan.Reason);
+            }
+            Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
+                .Where(candidate => candidate.Elevation <= PipeFitPicker.ToModel(new Vector3D(0, 0, scan.LeftX)).Z + TwoMillimetreTolerance)
+                .OrderByDescending(candidate => candidate.Elevation).FirstOrDefault()
+                ?? throw new UtilityException("No level lies below the curtain: make one first.");
+            FacadeGrid facade = FacadeGrid.FromScan(scan);
+            facade.BaseOffset = Math.Round(UnitConversion.FromInternalMillimeters(PipeFitPicker.ToModel(new Vector3D(0, 0, scan.LeftX)).Z - level.Elevation));
+            // The wall starts at the bottom corner at the low end of the face, and runs along it.
+            Vector3D origin = scan.Centre - scan.Normal * (scan.Width / 2.0) - new Vector3D(0, 0, scan.Centre.Z - scan.LeftX);
+            CurtainPanelHost.AnchorPoint = PipeFitPicker.ToModel(origin);
+            CurtainPanelHost.PrimaryElementId = level.Id;
+            CurtainPanelHost.SecondaryElementId = null;
+            CurtainPanelHost.AnchorDirection = PipeFitPicker.ToModel(scan.Normal).Normalize();
+            CurtainPanelHost.ScanGrid = facade;
+            return facade;
+        }
+
+        /// <summary>
+        /// The curtain wall of the grid, at the scanned place; when a curtain wall is being edited, the new one takes
+        /// its line and level, and the old one goes.
+        /// </summary>
+        internal static Wall ApplyCurtain(Document doc, FacadeGrid facade)
+        {
+            Wall edited = CurtainPanelHost.SecondaryElementId == null ? null : doc.GetElement(CurtainPanelHost.SecondaryElementId) as Wall;
+            Line line = (edited?.Location as LocationCurve)?.Curve as Line;
+            XYZ start = line?.GetEndPoint(0) ?? CurtainPanelHost.AnchorPoint ?? throw new UtilityException("Scan the curtain first: where it stands is not known.");
+            XYZ direction = line?.Direction ?? CurtainPanelHost.AnchorDirection;
+            Level level = doc.GetElement(edited?.LevelId ?? CurtainPanelHost.PrimaryElementId) as Level ?? throw new UtilityException("The curtain's level is not known: scan it again.");
+            using (Transaction transaction = new Transaction(doc, "TormeTia: Fast Curtain"))
+            {
+                transaction.Start();
+                Wall wall = CurtainWallTools.BuildCurtainWall(doc, facade, start, direction, level);
+                if (edited != null)
+                {
+                    doc.Delete(edited.Id);
+                }
+                transaction.Commit();
+                CurtainPanelHost.SecondaryElementId = wall.Id;
+                return wall;
+            }
+        }
+
+        /// <summary>Edit Curtain: the curtain wall of the element (itself, or the host of a panel or mullion) becomes the one Apply replaces.</summary>
+        public static void EditCurtain(Document doc, Element element)
+        {
+            Wall wall = element as Wall ?? (element as FamilyInstance)?.Host as Wall
+                ?? throw new UtilityException("That is not part of a curtain wall.");
+            CurtainPanelHost.SecondaryElementId = wall.Id;
+            CurtainPanelHost.PrimaryElementId = wall.LevelId;
+            CurtainPanelHost.AnchorPoint = ((wall.Location as LocationCurve)?.Curve)?.GetEndPoint(0);
+            CurtainGrid grid = wall.CurtainGrid;
+            Log.Info(ToolName + ": Edit Curtain " + RevitHelpers.GetIdValue(wall.Id) + " '" + wall.WallType?.Name + "': " + grid?.GetVGridLineIds().Count + " vertical, " + grid?.GetUGridLineIds().Count + " horizontal grid lines");
+            CurtainPanelHost.SendMessage("Editing " + wall.WallType?.Name + ": set the grid, then Apply.", false);
+        }
     }
 
 

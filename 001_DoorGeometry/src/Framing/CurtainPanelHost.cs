@@ -26,6 +26,9 @@ namespace Framing
         public static Autodesk.Revit.DB.ElementId PrimaryElementId;
         public static Autodesk.Revit.DB.ElementId SecondaryElementId;
         public static Autodesk.Revit.DB.XYZ AnchorPoint;
+        // The direction the scanned curtain runs in from AnchorPoint, and the grid read from it.
+        public static Autodesk.Revit.DB.XYZ AnchorDirection;
+        public static FacadeGrid ScanGrid;
         // Reset when the panel closes.
         public static bool KeepPanelOpen = false;
 
@@ -50,13 +53,13 @@ namespace Framing
             if (CurtainPanelHost.currentPanel != null)
             {
                 // Already open: put it into the state asked for.
-                CurtainPanelHost.currentPanel.A(keepOpen);
+                CurtainPanelHost.currentPanel.SetEditMode(keepOpen);
                 CurtainPanelHost.currentPanel.Activate();
                 return;
             }
 
             CurtainWindow panel = CurtainWindow.Open(uiApp.MainWindowHandle);
-            panel.A(keepOpen);
+            panel.SetEditMode(keepOpen);
             CurtainPanelHost.currentPanel = panel;
 
             panel.AddPickStateRequested(QueueAction);
@@ -81,8 +84,8 @@ namespace Framing
                 }
 
                 CurtainPanelHost.currentPanel = null;
-                CurtainPanelHost.dbm = null;
-                CurtainPanelHost.dbl = null;
+                CurtainPanelHost.AnchorDirection = null;
+                CurtainPanelHost.ScanGrid = null;
                 CurtainPanelHost.SecondaryElementId = null;
                 CurtainPanelHost.PrimaryElementId = null;
                 CurtainPanelHost.AnchorPoint = null;
@@ -159,7 +162,7 @@ namespace Framing
         // Shows a message on the panel.
         public static void SendMessage(string message, bool isError = true)
         {
-            CurtainPanelHost.currentPanel?.SetStatus(message, isError);
+            CurtainPanelHost.currentPanel?.SetStatus(message, !isError);
         }
 
         // Runs the panel's pending job in the Revit API context.

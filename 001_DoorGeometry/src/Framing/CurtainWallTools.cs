@@ -6,6 +6,95 @@ internal static class CurtainWallTools
 {
   public static string LastMessage;
 
+  // Makes the curtain wall of the grid on the level, from the start point along the
+  // direction: its type (named for its edge mullions), a grid line at each inner column and
+  // row boundary with the mullions its label names, the panel of each cell's kind (a loaded
+  // curtain door or window family of the kind, else glass) and no mullion across a door's
+  // foot. Must run inside a transaction; LastMessage says what was made.
+  public static Autodesk.Revit.DB.Wall BuildCurtainWall(Autodesk.Revit.DB.Document document,
+      FacadeGrid facade,
+      Autodesk.Revit.DB.XYZ start,
+      Autodesk.Revit.DB.XYZ direction,
+      Autodesk.Revit.DB.Level level)
+  {
+    double unitsPerMillimetre = global::App.Commands.UnitConversion.ToInternalMillimeters(1d);
+    PanelSetup panels = new PanelSetup(document, facade.Cells);
+    System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.ElementId> mullionTypes = [];
+    System.Func<string, Autodesk.Revit.DB.ElementId> mullionTypeFor = code =>
+    {
+      if (Section.Parse(code) is not { } section)
+      {
+        return Autodesk.Revit.DB.ElementId.InvalidElementId;
+      }
+
+      if (!mullionTypes.TryGetValue(section.ToCode(), out Autodesk.Revit.DB.ElementId id))
+      {
+        int fallbacks = 0;
+        System.Collections.Generic.List<Autodesk.Revit.DB.MullionType> types = new Autodesk.Revit.DB.FilteredElementCollector(document)
+            .OfClass(typeof(Autodesk.Revit.DB.MullionType)).Cast<Autodesk.Revit.DB.MullionType>().ToList();
+        if (types.Count == 0)
+        {
+          throw new global::App.Commands.UtilityException("The project has no mullion type: load one, then Create again.");
+        }
+
+        // A type of another size is copied under the section's name, its widths and thickness set.
+        Autodesk.Revit.DB.MullionType type = types.FirstOrDefault(candidate => DescribeMullionType(candidate, ref fallbacks) == section.ToCode()) ??
+            (Autodesk.Revit.DB.MullionType)types[0].Duplicate(section.Describe());
+        type.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007300))?.Set(section.Width / 2d * unitsPerMillimetre);
+        type.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007301))?.Set(section.Width / 2d * unitsPerMillimetre);
+        type.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007304))?.Set(section.Depth() * unitsPerMillimetre);
+        mullionTypes[section.ToCode()] = id = type.Id;
+      }
+
+      return id;
+    };
+    Autodesk.Revit.DB.WallType wallType = GetOrCreateCurtainWallType(document, facade, mullionTypeFor, panels.GetPanelTypeId("Glass"));
+    Autodesk.Revit.DB.XYZ along = new Autodesk.Revit.DB.XYZ(direction.X, direction.Y, 0d).Normalize();
+    Autodesk.Revit.DB.Wall wall = Autodesk.Revit.DB.Wall.Create(document,
+        Autodesk.Revit.DB.Line.CreateBound(start, start + along * (facade.Width * unitsPerMillimetre)), wallType.Id, level.Id,
+        facade.Height * unitsPerMillimetre, facade.BaseOffset * unitsPerMillimetre, false, false);
+    Autodesk.Revit.DB.CurtainGrid grid = wall.CurtainGrid;
+    double baseHeight = level.Elevation + facade.BaseOffset * unitsPerMillimetre;
+    System.Collections.Generic.List<double> columns = FacadeGrid.CumulativeOffsets(facade.ColumnWidths);
+    System.Collections.Generic.List<double> rows = FacadeGrid.CumulativeOffsets(facade.RowHeights);
+    foreach (double offset in columns)
+    {
+      grid.AddGridLine(false, start + along * (offset * unitsPerMillimetre) + new Autodesk.Revit.DB.XYZ(0d, 0d, baseHeight - start.Z), false);
+    }
+
+    foreach (double offset in rows)
+    {
+      grid.AddGridLine(true, start + along * (facade.Width / 2d * unitsPerMillimetre) + new Autodesk.Revit.DB.XYZ(0d, 0d, baseHeight + offset * unitsPerMillimetre - start.Z), false);
+    }
+
+    int mullions = grid.GetVGridLineIds().ToList().Sum(id => ApplyGridLineMullions(document, id, true, start, along, baseHeight, columns, facade.VerticalMullions, mullionTypeFor, unitsPerMillimetre)) +
+        grid.GetUGridLineIds().ToList().Sum(id => ApplyGridLineMullions(document, id, false, start, along, baseHeight, rows, facade.HorizontalMullions, mullionTypeFor, unitsPerMillimetre));
+    System.Collections.Generic.List<Autodesk.Revit.DB.FamilySymbol> curtainFamilies = new Autodesk.Revit.DB.FilteredElementCollector(document)
+        .OfClass(typeof(Autodesk.Revit.DB.FamilySymbol)).OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_CurtainWallPanels)
+        .Cast<Autodesk.Revit.DB.FamilySymbol>().ToList();
+    foreach (Autodesk.Revit.DB.ElementId panelId in grid.GetPanelIds().ToList())
+    {
+      // The cell is the one the panel's middle falls in, along the wall and above its base.
+      Autodesk.Revit.DB.XYZ middle = ((Autodesk.Revit.DB.LocationPoint)document.GetElement(panelId).Location).Point;
+      string rule = facade.GetCell(FindSpanIndex(facade.RowHeights, (middle.Z - baseHeight) / unitsPerMillimetre),
+          FindSpanIndex(facade.ColumnWidths, (middle - start).DotProduct(along) / unitsPerMillimetre));
+      Autodesk.Revit.DB.ElementId typeId = (Autodesk.Revit.DB.ElementId)curtainFamilies
+          .FirstOrDefault(symbol => symbol.FamilyName == CurtainFamilyFactory.CurtainDisplayName(rule, 0d))?.Id ?? panels.GetPanelTypeId(rule);
+      if (typeId != null && document.GetElement(typeId) is Autodesk.Revit.DB.ElementType panelType)
+      {
+        grid.ChangePanelType(document.GetElement(panelId), panelType);
+      }
+    }
+
+    int removed = RemoveMullionsUnderDoors(document, grid, facade, start, along, baseHeight, unitsPerMillimetre);
+    LastMessage = $"{facade.ColumnCount()} x {facade.RowCount()} cells, {mullions} mullions" +
+        (removed > 0 ? $", {removed} under doors removed" : "") +
+        (panels.WarningSummary.Length > 0 ? " (" + panels.WarningSummary + ")" : "") +
+        (panels.Notes.Count > 0 ? "; " + string.Join("; ", panels.Notes) : "");
+    global::WindowGeometry.Log.Info("Fast Curtain: wall " + global::App.Commands.RevitHelpers.GetIdValue(wall.Id) + ": " + LastMessage + " | " + facade);
+    return wall;
+  }
+
   // The section code of a mullion type: read from its name, else from its circular radius
   // or its rectangular widths and thickness; a type with none of these is counted as a
   // fallback and gets R50x150.
@@ -26,7 +115,7 @@ internal static class CurtainWallTools
 
     // A positive radius means a circular section, coded by its diameter rounded to whole
     // millimetres.
-    double radius = mullionType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter) -1007350)?.AsDouble()
+    double radius = mullionType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007350))?.AsDouble()
         ?? 0d;
     if (radius > 0d)
     {
@@ -38,11 +127,11 @@ internal static class CurtainWallTools
       }.ToCode();
     }
 
-    double thickness = mullionType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter) -1007304)?.AsDouble()
+    double thickness = mullionType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007304))?.AsDouble()
         ?? 0d;
-    double firstWidth = mullionType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter) -1007300)?.AsDouble()
+    double firstWidth = mullionType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007300))?.AsDouble()
         ?? 0d;
-    double secondWidth = mullionType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter) -1007301)?.AsDouble()
+    double secondWidth = mullionType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007301))?.AsDouble()
         ?? 0d;
     // A rectangular code needs a positive thickness and a positive sum of both widths. The two
     // widths are added together to form the section width.
@@ -385,9 +474,9 @@ internal static class CurtainWallTools
     // a tool-made type.
     Autodesk.Revit.DB.WallType wallType = curtainTypes.FirstOrDefault(type => type.Name == typeName) ??
         (Autodesk.Revit.DB.WallType)(curtainTypes.FirstOrDefault(
-            type => type.get_Parameter((Autodesk.Revit.DB.BuiltInParameter) -1010105)?.AsString() ==
+            type => type.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1010105))?.AsString() ==
                 "TormeTia") ?? curtainTypes[0]).Duplicate(typeName);
-    if (wallType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter) -1010105) is { } markParameter &&
+    if (wallType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1010105)) is { } markParameter &&
         !markParameter.IsReadOnly)
     {
       markParameter.Set("TormeTia");
@@ -395,18 +484,18 @@ internal static class CurtainWallTools
 
     // Every setting is re-applied even on a type that already exists, so a type found by name ends
     // up with this grid's mullions and panel.
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1013300, 0);
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1013301, 0);
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1007389,
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1013300), 0);
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1013301), 0);
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1007389),
         Autodesk.Revit.DB.ElementId.InvalidElementId);
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1007390,
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1007390),
         Autodesk.Revit.DB.ElementId.InvalidElementId);
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1007391, mullionTypeFor(edges[0]));
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1007392, mullionTypeFor(edges[1]));
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1007393, mullionTypeFor(edges[2]));
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1007394, mullionTypeFor(edges[3]));
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1007388, panelTypeId);
-    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter) -1001009, 1);
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1007391), mullionTypeFor(edges[0]));
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1007392), mullionTypeFor(edges[1]));
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1007393), mullionTypeFor(edges[2]));
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1007394), mullionTypeFor(edges[3]));
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1007388), panelTypeId);
+    SetParameter(wallType, (Autodesk.Revit.DB.BuiltInParameter)(-1001009), 1);
     return wallType;
   }
 
@@ -577,7 +666,7 @@ internal static class CurtainWallTools
 
       // The built-in parameter is tried first, then one named "Material". It is set only when
       // writable and holding an element id.
-      if ((panelType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter) -1002107) ??
+      if ((panelType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1002107)) ??
           panelType.LookupParameter("Material")) is Autodesk.Revit.DB.Parameter materialParameter &&
           !materialParameter.IsReadOnly &&
           materialParameter.StorageType == Autodesk.Revit.DB.StorageType.ElementId)
@@ -592,7 +681,7 @@ internal static class CurtainWallTools
 
       if (thickness is { } millimetres)
       {
-        panelType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter) -1010304)?.Set(
+        panelType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1010304))?.Set(
             global::App.Commands.UnitConversion.ToInternalMillimeters(millimetres));
       }
 

@@ -139,6 +139,22 @@ internal sealed class FacadeGrid {
 		spans.Add(total - last);
 		return spans;
 	}
+	/// <summary>
+	/// The grid a curtain scan found (metres): its width and height, a column between each pair of vertical
+	/// mullions and a row between each pair of horizontal ones (from the bottom), all cells glass, every
+	/// mullion of the median width found (150 deep).
+	/// </summary>
+	public static FacadeGrid FromScan(BoxFitting.CurtainResult scan) {
+		FacadeGrid grid = new() { Width = Math.Round(scan.Width * 1000), Height = Math.Round((scan.RightX - scan.LeftX) * 1000) };
+		grid.ColumnWidths = ComputeSpans(scan.VerticalMullions.Select(x => x * 1000), grid.Width);
+		grid.RowHeights = ComputeSpans(scan.HorizontalMullions.Select(z => z * 1000), grid.Height);
+		grid.Cells = Enumerable.Repeat("Glass", grid.ColumnWidths.Count * grid.RowHeights.Count).ToList();
+		string mullion = double.IsNaN(scan.MedianMullionWidth) ? "R50x150" : new Section { Width = Math.Round(scan.MedianMullionWidth * 1000), Height = 150 }.ToCode();
+		grid.VerticalMullions = Enumerable.Repeat(mullion, grid.ColumnWidths.Count + 1).ToList();
+		grid.HorizontalMullions = Enumerable.Repeat(mullion, grid.RowHeights.Count + 1).ToList();
+		return grid;
+	}
+
 	public override string ToString()
 		=> string.Create(CultureInfo.InvariantCulture, $"{Width:0} x {Height:0} mm, base +{BaseOffset:0}, columns [{JoinValues(ColumnWidths)}], rows [{JoinValues(RowHeights)}], cells [{string.Join(",", Cells)}], vertical mullions [{string.Join(',', VerticalMullions)}], horizontal [{string.Join(',', HorizontalMullions)}], face offset {FaceOffset():0}, handles {HandleDepth:0}");
 

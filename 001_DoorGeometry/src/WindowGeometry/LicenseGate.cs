@@ -25,7 +25,7 @@ namespace WindowGeometry
             typeof(global::Commands.EditSupportCommand),
             typeof(global::Commands.LaunchTransferCommand),
             typeof(global::Commands.FastValveCommand),
-            typeof(global::FamilyTransfer.FamilyTransferCommand),
+            typeof(global::FamilyTransfer.FastTransferFamilyCommand),
             typeof(global::FittingKinds.PickToColumnTool),
             typeof(global::RevitCommands.MainCommand),
             typeof(global::Commands.ResetHideCommand),

@@ -423,6 +423,9 @@ namespace RevitBoard.Checks
         public bool Placed { get => placed; set => placed = value; }
         public string Author { get => author; set => author = value; }
         public DateTime AddedUtc { get => addedUtc; set => addedUtc = value; }
+        /// <summary>The store it was read from, and its picture's full path.</summary>
+        [System.Xml.Serialization.XmlIgnore] public string Store { get; set; }
+        [System.Xml.Serialization.XmlIgnore] public string ImagePath { get; set; }
 
         /// <summary>Station rotation in the working axes: the stored rotation,
         /// swung about vertical by the heading.</summary>

@@ -17,6 +17,8 @@ public enum BuiltInCategory
 	OST_StairsRailing = -2000126,
 	OST_GenericModel = -2000151,
 	OST_CurtainWallPanels = -2000170,
+	OST_CurtainWallMullions = -2000171,
+	OST_CurtainGrids = -2000320,
 	OST_Grids = -2000220,
 	OST_Levels = -2000240,
 	OST_Casework = -2001000,

@@ -49,6 +49,7 @@ public class Element : IDisposable
 	}
 
 	public virtual ElementId GetTypeId() => typeId;
+	public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.ElementId == Id ? reference.GeometryObject : null;
 	public virtual ElementId ChangeTypeId(ElementId id) { typeId = id; return this.Id; }
 
 	/// <summary>The element's box in model coordinates; null for an element without geometry.</summary>

@@ -7,6 +7,8 @@ public class Reference
 	public Reference(Element element) { ElementId = element.Id; }
 
 	public ElementId ElementId { get; }
+	/// <summary>Off Revit: the face or edge the reference points at, where it points at one.</summary>
+	internal GeometryObject GeometryObject { get; init; }
 	public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
 	public XYZ GlobalPoint { get; set; }
 

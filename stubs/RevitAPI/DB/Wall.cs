@@ -13,6 +13,8 @@ public class Wall : Element
 	}
 
 	public double Width => WallType?.Width ?? 0;
+	/// <summary>The grid of a curtain wall; null for other walls.</summary>
+	public CurtainGrid CurtainGrid => WallType?.Kind == WallKind.Curtain ? new CurtainGrid(this) : null;
 	public bool Flipped { get; private set; }
 
 	/// <summary>The wall's exterior side: square to its line, on the left of its direction (the other way when flipped).</summary>

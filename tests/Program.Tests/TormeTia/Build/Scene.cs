@@ -44,10 +44,10 @@ internal static class Scene
     {
         double a = degrees * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
         List<(double U, double V)> outline = new();
-        for (double u = -width / 2; u <= width / 2; u += 0.01) { outline.Add((u, -depth / 2)); outline.Add((u, depth / 2)); }
-        for (double v = -depth / 2; v <= depth / 2; v += 0.01) { outline.Add((-width / 2, v)); outline.Add((width / 2, v)); }
+        for (double u = -width / 2; u <= width / 2; u += 0.002) { outline.Add((u, -depth / 2)); outline.Add((u, depth / 2)); }
+        for (double v = -depth / 2; v <= depth / 2; v += 0.002) { outline.Add((-width / 2, v)); outline.Add((width / 2, v)); }
         foreach ((double u, double v) in outline)
-            for (double z = 0; z <= 3; z += 0.02)
+            for (double z = 0; z <= 3; z += 0.05)
                 yield return (5 + u * c - v * s, 5 + u * s + v * c, z);
     }
 }
