@@ -103,7 +103,7 @@ public sealed partial class ConvertDialog : Window
         currentGroup = group;
         foreach (var kvp in comboBoxes)
             kvp.Value.IsEnabled = kvp.Key == group;
-        typeComboBox.IsEnabled = group == ConvertGroup.B;
+        typeComboBox.IsEnabled = group == ConvertGroup.Surface;
         // The indexer throws unless every group was given a count beforehand.
         var count = selectionCounts[group];
         // Other groups' selections are summed only to tell the user they will be skipped.
@@ -120,7 +120,7 @@ public sealed partial class ConvertDialog : Window
 
     private void RefreshTypes()
     {
-        var option = (KindOption)((ComboBoxItem)comboBoxes[ConvertGroup.B].SelectedItem).Tag;
+        var option = (KindOption)((ComboBoxItem)comboBoxes[ConvertGroup.Surface].SelectedItem).Tag;
         // Group B options must carry a surface kind. The Value access throws on an option built
         // without one.
         var types = typeProvider(option.GetSurfaceKind()!.Value);
@@ -136,7 +136,7 @@ public sealed partial class ConvertDialog : Window
         var option = (KindOption)((ComboBoxItem)comboBoxes[currentGroup].SelectedItem).Tag;
         var choice = new ConversionChoice();
         choice.SetGroup(currentGroup);
-        if (currentGroup == ConvertGroup.B)
+        if (currentGroup == ConvertGroup.Surface)
         {
             choice.SetSurface(option.GetSurfaceKind()!.Value);
             choice.SetElementType(typeComboBox.SelectedItem as SymbolReference);

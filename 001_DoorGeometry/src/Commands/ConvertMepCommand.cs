@@ -89,7 +89,7 @@ namespace Commands
 				selected.Count,
 				choice.GetGroup(),
 				target,
-				choice.GetGroup() == ConvertGroup.Surface ? " '" + choice.GetElementType().Name + "'" : "",
+				choice.GetGroup() == ConvertGroup.Surface ? " '" + choice.GetElementType().Name() + "'" : "",
 				leftOut > 0 ? string.Format(" ({0} selected element(s) of other groups left out)", leftOut) : ""));
 
 			var converted = new List<string>();
@@ -231,22 +231,22 @@ namespace Commands
 					remembered = fit.LastSurfaceTopoType;
 					break;
 			}
-			if (!string.IsNullOrEmpty(remembered) && types.Any(t => t.Name == remembered))
+			if (!string.IsNullOrEmpty(remembered) && types.Any(t => t.Name() == remembered))
 				return remembered;
 
 			ElementId defaultId = SurfaceBuilder.GetDefaultTypeId(doc, kind);
-			SymbolReference match = defaultId != null ? types.FirstOrDefault(t => t.Id.Equals(defaultId)) : null;
-			return match?.Name;
+			SymbolReference match = defaultId != null ? types.FirstOrDefault(t => t.Id().Equals(defaultId)) : null;
+			return match?.Name();
 		}
 
 		private static void RememberSurfaceType(FitSettings fit, SurfaceKind kind, SymbolReference type)
 		{
 			if (kind == SurfaceKind.Floor)
-				fit.LastSurfaceFloorType = type.Name;
+				fit.LastSurfaceFloorType = type.Name();
 			else if (kind == SurfaceKind.Roof)
-				fit.LastSurfaceRoofType = type.Name;
+				fit.LastSurfaceRoofType = type.Name();
 			else
-				fit.LastSurfaceTopoType = type.Name;
+				fit.LastSurfaceTopoType = type.Name();
 			fit.Save();
 		}
 

@@ -56,9 +56,29 @@ namespace Commands
 			}
 		}
 
-		private sealed class OffsetHolder
+		internal sealed class OffsetHolder
 		{
 			private readonly double offset;
+			private readonly XYZ start;
+			private readonly XYZ end;
+
+			/// <summary>The fitted axis, and how far it lies from the line between the clicks.</summary>
+			public OffsetHolder(double offset, XYZ start, XYZ end)
+			{
+				this.offset = offset;
+				this.start = start;
+				this.end = end;
+			}
+
+			public XYZ GetStart()
+			{
+				return start;
+			}
+
+			public XYZ GetEnd()
+			{
+				return end;
+			}
 
 			public double GetOffset()
 			{

@@ -96,25 +96,20 @@ public class EditWindowCommand : RevitCommandBase
         if (!found.Found)
             throw new UtilityException(found.ProblemText);
         var centre = PipeFitPicker.ToModel(found.OpeningCenter);
-        var wall = new FilteredElementCollector(document).OfClass(typeof(Wall)).Cast<Wall>()
-            .Where(w => w.WallType?.Kind == WallKind.Basic && (w.Location as LocationCurve)?.Curve is Line)
-            .Select(w => new { Wall = w, Line = (Line)((LocationCurve)w.Location).Curve })
-            .Select(m => new { m.Wall, m.Line, Distance = m.Line.Project(new XYZ(centre.X, centre.Y, m.Line.GetEndPoint(0).Z))?.Distance ?? double.MaxValue })
-            .Where(m => m.Distance <= m.Wall.Width / 2 + UnitConversion.ToInternalMillimeters(100d))
-            .OrderBy(m => m.Distance).FirstOrDefault()
-            ?? throw new UtilityException("The opening is not in a wall of the model: draw the wall first, then load the opening.");
-        var level = document.GetElement(wall.Wall.LevelId) as Level;
+        var wall = WindowHelpers.FindHostWall(document, centre);
+        var line = (Line)((LocationCurve)wall.Location).Curve;
+        var level = document.GetElement(wall.LevelId) as Level;
         sizes.RoughWidth = Math.Round(found.OpeningWidth * 1000d);
         sizes.RoughHeight = Math.Round(found.OpeningHeight * 1000d);
         sizes.Width = sizes.RoughWidth - sizes.FrameLeft - sizes.FrameRight;
         sizes.Height = sizes.RoughHeight - sizes.FrameTop - sizes.FrameBottom;
         sizes.Sill = Math.Round(found.BottomZ * 1000d - UnitConversion.FromInternalMillimeters(level?.Elevation ?? 0d));
-        var onLine = wall.Line.Project(new XYZ(centre.X, centre.Y, wall.Line.GetEndPoint(0).Z)).XYZPoint;
-        PanelController.pendingPreview = wall.Wall.Id;
+        var onLine = line.Project(new XYZ(centre.X, centre.Y, line.GetEndPoint(0).Z)).XYZPoint;
+        PanelController.pendingPreview = wall.Id;
         PanelController.pendingState = new XYZ(onLine.X, onLine.Y, UnitConversion.ToInternalMeters(found.BottomZ));
         PanelController.originPoint = PipeFitPicker.ToModel(found.WallNormal).Normalize();
         PanelController.secondaryElementId = null;
-        return wall.Wall;
+        return wall;
     }
 
     /// <summary>

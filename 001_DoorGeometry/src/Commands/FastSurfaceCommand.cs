@@ -39,7 +39,7 @@ public class FastSurfaceCommand : RevitCommandBase
         // here.
         var kind = SurfaceEditor.GetSurfaceKind(hostElement).Value;
         var hostLabel = string.Format("{0} '{1}'", kind, SurfaceEditor.GetTypeName(hostElement));
-        var existingSurface = SurfaceEditor.GetOutlines(hostElement);
+        var existingSurface = SurfaceEditor.GetOutline(hostElement);
         var workflow = "Fast Surface: {0} ({1}) id {2}: {3} boundary point(s), {4} shape point(s) now, {5} opening(s); {6} cloud(s) visible";
         Log.Info(string.Format(workflow,
             hostLabel, hostElement.GetType().Name, RevitHelpers.GetIdValue(hostElement.Id), existingSurface.Boundary().Count,
@@ -160,7 +160,7 @@ public class FastSurfaceCommand : RevitCommandBase
         public static bool IsSupportedSurface(Element element)
         {
             var kind = SurfaceEditor.GetSurfaceKind(element);
-            return kind == SurfaceKind.Floor || kind == SurfaceKind.Topography;
+            return kind == SurfaceKind.Floor || kind == SurfaceKind.Toposolid;
         }
 
         public bool AllowElement(Element element) => IsSupportedSurface(element);

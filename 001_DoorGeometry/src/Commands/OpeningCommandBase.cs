@@ -18,6 +18,35 @@ public abstract class OpeningCommandBase : RevitCommandBase
 
     private string TestLabel => GetOpeningKind() + " (test)";
 
+    /// <summary>
+    /// One click inside a door or window opening of the scan: the opening found there is shown, and logged
+    /// with the project's types of the kind.
+    /// </summary>
+    protected override Autodesk.Revit.UI.Result ExecuteCore(Autodesk.Revit.UI.UIApplication app)
+    {
+        var uidoc = app.ActiveUIDocument ?? throw new UtilityException("Open a project first.");
+        var settings = TormeTia.Revit.Infrastructure.FitSettings.Load();
+        var clouds = DoorGeometry.PipeFitPicker.GetPointCloudInstances(uidoc.Document, uidoc.ActiveView);
+        if (clouds.Count == 0)
+            throw new UtilityException("The current view shows no point cloud. Open a view where the scan is visible.");
+        XYZ click;
+        using (var session = DoorGeometry.PipeFitPicker.StartPickSession(uidoc, clouds, settings))
+            click = DoorGeometry.PipeFitPicker.PickFitPoint(uidoc, clouds, settings, TestLabel + "  ·  Click inside the opening (Esc to stop)", 1, session);
+        var at = DoorGeometry.PipeFitPicker.ToMetres(click);
+        var points = DoorGeometry.PipeFitPicker.CreateSampler(clouds, settings)(at, at, 2.5);
+        // A dense scan is thinned to at most MaxPointCount points, every n-th kept.
+        var stride = Math.Max(1, (points.Count + MaxPointCount - 1) / MaxPointCount);
+        var found = BoxFitting.OpeningDetector.Detect(at, points.Where((_, index) => index % stride == 0).ToList());
+        Log.Info($"{TestLabel}: {(found.Found ? $"{found.Kind} {found.OpeningWidth * 1000:0} x {found.OpeningHeight * 1000:0} mm" : found.ProblemText)} | {string.Join(" | ", found.Notes)}");
+        ListTypes(uidoc.Document);
+        if (!found.Found)
+            throw new UtilityException(found.ProblemText);
+        Autodesk.Revit.UI.TaskDialog.Show(TestLabel, $"{found.Kind}: {LengthUnits.FormatMillimetres(found.OpeningWidth * 1000)} x {LengthUnits.FormatMillimetres(found.OpeningHeight * 1000)}"
+            + (double.IsNaN(found.WallThickness) ? "" : $", in a wall of {LengthUnits.FormatMillimetres(found.WallThickness * 1000)}")
+            + (found.Kind == GetOpeningKind() ? "" : $" (not a {GetOpeningKind().ToString().ToLowerInvariant()})"));
+        return Autodesk.Revit.UI.Result.Succeeded;
+    }
+
     private void ListTypes(Document doc)
     {
         // Any kind other than Door lists the Windows category.

@@ -45,6 +45,39 @@ public sealed class SurfaceRequest
 	public double Threshold { get; set; }
 
 	public int MaxPoints { get; set; }
+
+	public SurfaceFit Fit { get; set; } = new();
+
+	public global::Geometry.FilterReport Scan { get; set; } = new();
+
+	public TerrainChoice AutoChoice { get; set; }
+}
+
+/// <summary>How closely the chosen points follow the scanned ground (internal units).</summary>
+public sealed class SurfaceFit
+{
+	public double MaxError { get; set; }
+
+	public double AverageError { get; set; }
+
+	/// <summary>True when the point budget ran out before the tolerance was met.</summary>
+	public bool LimitReached { get; set; }
+
+	/// <summary>Points that would meet the tolerance, 0 when none of the tried grids did.</summary>
+	public int NeededPoints { get; set; }
+
+	/// <summary>The most points of any grid tried.</summary>
+	public int RangeTop { get; set; }
+
+	public int DetailedPoints { get; set; }
+
+	public double DetailedError { get; set; }
+}
+
+/// <summary>The preset Auto chose, and why.</summary>
+public sealed class TerrainChoice
+{
+	public string Reason { get; set; }
 }
 
 public static class TerrainPresets
@@ -123,6 +156,13 @@ public static class TerrainPresets
 				slopeBandM = 0.5;
 				break;
 		}
+	}
+
+	public static string GetTerrainDescription(string pick, FitSettings defaults, SurfaceRequest result)
+	{
+		string used = pick == AutoPreset && result?.Label != null ? result.Label : pick;
+		GetTerrainParameters(used, defaults, out double slope, out double windowM, out double thresholdMm, out double slopeBandM);
+		return string.Format("{0}: ground sloping up to {1:0}%, objects up to {2:0.#} m wide left out,\nground within {3:0} mm, steps over {4:0.#} m kept", GetTerrainLabel(used), slope * 100, windowM, thresholdMm, slopeBandM);
 	}
 
 	/// <summary>
@@ -258,7 +298,7 @@ public static partial class FastSurfaceOperation
 			}
 		}
 		Log.Info(string.Format("Fast Surface timing: apply {0:0} ms", stopwatch.Elapsed.TotalMilliseconds));
-		return string.Format("{0} '{1}' (id {2}) reshaped: {3} corners + {4} points inside, within {5} of the scanned ground", text, SurfaceEditor.GetTypeName(topoSurface), RevitHelpers.GetIdValue(topoSurface.Id), req.Corners.Count, req.InsidePoints.Count, LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(req.D().b())), "0"));
+		return string.Format("{0} '{1}' (id {2}) reshaped: {3} corners + {4} points inside, within {5} of the scanned ground", text, SurfaceEditor.GetTypeName(topoSurface), RevitHelpers.GetIdValue(topoSurface.Id), req.Corners.Count, req.InsidePoints.Count, LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(req.Fit.MaxError)), "0"));
 	}
 
 	private static void RollBack(TransactionGroup group)
@@ -336,6 +376,347 @@ public static partial class FastSurfaceOperation
 				throw new UtilityException("Revit refused the new topo points: " + failures.LastError + " Nothing was changed.");
 			}
 		}
+	}
+
+	/// <summary>
+	/// The job of one Fast Surface run: the element, its outline now and the clouds it is fitted
+	/// to. A floor reads the scan only within the floor band of its boundary's height; any other
+	/// surface within 15 m.
+	/// </summary>
+	public static PointCloudJob CreateJob(UIDocument uidoc, Element host, OutlineBundle outline, List<PointCloudInstance> clouds, FitSettings defaults)
+	{
+		SurfaceKind kind = SurfaceEditor.GetSurfaceKind(host) ?? SurfaceKind.Floor;
+		return new PointCloudJob
+		{
+			SourceElement = host,
+			SurfaceKind = kind,
+			Batch = outline,
+			Instances = clouds,
+			Spacing = UnitConversion.ToInternalMillimeters(defaults.FastSurfaceReadSpacingMm),
+			Count = defaults.MaxPoints,
+			Offset = UnitConversion.ToInternalMillimeters(defaults.FastSurfaceEdgeClearanceMm),
+			SamplePitch = UnitConversion.ToInternalMillimeters(Math.Max(defaults.SurfaceMinPointSpacingMm, 1.0)),
+			Padding = kind == SurfaceKind.Floor ? UnitConversion.ToInternalMillimeters(defaults.FastSurfaceFloorBandMm) : heightStride,
+		};
+	}
+
+	/// <summary>
+	/// Fits the surface to the ground of the scan inside the outline: the ground is found with the
+	/// preset's terrain values (Auto picks the preset from the ground), then grids ever finer are
+	/// laid over it, each node at the ground's mean height around it, until one comes within the
+	/// tolerance or the next would pass the point budget.
+	/// </summary>
+	public static SurfaceRequest FitSurface(PointCloudJob job, FitSettings defaults, string preset, double toleranceMm, int pointBudget)
+	{
+		List<XYZ> boundary = job.Batch.Boundary();
+		if (boundary.Count < 3)
+		{
+			throw new UtilityException("The " + job.SurfaceKind.ToString().ToLowerInvariant() + " has no boundary to fit inside.");
+		}
+		List<XYZ> scanned = ReadScan(job, boundary);
+		if (scanned.Count == 0)
+		{
+			throw new UtilityException("No scan points over the " + job.SurfaceKind.ToString().ToLowerInvariant() + ": is the point cloud visible there?");
+		}
+		string used = TerrainPresets.NormalizeTerrain(preset);
+		TerrainChoice choice = null;
+		global::Geometry.FilterReport scan = FindGround(scanned, used == TerrainPresets.AutoPreset ? TerrainPresets.UrbanPreset : used, defaults);
+		if (used == TerrainPresets.AutoPreset)
+		{
+			choice = ChooseTerrain(scan, out used);
+			if (used != TerrainPresets.UrbanPreset)
+			{
+				scan = FindGround(scanned, used, defaults);
+			}
+		}
+		if (scan.GroundSamples.Count < 3)
+		{
+			throw new UtilityException(string.Format("{0}: the {1} preset found no ground in the {2} scan point(s).", label, used, scanned.Count));
+		}
+		List<XYZ> ground = scan.GroundSamples.Select(PipeFitPicker.ToModel).ToList();
+		double tolerance = UnitConversion.ToInternalMillimeters(toleranceMm);
+		double width = Math.Max(boundary.Max(p => p.X) - boundary.Min(p => p.X), boundary.Max(p => p.Y) - boundary.Min(p => p.Y));
+		List<GridFit> grids = new();
+		for (double spacing = width / 2; spacing >= job.SamplePitch; spacing /= 2)
+		{
+			if ((width / spacing + 2) > maxGridCols || Math.Pow(width / spacing + 2, 2) > MAX_GRID_CELLS)
+			{
+				break;
+			}
+			grids.Add(FitGrid(job, boundary, ground, spacing));
+		}
+		if (grids.Count == 0)
+		{
+			grids.Add(FitGrid(job, boundary, ground, width));
+		}
+		List<GridFit> affordable = grids.Where(grid => grid.Count <= pointBudget).ToList();
+		GridFit best = affordable.FirstOrDefault(grid => grid.MaxError <= tolerance) ?? affordable.LastOrDefault() ?? grids[0];
+		GridFit detailed = grids.LastOrDefault(grid => grid.Count <= DensityPresets.GetPointBudget(DensityPresets.DetailedDensity, defaults)) ?? grids[0];
+		SurfaceRequest result = new()
+		{
+			Host = job.SourceElement,
+			Kind = job.SurfaceKind,
+			Terrain = preset,
+			Label = used,
+			MaxPoints = pointBudget,
+			Density = best.Count,
+			Scan = scan,
+			AutoChoice = choice,
+			Fit = new SurfaceFit
+			{
+				MaxError = best.MaxError,
+				AverageError = best.AverageError,
+				LimitReached = best.MaxError > tolerance,
+				NeededPoints = grids.FirstOrDefault(grid => grid.MaxError <= tolerance)?.Count ?? 0,
+				RangeTop = grids.Max(grid => grid.Count),
+				DetailedPoints = detailed.Count,
+				DetailedError = detailed.MaxError,
+			},
+		};
+		TerrainPresets.GetTerrainParameters(used, defaults, out double slope, out double windowM, out double thresholdMm, out double slopeBandM);
+		result.Slope = slope;
+		result.Window = windowM;
+		result.Threshold = thresholdMm;
+		result.Corners.AddRange(best.Corners);
+		result.InsidePoints.AddRange(best.Inside);
+		result.Outlines.AddRange(job.Batch.Openings());
+		Log.Info(string.Format("{0}: preset {1}, {2} scan point(s), {3} ground; grid {4:0} mm: {5} point(s), within {6:0} mm", label, used, scanned.Count, ground.Count, UnitConversion.FromInternalMillimeters(best.Spacing), best.Count, UnitConversion.FromInternalMillimeters(best.MaxError)));
+		return result;
+	}
+
+	private sealed class GridFit
+	{
+		public double Spacing;
+		public List<XYZ> Corners = new();
+		public List<XYZ> Inside = new();
+		public double MaxError;
+		public double AverageError;
+		public int Count => Corners.Count + Inside.Count;
+	}
+
+	/// <summary>
+	/// The clouds' points over the outline (seen from above), within the job's padding of the
+	/// outline's mean height.
+	/// </summary>
+	private static List<XYZ> ReadScan(PointCloudJob job, List<XYZ> boundary)
+	{
+		double middle = boundary.Average(p => p.Z);
+		XYZ min = new(boundary.Min(p => p.X), boundary.Min(p => p.Y), middle - job.Padding);
+		XYZ max = new(boundary.Max(p => p.X), boundary.Max(p => p.Y), middle + job.Padding);
+		List<XYZ> points = new();
+		foreach (PointCloudInstance cloud in job.Instances)
+		{
+			Transform toModel = cloud.GetTransform();
+			Transform toCloud = toModel.Inverse;
+			List<Plane> planes = new();
+			foreach (XYZ axis in new[] { XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ })
+			{
+				planes.Add(Plane.CreateByNormalAndOrigin(toCloud.OfVector(axis), toCloud.OfPoint(min)));
+				planes.Add(Plane.CreateByNormalAndOrigin(toCloud.OfVector(axis.Negate()), toCloud.OfPoint(max)));
+			}
+			foreach (Autodesk.Revit.DB.PointClouds.CloudPoint cloudPoint in cloud.GetPoints(Autodesk.Revit.DB.PointClouds.PointCloudFilterFactory.CreateMultiPlaneFilter(planes), job.Spacing, job.Count))
+			{
+				XYZ point = toModel.OfPoint(new XYZ(cloudPoint.X, cloudPoint.Y, cloudPoint.Z));
+				if (IsInside(boundary, point))
+				{
+					points.Add(point);
+				}
+			}
+		}
+		return points;
+	}
+
+	private static global::Geometry.FilterReport FindGround(List<XYZ> scanned, string preset, FitSettings defaults)
+	{
+		TerrainPresets.GetTerrainParameters(preset, defaults, out double slope, out double windowM, out double thresholdMm, out double slopeBandM);
+		global::Geometry.FilterOptions options = new(1.0)
+		{
+			CellSizeRatio = defaults.FastSurfaceCellMm / 1000.0,
+			SlopeTolerance = slope,
+			MaxWindowSize = windowM,
+			SpikeHeight = thresholdMm / 1000.0,
+			StepHeight = slopeBandM,
+		};
+		return global::Geometry.DensityClusterer.Cluster(scanned.Select(PipeFitPicker.ToMetres).ToList(), options);
+	}
+
+	/// <summary>
+	/// Auto's choice from the ground found with the Urban values: steep ground is Slope, a scan
+	/// mostly above the ground is Trees, ground level within 50 mm is Flat, the rest Urban.
+	/// </summary>
+	private static TerrainChoice ChooseTerrain(global::Geometry.FilterReport scan, out string preset)
+	{
+		List<Vector3D> ground = scan.GroundSamples;
+		double above = scan.TotalPoints > 0 ? 1.0 - (double)scan.GroundPoints / scan.TotalPoints : 0;
+		double grade = 0, spread = 0;
+		if (ground.Count >= 3)
+		{
+			// least squares plane z = a x + b y + c, about the samples' centre
+			double mx = ground.Average(p => p.X), my = ground.Average(p => p.Y), mz = ground.Average(p => p.Z);
+			double sxx = ground.Sum(p => (p.X - mx) * (p.X - mx)), syy = ground.Sum(p => (p.Y - my) * (p.Y - my)), sxy = ground.Sum(p => (p.X - mx) * (p.Y - my));
+			double sxz = ground.Sum(p => (p.X - mx) * (p.Z - mz)), syz = ground.Sum(p => (p.Y - my) * (p.Z - mz));
+			double determinant = sxx * syy - sxy * sxy;
+			double a = Math.Abs(determinant) > 1e-12 ? (sxz * syy - syz * sxy) / determinant : 0;
+			double b = Math.Abs(determinant) > 1e-12 ? (syz * sxx - sxz * sxy) / determinant : 0;
+			grade = Math.Sqrt(a * a + b * b);
+			spread = Math.Sqrt(ground.Average(p => Math.Pow(p.Z - mz - a * (p.X - mx) - b * (p.Y - my), 2)));
+		}
+		if (grade > 0.2)
+		{
+			preset = TerrainPresets.SlopePreset;
+			return new TerrainChoice { Reason = string.Format("the ground falls {0:0}% across the area", grade * 100) };
+		}
+		if (above > 0.3)
+		{
+			preset = TerrainPresets.TreesPreset;
+			return new TerrainChoice { Reason = string.Format("{0:0}% of the scan stands above the ground", above * 100) };
+		}
+		if (spread < 0.05)
+		{
+			preset = TerrainPresets.FlatPreset;
+			return new TerrainChoice { Reason = string.Format("the ground is even within {0:0} mm", spread * 1000) };
+		}
+		preset = TerrainPresets.UrbanPreset;
+		return new TerrainChoice { Reason = string.Format("uneven ground ({0:0} mm) with few objects", spread * 1000) };
+	}
+
+	/// <summary>
+	/// A grid of the given spacing over the outline, each node at the mean height of the ground
+	/// nearest it (a node with none takes its neighbours'); the surface is the grid's triangles.
+	/// The corners are the outline's points on it, the inside points the nodes inside the outline
+	/// and its openings' outside, at least the job's offset from the edges.
+	/// </summary>
+	private static GridFit FitGrid(PointCloudJob job, List<XYZ> boundary, List<XYZ> ground, double spacing)
+	{
+		double minX = boundary.Min(p => p.X), minY = boundary.Min(p => p.Y);
+		int columns = Math.Max(2, (int)Math.Ceiling((boundary.Max(p => p.X) - minX) / spacing) + 1);
+		int rows = Math.Max(2, (int)Math.Ceiling((boundary.Max(p => p.Y) - minY) / spacing) + 1);
+		double[] heights = new double[columns * rows];
+		int[] counts = new int[columns * rows];
+		foreach (XYZ point in ground)
+		{
+			int column = Math.Clamp((int)Math.Round((point.X - minX) / spacing), 0, columns - 1);
+			int row = Math.Clamp((int)Math.Round((point.Y - minY) / spacing), 0, rows - 1);
+			heights[row * columns + column] += point.Z;
+			counts[row * columns + column]++;
+		}
+		for (int node = 0; node < heights.Length; node++)
+		{
+			heights[node] = counts[node] > 0 ? heights[node] / counts[node] : double.NaN;
+		}
+		// empty nodes take the mean of their filled neighbours, pass after pass
+		for (int pass = 0; pass < columns + rows && heights.Any(double.IsNaN); pass++)
+		{
+			double[] next = (double[])heights.Clone();
+			for (int node = 0; node < heights.Length; node++)
+			{
+				if (!double.IsNaN(heights[node]))
+				{
+					continue;
+				}
+				int column = node % columns, row = node / columns;
+				List<double> around = new();
+				foreach ((int dc, int dr) in new[] { (1, 0), (-1, 0), (0, 1), (0, -1) })
+				{
+					if (column + dc >= 0 && column + dc < columns && row + dr >= 0 && row + dr < rows && !double.IsNaN(heights[(row + dr) * columns + column + dc]))
+					{
+						around.Add(heights[(row + dr) * columns + column + dc]);
+					}
+				}
+				next[node] = around.Count > 0 ? around.Average() : double.NaN;
+			}
+			heights = next;
+		}
+		double Height(double x, double y)
+		{
+			double u = (x - minX) / spacing, v = (y - minY) / spacing;
+			int i = Math.Clamp((int)Math.Floor(u), 0, columns - 2), j = Math.Clamp((int)Math.Floor(v), 0, rows - 2);
+			double fu = u - i, fv = v - j;
+			double h00 = heights[j * columns + i], h10 = heights[j * columns + i + 1], h01 = heights[(j + 1) * columns + i], h11 = heights[(j + 1) * columns + i + 1];
+			return fu + fv <= 1 ? h00 + fu * (h10 - h00) + fv * (h01 - h00) : h11 + (1 - fu) * (h01 - h11) + (1 - fv) * (h10 - h11);
+		}
+		GridFit fit = new() { Spacing = spacing };
+		fit.Corners.AddRange(boundary.Select(p => new XYZ(p.X, p.Y, Height(p.X, p.Y))));
+		for (int node = 0; node < heights.Length; node++)
+		{
+			XYZ point = new(minX + node % columns * spacing, minY + node / columns * spacing, heights[node]);
+			if (IsInside(boundary, point) && !job.Batch.Openings().Any(opening => IsInside(opening, point))
+				&& EdgeDistance(boundary, point) > job.Offset && job.Batch.Openings().All(opening => EdgeDistance(opening, point) > job.Offset))
+			{
+				fit.Inside.Add(point);
+			}
+		}
+		List<double> errors = ground.Where(p => IsInside(boundary, p)).Select(p => Math.Abs(p.Z - Height(p.X, p.Y))).ToList();
+		fit.MaxError = errors.Count > 0 ? errors.Max() : 0;
+		fit.AverageError = errors.Count > 0 ? errors.Average() : 0;
+		return fit;
+	}
+
+	/// <summary>
+	/// Whether the point lies inside the ring, seen from above (even-odd rule).
+	/// </summary>
+	private static bool IsInside(IList<XYZ> ring, XYZ point)
+	{
+		bool inside = false;
+		for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
+		{
+			if ((ring[i].Y > point.Y) != (ring[j].Y > point.Y)
+				&& point.X < (ring[j].X - ring[i].X) * (point.Y - ring[i].Y) / (ring[j].Y - ring[i].Y) + ring[i].X)
+			{
+				inside = !inside;
+			}
+		}
+		return inside;
+	}
+
+	private static double EdgeDistance(IList<XYZ> ring, XYZ point)
+	{
+		double best = double.MaxValue;
+		for (int i = 0; i < ring.Count; i++)
+		{
+			XYZ a = ring[i], b = ring[(i + 1) % ring.Count];
+			XYZ along = new(b.X - a.X, b.Y - a.Y, 0);
+			double length = along.DotProduct(along);
+			double t = length > 0 ? Math.Clamp(new XYZ(point.X - a.X, point.Y - a.Y, 0).DotProduct(along) / length, 0, 1) : 0;
+			best = Math.Min(best, PlanarDistance(point, a + along * t));
+		}
+		return best;
+	}
+
+	/// <summary>
+	/// Shapes a floor, roof or Toposolid to the request in place, keeping its boundary: made flat,
+	/// lifted to the lowest point, then its slab shape set through the corners and inside points.
+	/// </summary>
+	internal static void ApplyShape(Document document, Element element, SurfaceRequest req, FitSettings defaults, FailureHandler failures)
+	{
+		PointSet points = BuildPointSet(req);
+		string kind = req.Kind.ToString().ToLowerInvariant();
+		if (SurfaceEditor.GetSlabShapeEditor(element) == null)
+		{
+			throw new UtilityException("This " + kind + " cannot be shaped (no Modify Sub Elements). Nothing was changed.");
+		}
+		using (Transaction transaction = new(document, "Fast Surface: shape"))
+		{
+			failures.Attach(transaction);
+			transaction.Start();
+			SlabShapeEditor flat = SurfaceEditor.GetSlabShapeEditor(element);
+			if (flat.IsEnabled)
+			{
+				flat.ResetSlabShape();
+			}
+			document.Regenerate();
+			double baseElevation = points.GetBaseElevation();
+			SurfaceBuilder.SetElevation(document, element, baseElevation, element is Floor ? BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM : element is Toposolid ? BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM : BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM);
+			SlabShapeEditor editor = SurfaceEditor.GetSlabShapeEditor(element);
+			SurfaceBuilder.ShapeSlabVertices(document, element, editor, points, baseElevation);
+			document.Regenerate();
+			SurfaceEditor.ApplyVertexElevations(document, editor, points, baseElevation);
+			if (transaction.Commit() != TransactionStatus.Committed)
+			{
+				throw new UtilityException("Revit refused the " + kind + "'s new shape: " + (failures.LastError ?? "unknown reason") + " Nothing was changed.");
+			}
+		}
+		Log.Info(string.Format("{0}: {1} id {2} shaped through {3} point(s)", label, kind, RevitHelpers.GetIdValue(element.Id), points.GetPoints().Count));
 	}
 
 	/// <summary>

@@ -11,6 +11,20 @@ namespace WindowGeometry
 	internal static class WindowHelpers
 	{
 		/// <summary>
+		/// The straight basic wall an opening at the point is in: the nearest whose line passes within its half
+		/// thickness and 100 mm of the point in plan. An opening in no wall is refused.
+		/// </summary>
+		public static Wall FindHostWall(Document document, XYZ point)
+		{
+			return new FilteredElementCollector(document).OfClass(typeof(Wall)).Cast<Wall>()
+				.Where(wall => wall.WallType?.Kind == WallKind.Basic && (wall.Location as LocationCurve)?.Curve is Line)
+				.Select(wall => new { Wall = wall, Distance = ((Line)((LocationCurve)wall.Location).Curve).Project(new XYZ(point.X, point.Y, ((LocationCurve)wall.Location).Curve.GetEndPoint(0).Z))?.Distance ?? double.MaxValue })
+				.Where(candidate => candidate.Distance <= candidate.Wall.Width / 2 + UnitConversion.ToInternalMillimeters(100d))
+				.OrderBy(candidate => candidate.Distance).Select(candidate => candidate.Wall).FirstOrDefault()
+				?? throw new UtilityException("The opening is not in a wall of the model: draw the wall first, then load the opening.");
+		}
+
+		/// <summary>
 		/// Lowest world Z of the window's solid geometry at fine detail, ignoring sill and head
 		/// pieces so trim below the opening does not set the bottom. Returns null when no
 		/// qualifying solid is found.

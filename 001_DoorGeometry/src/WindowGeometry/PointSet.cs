@@ -35,6 +35,100 @@ namespace WindowGeometry
         /// </summary>
         private readonly double tolerance;
         #endregion
+        #region Constructors
+        /// <summary>
+        ///     Points of a surface: its boundary in order around it and the points inside. A
+        ///     point within 1 mm (in plan) of one already taken is a duplicate (row count); an
+        ///     inside point within 20 mm of the boundary is left out (column count). The
+        ///     tolerance is the boundary's area seen from above.
+        /// </summary>
+        public PointSet(IList<XYZ> boundary, IList<XYZ> inside)
+        {
+            double duplicate = App.Commands.UnitConversion.ToInternalMillimeters(1);
+            double edge = App.Commands.UnitConversion.ToInternalMillimeters(20);
+            hullPoints = new List<XYZ>();
+            foreach (XYZ point in boundary)
+            {
+                if (hullPoints.Any(taken => Plan(taken, point) <= duplicate)) rowCount++;
+                else hullPoints.Add(point);
+            }
+            edgePoints = new List<XYZ>();
+            foreach (XYZ point in inside)
+            {
+                if (hullPoints.Concat(edgePoints).Any(taken => Plan(taken, point) <= duplicate)) rowCount++;
+                else if (DistanceToOutline(hullPoints, point) <= edge) columnCount++;
+                else edgePoints.Add(point);
+            }
+            points = hullPoints.Concat(edgePoints).ToList();
+            tolerance = Area(hullPoints);
+        }
+        /// <summary>
+        ///     Clicked points in any order: the ones within mergeMm of an earlier click are
+        ///     dropped, the outline (convex hull, seen from above) goes round the rest, and a
+        ///     point within edgeMm of the outline is left out of the inside points.
+        /// </summary>
+        public PointSet(IList<XYZ> clicks, double mergeMm, double edgeMm)
+        {
+            double merge = App.Commands.UnitConversion.ToInternalMillimeters(mergeMm);
+            double edge = App.Commands.UnitConversion.ToInternalMillimeters(edgeMm);
+            List<XYZ> kept = new List<XYZ>();
+            foreach (XYZ point in clicks)
+            {
+                if (kept.Any(taken => Plan(taken, point) <= merge)) rowCount++;
+                else kept.Add(point);
+            }
+            hullPoints = ConvexHull(kept);
+            edgePoints = new List<XYZ>();
+            foreach (XYZ point in kept.Where(point => !hullPoints.Contains(point)))
+            {
+                if (DistanceToOutline(hullPoints, point) <= edge) columnCount++;
+                else edgePoints.Add(point);
+            }
+            points = hullPoints.Concat(edgePoints).ToList();
+            tolerance = Area(hullPoints);
+        }
+        static double Plan(XYZ a, XYZ b) => System.Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
+        static double Area(List<XYZ> ring)
+        {
+            double twice = 0;
+            for (int i = 0; i < ring.Count; i++)
+                twice += ring[i].X * ring[(i + 1) % ring.Count].Y - ring[(i + 1) % ring.Count].X * ring[i].Y;
+            return System.Math.Abs(twice) / 2;
+        }
+        static double DistanceToOutline(List<XYZ> ring, XYZ p)
+        {
+            double best = double.MaxValue;
+            for (int i = 0; i < ring.Count; i++)
+            {
+                XYZ a = ring[i], b = ring[(i + 1) % ring.Count];
+                double dx = b.X - a.X, dy = b.Y - a.Y, length = dx * dx + dy * dy;
+                double t = length > 0 ? System.Math.Clamp(((p.X - a.X) * dx + (p.Y - a.Y) * dy) / length, 0, 1) : 0;
+                best = System.Math.Min(best, Plan(p, new XYZ(a.X + t * dx, a.Y + t * dy, p.Z)));
+            }
+            return best;
+        }
+        /// <summary>
+        ///     Monotone chain in plan, counter-clockwise, collinear points left out.
+        /// </summary>
+        static List<XYZ> ConvexHull(List<XYZ> pts)
+        {
+            List<XYZ> sorted = pts.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
+            if (sorted.Count < 3) return sorted;
+            List<XYZ> hull = new List<XYZ>();
+            foreach (IEnumerable<XYZ> pass in new[] { sorted, Enumerable.Reverse(sorted) })
+            {
+                int start = hull.Count;
+                foreach (XYZ p in pass)
+                {
+                    while (hull.Count >= start + 2 && Turn(hull[hull.Count - 2], hull[hull.Count - 1], p) <= 0) hull.RemoveAt(hull.Count - 1);
+                    hull.Add(p);
+                }
+                hull.RemoveAt(hull.Count - 1);
+            }
+            return hull;
+        }
+        static double Turn(XYZ o, XYZ a, XYZ b) => (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
+        #endregion
         #region Methods
         /// <summary>
         ///     Returns all points.

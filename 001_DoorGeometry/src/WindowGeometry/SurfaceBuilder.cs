@@ -109,7 +109,7 @@ namespace WindowGeometry
                         buildMs, checkMs, sw.Elapsed.TotalMilliseconds - buildMs - checkMs));
                     if (status != TransactionStatus.Committed)
                         throw new UtilityException("Revit refused the " + kind.ToString().ToLowerInvariant() + ": "
-                            + (diag.LastError() ?? "unknown reason") + " Nothing was created.");
+                            + (diag.LastError ?? "unknown reason") + " Nothing was created.");
                 }
                 catch (global::Autodesk.Revit.Exceptions.ApplicationException ex)
                 {

@@ -39,17 +39,17 @@ public static partial class SurfaceEditor
     {
         if (element is Floor)
         {
-            return SurfaceKind.a;
+            return SurfaceKind.Floor;
         }
 
         if (element is FootPrintRoof)
         {
-            return SurfaceKind.B;
+            return SurfaceKind.Roof;
         }
 
         if (element is Toposolid or TopographySurface)
         {
-            return SurfaceKind.A;
+            return SurfaceKind.Toposolid;
         }
 
         return null;
@@ -62,6 +62,102 @@ public static partial class SurfaceEditor
     {
         var type = element.Document.GetElement(element.GetTypeId());
         return type?.Name ?? (element is TopographySurface ? "Toposurface" : "?");
+    }
+
+    /// <summary>
+    /// The outline of a surface as it is now: its boundary in order around it and the points
+    /// inside, at the heights of its top face, and the rings of its openings. A toposurface's
+    /// boundary is the outline (seen from above) of its points
+    /// </summary>
+    public static OutlineBundle GetOutline(Element element)
+    {
+        var outline = new OutlineBundle();
+        if (element is TopographySurface topographySurface)
+        {
+            var set = new PointSet(topographySurface.GetPoints(), 1, 0);
+            outline.Boundary().AddRange(set.GetHullPoints());
+            outline.Interior().AddRange(set.GetEdgePoints());
+            return outline;
+        }
+
+        var sketch = element.Document.GetElement(GetSketchId(element) ?? ElementId.InvalidElementId) as Sketch;
+        if (sketch == null)
+        {
+            outline.Warnings().Add("no sketch found");
+            return outline;
+        }
+
+        var isCurved = false;
+        var loops = sketch.Profile.Cast<CurveArray>().Select(curves => GetLoopPoints(curves.Cast<Curve>().ToList(), ref isCurved)).ToList();
+        // the loop that encloses the most area is the boundary, the others are openings
+        var boundary = loops.OrderByDescending(loop => new PointSet(loop, new List<XYZ>()).GetTolerance()).First();
+        var faces = SurfaceBuilder.GetTopFaces(element);
+        var centre = boundary.Aggregate(XYZ.Zero, (sum, point) => sum + point) / boundary.Count;
+        XYZ AtTop(XYZ point)
+        {
+            var z = FindFaceElevation(faces, point, centre);
+            return z == null ? point : new XYZ(point.X, point.Y, z.Value);
+        }
+
+        outline.Boundary().AddRange(boundary.Select(AtTop));
+        outline.Openings().AddRange(loops.Where(loop => loop != boundary).Select(loop => (IList<XYZ>)loop.Select(AtTop).ToList()));
+        var editor = GetSlabShapeEditor(element);
+        if (editor != null && editor.IsEnabled)
+        {
+            outline.Interior().AddRange(editor.SlabShapeVertices.Cast<SlabShapeVertex>().Select(vertex => vertex.Position)
+                .Where(position => !loops.SelectMany(loop => loop).Any(point => HorizontalDistance(point, position) <= ClickRadius)).Select(AtTop));
+        }
+
+        if (faces.Count == 0)
+        {
+            outline.Warnings().Add("no top face: the sketch's heights are used");
+        }
+
+        if (isCurved)
+        {
+            outline.Warnings().Add("curved edges are followed by points about " + SampleSpacingMm + " mm apart");
+        }
+
+        return outline;
+    }
+
+    /// <summary>
+    /// Makes the outer loop of the sketch run through the boundary points (at the sketch's
+    /// height) and keeps its other loops, the openings, as they are
+    /// </summary>
+    private static void EditBoundarySketch(Document document, ElementId sketchId, PointSet points, FitSettings fitSettings, FailureHandler failureHandler)
+    {
+        var sketch = (Sketch)document.GetElement(sketchId);
+        var loops = sketch.Profile.Cast<CurveArray>().Select(curves => curves.Cast<Curve>().ToList()).ToList();
+        var isCurved = false;
+        var outer = loops.OrderByDescending(loop => new PointSet(GetLoopPoints(loop, ref isCurved), new List<XYZ>()).GetTolerance()).First();
+        var plane = sketch.SketchPlane;
+        var height = plane.GetPlane().Origin.Z;
+        using var editScope = new SketchEditScope(document, "TormeTia: Edit Surface boundary");
+        editScope.Start(sketchId);
+        using (var transaction = new Transaction(document, "Edit Surface: boundary"))
+        {
+            failureHandler.Attach(transaction);
+            transaction.Start();
+            document.Delete(sketch.GetAllElements());
+            var hull = points.GetHullPoints().Select(point => new XYZ(point.X, point.Y, height)).ToList();
+            for (var index = 0; index < hull.Count; index++)
+            {
+                document.Create.NewModelCurve(Line.CreateBound(hull[index], hull[(index + 1) % hull.Count]), plane);
+            }
+
+            foreach (var curve in loops.Where(loop => loop != outer).SelectMany(loop => loop))
+            {
+                document.Create.NewModelCurve(curve, plane);
+            }
+
+            if (transaction.Commit() != TransactionStatus.Committed)
+            {
+                throw new UtilityException("Revit refused the new boundary: " + (failureHandler.LastError ?? "unknown reason") + " Nothing was changed.");
+            }
+        }
+
+        editScope.Commit(failureHandler);
     }
 
     /// <summary>
@@ -471,11 +567,11 @@ public static partial class SurfaceEditor
         var oldId = roof.Id;
         document.Delete(oldId);
         document.Regenerate();
-        SurfaceBuilder.VerifyTopFace(newRoof, points, SurfaceKind.B, fitSettings);
+        SurfaceBuilder.VerifyTopFace(newRoof, points, SurfaceKind.Roof, fitSettings);
         Log.Info(string.Format(
             "Edit Surface: roof id {0} made again as id {1} (type '{2}', level '{3}', {4} parameter(s) copied)",
             RevitHelpers.GetIdValue(oldId), RevitHelpers.GetIdValue(newRoof.Id), symbol.Name(), level.Name, copied));
-        CommitOrThrow(transaction, failureHandler, SurfaceKind.B, "making it again");
+        CommitOrThrow(transaction, failureHandler, SurfaceKind.Roof, "making it again");
         return newRoof.Id;
     }
 
@@ -586,9 +682,9 @@ public static partial class SurfaceEditor
         // Failures are reported to the handler when the edit scope commits, so its last error is
         // checked after the commit, not after the transaction.
         editScope.Commit(failureHandler);
-        if (failureHandler.LastError() != null)
+        if (failureHandler.LastError != null)
         {
-            throw new UtilityException("Revit refused the new topo points: " + failureHandler.LastError() + " Nothing was changed.");
+            throw new UtilityException("Revit refused the new topo points: " + failureHandler.LastError + " Nothing was changed.");
         }
     }
 
@@ -657,7 +753,7 @@ public static partial class SurfaceEditor
         if (transaction.Commit() != TransactionStatus.Committed)
         {
             throw new UtilityException("Revit refused the " + kind.ToString().ToLowerInvariant() + " while " + step + ": "
-                + (failureHandler.LastError() ?? "unknown reason") + " Nothing was changed.");
+                + (failureHandler.LastError ?? "unknown reason") + " Nothing was changed.");
         }
     }
 

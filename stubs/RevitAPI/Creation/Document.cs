@@ -11,6 +11,9 @@ public class Document
 
 	internal Document(Autodesk.Revit.DB.Document document) { this.document = document; }
 
+	public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane) =>
+		document.AddElement(new ModelCurve { GeometryCurve = geometryCurve, SketchPlane = sketchPlane });
+
 	public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
 		NewFamilyInstance(location, symbol, (Level)null, structuralType);
 
@@ -115,6 +118,10 @@ public class Document
 		}
 		return instance;
 	}
+
+	/// <summary>A footprint roof on the closed curves, on the level, of the type; each curve becomes a model curve of its profile.</summary>
+	public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping) =>
+		FootPrintRoof.Create(document, footPrint, level, roofType, out footPrintToModelCurvesMapping);
 
 	/// <summary>A curve-based instance (a beam, a brace) of the type along the curve, on the level.</summary>
 	public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType)

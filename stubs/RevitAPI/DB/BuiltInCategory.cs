@@ -26,6 +26,7 @@ public enum BuiltInCategory
 	OST_StructuralFoundation = -2001300,
 	OST_StructuralFraming = -2001320,
 	OST_StructuralColumns = -2001330,
+	OST_Toposolid = -2001355,
 	OST_Topography = -2001340,
 	OST_DuctCurves = -2008000,
 	OST_DuctFitting = -2008010,

@@ -38,6 +38,8 @@ public class Document : IDisposable
 	/// <summary>Off Revit: where the central model of a work-shared model is (else its own path).</summary>
 	public string CentralPath { get; set; }
 
+	public ModelPath GetCloudModelPath() =>
+		IsModelInCloud ? ModelPathUtils.ConvertUserVisiblePathToModelPath(PathName) : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not a cloud model.");
 	public ModelPath GetWorksharingCentralModelPath() =>
 		IsWorkshared ? ModelPathUtils.ConvertUserVisiblePathToModelPath(CentralPath ?? PathName) : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not work-shared.");
 	internal List<Workset> Worksets { get; } = new();

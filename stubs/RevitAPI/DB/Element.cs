@@ -26,6 +26,8 @@ public class Element : IDisposable
 	public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
 	public Location Location { get; set; }
 	public bool Pinned { get; set; }
+	public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+	public DesignOption DesignOption { get; set; }
 
 	readonly Dictionary<Guid, ExtensibleStorage.Entity> entities = new();
 	/// <summary>The element's data for the schema, or an invalid entity when it has none.</summary>

@@ -50,6 +50,9 @@ public class FamilyInstance : Element
 
 	public Transform GetTransform() => new Transform(placement);
 
+	/// <summary>The type's geometry in the family's own coordinates, without the instance's placement.</summary>
+	public GeometryElement GetOriginalGeometry(Options options) => Symbol == null ? null : new GeometryElement(Symbol.Geometry);
+
 	/// <summary>Off Revit: puts the instance where the transform says (its location point follows).</summary>
 	public void SetTransform(Transform t)
 	{

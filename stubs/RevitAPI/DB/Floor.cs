@@ -2,11 +2,13 @@
 namespace Autodesk.Revit.DB;
 
 /// <summary>A floor: its boundary loops on a level, of a floor type; its height above the level is a parameter.</summary>
-public class Floor : Element
+public class Floor : HostObject
 {
 	readonly List<CurveLoop> profile = new();
 
 	public Floor() { }
+
+	public ElementId SketchId { get; private set; } = ElementId.InvalidElementId;
 
 	public FloorType FloorType => Document?.GetElement(GetTypeId()) as Autodesk.Revit.DB.FloorType;
 	public IList<CurveLoop> GetProfile() => profile.ToList();
@@ -20,6 +22,8 @@ public class Floor : Element
 		floor.profile.AddRange(profile);
 		floor.Category = Category.GetCategory(document, BuiltInCategory.OST_Floors);
 		floor.ChangeTypeId(floorTypeId);
+		floor.Corners = profile[0].Select(c => c.GetEndPoint(0)).ToList();
+		floor.SketchId = document.AddElement(new Sketch(profile, floor.Id)).Id;
 		floor.AddParameter("Height Offset From Level", StorageType.Double, SpecTypeId.Length, BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(0.0);
 		floor.AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
 		return floor;

@@ -5,4 +5,7 @@ namespace Autodesk.Revit.DB;
 public class GenericForm : Element
 {
 	public GenericForm() { }
+
+	/// <summary>False for a void form (it cuts), true for a solid one.</summary>
+	public bool IsSolid { get; set; } = true;
 }

@@ -15,6 +15,17 @@ public class UIApplication
 	public Application Application { get; }
 	public UIDocument ActiveUIDocument { get; set; }
 
+	/// <summary>Makes a model active: one already open (by its path), else the file opened; it becomes the active document.</summary>
+	public UIDocument OpenAndActivateDocument(string fileName)
+	{
+		Autodesk.Revit.DB.Document document = Application.Documents.FirstOrDefault(d => string.Equals(d.PathName, fileName, StringComparison.OrdinalIgnoreCase))
+			?? Application.OpenDocumentFile(fileName);
+		return ActiveUIDocument = new UIDocument(document);
+	}
+
+	public UIDocument OpenAndActivateDocument(Autodesk.Revit.DB.ModelPath modelPath, Autodesk.Revit.DB.OpenOptions openOptions, bool detachAndPrompt) =>
+		OpenAndActivateDocument(Autodesk.Revit.DB.ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath));
+
 	/// <summary>Off Revit there is no main window.</summary>
 	public IntPtr MainWindowHandle => IntPtr.Zero;
 

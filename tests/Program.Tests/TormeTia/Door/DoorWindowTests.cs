@@ -40,6 +40,27 @@ public class DoorWindowTests
     }
 
     [Fact]
+    public void TheScannedOpeningGivesTheWindowsSizeAndItsWallAndAClickInNoWallIsRefused()
+    {
+        Document doc = Project(out Wall wall);
+        // The wall's face (y = -0.1 m) scanned, with a 1.2 x 1.4 m hole from 0.9 m up, 2.4 m along.
+        List<Vector3D> face = new();
+        for (double x = 0.005; x <= 6; x += 0.01)
+            for (double z = 0.005; z <= 2.8; z += 0.01)
+                if (x < 2.39 || x > 3.61 || z < 0.89 || z > 2.31) face.Add(new Vector3D(x, -0.1, z));
+
+        BoxFitting.OpeningResult opening = BoxFitting.OpeningDetector.Detect(new Vector3D(3, -0.1, 1.6), face);
+        Wall host = WindowGeometry.WindowHelpers.FindHostWall(doc, new XYZ(opening.OpeningCenter.X / Ft, opening.OpeningCenter.Y / Ft, opening.OpeningCenter.Z / Ft));
+        var refused = Assert.Throws<App.Commands.UtilityException>(() => WindowGeometry.WindowHelpers.FindHostWall(doc, new XYZ(3 / Ft, 5 / Ft, 1.6 / Ft)));
+
+        Assert.True(opening.Found, opening.ProblemText);
+        Assert.Equal(1.2, opening.OpeningWidth, 1);
+        Assert.Equal(1.4, opening.OpeningHeight, 1);
+        Assert.Same(wall, host);
+        Assert.Contains("not in a wall", refused.Message);
+    }
+
+    [Fact]
     public void FastWindowBuildsTheGridLayoutAndPlacesItInTheWallFacingTheScan()
     {
         Document doc = Project(out Wall wall);

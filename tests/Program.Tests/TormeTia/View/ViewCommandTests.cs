@@ -6,6 +6,7 @@ using App.Imports;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
 using Commands;
 using Framing;
@@ -101,6 +102,36 @@ public class ViewCommandTests
         Assert.Equal("609.6 mm", DimPointFormatter.FormatLength(doc, 2.0));
         doc.SetUnits(new Units(UnitSystem.Imperial));
         Assert.Equal("1' - 6\"", DimPointFormatter.FormatLength(doc, 1.5));
+    }
+
+    [Fact]
+    public void DimPointMeasuresPairsOfCloudPointsUntilEsc()
+    {
+        View3D view = doc.AddElement(new View3D { Name = "3D" });
+        PointCloudInstance cloud = PointCloudInstance.Create(doc, "scan",
+            from x in Enumerable.Range(0, 11) from y in Enumerable.Range(0, 2) from z in Enumerable.Range(0, 2) select new CloudPoint(x, y, z, 0));
+        UIApplication app = App(view);
+        // Clicks on the work plane through the cloud (Pick without highlight, the default).
+        app.ActiveUIDocument.Selection.Picks.Enqueue(new XYZ(1, 0, 0));
+        app.ActiveUIDocument.Selection.Picks.Enqueue(new XYZ(4, 0, 0));
+
+        Assert.Equal(Result.Succeeded, Run(new DimPointFormatter(), app));
+        // Esc before the first pair is measured cancels.
+        Assert.Equal(Result.Cancelled, Run(new DimPointFormatter(), app));
+    }
+
+    [Fact]
+    public void PointInfoDescribesWhereAPointLies()
+    {
+        PointCloudInstance cloud = PointCloudInstance.Create(doc, "scan", [new CloudPoint(1, 1, 12, 0x0000FF)]);
+
+        PointRecord record = PointInfoTools.DescribePoint(doc, [cloud], new XYZ(1, 1, 12), 1);
+
+        Assert.Equal((first.Name, 2.0, false), (record.LevelBelow, record.HeightAboveLevel!.Value, record.IsUnderLowestLevel));
+        Assert.Equal(("scan", 0.0, 0x0000FF), (record.CloudName, record.NearestDistance!.Value, record.ColorRgb));
+        Assert.True(record.RealCoordinates!.IsAlmostEqualTo(new XYZ(1, 1, 12)));
+        // Below the lowest level the point still reports it, as under it.
+        Assert.True(PointInfoTools.DescribePoint(doc, [cloud], new XYZ(1, 1, -3), 2).IsUnderLowestLevel);
     }
 
     [Fact]

@@ -26,7 +26,10 @@ public enum ConvertGroup
 {
     Floors,
     Roofs,
-    Toposolids
+    Toposolids,
+    Round,
+    Rectangular,
+    Surface
 }
 
 /// <summary>

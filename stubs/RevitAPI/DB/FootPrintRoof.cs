@@ -1,0 +1,29 @@
+// Stand-in for the Revit API, for building and testing off Revit.
+namespace Autodesk.Revit.DB;
+
+/// <summary>A roof made from a footprint: its profile's curves, each of which may define a slope.</summary>
+public class FootPrintRoof : RoofBase
+{
+	readonly ModelCurveArrArray profiles = new();
+	readonly HashSet<ModelCurve> slopes = new();
+
+	public FootPrintRoof() { }
+
+	/// <summary>Off Revit: the roof on the footprint's curves (as model curves), level with its corners.</summary>
+	internal static FootPrintRoof Create(Document document, CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping)
+	{
+		FootPrintRoof roof = document.AddElement(new FootPrintRoof { LevelId = level.Id });
+		roof.Category = Category.GetCategory(document, BuiltInCategory.OST_Roofs);
+		roof.ChangeTypeId(roofType.Id);
+		footPrintToModelCurvesMapping = new ModelCurveArray();
+		foreach (Curve curve in footPrint)
+			footPrintToModelCurvesMapping.Append(document.AddElement(new ModelCurve { GeometryCurve = curve }));
+		roof.profiles.Append(footPrintToModelCurvesMapping);
+		roof.Corners = footPrint.Select(c => c.GetEndPoint(0)).ToList();
+		return roof;
+	}
+
+	public ModelCurveArrArray GetProfiles() => profiles;
+	public bool get_DefinesSlope(ModelCurve curve) => slopes.Contains(curve);
+	public void set_DefinesSlope(ModelCurve curve, bool value) { if (value) slopes.Add(curve); else slopes.Remove(curve); }
+}
