@@ -12,7 +12,7 @@ namespace QuateRix.Core
     /// Import reads the spherical photos of an .e57, or the setups of a Leica .lgsx/.lgs,
     /// places them by a frame and keeps them.
     /// </summary>
-    public sealed class StationStore
+    public class StationStore
     {
         const double FeetPerMetre = 1 / 0.3048;
         static readonly XmlSerializer xml = new XmlSerializer(typeof(List<PanoStation>));
@@ -37,7 +37,7 @@ namespace QuateRix.Core
             return stations;
         }
 
-        void Save(List<PanoStation> stations)
+        public void Save(List<PanoStation> stations)
         {
             Directory.CreateDirectory(Folder);
             using (var f = File.Create(ListFile)) xml.Serialize(f, stations);
@@ -60,7 +60,7 @@ namespace QuateRix.Core
                     if (image.Kind != "spherical" || image.Length <= 0 || !image.HasPose)
                     {
                         skipped++;
-                        log(image.Name + ": " + (image.Kind != "spherical" ? image.Kind + " photo, not a 360" : !image.HasPose ? "no pose" : "no picture"));
+                        log?.Invoke(image.Name + ": " + (image.Kind != "spherical" ? image.Kind + " photo, not a 360" : !image.HasPose ? "no pose" : "no picture"));
                         continue;
                     }
                     made.Add(Keep(path, frame, user, image.Name, image.X, image.Y, image.Z, image.Rotation, E57Images.ReadImage(path, image), image.Format ?? "jpg"));
@@ -74,7 +74,7 @@ namespace QuateRix.Core
                     if (setup.Faces == null)
                     {
                         skipped++;
-                        log(setup.Name + ": no 360 photo");
+                        log?.Invoke(setup.Name + ": no 360 photo");
                         continue;
                     }
                     made.Add(Keep(path, frame, user, setup.Name, setup.X, setup.Y, setup.Z, setup.Rotation, LgsxFile.Panorama360(path, setup), "jpg"));
@@ -97,11 +97,20 @@ namespace QuateRix.Core
                 Name = name, Source = path, X = at[0], Y = at[1], Z = at[2], Placed = true, Author = user, Store = Name,
                 Rotation = Rot.Multiply(frame.Rotation, rotation)
             };
-            station.Image = station.Id + "." + format;
-            station.ImagePath = Path.Combine(Folder, station.Image);
-            Directory.CreateDirectory(Folder);
-            File.WriteAllBytes(station.ImagePath, picture);
+            station.Image = KeepImage(station.Id, picture, format);
+            station.ImagePath = ImagePath(station);
             return station;
         }
+
+        /// <summary>Keeps a station's picture beside the list and gives its file name.</summary>
+        public string KeepImage(string stationId, byte[] picture, string extension)
+        {
+            Directory.CreateDirectory(Folder);
+            var name = stationId + "." + extension.TrimStart('.');
+            File.WriteAllBytes(Path.Combine(Folder, name), picture);
+            return name;
+        }
+
+        public string ImagePath(PanoStation s) => s.Image == null ? null : Path.Combine(Folder, s.Image);
     }
 }

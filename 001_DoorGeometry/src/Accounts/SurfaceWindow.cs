@@ -91,7 +91,7 @@ public sealed class SurfaceWindow : Window
   private static StackPanel CreateTerrainPick(string name)
   {
     StackPanel pick = new()
-     { Orientation = Orientation.Horizontal };
+     { Orientation = System.Windows.Controls.Orientation.Horizontal };
     Canvas icon = new()
     {
       Width = 16,
@@ -137,7 +137,7 @@ public sealed class SurfaceWindow : Window
   private static void AddPath(Canvas canvas, string data, string color)
   {
     System.Windows.Controls.UIElementCollection children = canvas.Children;
-    System.Windows.Shapes.Path path = new() { Data = Geometry.Parse(data) };
+    System.Windows.Shapes.Path path = new() { Data = System.Windows.Media.Geometry.Parse(data) };
     path.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
     children.Add(path);
   }
@@ -163,7 +163,7 @@ public sealed class SurfaceWindow : Window
     };
     customPanel = new()
     {
-      Orientation = Orientation.Horizontal,
+      Orientation = System.Windows.Controls.Orientation.Horizontal,
       Margin = new Thickness(0, 6, 0, 0)
     };
     toleranceBox = new() { Width = 70, Height = 26, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(4, 0, 4, 0) };
@@ -310,7 +310,7 @@ public sealed class SurfaceWindow : Window
     customPanel.Children.Add(pointLimitBox);
     Place(grid, customPanel, 1, 3);
     root.Children.Add(grid);
-    StackPanel statusLine = new() { Orientation = Orientation.Horizontal };
+    StackPanel statusLine = new() { Orientation = System.Windows.Controls.Orientation.Horizontal };
     statusLine.Children.Add(statusDot);
     statusLine.Children.Add(statusText);
     StackPanel resultPanel = new();
@@ -517,13 +517,13 @@ public sealed class SurfaceWindow : Window
     {
       $"Points: {result.Corners.Count} on the boundary + {result.InsidePoints.Count} inside (yellow in the view), at most {result.MaxPoints:N0}.",
       $"Surface within {LengthUnits.FormatLengthWithUnit(System.Math.Round(maxError))} of the scanned ground everywhere (average {LengthUnits.FormatLengthWithUnit(System.Math.Round(UnitConversion.FromInternalMillimeters(result.Fit.AverageError)))}); tolerance {LengthUnits.FormatLengthWithUnit(Tolerance)}.",
-      $"Scan: {result.Scan.PointsRead:N0} points read, {(result.Scan.PointsRead > 0 ? 100d * result.Scan.GroundPoints / result.Scan.PointsRead : 0d):0}% taken as ground; {result.Scan.ObjectCells:N0} grid cells of objects left out.",
+      $"Scan: {result.Scan.TotalPoints:N0} points read, {(result.Scan.TotalPoints > 0 ? 100d * result.Scan.GroundPoints / result.Scan.TotalPoints : 0d):0}% taken as ground; {result.Scan.WideObjectCells:N0} grid cells of objects left out.",
       $"Ground seen on {result.Slope * 100:0}% of the area; the rest (under objects, scan shadows) is interpolated.",
       "Terrain: " + TerrainPresets.GetTerrainDescription(terrain, settings, result).Replace("\n", " ")
     };
-    if ((result.Scan.WideObjects > 0) || (result.Scan.Steps.Count > 0))
+    if ((result.Scan.WideObjectCount > 0) || (result.Scan.Steps.Count > 0))
     {
-      lines.Add($"Found: {result.Scan.WideObjects} wide object(s) standing 2 m or more above the ground (left out); {result.Scan.Steps.Count} step(s) in the ground (kerbs, walls: a point each side of the edge).");
+      lines.Add($"Found: {result.Scan.WideObjectCount} wide object(s) standing 2 m or more above the ground (left out); {result.Scan.Steps.Count} step(s) in the ground (kerbs, walls: a point each side of the edge).");
     }
 
     if (result.Fit.LimitReached)

@@ -20,9 +20,9 @@ namespace Commands
 	public partial class ConvertMepCommand
 	{
 		/// <summary>Each run is replaced by a run of the chosen kind along the same line, on its level,
-		/// of the project's first type of that kind and of the same size, joined to what the old run was
-		/// joined to where the kinds match. Runs already of that kind are counted and skipped; a run
-		/// Revit refuses is kept as it was.</summary>
+		/// of the project's first type of that kind and of the same size (the kinds of a group serve
+		/// other systems, so nothing stays joined). Runs already of that kind are counted and skipped;
+		/// a run Revit refuses is kept as it was.</summary>
 		private static void ConvertMepElements(UIDocument uidoc, List<Element> elements, MepKind target, FitSettings fit,
 			List<string> converted, List<string> notConverted, List<ElementId> newIds, ref int alreadyKind)
 		{
@@ -40,9 +40,6 @@ namespace Commands
 				}
 				MEPCurve source = (MEPCurve)element;
 				Line line = (Line)((LocationCurve)source.Location).Curve;
-				// The peers are taken before the old run goes, each with the end it was joined at.
-				var joints = source.ConnectorManager.Connectors.Cast<Connector>()
-					.SelectMany(end => ConnectorHelper.GetConnectedPeers(end).Select(peer => (end.Origin, peer))).ToList();
 				using (Transaction transaction = new Transaction(doc, "TormeTia: Convert " + label))
 				{
 					transaction.Start();
@@ -57,13 +54,6 @@ namespace Commands
 							made.Height = source.Height;
 						}
 						doc.Delete(source.Id);
-						doc.Regenerate();
-						foreach (var (origin, peer) in joints)
-						{
-							Connector end = made.ConnectorManager.Connectors.Cast<Connector>().OrderBy(c => c.Origin.DistanceTo(origin)).First();
-							if (end.Domain == peer.Domain && !end.IsConnectedTo(peer))
-								end.ConnectTo(peer);
-						}
 						transaction.Commit();
 						newIds.Add(made.Id);
 						converted.Add(label + " → " + FittingHelper.GetMepKindName(target) + " " + RevitHelpers.GetIdValue(made.Id));

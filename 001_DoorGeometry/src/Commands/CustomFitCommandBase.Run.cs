@@ -118,6 +118,9 @@ namespace Commands
 				return null;
 			Vector3D axis = (b - a) / length;
 			Vector3D.BuildBasis(axis, out Vector3D side, out Vector3D up);
+			// The clicks are on the near surface, so a section may be wider than the strip read: its
+			// radius is bounded as in the other fits, or by the strip when that is wider.
+			double maxRadius = Math.Max(radius, new BoxFitting.FitConfig().MaxRadius);
 			List<double> radii = new List<double>();
 			List<double> across = new List<double>();
 			List<double> above = new List<double>();
@@ -129,7 +132,7 @@ namespace Commands
 					continue;
 				try
 				{
-					CircleFitResult fit = CircleFit2D.FitRobust(slice, settings.InlierToleranceMm / 1000.0, 500, i + 1, radius);
+					CircleFitResult fit = CircleFit2D.FitRobust(slice, settings.InlierToleranceMm / 1000.0, 500, i + 1, maxRadius);
 					radii.Add(fit.Circle.R);
 					across.Add(fit.Circle.Cx);
 					above.Add(fit.Circle.Cy);

@@ -6,6 +6,9 @@ public abstract class Curve
 	public abstract XYZ GetEndPoint(int index);
 	public abstract double Length { get; }
 	public bool IsBound { get; protected set; } = true;
+	/// <summary>Whether the curve repeats (a full circle or ellipse); then Period is its parameter's span.</summary>
+	public virtual bool IsCyclic => false;
+	public virtual double Period => IsCyclic ? 2 * Math.PI : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is not cyclic.");
 	/// <summary>The curve of a curve element refers to that element (set when the element is made).</summary>
 	public Reference Reference { get; internal set; }
 

@@ -71,6 +71,10 @@ public class Element : IDisposable
 	public Parameter LookupParameter(string name) => parameters.FirstOrDefault(p => p.Definition.Name == name);
 	public IList<Parameter> GetParameters(string name) => parameters.Where(p => p.Definition.Name == name).ToList();
 	public IList<Parameter> GetOrderedParameters() => parameters.ToList();
+	public Parameter get_Parameter(Definition definition) => parameters.FirstOrDefault(p => p.Definition == definition || (p.Definition.Name == definition.Name && p.BuiltInParameter == (definition as InternalDefinition)?.BuiltInParameter));
+	public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+	/// <summary>The elements that go when this one goes, that pass the filter (all of them for no filter).</summary>
+	public IList<ElementId> GetDependentElements(ElementFilter filter) => Document.AllElements.Where(e => e.DependsOn(Id) && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
 	public Parameter get_Parameter(BuiltInParameter parameterId) => parameters.FirstOrDefault(p => p.BuiltInParameter == parameterId && parameterId != BuiltInParameter.INVALID);
 
 	/// <summary>Off Revit: gives the element a parameter (the Revit host defines them).</summary>

@@ -21,6 +21,27 @@ public class Face : GeometryObject
 		return (t.get_Vertex(0), u, n.CrossProduct(u));
 	}
 
+	/// <summary>Where a curve (its chord, off Revit) passes through the face's triangles: Overlap with the points, else Disjoint.</summary>
+	public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray results)
+	{
+		results = new IntersectionResultArray();
+		XYZ start = curve.GetEndPoint(0), direction = curve.GetEndPoint(1) - start;
+		for (int i = 0; i < mesh.NumTriangles; i++)
+		{
+			MeshTriangle t = mesh.get_Triangle(i);
+			XYZ e1 = t.get_Vertex(1) - t.get_Vertex(0), e2 = t.get_Vertex(2) - t.get_Vertex(0), p = direction.CrossProduct(e2);
+			double det = e1.DotProduct(p);
+			if (Math.Abs(det) < 1e-12) continue;
+			XYZ s = start - t.get_Vertex(0), q = s.CrossProduct(e1);
+			double u = s.DotProduct(p) / det, v = direction.DotProduct(q) / det, along = e2.DotProduct(q) / det;
+			if (u < -1e-9 || v < -1e-9 || u + v > 1 + 1e-9 || along < -1e-9 || along > 1 + 1e-9) continue;
+			results.Append(new IntersectionResult { XYZPoint = start + direction * along, Parameter = along });
+		}
+		if (results.Size > 0) return SetComparisonResult.Overlap;
+		results = null;
+		return SetComparisonResult.Disjoint;
+	}
+
 	/// <summary>The nearest point of the face's triangles.</summary>
 	public IntersectionResult Project(XYZ point)
 	{

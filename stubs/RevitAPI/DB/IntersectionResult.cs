@@ -6,4 +6,5 @@ public class IntersectionResult
 	public XYZ XYZPoint { get; set; }
 	public UV UVPoint { get; set; }
 	public double Distance { get; set; }
+	public double Parameter { get; set; }
 }

@@ -17,6 +17,9 @@ public class Parameter
 	public BuiltInParameter BuiltInParameter { get; }
 	public ElementId Id => BuiltInParameter != BuiltInParameter.INVALID ? new ElementId((long)BuiltInParameter) : ElementId.InvalidElementId;
 	public bool IsReadOnly { get; set; }
+	/// <summary>A shared parameter is known by its GUID; the others have none.</summary>
+	public bool IsShared => Definition is ExternalDefinition;
+	public Guid GUID => Definition is ExternalDefinition external ? external.GUID : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is not shared.");
 	public bool HasValue => value != null;
 
 	public bool Set(string v) => Store(StorageType.String, v);

@@ -40,7 +40,7 @@ public sealed class WorkspaceTests : IDisposable
         Assert.Empty(made);
         Assert.Equal(1, skipped);
         Assert.Equal("No photo: no 360 photo", Assert.Single(logged));
-        Assert.StartsWith("1 setup(s), 0 with 360 photos", note);
+        Assert.StartsWith("Leica: 1 setup(s), 0 with 360 photos", note);
     }
 
     [Fact]

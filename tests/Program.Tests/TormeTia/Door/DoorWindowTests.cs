@@ -76,8 +76,13 @@ public class DoorWindowTests
             t.Commit();
         }
         WindowGeometry.WindowHelpers.FlipWindow(doc, window, sizes, XYZ.BasisY.Negate());
+        sizes.RoughWidth = 2100;
+        sizes.Width = 1980;
+        FamilySymbol wider = WindowGeometry.WindowFamilies.FindOrCreateWindowType(doc, sizes, 200, out string added);
 
         Assert.StartsWith("new family FP_Window_TR2", outcome);
+        Assert.Equal("new type 1980 x 1380 in " + type.Family.Name, added);
+        Assert.Same(type.Family, wider.Family);
         Assert.Same(wall, window.Host);
         Assert.True(window.FacingOrientation.IsAlmostEqualTo(XYZ.BasisY.Negate()));
         Assert.Equal(sizes.DesignKey + ";R1", window.Symbol.LookupParameter("FastWindow_Key").AsString());
