@@ -154,10 +154,11 @@ public sealed partial class BoxSizeDialog : Window
     private sealed partial class ItemFilter
     {
         public String[] labels;
+        public Boolean[] source;
         public ItemFilter()
         {
         }
-        internal Boolean IsItemAllowed(Int32 index) => !source.d()[index];
+        internal Boolean IsItemAllowed(Int32 index) => !source[index];
         internal String GetLabel(Int32 index) => labels[index];
     }
     private sealed class FamilyContext
@@ -223,13 +224,13 @@ public sealed partial class BoxSizeDialog : Window
                 owner.SetHeight(global::App.Commands.UnitConversion.ToInternalMillimeters(check.sizes[2]));
                 // OK and Cancel both close with DialogResult true and differ only in the choice.
                 // Escape closes with false and leaves the choice unset.
-                owner.SetChoice(TormeTia.Revit.Views.BoxDialogChoice.A);
+                owner.SetChoice(TormeTia.Revit.Views.BoxDialogChoice.Apply);
                 owner.DialogResult = true;
             }
         }
         internal void OnCancelClicked(Object sender, RoutedEventArgs e)
         {
-            owner.SetChoice(TormeTia.Revit.Views.BoxDialogChoice.a);
+            owner.SetChoice(TormeTia.Revit.Views.BoxDialogChoice.Cancel);
             owner.DialogResult = true;
         }
         internal void OnKeyDown(Object sender, KeyEventArgs e)

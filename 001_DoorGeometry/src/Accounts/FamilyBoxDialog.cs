@@ -236,14 +236,14 @@ namespace Accounts
                 this.Dialog.Height = UnitConversion.ToInternalMillimeters(height);
                 // Choice is set before DialogResult, because setting DialogResult closes the modal
                 // dialog and callers read Choice afterwards.
-                this.Dialog.Choice = BoxDialogChoice.A;
+                this.Dialog.Choice = BoxDialogChoice.Apply;
                 this.Dialog.DialogResult = new bool?(true);
             }
             internal void OnAlternateClicked(object sender, RoutedEventArgs e)
             {
                 // The alternate button also closes with a true result, so callers must check
                 // Choice to tell it apart from OK.
-                this.Dialog.Choice = BoxDialogChoice.a;
+                this.Dialog.Choice = BoxDialogChoice.Cancel;
                 this.Dialog.DialogResult = new bool?(true);
             }
             internal void OnKeyDown(object sender, KeyEventArgs e)

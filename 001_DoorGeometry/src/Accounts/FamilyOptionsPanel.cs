@@ -84,7 +84,7 @@ internal sealed class FamilyOptionsPanel
             categoryComboBox.ItemsSource = list;
             // The previous selection is matched by category rather than by reference, since the
             // new list holds new option objects.
-            categoryComboBox.SelectedItem = list.FirstOrDefault((CategoryOption b) => selected != null && b.Category() == selected.Category())
+            categoryComboBox.SelectedItem = list.FirstOrDefault((CategoryOption b) => selected != null && b.Category == selected.Category)
                                ?? list.FirstOrDefault(IsSavedCategory)
                                ?? list.FirstOrDefault();
         }
@@ -142,7 +142,7 @@ internal sealed class FamilyOptionsPanel
 
         // Name priority: the typed name when ticked, else the default plus the category, such as
         // "Door - Walls", else the default alone.
-        string name = familyNameCheckBox.IsChecked == true ? familyNameTextBox.Text.Trim() : option != null ? family.GetDefaultName() + " - " + option.Name() : family.GetDefaultName();
+        string name = familyNameCheckBox.IsChecked == true ? familyNameTextBox.Text.Trim() : option != null ? family.GetDefaultName() + " - " + option.Name : family.GetDefaultName();
         // A ticked but blank name is checked here too, not only forbidden characters.
         if (!FamilyLoader.IsValidFileName(name))
         {
@@ -152,7 +152,7 @@ internal sealed class FamilyOptionsPanel
 
         // Returns the original family unchanged when nothing overrides it, which Refresh then
         // treats as the default.
-        return option == null && name == family.GetDefaultName() ? family : family.WithOverrides(name, option?.Category(), option?.Name());
+        return option == null && name == family.GetDefaultName() ? family : family.WithOverrides(name, option?.Category, option?.Name);
     }
 
     // The current state of the boxes. With no category selected, the saved category is kept.
@@ -161,7 +161,7 @@ internal sealed class FamilyOptionsPanel
         FamilyOptions options = new FamilyOptions();
         options.CategoryEnabled = categoryCheckBox.IsChecked ?? false;
         // Saves the selection even while Category is unticked.
-        options.CategoryId = (categoryComboBox.SelectedItem as CategoryOption)?.Category().ToString() ?? savedCategoryId;
+        options.CategoryId = (categoryComboBox.SelectedItem as CategoryOption)?.Category.ToString() ?? savedCategoryId;
         options.FamilyEnabled = familyNameCheckBox.IsChecked ?? false;
         // Trimmed to match the name ValidateFamily uses.
         options.FamilyName = familyNameTextBox.Text.Trim();
@@ -219,6 +219,6 @@ internal sealed class FamilyOptionsPanel
     // Whether a category is the saved one.
     private bool IsSavedCategory(CategoryOption option)
     {
-        return option.Category().ToString() == savedCategoryId;
+        return option.Category.ToString() == savedCategoryId;
     }
 }

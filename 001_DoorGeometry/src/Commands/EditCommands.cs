@@ -142,6 +142,52 @@ namespace Commands
 
         private static readonly double ThreeHundredMillimetres = UnitConversion.ToInternalMillimeters(300d);
 
+        /// <summary>Picks the surface, then clicks on the scan (the surface hidden meanwhile) until Esc; clicks within 300 mm of the new boundary are left out.</summary>
+        protected override Result ExecuteCore(UIApplication app)
+        {
+            UIDocument uidoc = app.ActiveUIDocument ?? throw new UtilityException("Open a project first.");
+            Document doc = uidoc.Document;
+            FitSettings settings = FitSettings.Load();
+            List<PointCloudInstance> clouds = PipeFitPicker.GetPointCloudInstances(doc, uidoc.ActiveView);
+            if (clouds.Count == 0)
+            {
+                throw new UtilityException("The current view shows no point cloud. Open a view (3D or plan) where the scan is visible.");
+            }
+            Element element = PickSurface(uidoc);
+            View view = uidoc.ActiveView;
+            bool hidden = HideWhileEditing(doc, view, element.Id);
+            List<XYZ> points = new List<XYZ>();
+            try
+            {
+                using (PipeFitPicker.PickSession session = PipeFitPicker.StartPickSession(uidoc, clouds, settings))
+                {
+                    while (true)
+                    {
+                        points.Add(PipeFitPicker.PickPoint(uidoc, session, ToolName + "  ·  Click point " + (points.Count + 1) + " on the scan, around the surface and inside it (Esc when done)"));
+                    }
+                }
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+            }
+            finally
+            {
+                if (hidden)
+                {
+                    ShowAfterEditing(doc, view);
+                }
+            }
+            if (points.Count == 0)
+            {
+                return Result.Cancelled;
+            }
+            PointSet plan = new PointSet(points, settings.SurfaceMinPointSpacingMm, UnitConversion.FromInternalMillimeters(ThreeHundredMillimetres));
+            string summary = SurfaceEditor.EditSurface(uidoc, element, plan, settings, out ElementId editedId);
+            uidoc.Selection.SetElementIds(new List<ElementId> { editedId });
+            Log.Info(ToolName + ": " + summary);
+            return Result.Succeeded;
+        }
+
         private static Element PickSurface(UIDocument uidoc)
         {
             Document doc = uidoc.Document;

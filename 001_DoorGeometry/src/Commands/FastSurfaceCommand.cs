@@ -55,7 +55,7 @@ public class FastSurfaceCommand : RevitCommandBase
         {
             initialPreview = FastSurfaceOperation.FitSurface(job, settings, preset, toleranceMm, pointBudget);
         }
-        catch (UtilityException first) when (preset != "Urban" && (job.GetFallbackPreset()?.GetName() ?? "Urban") != "Urban")
+        catch (UtilityException first) when (preset != "Urban" && (job.FallbackPreset ?? "Urban") != "Urban")
         {
             Log.Info($"{CommandName}: preset {preset}: {first.Message}; Urban tried");
             preset = "Urban";
@@ -94,7 +94,7 @@ public class FastSurfaceCommand : RevitCommandBase
                 accuracy,
                 (name, panelToleranceMm, panelFitMaxPoints) => FastSurfaceOperation.FitSurface(job, settings, name, panelToleranceMm, panelFitMaxPoints),
                 RefreshPreview);
-            if (!session.Applied() || session.Result() == null)
+            if (!session.Applied || session.Result == null)
             {
                 Log.Info($"{CommandName}: cancelled in the panel");
                 return Result.Cancelled;
@@ -102,21 +102,21 @@ public class FastSurfaceCommand : RevitCommandBase
 
             // Settings are saved only after Apply; a cancelled panel leaves the saved values
             // unchanged.
-            settings.FastSurfaceAccuracy = session.Accuracy();
-            settings.FastSurfaceToleranceMm = session.Tolerance();
+            settings.FastSurfaceAccuracy = session.Accuracy;
+            settings.FastSurfaceToleranceMm = session.Tolerance;
             // The point count is stored only for Custom accuracy, since the presets work out their
             // own budgets.
-            if (session.Accuracy() == "Custom")
+            if (session.Accuracy == "Custom")
             {
-                settings.FastSurfaceMaxPoints = session.PointCount();
+                settings.FastSurfaceMaxPoints = session.PointCount;
             }
 
             settings.Save();
             Log.Info(string.Format(
                 "Fast Surface: apply with preset {0}, accuracy {1}, tolerance {2:0.#} mm, max {3} points (accuracy and tolerance remembered)",
-                session.Terrain(), session.Accuracy(), session.Tolerance(), session.Result().MaxPoints()));
+                session.Terrain, session.Accuracy, session.Tolerance, session.Result.MaxPoints));
 
-            var messaging = FastSurfaceOperation.ReshapeSurface(uiDocument, session.Result(), settings);
+            var messaging = FastSurfaceOperation.ReshapeSurface(uiDocument, session.Result, settings);
             Log.Info($"{CommandName}: {messaging}");
             // Selects the reshaped element so the result is visible right away.
             uiDocument.Selection.SetElementIds(new[] { hostElement.Id });

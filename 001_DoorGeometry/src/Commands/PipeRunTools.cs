@@ -2,6 +2,8 @@ using App.Commands;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
 
 namespace Commands;
 
@@ -12,6 +14,28 @@ namespace Commands;
 public class PipeRunTools : RevitCommandBase
 {
     const string TransactionName = "Pipe Run (test)";
+
+    /// <summary>
+    /// Picks a point on one pipe and a point on another, and runs a pipe of the first one's type,
+    /// system and level between their midpoints.
+    /// </summary>
+    protected override Result ExecuteCore(UIApplication app)
+    {
+        var uiDocument = app.ActiveUIDocument;
+        var document = uiDocument.Document;
+        var first = FindPipeAt(document, uiDocument.Selection.PickObject(ObjectType.PointOnElement, "Pick a point on the first pipe").GlobalPoint, null);
+        if (first == null)
+            return Result.Cancelled;
+        var second = FindPipeAt(document, uiDocument.Selection.PickObject(ObjectType.PointOnElement, "Pick a point on the second pipe").GlobalPoint, first);
+        if (second == null)
+            return Result.Cancelled;
+        using var transaction = new Transaction(document, TransactionName);
+        transaction.Start();
+        var systemTypeId = first.MEPSystem?.GetTypeId() ?? new FilteredElementCollector(document).OfClass(typeof(PipingSystemType)).FirstElementId();
+        Pipe.Create(document, systemTypeId, first.GetTypeId(), first.LevelId, Midpoint(first), Midpoint(second));
+        transaction.Commit();
+        return Result.Succeeded;
+    }
 
     /// <summary>
     /// The pipe whose centreline passes closest to the point (within its radius, at least 30 mm),

@@ -5,8 +5,11 @@ using App.Commands;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using DoorGeometry;
+using Framing;
 using TormeTia.Revit.Infrastructure;
 using TormeTia.Revit.Services;
+using TormeTia.Revit.Views;
 using WindowGeometry;
 
 namespace Commands;
@@ -18,6 +21,92 @@ namespace Commands;
 public class SurfaceTools : RevitCommandBase
 {
     const string TransactionName = "Pick to Surface";
+
+    /// <summary>
+    /// Clicks on the scan until Esc, then the dialog: create the kind and type chosen (a refusal
+    /// is shown in the dialog), click more, or remove the last click.
+    /// </summary>
+    protected override Result ExecuteCore(UIApplication app)
+    {
+        var uiDocument = app.ActiveUIDocument ?? throw new UtilityException("Open a project first.");
+        var document = uiDocument.Document;
+        var settings = FitSettings.Load();
+        var clouds = PipeFitPicker.GetPointCloudInstances(document, uiDocument.ActiveView);
+        if (clouds.Count == 0)
+            throw new UtilityException("The current view shows no point cloud. Open a view (3D or plan) where the scan is visible.");
+
+        var kind = Enum.TryParse(settings.LastSurfaceKind, out SurfaceKind lastKind) ? lastKind : SurfaceKind.Floor;
+        var points = new List<XYZ>();
+        string? lastError = null;
+        SurfacePreview? preview = null;
+        try
+        {
+            preview = SurfacePreview.Open(document);
+        }
+        catch (Exception openFailure)
+        {
+            Log.Warn(TransactionName + " preview not available: " + openFailure.Message);
+        }
+
+        try
+        {
+            using var session = PipeFitPicker.StartPickSession(uiDocument, clouds, settings);
+            while (true)
+            {
+                try
+                {
+                    while (true)
+                    {
+                        points.Add(PipeFitPicker.PickPoint(uiDocument, session,
+                            string.Format("{0}  ·  Click point {1} on the scan, around the surface and inside it (Esc when done)", TransactionName, points.Count + 1)));
+                        RunSurfaceSketch(preview, uiDocument, points, settings.SurfaceMinPointSpacingMm);
+                    }
+                }
+                catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+                {
+                }
+
+                var plan = new PointSet(points, settings.SurfaceMinPointSpacingMm, settings.SurfaceMinPointSpacingMm);
+                var dialog = SurfaceDialog.Ask(app.MainWindowHandle, plan, kind,
+                    choice => SurfaceBuilder.ListSurfaceTypes(document, choice),
+                    choice => ResolveTypeName(document, settings, choice, SurfaceBuilder.ListSurfaceTypes(document, choice)), lastError);
+                switch (dialog.Choice)
+                {
+                    case SurfaceDialogChoice.PickMore:
+                        continue;
+                    case SurfaceDialogChoice.RemoveLast:
+                        if (points.Count > 0)
+                            points.RemoveAt(points.Count - 1);
+                        RunSurfaceSketch(preview, uiDocument, points, settings.SurfaceMinPointSpacingMm);
+                        continue;
+                    case SurfaceDialogChoice.Create:
+                        kind = dialog.SelectedKind;
+                        try
+                        {
+                            var summary = SurfaceBuilder.CreateSurfaceFromPicks(uiDocument, kind, dialog.SelectedType, plan, settings);
+                            RememberSurfaceType(settings, kind, dialog.SelectedType);
+                            Log.Info(TransactionName + ": " + summary);
+                            return Result.Succeeded;
+                        }
+                        catch (UtilityException refused)
+                        {
+                            lastError = refused.Message;
+                            continue;
+                        }
+                    default:
+                        return Result.Cancelled;
+                }
+            }
+        }
+        finally
+        {
+            if (preview != null)
+            {
+                preview.Close();
+                SurfacePreview.RestoreView(uiDocument);
+            }
+        }
+    }
 
     /// <summary>Runs the surface fit for the drawn points.</summary>
     internal static void RunSurfaceSketch(

@@ -397,6 +397,7 @@ public static partial class FastSurfaceOperation
 			Offset = UnitConversion.ToInternalMillimeters(defaults.FastSurfaceEdgeClearanceMm),
 			SamplePitch = UnitConversion.ToInternalMillimeters(Math.Max(defaults.SurfaceMinPointSpacingMm, 1.0)),
 			Padding = kind == SurfaceKind.Floor ? UnitConversion.ToInternalMillimeters(defaults.FastSurfaceFloorBandMm) : heightStride,
+			FallbackPreset = defaults.FastSurfacePreset,
 		};
 	}
 

@@ -39,5 +39,10 @@ namespace DoorGeometry
     public double SamplePitch { get; set; }
 
     public double Padding { get; set; }
+
+    /// <summary>
+    /// The saved terrain preset a failed fit may fall back to, or null.
+    /// </summary>
+    public string FallbackPreset { get; set; }
   }
 }

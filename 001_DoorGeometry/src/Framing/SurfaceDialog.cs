@@ -121,7 +121,7 @@ public sealed class SurfaceDialog : System.Windows.Window
 		{
 			SurfaceKind.Floor,
 			SurfaceKind.Roof,
-			SurfaceKind.Wall
+			SurfaceKind.Toposolid
 		};
 		foreach (SurfaceKind kind in array)
 		{
@@ -236,7 +236,7 @@ public sealed class SurfaceDialog : System.Windows.Window
 		typeCombo.ItemsSource = list;
 		// The type with the preferred name is selected; if there is none, or the name is null, the
 		// first one is; if the list is empty nothing is selected.
-		typeCombo.SelectedItem = list.FirstOrDefault(type => type.Name == targetName) ?? list.FirstOrDefault();
+		typeCombo.SelectedItem = list.FirstOrDefault(type => type.Name() == targetName) ?? list.FirstOrDefault();
 	}
 
 	/// <summary>Summary of the picked points: counts, elevations and area.</summary>

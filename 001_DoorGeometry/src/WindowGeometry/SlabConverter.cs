@@ -61,7 +61,7 @@ public static class SlabConverter
                 // last recorded failure reported.
                 if (transaction.Commit() != TransactionStatus.Committed)
                 {
-                    throw new UtilityException("Revit refused the " + kindName + ": " + (failures.LastError() ?? "unknown reason"));
+                    throw new UtilityException("Revit refused the " + kindName + ": " + (failures.LastError ?? "unknown reason"));
                 }
             }
             catch (UtilityException)

@@ -20,6 +20,8 @@ public class FootPrintRoof : RoofBase
 			footPrintToModelCurvesMapping.Append(document.AddElement(new ModelCurve { GeometryCurve = curve }));
 		roof.profiles.Append(footPrintToModelCurvesMapping);
 		roof.Corners = footPrint.Select(c => c.GetEndPoint(0)).ToList();
+		roof.AddParameter("Base Offset From Level", StorageType.Double, SpecTypeId.Length, BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM).Set(0.0);
+		roof.AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
 		return roof;
 	}
 

@@ -8,4 +8,9 @@ public class RoutingPreferenceRule
 
 	public ElementId MEPPartId { get; set; }
 	public string Description { get; set; }
+
+	readonly List<RoutingCriterionBase> criteria = new();
+	public int NumberOfCriteria => criteria.Count;
+	public RoutingCriterionBase GetCriterion(int index) => criteria[index];
+	public void AddCriterion(RoutingCriterionBase criterion) => criteria.Add(criterion);
 }

@@ -39,6 +39,7 @@ public class View : Element
 	public Autodesk.Revit.DB.PointClouds.PointCloudOverrides GetPointCloudOverrides() => pointCloudOverrides ??= new Autodesk.Revit.DB.PointClouds.PointCloudOverrides(this);
 	public void HideElementsTemporary(ICollection<ElementId> ids) { foreach (ElementId id in ids) temporarilyHidden.Add(id); }
 	public bool IsTemporaryHideIsolateActive() => temporarilyHidden.Count > 0;
+	public bool IsInTemporaryViewMode(TemporaryViewMode mode) => mode == TemporaryViewMode.TemporaryHideIsolate && temporarilyHidden.Count > 0;
 	public bool IsElementTemporarilyHidden(ElementId id) => temporarilyHidden.Contains(id);
 	public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) temporarilyHidden.Clear(); }
 

@@ -61,5 +61,7 @@ public enum SurfaceDialogChoice
     Cancel,
     Create,
     Convert,
-    Edit
+    Edit,
+    PickMore,
+    RemoveLast
 }

@@ -1,0 +1,54 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using TormeTia.Revit.Infrastructure;
+using TrimMep;
+using Xunit;
+using static Program.Tests.TormeTia.Modify.Site;
+
+namespace Program.Tests.TormeTia.Modify;
+
+public class TrimTests
+{
+    static Line Axis(MEPCurve run) => (Line)((LocationCurve)run.Location).Curve;
+
+    [Fact]
+    public void TwoPipesAreTrimmedToTheirCornerWithAnElbowAndABranchIsExtendedToAMainWithATee()
+    {
+        using Site site = new Site();
+        Pipe a = site.Pipe(At(0, 0, 1), At(3, 0, 1), 50);
+        Pipe b = site.Pipe(At(2, -1, 1), At(2, 2, 1), 50);
+        Pipe main = site.Pipe(At(0, 5, 1), At(4, 5, 1), 50);
+        Pipe branch = site.Pipe(At(1, 2.5, 1), At(1, 4, 1), 50);
+        FitSettings settings = new FitSettings();
+
+        string? trimmed = TrimMepCommand.Trim(site.Doc, new TrimMepCommand.PickedSegment(a, At(0.5, 0, 1)), new TrimMepCommand.PickedSegment(b, At(2, 1.5, 1)), settings, out string? trimNote);
+        string? extended = TrimMepCommand.ExtendToMain(site.Doc, new TrimMepCommand.PickedSegment(main, At(1, 5, 1)), new TrimMepCommand.PickedSegment(branch, At(1, 3, 1)), settings, out string? extendNote);
+
+        Assert.Null(trimmed);
+        Assert.True(Axis(a).GetEndPoint(1).IsAlmostEqualTo(At(2, 0, 1)));
+        Assert.True(Axis(b).GetEndPoint(0).IsAlmostEqualTo(At(2, 0, 1)));
+        Assert.Null(extended);
+        Assert.True(Axis(branch).GetEndPoint(1).IsAlmostEqualTo(At(1, 5, 1)));
+        List<FamilyInstance> fittings = new FilteredElementCollector(site.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+        Assert.Equal(2, fittings.Count);
+        // The main was broken at the tee: five pipes.
+        Assert.Equal(5, new FilteredElementCollector(site.Doc).OfClass(typeof(Pipe)).Count());
+        Assert.NotNull(trimNote);
+        Assert.NotNull(extendNote);
+    }
+
+    [Fact]
+    public void ParallelPipesAreRefusedAndLeftAsTheyWere()
+    {
+        using Site site = new Site();
+        Pipe a = site.Pipe(At(0, 0, 1), At(3, 0, 1), 50);
+        Pipe b = site.Pipe(At(0, 1, 1), At(3, 1, 1), 50);
+
+        string? trimmed = TrimMepCommand.Trim(site.Doc, new TrimMepCommand.PickedSegment(a, At(1, 0, 1)), new TrimMepCommand.PickedSegment(b, At(1, 1, 1)), new FitSettings(), out _);
+        string? extended = TrimMepCommand.ExtendToMain(site.Doc, new TrimMepCommand.PickedSegment(a, At(1, 0, 1)), new TrimMepCommand.PickedSegment(b, At(1, 1, 1)), new FitSettings(), out _);
+
+        Assert.StartsWith("The two segments are parallel", trimmed);
+        Assert.StartsWith("The branch is parallel to the main", extended);
+        Assert.True(Axis(b).GetEndPoint(1).IsAlmostEqualTo(At(3, 1, 1)));
+    }
+}

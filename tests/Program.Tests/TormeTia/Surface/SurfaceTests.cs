@@ -1,0 +1,149 @@
+using App.Commands;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.PointClouds;
+using Autodesk.Revit.UI;
+using DoorGeometry;
+using TormeTia.Revit.Infrastructure;
+using TormeTia.Revit.Services;
+using WindowGeometry;
+using Xunit;
+
+namespace Program.Tests.TormeTia.Surface;
+
+/// <summary>Fast Surface, Pick to Surface and Edit Surface below their windows, on a stand-in project (metres in, feet inside).</summary>
+public class SurfaceTests
+{
+    const double Ft = 0.3048;
+    readonly Document doc = new Document(new Autodesk.Revit.ApplicationServices.Application());
+    readonly Level level;
+    readonly FitSettings settings = new FitSettings();
+
+    public SurfaceTests() { level = Level.Create(doc, 0); }
+
+    static XYZ At(double x, double y, double z) => new XYZ(x / Ft, y / Ft, z / Ft);
+
+    Floor MakeFloor(params XYZ[][] rings)
+    {
+        FloorType type = new FloorType(doc, "Generic 150", null);
+        List<CurveLoop> loops = rings.Select(ring =>
+        {
+            CurveLoop loop = new CurveLoop();
+            for (int i = 0; i < ring.Length; i++) loop.Append(Line.CreateBound(ring[i], ring[(i + 1) % ring.Length]));
+            return loop;
+        }).ToList();
+        return Floor.Create(doc, loops, type.Id, level.Id);
+    }
+
+    /// <summary>The height of a floor's top at one of its shape points, in metres.</summary>
+    double TopAt(Floor floor, SlabShapeVertex vertex) =>
+        (level.Elevation + floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble() + vertex.Position.Z) * Ft;
+
+    [Fact]
+    public void FastSurfaceShapesAFloorToTheGroundOfASlopedScanLeavingABoxOut()
+    {
+        Floor floor = MakeFloor(new[] { At(0, 0, 0), At(10, 0, 0), At(10, 8, 0), At(0, 8, 0) });
+        List<CloudPoint> points = new();
+        for (double x = -0.5; x <= 10.5; x += 0.2)
+            for (double y = -0.5; y <= 8.5; y += 0.2)
+                points.Add(new CloudPoint((float)(x / Ft), (float)(y / Ft), (float)(0.04 * x / Ft), 0));
+        for (double x = 4; x <= 5; x += 0.1)
+            for (double y = 3; y <= 4; y += 0.1)
+                points.Add(new CloudPoint((float)(x / Ft), (float)(y / Ft), (float)((0.04 * x + 0.3) / Ft), 0));
+        List<PointCloudInstance> clouds = new() { PointCloudInstance.Create(doc, "scan", points) };
+        UIDocument uiDocument = new UIDocument(doc);
+
+        PointCloudJob job = FastSurfaceOperation.CreateJob(uiDocument, floor, SurfaceEditor.GetOutline(floor), clouds, settings);
+        SurfaceRequest fit = FastSurfaceOperation.FitSurface(job, settings, "Auto", 20, 10000);
+        FastSurfaceOperation.ApplyShape(doc, floor, fit, settings, new FailureHandler("test"));
+
+        Assert.False(fit.Fit.LimitReached);
+        Assert.InRange(fit.Fit.MaxError * Ft, 0, 0.020);
+        Assert.Equal(4, fit.Corners.Count);
+        List<SlabShapeVertex> shape = floor.GetSlabShapeEditor().SlabShapeVertices.ToList();
+        Assert.Equal(fit.Corners.Count + fit.InsidePoints.Count, shape.Count);
+        Assert.All(shape, vertex => Assert.Equal(0.04 * vertex.Position.X * Ft, TopAt(floor, vertex), 0.020));
+        // the whole reshape stays behind the licence, which refuses here
+        Assert.Contains("not signed in", Assert.Throws<UtilityException>(() => FastSurfaceOperation.ReshapeSurface(uiDocument, fit, settings)).Message);
+    }
+
+    [Fact]
+    public void FastSurfaceRefusesAFloorWithNoScanOverIt()
+    {
+        Floor floor = MakeFloor(new[] { At(50, 50, 0), At(60, 50, 0), At(60, 60, 0) });
+        List<PointCloudInstance> clouds = new() { PointCloudInstance.Create(doc, "scan", new[] { new CloudPoint(0, 0, 0, 0), new CloudPoint(1, 0, 0, 0), new CloudPoint(0, 1, 0, 0) }) };
+        PointCloudJob job = FastSurfaceOperation.CreateJob(new UIDocument(doc), floor, SurfaceEditor.GetOutline(floor), clouds, settings);
+
+        Assert.Contains("No scan points", Assert.Throws<UtilityException>(() => FastSurfaceOperation.FitSurface(job, settings, "Flat", 20, 2000)).Message);
+    }
+
+    [Fact]
+    public void PickToSurfaceMakesAToposolidThroughTheGroundPointsDroppingARepeatAndAPointOnTheEdge()
+    {
+        XYZ[] clicks = { At(0, 0, 1), At(6, 0, 1.2), At(6, 4, 1.6), At(0, 4, 1.4), At(0, 0, 1), At(3, 2, 1.5), At(3, 0.01, 1.1) };
+        PointSet plan = new PointSet(clicks, 1, 20);
+        ToposolidType type = new ToposolidType(doc, "Site");
+        SymbolReference symbol = new SymbolReference(type.Id, type.Name);
+
+        Element solid = SurfaceBuilder.CreateToposolidFlat(doc, symbol, plan, level);
+
+        Assert.Equal(4, plan.GetHullPoints().Count);
+        Assert.True(At(3, 2, 1.5).IsAlmostEqualTo(Assert.Single(plan.GetEdgePoints())));
+        Assert.Equal((1, 1), (plan.GetRowCount(), plan.GetColumnCount()));
+        Assert.Equal(24, plan.GetTolerance() * Ft * Ft, 6);
+        Assert.IsType<Toposolid>(solid);
+        IList<SlabShapeVertex> shape = ((Toposolid)solid).GetSlabShapeEditor().SlabShapeVertices;
+        Assert.All(plan.GetPoints(), point => Assert.Contains(shape, vertex => vertex.Position.IsAlmostEqualTo(point)));
+        Assert.Contains("not signed in", Assert.Throws<UtilityException>(() =>
+            SurfaceBuilder.CreateSurfaceFromPicks(new UIDocument(doc), SurfaceKind.Toposolid, symbol, plan, settings)).Message);
+    }
+
+    [Fact]
+    public void EditSurfaceMovesAFloorsBoundaryOntoTheClicksKeepsItsOpeningAndShapesItsTop()
+    {
+        Floor floor = MakeFloor(new[] { At(0, 0, 0), At(10, 0, 0), At(10, 8, 0), At(0, 8, 0) }, new[] { At(4, 3, 0), At(5, 3, 0), At(5, 4, 0), At(4, 4, 0) });
+        XYZ[] boundary = { At(0, 0, 0.2), At(12, 0, 0.2), At(12, 8, 0.6), At(6, 10, 0.8), At(0, 8, 0.6) };
+        PointSet points = new PointSet(boundary, new[] { At(2, 2, 0.3) });
+
+        string summary = SurfaceEditor.EditSurface(new UIDocument(doc), floor, points, settings, out ElementId edited);
+        OutlineBundle outline = SurfaceEditor.GetOutline(floor);
+
+        Assert.Equal(floor.Id, edited);
+        Assert.Contains("edited in place", summary);
+        Assert.Equal(boundary.Select(p => (p.X, p.Y)), outline.Boundary().Select(p => (p.X, p.Y)));
+        Assert.Equal(4, Assert.Single(outline.Openings()).Count);
+        Assert.Equal(0.3, TopAt(floor, floor.GetSlabShapeEditor().SlabShapeVertices.Single(v => v.Position.X == At(2, 2, 0).X)), 6);
+    }
+
+    [Fact]
+    public void EditSurfaceMakesAFootprintRoofWithNoEditableSketchAgainWithItsTypeAndComments()
+    {
+        RoofType type = new RoofType(doc, "Warm Roof");
+        CurveArray footprint = new CurveArray();
+        XYZ[] corners = { At(0, 0, 0), At(6, 0, 0), At(6, 4, 0), At(0, 4, 0) };
+        for (int i = 0; i < 4; i++) footprint.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
+        FootPrintRoof roof = doc.Create.NewFootPrintRoof(footprint, level, type, out _);
+        roof.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).Set("north wing");
+        PointSet points = new PointSet(new[] { At(0, 0, 3), At(7, 0, 3), At(7, 4, 3.5), At(0, 4, 3.5) }, new List<XYZ>());
+
+        string summary = SurfaceEditor.EditSurface(new UIDocument(doc), roof, points, settings, out ElementId made);
+
+        Assert.Contains("made again", summary);
+        Assert.Null(doc.GetElement(roof.Id));
+        FootPrintRoof again = Assert.IsType<FootPrintRoof>(doc.GetElement(made));
+        Assert.Equal(type.Id, again.GetTypeId());
+        Assert.Equal("north wing", again.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+        Assert.Equal(3, (level.Elevation + again.get_Parameter(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM).AsDouble()) * Ft, 6);
+    }
+
+    [Fact]
+    public void AnElementThatIsNoSurfaceCannotBePickedNorEdited()
+    {
+        Floor floor = MakeFloor(new[] { At(0, 0, 0), At(4, 0, 0), At(4, 4, 0) });
+        Element wall = doc.AddElement(new Wall());
+        PointSet points = new PointSet(new[] { At(0, 0, 0), At(4, 0, 0), At(4, 4, 0) }, new List<XYZ>());
+
+        Assert.True(new OutlineElementFilter().AllowElement(floor));
+        Assert.False(new OutlineElementFilter().AllowElement(wall));
+        Assert.Contains("cannot be edited", Assert.Throws<UtilityException>(() => SurfaceEditor.EditSurface(new UIDocument(doc), wall, points, settings, out _)).Message);
+    }
+}
