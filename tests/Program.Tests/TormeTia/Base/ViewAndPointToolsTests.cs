@@ -96,16 +96,18 @@ public class ViewAndPointToolsTests
 
     private sealed class Pdf : PdfHideShowCommand { public Result Run(UIApplication app) => ExecuteCore(app); }
     private sealed class Cad : CadHideShowCommand { public Result Run(UIApplication app) => ExecuteCore(app); }
+    private sealed class DimPoint : DimPointFormatter { public Result Run(UIApplication app) => ExecuteCore(app); }
 
-    public static TheoryData<Func<UIApplication, Result>> HideShowTools => new()
+    public static TheoryData<Func<UIApplication, Result>> ViewTools => new()
     {
         app => new Cad().Run(app),
         app => new Pdf().Run(app),
+        app => new DimPoint().Run(app),
     };
 
     [Theory]
-    [MemberData(nameof(HideShowTools))]
-    public void HideShowToolsRefuseAViewWithNothingToHide(Func<UIApplication, Result> run)
+    [MemberData(nameof(ViewTools))]
+    public void ToolsRefuseAViewTheyCannotWorkIn(Func<UIApplication, Result> run)
     {
         Application application = new Application();
         Document doc = new Document(application);

@@ -1,5 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using Commands;
 using DoorGeometry;
 using TormeTia.Revit.Services;
 using Xunit;
@@ -39,25 +41,39 @@ public class DoorWindowTests
         Assert.True(first.Geometry.OfType<Solid>().Count() > 10);
     }
 
-    [Fact]
-    public void TheScannedOpeningGivesTheWindowsSizeAndItsWallAndAClickInNoWallIsRefused()
+    /// <summary>Both faces of a scanned 200 mm wall from the depth (m), 6 m long, with a 1.2 x 1.4 m hole from 0.9 m up, 2.4 m along.</summary>
+    static IEnumerable<(double, double, double)> Face(double y)
     {
-        Document doc = Project(out Wall wall);
-        // The wall's face (y = -0.1 m) scanned, with a 1.2 x 1.4 m hole from 0.9 m up, 2.4 m along.
-        List<Vector3D> face = new();
         for (double x = 0.005; x <= 6; x += 0.01)
             for (double z = 0.005; z <= 2.8; z += 0.01)
-                if (x < 2.39 || x > 3.61 || z < 0.89 || z > 2.31) face.Add(new Vector3D(x, -0.1, z));
+                if (x < 2.39 || x > 3.61 || z < 0.89 || z > 2.31)
+                {
+                    yield return (x, y, z);
+                    yield return (x, y + 0.2, z);
+                }
+    }
 
-        BoxFitting.OpeningResult opening = BoxFitting.OpeningDetector.Detect(new Vector3D(3, -0.1, 1.6), face);
-        Wall host = WindowGeometry.WindowHelpers.FindHostWall(doc, new XYZ(opening.OpeningCenter.X / Ft, opening.OpeningCenter.Y / Ft, opening.OpeningCenter.Z / Ft));
-        var refused = Assert.Throws<App.Commands.UtilityException>(() => WindowGeometry.WindowHelpers.FindHostWall(doc, new XYZ(3 / Ft, 5 / Ft, 1.6 / Ft)));
+    [Theory]
+    [InlineData(-0.1, true)]
+    [InlineData(5, false)]
+    public void LoadReadsTheOpeningClickedInTheScanAndItsWallAndRefusesOneInNoWall(double depth, bool inTheWall)
+    {
+        Document doc = Project(out Wall wall);
+        UIDocument uidoc = Scanned(doc, Face(depth));
+        // A click on the face beside the hole (picks go onto a work plane across the view, then onto the scan).
+        uidoc.Selection.Picks.Enqueue(new XYZ(2.3 / Ft, depth / Ft, 1.6 / Ft));
+        WindowSizes sizes = new WindowSizes();
 
-        Assert.True(opening.Found, opening.ProblemText);
-        Assert.Equal(1.2, opening.OpeningWidth, 1);
-        Assert.Equal(1.4, opening.OpeningHeight, 1);
-        Assert.Same(wall, host);
-        Assert.Contains("not in a wall", refused.Message);
+        if (!inTheWall)
+        {
+            Assert.Contains("not in a wall", Assert.Throws<App.Commands.UtilityException>(() => EditWindowCommand.LoadOpening(uidoc, sizes)).Message);
+            return;
+        }
+        Assert.Same(wall, EditWindowCommand.LoadOpening(uidoc, sizes));
+        Assert.InRange(sizes.RoughWidth, 1190, 1230);
+        Assert.InRange(sizes.RoughHeight, 1390, 1430);
+        Assert.InRange(sizes.Sill, 880, 900);
+        Assert.Equal(wall.Id, WindowGeometry.PanelController.pendingPreview);
     }
 
     [Fact]
@@ -66,16 +82,8 @@ public class DoorWindowTests
         Document doc = Project(out Wall wall);
         WindowSizes sizes = new WindowSizes { RoughWidth = 1800, RoughHeight = 1500, Width = 1680, Height = 1380, FrameLeft = 60, FrameRight = 60, FrameTop = 60, FrameBottom = 60, Kind = "TR2", Rows = 2, RowColumns = "1,2", Cells = "FIX,CSL,CSR" };
 
-        FamilySymbol type = WindowGeometry.WindowFamilies.FindOrCreateWindowType(doc, sizes, 200, out string outcome);
-        FamilyInstance window;
-        using (Transaction t = new Transaction(doc, "window"))
-        {
-            t.Start();
-            type.Activate();
-            window = doc.Create.NewFamilyInstance(new XYZ(3 / Ft, 0, 0.9 / Ft), type, wall, null, StructuralType.NonStructural);
-            t.Commit();
-        }
-        WindowGeometry.WindowHelpers.FlipWindow(doc, window, sizes, XYZ.BasisY.Negate());
+        FamilyInstance window = EditWindowCommand.PlaceWindow(doc, sizes, wall, new XYZ(3 / Ft, 0, 0.9 / Ft), XYZ.BasisY.Negate(), out string outcome);
+        FamilySymbol type = window.Symbol;
         sizes.RoughWidth = 2100;
         sizes.Width = 1980;
         FamilySymbol wider = WindowGeometry.WindowFamilies.FindOrCreateWindowType(doc, sizes, 200, out string added);

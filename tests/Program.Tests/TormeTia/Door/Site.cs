@@ -31,7 +31,8 @@ internal static class Site
 
     public static UIDocument Scanned(Document doc, IEnumerable<(double X, double Y, double Z)> scan)
     {
-        View3D view = new View3D(doc) { ViewDirection = XYZ.BasisZ };
+        // Seen from the front (-Y), so a click on the work plane goes straight onto the face.
+        View3D view = new View3D(doc) { ViewDirection = XYZ.BasisY.Negate() };
         doc.ActiveView = view;
         PointCloudInstance.Create(doc, "scan", scan.Select(p => new Autodesk.Revit.DB.PointClouds.CloudPoint((float)(p.X / Ft), (float)(p.Y / Ft), (float)(p.Z / Ft), 0)).ToList());
         return new UIDocument(doc);

@@ -11,7 +11,9 @@ using static Program.Tests.TormeTia.Mep.MepModel;
 
 namespace Program.Tests.TormeTia.Mep;
 
-/// <summary>The MEP tools (Fast: one click followed both ways; Pick to: two clicks) and the QuateRix hooks, on a scan of one run.</summary>
+/// <summary>The MEP tools (Fast: one click followed both ways; Pick to: two clicks) and the QuateRix hooks, on a scan of one run.
+/// Sizes follow the unit mode, which FitSettings.Load sets: run apart from the other tests that change it.</summary>
+[Collection("TormeTia units")]
 public class MepFittingTests
 {
 	/// <summary>Picks on the cloud as an element, or (pickOnPlane) on a temporary work plane, cast onto the cloud along the view.</summary>
