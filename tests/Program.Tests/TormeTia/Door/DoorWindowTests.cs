@@ -41,16 +41,14 @@ public class DoorWindowTests
         Assert.True(first.Geometry.OfType<Solid>().Count() > 10);
     }
 
-    /// <summary>Both faces of a scanned 200 mm wall from the depth (m), 6 m long, with a 1.2 x 1.4 m hole from 0.9 m up, 2.4 m along.</summary>
+    /// <summary>A scanned wall face at the depth (m, 5 mm deep), 2 to 4 m along and 0.6 to 2.6 m up, with a 1.2 x 1.4 m hole from 0.9 m
+    /// up, 2.4 m along; 7 mm apart, under the settings' point limit.</summary>
     static IEnumerable<(double, double, double)> Face(double y)
     {
-        for (double x = 0.005; x <= 6; x += 0.01)
-            for (double z = 0.005; z <= 2.8; z += 0.01)
-                if (x < 2.39 || x > 3.61 || z < 0.89 || z > 2.31)
-                {
-                    yield return (x, y, z);
-                    yield return (x, y + 0.2, z);
-                }
+        int n = 0;
+        for (double x = 2; x <= 4; x += 0.007)
+            for (double z = 0.6; z <= 2.6; z += 0.007)
+                if (x < 2.39 || x > 3.61 || z < 0.89 || z > 2.31) yield return (x, y + 0.005 * (n++ % 2), z);
     }
 
     [Theory]
@@ -61,7 +59,7 @@ public class DoorWindowTests
         Document doc = Project(out Wall wall);
         UIDocument uidoc = Scanned(doc, Face(depth));
         // A click on the face beside the hole (picks go onto a work plane across the view, then onto the scan).
-        uidoc.Selection.Picks.Enqueue(new XYZ(2.3 / Ft, depth / Ft, 1.6 / Ft));
+        uidoc.Selection.Picks.Enqueue(new XYZ(2.37 / Ft, depth / Ft, 1.6 / Ft));
         WindowSizes sizes = new WindowSizes();
 
         if (!inTheWall)

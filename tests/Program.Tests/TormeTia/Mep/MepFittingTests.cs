@@ -60,11 +60,12 @@ public class MepFittingTests
 		UIDocument uidoc = Create(Run(0, 2, 1, 0.1143).Concat(Enumerable.Range(0, 20).Select(i => M(5 + i * 0.01, 0, 1))));
 		Click(uidoc, 3, 0, 1);
 		Click(uidoc, 5.1, 0, 1);
-		TaskDialog.Shown.Clear();
-		MepHelpers.RunClicks(uidoc, MepKind.Pipe, Settings(), "test", true);
+		MepHelpers.RunClicks(uidoc, MepKind.Pipe, Settings(), "empty space", true);
 		Assert.Empty(All<MEPCurve>(uidoc.Document));
-		Assert.Contains(TaskDialog.Shown, s => s.Contains("No point cloud point was found at pick 1"));
-		Assert.Contains(TaskDialog.Shown, s => s.Contains("TOO_FEW_POINTS"));
+		// Other tests show dialogs at the same time: only this test's title is looked at.
+		List<string> told = TaskDialog.Shown.ToList().Where(s => s.StartsWith("empty space:")).ToList();
+		Assert.Contains(told, s => s.Contains("No point cloud point was found at pick 1"));
+		Assert.Contains(told, s => s.Contains("TOO_FEW_POINTS"));
 	}
 
 	[Fact]

@@ -36,9 +36,8 @@ public class MepModifyTests
 		Pick(uidoc, a, M(0.9, 0, 1));
 		Pick(uidoc, a, M(1, 0, 1));
 		Pick(uidoc, b, M(1.5, 0.2, 1));
-		TaskDialog.Shown.Clear();
 		Assert.Equal(Result.Succeeded, new Connect().Run(app));
-		Assert.Contains(TaskDialog.Shown, s => s.Contains("Click two different elements"));
+		Assert.Contains(TaskDialog.Shown.ToList(), s => s.StartsWith("Connect MEP:") && s.Contains("Click two different elements"));
 		Connector end = a.ConnectorManager.Lookup(1);
 		Assert.True(end.IsConnectedTo(b.ConnectorManager.Lookup(0)));
 		Assert.True(((LocationCurve)b.Location).Curve.GetEndPoint(0).IsAlmostEqualTo(M(1, 0, 1), 1e-6));
