@@ -175,36 +175,48 @@ internal static class CoverageReport
     /// <summary>Per element made, the scan points near it and how far they sit from its surface, as "fitCheck".</summary>
     public static void AddFitChecks(Document doc, IList<ElementId> ids, JsonWriter r)
     {
-        double padding = Units.ToFeet(40);
         var made = ids.Select((id, i) => (Number: i + 1, Element: id == null ? null : doc.GetElement(id))).Where(m => m.Element?.get_BoundingBox(null) != null).ToList();
         if (made.Count == 0) return;
+        var gaps = Gaps(doc, made.Select(m => (Triangles(m.Element), m.Element.get_BoundingBox(null))).ToList());
+        r.BeginArray("fitCheck");
+        for (int i = 0; i < made.Count; i++)
+        {
+            r.BeginObject(null).WriteValue("run", made[i].Number).WriteValue("id", Units.ElementIdValue(made[i].Element.Id)).WriteValue("points", gaps[i].Count);
+            WriteFit(r, gaps[i], "not seen by the scan");
+            r.EndObject();
+        }
+        r.EndArray();
+    }
+
+    /// <summary>Per surface (its triangles and box), the distances in mm, sorted, of the scan points that lie nearest it within 40 mm.</summary>
+    internal static List<List<double>> Gaps(Document doc, List<(List<XYZ[]> Triangles, BoundingBoxXYZ Box)> surfaces)
+    {
+        double padding = Units.ToFeet(40);
         var index = new SurfaceIndex(padding);
-        for (int i = 0; i < made.Count; i++) index.Add(i, Triangles(made[i].Element));
-        var boxes = made.Select(m => m.Element.get_BoundingBox(null)).ToList();
-        var low = new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)) - new XYZ(padding, padding, padding);
-        var high = new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)) + new XYZ(padding, padding, padding);
-        var gaps = made.Select(_ => new List<double>()).ToList();
+        for (int i = 0; i < surfaces.Count; i++) index.Add(i, surfaces[i].Triangles);
+        var pad = new XYZ(padding, padding, padding);
+        var low = new XYZ(surfaces.Min(s => s.Box.Min.X), surfaces.Min(s => s.Box.Min.Y), surfaces.Min(s => s.Box.Min.Z)) - pad;
+        var high = new XYZ(surfaces.Max(s => s.Box.Max.X), surfaces.Max(s => s.Box.Max.Y), surfaces.Max(s => s.Box.Max.Z)) + pad;
+        var gaps = surfaces.Select(_ => new List<double>()).ToList();
         foreach (XYZ p in SectionScanner.CollectPoints(doc, low, high, 4.0, 250_000))
         {
             (int which, double gap) = index.Nearest(p);
             if (which >= 0) gaps[which].Add(Units.ToMillimetres(gap));
         }
-        r.BeginArray("fitCheck");
-        for (int i = 0; i < made.Count; i++)
+        foreach (var g in gaps) g.Sort();
+        return gaps;
+    }
+
+    /// <summary>A fit check's median, p90 and verdict; with fewer than 30 points only the verdict that the scan did not see it.</summary>
+    internal static void WriteFit(JsonWriter r, List<double> g, string notSeen)
+    {
+        if (g.Count < 30) r.WriteValue("verdict", notSeen);
+        else
         {
-            var g = gaps[i];
-            g.Sort();
-            r.BeginObject(null).WriteValue("run", made[i].Number).WriteValue("id", Units.ElementIdValue(made[i].Element.Id)).WriteValue("points", g.Count);
-            if (g.Count < 30) r.WriteValue("verdict", "not seen by the scan");
-            else
-            {
-                double median = g[g.Count / 2];
-                r.WriteValue("medianMm", Math.Round(median, 1)).WriteValue("p90Mm", Math.Round(g[(int)(g.Count * 0.9)], 1))
-                    .WriteValue("verdict", median <= 10 ? "fits the scan" : median <= 20 ? "close: check" : "off: re-measure");
-            }
-            r.EndObject();
+            double median = g[g.Count / 2];
+            r.WriteValue("medianMm", Math.Round(median, 1)).WriteValue("p90Mm", Math.Round(g[(int)(g.Count * 0.9)], 1))
+                .WriteValue("verdict", median <= 10 ? "fits the scan" : median <= 20 ? "close: check" : "off: re-measure");
         }
-        r.EndArray();
     }
 
     /// <summary>The element's surface as triangles in model coordinates: its geometry, or else its box.</summary>

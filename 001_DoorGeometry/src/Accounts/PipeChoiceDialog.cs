@@ -25,19 +25,19 @@ namespace Accounts;
             public PipeChoiceDialog Owner;
             internal void OnFirstChoiceClick(object sender,RoutedEventArgs e)
             {
-                Owner.Choose(CustomPipeChoice.a);
+                Owner.Choose(CustomPipeChoice.Pipe);
             }
             internal void OnSecondChoiceClick(object sender,RoutedEventArgs e)
             {
-                Owner.Choose(CustomPipeChoice.B);
+                Owner.Choose(CustomPipeChoice.Duct);
             }
             internal void OnThirdChoiceClick(object sender,RoutedEventArgs e)
             {
-                Owner.Choose(CustomPipeChoice.b);
+                Owner.Choose(CustomPipeChoice.Conduit);
             }
             internal void OnFourthChoiceClick(object sender,RoutedEventArgs e)
             {
-                Owner.Choose(CustomPipeChoice.A);
+                Owner.Choose(CustomPipeChoice.Cancel);
             }
             internal bool IsCurrentChoice(ChoiceItem item)=>item.Value()==currentValue;
             internal void OnSelectionChanged(object sender,SelectionChangedEventArgs e)
@@ -63,10 +63,10 @@ namespace Accounts;
             }
             internal void OnKeyDown(object sender,KeyEventArgs e)
             {
-                // Escape goes through Choose with CustomPipeChoice.A, the same as the fourth
+                // Escape goes through Choose with CustomPipeChoice.Cancel, the same as the fourth
                 // button.
                 if(e.Key==Key.Escape)
-                Owner.Choose(CustomPipeChoice.A);
+                Owner.Choose(CustomPipeChoice.Cancel);
             }
         }
     }

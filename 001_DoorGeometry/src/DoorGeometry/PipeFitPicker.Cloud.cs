@@ -13,16 +13,16 @@ namespace DoorGeometry;
 public static partial class PipeFitPicker
 {
   /// <summary>
-  /// Puts a pick on the scan. A pick on the work plane is cast along the view ray and takes the
-  /// cloud point nearest the eye within 50 mm of the ray; a pick on the cloud takes the cloud
-  /// point nearest to it within 50 mm. Throws when no cloud point is that close.
+  /// Puts a pick on the scan. A pick on the work plane is cast along the view ray: of the cloud
+  /// points within 50 mm of the ray, those on the surface nearest the eye (within 50 mm of it)
+  /// count, and the one nearest the ray is taken; a pick on the cloud takes the cloud point nearest
+  /// to it within 50 mm. Throws when no cloud point is that close.
   /// </summary>
   private static XYZ ResolveCloudPoint(UIDocument uiDocument, List<PointCloudInstance> pointClouds, XYZ rawPoint, bool pickedOnPlane, FitSettings settings, int pickNumber)
   {
     double reach = UnitConversion.ToInternalMillimeters(CloudSearchDistance);
     XYZ direction = pickedOnPlane ? GetViewRayDirection(uiDocument.ActiveView, rawPoint) : null;
-    XYZ best = null;
-    double bestScore = double.MaxValue;
+    List<XYZ> candidates = new List<XYZ>();
     foreach (PointCloudInstance cloud in pointClouds)
     {
       XYZ from = rawPoint;
@@ -33,6 +33,11 @@ public static partial class PipeFitPicker
         double entry = -RayLength;
         double exit = RayLength;
         BoundingBoxXYZ box = cloud.get_BoundingBox(null);
+        // Grown by the search distance, so a flat scan seen square on is still crossed.
+        if (box != null)
+        {
+          box = new BoundingBoxXYZ { Transform = box.Transform, Min = box.Min - new XYZ(reach, reach, reach), Max = box.Max + new XYZ(reach, reach, reach) };
+        }
         if (box == null || !IntersectRay(box, rawPoint, direction, ref entry, ref exit))
         {
           continue;
@@ -40,19 +45,22 @@ public static partial class PipeFitPicker
         from = rawPoint + direction * entry;
         to = rawPoint + direction * exit;
       }
-      foreach (XYZ point in ReadPoints(cloud, from, to, reach, settings))
-      {
-        double score = direction != null ? (point - rawPoint).DotProduct(direction) : point.DistanceTo(rawPoint);
-        if (score < bestScore)
-        {
-          bestScore = score;
-          best = point;
-        }
-      }
+      candidates.AddRange(ReadPoints(cloud, from, to, reach, settings));
     }
-    if (best == null)
+    if (candidates.Count == 0)
     {
       throw NoPointFound(pickNumber, "the scan");
+    }
+    XYZ best;
+    if (direction == null)
+    {
+      best = candidates.OrderBy(point => point.DistanceTo(rawPoint)).First();
+    }
+    else
+    {
+      double front = candidates.Min(point => (point - rawPoint).DotProduct(direction));
+      best = candidates.Where(point => (point - rawPoint).DotProduct(direction) <= front + reach)
+        .OrderBy(point => (point - rawPoint - direction * (point - rawPoint).DotProduct(direction)).GetLength()).First();
     }
     Log.Info($"Pick {pickNumber}: {FormatMillimeters(rawPoint)} mm → cloud point {FormatMillimeters(best)} mm ({FormatFeet(best)} ft)");
     return best;

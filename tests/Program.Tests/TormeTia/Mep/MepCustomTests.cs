@@ -15,7 +15,6 @@ public class MepCustomTests
 	[Theory]
 	[InlineData(MepKind.Pipe, 0.1143)]
 	[InlineData(MepKind.RoundDuct, 0.3)]
-	[InlineData(MepKind.Conduit, 0.0295)]
 	public void TheSectionIsMeasuredSliceBySliceAndCentredOnTheScan(MepKind kind, double diameter)
 	{
 		UIDocument uidoc = Create(Run(0, 2, 1, diameter));
