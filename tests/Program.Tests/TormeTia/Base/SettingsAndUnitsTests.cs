@@ -17,13 +17,22 @@ public class SettingsAndUnitsTests
         settings.FastWallNamePrefix = "Mur";
         settings.Section3DHalfDepthMm = 123.5;
         settings.Save();
+        string file = Path.Combine(StoragePaths.PanelDataFolder(), "settings.xml");
+        try
+        {
+            FitSettings back = FitSettings.Load();
 
-        FitSettings back = FitSettings.Load();
-
-        Assert.StartsWith(TestAppData.Folder, StoragePaths.PanelDataFolder());
-        Assert.True(File.Exists(Path.Combine(StoragePaths.PanelDataFolder(), "settings.xml")));
-        Assert.Equal("Mur", back.FastWallNamePrefix);
-        Assert.Equal(123.5, back.Section3DHalfDepthMm);
+            Assert.StartsWith(TestAppData.Folder, StoragePaths.PanelDataFolder());
+            Assert.True(File.Exists(file));
+            Assert.Equal("Mur", back.FastWallNamePrefix);
+            Assert.Equal(123.5, back.Section3DHalfDepthMm);
+        }
+        finally
+        {
+            // The other tests read the default settings.
+            File.Delete(file);
+            File.Delete(file + ".bak");
+        }
     }
 
     [Fact]
