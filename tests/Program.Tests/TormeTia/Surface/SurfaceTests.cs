@@ -136,6 +136,21 @@ public class SurfaceTests
     }
 
     [Fact]
+    public void ConvertMakesAToposolidOnAFloorsOutlineKeepingItsOpeningAndDeletesTheFloor()
+    {
+        Floor floor = MakeFloor(new[] { At(0, 0, 0), At(10, 0, 0), At(10, 8, 0), At(0, 8, 0) }, new[] { At(4, 3, 0), At(5, 3, 0), At(5, 4, 0), At(4, 4, 0) });
+        ToposolidType type = new ToposolidType(doc, "Site");
+
+        string made = SlabConverter.Convert(new UIDocument(doc), floor, SurfaceKind.Toposolid, new SymbolReference(type.Id, type.Name), settings, out ElementId createdId);
+
+        Assert.False(string.IsNullOrEmpty(made));
+        Assert.Null(doc.GetElement(floor.Id));
+        Toposolid solid = Assert.IsType<Toposolid>(doc.GetElement(createdId));
+        Assert.Equal(type.Id, solid.GetTypeId());
+        Assert.Single(SurfaceEditor.GetOutline(solid).Openings());
+    }
+
+    [Fact]
     public void AnElementThatIsNoSurfaceCannotBePickedNorEdited()
     {
         Floor floor = MakeFloor(new[] { At(0, 0, 0), At(4, 0, 0), At(4, 4, 0) });
