@@ -14,7 +14,7 @@ using WindowGeometry;
 using Document = Autodesk.Revit.DB.Document;
 namespace Accounts
 {
-    public sealed class FamilyBoxDialog : Window
+    public sealed partial class FamilyBoxDialog : Window
     {
         private readonly ComboBox familyCombo;
         private readonly FamilyOptionsPanel optionsPanel;

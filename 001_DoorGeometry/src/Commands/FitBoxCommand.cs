@@ -57,6 +57,21 @@ public class FitBoxCommand : RevitCommandBase
                     XYZ guide5 = PipeFitPicker.PickFitPoint(uidoc, clouds, settings, Caption + "  ·  Click the box's other side, or the wall it stands on (Esc to stop)", 5, session);
                     BoxShape box = Measure(corners, guide5, sampler, settings, step);
                     UpdatePreview(pb, uidoc, box.Outline, corners, guide5);
+                    // The dialog: W, D, H, the family and its own category and name; Cancel skips this box.
+                    BoxSizeDialog dialog = new BoxSizeDialog(doc, settings, family, box.Width, box.Depth, box.Height);
+                    new System.Windows.Interop.WindowInteropHelper(dialog).Owner = app.MainWindowHandle;
+                    dialog.ShowDialog();
+                    if (dialog.GetChoice() != TormeTia.Revit.Views.BoxDialogChoice.Apply)
+                        continue;
+                    family = dialog.GetSelectedFamily();
+                    box.Width = dialog.GetWidth();
+                    box.Depth = dialog.GetDepth();
+                    box.Height = dialog.GetHeight();
+                    FamilyOptions options = dialog.GetSettings();
+                    settings.BoxUseCategory = options.CategoryEnabled;
+                    settings.BoxCategory = options.CategoryId;
+                    settings.BoxUseName = options.FamilyEnabled;
+                    settings.BoxFamilyName = options.FamilyName;
                     Place(doc, family, Caption, string.Format("{0} x {1} x {2}", LengthUnits.FormatLength(Math.Round(ToMillimeters(box.Width))),
                             LengthUnits.FormatLength(Math.Round(ToMillimeters(box.Depth))), LengthUnits.FormatLength(Math.Round(ToMillimeters(box.Height)))),
                         new Dictionary<string, double> { { settings.BoxWidthParameter, box.Width }, { settings.BoxDepthParameter, box.Depth }, { settings.BoxHeightParameter, box.Height } },
@@ -294,6 +309,19 @@ public class CylinderBoxCommand : RevitCommandBase
                     XYZ end = PipeFitPicker.PickFitPoint(uidoc, clouds, settings, Caption + "  ·  Click the box's other end (its side, or the ceiling / floor beyond) (Esc to stop)", 3, session);
                     FitBoxCommand.BoxShape box = Measure(centre, edge, end, sampler, step);
                     UpdatePreview(pc, uidoc, Circle(box.Location, box.Width / 2.0), Circle(box.Location + XYZ.BasisZ * box.Height, box.Width / 2.0));
+                    // The dialog: D, H and the round family; Cancel skips this box.
+                    FamilyBoxDialog dialog = new FamilyBoxDialog(doc, settings, family, box.Width, box.Height);
+                    new System.Windows.Interop.WindowInteropHelper(dialog).Owner = app.MainWindowHandle;
+                    dialog.ShowDialog();
+                    if (dialog.Choice != TormeTia.Revit.Views.BoxDialogChoice.Apply)
+                        continue;
+                    family = dialog.SelectedFamily;
+                    box.Width = box.Depth = dialog.Width;
+                    box.Height = dialog.Height;
+                    settings.CylBoxUseCategory = dialog.SelectedType.CategoryEnabled;
+                    settings.CylBoxCategory = dialog.SelectedType.CategoryId;
+                    settings.CylBoxUseName = dialog.SelectedType.FamilyEnabled;
+                    settings.CylBoxFamilyName = dialog.SelectedType.FamilyName;
                     FitBoxCommand.Place(doc, family, Caption, string.Format("D {0} x {1}", LengthUnits.FormatLength(Math.Round(ToMillimeters(box.Width))), LengthUnits.FormatLength(Math.Round(ToMillimeters(box.Height)))),
                         Sizes(doc, family, settings, box), box.Location, 0);
                     settings.LastCylBoxFamilyName = family.GetName();
