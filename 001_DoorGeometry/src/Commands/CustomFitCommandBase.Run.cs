@@ -32,6 +32,9 @@ namespace Commands
 			// Checked before the first click, so a project without the types stops at once.
 			FittingType.CreateForKind(document, kind);
 			PointSampler sampler = PipeFitPicker.CreateSampler(clouds, settings);
+			// The run options panel shows each run made and resizes it to another size.
+			if (settings.ChooseMepOptions)
+				RunPanelState.OpenPanel(app, kind, Title, settings);
 			string subject = MepHelpers.GetMepKindLabel(kind).ToLowerInvariant();
 			SurfacePreview preview = null;
 			try
@@ -83,7 +86,10 @@ namespace Commands
 						continue;
 					if (answer != TaskDialogResult.CommandLink1)
 						break;
-					MepHelpers.CreateRun(document, kind, FittingType.CreateForKind(document, kind), run, settings, Title);
+					FittingType fittingType = FittingType.CreateForKind(document, kind);
+					MEPCurve curve = MepHelpers.CreateRun(document, kind, fittingType, run, settings, Title);
+					if (settings.ChooseMepOptions)
+						RunPanelState.RecordLastRun(document, curve, kind, MepHelpers.IsRound(kind) ? [curve.Diameter] : [curve.Width, curve.Height], fittingType);
 					made++;
 				}
 			}
