@@ -21,17 +21,8 @@ public partial class TrimMepCommand
         {
             Line keep = (Line)((LocationCurve)keeper.Location).Curve;
             Line move = (Line)((LocationCurve)adjusted.Location).Curve;
-            XYZ u = keep.Direction;
-            XYZ v = move.Direction;
-            XYZ w = keep.GetEndPoint(0) - move.GetEndPoint(0);
-            double b = u.DotProduct(v);
-            // Nearly parallel axes never meet at a corner.
-            if (1 - b * b < 1e-6)
+            if (!Meet(keep, move, out _, out XYZ corner, out XYZ shift))
                 return "The two segments are parallel: there is no corner to trim them to.";
-            double s = (b * v.DotProduct(w) - u.DotProduct(w)) / (1 - b * b);
-            double t = (v.DotProduct(w) - b * u.DotProduct(w)) / (1 - b * b);
-            XYZ corner = keep.GetEndPoint(0) + u * s;
-            XYZ shift = corner - (move.GetEndPoint(0) + v * t);
             if (shift.GetLength() > UnitConversion.ToInternalMillimeters(settings.TrimShiftMaxMm))
                 return string.Format("The axes pass {0:0} mm apart, more than the {1:0} mm Trim MEP may shift a segment (Settings > MEP tools).", ToMm(shift.GetLength()), settings.TrimShiftMaxMm);
             if (shift.GetLength() > 1e-9)
@@ -55,6 +46,26 @@ public partial class TrimMepCommand
         });
         notice = outcome.Message is null ? $"Trimmed: {ToMm(outcome.FirstDistance):0} + {ToMm(outcome.SecondDistance):0} mm to the corner" : null;
         return outcome.Message;
+    }
+
+    /// <summary>Where the moved axis meets the fixed one once shifted square to itself: the point at
+    ///  parameter s on the fixed axis and the shift that brings the moved axis onto it. False when the
+    ///  axes are nearly parallel and never meet.</summary>
+    private static bool Meet(Line fixedAxis, Line moved, out double s, out XYZ at, out XYZ shift)
+    {
+        XYZ u = fixedAxis.Direction;
+        XYZ v = moved.Direction;
+        XYZ w = fixedAxis.GetEndPoint(0) - moved.GetEndPoint(0);
+        double b = u.DotProduct(v);
+        s = 0;
+        at = shift = null!;
+        if (1 - b * b < 1e-6)
+            return false;
+        s = (b * v.DotProduct(w) - u.DotProduct(w)) / (1 - b * b);
+        double t = (v.DotProduct(w) - b * u.DotProduct(w)) / (1 - b * b);
+        at = fixedAxis.GetEndPoint(0) + u * s;
+        shift = at - (moved.GetEndPoint(0) + v * t);
+        return true;
     }
 
     /// <summary>Brings the segment's end on the corner's side to the corner, keeping the part that was
@@ -86,20 +97,12 @@ public partial class TrimMepCommand
         {
             Line run = (Line)((LocationCurve)mainSegment.Location).Curve;
             Line side = (Line)((LocationCurve)branchSegment.Location).Curve;
-            XYZ u = run.Direction;
-            XYZ v = side.Direction;
-            XYZ w = run.GetEndPoint(0) - side.GetEndPoint(0);
-            double b = u.DotProduct(v);
-            if (1 - b * b < 1e-6)
+            if (!Meet(run, side, out double s, out XYZ at, out XYZ shift))
                 return "The branch is parallel to the main: it cannot be extended to it.";
-            double s = (b * v.DotProduct(w) - u.DotProduct(w)) / (1 - b * b);
-            double t = (v.DotProduct(w) - b * u.DotProduct(w)) / (1 - b * b);
             // The tee must sit on the main, clear of its ends.
             double margin = UnitConversion.ToInternalMillimeters(MinimumRemainderMm);
             if (s < margin || s > run.Length - margin)
                 return "The branch's axis meets the main's line beyond its ends: pick a main that runs past the branch.";
-            XYZ at = run.GetEndPoint(0) + u * s;
-            XYZ shift = at - (side.GetEndPoint(0) + v * t);
             if (shift.GetLength() > UnitConversion.ToInternalMillimeters(settings.TrimShiftMaxMm))
                 return string.Format("The axes pass {0:0} mm apart, more than the {1:0} mm Extend MEP may shift a branch (Settings > MEP tools).", ToMm(shift.GetLength()), settings.TrimShiftMaxMm);
             if (shift.GetLength() > 1e-9)
