@@ -15,6 +15,9 @@ internal sealed partial class CurtainWindow
       SetStatus("Scanned: "+scanned.ColumnCount()+" columns, "+scanned.RowCount()+" rows. 'Use the grid from the scan' takes them.", true);
    }
 
+   /// <summary>The grid of the curtain wall being edited becomes the panel's own, so Apply with nothing changed makes that wall again.</summary>
+   public void LoadGrid(FacadeGrid edited)=>ChangeGrid("the grid of the curtain wall edited", ()=>planView.Model=grid=edited.Clone());
+
    /// <summary>The scanned size, spans and mullions replace the grid's; its cells become glass. Without a scan nothing changes.</summary>
    void ApplyScanGrid()
    {

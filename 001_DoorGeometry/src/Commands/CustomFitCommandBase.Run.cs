@@ -59,7 +59,12 @@ namespace Commands
 					}
 					catch (Autodesk.Revit.Exceptions.OperationCanceledException)
 					{
-						break;
+						// The run options panel's Esc with another size for the last run: the size is taken
+						// and picking goes on. A plain Esc ends the tool.
+						if (!RunPanelState.TryApplyPendingSize(document, out string outcome))
+							break;
+						Log.Info(Title + ": run options panel: " + outcome);
+						continue;
 					}
 					catch (UtilityException ex)
 					{
@@ -87,6 +92,8 @@ namespace Commands
 					if (answer != TaskDialogResult.CommandLink1)
 						break;
 					FittingType fittingType = FittingType.CreateForKind(document, kind);
+					// The nearest existing size of the type, never a new one, whatever the size mode.
+					new FittingOptions(settings, kind).SizeMode = PipeSizeRule.ExistingOnlyMode;
 					MEPCurve curve = MepHelpers.CreateRun(document, kind, fittingType, run, settings, Title);
 					if (settings.ChooseMepOptions)
 						RunPanelState.RecordLastRun(document, curve, kind, MepHelpers.IsRound(kind) ? [curve.Diameter] : [curve.Width, curve.Height], fittingType);

@@ -163,7 +163,14 @@ namespace Commands
                 {
                     while (true)
                     {
-                        points.Add(PipeFitPicker.PickPoint(uidoc, session, ToolName + "  ·  Click point " + (points.Count + 1) + " on the scan, around the surface and inside it (Esc when done)"));
+                        try
+                        {
+                            points.Add(PipeFitPicker.PickFitPoint(uidoc, clouds, settings, ToolName + "  ·  Click point " + (points.Count + 1) + " on the scan, around the surface and inside it (Esc when done)", points.Count + 1, session));
+                        }
+                        catch (UtilityException offScan)
+                        {
+                            TaskDialog.Show(ToolName, offScan.Message);
+                        }
                     }
                 }
             }
@@ -396,7 +403,9 @@ namespace Commands
 
             // The panel is shown before the element is handed to it for editing.
             CurtainPanelHost.ShowPanel(app, true);
-            FastCurtainSettings.EditCurtain(doc, element);
+            FacadeGrid facade = FastCurtainSettings.EditCurtain(doc, element);
+            CurtainPanelHost.GetPanel()?.LoadGrid(facade);
+            CurtainPanelHost.SendMessage("Editing: " + facade.ColumnCount() + " x " + facade.RowCount() + " cells. Change the grid, then Apply.", false);
             return Result.Succeeded;
         }
 
@@ -540,17 +549,20 @@ namespace Commands
             }
         }
 
-        /// <summary>Edit Curtain: the curtain wall of the element (itself, or the host of a panel or mullion) becomes the one Apply replaces.</summary>
-        public static void EditCurtain(Document doc, Element element)
+        /// <summary>
+        /// Edit Curtain: the curtain wall of the element (itself, or the host of a panel or mullion) becomes the one Apply replaces,
+        /// and its grid lines, panels and mullions the grid handed to the panel.
+        /// </summary>
+        internal static FacadeGrid EditCurtain(Document doc, Element element)
         {
             Wall wall = element as Wall ?? (element as FamilyInstance)?.Host as Wall
                 ?? throw new UtilityException("That is not part of a curtain wall.");
             CurtainPanelHost.SecondaryElementId = wall.Id;
             CurtainPanelHost.PrimaryElementId = wall.LevelId;
             CurtainPanelHost.AnchorPoint = ((wall.Location as LocationCurve)?.Curve)?.GetEndPoint(0);
-            CurtainGrid grid = wall.CurtainGrid;
-            Log.Info(ToolName + ": Edit Curtain " + RevitHelpers.GetIdValue(wall.Id) + " '" + wall.WallType?.Name + "': " + grid?.GetVGridLineIds().Count + " vertical, " + grid?.GetUGridLineIds().Count + " horizontal grid lines");
-            CurtainPanelHost.SendMessage("Editing " + wall.WallType?.Name + ": set the grid, then Apply.", false);
+            FacadeGrid facade = CurtainWallTools.ReadCurtainWall(doc, wall);
+            Log.Info(ToolName + ": Edit Curtain " + RevitHelpers.GetIdValue(wall.Id) + " '" + wall.WallType?.Name + "': " + facade);
+            return facade;
         }
     }
 

@@ -356,7 +356,8 @@ public class CylinderBoxCommand : RevitCommandBase
         XYZ axis = centre;
         List<Vec2> side = sampler(PipeFitPicker.ToMetres(centre), PipeFitPicker.ToMetres(new XYZ(centre.X, centre.Y, end.Z)), UnitConversion.FromInternalMeters(radius + snap))
             .Select(PipeFitPicker.ToModel)
-            .Where(p => Math.Abs(Math.Sqrt(Math.Pow(p.X - centre.X, 2) + Math.Pow(p.Y - centre.Y, 2)) - radius) <= snap)
+            // The side's points only: those of the clicked round face (within the snap of its plane) are not its edge.
+            .Where(p => Math.Abs(p.Z - centre.Z) > snap && Math.Abs(Math.Sqrt(Math.Pow(p.X - centre.X, 2) + Math.Pow(p.Y - centre.Y, 2)) - radius) <= snap)
             .Select(p => new Vec2(p.X, p.Y)).ToList();
         if (side.Count >= 3)
         {

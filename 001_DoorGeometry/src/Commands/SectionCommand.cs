@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using Accounts;
 using App.Commands;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -36,11 +38,33 @@ public class SectionCommand : RevitCommandBase
             AlignViewToCut = fit.Section3DTurnView,
             PlaneNames = new[] { "Long section (along the element)", "Cross section (where you clicked)", "Level cut" }
         };
-        SectionCutDialog dialog = SectionCutDialog.Show(app.MainWindowHandle, settings, null);
+        XYZ click = picked.GlobalPoint ?? Centre(element);
+        SurfacePreview? preview = null;
+        try
+        {
+            preview = SurfacePreview.Open(ui.Document);
+        }
+        catch (Exception openFailure)
+        {
+            Log.Warn(CommandName + " preview not available: " + openFailure.Message);
+        }
+        SectionCutDialog? dialog;
+        try
+        {
+            PreviewCut(preview, ui, element, click, fit.Section3DMarginMm, settings);
+            dialog = SectionCutDialog.Show(app.MainWindowHandle, settings, changed => PreviewCut(preview, ui, element, click, fit.Section3DMarginMm, changed));
+        }
+        finally
+        {
+            if (preview != null)
+            {
+                preview.Close();
+                SurfacePreview.RestoreView(ui);
+            }
+        }
         if (dialog == null)
             return Result.Cancelled;
         settings = dialog.Settings;
-        XYZ click = picked.GlobalPoint ?? Centre(element);
         XYZ normal = CutNormal(ElementAxis(element), settings.PlaneIndex);
         // "Place with the mouse": the plane goes through the point clicked next.
         if (dialog.Accepted)
@@ -65,6 +89,17 @@ public class SectionCommand : RevitCommandBase
         fit.Save();
         Log.Info($"{CommandName}: element {RevitHelpers.GetIdValue(element.Id)}, plane {settings.PlaneIndex}, position {settings.Position:0} mm, slice ±{settings.SliceThickness:0} mm");
         return Result.Succeeded;
+    }
+
+    /// <summary>The dialog's change callback: the preview shows the cut's outline at its plane and position, and the
+    /// corners of the slice its thickness takes each side.</summary>
+    internal static void PreviewCut(SurfacePreview? preview, UIDocument ui, Element element, XYZ click, double marginMm, SectionSettings settings)
+    {
+        if (preview == null)
+            return;
+        BoundingBoxXYZ box = BuildSectionBox(element, click, CutNormal(ElementAxis(element), settings.PlaneIndex), settings, marginMm);
+        preview.SetPoints(Corners(box).ToList(), new[] { 0, 1, 3, 2, 0 }.Select(i => box.Transform.OfPoint(new XYZ((i & 1) == 0 ? box.Min.X : box.Max.X, (i & 2) == 0 ? box.Min.Y : box.Max.Y, 0))).ToList());
+        SurfacePreview.Refresh(ui);
     }
 
     /// <summary>The element's axis: its location line, else the longer horizontal side of its box.</summary>

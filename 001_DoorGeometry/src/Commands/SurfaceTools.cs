@@ -53,18 +53,7 @@ public class SurfaceTools : RevitCommandBase
             using var session = PipeFitPicker.StartPickSession(uiDocument, clouds, settings);
             while (true)
             {
-                try
-                {
-                    while (true)
-                    {
-                        points.Add(PipeFitPicker.PickPoint(uiDocument, session,
-                            string.Format("{0}  ·  Click point {1} on the scan, around the surface and inside it (Esc when done)", TransactionName, points.Count + 1)));
-                        RunSurfaceSketch(preview, uiDocument, points, settings.SurfaceMinPointSpacingMm);
-                    }
-                }
-                catch (Autodesk.Revit.Exceptions.OperationCanceledException)
-                {
-                }
+                PickPoints(uiDocument, clouds, settings, session, points, preview);
 
                 var plan = new PointSet(points, settings.SurfaceMinPointSpacingMm, settings.SurfaceMinPointSpacingMm);
                 var dialog = SurfaceDialog.Ask(app.MainWindowHandle, plan, kind,
@@ -105,6 +94,31 @@ public class SurfaceTools : RevitCommandBase
                 preview.Close();
                 SurfacePreview.RestoreView(uiDocument);
             }
+        }
+    }
+
+    /// <summary>Adds the clicks, each resolved onto the scan, until Esc; a click off the scan is told and picking goes on.</summary>
+    internal static void PickPoints(UIDocument uiDocument, List<PointCloudInstance> clouds, FitSettings settings, PipeFitPicker.PickSession session, List<XYZ> points, SurfacePreview? preview)
+    {
+        try
+        {
+            while (true)
+            {
+                try
+                {
+                    points.Add(PipeFitPicker.PickFitPoint(uiDocument, clouds, settings,
+                        string.Format("{0}  ·  Click point {1} on the scan, around the surface and inside it (Esc when done)", TransactionName, points.Count + 1), points.Count + 1, session));
+                }
+                catch (UtilityException offScan)
+                {
+                    TaskDialog.Show(TransactionName, offScan.Message);
+                    continue;
+                }
+                RunSurfaceSketch(preview, uiDocument, points, settings.SurfaceMinPointSpacingMm);
+            }
+        }
+        catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+        {
         }
     }
 

@@ -67,7 +67,12 @@ public static partial class MepHelpers
 				}
 				catch (Autodesk.Revit.Exceptions.OperationCanceledException)
 				{
-					break;
+					// The run options panel's Esc with another size for the last run: the size is taken and
+					// picking goes on. A plain Esc ends the tool.
+					if (!RunPanelState.TryApplyPendingSize(doc, out string outcome))
+						break;
+					Log.Info(title + ": run options panel: " + outcome);
+					continue;
 				}
 				catch (UtilityException ex)
 				{
@@ -97,17 +102,30 @@ public static partial class MepHelpers
 		IReadOnlyList<Vector3D> near = sampler(seed, seed, seedRadius);
 		if (near.Count < MinFollowPoints)
 			throw new UtilityException(string.Format("{0} not found: {1} scan points within {2:0} mm of the click (TOO_FEW_POINTS). Click on the scan of one {3}.", GetMepKindLabel(kind), near.Count, options.SeedRadiusMm, GetMepKindLabel(kind).ToLowerInvariant()));
-		Vector3D centre = Vector3D.Centroid(near);
-		Vector3D axis = MainDirection(near, centre);
+		double half = options.MaxLengthMm / 2000.0;
+		Vector3D centre;
+		Vector3D axis;
+		List<double> offsets;
+		while (true)
+		{
+			centre = Vector3D.Centroid(near);
+			axis = MainDirection(near, centre);
+			offsets = near.Select(p => ((p - centre) - axis * (p - centre).Dot(axis)).Length()).OrderBy(d => d).ToList();
+			// A section wider than the seed radius (the bottom of a wide tray or duct) spreads the points as
+			// far across as along, and the axis may lie across: they are read again twice as far out until
+			// the run reaches farther than its section (or half the maximum length).
+			if (2 * offsets[(int)(0.95 * (offsets.Count - 1))] <= seedRadius || seedRadius >= half)
+				break;
+			seedRadius *= 2;
+			near = sampler(seed, seed, seedRadius);
+		}
 		// The section's reach around the axis (95th percentile of the points' distances, with a
 		// margin): a slab or wall farther off does not carry the run on.
-		List<double> offsets = near.Select(p => ((p - centre) - axis * (p - centre).Dot(axis)).Length()).OrderBy(d => d).ToList();
 		double reach = offsets[(int)(0.95 * (offsets.Count - 1))] * 1.2 + 0.01;
 		double step = Math.Max(2 * reach, 0.05);
 		// A step with fewer points than this share of the seed's density is a thin stretch: left out at the ends.
 		double thin = Math.Max(2, near.Count * step / (2 * seedRadius) * options.ThinEndPercent / 100.0);
 		double gap = options.MaxGapMm / 1000.0;
-		double half = options.MaxLengthMm / 2000.0;
 		double[] reached = new double[2];
 		string[] stops = new string[2];
 		for (int side = 0; side < 2; side++)

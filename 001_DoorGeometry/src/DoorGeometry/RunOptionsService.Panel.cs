@@ -11,8 +11,9 @@ public static partial class RunPanelState
     /// <summary>Remembers the run drawn last so the panel can show and resize it.</summary>
     public static void RecordLastRun(Document doc, Autodesk.Revit.DB.MEPCurve curve, MepKind kind, double[] sizes, FittingType fittingType)
     {
-        // Nothing is tracked without an open panel, so a later resize has no run to act on.
-        if (SessionPanel == null || curve == null)
+        // Kept with or without an open panel (only an open one shows it), so a size the panel
+        // queued always finds its run.
+        if (curve == null)
             return;
         try
         {
@@ -21,9 +22,10 @@ public static partial class RunPanelState
             SessionLastDoc = doc;
             ShowLastRun(doc, curve, kind, sizes, fittingType, null);
         }
-        catch (Exception ex) when (ex is Autodesk.Revit.Exceptions.ApplicationException or InvalidOperationException)
+        catch (Exception ex) when (ex is Autodesk.Revit.Exceptions.ApplicationException or InvalidOperationException or System.IO.FileNotFoundException)
         {
-            // Showing the run is only cosmetic; a failure must not stop the tool that drew it.
+            // Showing the run is only cosmetic; a failure (or the panel's WPF not loading) must not
+            // stop the tool that drew it.
             Log.Info("Run options panel: the last run could not be shown: " + ex.Message);
         }
     }
@@ -35,7 +37,7 @@ public static partial class RunPanelState
         double[]? sizes = SessionPendingSizes;
         // Cleared before any check so a queued size is tried exactly once, even when it fails.
         SessionPendingSizes = null;
-        if (sizes == null || SessionPanel == null)
+        if (sizes == null)
             return false;
         // The run lives in the document it was drawn in, which may no longer be the active one.
         if (SessionLastDoc != null && SessionLastDoc.IsValidObject && doc != SessionLastDoc)
@@ -96,7 +98,7 @@ public static partial class RunPanelState
             // The sizes stored from the draw are passed, with the new size given only as the note.
             ShowLastRun(doc, curve, SessionLastCurveKind, SessionLastSizes, SessionLastFittingType, "changed to " + newSize);   // show the new size as the last run
         }
-        catch (Exception snapshotEx) when (snapshotEx is Autodesk.Revit.Exceptions.ApplicationException or InvalidOperationException)
+        catch (Exception snapshotEx) when (snapshotEx is Autodesk.Revit.Exceptions.ApplicationException or InvalidOperationException or System.IO.FileNotFoundException)
         {
             Log.Info("Run options panel: " + snapshotEx.Message);
         }

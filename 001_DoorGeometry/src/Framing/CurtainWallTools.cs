@@ -95,6 +95,58 @@ internal static class CurtainWallTools
     return wall;
   }
 
+  // The grid of a curtain wall as it stands (millimetres): its length, height and base offset,
+  // a column between each pair of its V lines and a row between each pair of its U lines,
+  // each cell the kind of its panel's type (panels of other families as glass), and each
+  // line the section of a mullion on it, the edges those of the wall type, read by their
+  // sizes ("-" where none). BuildCurtainWall makes the same wall again from it.
+  public static FacadeGrid ReadCurtainWall(Autodesk.Revit.DB.Document document, Autodesk.Revit.DB.Wall wall)
+  {
+    double unitsPerMillimetre = global::App.Commands.UnitConversion.ToInternalMillimeters(1d);
+    Autodesk.Revit.DB.Curve line = ((Autodesk.Revit.DB.LocationCurve)wall.Location).Curve;
+    Autodesk.Revit.DB.XYZ start = line.GetEndPoint(0);
+    Autodesk.Revit.DB.XYZ along = (line.GetEndPoint(1) - start).Normalize();
+    FacadeGrid facade = new FacadeGrid
+    {
+      Width = System.Math.Round(line.Length / unitsPerMillimetre),
+      Height = System.Math.Round((wall.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.AsDouble() ?? 0d) / unitsPerMillimetre),
+      BaseOffset = System.Math.Round((wall.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0d) / unitsPerMillimetre)
+    };
+    double baseHeight = ((document.GetElement(wall.LevelId) as Autodesk.Revit.DB.Level)?.Elevation ?? 0d) + facade.BaseOffset * unitsPerMillimetre;
+    // A point's place in millimetres: along the wall from its start, or above its base.
+    System.Func<Autodesk.Revit.DB.XYZ, bool, double> place = (point, alongWall) => alongWall
+        ? (point - start).DotProduct(along) / unitsPerMillimetre
+        : (point.Z - baseHeight) / unitsPerMillimetre;
+    Autodesk.Revit.DB.CurtainGrid grid = wall.CurtainGrid;
+    facade.ColumnWidths = FacadeGrid.ComputeSpans(grid.GetVGridLineIds().Select(id =>
+        place(((Autodesk.Revit.DB.CurtainGridLine)document.GetElement(id)).FullCurve.GetEndPoint(0), true)), facade.Width);
+    facade.RowHeights = FacadeGrid.ComputeSpans(grid.GetUGridLineIds().Select(id =>
+        place(((Autodesk.Revit.DB.CurtainGridLine)document.GetElement(id)).FullCurve.GetEndPoint(0), false)), facade.Height);
+    // Each cell takes the kind of the panel whose middle falls in it.
+    facade.Cells = Enumerable.Repeat("Glass", facade.ColumnCount() * facade.RowCount()).ToList();
+    foreach (Autodesk.Revit.DB.ElementId panelId in grid.GetPanelIds())
+    {
+      Autodesk.Revit.DB.Element panel = document.GetElement(panelId);
+      Autodesk.Revit.DB.XYZ middle = ((Autodesk.Revit.DB.LocationPoint)panel.Location).Point;
+      facade.Cells[FindSpanIndex(facade.RowHeights, place(middle, false)) * facade.ColumnCount() + FindSpanIndex(facade.ColumnWidths, place(middle, true))] =
+          GetPanelRule(document.GetElement(panel.GetTypeId()) as Autodesk.Revit.DB.ElementType);
+    }
+
+    // An inner line's mullion is one whose middle lies on it, upright on a V line and level on a
+    // U line; an edge's is the wall type's.
+    int fallbacks = 0;
+    System.Collections.Generic.List<Autodesk.Revit.DB.Mullion> mullions = grid.GetMullionIds().Select(document.GetElement)
+        .OfType<Autodesk.Revit.DB.Mullion>().Where(mullion => mullion.LocationCurve != null).ToList();
+    System.Func<double, bool, string> mullionAt = (offset, alongWall) => DescribeMullionType(mullions.FirstOrDefault(mullion =>
+        System.Math.Abs(mullion.LocationCurve.GetEndPoint(0).Z - mullion.LocationCurve.GetEndPoint(1).Z) > 10d * unitsPerMillimetre == alongWall &&
+        System.Math.Abs(place(mullion.LocationCurve.Evaluate(0.5, true), alongWall) - offset) < 5d)?.MullionType, ref fallbacks);
+    System.Func<int, string> edge = parameterId => DescribeMullionType(document.GetElement(
+        wall.WallType.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)parameterId)?.AsElementId() ?? Autodesk.Revit.DB.ElementId.InvalidElementId) as Autodesk.Revit.DB.MullionType, ref fallbacks);
+    facade.VerticalMullions = [edge(-1007391), .. FacadeGrid.CumulativeOffsets(facade.ColumnWidths).Select(offset => mullionAt(offset, true)), edge(-1007392)];
+    facade.HorizontalMullions = [edge(-1007393), .. FacadeGrid.CumulativeOffsets(facade.RowHeights).Select(offset => mullionAt(offset, false)), edge(-1007394)];
+    return facade;
+  }
+
   // The section code of a mullion type: read from its name, else from its circular radius
   // or its rectangular widths and thickness; a type with none of these is counted as a
   // fallback and gets R50x150.

@@ -63,22 +63,7 @@ public partial class FastBeamCommand
       {
         throw new UtilityException("Choose the beam type in the panel.");
       }
-      BeamCandidate best = null;
-      BeamPlacement.FitResult bestFit = null;
-      foreach (var candidate in tried)
-      {
-        var fit = BeamPlacement.BeamPlacer.PlaceBeamBetweenClicks(first, second, points, candidate.Outline());
-        WindowGeometry.Log.Info(CommandName + ": '" + Framing.BeamPanelController.GetTypeLabel(candidate.Template.Key) + "': " + string.Join(" | ", fit.EstimateLog) + (fit.IsFitted ? "" : " | " + fit.Status));
-        if (fit.IsFitted && (bestFit == null || fit.Settings.Rms < bestFit.Settings.Rms))
-        {
-          best = candidate;
-          bestFit = fit;
-        }
-      }
-      if (bestFit == null)
-      {
-        throw new UtilityException("No beam was found along the clicks: click on the beam's points near each end.");
-      }
+      var (best, bestFit) = FitBestType(tried, first, second, points);
       var level = LevelFinder.FindLevelByElevation(document, Math.Min(start.Z, end.Z));
       FamilyInstance beam;
       using (var transaction = new Transaction(document, "TormeTia: " + CommandName))
@@ -96,10 +81,35 @@ public partial class FastBeamCommand
     }
 
     /// <summary>
+    /// Of the types tried, the one whose section the points between the clicks follow best (SectionFitter's score in
+    /// Rms: higher is better), and its fit; the placer's guess where the section is not seen (score 0) does not count.
+    /// </summary>
+    internal static (BeamCandidate, BeamPlacement.FitResult) FitBestType(List<BeamCandidate> tried, Vector3D first, Vector3D second, IReadOnlyList<Vector3D> points)
+    {
+      BeamCandidate best = null;
+      BeamPlacement.FitResult bestFit = null;
+      foreach (var candidate in tried)
+      {
+        var fit = BeamPlacement.BeamPlacer.PlaceBeamBetweenClicks(first, second, points, candidate.Outline());
+        WindowGeometry.Log.Info(CommandName + ": '" + Framing.BeamPanelController.GetTypeLabel(candidate.Template.Key) + "': " + string.Join(" | ", fit.EstimateLog) + (fit.IsFitted ? "" : " | " + fit.Status));
+        if (fit.IsFitted && fit.Settings.Rms > 0 && (bestFit == null || fit.Settings.Rms > bestFit.Settings.Rms))
+        {
+          best = candidate;
+          bestFit = fit;
+        }
+      }
+      if (bestFit == null)
+      {
+        throw new UtilityException("No beam was found along the clicks: click on the beam's points near each end.");
+      }
+      return (best, bestFit);
+    }
+
+    /// <summary>
     /// The project's framing types whose section can be read: from Revit's structural section, else from
     /// their depth and width parameters; each with the names of its depth, width, web and flange parameters.
     /// </summary>
-    private static List<BeamCandidate> CollectCandidates(Document document)
+    internal static List<BeamCandidate> CollectCandidates(Document document)
     {
       var candidates = new List<BeamCandidate>();
       foreach (var symbol in DoorGeometry.BeamSectionHelpers.GetFramingSymbols(document))
@@ -121,7 +131,7 @@ public partial class FastBeamCommand
       return names.FirstOrDefault(name => symbol.LookupParameter(name) is Parameter parameter && parameter.StorageType == StorageType.Double);
     }
 
-    private sealed partial class BeamCandidate
+    internal sealed partial class BeamCandidate
     {
       /// <summary>The type, and the names of its depth, width, web and flange parameters (null where it has none).</summary>
       public KeyValuePair<FamilySymbol, string[]> Template;

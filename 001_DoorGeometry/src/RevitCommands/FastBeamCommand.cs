@@ -60,7 +60,7 @@ public Accounts.BeamPanelCommand BeamOptions;
       return Result.Succeeded;
     }
 
-    private sealed partial class BeamCandidate
+    internal sealed partial class BeamCandidate
     {
       public double PositionX;
       public double PositionY;

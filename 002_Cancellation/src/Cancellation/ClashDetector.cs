@@ -119,7 +119,7 @@ namespace Cancellation
             return result;
         }
 
-        /// <summary>Where two bodies overlap by more than the tolerance every way: the box of the overlap.</summary>
+        /// <summary>Where two bodies overlap by more than the tolerance every way: the box of the overlap, its depth its smallest extent.</summary>
         private static ClashFound Overlap(List<Solid> a, List<Solid> b, double tolerance)
         {
             foreach (Solid sa in a)
@@ -132,8 +132,9 @@ namespace Cancellation
                     BoundingBoxXYZ box = common.GetBoundingBox();
                     XYZ min = box.Transform.OfPoint(box.Min), max = box.Transform.OfPoint(box.Max);
                     XYZ size = max - min;
-                    if (Math.Min(size.X, Math.Min(size.Y, size.Z)) < tolerance) continue;
-                    return new ClashFound { Center = Vec((min + max) / 2), Min = Vec(min), Max = Vec(max) };
+                    double depth = Math.Min(size.X, Math.Min(size.Y, size.Z));
+                    if (depth < tolerance) continue;
+                    return new ClashFound { DistanceMm = depth * 304.8, Center = Vec((min + max) / 2), Min = Vec(min), Max = Vec(max) };
                 }
             return null;
         }

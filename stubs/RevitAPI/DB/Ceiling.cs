@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB;
 
 /// <summary>
 /// A ceiling: its sketch of boundary loops on a level, of a ceiling type; its height above the level
-/// is a parameter. Off Revit it is a flat sheet (no thickness) at that height.
+/// is a parameter. Off Revit its box is a flat sheet (no thickness) at that height.
 /// </summary>
 public class Ceiling : Element
 {
@@ -30,5 +30,12 @@ public class Ceiling : Element
 		double z = ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0) + get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM).AsDouble();
 		List<XYZ> points = sketch.Profile.SelectMany(loop => loop.SelectMany(c => c.Tessellate())).ToList();
 		return new BoundingBoxXYZ { Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), z), Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), z) };
+	}
+
+	/// <summary>Off Revit: the ceiling's body, its sketch's boundary up from its height (its level plus its height offset) by its type's thickness.</summary>
+	public override GeometryElement get_Geometry(Options options)
+	{
+		double bottom = ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0) + (get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0);
+		return Slab((Document?.GetElement(SketchId) as Sketch)?.Profile.FirstOrDefault(), bottom, (Document?.GetElement(GetTypeId()) as CeilingType)?.GetCompoundStructure()?.GetWidth() ?? 0);
 	}
 }

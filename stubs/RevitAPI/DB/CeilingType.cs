@@ -3,6 +3,11 @@ namespace Autodesk.Revit.DB;
 
 public class CeilingType : ElementType
 {
+	CompoundStructure structure;
+
 	public CeilingType() { }
-	public CeilingType(Document document) : base(document) { Category = Category.GetCategory(document, BuiltInCategory.OST_Ceilings); }
+	/// <summary>Off Revit: a ceiling type in the document with the layers given.</summary>
+	public CeilingType(Document document, CompoundStructure structure = null) : base(document) { Category = Category.GetCategory(document, BuiltInCategory.OST_Ceilings); this.structure = structure?.Copy(); }
+
+	public CompoundStructure GetCompoundStructure() => structure?.Copy();
 }

@@ -98,7 +98,7 @@ public class Document : IDisposable
 
 	/// <summary>
 	/// Loads this family document into the project: a family of its name and category with one type of that name
-	/// (the types already there are kept), whose geometry is this document's forms. A family of that name already in
+	/// (the types already there are kept), whose geometry is this document's forms, with their materials. A family of that name already in
 	/// the project is overwritten when the options allow it, else nothing is loaded and null comes back.
 	/// </summary>
 	public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions)
@@ -107,9 +107,15 @@ public class Document : IDisposable
 		if (targetDocument.OpenTransaction != null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The target document has an open transaction.");
 		Family owner = OwnerFamily;
 		List<GeometryObject> forms = elements.Values.Where(e => e is not Family && e is not ElementType)
-			.SelectMany(e => (IEnumerable<GeometryObject>)e.get_Geometry(new Options()) ?? Array.Empty<GeometryObject>()).ToList();
+			.SelectMany(e => (IEnumerable<GeometryObject>)e.get_Geometry(new Options()) ?? Array.Empty<GeometryObject>())
+			.Select(o => o is Solid solid ? SolidUtils.CreateTransformed(solid, Transform.Identity) : o).ToList();
 		Family family = targetDocument.AllElements.OfType<Family>().FirstOrDefault(f => f.Name == owner.Name);
 		if (family != null && !familyLoadOptions.OnFamilyFound(true, out _)) return null;
+		// The family's materials come into the project (one of the same name there is kept), and the forms' faces take them.
+		Dictionary<long, ElementId> materials = elements.Values.OfType<Material>().ToDictionary(m => m.Id.Value, m =>
+			(targetDocument.AllElements.OfType<Material>().FirstOrDefault(t => t.Name == m.Name) ?? targetDocument.AddElement(new Material { Name = m.Name, Color = m.Color, Transparency = m.Transparency })).Id);
+		foreach (Face face in forms.OfType<Solid>().SelectMany(solid => solid.Faces))
+			if (materials.TryGetValue(face.MaterialElementId.Value, out ElementId material)) face.MaterialElementId = material;
 		family ??= targetDocument.AddElement(new Family { Name = owner.Name });
 		family.Category = owner.Category == null ? null : Category.GetCategory(targetDocument, owner.Category.BuiltInCategory);
 		List<FamilySymbol> symbols = targetDocument.AllElements.OfType<FamilySymbol>().Where(t => t.Family == family).ToList();
@@ -131,8 +137,10 @@ public class Document : IDisposable
 			symbol.Geometry.Clear();
 			symbol.Geometry.AddRange(forms);
 			symbol.ConnectorDefinitions.Clear();
-			symbol.ConnectorDefinitions.AddRange(elements.Values.OfType<ConnectorElement>().Select(c => (c.Origin, c.Direction, c.get_Parameter(BuiltInParameter.CONNECTOR_DIAMETER).AsDouble() / 2, c.Domain)));
+			symbol.ConnectorDefinitions.AddRange(elements.Values.OfType<ConnectorElement>().Select(c => (c.Origin, c.Direction, (c.get_Parameter(BuiltInParameter.CONNECTOR_DIAMETER)?.AsDouble() ?? 0) / 2, c.Domain)));
 		}
+		// The placed instances take the reloaded connectors.
+		foreach (FamilyInstance instance in targetDocument.AllElements.OfType<FamilyInstance>().Where(i => symbols.Contains(i.Symbol))) instance.SetMEPModel(null);
 		targetDocument.IsModified = true;
 		return family;
 	}

@@ -60,6 +60,19 @@ public class Element : IDisposable
 	/// <summary>The element's geometry in model coordinates; null for an element without geometry.</summary>
 	public virtual GeometryElement get_Geometry(Options options) => null;
 
+	/// <summary>Off Revit: the body of a slab (floor, roof, ceiling): its boundary's first loop laid flat at the bottom, extruded up by the thickness; null without either.</summary>
+	protected static GeometryElement Slab(IEnumerable<Curve> boundary, double bottom, double thickness)
+	{
+		List<Curve> curves = boundary?.ToList() ?? new List<Curve>();
+		if (curves.Count == 0 || thickness <= 0) return null;
+		// Holes follow the outline: it ends with the curve that comes back to its start.
+		int closing = curves.FindIndex(c => c.GetEndPoint(1).IsAlmostEqualTo(curves[0].GetEndPoint(0), 1e-6));
+		if (closing >= 0) curves.RemoveRange(closing + 1, curves.Count - closing - 1);
+		Transform down = Transform.CreateTranslation(new XYZ(0, 0, bottom - curves[0].GetEndPoint(0).Z));
+		CurveLoop loop = CurveLoop.Create(curves.Select(c => c.CreateTransformed(down)).ToList());
+		return new GeometryElement(new GeometryObject[] { GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, thickness) });
+	}
+
 	public bool IsHidden(View view) => view != null && view.IsElementHidden(Id);
 	/// <summary>Model and annotation elements can be hidden in a view that is not a template.</summary>
 	public bool CanBeHidden(View view) => view != null && !view.IsTemplate && Category != null && this is not ElementType;

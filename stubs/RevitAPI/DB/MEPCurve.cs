@@ -69,4 +69,28 @@ public class MEPCurve : Element
 			Max = new XYZ(Math.Max(a.X, b.X) + r, Math.Max(a.Y, b.Y) + r, Math.Max(a.Z, b.Z) + r)
 		};
 	}
+
+	/// <summary>
+	/// Off Revit: the body along its line: round ones a cylinder of their outside diameter (a pipe's
+	/// outer diameter where it has one), the others a box of their width (level across) and height.
+	/// </summary>
+	public override GeometryElement get_Geometry(Options options)
+	{
+		if (Curve is not Line line) return null;
+		XYZ start = line.GetEndPoint(0), along = line.GetEndPoint(1) - start, across = XYZ.BasisZ.CrossProduct(along);
+		across = across.GetLength() < 1e-9 ? XYZ.BasisX : across.Normalize();
+		XYZ up = along.CrossProduct(across).Normalize();
+		double diameter = get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER)?.AsDouble() ?? Diameter;
+		List<Curve> section;
+		if (diameter > 0)
+			section = new List<Curve> { Arc.Create(start, diameter / 2, 0, Math.PI, across, up), Arc.Create(start, diameter / 2, Math.PI, 2 * Math.PI, across, up) };
+		else if (Width > 0 && Height > 0)
+		{
+			XYZ w = across * (Width / 2), h = up * (Height / 2);
+			XYZ[] c = { start - w - h, start + w - h, start + w + h, start - w + h };
+			section = Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList();
+		}
+		else return null;
+		return new GeometryElement(new GeometryObject[] { GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { CurveLoop.Create(section) }, along, along.GetLength()) });
+	}
 }

@@ -3,12 +3,18 @@ namespace Autodesk.Revit.DB;
 
 public class RoofType : ElementType
 {
+	CompoundStructure structure;
+
 	public RoofType() { }
 
-	public RoofType(Document document, string name) : base(document)
+	/// <summary>Off Revit: a roof type in the document with the layers given.</summary>
+	public RoofType(Document document, string name, CompoundStructure structure = null) : base(document)
 	{
 		Name = name;
+		this.structure = structure?.Copy();
 		Category = Category.GetCategory(document, BuiltInCategory.OST_Roofs);
 		FamilyName = "Basic Roof";
 	}
+
+	public CompoundStructure GetCompoundStructure() => structure?.Copy();
 }

@@ -6,7 +6,8 @@ namespace Autodesk.Revit.UI.Selection;
 /// <summary>
 /// The document's selection, and the user's picks. Off Revit the picks come from <see cref="Picks"/>, which a
 /// test fills: an XYZ for a point, a Reference for an element (or a point on it), a list of references for
-/// several. A pick the filter refuses is passed over, as Revit does not take it; an empty queue is Esc.
+/// several. A pick the filter refuses is passed over, as Revit does not take it; an empty queue is Esc, and so is an
+/// OperationCanceledException queued among the picks (Esc pressed at that pick).
 /// </summary>
 public class Selection
 {
@@ -25,7 +26,11 @@ public class Selection
 	T Next<T>(Func<T, bool> accept)
 	{
 		while (Picks.Count > 0)
-			if (Picks.Dequeue() is T pick && accept(pick)) return pick;
+		{
+			object next = Picks.Dequeue();
+			if (next is Autodesk.Revit.Exceptions.OperationCanceledException esc) throw esc;
+			if (next is T pick && accept(pick)) return pick;
+		}
 		throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
 	}
 

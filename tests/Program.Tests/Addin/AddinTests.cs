@@ -1,5 +1,6 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
 using Cancellation;
@@ -168,6 +169,26 @@ public sealed class AddinTests : IDisposable
         var close = Assert.Single(clearance.Found);
         Assert.Equal(near.UniqueId, close.A.UniqueId);
         Assert.InRange(close.DistanceMm, 29, 31);
+    }
+
+    [Fact]
+    public void A_hard_clash_carries_how_deep_the_two_bodies_run_into_each_other()
+    {
+        Wall(0, 0, 20, 0);                                                            // its faces at y = ±100 mm
+        Box(BuiltInCategory.OST_DuctCurves, new XYZ(5, 0, 3), new XYZ(6, 2, 4));      // 100 mm into it
+        var test = new ClashTest { Kind = ClashKind.Hard, A = { (long)BuiltInCategory.OST_DuctCurves }, B = { (long)BuiltInCategory.OST_Walls } };
+        Assert.InRange(Assert.Single(Ask<ClashCellResult>(done => host.RunClashTest(test, 100, done)).Found).DistanceMm, 99, 101);
+    }
+
+    [Fact]
+    public void A_hard_clash_finds_a_modelled_pipe_running_through_a_wall()
+    {
+        Wall wall = Wall(0, 0, 20, 0);
+        Pipe pipe = null!;
+        Change(() => pipe = Pipe.Create(doc, doc.AddElement(new PipingSystemType()).Id, doc.AddElement(new PipeType()).Id, level.Id, new XYZ(5, -2, 3), new XYZ(5, 2, 3)));
+        var test = new ClashTest { Kind = ClashKind.Hard, A = { (long)BuiltInCategory.OST_PipeCurves }, B = { (long)BuiltInCategory.OST_Walls } };
+        var found = Assert.Single(Ask<ClashCellResult>(done => host.RunClashTest(test, 100, done)).Found);
+        Assert.Equal((pipe.UniqueId, wall.UniqueId), (found.A.UniqueId, found.B.UniqueId));
     }
 
     [Fact]

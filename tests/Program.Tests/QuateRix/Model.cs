@@ -16,7 +16,9 @@ sealed class Model : IDisposable
 
     public Model()
     {
-        var app = new Application();
+        // A Generic Model template of its own, for make_object's families.
+        var app = new Application { FamilyTemplatePath = Path.Combine(Path.GetTempPath(), "qrx-rft-" + Guid.NewGuid().ToString("N")[..8]) };
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(app.FamilyTemplatePath).FullName, "Metric Generic Model.rft"), "");
         // A title of its own keeps this model's project files (Documents\TormeTia\AI\<title>) apart.
         Doc = new Document(app) { Title = "qrx-test-" + Guid.NewGuid().ToString("N")[..8] };
         Ui = new UIApplication(app) { ActiveUIDocument = new UIDocument(Doc) };
@@ -27,6 +29,7 @@ sealed class Model : IDisposable
     public void Dispose()
     {
         if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+        Directory.Delete(Ui.Application.FamilyTemplatePath, true);
     }
 
     public PipeResponse Call(string tool, params (string Key, object Value)[] args) =>

@@ -11,21 +11,32 @@ public class ScanToolTests
     static readonly (string, object)[] Room = [("minX", -1000), ("minY", -1000), ("minZ", -500), ("maxX", 9000), ("maxY", 6000), ("maxZ", 4000)];
 
     [Fact]
-    public void Make_object_builds_a_box_and_a_cylinder_of_their_size_in_the_category()
+    public void Make_object_builds_a_family_of_its_parts_with_material_and_connector_and_reshapes_it()
     {
         using var m = new Model();
+        var floor = Level.Create(m.Doc, 0);
+        Level.Create(m.Doc, Model.Ft(3000));
         var made = m.Json("make_object", ("name", "Tank"), ("category", "Furniture"),
-            ("parts", "box 1000 2000 500 800 600 1000 | name=Base; cyl 1000 2000 1000 1000 2000 1600 300 | est"));
-        var tank = (DirectShape)m.Doc.GetElement(new ElementId(made.GetProperty("id").GetInt64()));
+            ("parts", "box 1000 2000 500 800 600 1000 | name=Base | mat=Galvanised steel #B4B9BE; cyl 1000 2000 1000 1000 2000 1600 300 | est | conn=pipe"));
+        var tank = (FamilyInstance)m.Doc.GetElement(new ElementId(made.GetProperty("id").GetInt64()));
         Assert.Equal(BuiltInCategory.OST_Furniture, tank.Category.BuiltInCategory);
+        Assert.True(((LocationPoint)tank.Location).Point.IsAlmostEqualTo(new XYZ(Model.Ft(1000), Model.Ft(2000), 0)));
+        Assert.Equal(floor.Id, tank.LevelId);
         Assert.Equal([600.0, 1700, 0], made.GetProperty("min").EnumerateArray().Select(v => v.GetDouble()));
         Assert.Equal([1400.0, 2300, 1600], made.GetProperty("max").EnumerateArray().Select(v => v.GetDouble()));
-        var volumes = made.GetProperty("parts").EnumerateArray().Select(p => p.GetProperty("volumeL").GetDouble()).ToList();
-        Assert.Equal(480, volumes[0], 1);
-        Assert.Equal(Math.PI * 150 * 150 * 600 / 1e6, volumes[1], 0);
         Assert.Contains("estimated: Part 2", tank.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
-        m.Call("make_object", ("name", "Tank"), ("category", "Furniture"), ("parts", "box 0 0 500 100 100 1000"));
-        Assert.Single(new FilteredElementCollector(m.Doc).OfClass(typeof(DirectShape)));
+        var end = Assert.Single(tank.MEPModel.ConnectorManager.Connectors.Cast<Connector>());
+        Assert.Equal((Domain.DomainPiping, 150.0), (end.Domain, Math.Round(end.Radius * 304.8, 3)));
+        Assert.True(end.Origin.IsAlmostEqualTo(new XYZ(Model.Ft(1000), Model.Ft(2000), Model.Ft(1600)), Model.Ft(1)));
+        var steel = new FilteredElementCollector(m.Doc).OfClass(typeof(Material)).Cast<Material>().Single(x => x.Name == "Galvanised steel");
+        Assert.Equal((0xB4, 0xB9, 0xBE), (steel.Color.Red, steel.Color.Green, steel.Color.Blue));
+        var body = ((GeometryInstance)tank.get_Geometry(new Options()).Single()).GetInstanceGeometry().OfType<Solid>()
+            .Single(s => s.Faces.Cast<Face>().All(f => f.MaterialElementId == steel.Id));
+        Assert.Equal(480, body.Volume * 28.316846592, 1);
+        m.Call("make_object", ("name", "Tank"), ("category", "Furniture"), ("parts", "box 1000 2000 400 800 600 800; cyl 1000 2000 800 1000 2000 1200 200 | conn=pipe"));
+        Assert.Equal(tank.Id, Assert.Single(new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance))).Id);
+        Assert.Equal(100, Assert.Single(tank.MEPModel.ConnectorManager.Connectors.Cast<Connector>()).Radius * 304.8, 3);
+        Assert.Equal(1200, tank.get_BoundingBox(null).Max.Z * 304.8, 3);
     }
 
     [Theory]
@@ -37,7 +48,7 @@ public class ScanToolTests
     {
         using var m = new Model();
         Assert.Contains(why, Assert.Throws<ArgumentException>(() => m.Call("make_object", ("name", "X"), ("category", category), ("parts", parts))).Message);
-        Assert.Empty(new FilteredElementCollector(m.Doc).OfClass(typeof(DirectShape)));
+        Assert.Empty(new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance)));
     }
 
     /// <summary>A modelled wall the scan sees, and a box the scan sees that nobody modelled.</summary>

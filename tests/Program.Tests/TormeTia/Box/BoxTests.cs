@@ -52,14 +52,19 @@ public class BoxTests
     [Theory]
     // The edge clicked 5 mm inside the scanned side: the circle snaps to the scan (D 200, its centre too).
     [InlineData(0.095, 0.2, 1.0)]
-    // 30 mm inside, beyond the 15 mm snap: the click stays (D 140, about the clicked centre).
-    [InlineData(0.07, 0.14, 1.01)]
+    // 40 mm inside, beyond the 15 mm snap: the click stays (D 120, about the clicked centre).
+    [InlineData(0.06, 0.12, 1.01)]
     public void CylinderSnapsItsCircleToTheScannedSideWithin15Millimetres(double clickedRadius, double diameter, double centreX)
     {
+        // The side, and the clicked underside at 2.5 m (rings every 2 mm): only the side gives the edge.
         List<Vector3D> side = new();
         for (int i = 0; i < 72; i++)
+        {
             for (double z = 2.5; z <= 2.8; z += 0.05)
                 side.Add(new Vector3D(1 + 0.1 * Math.Cos(i * Math.PI / 36), 1 + 0.1 * Math.Sin(i * Math.PI / 36), z));
+            for (double r = 0.002; r < 0.1; r += 0.002)
+                side.Add(new Vector3D(1 + r * Math.Cos(i * Math.PI / 36), 1 + r * Math.Sin(i * Math.PI / 36), 2.5));
+        }
 
         FitBoxCommand.BoxShape box = CylinderBoxCommand.Measure(M(1.01, 1, 2.5), M(1.01 + clickedRadius, 1, 2.5), M(1.05, 1, 2.8), Scan(side), Step);
 

@@ -39,6 +39,17 @@ internal static class Scene
             }
     }
 
+    /// <summary>A 300 wide × 600 deep beam along X from 0 to 2 m about y = 5, its sides and underside, under a slab at 3 m scanned to 4 m along and 1 m either side.</summary>
+    public static IEnumerable<(double, double, double)> Beam()
+    {
+        for (double x = 0; x <= 4; x += 0.05)
+        {
+            for (double t = 0; t <= 0.6 && x <= 2; t += 0.01) { yield return (x, 4.85, 3 - t); yield return (x, 5.15, 3 - t); }
+            for (double y = 4.86; y < 5.15 && x <= 2; y += 0.01) yield return (x, y, 2.4);
+            for (double y = 4; y <= 6; y += 0.05) if (x > 2 || Math.Abs(y - 5) > 0.15) yield return (x, y, 3);
+        }
+    }
+
     /// <summary>The sides of a width × depth column turned by the angle about (5, 5), 3 m high.</summary>
     public static IEnumerable<(double, double, double)> Column(double width, double depth, double degrees)
     {

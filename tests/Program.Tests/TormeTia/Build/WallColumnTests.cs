@@ -124,4 +124,30 @@ public class WallColumnTests
         Assert.Contains(message, Assert.Throws<UtilityException>(() => ReadAndPlace(ui, doc, options, command)).Message);
         Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)));
     }
+
+    [Theory]
+    // Two clicks on the beam's underside: of 200 x 400, 300 x 600 and 400 x 800, the 300 x 600 fits.
+    [InlineData(0.3, 2.4, "B-300x600")]
+    // Two clicks on the slab alone, beyond the beam's end.
+    [InlineData(2.4, 3.0, null)]
+    public void FastBeamTakesTheTypeWhoseSectionFitsBestAndRefusesClicksOnNoBeam(double x, double z, string? type)
+    {
+        Project(Scene.Beam(), out Document doc);
+        Family family = doc.AddElement(new Family { Name = "Concrete Beam" });
+        family.Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralFraming);
+        foreach ((double b, double h) in new[] { (0.2, 0.4), (0.3, 0.6), (0.4, 0.8) })
+        {
+            FamilySymbol symbol = doc.AddElement(new FamilySymbol { Family = family, Name = $"B-{b * 1000}x{h * 1000}", Category = family.Category });
+            symbol.AddParameter("b", StorageType.Double, SpecTypeId.Length).Set(b / Ft);
+            symbol.AddParameter("h", StorageType.Double, SpecTypeId.Length).Set(h / Ft);
+        }
+        Vector3D first = new(x, 5, z), second = new(x + 1.4, 5, z);
+        IReadOnlyList<Vector3D> points = PipeFitPicker.CreateSampler(PipeFitPicker.GetPointCloudInstances(doc, doc.ActiveView), new FitSettings())(first, second, 1.0);
+        Func<object> fit = () => RevitCommands.FastBeamCommand.FitBestType(RevitCommands.FastBeamCommand.CollectCandidates(doc), first, second, points).Item1.Template.Key.Name;
+
+        if (type == null)
+            Assert.Contains("No beam was found", Assert.Throws<UtilityException>(fit).Message);
+        else
+            Assert.Equal(type, fit());
+    }
 }

@@ -55,4 +55,33 @@ public class CurtainTests
         Assert.Single(grid.GetMullionIds().Select(id => ((Mullion)doc.GetElement(id)).MullionType.Id).Distinct());
         Assert.Equal(facade.Width, ((LocationCurve)wall.Location).Curve.Length * 304.8, 3);
     }
+
+    [Fact]
+    public void EditCurtainHandsTheWallsGridOverSoApplyingItUnchangedKeepsIt()
+    {
+        Document doc = Project(out Wall basic);
+        new WallType(doc, "Curtain Wall", WallKind.Curtain, null);
+        new PanelType(doc, "Glazed");
+        doc.AddElement(new MullionType { Name = "Rectangular Mullion" });
+        FacadeGrid cells = new() { Width = 4000, ColumnWidths = [1000, 1500, 1500], RowHeights = [1200, 1800], Cells = [.. Enumerable.Repeat("Glass", 6)],
+            VerticalMullions = [.. Enumerable.Repeat("R60x150", 4)], HorizontalMullions = [.. Enumerable.Repeat("R60x150", 3)] };
+        Wall wall;
+        using (Transaction t = new Transaction(doc, "curtain"))
+        {
+            t.Start();
+            wall = CurtainWallTools.BuildCurtainWall(doc, cells, new XYZ(0, 3 / Ft, 0), XYZ.BasisX, (Level)doc.GetElement(basic.LevelId));
+            t.Commit();
+        }
+
+        Wall applied = FastCurtainSettings.ApplyCurtain(doc, FastCurtainSettings.EditCurtain(doc, wall));
+
+        Assert.Null(doc.GetElement(wall.Id));
+        CurtainGrid grid = applied.CurtainGrid;
+        Assert.Equal(new[] { 1000.0, 2500.0 }, grid.GetVGridLineIds().Select(id => Math.Round(((CurtainGridLine)doc.GetElement(id)).FullCurve.GetEndPoint(0).X * 304.8)).Order());
+        Assert.Single(grid.GetUGridLineIds());
+        Assert.Equal(6, grid.GetPanelIds().Count);
+        Assert.Equal(7, grid.GetMullionIds().Count);
+        CurtainPanelHost.SecondaryElementId = CurtainPanelHost.PrimaryElementId = null;
+        CurtainPanelHost.AnchorPoint = null;
+    }
 }

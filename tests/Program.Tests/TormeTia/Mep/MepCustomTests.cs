@@ -1,9 +1,11 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
 using Commands;
 using DoorGeometry;
 using TormeTia.Core.Fitting;
 using TormeTia.Revit.Infrastructure;
+using WindowGeometry;
 using Xunit;
 using static Program.Tests.TormeTia.Mep.MepModel;
 
@@ -25,5 +27,31 @@ public class MepCustomTests
 		Assert.True(run.Start.IsAlmostEqualTo(M(0.3, 0, 1), 0.003 / Ft));
 		// Nothing near the clicks: nothing measured.
 		Assert.Null(CustomFitCommandBase.MeasureBetweenClicks(sampler, kind, M(0.3, 2, 3), M(1.7, 2, 3), new FitSettings(), out _, out _));
+	}
+
+	sealed class CustomRoundDuct : FittingKinds.TeeFitting { public Result Run(UIApplication app) => ExecuteCore(app); }
+
+	[Fact]
+	public void TheCustomToolTakesTheNearestExistingSize()
+	{
+		UIDocument uidoc = Create(Run(0, 2, 1, 0.35));
+		DuctSizeSettings.GetDuctSizeSettings(uidoc.Document).AddSize(DuctShape.Round, new MEPSize(0.315 / Ft, 0.315 / Ft, 0.315 / Ft, true, true));
+		Click(uidoc, 0.3, 0, 1.175);
+		Click(uidoc, 1.7, 0, 1.175);
+		// Settings (size mode Rounded) without the run options panel, which needs WPF.
+		FitSettings settings = FitSettings.Load();
+		settings.ChooseMepOptions = settings.PickWithoutHighlight = false;
+		settings.Save();
+		string file = Path.Combine(StoragePaths.PanelDataFolder(), "settings.xml");
+		try
+		{
+			Assert.Equal(Result.Succeeded, new CustomRoundDuct().Run(new UIApplication(uidoc.Document.Application) { ActiveUIDocument = uidoc }));
+		}
+		finally
+		{
+			File.Delete(file);
+			File.Delete(file + ".bak");
+		}
+		Assert.Equal(315.0, Mm(Assert.Single(All<Duct>(uidoc.Document)).Diameter));
 	}
 }

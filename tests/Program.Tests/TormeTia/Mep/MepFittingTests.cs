@@ -1,3 +1,4 @@
+using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
@@ -27,6 +28,8 @@ public class MepFittingTests
 		{ MepKind.RectangularDuct, 0, 0.4, 0.3, false, 0.15, [400, 300] },
 		{ MepKind.Conduit, 0.0295, 0, 0, false, 0.01475, [25] },
 		{ MepKind.CableTray, 0, 0.3, 0.1, true, -0.05, [300, 100] },
+		// A tray as wide as the seed radius, clicked mid-bottom.
+		{ MepKind.CableTray, 0, 0.75, 0.1, true, -0.05, [750, 100] },
 	};
 
 	[Theory]
@@ -52,6 +55,22 @@ public class MepFittingTests
 			Assert.InRange(axis.GetEndPoint(0).Z * Ft, 0.97, 1.03);
 			Assert.InRange(axis.Length * Ft, fast ? 1.8 : 1.3, fast ? 2.2 : 1.7);
 		}
+	}
+
+	[Fact]
+	public void ASizeAskedInThePanelResizesTheLastRunAndPickingGoesOn()
+	{
+		UIDocument uidoc = Create(Run(0, 2, 1, 0.1143));
+		Click(uidoc, 0.3, 0, 1.057);
+		Click(uidoc, 0.9, 0, 1.057);
+		// The panel's resize of the last run (WPF): the size kept for the tool, then its Esc at the next pick.
+		typeof(RunPanelState).GetField("SessionPendingSizes", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new[] { 0.08 / Ft });
+		uidoc.Selection.Picks.Enqueue(new Autodesk.Revit.Exceptions.OperationCanceledException("Esc"));
+		Click(uidoc, 1.1, 0, 1.057);
+		Click(uidoc, 1.7, 0, 1.057);
+		// ChooseMepOptions on: each run is the last run for the panel.
+		MepHelpers.RunClicks(uidoc, MepKind.Pipe, new FitSettings { PickWithoutHighlight = false }, "panel size", false);
+		Assert.Equal([80.0, 100.0], All<Pipe>(uidoc.Document).Select(p => Mm(p.Diameter)));
 	}
 
 	[Fact]

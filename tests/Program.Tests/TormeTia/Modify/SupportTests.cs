@@ -48,6 +48,26 @@ public class SupportTests
     }
 
     [Fact]
+    public void TheSurfaceSearchOverARunFindsTheUndersideOfAModelledSlab()
+    {
+        using Site site = new Site();
+        FloorType slab = new FloorType(site.Doc, "Slab 200", CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 0.2 / Ft, ElementId.InvalidElementId));
+        XYZ[] c = { At(0, -1, 0), At(4, -1, 0), At(4, 1, 0), At(0, 1, 0) };
+        using (Transaction t = new Transaction(site.Doc, "slab"))
+        {
+            t.Start();
+            Floor.Create(site.Doc, new List<CurveLoop> { CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList()) }, slab.Id, site.Level.Id)
+                .get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(3.2 / Ft);
+            t.Commit();
+        }
+
+        double? ceiling = SupportBuilder.FindSurfaceHeight(site.Doc, new View3D(site.Doc), At(2, 0, 2.5), true, new List<PointCloudInstance>(), 0.2, out string source);
+
+        Assert.Equal(3.0, ceiling!.Value * Ft, 3);
+        Assert.Equal("model", source);
+    }
+
+    [Fact]
     public void AVerticalRunIsRefusedAndNothingOverARunFindsNoStructure()
     {
         using Site site = new Site();

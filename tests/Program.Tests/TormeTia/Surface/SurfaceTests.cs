@@ -2,6 +2,7 @@ using App.Commands;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
+using Commands;
 using DoorGeometry;
 using TormeTia.Revit.Infrastructure;
 using TormeTia.Revit.Services;
@@ -37,6 +38,52 @@ public class SurfaceTests
     /// <summary>The height of a floor's top at one of its shape points, in metres.</summary>
     double TopAt(Floor floor, SlabShapeVertex vertex) =>
         (level.Elevation + floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble() + vertex.Position.Z) * Ft;
+
+    /// <summary>Scanned ground rising from 1 m, 50 mm a metre along X and 20 along Y: a point every 100 mm over 6 × 4 m.</summary>
+    static double Ground(XYZ p) => 1 + 0.05 * p.X * Ft + 0.02 * p.Y * Ft;
+
+    /// <summary>The scan, a 3-D view, and clicks as Revit gives them on the work plane across the scan's middle (1.19 m); the fourth is off the scan.</summary>
+    UIDocument GroundScanAndClicks(out List<PointCloudInstance> clouds)
+    {
+        clouds = new() { PointCloudInstance.Create(doc, "scan", from i in Enumerable.Range(0, 61) from j in Enumerable.Range(0, 41)
+            let p = At(i * 0.1, j * 0.1, 0) select new CloudPoint((float)p.X, (float)p.Y, (float)(Ground(p) / Ft), 0)) };
+        doc.ActiveView = new View3D(doc);
+        UIDocument ui = new UIDocument(doc);
+        foreach ((double x, double y) in new[] { (0.5, 0.5), (5.5, 0.5), (5.5, 3.5), (20.0, 20.0), (0.5, 3.5), (3.0, 2.0) })
+            ui.Selection.Picks.Enqueue(At(x, y, 1.19));
+        TaskDialog.Shown.Clear();
+        return ui;
+    }
+
+    sealed class EditSurface : EditSurfaceCommand { public Result Run(UIApplication app) => ExecuteCore(app); }
+
+    [Fact]
+    public void PickToSurfaceClicksOnTheWorkPlaneLandOnTheScanAndAClickOffItIsTold()
+    {
+        UIDocument ui = GroundScanAndClicks(out List<PointCloudInstance> clouds);
+        List<XYZ> points = new();
+        using (PipeFitPicker.PickSession session = PipeFitPicker.StartPickSession(ui, clouds, settings))
+            SurfaceTools.PickPoints(ui, clouds, settings, session, points, null);
+        FloorType type = new FloorType(doc, "Generic 150", null);
+        Floor floor = (Floor)SurfaceBuilder.CreateFloor(doc, new SymbolReference(type.Id, type.Name), new PointSet(points, settings.SurfaceMinPointSpacingMm, settings.SurfaceMinPointSpacingMm), level);
+
+        Assert.Equal(5, points.Count);
+        Assert.All(floor.GetSlabShapeEditor().SlabShapeVertices, v => Assert.Equal(Ground(v.Position), TopAt(floor, v), 0.005));
+        Assert.Contains(TaskDialog.Shown, text => text.StartsWith("Pick to Surface: No point cloud point was found at pick 4."));
+    }
+
+    [Fact]
+    public void EditSurfaceClicksOnTheWorkPlaneShapeTheFloorOnTheScanAndAClickOffItIsTold()
+    {
+        Floor floor = MakeFloor(new[] { At(0, 0, 0), At(6, 0, 0), At(6, 4, 0), At(0, 4, 0) });
+        UIDocument ui = GroundScanAndClicks(out _);
+        ui.Selection.SetElementIds(new[] { floor.Id });
+
+        Assert.Equal(Result.Succeeded, new EditSurface().Run(new UIApplication(doc.Application) { ActiveUIDocument = ui }));
+        Assert.NotEmpty(floor.GetSlabShapeEditor().SlabShapeVertices);
+        Assert.All(floor.GetSlabShapeEditor().SlabShapeVertices, v => Assert.Equal(Ground(v.Position), TopAt(floor, v), 0.005));
+        Assert.Contains(TaskDialog.Shown, text => text.StartsWith("Edit Surface: No point cloud point was found at pick 4."));
+    }
 
     [Fact]
     public void FastSurfaceShapesAFloorToTheGroundOfASlopedScanLeavingABoxOut()

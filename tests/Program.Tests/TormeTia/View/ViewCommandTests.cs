@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Xunit;
+using Accounts;
 using App.Commands;
 using App.Imports;
 using Autodesk.Revit.DB;
@@ -9,6 +10,7 @@ using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
 using Commands;
 using DoorGeometry;
+using Framing;
 using WindowGeometry;
 
 namespace Program.Tests.TormeTia.View;
@@ -84,6 +86,31 @@ public class ViewCommandTests
         finally
         {
             LengthUnits.UnitMode(LengthUnits.AutoMode);
+        }
+    }
+
+    [Fact]
+    public void Section3DShowsTheCutsOutlineAtEachPlaneItsPositionAndThickness()
+    {
+        View3D view = doc.AddElement(new View3D { Name = "3D" });
+        Pipe pipe = Pipe.Create(doc, new PipingSystemType(doc).Id, doc.AddElement(new PipeType { Name = "PVC" }).Id, ground.Id, new XYZ(0, 0, 3), new XYZ(10, 0, 3));
+        SectionSettings settings = new() { Position = 100, SliceThickness = 200 };
+        SurfacePreview preview = SurfacePreview.Open(doc);
+        try
+        {
+            foreach ((int plane, XYZ normal) in new[] { (0, -XYZ.BasisY), (1, XYZ.BasisX), (2, XYZ.BasisZ) })
+            {
+                settings.PlaneIndex = plane;
+                SectionCommand.PreviewCut(preview, new UIDocument(doc), pipe, new XYZ(4, 0, 3), 300, settings);
+                Outline shown = preview.GetBoundingBox(view);
+                // The slice is 2 × 200 mm across the plane, whose middle is 100 mm from the click.
+                Assert.Equal(400, UnitConversion.FromInternalMillimeters(Math.Abs((shown.MaximumPoint - shown.MinimumPoint).DotProduct(normal))), 6);
+                Assert.Equal(100, UnitConversion.FromInternalMillimeters(((shown.MaximumPoint + shown.MinimumPoint) / 2 - new XYZ(4, 0, 3)).DotProduct(normal)), 6);
+            }
+        }
+        finally
+        {
+            preview.Close();
         }
     }
 
