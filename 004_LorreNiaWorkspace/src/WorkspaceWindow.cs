@@ -80,13 +80,14 @@ namespace LorreNia.Workspace
 			var root=new DockPanel();
 			DockPanel.SetDock(bar,Dock.Top);root.Children.Add(bar);
 			DockPanel.SetDock(status,Dock.Bottom);root.Children.Add(status);
-			root.Children.Add(new Border {Background=new SolidColorBrush(Color.FromRgb(0x2B,0x2B,0x2B)),Child=view});
+			// The mouse is taken on the backed border: a Viewport3D alone is hit only where a model is drawn.
+			var pane=new Border {Background=new SolidColorBrush(Color.FromRgb(0x2B,0x2B,0x2B)),Child=view};root.Children.Add(pane);
 			Content=root;
 
-			view.MouseLeftButtonDown+=(s,e)=>{dragging=true;moved=false;lastMouse=e.GetPosition(view);view.CaptureMouse();};
-			view.MouseLeftButtonUp+=(s,e)=>{view.ReleaseMouseCapture();dragging=false;if(!moved) Pick(e.GetPosition(view));};
-			view.MouseMove+=MouseDrag;
-			view.MouseWheel+=(s,e)=>{if(atStation==null) camera.Position+=camera.LookDirection*(e.Delta>0?0.15:-0.15);else camera.FieldOfView=Math.Max(20,Math.Min(110,camera.FieldOfView-e.Delta/40.0));};
+			pane.MouseLeftButtonDown+=(s,e)=>{dragging=true;moved=false;lastMouse=e.GetPosition(view);view.CaptureMouse();};
+			pane.MouseLeftButtonUp+=(s,e)=>{view.ReleaseMouseCapture();dragging=false;if(!moved) Pick(e.GetPosition(view));};
+			pane.MouseMove+=MouseDrag;
+			pane.MouseWheel+=(s,e)=>{if(atStation==null) camera.Position+=camera.LookDirection*(e.Delta>0?0.15:-0.15);else camera.FieldOfView=Math.Max(20,Math.Min(110,camera.FieldOfView-e.Delta/40.0));};
 
 			if(pipe!=null) Loaded+=(s,e)=>Connect(pipe);
 			if(revit>0) WatchRevit(revit);

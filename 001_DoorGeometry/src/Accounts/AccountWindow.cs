@@ -45,7 +45,7 @@ namespace Accounts
 
             private void ShowMain(string message)
             {
-                body.Children.Clear();
+                ClearBody();
                 if (License.IsSignedIn)
                 {
                     License.LicenseToken token = License.CurrentLicense;
@@ -79,7 +79,7 @@ namespace Accounts
 
             private void ShowTrial()
             {
-                body.Children.Clear();
+                ClearBody();
                 SetStatus("Create your account: a code is sent to the email address.", false);
                 body.Children.Add(DialogHelpers.CreateLabeledRow("Name", name));
                 body.Children.Add(DialogHelpers.CreateLabeledRow("Email", email));
@@ -93,7 +93,7 @@ namespace Accounts
 
             private void ShowCode()
             {
-                body.Children.Clear();
+                ClearBody();
                 code.Clear();
                 SetStatus("Type the six-digit code sent to " + email.Text.Trim() + ".", false);
                 body.Children.Add(code);
@@ -112,6 +112,16 @@ namespace Accounts
             {
                 if (!reply.Ok) SetStatus(reply.ErrorMessage, true);
                 else if (toMain) ShowMain(null);
+            }
+
+            /// <summary>Empties the page; its fields leave their rows, as WPF puts an element in one parent only and the next page shows them again.</summary>
+            private void ClearBody()
+            {
+                foreach (UIElement row in body.Children)
+                {
+                    if (row is Grid grid && row != code) grid.Children.Clear();
+                }
+                body.Children.Clear();
             }
 
             private void SetStatus(string text, bool error)

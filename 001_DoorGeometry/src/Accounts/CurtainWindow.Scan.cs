@@ -18,7 +18,7 @@ internal sealed partial class CurtainWindow
    /// <summary>The grid of the curtain wall being edited becomes the panel's own, so Apply with nothing changed makes that wall again.</summary>
    public void LoadGrid(FacadeGrid edited)=>ChangeGrid("the grid of the curtain wall edited", ()=>planView.Model=grid=edited.Clone());
 
-   /// <summary>The scanned size, spans and mullions replace the grid's; its cells become glass. Without a scan nothing changes.</summary>
+   /// <summary>The scanned size, bottom above the level, spans and mullions replace the grid's; its cells become glass. Without a scan nothing changes.</summary>
    void ApplyScanGrid()
    {
       if(!scanLoaded||scanGrid==null)
@@ -28,6 +28,7 @@ internal sealed partial class CurtainWindow
       }
       grid.Width=scanGrid.Width;
       grid.Height=scanGrid.Height;
+      grid.BaseOffset=scanGrid.BaseOffset;
       grid.ColumnWidths=new(scanGrid.ColumnWidths);
       grid.RowHeights=new(scanGrid.RowHeights);
       grid.Cells=new(scanGrid.Cells);

@@ -33,12 +33,13 @@ namespace Accounts
             _preview.Click += OnPreviewClick;
             _publish = MakeButton("Place", "2 Pick to Place a beam of the chosen type along its points.");
             _publish.Click += OnPublishClick;
-            _compare = MakeSmallButton("Compare", "Scan once: the types are compared on the points.");
-            _compare.Click += OnPickClick;
+            Button compare = MakeSmallButton("Compare", "Scan once: the types are compared on the points.");
+            compare.Click += OnPickClick;
             _place = MakeSmallButton("Place once", "Place one beam of the chosen type.");
             _place.Click += OnPlaceClick;
-            Button cancel = MakeSmallButton("Cancel", "Ends the pick (Esc).");
-            cancel.Click += OnCancelClick;
+            // SetMode enables it only while a pick runs.
+            _compare = MakeSmallButton("Cancel", "Ends the pick (Esc).");
+            _compare.Click += OnCancelClick;
             _marking = new CheckBox { Content = "Disallow joins at the ends", Margin = new Thickness(0, 6, 0, 0) };
             _lock = new CheckBox { Content = "Join to the framing it meets", IsChecked = true, Margin = new Thickness(0, 2, 0, 6) };
             _status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
@@ -55,7 +56,9 @@ namespace Accounts
             _previewHost.PreviewMouseDown += OnCanvasMouseDown;
             _previewHost.PreviewMouseMove += OnCanvasMouseMove;
             _previewHost.PreviewMouseUp += OnCanvasMouseUp;
-            _previewHost.SizeChanged += OnCanvasSizeChanged;
+            // The preview follows its 1 px frame's size; its own would shrink it at every resize.
+            Border previewFrame = new Border { Child = _previewHost, BorderBrush = Brushes.Gainsboro, BorderThickness = new Thickness(1) };
+            previewFrame.SizeChanged += OnCanvasSizeChanged;
 
             _familyPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 6) };
             foreach (string view in new[] { "Section", "Top", "Side", "3D" })
@@ -113,10 +116,10 @@ namespace Accounts
                 box.TextChanged += (s, e) => { _refreshTimer.Stop(); _refreshTimer.Start(); };
 
             StackPanel modes = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            foreach (Button button in new[] { _preview, _publish, _compare, _place, cancel })
+            foreach (Button button in new[] { _preview, _publish, compare, _place, _compare })
                 modes.Children.Add(button);
             StackPanel root = new StackPanel { Margin = new Thickness(10) };
-            foreach (UIElement element in new UIElement[] { _title, _combo, modes, _marking, _lock, _status, _previewHost, _familyPanel,
+            foreach (UIElement element in new UIElement[] { _title, _combo, modes, _marking, _lock, _status, previewFrame, _familyPanel,
                 new TextBlock { Text = "New type from the section", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 4) },
                 _families, sizes, _error, _applyButton })
                 root.Children.Add(element);

@@ -26,7 +26,7 @@ namespace RevitBoard
         static BoardWindow _instance;
         static ModelContext _context;
 
-        readonly BoardSettings _settings = BoardSettings.Load();
+        BoardSettings _settings = BoardSettings.Load();
         readonly BoardCanvas _canvas = new BoardCanvas();
         readonly ListBox _list = new ListBox { MinWidth = 190 };
         readonly TextBlock _where = new TextBlock { Margin = new Thickness(6, 4, 6, 4), TextWrapping = TextWrapping.Wrap, Opacity = 0.7 };
@@ -192,6 +192,7 @@ namespace RevitBoard
             {
                 _session = BoardSession.Open(path, Scope, _context?.Key, ImageStore.Shared, out BoardDocument doc);
                 _canvas.LoadDocument(doc);
+                _settings = BoardSettings.Load();
                 if (Scope == BoardScope.Personal) _settings.LastPersonalBoard = _session.Name;
                 else _settings.Model(_context.Key, true).LastBoard = _session.Name;
                 _settings.Save();
@@ -227,9 +228,11 @@ namespace RevitBoard
         void Leave()
         {
             if (_session == null) return;
+            _canvas.EndEdit();
             SyncNow();
             Presence.Leave(_session.FilePath);
             _session = null;
+            _settings = BoardSettings.Load();
             _settings.Width = RestoreBounds.Width > 0 ? RestoreBounds.Width : Width;
             _settings.Height = RestoreBounds.Height > 0 ? RestoreBounds.Height : Height;
             _settings.Left = RestoreBounds.Left; _settings.Top = RestoreBounds.Top;

@@ -21,7 +21,8 @@ namespace RevitBoard.Viewpoints
             grid.Columns.Add(new DataGridTextColumn { Header = "Width", Binding = new System.Windows.Data.Binding("Width") });
             grid.Columns.Add(new DataGridComboBoxColumn { Header = "Kind (own)", ItemsSource = new[] { "Text", "Number", "Check", "Date", "Choice" },
                 SelectedItemBinding = new System.Windows.Data.Binding("Kind") });
-            grid.Columns.Add(new DataGridTextColumn { Header = "Choices (own, one per line)", Binding = new System.Windows.Data.Binding("Choices"), Width = 200 });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Choices (own, one per line)", Binding = new System.Windows.Data.Binding("Choices"), Width = 200,
+                EditingElementStyle = new Style(typeof(TextBox)) { Setters = { new Setter(TextBox.AcceptsReturnProperty, true) } } });
 
             var add = new Button { Content = "+ Own column", Margin = new Thickness(10, 0, 0, 0) };
             add.Click += (_, _) =>

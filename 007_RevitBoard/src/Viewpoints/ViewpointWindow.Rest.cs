@@ -55,7 +55,7 @@ namespace RevitBoard.Viewpoints
         private ServerMirror ot;
         private TableDef ow;                // the table shown
         private string pd = TableStore.DefaultId;
-        private string pc;                  // the table the grid columns were built for
+        private string pc;                  // the store and table the grid columns were built for
         private bool filling;
 
         private Button qx => SaveButton;
@@ -175,6 +175,7 @@ namespace RevitBoard.Viewpoints
 
         private void ApplyFilter()
         {
+            CommitGridEdits();
             CollectionViewSource.GetDefaultView(rw.ItemsSource ?? rw.Items).Filter = x => x is ViewpointEntry e && Shows(e);
             CollectionViewSource.GetDefaultView(rows).Filter = x => x is RowVm r && Shows(r.Entry);
         }
@@ -361,8 +362,8 @@ namespace RevitBoard.Viewpoints
 
         private void RebuildColumns()
         {
-            if (ow == null || pc == ow.Id) return;
-            pc = ow.Id;
+            if (ow == null || pc == py?.Root + ow.Id) return;
+            pc = py?.Root + ow.Id;
             rl.Columns.Clear();
             foreach (ColumnDef def in ow.Columns.Where(c => c.Visible))
             {
@@ -424,7 +425,7 @@ namespace RevitBoard.Viewpoints
         {
             if (ow == null) return;
             var shown = rl.Columns.OrderBy(c => c.DisplayIndex).Select(c => c.Header).OfType<av>().Select(h => h.A).ToList();
-            ow.Columns = shown.Concat(ow.Columns.Where(c => !shown.Contains(c))).ToList();
+            ow.Columns = shown.Concat(ow.Columns.Where(c => !shown.Any(s => s.Key == c.Key))).ToList();
             SaveTable();
         }
 
