@@ -133,6 +133,7 @@ namespace QuateRix.Protocol
           + N("azimuth", "degrees, default 225 (eye at -X -Y)") + "," + N("elevation", "degrees, default 30") + ","
           + B("scan", "show the point clouds (default true)") + "," + B("model", "show model elements (default true)") + ","
           + E("style", "visual style (default shaded)", "shaded", "hidden", "wireframe", "realistic") + ","
+          + N("top", "cut the box at this height mm (see inside a room under its ceiling)") + ","
           + N("pixels", "image width in pixels (default 1200, max 2400)") + "," + Revit,
           "x", "y", "z")),
 
@@ -156,8 +157,7 @@ namespace QuateRix.Protocol
           N("x", "target X mm") + "," + N("y", "target Y mm") + "," + N("z", "target Z mm") + ","
           + S("station", "station id or name (optional)") + ","
           + N("fov", "horizontal field of view in degrees (default 60, 10..120)") + ","
-          + N("pixels", "image width in pixels (default 1200, max 2400)") + ","
-          + N("top", "cut the box at this height mm (see inside a room under its ceiling)") + "," + Revit,
+          + N("pixels", "image width in pixels (default 1200, max 2400)") + "," + Revit,
           "x", "y", "z")),
 
       new ToolInfo(

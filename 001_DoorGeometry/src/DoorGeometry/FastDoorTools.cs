@@ -156,6 +156,9 @@ internal static class FastDoorTools
                 }
             }
 
+            // A Fast Door type's stored data follows, since ReadDoorSizes reads the sizes from it.
+            ((Element)ag).LookupParameter("FastDoor_Data")?.Set(ac.ToData());
+
             //////////////////////////////////////////////////////////////////
             // the door changes type only when the type differs
             if (((Element)ab.Symbol).Id != ((Element)ag).Id)

@@ -101,7 +101,10 @@ public abstract class FamilyNameLookup : global::App.Commands.RevitCommandBase
         }
         else
         {
-            XYZ click = global::DoorGeometry.PipeFitPicker.PickPoint(context.ActiveDocument, context.CloudViewState, CommandText + "  ·  Click on a wall (Esc to stop)");
+            string prompt = CommandText + "  ·  Click on a wall (Esc to stop)";
+            // From the side the click must lie on the face: a pick on the work plane is put onto the scan.
+            XYZ click = fromAbove ? global::DoorGeometry.PipeFitPicker.PickPoint(context.ActiveDocument, context.CloudViewState, prompt)
+                : global::DoorGeometry.PipeFitPicker.PickFitPoint(context.ActiveDocument, context.PointClouds, settings, prompt, 1, context.CloudViewState);
             report = fromAbove
                 ? Geometry.WallFitter.FitWallInGap(ToMetres(Flatten(click), cut.Value), sampler, tolerances)
                 : Geometry.WallFitter.FitWallAtClick(global::DoorGeometry.PipeFitPicker.ToMetres(click), global::DoorGeometry.PipeFitPicker.ToMetres(viewDirection.Negate()), sampler, tolerances);

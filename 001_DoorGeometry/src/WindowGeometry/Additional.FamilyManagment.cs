@@ -253,6 +253,8 @@ namespace WindowGeometry
 						parameter.Set(UnitConversion.ToInternalMillimeters(keyValuePair.Value));
 					}
 				}
+				// A Fast Window type's stored data follows, since ReadWindowSizes reads the sizes from it.
+				familySymbol2.LookupParameter("FastWindow_Data")?.Set(sizes.ToData());
 				// The type's sizes are written before the instance is moved onto it.
 				if (window.Symbol.Id != familySymbol2.Id)
 				{

@@ -327,7 +327,7 @@ namespace Cancellation
                 if (marker != null)
                 {
                     DirectShape shape = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
-                    shape.SetShape(new List<GeometryObject> { MarkerSolid(BoundingBoxOf(marker), sphere) });
+                    shape.SetShape(new List<GeometryObject> { MarkerSolid(BoundingBoxOf(marker), sphere, marker.TaperY) });
                     markerDocument = doc;
                     markerId = shape.Id;
                 }
@@ -335,7 +335,7 @@ namespace Cancellation
             }
         }
 
-        private static Solid MarkerSolid(BoundingBoxXYZ box, bool sphere)
+        private static Solid MarkerSolid(BoundingBoxXYZ box, bool sphere, double taperY)
         {
             Transform t = box.Transform;
             XYZ size = box.Max - box.Min;
@@ -349,7 +349,8 @@ namespace Cancellation
                 profile.Append(Line.CreateBound(centre + t.BasisZ * radius, centre - t.BasisZ * radius));
                 return GeometryCreationUtilities.CreateRevolvedGeometry(frame, new List<CurveLoop> { profile }, 0, 2 * Math.PI);
             }
-            var corners = new[] { box.Min, new XYZ(box.Max.X, box.Min.Y, box.Min.Z), new XYZ(box.Max.X, box.Max.Y, box.Min.Z), new XYZ(box.Min.X, box.Max.Y, box.Min.Z) }
+            // With a taper the Min.X end is TaperY across instead, from the Y = 0 side: a wedge.
+            var corners = new[] { new XYZ(box.Min.X, taperY < 0 ? box.Max.Y + taperY : box.Min.Y, box.Min.Z), new XYZ(box.Max.X, box.Min.Y, box.Min.Z), new XYZ(box.Max.X, box.Max.Y, box.Min.Z), new XYZ(box.Min.X, taperY > 0 ? box.Min.Y + taperY : box.Max.Y, box.Min.Z) }
                 .Select(t.OfPoint).ToList();
             var loop = new CurveLoop();
             for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));

@@ -214,6 +214,25 @@ public sealed class AddinTests : IDisposable
     }
 
     [Fact]
+    public void A_gap_widening_along_the_ceiling_edge_is_marked_by_a_wedge_that_fills_it()
+    {
+        Wall(0, 0, 20, 0);                                  // its north face at y = 100 mm
+        Change(() =>
+        {
+            var c = new[] { new XYZ(2, 105 * Mm, 0), new XYZ(12, 140 * Mm, 0), new XYZ(12, 10, 0), new XYZ(2, 10, 0) };   // 5 mm off at one end, 40 at the other
+            Ceiling.Create(doc, new List<CurveLoop> { CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList()) },
+                new CeilingType(doc).Id, level.Id).get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM).Set(2700 * Mm);
+        });
+        var gap = Assert.Single(Ask<GapCheckResult>(done => host.RunGapCheck(new GapCheckOptions(), done)).Findings);
+        var issue = new GapIssue();
+        issue.Fill(gap);
+        host.ShowMarker(issue.Marker, null);
+        var wedge = (Solid)((DirectShape)new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Single()).get_Geometry(new Options()).Single();
+        Assert.Equal(gap.Length * (gap.StartGap + gap.EndGap) / 2 * (issue.Marker.Max.Z - issue.Marker.Min.Z), wedge.Volume, 1e-3);
+        host.ShowMarker(null, null);
+    }
+
+    [Fact]
     public void Deviation_map_of_a_scanned_wall_counts_the_bands_finds_the_red_place_and_recolours()
     {
         Wall wall = Wall(0, 0, 10, 0);

@@ -143,4 +143,12 @@ public class HandlerTests
         Assert.Contains("No model is open", Assert.Throws<InvalidOperationException>(() => m.Call("list_levels")).Message);
         Assert.Contains("No model open", m.Call("status").Text);
     }
+
+    [Fact]
+    public void The_top_cut_is_offered_by_model_view_which_reads_it_not_by_photo_view()
+    {
+        string Schema(string tool) => QuateRix.Protocol.ToolCatalog.All.Single(t => t.Name == tool).Schema;
+        Assert.Contains("\"top\"", Schema("model_view"));
+        Assert.DoesNotContain("\"top\"", Schema("photo_view"));
+    }
 }

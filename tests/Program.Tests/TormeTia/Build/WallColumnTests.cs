@@ -52,6 +52,21 @@ public class WallColumnTests
     }
 
     [Fact]
+    public void FastWallSeenFromTheSidePutsTheClickOnTheFaceItShows()
+    {
+        UIApplication ui = Project(Scene.Wall(0.2), out Document doc);
+        doc.ActiveView = new View3D(doc) { ViewDirection = XYZ.BasisY.Negate() };
+        // The click lands on the work plane across the view, through the middle of the scan.
+        ui.ActiveUIDocument.Selection.Picks.Enqueue(new XYZ(2 / Ft, 0.1 / Ft, 1.4 / Ft));
+
+        Assert.Equal(Result.Succeeded, new FastWall().Run(ui));
+
+        Wall wall = OnlyWall(doc);
+        Assert.Equal("Wall-200-mm", wall.WallType.Name);
+        Assert.Equal(4, ((LocationCurve)wall.Location).Curve.Length * Ft, 0.05);
+    }
+
+    [Fact]
     public void AClickOnNoWallIsRefusedAndBuildsNothing()
     {
         UIApplication ui = Project(Scene.Wall(0.2), out Document doc);

@@ -97,4 +97,39 @@ public class DoorWindowTests
         BoundingBoxXYZ box = window.get_BoundingBox(null);
         Assert.Equal(1.5, (box.Max.Z - box.Min.Z) * Ft, 3);
     }
+
+    [Fact]
+    public void EditDoorGivesAFastDoorATypeOfTheNewSizeThatReadsBackAsIt()
+    {
+        Document doc = Project(out Wall wall);
+        FamilySymbol type = DoorBuilder.FindOrCreateDoorSymbol(doc, new DoorFrameModel { Sizes = new DoorSizes { Leaves = 1, Width = 900, Height = 2100, RoughWidth = 1000, RoughHeight = 2150 }, DefaultWallThickness = 200 }, out _);
+        FamilyInstance door;
+        using (Transaction t = new Transaction(doc, "door"))
+        {
+            t.Start();
+            type.Activate();
+            door = doc.Create.NewFamilyInstance(new XYZ(2 / Ft, 0, 0), type, wall, null, StructuralType.NonStructural);
+            t.Commit();
+        }
+        DoorSizes sizes = FastDoorTools.ReadDoorSizes(door, out _);
+        sizes.Width = 1000;
+
+        Assert.Equal("1000 x 2100", FastDoorTools.EditDoorType(doc, door, sizes).Name);
+        Assert.Equal(1000, FastDoorTools.ReadDoorSizes(door, out bool fast).Width);
+        Assert.True(fast);
+    }
+
+    [Fact]
+    public void EditWindowGivesAFastWindowATypeOfTheNewSizeThatReadsBackAsIt()
+    {
+        Document doc = Project(out Wall wall);
+        WindowSizes sizes = new WindowSizes { RoughWidth = 1800, RoughHeight = 1500, Width = 1680, Height = 1380, Kind = "FIX" };
+        FamilyInstance window = EditWindowCommand.PlaceWindow(doc, sizes, wall, new XYZ(3 / Ft, 0, 0.9 / Ft), XYZ.BasisY.Negate(), out _);
+        WindowSizes read = WindowGeometry.WindowHelpers.ReadWindowSizes(window, out _);
+        read.Width = 1980;
+
+        Assert.Equal("1980 x 1380", WindowGeometry.WindowHelpers.ApplyWindowSizes(doc, window, read).Name);
+        Assert.Equal(1980, WindowGeometry.WindowHelpers.ReadWindowSizes(window, out bool fast).Width);
+        Assert.True(fast);
+    }
 }
