@@ -95,4 +95,20 @@ public class SyncServerTests : IDisposable
         Assert.True(Wait(() => { b.Scan(); return b.Get(made.Id) != null; }, 40));
         Assert.True(Wait(() => ma.Waiting == 0 && !File.Exists(Path.Combine(a.Root, ServerMirror.OutboxFile))));
     }
+
+    [Fact]
+    public void A_row_deleted_while_the_server_is_down_stays_deleted_when_it_is_back()
+    {
+        var code = Project();
+        var (a, ma) = Copy("A", code);
+        var made = a.Create(Vp("Gone"), null);
+        Assert.True(Wait(() => ma.Waiting == 0));
+        server.Stop();
+        Assert.True(Wait(() => !ma.Connected));
+        a.Delete(a.Get(made.Id), "A");
+        server.Start();
+        Assert.True(Wait(() => ma.Connected && ma.Waiting == 0, 40));
+        a.Scan();
+        Assert.Null(a.Get(made.Id));
+    }
 }

@@ -175,7 +175,15 @@ namespace RevitBoard.Viewpoints.Sync
 
 		private void Sent(string id)
 		{
-			_links.Send(new Msg { T = "delete", Id = id });
+			Msg d = new Msg { T = "delete", Id = id };
+			_links.Send(d);
+			// Until the server confirms the delete, a row it sends (the catch-up after connecting)
+			// stays deleted here: the row's "" entry marks it.
+			lock (_gate)
+			{
+				_cache[id] = new Dictionary<string, (string, string)> { [""] = (d.Req, null) };
+			}
+
 			Outbox();
 		}
 
@@ -347,16 +355,18 @@ namespace RevitBoard.Viewpoints.Sync
 		}
 
 		// A row from the server, with the fields still waiting to be confirmed kept at the value
-		// set here; a null value here removes the field.
+		// set here; a null value here removes the field, and a row deleted here stays deleted.
 		private void ApplyRow(Msg f)
 		{
 			Dictionary<string, string> now =
 				f.Fields ?? new Dictionary<string, string>();
+			bool deleted = f.Deleted;
 			lock (_gate)
 			{
 				Dictionary<string, (string Req, string Value)> of_the_row = null;
 				if (_cache.TryGetValue(f.Id, out of_the_row))
 				{
+					deleted |= of_the_row.ContainsKey("");
 					foreach (KeyValuePair<string, (string Req, string Value)> kv in of_the_row)
 					{
 						if (kv.Value.Value == null)
@@ -371,7 +381,7 @@ namespace RevitBoard.Viewpoints.Sync
 				}
 			}
 
-			Later(f.Seq, "row " + f.Id, () => _this.ApplyRemote(f.Id, now, f.Deleted));
+			Later(f.Seq, "row " + f.Id, () => _this.ApplyRemote(f.Id, now, deleted));
 		}
 
 		// One change that cannot be written does not stop the ones received with it, and the
