@@ -161,17 +161,7 @@ namespace Commands
             {
                 using (PipeFitPicker.PickSession session = PipeFitPicker.StartPickSession(uidoc, clouds, settings))
                 {
-                    while (true)
-                    {
-                        try
-                        {
-                            points.Add(PipeFitPicker.PickFitPoint(uidoc, clouds, settings, ToolName + "  ·  Click point " + (points.Count + 1) + " on the scan, around the surface and inside it (Esc when done)", points.Count + 1, session));
-                        }
-                        catch (UtilityException offScan)
-                        {
-                            TaskDialog.Show(ToolName, offScan.Message);
-                        }
-                    }
+                    SurfaceTools.PickPoints(ToolName, uidoc, clouds, settings, session, points, null);
                 }
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)

@@ -53,7 +53,7 @@ public class SurfaceTools : RevitCommandBase
             using var session = PipeFitPicker.StartPickSession(uiDocument, clouds, settings);
             while (true)
             {
-                PickPoints(uiDocument, clouds, settings, session, points, preview);
+                PickPoints(TransactionName, uiDocument, clouds, settings, session, points, preview);
 
                 var plan = new PointSet(points, settings.SurfaceMinPointSpacingMm, settings.SurfaceMinPointSpacingMm);
                 var dialog = SurfaceDialog.Ask(app.MainWindowHandle, plan, kind,
@@ -98,7 +98,7 @@ public class SurfaceTools : RevitCommandBase
     }
 
     /// <summary>Adds the clicks, each resolved onto the scan, until Esc; a click off the scan is told and picking goes on.</summary>
-    internal static void PickPoints(UIDocument uiDocument, List<PointCloudInstance> clouds, FitSettings settings, PipeFitPicker.PickSession session, List<XYZ> points, SurfacePreview? preview)
+    internal static void PickPoints(string toolName, UIDocument uiDocument, List<PointCloudInstance> clouds, FitSettings settings, PipeFitPicker.PickSession session, List<XYZ> points, SurfacePreview? preview)
     {
         try
         {
@@ -107,11 +107,11 @@ public class SurfaceTools : RevitCommandBase
                 try
                 {
                     points.Add(PipeFitPicker.PickFitPoint(uiDocument, clouds, settings,
-                        string.Format("{0}  ·  Click point {1} on the scan, around the surface and inside it (Esc when done)", TransactionName, points.Count + 1), points.Count + 1, session));
+                        string.Format("{0}  ·  Click point {1} on the scan, around the surface and inside it (Esc when done)", toolName, points.Count + 1), points.Count + 1, session));
                 }
                 catch (UtilityException offScan)
                 {
-                    TaskDialog.Show(TransactionName, offScan.Message);
+                    TaskDialog.Show(toolName, offScan.Message);
                     continue;
                 }
                 RunSurfaceSketch(preview, uiDocument, points, settings.SurfaceMinPointSpacingMm);

@@ -63,7 +63,7 @@ public class SurfaceTests
         UIDocument ui = GroundScanAndClicks(out List<PointCloudInstance> clouds);
         List<XYZ> points = new();
         using (PipeFitPicker.PickSession session = PipeFitPicker.StartPickSession(ui, clouds, settings))
-            SurfaceTools.PickPoints(ui, clouds, settings, session, points, null);
+            SurfaceTools.PickPoints("Pick to Surface", ui, clouds, settings, session, points, null);
         FloorType type = new FloorType(doc, "Generic 150", null);
         Floor floor = (Floor)SurfaceBuilder.CreateFloor(doc, new SymbolReference(type.Id, type.Name), new PointSet(points, settings.SurfaceMinPointSpacingMm, settings.SurfaceMinPointSpacingMm), level);
 
