@@ -35,7 +35,7 @@ public class Ceiling : Element
 	/// <summary>Off Revit: the ceiling's body, its sketch's boundary up from its height (its level plus its height offset) by its type's thickness.</summary>
 	public override GeometryElement get_Geometry(Options options)
 	{
-		double bottom = ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0) + (get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0);
+		double bottom = AboveLevel(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM);
 		return Slab((Document?.GetElement(SketchId) as Sketch)?.Profile.FirstOrDefault(), bottom, (Document?.GetElement(GetTypeId()) as CeilingType)?.GetCompoundStructure()?.GetWidth() ?? 0);
 	}
 }

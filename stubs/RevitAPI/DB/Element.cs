@@ -60,6 +60,9 @@ public class Element : IDisposable
 	/// <summary>The element's geometry in model coordinates; null for an element without geometry.</summary>
 	public virtual GeometryElement get_Geometry(Options options) => null;
 
+	/// <summary>Off Revit: the height of the element's level plus the offset from it that the parameter holds.</summary>
+	protected double AboveLevel(BuiltInParameter offset) => ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0) + (get_Parameter(offset)?.AsDouble() ?? 0);
+
 	/// <summary>Off Revit: the body of a slab (floor, roof, ceiling): its boundary's first loop laid flat at the bottom, extruded up by the thickness; null without either.</summary>
 	protected static GeometryElement Slab(IEnumerable<Curve> boundary, double bottom, double thickness)
 	{

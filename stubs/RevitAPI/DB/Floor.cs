@@ -32,7 +32,7 @@ public class Floor : HostObject
 	/// <summary>Off Revit: the floor's body, its sketch's boundary down from its top (its level plus its height offset) by its type's thickness.</summary>
 	public override GeometryElement get_Geometry(Options options)
 	{
-		double top = ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0) + (get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0);
+		double top = AboveLevel(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
 		double thickness = FloorType?.GetCompoundStructure()?.GetWidth() ?? 0;
 		return Slab((Document?.GetElement(SketchId) as Sketch)?.Profile.FirstOrDefault(), top - thickness, thickness);
 	}

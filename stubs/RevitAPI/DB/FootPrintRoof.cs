@@ -32,7 +32,7 @@ public class FootPrintRoof : RoofBase
 	/// <summary>Off Revit: the roof's body, flat: its footprint down from its top (its level plus its base offset) by its type's thickness.</summary>
 	public override GeometryElement get_Geometry(Options options)
 	{
-		double top = ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0) + (get_Parameter(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM)?.AsDouble() ?? 0);
+		double top = AboveLevel(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM);
 		double thickness = RoofType?.GetCompoundStructure()?.GetWidth() ?? 0;
 		return Slab(profiles.Size > 0 ? profiles.get_Item(0).Select(c => c.GeometryCurve) : null, top - thickness, thickness);
 	}

@@ -45,7 +45,7 @@ public class Toposolid : HostObject
 	public override GeometryElement get_Geometry(Options options)
 	{
 		double thickness = (Document?.GetElement(GetTypeId()) as ToposolidType)?.GetCompoundStructure()?.GetWidth() ?? 0;
-		XYZ top = new XYZ(0, 0, ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0) + (get_Parameter(BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0));
+		XYZ top = new XYZ(0, 0, AboveLevel(BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM));
 		// A point shaped again at the same place in plan stands for the one before it.
 		List<XYZ> points = GetSlabShapeEditor().SlabShapeVertices.Select(v => v.Position).GroupBy(p => (Math.Round(p.X, 6), Math.Round(p.Y, 6))).Select(g => g.Last() + top).ToList();
 		if (points.Count < 3 || thickness <= 0) return null;

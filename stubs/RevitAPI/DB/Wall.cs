@@ -52,7 +52,7 @@ public class Wall : Element
 	public override GeometryElement get_Geometry(Options options)
 	{
 		if (Location is not LocationCurve { Curve: Line line } || Width <= 0) return null;
-		double bottom = ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0) + (get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0);
+		double bottom = AboveLevel(BuiltInParameter.WALL_BASE_OFFSET);
 		XYZ a = line.GetEndPoint(0), b = line.GetEndPoint(1), across = XYZ.BasisZ.CrossProduct(b - a).Normalize() * (Width / 2);
 		List<XYZ> corners = new[] { a - across, b - across, b + across, a + across }.Select(p => new XYZ(p.X, p.Y, bottom)).ToList();
 		CurveLoop loop = CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(corners[i], corners[(i + 1) % 4])).ToList());
