@@ -246,11 +246,13 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
     /// <summary>
     /// Shows a door's sizes in the boxes (a scanned opening, or a door to edit) with the wall's
     /// thickness. A door of another family shows its width, height and name only: its design
-    /// boxes stay as they were.
+    /// boxes stay as they were. A door read from the scan keeps its rough sizes as the scanned
+    /// opening ("Use the scanned opening"); a door to edit has none.
     /// </summary>
-    public void LoadDoor(DoorSizes door, bool isFastDoor, double wallThickness)
+    public void LoadDoor(DoorSizes door, bool isFastDoor, double wallThickness, bool scanned = false)
     {
         silentRead = true;
+        detectedOpening = scanned ? new[] { door.RoughWidth, door.RoughHeight } : null;
         widthBox.Text = LengthUnits.FormatLength(door.Width);
         heightBox.Text = LengthUnits.FormatLength(door.Height);
         roughWidthBox.Text = LengthUnits.FormatLength(door.RoughWidth > 0d ? door.RoughWidth : door.Width);

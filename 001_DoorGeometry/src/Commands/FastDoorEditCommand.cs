@@ -99,7 +99,7 @@ namespace Commands
 			DoorPanelController.selectedLocation = new XYZ(onLine.X, onLine.Y, low.Z);
 			DoorPanelController.selectedPoint = PipeFitPicker.ToModel(frame.Normal).Normalize();
 			DoorPanelController.isSnapped = true;
-			DoorPanelController.Panel?.LoadDoor(sizes, true, UnitConversion.FromInternalMillimeters(wall.Width));
+			DoorPanelController.Panel?.LoadDoor(sizes, true, UnitConversion.FromInternalMillimeters(wall.Width), true);
 			DoorPanelController.SendInput(ToolName + ": " + sizes.Width + " x " + sizes.Height + " mm read from the scan in wall " + RevitHelpers.GetIdValue(wall.Id) + ". Check the sizes, then Apply.", true);
 			return Result.Succeeded;
 		}

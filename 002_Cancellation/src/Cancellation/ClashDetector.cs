@@ -139,7 +139,10 @@ namespace Cancellation
             return null;
         }
 
-        /// <summary>Where two bodies come within the distance without touching: the closest corner of one to the faces of the other.</summary>
+        /// <summary>
+        /// Where two bodies come within the distance without touching: the closest corner of one to the
+        /// faces of the other, or, where members cross away from their corners, the closest edges.
+        /// </summary>
         private static ClashFound Near(List<Solid> a, List<Solid> b, double distance)
         {
             if (Overlap(a, b, 0) != null) return null;
@@ -165,10 +168,45 @@ namespace Cancellation
                 for (int i = 0; i < gaps.Length; i++)
                     if (!float.IsNaN(gaps[i]) && gaps[i] < best) { best = gaps[i]; from = new XYZ(points[i * 3], points[i * 3 + 1], points[i * 3 + 2]); }
             }
+            // Crossing members come closest between an edge of one body's mesh and an edge of the other's.
+            List<(XYZ, XYZ)> edgesB = MeshEdges(b);
+            foreach (var (p0, p1) in MeshEdges(a))
+                foreach (var (q0, q1) in edgesB)
+                {
+                    if (Enumerable.Range(0, 3).Any(k => Math.Min(p0[k], p1[k]) - distance > Math.Max(q0[k], q1[k]) || Math.Min(q0[k], q1[k]) - distance > Math.Max(p0[k], p1[k]))) continue;
+                    var (onP, onQ) = ClosestPoints(p0, p1, q0, q1);
+                    double gap = onP.DistanceTo(onQ);
+                    if (gap <= distance && gap < best) { best = gap; from = (onP + onQ) / 2; }
+                }
             if (from == null) return null;
             double pad = Math.Max(best, 0.05);
             to = new XYZ(pad, pad, pad);
             return new ClashFound { DistanceMm = best * 304.8, Center = Vec(from), Min = Vec(from - to), Max = Vec(from + to) };
+        }
+
+        /// <summary>The sides of every triangle of the bodies' faces.</summary>
+        private static List<(XYZ, XYZ)> MeshEdges(List<Solid> solids)
+        {
+            var edges = new List<(XYZ, XYZ)>();
+            foreach (Solid solid in solids) foreach (Face face in solid.Faces)
+            {
+                Mesh mesh = face.Triangulate();
+                for (int t = 0; t < mesh.NumTriangles; t++)
+                    for (int v = 0; v < 3; v++) edges.Add((mesh.get_Triangle(t).get_Vertex(v), mesh.get_Triangle(t).get_Vertex((v + 1) % 3)));
+            }
+            return edges;
+        }
+
+        /// <summary>The closest points of the segments p0–p1 and q0–q1, one on each.</summary>
+        private static (XYZ, XYZ) ClosestPoints(XYZ p0, XYZ p1, XYZ q0, XYZ q1)
+        {
+            XYZ u = p1 - p0, v = q1 - q0, w = p0 - q0;
+            double a = u.DotProduct(u), b = u.DotProduct(v), c = v.DotProduct(v), d = u.DotProduct(w), e = v.DotProduct(w);
+            double Clamp(double x) => Math.Max(0, Math.Min(1, x));
+            double s = a < 1e-12 ? 0 : Clamp(a * c - b * b > 1e-12 ? (b * e - c * d) / (a * c - b * b) : 0);
+            double t = c < 1e-12 ? 0 : (b * s + e) / c;
+            if (c < 1e-12 || t < 0 || t > 1) { t = Clamp(t); s = a < 1e-12 ? 0 : Clamp((b * t - d) / a); }
+            return (p0 + u * s, q0 + v * t);
         }
 
         private static Vec Vec(XYZ p) => new Vec(p.X, p.Y, p.Z);

@@ -15,7 +15,7 @@ public class Duct : MEPCurve
 		Duct duct = type.Shape == ConnectorProfileType.Round
 			? new Duct().Made<Duct>(document, ductTypeId, levelId, point1, point2, BuiltInCategory.OST_DuctCurves, 1, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)
 			: new Duct().Made<Duct>(document, ductTypeId, levelId, point1, point2, BuiltInCategory.OST_DuctCurves, 1, BuiltInParameter.RBS_CURVE_WIDTH_PARAM, BuiltInParameter.RBS_CURVE_HEIGHT_PARAM);
-		duct.AddParameter("System Type", StorageType.ElementId, null, BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM).Set(systemTypeId);
+		duct.AddSystem(systemTypeId, BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM);
 		return duct;
 	}
 

@@ -13,7 +13,7 @@ public class Pipe : MEPCurve
 		if (document.GetElement(systemTypeId) is not PipingSystemType) throw new Autodesk.Revit.Exceptions.ArgumentException("systemTypeId is not a piping system type.");
 		if (document.GetElement(pipeTypeId) is not Autodesk.Revit.DB.Plumbing.PipeType) throw new Autodesk.Revit.Exceptions.ArgumentException("pipeTypeId is not a pipe type.");
 		Pipe pipe = new Pipe().Made<Pipe>(document, pipeTypeId, levelId, startPoint, endPoint, BuiltInCategory.OST_PipeCurves, 1.0 / 12, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM);
-		pipe.AddParameter("System Type", StorageType.ElementId, null, BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).Set(systemTypeId);
+		pipe.AddSystem(systemTypeId, BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
 		return pipe;
 	}
 

@@ -43,6 +43,17 @@ public class MEPCurve : Element
 			AddParameter(p.ToString(), StorageType.Double, SpecTypeId.Length, p).Set(size);
 		return (T)this;
 	}
+
+	/// <summary>Off Revit: the run's system type, with its classification and a system name (no system elements here: the type's name) as read-only text.</summary>
+	protected void AddSystem(ElementId systemTypeId, BuiltInParameter typeParameter)
+	{
+		AddParameter("System Type", StorageType.ElementId, null, typeParameter).Set(systemTypeId);
+		MEPSystemType type = (MEPSystemType)Document.GetElement(systemTypeId);
+		AddParameter("System Classification", StorageType.String, null, BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM).Set(type.SystemClassification.ToString());
+		AddParameter("System Name", StorageType.String, null, BuiltInParameter.RBS_SYSTEM_NAME_PARAM).Set(type.Name);
+		get_Parameter(BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM).IsReadOnly = get_Parameter(BuiltInParameter.RBS_SYSTEM_NAME_PARAM).IsReadOnly = true;
+	}
+
 	public Level ReferenceLevel
 	{
 		get => Document?.GetElement(LevelId) as Level;

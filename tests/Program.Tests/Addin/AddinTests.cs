@@ -192,6 +192,24 @@ public sealed class AddinTests : IDisposable
     }
 
     [Fact]
+    public void A_clearance_test_finds_a_duct_crossing_30_mm_above_a_pipe()
+    {
+        Change(() =>
+        {
+            Pipe pipe = Pipe.Create(doc, doc.AddElement(new PipingSystemType()).Id, doc.AddElement(new PipeType()).Id, level.Id, new XYZ(0, 0, 3), new XYZ(10, 0, 3));
+            pipe.Diameter = 100 * Mm;                                                   // its top 50 mm above its axis
+            var duct = Autodesk.Revit.DB.Mechanical.Duct.Create(doc, new Autodesk.Revit.DB.Mechanical.MechanicalSystemType(doc).Id, doc.AddElement(new Autodesk.Revit.DB.Mechanical.DuctType()).Id,
+                level.Id, new XYZ(5, -5, 3 + 180 * Mm), new XYZ(5, 5, 3 + 180 * Mm));
+            duct.Width = 400 * Mm;
+            duct.Height = 200 * Mm;                                                     // its underside 80 mm above the pipe's axis
+        });
+        var test = new ClashTest { Kind = ClashKind.Clearance, DistanceMm = 50, A = { (long)BuiltInCategory.OST_PipeCurves }, B = { (long)BuiltInCategory.OST_DuctCurves } };
+        Assert.InRange(Assert.Single(Ask<ClashCellResult>(done => host.RunClashTest(test, 100, done)).Found).DistanceMm, 27, 33);
+        test.DistanceMm = 20;
+        Assert.Empty(Ask<ClashCellResult>(done => host.RunClashTest(test, 100, done)).Found);
+    }
+
+    [Fact]
     public void Gap_check_finds_the_gap_between_a_ceiling_and_the_wall_it_stops_short_of()
     {
         Wall(0, 0, 20, 0);                                  // its north face at y = 100 mm

@@ -66,6 +66,23 @@ public class HandlerTests
         Assert.Throws<ArgumentException>(() => m.Call("get_element", ("id", 999999)));
     }
 
+    [Fact]
+    public void Get_element_gives_a_pipes_and_a_ducts_size_in_mm_and_their_system()
+    {
+        using var m = new Model();
+        var level = Level.Create(m.Doc, 0);
+        var pipe = Autodesk.Revit.DB.Plumbing.Pipe.Create(m.Doc, new Autodesk.Revit.DB.Plumbing.PipingSystemType(m.Doc) { Name = "Domestic Cold Water" }.Id, m.Doc.AddElement(new Autodesk.Revit.DB.Plumbing.PipeType()).Id, level.Id, XYZ.Zero, new XYZ(10, 0, 3));
+        pipe.Diameter = Model.Ft(50);
+        var ductType = m.Doc.AddElement(new Autodesk.Revit.DB.Mechanical.DuctType { Shape = ConnectorProfileType.Rectangular });
+        var duct = Autodesk.Revit.DB.Mechanical.Duct.Create(m.Doc, new Autodesk.Revit.DB.Mechanical.MechanicalSystemType(m.Doc) { Name = "Supply Air" }.Id, ductType.Id, level.Id, XYZ.Zero, new XYZ(0, 10, 3));
+        duct.Width = Model.Ft(400);
+        duct.Height = Model.Ft(200);
+        var p = m.Json("get_element", ("id", pipe.Id.Value));
+        var d = m.Json("get_element", ("id", duct.Id.Value));
+        Assert.Equal((50, "Domestic Cold Water"), (Math.Round(p.GetProperty("diameter").GetDouble()), p.GetProperty("system").GetString()));
+        Assert.Equal((400, 200, "Supply Air"), (Math.Round(d.GetProperty("width").GetDouble()), Math.Round(d.GetProperty("height").GetDouble()), d.GetProperty("system").GetString()));
+    }
+
     [Theory]
     [InlineData(StorageType.Double, "length", "304.8", "set (mm)", 1.0)]
     [InlineData(StorageType.Double, "angle", "90", "set (degrees)", Math.PI / 2)]
