@@ -303,7 +303,7 @@ namespace LorreNia.Workspace
 			if(s.Image==null||!File.Exists(store.ImagePath(s)))
 			{
 				// No picture yet: Revit draws one from its point cloud.
-				Send(new WsMessage {Type="need-pano",Id=s.Id,Text=s.Name,At=new[]{s.X,s.Y,s.Z},File=Path.Combine(temp??Path.GetTempPath(),"pano-"+s.Id+".jpg")});
+				Send(new WsMessage {Type="need-pano",Id=s.Id,Text=s.Name,At=new[]{s.X,s.Y,s.Z},Forward=new[]{f[0],f[3],f[6]},Up=new[]{f[2],f[5],f[8]},File=Path.Combine(temp??Path.GetTempPath(),"pano-"+s.Id+".jpg")});
 				Say("Asking Revit for the 360 picture of \""+s.Name+"\"...");
 			}
 			else Say("At \""+s.Name+"\".");

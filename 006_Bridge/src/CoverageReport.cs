@@ -172,12 +172,13 @@ internal static class CoverageReport
         return ToolDispatcher.TextResponse(sb.EndObject().ToString());
     }
 
-    /// <summary>Per element made, the scan points near it and how far they sit from its surface, as "fitCheck".</summary>
+    /// <summary>Per element made, the scan points near it and how far they sit from its outside (its insulation's, where it has one), as "fitCheck".</summary>
     public static void AddFitChecks(Document doc, IList<ElementId> ids, JsonWriter r)
     {
         var made = ids.Select((id, i) => (Number: i + 1, Element: id == null ? null : doc.GetElement(id))).Where(m => m.Element?.get_BoundingBox(null) != null).ToList();
         if (made.Count == 0) return;
-        var gaps = Gaps(doc, made.Select(m => (Triangles(m.Element), m.Element.get_BoundingBox(null))).ToList());
+        var outside = made.Select(m => doc.GetElement(InsulationLiningBase.GetInsulationIds(doc, m.Element.Id).FirstOrDefault() ?? m.Element.Id)).ToList();
+        var gaps = Gaps(doc, outside.Select(e => (Triangles(e), e.get_BoundingBox(null))).ToList());
         r.BeginArray("fitCheck");
         for (int i = 0; i < made.Count; i++)
         {

@@ -78,6 +78,9 @@ static class DuctTools
             throw new ArgumentException($"run {nr}: the insulation leaves nothing inside the scanned outside");
          if (line.Insulation > 0 && (kind == "cable tray" || kind == "tray" || kind == "conduit"))
             throw new ArgumentException($"run {nr}: only ducts take insulation");
+         // The duct is the scanned outside less the insulation on both sides.
+         if (round) line.Diameter -= 2 * line.Insulation;
+         else { line.Width -= 2 * line.Insulation; line.Height -= 2 * line.Insulation; }
 
          var sizeLabel = round ? nums[6].ToString("0", CultureInfo.InvariantCulture)
             : nums[6].ToString("0", CultureInfo.InvariantCulture) + "x" + nums[7].ToString("0", CultureInfo.InvariantCulture);

@@ -138,7 +138,7 @@ internal static class MakePipeCommand
             if (ids[i] is ElementId id && doc.GetElement(id) is Pipe pipe && pipe.Location is LocationCurve where)
                 made.Add((i + 1, where.Curve.GetEndPoint(0), where.Curve.GetEndPoint(1),
                           (pipe.get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER)?.AsDouble() ?? pipe.Diameter) / 2
-                          + (pipe.get_Parameter(BuiltInParameter.RBS_PIPE_INSULATION_THICKNESS)?.AsDouble() ?? 0)));
+                          + (pipe.get_Parameter(BuiltInParameter.RBS_REFERENCE_INSULATION_THICKNESS)?.AsDouble() ?? 0)));
         if (made.Count == 0) return;
         // Box around every built pipe, widened by its outside half and then by the padding, so the
         // scan is read once for all pipes.

@@ -234,7 +234,8 @@ namespace Cancellation
   }
 
   /// <summary>Renders the 360° picture of a station: the point clouds seen in every direction
-  /// from the station, as a spherical (equirectangular) JPEG. Points are rasterised with a
+  /// from the station, as a spherical (equirectangular) JPEG in the station's axes (longitude 0
+  /// on its X axis, as the Workspace wraps a station's picture). Points are rasterised with a
   /// depth test (the near one wins), each spread by its angular size at its distance;
   /// anything no point reaches is "no data".</summary>
   internal static class PanoramaRenderer
@@ -242,7 +243,7 @@ namespace Cancellation
     private const int W = 4096, H = 2048;
     private const double FT = 0.3048;
 
-    public static string RenderPanorama(Document doc, XYZ station, string file, out string stats)
+    public static string RenderPanorama(Document doc, XYZ station, XYZ xAxis, XYZ zAxis, string file, out string stats)
     {
       stats = null;
       var sw = Stopwatch.StartNew();
@@ -278,7 +279,7 @@ namespace Cancellation
         points += c.Count;
         // Each range is rasterised into the same depth buffer, so the order of the ranges does not
         // change which point wins a pixel.
-        Rasterise(station, v, c, range.sin, distance, colour);
+        Rasterise(station, xAxis, zAxis, v, c, range.sin, distance, colour);
       }
       // Holes are filled before the empty check so hot counts the pixels still without data
       // afterwards.
@@ -302,12 +303,14 @@ namespace Cancellation
     }
 
     /// <summary>Splats the points to the picture by angle and keeps, per picture pixel, the nearest one.</summary>
-    private static void Rasterise(XYZ station, List<double> v, List<int> c, double sin, float[] distance, int[] colour)
+    private static void Rasterise(XYZ station, XYZ xAxis, XYZ zAxis, List<double> v, List<int> c, double sin, float[] distance, int[] colour)
     {
       const double PixelsPerRadian = W / (2 * Math.PI);
+      XYZ yAxis = zAxis.CrossProduct(xAxis);
       for (int i = 0, n = c.Count; i < n; i++)
       {
-        double sx = (v[3 * i] - station.X) * FT, sy = (v[3 * i + 1] - station.Y) * FT, sz = (v[3 * i + 2] - station.Z) * FT;
+        XYZ offset = (new XYZ(v[3 * i], v[3 * i + 1], v[3 * i + 2]) - station) * FT;
+        double sx = offset.DotProduct(xAxis), sy = offset.DotProduct(yAxis), sz = offset.DotProduct(zAxis);
         double d = Math.Sqrt(sx * sx + sy * sy + sz * sz);
         // Points closer than 25 cm are skipped; their angular size would cover a large patch of
         // the picture.

@@ -202,7 +202,7 @@ namespace Cancellation
             if (document == null || message.At == null || message.At.Length < 3 || string.IsNullOrEmpty(message.File)) return;
             string error;
             string info = null;
-            try { error = PanoramaRenderer.RenderPanorama(document, new XYZ(message.At[0], message.At[1], message.At[2]), message.File, out info); }
+            try { error = PanoramaRenderer.RenderPanorama(document, new XYZ(message.At[0], message.At[1], message.At[2]), message.Forward == null ? XYZ.BasisX : new XYZ(message.Forward[0], message.Forward[1], message.Forward[2]), message.Up == null ? XYZ.BasisZ : new XYZ(message.Up[0], message.Up[1], message.Up[2]), message.File, out info); }
             catch (Exception ex) { error = "The 360 picture could not be drawn: " + ex.Message; }
             Log.Write($"workspace: 360 picture of \"{message.Text}\": {(error ?? info)}");
             Send(error != null ? new WsMessage { Type = "pano", Id = message.Id, Text = error } : new WsMessage { Type = "pano", Id = message.Id, File = message.File, Text = $"360 picture of \"{message.Text}\" drawn from the point cloud ({info})." });

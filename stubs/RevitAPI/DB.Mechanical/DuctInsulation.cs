@@ -12,6 +12,7 @@ public class DuctInsulation : InsulationLiningBase
 		DuctInsulation insulation = document.AddElement(new DuctInsulation { HostElementId = ductOrContentElementId, Thickness = thickness });
 		insulation.Category = Category.GetCategory(document, BuiltInCategory.OST_DuctInsulations);
 		insulation.ChangeTypeId(ductInsulationTypeId);
+		Report(document.GetElement(ductOrContentElementId), thickness);
 		return insulation;
 	}
 }

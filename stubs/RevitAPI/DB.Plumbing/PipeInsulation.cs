@@ -12,6 +12,7 @@ public class PipeInsulation : InsulationLiningBase
 		PipeInsulation insulation = document.AddElement(new PipeInsulation { HostElementId = pipeOrContentElementId, Thickness = thickness });
 		insulation.Category = Category.GetCategory(document, BuiltInCategory.OST_PipeInsulations);
 		insulation.ChangeTypeId(pipeInsulationTypeId);
+		Report(document.GetElement(pipeOrContentElementId), thickness);
 		return insulation;
 	}
 }

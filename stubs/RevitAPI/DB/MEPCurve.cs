@@ -85,7 +85,10 @@ public class MEPCurve : Element
 	/// Off Revit: the body along its line: round ones a cylinder of their outside diameter (a pipe's
 	/// outer diameter where it has one), the others a box of their width (level across) and height.
 	/// </summary>
-	public override GeometryElement get_Geometry(Options options)
+	public override GeometryElement get_Geometry(Options options) => Body(0);
+
+	/// <summary>Off Revit: the body grown by the thickness on every side (its insulation's outside).</summary>
+	internal GeometryElement Body(double grow)
 	{
 		if (Curve is not Line line) return null;
 		XYZ start = line.GetEndPoint(0), along = line.GetEndPoint(1) - start, across = XYZ.BasisZ.CrossProduct(along);
@@ -94,10 +97,10 @@ public class MEPCurve : Element
 		double diameter = get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER)?.AsDouble() ?? Diameter;
 		List<Curve> section;
 		if (diameter > 0)
-			section = new List<Curve> { Arc.Create(start, diameter / 2, 0, Math.PI, across, up), Arc.Create(start, diameter / 2, Math.PI, 2 * Math.PI, across, up) };
+			section = new List<Curve> { Arc.Create(start, diameter / 2 + grow, 0, Math.PI, across, up), Arc.Create(start, diameter / 2 + grow, Math.PI, 2 * Math.PI, across, up) };
 		else if (Width > 0 && Height > 0)
 		{
-			XYZ w = across * (Width / 2), h = up * (Height / 2);
+			XYZ w = across * (Width / 2 + grow), h = up * (Height / 2 + grow);
 			XYZ[] c = { start - w - h, start + w - h, start + w + h, start - w + h };
 			section = Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList();
 		}

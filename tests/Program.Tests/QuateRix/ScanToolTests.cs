@@ -1,11 +1,19 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
+using Bridge;
 using QuateRix.Core;
+using QuateRix.Protocol;
 using System.Text.Json;
 using Xunit;
+using static Program.Tests.TormeTia.Mep.MepModel;
 
 namespace Program.Tests.Ai;
 
-/// <summary>The link's scan tools on stand-in point clouds, through ToolDispatcher.Handle.</summary>
+/// <summary>The link's scan tools on stand-in point clouds, through ToolDispatcher.Handle.
+/// make_pipe and make_duct build through TormeTia, whose settings set the unit mode: run apart from the other tests that change it.</summary>
+[Collection("TormeTia units")]
 public class ScanToolTests
 {
     static readonly (string, object)[] Room = [("minX", -1000), ("minY", -1000), ("minZ", -500), ("maxX", 9000), ("maxY", 6000), ("maxZ", 4000)];
@@ -190,5 +198,35 @@ public class ScanToolTests
             string kept = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TormeTia", "AI", "models", m.Doc.Title + ".quaterix");
             if (Directory.Exists(kept)) Directory.Delete(kept, true);
         }
+    }
+
+    /// <summary>A TormeTia build tool called through the link on the MEP model of the scan, with insulation types; the first fitCheck entry.</summary>
+    static (Document Doc, JsonElement Fit) Build(string tool, IEnumerable<XYZ> scan, params (string Key, string Value)[] args)
+    {
+        QuateRix.Revit.App.MakePipes = DoorGeometry.PipeWorkflow.BuildPipes;
+        QuateRix.Revit.App.MakeRuns = DoorGeometry.DuctWorkflow.BuildRuns;
+        UIDocument uidoc = Create(scan);
+        uidoc.Document.AddElement(new PipeInsulationType { Name = "Fiberglass" });
+        uidoc.Document.AddElement(new DuctInsulationType { Name = "Duct Wrap" });
+        var answer = ToolDispatcher.Handle(new UIApplication(uidoc.Document.Application) { ActiveUIDocument = uidoc }, new PipeRequest { Tool = tool, Args = args.ToDictionary(a => a.Key, a => a.Value) });
+        return (uidoc.Document, JsonDocument.Parse(answer.Text).RootElement.GetProperty("fitCheck")[0]);
+    }
+
+    [Fact]
+    public void Make_pipe_checks_the_insulated_outside_against_the_scan()
+    {
+        // A 100 mm pipe with 30 mm insulation: the scan sees a 160 mm tube.
+        var (_, fit) = Build("make_pipe", Run(0, 2, 1, 0.16), ("pipes", "0 0 1000 2000 0 1000 160 | ins=30 | dn=100"));
+        Assert.Equal("fits the scan", fit.GetProperty("verdict").GetString());
+    }
+
+    [Fact]
+    public void Make_duct_builds_inside_the_insulation_and_checks_its_outside_against_the_scan()
+    {
+        // A 550 x 350 mm scanned outside with 25 mm insulation: a 500 x 300 duct.
+        var (doc, fit) = Build("make_duct", Run(0, 3, 2, 0, 0.55, 0.35), ("runs", "0 0 2000 3000 0 2000 550 350 | ins=25 | exact"));
+        var duct = (Duct)doc.GetElement(new ElementId(fit.GetProperty("id").GetInt64()));
+        Assert.Equal((500.0, 300.0), (Math.Round(duct.Width * 304.8), Math.Round(duct.Height * 304.8)));
+        Assert.Equal("fits the scan", fit.GetProperty("verdict").GetString());
     }
 }

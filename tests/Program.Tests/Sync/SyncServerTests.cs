@@ -111,4 +111,25 @@ public class SyncServerTests : IDisposable
         a.Scan();
         Assert.Null(a.Get(made.Id));
     }
+
+    [Fact]
+    public void An_edit_in_the_outbox_at_a_restart_while_the_server_is_down_is_kept_over_the_catch_up()
+    {
+        var code = Project();
+        var (a, ma) = Copy("A", code);
+        var made = a.Create(Vp("Door 12"), null);
+        Assert.True(Wait(() => ma.Waiting == 0));
+        server.Stop();
+        Assert.True(Wait(() => !ma.Connected));
+        a.Update(a.Get(made.Id), v => v.Status = "Resolved", "A");
+        // The program closes with the edit in the outbox and starts again before the server is back.
+        ma.Dispose();
+        mirrors.Remove(ma);
+        var again = new ServerMirror(a, server.Url, code, "a", "A");
+        mirrors.Add(again);
+        server.Start();
+        Assert.True(Wait(() => again.CaughtUp && again.Waiting == 0, 40));
+        a.Scan();
+        Assert.Equal("Resolved", a.Get(made.Id).Data.Status);
+    }
 }

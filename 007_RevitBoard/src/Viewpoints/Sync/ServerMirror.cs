@@ -122,7 +122,14 @@ namespace RevitBoard.Viewpoints.Sync
 			}
 			catch { }
 			_links = new SyncClient(_server, code, user, name, () => _synced);
-			_links.Restore(ReadOutbox());
+			List<Msg> left = ReadOutbox();
+			_links.Restore(left);
+			// The changes from last time keep their values over the server's, as fresh ones do.
+			foreach (Msg m in left)
+			{
+				Keep(m);
+			}
+
 			foreach (var u in Uploading())
 			{
 				_toUpload.Enqueue(u);
@@ -156,20 +163,7 @@ namespace RevitBoard.Viewpoints.Sync
 
 			Msg i = new Msg { T = "patch", Id = row, Fields = changed, Create = true };
 			_links.Send(i);
-			lock (_gate)
-			{
-				Dictionary<string, (string, string)> row_ = null;
-				if (!_cache.TryGetValue(row, out row_))
-				{
-					_cache[row] = row_ = new Dictionary<string, (string, string)>();
-				}
-
-				foreach (KeyValuePair<string, string> kv in changed)
-				{
-					row_[kv.Key] = (i.Req, kv.Value);
-				}
-			}
-
+			Keep(i);
 			Outbox();
 		}
 
@@ -177,14 +171,34 @@ namespace RevitBoard.Viewpoints.Sync
 		{
 			Msg d = new Msg { T = "delete", Id = id };
 			_links.Send(d);
-			// Until the server confirms the delete, a row it sends (the catch-up after connecting)
-			// stays deleted here: the row's "" entry marks it.
+			Keep(d);
+			Outbox();
+		}
+
+		// A patch's fields are remembered with its request. Until the server confirms a delete, a
+		// row it sends (the catch-up after connecting) stays deleted here: the row's "" entry marks it.
+		private void Keep(Msg m)
+		{
 			lock (_gate)
 			{
-				_cache[id] = new Dictionary<string, (string, string)> { [""] = (d.Req, null) };
-			}
+				if (m.T == "delete")
+				{
+					_cache[m.Id] = new Dictionary<string, (string, string)> { [""] = (m.Req, null) };
+				}
+				else if (m.T == "patch" && m.Fields != null)
+				{
+					Dictionary<string, (string, string)> row_ = null;
+					if (!_cache.TryGetValue(m.Id, out row_))
+					{
+						_cache[m.Id] = row_ = new Dictionary<string, (string, string)>();
+					}
 
-			Outbox();
+					foreach (KeyValuePair<string, string> kv in m.Fields)
+					{
+						row_[kv.Key] = (m.Req, kv.Value);
+					}
+				}
+			}
 		}
 
 		private void Sent(string id, string thread, string body)
