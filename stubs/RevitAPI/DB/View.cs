@@ -14,7 +14,7 @@ public class View : Element
 	public Level GenLevel => Document?.GetElement(LevelId) as Level;
 	public XYZ Origin { get; set; } = XYZ.Zero;
 	public SketchPlane SketchPlane { get; set; }
-	public XYZ ViewDirection { get; set; } = -XYZ.BasisZ;
+	public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
 	public XYZ UpDirection { get; set; } = XYZ.BasisY;
 	public XYZ RightDirection { get; set; } = XYZ.BasisX;
 	public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
