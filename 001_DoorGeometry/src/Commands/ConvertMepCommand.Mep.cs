@@ -20,7 +20,7 @@ namespace Commands
 	public partial class ConvertMepCommand
 	{
 		/// <summary>Each run is replaced by a run of the chosen kind along the same line, on its level,
-		/// of the project's first type of that kind and of the same size (the kinds of a group serve
+		/// of the default type of that kind and its size nearest the old one (the kinds of a group serve
 		/// other systems, so nothing stays joined). Runs already of that kind are counted and skipped;
 		/// a run Revit refuses is kept as it was.</summary>
 		private static void ConvertMepElements(UIDocument uidoc, List<Element> elements, MepKind target, FitSettings fit,
@@ -46,12 +46,14 @@ namespace Commands
 					try
 					{
 						MEPCurve made = CreateRun(doc, target, source.LevelId, line);
+						List<KeyValuePair<double, double>> sizes = MepHelpers.GetSizes(doc, target, (ElementType)doc.GetElement(made.GetTypeId()));
+						Func<double, double> nearest = size => sizes.Count == 0 ? size : sizes.OrderBy(s => Math.Abs(s.Key - size)).First().Key;
 						if (FittingHelper.BasicMepKinds.Contains(target))
-							made.Diameter = source.Diameter;
+							made.Diameter = nearest(source.Diameter);
 						else
 						{
-							made.Width = source.Width;
-							made.Height = source.Height;
+							made.Width = nearest(source.Width);
+							made.Height = nearest(source.Height);
 						}
 						doc.Delete(source.Id);
 						transaction.Commit();
@@ -70,25 +72,23 @@ namespace Commands
 			}
 		}
 
-		/// <summary>A run of the kind along the line, of the project's first type of that kind (and
-		/// first system type for pipes and ducts).</summary>
+		/// <summary>A run of the kind along the line, of the default type of that kind (and system, for
+		/// pipes and ducts), as the tools that draw that kind take them.</summary>
 		private static MEPCurve CreateRun(Document doc, MepKind kind, ElementId levelId, Line line)
 		{
-			Func<Type, Func<Element, bool>, ElementId> first = (type, accept) => new FilteredElementCollector(doc).OfClass(type).Where(accept).Select(e => e.Id).FirstOrDefault()
-				?? throw new UtilityException("The project has no " + FittingHelper.GetMepKindName(kind).ToLowerInvariant() + " type.");
+			FittingType type = FittingType.CreateForKind(doc, kind);
 			XYZ start = line.GetEndPoint(0), end = line.GetEndPoint(1);
 			switch (kind)
 			{
 				case MepKind.Pipe:
-					return Pipe.Create(doc, first(typeof(PipingSystemType), e => true), first(typeof(PipeType), e => true), levelId, start, end);
+					return Pipe.Create(doc, type.SystemType.TypeId, type.ElementType.Id, levelId, start, end);
 				case MepKind.RoundDuct:
 				case MepKind.RectangularDuct:
-					ConnectorProfileType shape = kind == MepKind.RoundDuct ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular;
-					return Duct.Create(doc, first(typeof(MechanicalSystemType), e => true), first(typeof(DuctType), e => ((DuctType)e).Shape == shape), levelId, start, end);
+					return Duct.Create(doc, type.SystemType.TypeId, type.ElementType.Id, levelId, start, end);
 				case MepKind.Conduit:
-					return Conduit.Create(doc, first(typeof(ConduitType), e => true), start, end, levelId);
+					return Conduit.Create(doc, type.ElementType.Id, start, end, levelId);
 				default:
-					return CableTray.Create(doc, first(typeof(CableTrayType), e => true), start, end, levelId);
+					return CableTray.Create(doc, type.ElementType.Id, start, end, levelId);
 			}
 		}
 	}

@@ -9,10 +9,11 @@ namespace TrimMep;
 
 public partial class TrimMepCommand
 {
-    /// <summary>One trim: the second segment is shifted square to its axis (at most Settings' trim
-    ///  shift) so that its axis meets the first one's, each is cut or stretched to that corner on the
-    ///  side that was clicked, its section rolled to the first one's, and an elbow joins them. Null
-    ///  when done, else the reason; nothing is changed then.</summary>
+    /// <summary>One trim: the second segment is shifted square to its axis so that its axis meets the
+    ///  first one's when it passes within Settings' trim shift, else it turns about its kept end; each
+    ///  is cut or stretched to that corner on the side that was clicked, its section rolled to the first
+    ///  one's, and an elbow of the first one's size joins them, with a transition to the second one's
+    ///  size next to it. Null when done, else the reason; nothing is changed then.</summary>
     internal static string? Trim(Document document, PickedSegment first, PickedSegment second, FitSettings settings, out string? notice)
     {
         MEPCurve keeper = first.Segment;
@@ -23,9 +24,8 @@ public partial class TrimMepCommand
             Line move = (Line)((LocationCurve)adjusted.Location).Curve;
             if (!Meet(keep, move, out _, out XYZ corner, out XYZ shift))
                 return "The two segments are parallel: there is no corner to trim them to.";
-            if (shift.GetLength() > UnitConversion.ToInternalMillimeters(settings.TrimShiftMaxMm))
-                return string.Format("The axes pass {0:0} mm apart, more than the {1:0} mm Trim MEP may shift a segment (Settings > MEP tools).", ToMm(shift.GetLength()), settings.TrimShiftMaxMm);
-            if (shift.GetLength() > 1e-9)
+            // Farther apart than the trim shift, the second one is not moved: CutTo turns it about its kept end.
+            if (shift.GetLength() > 1e-9 && shift.GetLength() <= UnitConversion.ToInternalMillimeters(settings.TrimShiftMaxMm))
             {
                 ElementTransformUtils.MoveElement(document, adjusted.Id, shift);
                 Log.Info($"Trim MEP: {adjusted.Id} shifted {ToMm(shift.GetLength()):0.0} mm so its axis meets {keeper.Id}'s");
@@ -40,9 +40,12 @@ public partial class TrimMepCommand
             RotateToCommonPlane(document, keeper, adjusted, corner, far);
             DisconnectFromEverything(keeper, MatchingSide(keeper, corner));
             DisconnectFromEverything(adjusted, MatchingSide(adjusted, corner));
-            FamilyInstance elbow = document.Create.NewElbowFitting(MatchingSide(keeper, corner), MatchingSide(adjusted, corner));
+            SizeSignature sizes = SizeSignature.ForCurve(adjusted), firstSizes = SizeSignature.ForCurve(keeper);
+            if (!sizes.MatchesSizes(firstSizes))
+                firstSizes.ApplySizes(adjusted);
+            FamilyInstance elbow = document.Create.NewElbowFitting(MatchingSide(adjusted, corner), MatchingSide(keeper, corner));
             Log.Info($"Trim MEP: elbow {elbow.Id} at {FormatPoint(corner)} between {keeper.Id} and {adjusted.Id}");
-            return null;
+            return sizes.MatchesSizes(firstSizes) ? null : FindTransition(document, elbow, adjusted, sizes, null, out _, out _);
         });
         notice = outcome.Message is null ? $"Trimmed: {ToMm(outcome.FirstDistance):0} + {ToMm(outcome.SecondDistance):0} mm to the corner" : null;
         return outcome.Message;
@@ -86,9 +89,9 @@ public partial class TrimMepCommand
         return left;
     }
 
-    /// <summary>Extend MEP: the branch is shifted square to its axis (at most Settings' trim shift) so
-    ///  that its axis meets the main's, its end on that side is brought to the main, the main is broken
-    ///  there and a tee joins the three ends. Null when done, else the reason; nothing is changed then.</summary>
+    /// <summary>Extend MEP: the branch's end on the main's side is brought to the main's axis, its far end
+    ///  staying (a branch at another height turns about it), the main is broken there and a tee joins the
+    ///  three ends. Null when done, else the reason; nothing is changed then.</summary>
     internal static string? ExtendToMain(Document document, PickedSegment main, PickedSegment branch, FitSettings settings, out string? notice)
     {
         MEPCurve mainSegment = main.Segment;
@@ -97,16 +100,12 @@ public partial class TrimMepCommand
         {
             Line run = (Line)((LocationCurve)mainSegment.Location).Curve;
             Line side = (Line)((LocationCurve)branchSegment.Location).Curve;
-            if (!Meet(run, side, out double s, out XYZ at, out XYZ shift))
+            if (!Meet(run, side, out double s, out XYZ at, out _))
                 return "The branch is parallel to the main: it cannot be extended to it.";
             // The tee must sit on the main, clear of its ends.
             double margin = UnitConversion.ToInternalMillimeters(MinimumRemainderMm);
             if (s < margin || s > run.Length - margin)
                 return "The branch's axis meets the main's line beyond its ends: pick a main that runs past the branch.";
-            if (shift.GetLength() > UnitConversion.ToInternalMillimeters(settings.TrimShiftMaxMm))
-                return string.Format("The axes pass {0:0} mm apart, more than the {1:0} mm Extend MEP may shift a branch (Settings > MEP tools).", ToMm(shift.GetLength()), settings.TrimShiftMaxMm);
-            if (shift.GetLength() > 1e-9)
-                ElementTransformUtils.MoveElement(document, branchSegment.Id, shift);
             result.SecondDistance = CutTo(branchSegment, branch.ClickPoint, at);
             if (result.SecondDistance < margin)
                 return $"Less than {MinimumRemainderMm:0} mm of the branch would be left: click the part to keep.";

@@ -38,6 +38,36 @@ public class TrimTests
     }
 
     [Fact]
+    public void APipeAboveTurnsAboutItsKeptEndToTheCornerAndABranchAboveAboutItsFarEnd()
+    {
+        using Site site = new Site();
+        Pipe a = site.Pipe(At(0, 0, 1), At(3, 0, 1), 50);
+        Pipe b = site.Pipe(At(2, -1, 1.2), At(2, 2, 1.2), 50);
+        Pipe main = site.Pipe(At(0, 5, 1), At(4, 5, 1), 50);
+        Pipe branch = site.Pipe(At(1, 2.5, 1.3), At(1, 4, 1.3), 50);
+
+        Assert.Null(TrimMepCommand.Trim(site.Doc, new TrimMepCommand.PickedSegment(a, At(0.5, 0, 1)), new TrimMepCommand.PickedSegment(b, At(2, 1.5, 1.2)), new FitSettings(), out _));
+        Assert.Null(TrimMepCommand.ExtendToMain(site.Doc, new TrimMepCommand.PickedSegment(main, At(1, 5, 1)), new TrimMepCommand.PickedSegment(branch, At(1, 3, 1.3)), new FitSettings(), out _));
+
+        Assert.True(Axis(b).GetEndPoint(0).IsAlmostEqualTo(At(2, 0, 1)) && Axis(b).GetEndPoint(1).IsAlmostEqualTo(At(2, 2, 1.2)));
+        Assert.True(Axis(branch).GetEndPoint(0).IsAlmostEqualTo(At(1, 2.5, 1.3)) && Axis(branch).GetEndPoint(1).IsAlmostEqualTo(At(1, 5, 1)));
+    }
+
+    [Fact]
+    public void ASmallerSecondPipeGetsAnElbowOfTheFirstSizeAndATransitionBackToItsOwn()
+    {
+        using Site site = new Site();
+        Pipe a = site.Pipe(At(0, 0, 1), At(3, 0, 1), 50);
+        Pipe b = site.Pipe(At(2, -1, 1), At(2, 2, 1), 32);
+
+        Assert.Null(TrimMepCommand.Trim(site.Doc, new TrimMepCommand.PickedSegment(a, At(0.5, 0, 1)), new TrimMepCommand.PickedSegment(b, At(2, 1.5, 1)), new FitSettings(), out _));
+
+        List<PartType> parts = new FilteredElementCollector(site.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Select(f => ((MechanicalFitting)f.MEPModel).PartType).ToList();
+        Assert.Equal(new[] { PartType.Elbow, PartType.Transition }, parts);
+        Assert.Equal(32, b.Diameter * 304.8, 6);
+    }
+
+    [Fact]
     public void ParallelPipesAreRefusedAndLeftAsTheyWere()
     {
         using Site site = new Site();
