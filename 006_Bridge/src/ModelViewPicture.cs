@@ -74,10 +74,10 @@ namespace Bridge
                     // then delete it (2 Undo entries).
                     Log.Write("model_view: export inside the group refused (" + e.Message + "), keeping the view for the export");
                     group.Assimilate();
-                    image = exportView(doc, viewId, folder, name, pixels);
-                    // The view is deleted in its own transaction after the export, because
-                    // assimilating the group already kept it in the model.
-                    using (Transaction t2 = new Transaction(doc, "QuateRix picture view removed")) { t2.Start(); doc.Delete(viewId); t2.Commit(); }
+                    // The view is deleted in its own transaction after the export (whether it
+                    // worked or not), because assimilating the group already kept it in the model.
+                    try { image = exportView(doc, viewId, folder, name, pixels); }
+                    finally { using (Transaction t2 = new Transaction(doc, "QuateRix picture view removed")) { t2.Start(); doc.Delete(viewId); t2.Commit(); } }
                     how = "view made, exported, deleted (2 Undo entries)";
                 }
             }

@@ -46,8 +46,14 @@ internal static class StationCommands
     private static QuateRix.Core.StationStore OwnStore(Document document) =>
         new(Path.Combine(ModelPath(document, ".quaterix"), "stations"), "QuateRix");
 
-    private static QuateRix.Core.StationStore LorreNiaStore(Document document) =>
-        new(Path.Combine(ModelPath(document, ".boards"), "Pano360"), "LorreNia");
+    /// <summary>LorreNia's stations lie with its boards: beside the central model when the model is work-shared.</summary>
+    private static QuateRix.Core.StationStore LorreNiaStore(Document document)
+    {
+        string central = document.IsWorkshared && document.GetWorksharingCentralModelPath() is { } path ? ModelPathUtils.ConvertModelPathToUserVisiblePath(path) : null;
+        string boards = !string.IsNullOrEmpty(central) && Path.IsPathRooted(central)
+            ? Path.Combine(Path.GetDirectoryName(central), Path.GetFileNameWithoutExtension(central) + ".boards") : ModelPath(document, ".boards");
+        return new(Path.Combine(boards, "Pano360"), "LorreNia");
+    }
 
     /// <summary>Every placed station the two stores hold.</summary>
     public static List<PanoStation> LoadStations(Document document, out N note)

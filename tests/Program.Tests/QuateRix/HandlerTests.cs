@@ -162,6 +162,15 @@ public class HandlerTests
     }
 
     [Fact]
+    public void Model_view_leaves_no_view_behind_when_the_export_fails()
+    {
+        using var m = new Model();
+        new ViewFamilyType(m.Doc, ViewFamily.ThreeDimensional);
+        Assert.ThrowsAny<Exception>(() => m.Call("model_view", ("x", 0), ("y", 0), ("z", 0)));   // off Revit, image export throws
+        Assert.Equal(0, new FilteredElementCollector(m.Doc).OfClass(typeof(View3D)).GetElementCount());
+    }
+
+    [Fact]
     public void The_top_cut_is_offered_by_model_view_which_reads_it_not_by_photo_view()
     {
         string Schema(string tool) => QuateRix.Protocol.ToolCatalog.All.Single(t => t.Name == tool).Schema;

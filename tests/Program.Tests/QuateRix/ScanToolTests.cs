@@ -200,6 +200,21 @@ public class ScanToolTests
         }
     }
 
+    [Fact]
+    public void A_work_shared_model_reads_LorreNias_stations_beside_its_central_model()
+    {
+        using var m = new Model();
+        string folder = Directory.CreateTempSubdirectory("qrx-").FullName;
+        try
+        {
+            File.WriteAllText(m.Doc.PathName = Path.Combine(folder, "Tower_local.rvt"), "");
+            (m.Doc.IsWorkshared, m.Doc.CentralPath) = (true, Path.Combine(folder, "Tower.rvt"));
+            new QuateRix.Core.StationStore(Path.Combine(folder, "Tower.boards", "Pano360"), "LorreNia").Save([new RevitBoard.Checks.PanoStation { Id = "s1", Name = "Hall", Placed = true }]);
+            Assert.Equal("Hall", Assert.Single(m.Json("list_photo_stations").GetProperty("stations").EnumerateArray()).GetProperty("name").GetString());
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
     /// <summary>A TormeTia build tool called through the link on the MEP model of the scan, with insulation types; the first fitCheck entry.</summary>
     static (Document Doc, JsonElement Fit) Build(string tool, IEnumerable<XYZ> scan, params (string Key, string Value)[] args)
     {
