@@ -13,11 +13,13 @@ public partial class TrimMepCommand
     ///  first one's when it passes within Settings' trim shift, else it turns about its kept end; each
     ///  is cut or stretched to that corner on the side that was clicked, its section rolled to the first
     ///  one's, and an elbow of the first one's size joins them, with a transition to the second one's
-    ///  size next to it. Null when done, else the reason; nothing is changed then.</summary>
+    ///  size next to it; where Revit has no elbow for them, both are still cut to the corner, without one.
+    ///  Null when done, else the reason; nothing is changed then.</summary>
     internal static string? Trim(Document document, PickedSegment first, PickedSegment second, FitSettings settings, out string? notice)
     {
         MEPCurve keeper = first.Segment;
         MEPCurve adjusted = second.Segment;
+        string? unjoined = null;
         TrimOutcome outcome = RunInTransaction(document, result =>
         {
             Line keep = (Line)((LocationCurve)keeper.Location).Curve;
@@ -43,11 +45,24 @@ public partial class TrimMepCommand
             SizeSignature sizes = SizeSignature.ForCurve(adjusted), firstSizes = SizeSignature.ForCurve(keeper);
             if (!sizes.MatchesSizes(firstSizes))
                 firstSizes.ApplySizes(adjusted);
-            FamilyInstance elbow = document.Create.NewElbowFitting(MatchingSide(adjusted, corner), MatchingSide(keeper, corner));
+            FamilyInstance elbow;
+            try
+            {
+                elbow = document.Create.NewElbowFitting(MatchingSide(adjusted, corner), MatchingSide(keeper, corner));
+            }
+            catch (Autodesk.Revit.Exceptions.InvalidOperationException ex)
+            {
+                // No elbow for the pair: both stay cut to the corner, the second one at its own size.
+                Log.Info($"Trim MEP: no elbow between {keeper.Id} and {adjusted.Id}: {ex.Message}");
+                if (!sizes.MatchesSizes(firstSizes))
+                    sizes.ApplySizes(adjusted);
+                unjoined = ", no elbow placed (Revit has none for them)";
+                return null;
+            }
             Log.Info($"Trim MEP: elbow {elbow.Id} at {FormatPoint(corner)} between {keeper.Id} and {adjusted.Id}");
             return sizes.MatchesSizes(firstSizes) ? null : FindTransition(document, elbow, adjusted, sizes, null, out _, out _);
         });
-        notice = outcome.Message is null ? $"Trimmed: {ToMm(outcome.FirstDistance):0} + {ToMm(outcome.SecondDistance):0} mm to the corner" : null;
+        notice = outcome.Message is null ? $"Trimmed: {ToMm(outcome.FirstDistance):0} + {ToMm(outcome.SecondDistance):0} mm to the corner{unjoined}" : null;
         return outcome.Message;
     }
 
@@ -91,11 +106,13 @@ public partial class TrimMepCommand
 
     /// <summary>Extend MEP: the branch's end on the main's side is brought to the main's axis, its far end
     ///  staying (a branch at another height turns about it), the main is broken there and a tee joins the
-    ///  three ends. Null when done, else the reason; nothing is changed then.</summary>
+    ///  three ends; where Revit has no tee for them, the branch still reaches the main's axis, without one,
+    ///  and the main is left whole. Null when done, else the reason; nothing is changed then.</summary>
     internal static string? ExtendToMain(Document document, PickedSegment main, PickedSegment branch, FitSettings settings, out string? notice)
     {
         MEPCurve mainSegment = main.Segment;
         MEPCurve branchSegment = branch.Segment;
+        string? unjoined = null;
         TrimOutcome outcome = RunInTransaction(document, result =>
         {
             Line run = (Line)((LocationCurve)mainSegment.Location).Curve;
@@ -110,13 +127,26 @@ public partial class TrimMepCommand
             if (result.SecondDistance < margin)
                 return $"Less than {MinimumRemainderMm:0} mm of the branch would be left: click the part to keep.";
             DisconnectFromEverything(branchSegment, MatchingSide(branchSegment, at));
+            // The break is taken back when Revit has no tee for them.
+            using SubTransaction split = new SubTransaction(document);
+            split.Start();
             MEPCurve rest = BreakAt(document, mainSegment, at);
             document.Regenerate();
-            FamilyInstance tee = document.Create.NewTeeFitting(MatchingSide(mainSegment, at), MatchingSide(rest, at), MatchingSide(branchSegment, at));
-            Log.Info($"Extend MEP: tee {tee.Id} at {FormatPoint(at)}: main {mainSegment.Id} + {rest.Id}, branch {branchSegment.Id}");
+            try
+            {
+                FamilyInstance tee = document.Create.NewTeeFitting(MatchingSide(mainSegment, at), MatchingSide(rest, at), MatchingSide(branchSegment, at));
+                Log.Info($"Extend MEP: tee {tee.Id} at {FormatPoint(at)}: main {mainSegment.Id} + {rest.Id}, branch {branchSegment.Id}");
+                split.Commit();
+            }
+            catch (Autodesk.Revit.Exceptions.InvalidOperationException ex)
+            {
+                split.RollBack();
+                Log.Info($"Extend MEP: no tee at {FormatPoint(at)}, main {mainSegment.Id} not split: {ex.Message}");
+                unjoined = ", no tee placed (Revit has none for them) and the main not split";
+            }
             return null;
         });
-        notice = outcome.Message is null ? $"Extended: {ToMm(outcome.SecondDistance):0} mm of branch to the main" : null;
+        notice = outcome.Message is null ? $"Extended: {ToMm(outcome.SecondDistance):0} mm of branch to the main{unjoined}" : null;
         return outcome.Message;
     }
 }

@@ -21,6 +21,7 @@ public class Document
 	public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
 	{
 		XYZ corner = Meeting(connector1, connector2) ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The elbow could not be made: the runs are parallel.");
+		Routed(connector1, RoutingPreferenceRuleGroupType.Elbows, "elbow");
 		return NewFitting(PartType.Elbow, corner, connector1, connector2);
 	}
 
@@ -29,6 +30,7 @@ public class Document
 	{
 		if (connector1.Origin.DistanceTo(connector2.Origin) > 1e-6) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The tee could not be made: the main's ends do not meet.");
 		if (Meeting(connector1, connector3) == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The tee could not be made: the branch is parallel to the main.");
+		Routed(connector1, RoutingPreferenceRuleGroupType.Junctions, "tee");
 		return NewFitting(PartType.Tee, connector1.Origin, connector1, connector2, connector3);
 	}
 
@@ -51,6 +53,15 @@ public class Document
 		connector1.ConnectTo(own[0]);
 		connector2.ConnectTo(own[1]);
 		return fitting;
+	}
+
+	/// <summary>Refuses as Revit does when the run's type has rules in the group but none names a fitting (a rule of no part is Revit's "None"); a group with no rules is one the stand-in was not given, and any fitting is made.</summary>
+	void Routed(Connector end, RoutingPreferenceRuleGroupType group, string what)
+	{
+		RoutingPreferenceManager rules = (document.GetElement(end.Owner.GetTypeId()) as MEPCurveType)?.RoutingPreferenceManager;
+		int count = rules?.GetNumberOfRules(group) ?? 0;
+		if (count > 0 && Enumerable.Range(0, count).All(i => document.GetElement(rules.GetRule(group, i).MEPPartId) is not FamilySymbol))
+			throw new Autodesk.Revit.Exceptions.InvalidOperationException($"failed to insert {what}: the routing preferences give none.");
 	}
 
 	/// <summary>Where the two runs' lines come nearest (the middle of the shortest segment between them), or null when they are parallel.</summary>

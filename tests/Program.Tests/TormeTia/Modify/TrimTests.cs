@@ -81,4 +81,40 @@ public class TrimTests
         Assert.StartsWith("The branch is parallel to the main", extended);
         Assert.True(Axis(b).GetEndPoint(1).IsAlmostEqualTo(At(3, 1, 1)));
     }
+
+    /// <summary>Gives the pipes' type a routing preference of no part (Revit's "None") in the group.</summary>
+    static void NoFitting(Pipe pipe, RoutingPreferenceRuleGroupType group)
+        => ((PipeType)pipe.Document.GetElement(pipe.GetTypeId())).RoutingPreferenceManager.AddRule(group, new RoutingPreferenceRule(ElementId.InvalidElementId, "None"));
+
+    [Fact]
+    public void WithoutAnElbowBothPipesAreStillTrimmedToTheCorner()
+    {
+        using Site site = new Site();
+        Pipe a = site.Pipe(At(0, 0, 1), At(3, 0, 1), 50);
+        Pipe b = site.Pipe(At(2, -1, 1), At(2, 2, 1), 50);
+        NoFitting(a, RoutingPreferenceRuleGroupType.Elbows);
+
+        Assert.Null(TrimMepCommand.Trim(site.Doc, new TrimMepCommand.PickedSegment(a, At(0.5, 0, 1)), new TrimMepCommand.PickedSegment(b, At(2, 1.5, 1)), new FitSettings(), out string? note));
+
+        Assert.True(Axis(a).GetEndPoint(1).IsAlmostEqualTo(At(2, 0, 1)) && Axis(b).GetEndPoint(0).IsAlmostEqualTo(At(2, 0, 1)));
+        Assert.Empty(new FilteredElementCollector(site.Doc).OfClass(typeof(FamilyInstance)));
+        Assert.Contains("no elbow", note);
+    }
+
+    [Fact]
+    public void WithoutATeeTheBranchStillReachesTheMainsAxisAndTheMainIsNotSplit()
+    {
+        using Site site = new Site();
+        Pipe main = site.Pipe(At(0, 5, 1), At(4, 5, 1), 50);
+        Pipe branch = site.Pipe(At(1, 2.5, 1), At(1, 4, 1), 50);
+        NoFitting(main, RoutingPreferenceRuleGroupType.Junctions);
+
+        Assert.Null(TrimMepCommand.ExtendToMain(site.Doc, new TrimMepCommand.PickedSegment(main, At(1, 5, 1)), new TrimMepCommand.PickedSegment(branch, At(1, 3, 1)), new FitSettings(), out string? note));
+
+        Assert.True(Axis(branch).GetEndPoint(1).IsAlmostEqualTo(At(1, 5, 1)));
+        Assert.Empty(new FilteredElementCollector(site.Doc).OfClass(typeof(FamilyInstance)));
+        // Not split: the part beyond the break is taken back (the stand-in's rollback does not bring back the main's length).
+        Assert.Equal(2, new FilteredElementCollector(site.Doc).OfClass(typeof(Pipe)).Count());
+        Assert.Contains("no tee", note);
+    }
 }
