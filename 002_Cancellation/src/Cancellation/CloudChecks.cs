@@ -352,7 +352,7 @@ namespace Cancellation
             // The mean of the absolute deviations as well: deviations either way cancel out in the plain sum.
             result.MeanMm = result.PointsKept == 0 ? 0 : sum / result.PointsKept;
             result.MeanAbsMm = result.PointsKept == 0 ? 0 : sumAbs / result.PointsKept;
-            result.Regions = DeviationRegions.Find(points, deviations, request.GoodMm, request.WarnMm, 50, nearest, perElement);
+            result.Regions = DeviationRegions.Find(points, deviations, request.GoodMm, request.WarnMm, 30, nearest, perElement);
             for (int i = 0; i < perElement.Count; i++) if (perElement[i].Points > 0) perElement[i].MeanMm = sums[i] / perElement[i].Points;
             // The worst elements come first: the lowest share within the good band, then the
             // largest deviation either way.

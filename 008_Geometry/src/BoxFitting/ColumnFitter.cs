@@ -156,23 +156,23 @@ public static class ColumnFitter {
         FittedShape fitted = null;
         if (mode == ProfileMode.Alternate)
         {
-            List<Vector2D> near = points.Where (p => Math.Abs (clicked.DistanceTo (p)) <= 0.06).ToList ();
+            List<Vector2D> near = points.Where (p => Math.Abs (clicked.DistanceTo (p)) <= settings.EdgeMargin).ToList ();
             if (near.Count >= 40)
                 fitted = refine
                     ? RefineClickedShape (near, clicked, true, 10.0)
                     : FitCircle (near, settings);
             report.Messages.Add (string.Format (
-                "  {0} points within 60 mm of the clicked circle",
-                near.Count));
+                "  {0} points within {1:0} mm of the clicked circle",
+                near.Count, settings.EdgeMargin * 1000.0));
         }
         else
         {
-            // A 120 mm larger copy (60 mm per side) takes in points that lie slightly outside the
+            // A copy larger by EdgeMargin per side takes in points that lie slightly outside the
             // clicked corners.
-            FittedShape grown = FittedShape.FromRectangle (clicked.Center, clicked.Angle, clicked.Width + 0.12, clicked.Depth + 0.12, 1.0, 0.0);
+            FittedShape grown = FittedShape.FromRectangle (clicked.Center, clicked.Angle, clicked.Width + 2.0 * settings.EdgeMargin, clicked.Depth + 2.0 * settings.EdgeMargin, 1.0, 0.0);
             List<Vector2D> inside = points.Where (p => grown.DistanceTo (p) <= 0.0).ToList ();
             report.Messages.Add ("  " + inside.Count +
-                " points inside the clicked rectangle (60 mm wider)");
+                " points inside the clicked rectangle (" + (settings.EdgeMargin * 1000.0).ToString ("0") + " mm wider)");
             if (inside.Count >= 40) {
                 fitted = refine
                     ? RefineClickedShape (inside, clicked, false, 3.0)

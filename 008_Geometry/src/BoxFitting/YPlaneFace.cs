@@ -150,7 +150,8 @@ namespace BoxFitting {
 			}
 
 			result.IsOk = true;
-			result.Centre = origin + normal * faceOffset;
+			// The middle of the clicked rectangle, on the face.
+			result.Centre = origin + along * (width / 2) + normal * faceOffset + Vector3D.UnitZ * ((top - horizontalOffset) / 2);
 			// Normal holds the wall direction and Up holds the horizontal normal, while LeftX and
 			// RightX hold the bottom and top heights; consumers read them that way.
 			result.Normal = along;

@@ -293,6 +293,20 @@ public sealed class AddinTests : IDisposable
     }
 
     [Fact]
+    public void A_red_place_of_30_points_or_more_is_listed_as_the_Deviation_window_says()
+    {
+        Wall(0, 0, 10, 0);
+        var points = new List<XYZ>();
+        for (double x = 1; x < 9; x += 0.1)
+            for (double z = 1; z < 2.5; z += 0.1)
+                points.Add(new XYZ(x, -(100 + (x > 8.45 && z < 1.75 ? 40 : 3)) * Mm, z));     // 40 mm off on a patch of under 50 points
+        Scan(points);
+        var request = new DeviationRequest { Folder = dir, Author = "Ann", Mode = DeviationMode.Bands, GoodMm = 10, WarnMm = 25, SearchMm = 100, SpacingMm = 1, MaxPoints = 100_000 };
+        var map = Ask<DeviationResult>(done => host.MakeDeviationMap(request, done));
+        Assert.Equal(points.Count(p => p.Y < -120 * Mm), Assert.Single(map.Regions, r => r.Kind == RegionKind.Red).Points);
+    }
+
+    [Fact]
     public void Point_filter_keeps_the_column_of_a_scanned_room()
     {
         var points = new List<XYZ>();

@@ -167,6 +167,18 @@ public class FitterTests
 	}
 
 	[Fact]
+	public void FitClickedShape_SnapsOntoPointsWithinTheEdgeMargin()
+	{
+		var round = new List<Vector3D>();
+		for (double z = 0; z <= 3; z += 0.01)
+			for (int k = 0; k < 40; k++) round.Add(new Vector3D(1 + 0.25 * Math.Cos(k * 0.157), 1 + 0.25 * Math.Sin(k * 0.157), z));
+		// Clicks 80 mm outside the column's edge; Pick to Column's snap setting reaches 100 mm.
+		var report = ColumnFitter.FitClickedShape(new Vector3D(1.33, 1, 1.5), new Vector3D(0.67, 1, 1.5), new Vector3D(1, 1.33, 1.5), ProfileMode.Alternate, true, Sampler(round), new DetectionThresholds { EdgeMargin = 0.1 });
+		Assert.True(report.IsValid, report.Label);
+		Near(0.5, report.Width, 0.01);
+	}
+
+	[Fact]
 	public void DetectCurtain_FindsTheMullions()
 	{
 		var random = Seeded();
@@ -181,6 +193,8 @@ public class FitterTests
 		Assert.True(result.IsOk, result.Reason);
 		Assert.Equal(new[] { 1.0, 2.0 }, result.VerticalMullions.Select(x => Math.Round(x, 2)));
 		Assert.Equal(new[] { 1.5 }, result.HorizontalMullions.Select(z => Math.Round(z, 2)));
+		// Fast Curtain starts the wall half the width back from the centre.
+		Near(new Vector3D(1.5, 0, 1.5), result.Centre, 0.03);
 		Assert.False(CurtainDetector.DetectCurtain(new Vector3D(0, 0, 0), new Vector3D(0, 0, 3), points.ToArray()).IsOk);
 	}
 
