@@ -210,7 +210,7 @@ namespace Bridge
                         if (iid != null && iid != ElementId.InvalidElementId) PipeInsulation.Create(doc, item.Id, iid, insul);
                     }
                 }
-                item.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.Set("QuateRix LOD 300; on pipe " + Units.ElementIdValue(pipeId) + (revitName != null ? "; " + revitName : ""));
+                item.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set("QuateRix LOD 300; on pipe " + Units.ElementIdValue(pipeId) + (revitName != null ? "; " + revitName : ""));
                 t.Commit();
                 string fitName = family.FamilyName + " : " + family.Name;
                 report += $"{fitName}, {Units.ToMillimetres(2 * half):0} mm long, on pipe {Units.ElementIdValue(pipeId)} (now pipes {Units.ElementIdValue(pipe.Id)} + {Units.ElementIdValue(newPipe.Id)}), connected";

@@ -205,6 +205,10 @@ namespace WindowGeometry
 				// falls back to the nominal size.
 				windowSizes2.RoughWidth = global::System.Math.Max(windowSizes2.Width, func("Rough_Width", BuiltInParameter.INVALID));
 				windowSizes2.RoughHeight = global::System.Math.Max(windowSizes2.Height, func("Rough_Height", BuiltInParameter.INVALID));
+				// The panel gives back the width as the rough width less the frames, so the frames are what lies
+				// between the rough and the nominal sizes (none without rough ones), not the Fast Window defaults.
+				windowSizes2.FrameLeft = windowSizes2.FrameRight = (windowSizes2.RoughWidth - windowSizes2.Width) / 2.0;
+				windowSizes2.FrameTop = windowSizes2.FrameBottom = (windowSizes2.RoughHeight - windowSizes2.Height) / 2.0;
 			}
 			Parameter parameter2 = window.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
 			if (parameter2 != null)

@@ -318,7 +318,7 @@ namespace RevitBoard.Viewpoints
             PreviewLostKeyboardFocus += OnFocusOut;
             rw.SelectionChanged += D;
             rl.SelectionChanged += d;
-            Closed += OnPresenceClosed;
+            Closing += OnPresenceClosed;   // while open: after Closed, RestoreBounds is empty
         }
 
         private void StartWatching(string oldRoot)

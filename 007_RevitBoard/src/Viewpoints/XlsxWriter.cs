@@ -12,7 +12,7 @@ namespace RevitBoard.Viewpoints
     /// <summary>
     /// Writes one <see cref="XlsxSheet"/> as an Office Open XML workbook (.xlsx): a bold header row,
     /// text cells (inline strings), cell fills, column widths and row heights in pixels, and each
-    /// cell's pictures anchored at its top-left corner.
+    /// cell's pictures side by side from its top-left corner, 4 pixels apart.
     /// </summary>
     public static class XlsxWriter
     {
@@ -21,11 +21,14 @@ namespace RevitBoard.Viewpoints
         public static void Write(string path, XlsxSheet sheet)
         {
             var fills = sheet.Rows.SelectMany(r => r).Select(c => c.Fill).Where(f => !string.IsNullOrEmpty(f)).Distinct().ToList();
-            var pictures = new List<(int Row, int Col, XlsxPicture Picture)>();
+            var pictures = new List<(int Row, int Col, long X, XlsxPicture Picture)>();
             for (int r = 0; r < sheet.Rows.Count; r++)
                 for (int c = 0; c < sheet.Rows[r].Count; c++)
+                {
+                    long x = 3;
                     foreach (var p in sheet.Rows[r][c].Pictures.Where(p => p.Bytes != null))
-                        pictures.Add((r + 1, c, p));
+                    { pictures.Add((r + 1, c, x, p)); x += p.Width + 4; }
+                }
 
             var tmp = path + ".tmp";
             using (var zip = new ZipArchive(File.Create(tmp), ZipArchiveMode.Create))
@@ -56,16 +59,16 @@ namespace RevitBoard.Viewpoints
                     var rels = new List<(string, string, string)>();
                     for (int i = 0; i < pictures.Count; i++)
                     {
-                        var (row, col, p) = pictures[i];
+                        var (row, col, x, p) = pictures[i];
                         string media = "image" + (i + 1) + (p.Jpeg ? ".jpeg" : ".png");
                         using (var s = zip.CreateEntry("xl/media/" + media, CompressionLevel.NoCompression).Open()) s.Write(p.Bytes, 0, p.Bytes.Length);
                         rels.Add(("rId" + (i + 1), "http://schemas.openxmlformats.org/officeDocument/2006/relationships/image", "../media/" + media));
                         drawing.Append(string.Format(CultureInfo.InvariantCulture,
-                            "<xdr:oneCellAnchor><xdr:from><xdr:col>{0}</xdr:col><xdr:colOff>{1}</xdr:colOff><xdr:row>{2}</xdr:row><xdr:rowOff>{1}</xdr:rowOff></xdr:from>" +
+                            "<xdr:oneCellAnchor><xdr:from><xdr:col>{0}</xdr:col><xdr:colOff>{6}</xdr:colOff><xdr:row>{2}</xdr:row><xdr:rowOff>{1}</xdr:rowOff></xdr:from>" +
                             "<xdr:ext cx=\"{3}\" cy=\"{4}\"/><xdr:pic><xdr:nvPicPr><xdr:cNvPr id=\"{5}\" name=\"Picture {5}\"/><xdr:cNvPicPr/></xdr:nvPicPr>" +
                             "<xdr:blipFill><a:blip r:embed=\"rId{5}\"/><a:stretch><a:fillRect/></a:stretch></xdr:blipFill>" +
                             "<xdr:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"{3}\" cy=\"{4}\"/></a:xfrm><a:prstGeom prst=\"rect\"><a:avLst/></a:prstGeom></xdr:spPr></xdr:pic><xdr:clientData/></xdr:oneCellAnchor>",
-                            col, 3 * EmuPerPixel, row, p.Width * EmuPerPixel, p.Height * EmuPerPixel, i + 1));
+                            col, 3 * EmuPerPixel, row, p.Width * EmuPerPixel, p.Height * EmuPerPixel, i + 1, x * EmuPerPixel));
                     }
                     drawing.Append("</xdr:wsDr>");
                     Entry(zip, "xl/drawings/drawing1.xml", drawing.ToString());

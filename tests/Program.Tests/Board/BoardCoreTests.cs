@@ -116,6 +116,23 @@ public sealed class BoardCoreTests : IDisposable
     }
 
     [Fact]
+    public void XlsxWriter_lays_a_cells_pictures_side_by_side()
+    {
+        var sheet = new XlsxSheet();                             // the Tracker's Images cell: up to four, widened to hold them
+        var cell = new XlsxCell();
+        cell.Pictures.Add(new XlsxPicture { Bytes = new byte[] { 1 }, Width = 100, Height = 50 });
+        cell.Pictures.Add(new XlsxPicture { Bytes = new byte[] { 2 }, Width = 100, Height = 50 });
+        sheet.Rows.Add(new List<XlsxCell> { cell });
+        var path = Path.Combine(dir, "images.xlsx");
+        XlsxWriter.Write(path, sheet);
+
+        using var zip = ZipFile.OpenRead(path);
+        var drawing = new StreamReader(zip.GetEntry("xl/drawings/drawing1.xml")!.Open()).ReadToEnd();
+        Assert.Contains("<xdr:colOff>28575</xdr:colOff>", drawing);        // 3 px in
+        Assert.Contains("<xdr:colOff>1019175</xdr:colOff>", drawing);      // 3 + 100 + 4 px in
+    }
+
+    [Fact]
     public void LgsxFile_reads_setups_from_the_database_inside_the_file()
     {
         var db = Path.Combine(dir, "setup.sqlite");

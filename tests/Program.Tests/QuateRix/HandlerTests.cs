@@ -127,6 +127,18 @@ public class HandlerTests
     }
 
     [Fact]
+    public void Make_accessory_puts_its_QuateRix_note_in_the_comments_so_check_model_counts_the_valve()
+    {
+        using var m = new Model();
+        var pipe = Autodesk.Revit.DB.Plumbing.Pipe.Create(m.Doc, new Autodesk.Revit.DB.Plumbing.PipingSystemType(m.Doc) { Name = "Water" }.Id, m.Doc.AddElement(new Autodesk.Revit.DB.Plumbing.PipeType()).Id, Level.Create(m.Doc, 0).Id, XYZ.Zero, new XYZ(Model.Ft(4000), 0, 0));
+        pipe.Diameter = Model.Ft(100);
+        WindowGeometry.ValveFamilyFactory.GetOrCreateFamily(m.Doc, WindowGeometry.ValveLibrary.Get(WindowGeometry.ExportFormat.GateValve), WindowGeometry.LabelStyle.Metric, WindowGeometry.EndConnection.Flanged, WindowGeometry.OperatorType.Handwheel, out _);
+        m.Call("make_accessory", ("accessories", $"{pipe.Id.Value} 2000 0 0 | est"), ("type", "Gate"));
+        var made = Assert.Single(m.Json("check_model").GetProperty("quateRixElements").EnumerateArray());
+        Assert.Equal(("Pipe Accessories", 1), (made.GetProperty("category").GetString(), made.GetProperty("count").GetInt32()));
+    }
+
+    [Fact]
     public void Project_log_keeps_entries_and_reads_them_back_by_status()
     {
         using var m = new Model();

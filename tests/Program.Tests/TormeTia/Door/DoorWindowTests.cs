@@ -132,4 +132,27 @@ public class DoorWindowTests
         Assert.Equal(1980, WindowGeometry.WindowHelpers.ReadWindowSizes(window, out bool fast).Width);
         Assert.True(fast);
     }
+
+    [Fact]
+    public void EditWindowReadsAWindowOfAnotherFamilySoThatThePanelGivesBackItsWidthAndHeight()
+    {
+        Document doc = Project(out Wall wall);
+        FamilySymbol type = doc.AddElement(new FamilySymbol { Family = doc.AddElement(new Family { Name = "Fixed" }), Name = "0915 x 1220mm", Category = Category.GetCategory(doc, BuiltInCategory.OST_Windows) });
+        type.AddParameter("Width", StorageType.Double).Set(0.915 / Ft);
+        type.AddParameter("Height", StorageType.Double).Set(1.22 / Ft);
+        FamilyInstance window;
+        using (Transaction t = new Transaction(doc, "window"))
+        {
+            t.Start();
+            type.Activate();
+            window = doc.Create.NewFamilyInstance(new XYZ(3 / Ft, 0, 0.9 / Ft), type, wall, null, StructuralType.NonStructural);
+            t.Commit();
+        }
+        WindowSizes read = WindowGeometry.WindowHelpers.ReadWindowSizes(window, out bool fast);
+
+        // The panel shows the rough opening and the frames, and gives back as the width the rough width less the frames (as Load does).
+        Assert.False(fast);
+        Assert.Equal(915, read.RoughWidth - read.FrameLeft - read.FrameRight, 6);
+        Assert.Equal(1220, read.RoughHeight - read.FrameTop - read.FrameBottom, 6);
+    }
 }
