@@ -24,8 +24,10 @@ public class Ceiling : Element
 		return ceiling;
 	}
 
+	/// <summary>Off Revit: the box of its body; without one (no type thickness), its outline's box at its height.</summary>
 	public override BoundingBoxXYZ get_BoundingBox(View view)
 	{
+		if (get_Geometry(null)?.GetBoundingBox() is BoundingBoxXYZ body) return body;
 		if (Document?.GetElement(SketchId) is not Sketch sketch) return null;
 		double z = ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0) + get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM).AsDouble();
 		List<XYZ> points = sketch.Profile.SelectMany(loop => loop.SelectMany(c => c.Tessellate())).ToList();

@@ -13,9 +13,10 @@ public class HostObject : Element
 
 	public SlabShapeEditor GetSlabShapeEditor() => shape ??= new SlabShapeEditor(Corners);
 
-	/// <summary>Off Revit: the box of its corners, at the height of its flat top (its level plus its height offset).</summary>
+	/// <summary>Off Revit: the box of its body; without one (no type thickness), the box of its corners at the height of its flat top (its level plus its height offset).</summary>
 	public override BoundingBoxXYZ get_BoundingBox(View view)
 	{
+		if (get_Geometry(null)?.GetBoundingBox() is BoundingBoxXYZ body) return body;
 		if (Corners.Count == 0) return null;
 		Parameter offset = get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM) ?? get_Parameter(BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM) ?? get_Parameter(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM);
 		double top = ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0) + (offset?.AsDouble() ?? 0);
