@@ -26,6 +26,9 @@ namespace Commands
 			Document document = uidoc.Document;
 			MepKind kind = GetMepKind();
 			FitSettings settings = FitSettings.Load();
+			// Custom Pipe reads the scan at its own spacing (Settings > Pipe): small pipes need fine points.
+			if (kind == MepKind.Pipe)
+				settings.PointSpacingMm = settings.CustomPipePointSpacingMm;
 			List<PointCloudInstance> clouds = PipeFitPicker.GetPointCloudInstances(document, uidoc.ActiveView);
 			if (clouds.Count == 0)
 				throw new UtilityException(Title + ": this view shows no point cloud. Open a view that shows the scan.");

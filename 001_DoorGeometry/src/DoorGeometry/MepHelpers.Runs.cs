@@ -122,6 +122,9 @@ public static partial class MepHelpers
 		// The section's reach around the axis (95th percentile of the points' distances, with a
 		// margin): a slab or wall farther off does not carry the run on.
 		double reach = offsets[(int)(0.95 * (offsets.Count - 1))] * 1.2 + 0.01;
+		// Followed and measured on the line through the click, as Pick to's clicks are: a run beside
+		// it or a slab above pulls the centroid off the clicked run.
+		centre += (seed - centre) - axis * (seed - centre).Dot(axis);
 		double step = Math.Max(2 * reach, 0.05);
 		// A step with fewer points than this share of the seed's density is a thin stretch: left out at the ends.
 		double thin = Math.Max(2, near.Count * step / (2 * seedRadius) * options.ThinEndPercent / 100.0);

@@ -39,12 +39,12 @@ namespace Framing
             FamilyInstance beam = document.Create.NewFamilyInstance(Autodesk.Revit.DB.Line.CreateBound(start, end), symbol, level, StructuralType.Beam);
 
 
-            // Value 2 is written as the justification so the beam's section is centred on the
-            // start-end line rather than offset to one side.
-            beam.get_Parameter(BuiltInParameter.Y_JUSTIFICATION)?.Set(2);
+            // Value 1 (Center) is written as the justification so the beam's section is centred on
+            // the start-end line rather than offset to one side (2 is Origin: a family's top).
+            beam.get_Parameter(BuiltInParameter.Y_JUSTIFICATION)?.Set(1);
 
 
-            beam.get_Parameter(BuiltInParameter.Z_JUSTIFICATION)?.Set(2);
+            beam.get_Parameter(BuiltInParameter.Z_JUSTIFICATION)?.Set(1);
 
 
             // Zeroing both offsets keeps the placed section exactly on the drawn line after

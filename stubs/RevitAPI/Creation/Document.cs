@@ -151,6 +151,12 @@ public class Document
 		}
 		instance.SetTransform(placement);
 		instance.Location = new LocationCurve(curve);
+		// A beam's justifications as Revit numbers them (0 Left / Top, 1 Center, 2 Origin, 3 Right / Bottom); a new one is Center, Top.
+		if (structuralType == StructuralType.Beam)
+		{
+			instance.AddParameter("y Justification", StorageType.Integer, null, BuiltInParameter.Y_JUSTIFICATION).Set(1);
+			instance.AddParameter("z Justification", StorageType.Integer, null, BuiltInParameter.Z_JUSTIFICATION).Set(0);
+		}
 		instance.AddParameter("Comments", StorageType.String, null, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
 		instance.AddParameter("Mark", StorageType.String, null, BuiltInParameter.ALL_MODEL_MARK);
 		return instance;

@@ -147,6 +147,32 @@ public class WallColumnTests
     [InlineData(2.4, 3.0, null)]
     public void FastBeamTakesTheTypeWhoseSectionFitsBestAndRefusesClicksOnNoBeam(double x, double z, string? type)
     {
+        Document doc = BeamProject(x, z, out Vector3D first, out Vector3D second, out IReadOnlyList<Vector3D> points);
+        Func<object> fit = () => RevitCommands.FastBeamCommand.FitBestType(RevitCommands.FastBeamCommand.CollectCandidates(doc), first, second, points).Item1.Template.Key.Name;
+
+        if (type == null)
+            Assert.Contains("No beam was found", Assert.Throws<UtilityException>(fit).Message);
+        else
+            Assert.Equal(type, fit());
+    }
+
+    [Fact]
+    public void FastBeamCentresItsSectionOnTheFittedLine()
+    {
+        Document doc = BeamProject(0.3, 2.4, out Vector3D first, out Vector3D second, out IReadOnlyList<Vector3D> points);
+        (RevitCommands.FastBeamCommand.BeamCandidate best, BeamPlacement.FitResult fit) = RevitCommands.FastBeamCommand.FitBestType(RevitCommands.FastBeamCommand.CollectCandidates(doc), first, second, points);
+
+        FamilyInstance beam = Framing.FramingHelpers.CreateBeam(doc, best.Template.Key, LevelFinder.FindLevelByElevation(doc, 2.4 / Ft), PipeFitPicker.ToModel(fit.Center), PipeFitPicker.ToModel(fit.Target), 0, true);
+
+        // The line runs through the middle of the 600 deep section (2.4 to 3 m): z Justification Center (1), not
+        // Origin (2), which puts the family's origin (the top of a framing family) on it, the beam 300 mm low.
+        Assert.Equal(2.7, ((LocationCurve)beam.Location).Curve.GetEndPoint(0).Z * Ft, 0.01);
+        Assert.Equal(1, beam.get_Parameter(BuiltInParameter.Z_JUSTIFICATION).AsInteger());
+    }
+
+    /// <summary>The beam scene with framing types of 200 x 400, 300 x 600 and 400 x 800, and the points between two clicks 1.4 m apart.</summary>
+    static Document BeamProject(double x, double z, out Vector3D first, out Vector3D second, out IReadOnlyList<Vector3D> points)
+    {
         Project(Scene.Beam(), out Document doc);
         Family family = doc.AddElement(new Family { Name = "Concrete Beam" });
         family.Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralFraming);
@@ -156,13 +182,9 @@ public class WallColumnTests
             symbol.AddParameter("b", StorageType.Double, SpecTypeId.Length).Set(b / Ft);
             symbol.AddParameter("h", StorageType.Double, SpecTypeId.Length).Set(h / Ft);
         }
-        Vector3D first = new(x, 5, z), second = new(x + 1.4, 5, z);
-        IReadOnlyList<Vector3D> points = PipeFitPicker.CreateSampler(PipeFitPicker.GetPointCloudInstances(doc, doc.ActiveView), new FitSettings())(first, second, 1.0);
-        Func<object> fit = () => RevitCommands.FastBeamCommand.FitBestType(RevitCommands.FastBeamCommand.CollectCandidates(doc), first, second, points).Item1.Template.Key.Name;
-
-        if (type == null)
-            Assert.Contains("No beam was found", Assert.Throws<UtilityException>(fit).Message);
-        else
-            Assert.Equal(type, fit());
+        first = new(x, 5, z);
+        second = new(x + 1.4, 5, z);
+        points = PipeFitPicker.CreateSampler(PipeFitPicker.GetPointCloudInstances(doc, doc.ActiveView), new FitSettings())(first, second, 1.0);
+        return doc;
     }
 }

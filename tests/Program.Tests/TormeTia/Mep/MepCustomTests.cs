@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Commands;
 using DoorGeometry;
@@ -27,6 +28,32 @@ public class MepCustomTests
 		Assert.True(run.Start.IsAlmostEqualTo(M(0.3, 0, 1), 0.003 / Ft));
 		// Nothing near the clicks: nothing measured.
 		Assert.Null(CustomFitCommandBase.MeasureBetweenClicks(sampler, kind, M(0.3, 2, 3), M(1.7, 2, 3), new FitSettings(), out _, out _));
+	}
+
+	sealed class CustomPipe : FittingKinds.ElbowFitting { public Result Run(UIApplication app) => ExecuteCore(app); }
+
+	[Fact]
+	public void CustomPipeReadsTheScanAtItsOwnSpacing()
+	{
+		UIDocument uidoc = Create(Run(0, 2, 1, 0.0603));
+		Click(uidoc, 0.3, 0, 1.03);
+		Click(uidoc, 1.7, 0, 1.03);
+		// The general spacing is too coarse for a DN50 pipe; Custom Pipe's own (2 mm) is not.
+		FitSettings settings = FitSettings.Load();
+		settings.ChooseMepOptions = settings.PickWithoutHighlight = false;
+		settings.PointSpacingMm = 40;
+		settings.Save();
+		string file = Path.Combine(StoragePaths.PanelDataFolder(), "settings.xml");
+		try
+		{
+			new CustomPipe().Run(new UIApplication(uidoc.Document.Application) { ActiveUIDocument = uidoc });
+		}
+		finally
+		{
+			File.Delete(file);
+			File.Delete(file + ".bak");
+		}
+		Assert.Equal(50.0, Mm(Assert.Single(All<Pipe>(uidoc.Document)).Diameter));
 	}
 
 	sealed class CustomRoundDuct : FittingKinds.TeeFitting { public Result Run(UIApplication app) => ExecuteCore(app); }

@@ -58,6 +58,17 @@ public class MepFittingTests
 	}
 
 	[Fact]
+	public void FastTakesTheClickedPipeNotTheOneBesideIt()
+	{
+		// Two pipes 150 mm apart; the click is on the one at Y = 150 mm.
+		UIDocument uidoc = Create(Run(0, 2, 1, 0.1143).Concat(Run(0, 2, 1, 0.1143).Select(p => p + M(0, 0.15, 0))));
+		Click(uidoc, 1, 0.15, 1.057);
+		MepHelpers.RunClicks(uidoc, MepKind.Pipe, Settings(), "beside", true);
+		Curve axis = ((LocationCurve)Assert.Single(All<Pipe>(uidoc.Document)).Location).Curve;
+		Assert.InRange(axis.GetEndPoint(0).Y * Ft, 0.14, 0.16);
+	}
+
+	[Fact]
 	public void ASizeAskedInThePanelResizesTheLastRunAndPickingGoesOn()
 	{
 		UIDocument uidoc = Create(Run(0, 2, 1, 0.1143));
