@@ -550,6 +550,7 @@ namespace Commands
             CurtainPanelHost.SecondaryElementId = wall.Id;
             CurtainPanelHost.PrimaryElementId = wall.LevelId;
             CurtainPanelHost.AnchorPoint = ((wall.Location as LocationCurve)?.Curve)?.GetEndPoint(0);
+            CurtainPanelHost.AnchorDirection = ((wall.Location as LocationCurve)?.Curve as Line)?.Direction;
             FacadeGrid facade = CurtainWallTools.ReadCurtainWall(doc, wall);
             Log.Info(ToolName + ": Edit Curtain " + RevitHelpers.GetIdValue(wall.Id) + " '" + wall.WallType?.Name + "': " + facade);
             return facade;

@@ -84,4 +84,33 @@ public class CurtainTests
         CurtainPanelHost.SecondaryElementId = CurtainPanelHost.PrimaryElementId = null;
         CurtainPanelHost.AnchorPoint = null;
     }
+
+    [Fact]
+    public void ApplyAfterTheEditedWallIsGoneBuildsItAgainAlongItsLine()
+    {
+        Document doc = Project(out Wall basic);
+        new WallType(doc, "Curtain Wall", WallKind.Curtain, null);
+        new PanelType(doc, "Glazed");
+        doc.AddElement(new MullionType { Name = "Rectangular Mullion" });
+        Wall wall;
+        using (Transaction t = new Transaction(doc, "curtain"))
+        {
+            t.Start();
+            wall = CurtainWallTools.BuildCurtainWall(doc, new FacadeGrid(), new XYZ(2 / Ft, 1 / Ft, 0), XYZ.BasisY, (Level)doc.GetElement(basic.LevelId));
+            t.Commit();
+        }
+        FacadeGrid edited = FastCurtainSettings.EditCurtain(doc, wall);
+        using (Transaction t = new Transaction(doc, "delete"))
+        {
+            t.Start();
+            doc.Delete(wall.Id);
+            t.Commit();
+        }
+
+        Wall applied = FastCurtainSettings.ApplyCurtain(doc, edited);
+
+        Assert.True(((Line)((LocationCurve)applied.Location).Curve).Direction.IsAlmostEqualTo(XYZ.BasisY));
+        CurtainPanelHost.SecondaryElementId = CurtainPanelHost.PrimaryElementId = null;
+        CurtainPanelHost.AnchorPoint = CurtainPanelHost.AnchorDirection = null;
+    }
 }
