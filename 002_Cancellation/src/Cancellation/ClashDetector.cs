@@ -148,12 +148,13 @@ namespace Cancellation
             if (Overlap(a, b, 0) != null) return null;
             double best = double.MaxValue;
             XYZ from = null, to = null;
-            foreach (var (one, other) in new[] { (a, b), (b, a) })
+            // Each body's faces are triangulated once, for the corners and for the edges.
+            List<Mesh> meshesA = Meshes(a), meshesB = Meshes(b);
+            foreach (var (one, other) in new[] { (meshesA, meshesB), (meshesB, meshesA) })
             {
                 var vertices = new List<double>(); var owners = new List<int>();
-                foreach (Solid solid in other) foreach (Face face in solid.Faces)
+                foreach (Mesh mesh in other)
                 {
-                    Mesh mesh = face.Triangulate();
                     for (int t = 0; t < mesh.NumTriangles; t++)
                     {
                         for (int v = 0; v < 3; v++) { XYZ p = mesh.get_Triangle(t).get_Vertex(v); vertices.Add(p.X); vertices.Add(p.Y); vertices.Add(p.Z); }
@@ -161,7 +162,7 @@ namespace Cancellation
                     }
                 }
                 var points = new List<double>();
-                foreach (Solid solid in one) foreach (Face face in solid.Faces) foreach (XYZ p in face.Triangulate().Vertices) { points.Add(p.X); points.Add(p.Y); points.Add(p.Z); }
+                foreach (Mesh mesh in one) foreach (XYZ p in mesh.Vertices) { points.Add(p.X); points.Add(p.Y); points.Add(p.Z); }
                 if (owners.Count == 0 || points.Count == 0) continue;
                 var gaps = new float[points.Count / 3];
                 new DeviationMath(vertices, owners, distance, null).Measure(points, gaps, new int[gaps.Length]);
@@ -169,11 +170,11 @@ namespace Cancellation
                     if (!float.IsNaN(gaps[i]) && gaps[i] < best) { best = gaps[i]; from = new XYZ(points[i * 3], points[i * 3 + 1], points[i * 3 + 2]); }
             }
             // Crossing members come closest between an edge of one body's mesh and an edge of the other's.
-            List<(XYZ, XYZ)> edgesB = MeshEdges(b);
-            foreach (var (p0, p1) in MeshEdges(a))
+            List<(XYZ, XYZ)> edgesB = MeshEdges(meshesB);
+            foreach (var (p0, p1) in MeshEdges(meshesA))
                 foreach (var (q0, q1) in edgesB)
                 {
-                    if (Enumerable.Range(0, 3).Any(k => Math.Min(p0[k], p1[k]) - distance > Math.Max(q0[k], q1[k]) || Math.Min(q0[k], q1[k]) - distance > Math.Max(p0[k], p1[k]))) continue;
+                    if (Apart(p0, p1, q0, q1, distance)) continue;
                     var (onP, onQ) = ClosestPoints(p0, p1, q0, q1);
                     double gap = onP.DistanceTo(onQ);
                     if (gap <= distance && gap < best) { best = gap; from = (onP + onQ) / 2; }
@@ -184,17 +185,25 @@ namespace Cancellation
             return new ClashFound { DistanceMm = best * 304.8, Center = Vec(from), Min = Vec(from - to), Max = Vec(from + to) };
         }
 
-        /// <summary>The sides of every triangle of the bodies' faces.</summary>
-        private static List<(XYZ, XYZ)> MeshEdges(List<Solid> solids)
+        /// <summary>The triangulation of every face of the bodies.</summary>
+        private static List<Mesh> Meshes(List<Solid> solids) => solids.SelectMany(solid => solid.Faces.Cast<Face>()).Select(face => face.Triangulate()).ToList();
+
+        /// <summary>The sides of every triangle of the meshes.</summary>
+        private static List<(XYZ, XYZ)> MeshEdges(List<Mesh> meshes)
         {
             var edges = new List<(XYZ, XYZ)>();
-            foreach (Solid solid in solids) foreach (Face face in solid.Faces)
-            {
-                Mesh mesh = face.Triangulate();
+            foreach (Mesh mesh in meshes)
                 for (int t = 0; t < mesh.NumTriangles; t++)
                     for (int v = 0; v < 3; v++) edges.Add((mesh.get_Triangle(t).get_Vertex(v), mesh.get_Triangle(t).get_Vertex((v + 1) % 3)));
-            }
             return edges;
+        }
+
+        /// <summary>Whether the boxes of the segments p0–p1 and q0–q1 lie farther apart than the distance on some axis.</summary>
+        private static bool Apart(XYZ p0, XYZ p1, XYZ q0, XYZ q1, double distance)
+        {
+            for (int k = 0; k < 3; k++)
+                if (Math.Min(p0[k], p1[k]) - distance > Math.Max(q0[k], q1[k]) || Math.Min(q0[k], q1[k]) - distance > Math.Max(p0[k], p1[k])) return true;
+            return false;
         }
 
         /// <summary>The closest points of the segments p0–p1 and q0–q1, one on each.</summary>
