@@ -29,7 +29,7 @@ public class Ceiling : Element
 	{
 		if (get_Geometry(null)?.GetBoundingBox() is BoundingBoxXYZ body) return body;
 		if (Document?.GetElement(SketchId) is not Sketch sketch) return null;
-		double z = ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0) + get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM).AsDouble();
+		double z = AboveLevel(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM);
 		List<XYZ> points = sketch.Profile.SelectMany(loop => loop.SelectMany(c => c.Tessellate())).ToList();
 		return new BoundingBoxXYZ { Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), z), Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), z) };
 	}
