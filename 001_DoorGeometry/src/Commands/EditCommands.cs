@@ -515,8 +515,8 @@ namespace Commands
         }
 
         /// <summary>
-        /// The curtain wall of the grid, at the scanned place; when a curtain wall is being edited, the new one takes
-        /// its line and level, and the old one goes.
+        /// The curtain wall of the grid, at the scanned place (behind the scanned face, or in the wall standing there); when a
+        /// curtain wall is being edited, the new one takes its line and level, and the old one goes.
         /// </summary>
         internal static Wall ApplyCurtain(Document doc, FacadeGrid facade)
         {
@@ -525,10 +525,17 @@ namespace Commands
             XYZ start = line?.GetEndPoint(0) ?? CurtainPanelHost.AnchorPoint ?? throw new UtilityException("Scan the curtain first: where it stands is not known.");
             XYZ direction = line?.Direction ?? CurtainPanelHost.AnchorDirection;
             Level level = doc.GetElement(edited?.LevelId ?? CurtainPanelHost.PrimaryElementId) as Level ?? throw new UtilityException("The curtain's level is not known: scan it again.");
+            if (CurtainPanelHost.SecondaryElementId == null)
+            {
+                start = CurtainWallTools.GetCurtainLineStart(doc, facade, start, direction);
+            }
+            // The sections' profile families are loaded into the project, which needs no transaction open.
+            Dictionary<string, ElementId> profileTypes = CurtainProfiles.ResolveProfileTypes(doc, facade.VerticalMullions.Concat(facade.HorizontalMullions));
             using (Transaction transaction = new Transaction(doc, "TormeTia: Fast Curtain"))
             {
                 transaction.Start();
-                Wall wall = CurtainWallTools.BuildCurtainWall(doc, facade, start, direction, level);
+                transaction.SetFailureHandlingOptions(transaction.GetFailureHandlingOptions().SetFailuresPreprocessor(new CurtainWallTools.WarningSuppressor()));
+                Wall wall = CurtainWallTools.BuildCurtainWall(doc, facade, start, direction, level, profileTypes);
                 if (edited != null)
                 {
                     doc.Delete(edited.Id);

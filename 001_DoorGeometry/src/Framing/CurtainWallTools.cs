@@ -8,14 +8,17 @@ internal static class CurtainWallTools
 
   // Makes the curtain wall of the grid on the level, from the start point along the
   // direction: its type (named for its edge mullions), a grid line at each inner column and
-  // row boundary with the mullions its label names, the panel of each cell's kind (a loaded
-  // curtain door or window family of the kind, else glass) and no mullion across a door's
-  // foot. Must run inside a transaction; LastMessage says what was made.
+  // row boundary with the mullions its label names (the type of the section's profile family,
+  // from profileTypes, which CurtainProfiles.ResolveProfileTypes gives before the transaction),
+  // the panel of each cell's kind (a loaded curtain door or window family of the kind, else
+  // glass) and no mullion across a door's foot; types with a Handle_Height take the grid's.
+  // Must run inside a transaction; LastMessage says what was made.
   public static Autodesk.Revit.DB.Wall BuildCurtainWall(Autodesk.Revit.DB.Document document,
       FacadeGrid facade,
       Autodesk.Revit.DB.XYZ start,
       Autodesk.Revit.DB.XYZ direction,
-      Autodesk.Revit.DB.Level level)
+      Autodesk.Revit.DB.Level level,
+      System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.ElementId> profileTypes)
   {
     double unitsPerMillimetre = global::App.Commands.UnitConversion.ToInternalMillimeters(1d);
     PanelSetup panels = new PanelSetup(document, facade.Cells);
@@ -29,21 +32,8 @@ internal static class CurtainWallTools
 
       if (!mullionTypes.TryGetValue(section.ToCode(), out Autodesk.Revit.DB.ElementId id))
       {
-        int fallbacks = 0;
-        System.Collections.Generic.List<Autodesk.Revit.DB.MullionType> types = new Autodesk.Revit.DB.FilteredElementCollector(document)
-            .OfClass(typeof(Autodesk.Revit.DB.MullionType)).Cast<Autodesk.Revit.DB.MullionType>().ToList();
-        if (types.Count == 0)
-        {
-          throw new global::App.Commands.UtilityException("The project has no mullion type: load one, then Create again.");
-        }
-
-        // A type of another size is copied under the section's name, its widths and thickness set.
-        Autodesk.Revit.DB.MullionType type = types.FirstOrDefault(candidate => DescribeMullionType(candidate, ref fallbacks) == section.ToCode()) ??
-            (Autodesk.Revit.DB.MullionType)types[0].Duplicate(section.Describe());
-        type.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007300))?.Set(section.Width / 2d * unitsPerMillimetre);
-        type.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007301))?.Set(section.Width / 2d * unitsPerMillimetre);
-        type.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1007304))?.Set(section.Depth() * unitsPerMillimetre);
-        mullionTypes[section.ToCode()] = id = type.Id;
+        mullionTypes[section.ToCode()] = id = GetHandleVariant(document,
+            global::DoorGeometry.CurtainProfiles.GetOrCreateMullionType(document, section, profileTypes[section.ToCode()]).Id, facade.HandleDepth);
       }
 
       return id;
@@ -80,7 +70,7 @@ internal static class CurtainWallTools
           FindSpanIndex(facade.ColumnWidths, (middle - start).DotProduct(along) / unitsPerMillimetre));
       Autodesk.Revit.DB.ElementId typeId = (Autodesk.Revit.DB.ElementId)curtainFamilies
           .FirstOrDefault(symbol => symbol.FamilyName == CurtainFamilyFactory.CurtainDisplayName(rule, 0d))?.Id ?? panels.GetPanelTypeId(rule);
-      if (typeId != null && document.GetElement(typeId) is Autodesk.Revit.DB.ElementType panelType)
+      if (typeId != null && document.GetElement(GetHandleVariant(document, typeId, facade.HandleDepth)) is Autodesk.Revit.DB.ElementType panelType)
       {
         grid.ChangePanelType(document.GetElement(panelId), panelType);
       }
@@ -441,6 +431,35 @@ internal static class CurtainWallTools
     return spans.Count - 1;
   }
 
+  // Where the line of a curtain scanned from the start point along the direction starts: in
+  // the centre of the nearest basic wall of the model whose line lies within its half
+  // thickness plus FaceOffset() of the face's middle, else FaceOffset() behind the face, on
+  // the side away from the active view (its ViewDirection points towards the viewer).
+  public static Autodesk.Revit.DB.XYZ GetCurtainLineStart(Autodesk.Revit.DB.Document document,
+      FacadeGrid facade,
+      Autodesk.Revit.DB.XYZ start,
+      Autodesk.Revit.DB.XYZ direction)
+  {
+    double unitsPerMillimetre = global::App.Commands.UnitConversion.ToInternalMillimeters(1d);
+    double offset = facade.FaceOffset() * unitsPerMillimetre;
+    Autodesk.Revit.DB.XYZ along = new Autodesk.Revit.DB.XYZ(direction.X, direction.Y, 0d).Normalize();
+    Autodesk.Revit.DB.XYZ middle = start + along * (facade.Width / 2d * unitsPerMillimetre);
+    Autodesk.Revit.DB.Wall wall = new Autodesk.Revit.DB.FilteredElementCollector(document).OfClass(typeof(Autodesk.Revit.DB.Wall))
+        .Cast<Autodesk.Revit.DB.Wall>()
+        .Select(candidate => (Wall: candidate, Distance: candidate.WallType?.Kind == Autodesk.Revit.DB.WallKind.Basic &&
+            candidate.Location is Autodesk.Revit.DB.LocationCurve { Curve: Autodesk.Revit.DB.Line line }
+                ? line.Distance(new Autodesk.Revit.DB.XYZ(middle.X, middle.Y, line.GetEndPoint(0).Z)) : double.MaxValue))
+        .Where(candidate => candidate.Distance <= candidate.Wall.Width / 2d + offset)
+        .OrderBy(candidate => candidate.Distance).Select(candidate => candidate.Wall).FirstOrDefault();
+    if (wall != null)
+    {
+      return start + (GetWallCenterPoint(document, wall, middle) - middle);
+    }
+
+    Autodesk.Revit.DB.XYZ behind = Autodesk.Revit.DB.XYZ.BasisZ.CrossProduct(along);
+    return start + behind * (behind.DotProduct(document.ActiveView?.ViewDirection ?? Autodesk.Revit.DB.XYZ.Zero) > 0d ? -offset : offset);
+  }
+
   // The point midway between the wall's exterior and interior faces, at the given point's
   // height; the point itself when a face is not found.
   private static Autodesk.Revit.DB.XYZ GetWallCenterPoint(Autodesk.Revit.DB.Document document,
@@ -744,7 +763,7 @@ internal static class CurtainWallTools
   }
 
   // Deletes the warnings, logging each; errors are left to surface.
-  private sealed class WarningSuppressor : Autodesk.Revit.DB.IFailuresPreprocessor
+  internal sealed class WarningSuppressor : Autodesk.Revit.DB.IFailuresPreprocessor
   {
     public Autodesk.Revit.DB.FailureProcessingResult PreprocessFailures(
         Autodesk.Revit.DB.FailuresAccessor failuresAccessor)

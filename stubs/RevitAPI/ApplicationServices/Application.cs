@@ -26,12 +26,19 @@ public class Application
 	/// <summary>The folder of Revit's family templates (.rft); empty when none are installed.</summary>
 	public string FamilyTemplatePath { get; set; } = "";
 
-	/// <summary>A new family document from a template file; the template must exist.</summary>
+	/// <summary>A new family document from a template file; the template must exist. Revit's profile templates (Profile, Profile-Mullion, …)
+	/// make a family of the Profiles category, with the Ref. Level plan its curves are drawn in.</summary>
 	public Document NewFamilyDocument(string templateFileName)
 	{
 		if (string.IsNullOrEmpty(templateFileName) || !File.Exists(templateFileName))
 			throw new Autodesk.Revit.Exceptions.ArgumentException("The family template " + templateFileName + " does not exist.");
-		return new Document(this) { IsFamilyDocument = true, Title = Path.GetFileNameWithoutExtension(templateFileName) };
+		Document family = new Document(this) { IsFamilyDocument = true, Title = Path.GetFileNameWithoutExtension(templateFileName) };
+		if (System.Text.RegularExpressions.Regex.IsMatch(family.Title, @"^(Metric )?Profile\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+		{
+			family.OwnerFamily.FamilyCategory = Category.GetCategory(family, BuiltInCategory.OST_ProfileFamilies);
+			family.AddElement(new ViewPlan { Name = "Ref. Level" });
+		}
+		return family;
 	}
 
 	/// <summary>Off Revit: raises the document events as Revit does when a model opens, closes, syncs or changes.</summary>

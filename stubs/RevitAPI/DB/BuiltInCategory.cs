@@ -28,6 +28,7 @@ public enum BuiltInCategory
 	OST_StructuralColumns = -2001330,
 	OST_Toposolid = -2001355,
 	OST_Topography = -2001340,
+	OST_ProfileFamilies = -2003000,
 	OST_DuctCurves = -2008000,
 	OST_DuctFitting = -2008010,
 	OST_DuctTerminal = -2008013,

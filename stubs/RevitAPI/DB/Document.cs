@@ -214,5 +214,6 @@ public class Document : IDisposable
 
 	public void Dispose() { }
 	public bool Close() => Close(false);
-	public bool Close(bool saveModified) { Application.Documents.Remove(this); return true; }
+	/// <summary>Closes the document, raising DocumentClosing first as Revit does.</summary>
+	public bool Close(bool saveModified) { Application.RaiseDocumentClosing(this); Application.Documents.Remove(this); return true; }
 }

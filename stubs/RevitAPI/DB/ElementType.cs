@@ -19,7 +19,7 @@ public class ElementType : Element
 		copy.FamilyName = FamilyName;
 		foreach (Parameter p in Parameters)
 		{
-			Parameter q = copy.AddParameter(p.Definition.Name, p.StorageType, p.Definition.GetDataType(), p.BuiltInParameter);
+			Parameter q = copy.get_Parameter(p.BuiltInParameter) ?? copy.AddParameter(p.Definition.Name, p.StorageType, p.Definition.GetDataType(), p.BuiltInParameter);
 			if (p.StorageType == StorageType.Double) q.Set(p.AsDouble());
 			else if (p.StorageType == StorageType.Integer) q.Set(p.AsInteger());
 			else if (p.StorageType == StorageType.String && p.AsString() != null) q.Set(p.AsString());

@@ -24,13 +24,32 @@ public class CurtainTests
                 for (double x = 0; x <= 4; x += 0.02) yield return (x, 0.005 * (n++ % 2), z + v);
     }
 
-    [Fact]
-    public void TheScannedMullionsGiveTheCurtainWallItsGridLinesPanelsAndMullions()
+    /// <summary>The site with a curtain wall, a glazed panel and a rectangular mullion type, and Revit's Profile-Mullion template in its template folder.</summary>
+    static Document Curtains(out Wall basic)
     {
-        Document doc = Project(out _);
+        Document doc = Project(out basic);
+        doc.Application.FamilyTemplatePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tormetia-curtain-templates")).FullName;
+        File.WriteAllText(Path.Combine(doc.Application.FamilyTemplatePath, "Metric Profile-Mullion.rft"), "");
         new WallType(doc, "Curtain Wall", WallKind.Curtain, null);
         new PanelType(doc, "Glazed");
         doc.AddElement(new MullionType { Name = "Rectangular Mullion" });
+        return doc;
+    }
+
+    static Wall Build(Document doc, FacadeGrid grid, XYZ start, XYZ direction, Level level)
+    {
+        var profiles = DoorGeometry.CurtainProfiles.ResolveProfileTypes(doc, grid.VerticalMullions.Concat(grid.HorizontalMullions));
+        using Transaction t = new Transaction(doc, "curtain");
+        t.Start();
+        Wall wall = CurtainWallTools.BuildCurtainWall(doc, grid, start, direction, level, profiles);
+        t.Commit();
+        return wall;
+    }
+
+    [Fact]
+    public void TheScannedMullionsGiveTheCurtainWallItsGridLinesPanelsAndMullions()
+    {
+        Document doc = Curtains(out _);
         UIDocument uidoc = Scanned(doc, Curtain());
         // Clicks on the frame's bottom left and top right corners.
         uidoc.Selection.Picks.Enqueue(new XYZ(0.03 / Ft, 0, 0.03 / Ft));
@@ -59,19 +78,10 @@ public class CurtainTests
     [Fact]
     public void EditCurtainHandsTheWallsGridOverSoApplyingItUnchangedKeepsIt()
     {
-        Document doc = Project(out Wall basic);
-        new WallType(doc, "Curtain Wall", WallKind.Curtain, null);
-        new PanelType(doc, "Glazed");
-        doc.AddElement(new MullionType { Name = "Rectangular Mullion" });
+        Document doc = Curtains(out Wall basic);
         FacadeGrid cells = new() { Width = 4000, ColumnWidths = [1000, 1500, 1500], RowHeights = [1200, 1800], Cells = [.. Enumerable.Repeat("Glass", 6)],
             VerticalMullions = [.. Enumerable.Repeat("R60x150", 4)], HorizontalMullions = [.. Enumerable.Repeat("R60x150", 3)] };
-        Wall wall;
-        using (Transaction t = new Transaction(doc, "curtain"))
-        {
-            t.Start();
-            wall = CurtainWallTools.BuildCurtainWall(doc, cells, new XYZ(0, 3 / Ft, 0), XYZ.BasisX, (Level)doc.GetElement(basic.LevelId));
-            t.Commit();
-        }
+        Wall wall = Build(doc, cells, new XYZ(0, 3 / Ft, 0), XYZ.BasisX, (Level)doc.GetElement(basic.LevelId));
 
         Wall applied = FastCurtainSettings.ApplyCurtain(doc, FastCurtainSettings.EditCurtain(doc, wall));
 
@@ -88,17 +98,8 @@ public class CurtainTests
     [Fact]
     public void ApplyAfterTheEditedWallIsGoneBuildsItAgainAlongItsLine()
     {
-        Document doc = Project(out Wall basic);
-        new WallType(doc, "Curtain Wall", WallKind.Curtain, null);
-        new PanelType(doc, "Glazed");
-        doc.AddElement(new MullionType { Name = "Rectangular Mullion" });
-        Wall wall;
-        using (Transaction t = new Transaction(doc, "curtain"))
-        {
-            t.Start();
-            wall = CurtainWallTools.BuildCurtainWall(doc, new FacadeGrid(), new XYZ(2 / Ft, 1 / Ft, 0), XYZ.BasisY, (Level)doc.GetElement(basic.LevelId));
-            t.Commit();
-        }
+        Document doc = Curtains(out Wall basic);
+        Wall wall = Build(doc, new FacadeGrid(), new XYZ(2 / Ft, 1 / Ft, 0), XYZ.BasisY, (Level)doc.GetElement(basic.LevelId));
         FacadeGrid edited = FastCurtainSettings.EditCurtain(doc, wall);
         using (Transaction t = new Transaction(doc, "delete"))
         {
@@ -110,6 +111,49 @@ public class CurtainTests
         Wall applied = FastCurtainSettings.ApplyCurtain(doc, edited);
 
         Assert.True(((Line)((LocationCurve)applied.Location).Curve).Direction.IsAlmostEqualTo(XYZ.BasisY));
+        CurtainPanelHost.SecondaryElementId = CurtainPanelHost.PrimaryElementId = null;
+        CurtainPanelHost.AnchorPoint = CurtainPanelHost.AnchorDirection = null;
+    }
+
+    [Fact]
+    public void CreateGivesEachSectionItsProfileMullionTheDoorItsHandleHeightAndStandsBehindTheFaceOrInTheWall()
+    {
+        Document doc = Curtains(out Wall basic);
+        Family door = doc.AddElement(new Family { Name = "Curtain Door" });
+        doc.AddElement(new FamilySymbol { Family = door, FamilyName = "Curtain Door", Name = "Door", Category = Category.GetCategory(doc, BuiltInCategory.OST_CurtainWallPanels) })
+            .AddParameter("Handle_Height", StorageType.Double, SpecTypeId.Length);
+        doc.ActiveView = new View3D(doc) { ViewDirection = XYZ.BasisY.Negate() };
+        // What each family document that closes has drawn.
+        List<(string, string)> drawn = [];
+        doc.Application.DocumentClosing += (_, e) => drawn.Add((e.Document.Title,
+            string.Join(",", new FilteredElementCollector(e.Document).OfClass(typeof(DetailCurve)).Select(c => ((DetailCurve)c).GeometryCurve.GetType().Name))));
+        FacadeGrid grid = new() { Width = 2000, ColumnWidths = [1000, 1000], RowHeights = [1200, 1800], Cells = ["Door1", "Glass", "Glass", "Glass"],
+            VerticalMullions = ["R50x150", "C80", "R50x150"], HorizontalMullions = ["R50x150", "R50x150", "R50x150"], HandleDepth = 1100, FaceOffsetOverride = 60 };
+        Wall Create(double y)
+        {
+            CurtainPanelHost.SecondaryElementId = null;
+            CurtainPanelHost.PrimaryElementId = basic.LevelId;
+            CurtainPanelHost.AnchorPoint = new XYZ(1 / Ft, y / Ft, 0);
+            CurtainPanelHost.AnchorDirection = XYZ.BasisX;
+            return FastCurtainSettings.ApplyCurtain(doc, grid);
+        }
+
+        // A face 3 m out, seen from -Y; then one on the front face of the 200 mm wall.
+        Wall alone = Create(3), inWall = Create(-0.1);
+
+        Assert.Equal(3.06 / Ft, ((LocationCurve)alone.Location).Curve.GetEndPoint(0).Y, 6);
+        Assert.Equal(0, ((LocationCurve)inWall.Location).Curve.GetEndPoint(0).Y, 6);
+        List<MullionType> types = [.. alone.CurtainGrid.GetMullionIds().Concat(inWall.CurtainGrid.GetMullionIds()).Select(id => ((Mullion)doc.GetElement(id)).MullionType).Distinct()];
+        Assert.Equal(2, types.Count);
+        foreach (MullionType type in types)
+        {
+            Family profile = ((FamilySymbol)doc.GetElement(type.get_Parameter(BuiltInParameter.MULLION_PROFILE).AsElementId())).Family;
+            Assert.Equal((type.Name, (long)BuiltInCategory.OST_ProfileFamilies), (profile.Name, profile.FamilyCategory.Id.Value));
+        }
+        // Each profile family was built once, the round one from two half circles.
+        Assert.Equal(types.Select(t => (t.Name, t.Name.StartsWith("Round") ? "Arc,Arc" : "Line,Line,Line,Line")).Order(), drawn.Order());
+        FamilySymbol handle = inWall.CurtainGrid.GetPanelIds().Select(id => doc.GetElement(doc.GetElement(id).GetTypeId())).OfType<FamilySymbol>().Single();
+        Assert.Equal((door, 1100.0), (handle.Family, Math.Round(handle.LookupParameter("Handle_Height").AsDouble() * 304.8, 6)));
         CurtainPanelHost.SecondaryElementId = CurtainPanelHost.PrimaryElementId = null;
         CurtainPanelHost.AnchorPoint = CurtainPanelHost.AnchorDirection = null;
     }
