@@ -271,6 +271,38 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
             {
                 SelectType(typeName);
             }
+            // After the type (a sliding type turns a lever into a pull) and the infill (a louver
+            // rewrites the margins), every design box CurrentDoorSizes reads takes the door's value.
+            infillBox.SelectedItem = door.Infill;
+            openingFrameCheck.IsChecked = door.HasFrame;
+            marginSideBox.Text = LengthUnits.FormatLength(door.MarginSide);
+            marginTopBox.Text = LengthUnits.FormatLength(door.MarginTop);
+            marginBottomBox.Text = LengthUnits.FormatLength(door.MarginBottom);
+            barWidthBox.Text = LengthUnits.FormatLength(door.BarWidth);
+            stopCheck.IsChecked = door.Stop;
+            stopWidthBox.Text = LengthUnits.FormatLength(door.StopWidth);
+            stopThicknessBox.Text = LengthUnits.FormatLength(door.StopThickness);
+            stopFlushBox.SelectedIndex = door.StopFlush ? 1 : 0;
+            frameDepthBox.Text = LengthUnits.FormatLength(door.FrameDepth);
+            frameAlignBox.SelectedItem = door.FrameAlign;
+            architraveFrontCheck.IsChecked = door.ArchitraveFront;
+            architraveBackCheck.IsChecked = door.ArchitraveBack;
+            architraveInsideCheck.IsChecked = door.ArchitraveInside;
+            architraveWidthBox.Text = LengthUnits.FormatLength(door.ArchitraveWidth);
+            architraveThicknessBox.Text = LengthUnits.FormatLength(door.ArchitraveThickness);
+            handleBox.SelectedItem = door.Handle;
+            handleSidesBox.SelectedItem = door.HandleSides;
+            handleHeightBox.Text = LengthUnits.FormatLength(door.HandleHeight);
+            handleFromEdgeBox.Text = LengthUnits.FormatLength(door.HandleFromEdge);
+            smallLeafBox.Text = LengthUnits.FormatLength(door.SmallLeaf);
+            smallColumnsBox.Text = door.SmallColumns.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            smallRowsBox.Text = door.SmallRows.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            smallMarginSideBox.Text = LengthUnits.FormatLength(door.SmallMarginSide);
+            smallMarginTopBox.Text = LengthUnits.FormatLength(door.SmallMarginTop);
+            smallMarginBottomBox.Text = LengthUnits.FormatLength(door.SmallMarginBottom);
+            trackLengthBox.Text = LengthUnits.FormatLength(door.TrackLength);
+            trackDepthBox.Text = LengthUnits.FormatLength(door.TrackDepth);
+            trackHeightBox.Text = LengthUnits.FormatLength(door.TrackHeight);
             flipFacing = door.FlipFacing;
             flipHand = door.FlipHand;
         }

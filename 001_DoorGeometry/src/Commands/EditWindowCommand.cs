@@ -44,8 +44,7 @@ public class EditWindowCommand : RevitCommandBase
                     var wanted = PanelController.CurrentWindow()?.BuildWindowSizes ?? throw new UtilityException("The panel's sizes do not read: correct them first.");
                     if (PanelController.secondaryElementId != null && document.GetElement(PanelController.secondaryElementId) is FamilyInstance edited)
                     {
-                        var type = WindowHelpers.ApplyWindowSizes(document, edited, wanted);
-                        PanelController.SendMessage("✓ Window " + RevitHelpers.GetIdValue(edited.Id) + " is now '" + type.Name + "'.", true);
+                        PanelController.SendMessage(ApplyEdit(document, edited, wanted), true);
                         return Autodesk.Revit.UI.Result.Succeeded;
                     }
                     var host = (PanelController.pendingPreview == null ? null : document.GetElement(PanelController.pendingPreview) as Wall)
@@ -130,6 +129,28 @@ public class EditWindowCommand : RevitCommandBase
         WindowHelpers.FlipWindow(document, window, sizes, facing);
         Log.Info(Caption + ": window " + RevitHelpers.GetIdValue(window.Id) + " '" + symbol.FamilyName + " : " + symbol.Name + "' (" + outcome + ")");
         return window;
+    }
+
+    /// <summary>
+    /// Apply while editing: the same design (or a window of another family) gets a type of the sizes in its
+    /// family; another design of a Fast Window goes onto a type of that design's family, found or built (the
+    /// type change keeps its facing and hand), and its sill is written.
+    /// </summary>
+    internal static string ApplyEdit(Document document, FamilyInstance edited, WindowSizes sizes)
+    {
+        if (PanelController.statusMessage == null || PanelController.statusMessage == sizes.DesignKey)
+            return "✓ Window " + RevitHelpers.GetIdValue(edited.Id) + " is now '" + WindowHelpers.ApplyWindowSizes(document, edited, sizes).Name + "'.";
+        var symbol = WindowFamilies.FindOrCreateWindowType(document, sizes, edited.Host is Wall wall ? UnitConversion.FromInternalMillimeters(wall.Width) : 200d, out var outcome);
+        using (var transaction = new Transaction(document, "TormeTia: Edit Window"))
+        {
+            transaction.Start();
+            if (!symbol.IsActive) symbol.Activate();
+            edited.ChangeTypeId(symbol.Id);
+            edited.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM)?.Set(UnitConversion.ToInternalMillimeters(sizes.Sill));
+            transaction.Commit();
+        }
+        PanelController.statusMessage = sizes.DesignKey;
+        return "✓ Window " + RevitHelpers.GetIdValue(edited.Id) + " is now '" + symbol.Name + "' of a new family, " + symbol.FamilyName + " (" + outcome + ").";
     }
 
     /// <summary>

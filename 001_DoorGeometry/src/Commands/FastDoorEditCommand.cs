@@ -75,14 +75,16 @@ namespace Commands
 				throw new UtilityException(frame.Reason);
 			}
 			// The host is the straight basic wall nearest the opening's centre in plan, within its
-			// thickness; failing that, the user picks it.
+			// thickness; failing that, a wall there in a loaded link is refused by the link's name,
+			// else the user picks it.
 			XYZ centre = (low + high) / 2.0;
 			Wall wall = new FilteredElementCollector(document).OfClass(typeof(Wall)).Cast<Wall>()
 				.Where(w => new StraightWallSelectionFilter().AllowElement(w))
 				.Select(w => new { Wall = w, Distance = ((Line)((LocationCurve)w.Location).Curve).Project(new XYZ(centre.X, centre.Y, ((LocationCurve)w.Location).Curve.GetEndPoint(0).Z)).Distance })
 				.Where(m => m.Distance <= m.Wall.Width / 2.0 + UnitConversion.ToInternalMillimeters(100.0))
 				.OrderBy(m => m.Distance).Select(m => m.Wall).FirstOrDefault()
-				?? (Wall)document.GetElement(uiDocument.Selection.PickObject(ObjectType.Element, new StraightWallSelectionFilter(), ToolName + "  ·  Click the wall the door goes in (Esc to stop)"));
+				?? (FindLinkNameAt(document, centre) is string link ? throw new UtilityException("The wall at the door is in the linked model '" + link + "': a door goes in a wall of this model. Draw the wall here first.")
+				: (Wall)document.GetElement(uiDocument.Selection.PickObject(ObjectType.Element, new StraightWallSelectionFilter(), ToolName + "  ·  Click the wall the door goes in (Esc to stop)")));
 			Line line = (Line)((LocationCurve)wall.Location).Curve;
 			DoorSizes sizes = new DoorSizes
 			{
@@ -111,8 +113,7 @@ namespace Commands
 			DoorSizes sizes = DoorPanelController.Panel?.CurrentDoorSizes ?? throw new UtilityException("The panel's sizes do not read: correct them first.");
 			if (DoorPanelController.selectedTypeId != null && document.GetElement(DoorPanelController.selectedTypeId) is FamilyInstance edited)
 			{
-				FamilySymbol type = FastDoorTools.EditDoorType(document, edited, sizes);
-				DoorPanelController.SendInput("✓ Door " + RevitHelpers.GetIdValue(edited.Id) + " is now '" + type.Name + "'.", true);
+				DoorPanelController.SendInput(ApplyEdit(document, edited, sizes), true);
 				return Result.Succeeded;
 			}
 			Wall wall = (DoorPanelController.selectedHostId == null ? null : document.GetElement(DoorPanelController.selectedHostId) as Wall)
@@ -135,6 +136,31 @@ namespace Commands
 			Log.Info(ToolName + ": door " + RevitHelpers.GetIdValue(door.Id) + " '" + symbol.FamilyName + " : " + symbol.Name + "' (" + outcome + ")");
 			DoorPanelController.SendInput("✓ Door " + RevitHelpers.GetIdValue(door.Id) + ": " + symbol.Name + " (" + outcome + ").", true);
 			return Result.Succeeded;
+		}
+
+		// Apply while editing: the same design (or a door of another family) gets a type of the sizes in
+		// its family; another design of a Fast Door goes onto a type of that design's family, found or
+		// built (the type change keeps its facing and hand).
+		internal static string ApplyEdit(Document document, FamilyInstance edited, DoorSizes sizes)
+		{
+			if (DoorPanelController.doorKind == null || DoorPanelController.doorKind == sizes.DesignKey)
+			{
+				return "✓ Door " + RevitHelpers.GetIdValue(edited.Id) + " is now '" + FastDoorTools.EditDoorType(document, edited, sizes).Name + "'.";
+			}
+			DoorFrameModel model = new DoorFrameModel { Sizes = sizes, DefaultWallThickness = edited.Host is Wall wall ? UnitConversion.FromInternalMillimeters(wall.Width) : 150.0 };
+			FamilySymbol symbol = DoorBuilder.FindOrCreateDoorSymbol(document, model, out string outcome);
+			using (Transaction transaction = new Transaction(document, "TormeTia: Edit Door"))
+			{
+				transaction.Start();
+				if (!symbol.IsActive)
+				{
+					symbol.Activate();
+				}
+				edited.ChangeTypeId(symbol.Id);
+				transaction.Commit();
+			}
+			DoorPanelController.doorKind = sizes.DesignKey;
+			return "✓ Door " + RevitHelpers.GetIdValue(edited.Id) + " is now '" + symbol.Name + "' of a new family, " + symbol.FamilyName + " (" + outcome + ").";
 		}
 
 		// Click one door in the active view; Esc cancels.

@@ -99,27 +99,6 @@ public class DoorWindowTests
     }
 
     [Fact]
-    public void EditDoorGivesAFastDoorATypeOfTheNewSizeThatReadsBackAsIt()
-    {
-        Document doc = Project(out Wall wall);
-        FamilySymbol type = DoorBuilder.FindOrCreateDoorSymbol(doc, new DoorFrameModel { Sizes = new DoorSizes { Leaves = 1, Width = 900, Height = 2100, RoughWidth = 1000, RoughHeight = 2150 }, DefaultWallThickness = 200 }, out _);
-        FamilyInstance door;
-        using (Transaction t = new Transaction(doc, "door"))
-        {
-            t.Start();
-            type.Activate();
-            door = doc.Create.NewFamilyInstance(new XYZ(2 / Ft, 0, 0), type, wall, null, StructuralType.NonStructural);
-            t.Commit();
-        }
-        DoorSizes sizes = FastDoorTools.ReadDoorSizes(door, out _);
-        sizes.Width = 1000;
-
-        Assert.Equal("1000 x 2100", FastDoorTools.EditDoorType(doc, door, sizes).Name);
-        Assert.Equal(1000, FastDoorTools.ReadDoorSizes(door, out bool fast).Width);
-        Assert.True(fast);
-    }
-
-    [Fact]
     public void EditWindowGivesAFastWindowATypeOfTheNewSizeThatReadsBackAsIt()
     {
         Document doc = Project(out Wall wall);
@@ -131,6 +110,53 @@ public class DoorWindowTests
         Assert.Equal("1980 x 1380", WindowGeometry.WindowHelpers.ApplyWindowSizes(doc, window, read).Name);
         Assert.Equal(1980, WindowGeometry.WindowHelpers.ReadWindowSizes(window, out bool fast).Width);
         Assert.True(fast);
+    }
+
+    [Fact]
+    public void EditDoorKeepsAFastDoorsFamilyForANewWidthAndTakesItToAFamilyOfAnotherInfill()
+    {
+        Document doc = Project(out Wall wall);
+        FamilySymbol type = DoorBuilder.FindOrCreateDoorSymbol(doc, new DoorFrameModel { Sizes = new DoorSizes { Leaves = 1, Width = 900, Height = 2100, RoughWidth = 1000, RoughHeight = 2150 }, DefaultWallThickness = 200 }, out _);
+        FamilyInstance door;
+        using (Transaction t = new Transaction(doc, "door"))
+        {
+            t.Start();
+            type.Activate();
+            door = doc.Create.NewFamilyInstance(new XYZ(2 / Ft, 0, 0), type, wall, null, StructuralType.NonStructural);
+            t.Commit();
+        }
+        // Edit Door stores the door's design key.
+        DoorSizes sizes = FastDoorTools.ReadDoorSizes(door, out _);
+        DoorPanelController.doorKind = sizes.DesignKey;
+        sizes.Width = 1000;
+        Assert.Contains("'1000 x 2100'", FastDoorEditCommand.ApplyEdit(doc, door, sizes));
+        Assert.Same(type.Family, door.Symbol.Family);
+        Assert.Equal(1000, FastDoorTools.ReadDoorSizes(door, out bool fast).Width);
+        Assert.True(fast);
+        sizes.Infill = "Glass";
+
+        Assert.Contains("new family", FastDoorEditCommand.ApplyEdit(doc, door, sizes));
+        Assert.NotSame(type.Family, door.Symbol.Family);
+        Assert.Equal(sizes.DesignKey, FastDoorTools.ReadDoorSizes(door, out _).DesignKey);
+    }
+
+    [Fact]
+    public void EditWindowKeepsAFastWindowsFamilyForANewWidthAndTakesItToAFamilyOfAnotherGrid()
+    {
+        Document doc = Project(out Wall wall);
+        FamilyInstance window = EditWindowCommand.PlaceWindow(doc, new WindowSizes { RoughWidth = 1800, RoughHeight = 1500, Width = 1680, Height = 1380, Kind = "FIX" }, wall, new XYZ(3 / Ft, 0, 0.9 / Ft), XYZ.BasisY.Negate(), out _);
+        FamilySymbol type = window.Symbol;
+        WindowSizes sizes = WindowGeometry.WindowHelpers.ReadWindowSizes(window, out _);
+        WindowGeometry.PanelController.statusMessage = sizes.DesignKey;
+        sizes.Width = 1980;
+        EditWindowCommand.ApplyEdit(doc, window, sizes);
+        Assert.Same(type.Family, window.Symbol.Family);
+        Assert.NotSame(type, window.Symbol);
+        sizes.Rows = 2;
+
+        Assert.Contains("new family", EditWindowCommand.ApplyEdit(doc, window, sizes));
+        Assert.NotSame(type.Family, window.Symbol.Family);
+        Assert.Equal(sizes.DesignKey, WindowGeometry.WindowHelpers.ReadWindowSizes(window, out _).DesignKey);
     }
 
     [Fact]
