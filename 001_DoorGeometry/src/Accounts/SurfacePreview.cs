@@ -22,7 +22,7 @@ namespace Accounts
         private readonly Document document;
         private readonly object syncRoot = new object();
         private readonly PrimitiveDrawer drawer = new PrimitiveDrawer();
-        private List<XYZ> points = new List<XYZ>();
+        private List<(XYZ Point, ColorWithTransparency Color)> points = new List<(XYZ Point, ColorWithTransparency Color)>();
         private List<XYZ> line = new List<XYZ>();
         /// <summary>Set by every change, so the next redraw rebuilds the buffers.</summary>
         private bool changed;
@@ -59,12 +59,12 @@ namespace Accounts
             uidoc.RefreshActiveView();
         }
 
-        /// <summary>The scan points shown, and the line through the fitted points (none when null).</summary>
-        public void SetPoints(List<XYZ> scanPoints, List<XYZ> linePoints)
+        /// <summary>The scan points shown, the line through the fitted points (none when null), and points drawn in their own colours (none when null).</summary>
+        public void SetPoints(List<XYZ> scanPoints, List<XYZ> linePoints, IEnumerable<(XYZ, ColorWithTransparency)> colouredPoints = null)
         {
             lock (syncRoot)
             {
-                points = scanPoints ?? new List<XYZ>();
+                points = (scanPoints ?? new List<XYZ>()).Select(point => (point, PointColor)).Concat(colouredPoints ?? []).ToList();
                 line = linePoints ?? new List<XYZ>();
                 changed = true;
             }
@@ -90,7 +90,7 @@ namespace Accounts
         {
             lock (syncRoot)
             {
-                List<XYZ> all = points.Concat(line).ToList();
+                List<XYZ> all = points.Select(point => point.Point).Concat(line).ToList();
                 if (all.Count == 0)
                     return null;
                 return new Outline(new XYZ(all.Min(p => p.X), all.Min(p => p.Y), all.Min(p => p.Z)), new XYZ(all.Max(p => p.X), all.Max(p => p.Y), all.Max(p => p.Z)));
@@ -108,15 +108,15 @@ namespace Accounts
                     List<XYZ> vertices = new List<XYZ>();
                     List<ColorWithTransparency> colors = new List<ColorWithTransparency>();
                     List<int> indices = new List<int>();
-                    foreach (XYZ point in points)
+                    foreach ((XYZ point, ColorWithTransparency color) in points)
                         foreach (XYZ axis in new[] { XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ })
                         {
                             indices.Add(vertices.Count);
                             indices.Add(vertices.Count + 1);
                             vertices.Add(point - axis * arm);
                             vertices.Add(point + axis * arm);
-                            colors.Add(PointColor);
-                            colors.Add(PointColor);
+                            colors.Add(color);
+                            colors.Add(color);
                         }
                     for (int i = 0; i + 1 < line.Count; i++)
                     {

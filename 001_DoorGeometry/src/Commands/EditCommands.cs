@@ -142,7 +142,7 @@ namespace Commands
 
         private static readonly double ThreeHundredMillimetres = UnitConversion.ToInternalMillimeters(300d);
 
-        /// <summary>Picks the surface, then clicks on the scan (the surface hidden meanwhile) until Esc; clicks within 300 mm of the new boundary are left out.</summary>
+        /// <summary>Picks the surface, then edits its points by clicks on the scan (the surface hidden meanwhile) with the floating toolbar until Finish or Esc; clicks within 300 mm of the new boundary are left out.</summary>
         protected override Result ExecuteCore(UIApplication app)
         {
             UIDocument uidoc = app.ActiveUIDocument ?? throw new UtilityException("Open a project first.");
@@ -154,30 +154,151 @@ namespace Commands
                 throw new UtilityException("The current view shows no point cloud. Open a view (3D or plan) where the scan is visible.");
             }
             Element element = PickSurface(uidoc);
+            // Without the floating toolbar the clicking still works: Esc ends it.
+            Func<TormeTia.Revit.Views.PickToolbarAction> chosen = () => TormeTia.Revit.Views.PickToolbarAction.None;
+            Action<string, bool, bool> show = (note, removeMode, canUndo) => { };
+            Action close = () => { };
+            try
+            {
+                OpenToolbar(app, ref chosen, ref show, ref close);
+            }
+            catch (Exception ex)
+            {
+                Log.Warn(ToolName + ": no floating panel (" + ex.Message + "); Esc finishes");
+            }
+            try
+            {
+                return EditPoints(uidoc, clouds, settings, element, chosen, show);
+            }
+            finally
+            {
+                close();
+            }
+        }
+
+        /// <summary>Opens the floating toolbar with its Mode and Remove area buttons: chosen reads the action that ended a pick (and clears it for the next), show fills its status line and mode, close closes it.</summary>
+        private static void OpenToolbar(UIApplication app, ref Func<TormeTia.Revit.Views.PickToolbarAction> chosen, ref Action<string, bool, bool> show, ref Action close)
+        {
+            PickToolbarWindow toolbar = new PickToolbarWindow(app.MainWindowHandle, ToolName);
+            toolbar.SetRemoveMode(false);
+            toolbar.PositionOverRevit();
+            chosen = () => { TormeTia.Revit.Views.PickToolbarAction action = toolbar.CurrentAction; toolbar.PickPoint(); return action; };
+            show = (note, removeMode, canUndo) => { toolbar.SetRemoveMode(removeMode); toolbar.ShowMessage(note, canUndo); };
+            close = toolbar.Close;
+        }
+
+        /// <summary>
+        /// Below the toolbar: the surface's own points go into a BoundaryEditor, each click on the scan to it (or, in
+        /// remove mode, removes the nearest point), and each toolbar action is done; Finish or Esc edits the surface from
+        /// the editor's points, Cancel leaves it as it was. chosen gives the action that ended a pick, show the editor's
+        /// note, the mode and whether there is anything to undo.
+        /// </summary>
+        internal static Result EditPoints(UIDocument uidoc, List<PointCloudInstance> clouds, FitSettings settings, Element element,
+            Func<TormeTia.Revit.Views.PickToolbarAction> chosen, Action<string, bool, bool> show)
+        {
+            Document doc = uidoc.Document;
+            OutlineBundle outline = SurfaceEditor.GetOutline(element);
+            double reach = UnitConversion.FromInternalMeters(ThreeHundredMillimetres);
+            global::Geometry.BoundaryEditor editor = new global::Geometry.BoundaryEditor(outline.Boundary().Select(PipeFitPicker.ToMetres), outline.Interior().Select(PipeFitPicker.ToMetres), reach);
             View view = uidoc.ActiveView;
             bool hidden = HideWhileEditing(doc, view, element.Id);
-            List<XYZ> points = new List<XYZ>();
+            SurfacePreview preview = null;
+            try
+            {
+                preview = SurfacePreview.Open(doc);
+            }
+            catch (Exception openFailure)
+            {
+                Log.Warn(ToolName + " preview not available: " + openFailure.Message);
+            }
+            bool removeMode = false;
             try
             {
                 using (PipeFitPicker.PickSession session = PipeFitPicker.StartPickSession(uidoc, clouds, settings))
                 {
-                    SurfaceTools.PickPoints(ToolName, uidoc, clouds, settings, session, points, null);
+                    while (true)
+                    {
+                        if (preview != null)
+                        {
+                            preview.ShowEditor(editor);
+                            SurfacePreview.Refresh(uidoc);
+                        }
+                        string note;
+                        try
+                        {
+                            if (removeMode)
+                            {
+                                Vector3D click = PipeFitPicker.ToMetres(PipeFitPicker.PickPoint(uidoc, session, ToolName + "  ·  Click near a point to remove it (Esc or Finish when done)"));
+                                editor.RemoveNearestPoint(point => Measurements.PointSetGeometry.Distance(point, click), reach, out note);
+                            }
+                            else
+                            {
+                                editor.HandleClick(PipeFitPicker.ToMetres(PipeFitPicker.PickFitPoint(uidoc, clouds, settings,
+                                    ToolName + "  ·  Click on the scan: near a point moves it, inside adds one, outside extends the boundary (Esc or Finish when done)", editor.PlacedPointCount + 1, session)), out note);
+                            }
+                        }
+                        catch (UtilityException offScan)
+                        {
+                            TaskDialog.Show(ToolName, offScan.Message);
+                            continue;
+                        }
+                        catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+                        {
+                            TormeTia.Revit.Views.PickToolbarAction action = chosen();
+                            if (action == TormeTia.Revit.Views.PickToolbarAction.Cancel)
+                            {
+                                Log.Info(ToolName + ": cancelled, the surface is left as it was");
+                                return Result.Cancelled;
+                            }
+                            if (action == TormeTia.Revit.Views.PickToolbarAction.ToggleMode)
+                            {
+                                removeMode = !removeMode;
+                                note = removeMode ? "clicks remove the nearest point" : "clicks add or move points";
+                            }
+                            else if (action == TormeTia.Revit.Views.PickToolbarAction.Undo)
+                            {
+                                note = editor.Undo() ? "last change undone" : "nothing to undo";
+                            }
+                            else if (action == TormeTia.Revit.Views.PickToolbarAction.RemoveArea)
+                            {
+                                note = "no rectangle dragged";
+                                try
+                                {
+                                    PickedBox box = uidoc.Selection.PickBox(PickBoxStyle.Enclosing, ToolName + "  ·  Drag a rectangle over the inner points to remove (Esc to go back)");
+                                    // Inside the rectangle in plan: no farther from its middle than half its size, in X and in Y.
+                                    editor.RemovePointsWhere(point => Math.Abs(2 * UnitConversion.ToInternalMeters(point.X) - box.Min.X - box.Max.X) <= Math.Abs(box.Max.X - box.Min.X)
+                                        && Math.Abs(2 * UnitConversion.ToInternalMeters(point.Y) - box.Min.Y - box.Max.Y) <= Math.Abs(box.Max.Y - box.Min.Y), out note);
+                                }
+                                catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+                                {
+                                }
+                            }
+                            else
+                            {
+                                break;
+                            }
+                        }
+                        show(note, removeMode, editor.CanUndo);
+                    }
                 }
-            }
-            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
-            {
             }
             finally
             {
+                if (preview != null)
+                {
+                    preview.Close();
+                    SurfacePreview.RestoreView(uidoc);
+                }
                 if (hidden)
                 {
                     ShowAfterEditing(doc, view);
                 }
             }
-            if (points.Count == 0)
+            if (!editor.CanUndo)
             {
                 return Result.Cancelled;
             }
+            List<XYZ> points = editor.Corners.Concat(editor.InnerPoints).Select(point => PipeFitPicker.ToModel(point.Point)).ToList();
             PointSet plan = new PointSet(points, settings.SurfaceMinPointSpacingMm, UnitConversion.FromInternalMillimeters(ThreeHundredMillimetres));
             string summary = SurfaceEditor.EditSurface(uidoc, element, plan, settings, out ElementId editedId);
             uidoc.Selection.SetElementIds(new List<ElementId> { editedId });

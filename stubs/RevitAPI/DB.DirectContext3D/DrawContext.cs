@@ -13,6 +13,9 @@ public static class DrawContext
 	/// <summary>Off Revit: how many primitives were flushed since the count was last reset.</summary>
 	public static int FlushedPrimitives { get; set; }
 
+	/// <summary>Off Revit: the vertices flushed since the list was last cleared.</summary>
+	public static List<VertexPositionColored> FlushedVertices { get; } = new();
+
 	public static bool IsTransparentPass() => TransparentPass;
 
 	public static void FlushBuffer(VertexBuffer vertexBuffer, int vertexCount, IndexBuffer indexBuffer, int indexCount, VertexFormat vertexFormat, EffectInstance effectInstance, PrimitiveType primitiveType, int start, int primitiveCount)
@@ -20,5 +23,6 @@ public static class DrawContext
 		if (!vertexBuffer.IsValid() || !indexBuffer.IsValid() || !vertexFormat.IsValid() || !effectInstance.IsValid())
 			throw new Autodesk.Revit.Exceptions.ArgumentException("A buffer is not valid.");
 		FlushedPrimitives += primitiveCount;
+		FlushedVertices.AddRange(vertexBuffer.Vertices.Take(vertexCount));
 	}
 }

@@ -1,11 +1,14 @@
 using App.Commands;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.DirectContext3D;
 using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
 using Commands;
 using DoorGeometry;
 using TormeTia.Revit.Infrastructure;
 using TormeTia.Revit.Services;
+using TormeTia.Revit.Views;
 using WindowGeometry;
 using Xunit;
 
@@ -75,7 +78,8 @@ public class SurfaceTests
     [Fact]
     public void EditSurfaceClicksOnTheWorkPlaneShapeTheFloorOnTheScanAndAClickOffItIsTold()
     {
-        Floor floor = MakeFloor(new[] { At(0, 0, 0), At(6, 0, 0), At(6, 4, 0), At(0, 4, 0) });
+        // The clicks near the corners move them.
+        Floor floor = MakeFloor(new[] { At(0.3, 0.3, 0), At(5.7, 0.3, 0), At(5.7, 3.7, 0), At(0.3, 3.7, 0) });
         UIDocument ui = GroundScanAndClicks(out _);
         ui.Selection.SetElementIds(new[] { floor.Id });
 
@@ -83,6 +87,25 @@ public class SurfaceTests
         Assert.NotEmpty(floor.GetSlabShapeEditor().SlabShapeVertices);
         Assert.All(floor.GetSlabShapeEditor().SlabShapeVertices, v => Assert.Equal(Ground(v.Position), TopAt(floor, v), 0.005));
         Assert.Contains(TaskDialog.Shown, text => text.StartsWith("Edit Surface: No point cloud point was found at pick 4."));
+    }
+
+    [Fact]
+    public void EditSurfaceMovesACornerAddsAnInnerPointAndRemovesAnOldOneInAnAreaKeepingTheFloor()
+    {
+        Floor floor = MakeFloor(new[] { At(0, 0, 0), At(6, 0, 0), At(6, 4, 0), At(0, 4, 0) });
+        floor.GetSlabShapeEditor().AddPoints(new[] { At(2, 2, 0.2) });
+        UIDocument ui = GroundScanAndClicks(out List<PointCloudInstance> clouds);
+        ui.Selection.Picks.Clear();
+        // A corner moved, an inner point added, then the toolbar's Remove area ends the pick and a rectangle is dragged over the old inner point; the empty queue is Esc.
+        foreach (object pick in new object[] { At(5.8, 3.8, 1.19), At(4, 1.5, 1.19), new Autodesk.Revit.Exceptions.OperationCanceledException("Remove area"), new PickedBox(At(2.5, 2.5, 0), At(1.5, 1.5, 0)) })
+            ui.Selection.Picks.Enqueue(pick);
+        Queue<PickToolbarAction> actions = new(new[] { PickToolbarAction.RemoveArea, PickToolbarAction.None });
+
+        Assert.Equal(Result.Succeeded, EditSurfaceCommand.EditPoints(ui, clouds, settings, floor, actions.Dequeue, (_, _, _) => { }));
+        OutlineBundle outline = SurfaceEditor.GetOutline(floor);
+        Assert.Same(floor, doc.GetElement(floor.Id));
+        Assert.Equal(new[] { (0.0, 0.0), (0.0, 4.0), (5.8, 3.8), (6.0, 0.0) }, outline.Boundary().Select(p => (Math.Round(p.X * Ft, 3), Math.Round(p.Y * Ft, 3))).Order());
+        Assert.Equal((4.0, 1.5), Assert.Single(outline.Interior().Select(p => (Math.Round(p.X * Ft, 3), Math.Round(p.Y * Ft, 3)))));
     }
 
     [Fact]
@@ -111,6 +134,39 @@ public class SurfaceTests
         Assert.All(shape, vertex => Assert.Equal(0.04 * vertex.Position.X * Ft, TopAt(floor, vertex), 0.020));
         // the whole reshape stays behind the licence, which refuses here
         Assert.Contains("not signed in", Assert.Throws<UtilityException>(() => FastSurfaceOperation.ReshapeSurface(uiDocument, fit, settings)).Message);
+    }
+
+    /// <summary>Where the crosses of a colour were drawn (in metres, to the micrometre): a cross is six vertices, the first two across X.</summary>
+    static List<(double, double, double)> Crosses(Func<ColorWithTransparency, bool> colour) =>
+        DrawContext.FlushedVertices.Where(v => colour(v.Color)).Chunk(6).Select(cross => (cross[0].Position + cross[1].Position) / 2 * Ft)
+            .Select(p => (Math.Round(p.X, 6), Math.Round(p.Y, 6), Math.Round(p.Z, 6))).ToList();
+
+    [Fact]
+    public void FastSurfacesGroundBoxDrawsTheGroundSamplesGreenAndTheObjectsLeftOutRedBesideTheFit()
+    {
+        SurfaceRequest fit = new SurfaceRequest();
+        fit.Corners.AddRange(new[] { At(0, 0, 1), At(6, 0, 1), At(6, 4, 1) });
+        fit.InsidePoints.Add(At(4, 1, 1));
+        fit.Scan.GroundSamples.Add(new Vector3D(2, 1, 1.1));
+        fit.Scan.ObjectPoints.Add(new Vector3D(3, 2, 1.5));
+        Accounts.SurfacePreview preview = Accounts.SurfacePreview.Open(doc);
+        try
+        {
+            foreach (bool ground in new[] { true, false })
+            {
+                preview.Update(fit, ground);
+                DrawContext.FlushedVertices.Clear();
+                preview.RenderScene(new View3D(doc), DisplayStyle.Shading);
+
+                Assert.Equal(4, Crosses(c => c.Blue > 0).Count);
+                Assert.Equal(ground ? new[] { (2.0, 1.0, 1.1) } : [], Crosses(c => c.Red + c.Blue == 0));
+                Assert.Equal(ground ? new[] { (3.0, 2.0, 1.5) } : [], Crosses(c => c.Green + c.Blue == 0));
+            }
+        }
+        finally
+        {
+            preview.Close();
+        }
     }
 
     [Fact]
