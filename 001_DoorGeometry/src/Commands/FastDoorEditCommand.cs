@@ -27,7 +27,7 @@ namespace Commands
 		/// <summary>
 		/// Runs the door panel's request: Pick scans a door (or, editing, picks the door to edit),
 		/// Apply makes the door of the panel's sizes in the scanned wall (or, editing, gives the door
-		/// a type of those sizes), FlipFacing / FlipHand flip the last door.
+		/// a type of those sizes), FlipFacing / FlipHand flip the last door, Finish (Done, Enter) forgets it.
 		/// </summary>
 		protected override Result ExecuteCore(UIApplication app)
 		{
@@ -42,6 +42,10 @@ namespace Commands
 				case DoorAction.FlipFacing:
 				case DoorAction.FlipHand:
 					DoorPanelController.SendInput(FastDoorTools.FlipDoorFacingOrHand(uiDocument.Document, DoorPanelController.selectedTypeId, Settings == DoorAction.FlipFacing), false);
+					return Result.Succeeded;
+				case DoorAction.Finish:
+					DoorPanelController.selectedTypeId = null;
+					DoorPanelController.SendInput("Done.", true);
 					return Result.Succeeded;
 				default:
 					return Result.Cancelled;
