@@ -105,7 +105,8 @@ namespace Commands
 			DoorPanelController.selectedLocation = new XYZ(onLine.X, onLine.Y, low.Z);
 			DoorPanelController.selectedPoint = PipeFitPicker.ToModel(frame.Normal).Normalize();
 			DoorPanelController.isSnapped = true;
-			DoorPanelController.Panel?.LoadDoor(sizes, true, UnitConversion.FromInternalMillimeters(wall.Width), true);
+			// The scan reads only the opening: the panel's design boxes stay as the user set them, as the window scan keeps its.
+			DoorPanelController.Panel?.LoadDoor(sizes, false, UnitConversion.FromInternalMillimeters(wall.Width), true);
 			DoorPanelController.SendInput(ToolName + ": " + sizes.Width + " x " + sizes.Height + " mm read from the scan in wall " + RevitHelpers.GetIdValue(wall.Id) + ". Check the sizes, then Apply.", true);
 			return Result.Succeeded;
 		}
