@@ -82,11 +82,7 @@ namespace Commands
 			// thickness; failing that, a wall there in a loaded link is refused by the link's name,
 			// else the user picks it.
 			XYZ centre = (low + high) / 2.0;
-			Wall wall = new FilteredElementCollector(document).OfClass(typeof(Wall)).Cast<Wall>()
-				.Where(w => new StraightWallSelectionFilter().AllowElement(w))
-				.Select(w => new { Wall = w, Distance = ((Line)((LocationCurve)w.Location).Curve).Project(new XYZ(centre.X, centre.Y, ((LocationCurve)w.Location).Curve.GetEndPoint(0).Z)).Distance })
-				.Where(m => m.Distance <= m.Wall.Width / 2.0 + UnitConversion.ToInternalMillimeters(100.0))
-				.OrderBy(m => m.Distance).Select(m => m.Wall).FirstOrDefault()
+			Wall wall = WindowGeometry.WindowHelpers.FindWallAt(document, centre, UnitConversion.ToInternalMillimeters(100.0))
 				?? (FindLinkNameAt(document, centre) is string link ? throw new UtilityException("The wall at the door is in the linked model '" + link + "': a door goes in a wall of this model. Draw the wall here first.")
 				: (Wall)document.GetElement(uiDocument.Selection.PickObject(ObjectType.Element, new StraightWallSelectionFilter(), ToolName + "  ·  Click the wall the door goes in (Esc to stop)")));
 			Line line = (Line)((LocationCurve)wall.Location).Curve;

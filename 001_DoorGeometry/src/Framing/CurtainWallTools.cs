@@ -444,13 +444,7 @@ internal static class CurtainWallTools
     double offset = facade.FaceOffset() * unitsPerMillimetre;
     Autodesk.Revit.DB.XYZ along = new Autodesk.Revit.DB.XYZ(direction.X, direction.Y, 0d).Normalize();
     Autodesk.Revit.DB.XYZ middle = start + along * (facade.Width / 2d * unitsPerMillimetre);
-    Autodesk.Revit.DB.Wall wall = new Autodesk.Revit.DB.FilteredElementCollector(document).OfClass(typeof(Autodesk.Revit.DB.Wall))
-        .Cast<Autodesk.Revit.DB.Wall>()
-        .Select(candidate => (Wall: candidate, Distance: candidate.WallType?.Kind == Autodesk.Revit.DB.WallKind.Basic &&
-            candidate.Location is Autodesk.Revit.DB.LocationCurve { Curve: Autodesk.Revit.DB.Line line }
-                ? line.Distance(new Autodesk.Revit.DB.XYZ(middle.X, middle.Y, line.GetEndPoint(0).Z)) : double.MaxValue))
-        .Where(candidate => candidate.Distance <= candidate.Wall.Width / 2d + offset)
-        .OrderBy(candidate => candidate.Distance).Select(candidate => candidate.Wall).FirstOrDefault();
+    Autodesk.Revit.DB.Wall wall = global::WindowGeometry.WindowHelpers.FindWallAt(document, middle, offset);
     if (wall != null)
     {
       return start + (GetWallCenterPoint(document, wall, middle) - middle);

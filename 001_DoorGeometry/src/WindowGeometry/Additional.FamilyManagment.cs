@@ -16,12 +16,18 @@ namespace WindowGeometry
 		/// </summary>
 		public static Wall FindHostWall(Document document, XYZ point)
 		{
+			return FindWallAt(document, point, UnitConversion.ToInternalMillimeters(100d))
+				?? throw new UtilityException("The opening is not in a wall of the model: draw the wall first, then load the opening.");
+		}
+
+		/// <summary>The nearest straight basic wall whose line passes within its half thickness and the margin of the point in plan; null when none does.</summary>
+		public static Wall FindWallAt(Document document, XYZ point, double margin)
+		{
 			return new FilteredElementCollector(document).OfClass(typeof(Wall)).Cast<Wall>()
 				.Where(wall => wall.WallType?.Kind == WallKind.Basic && (wall.Location as LocationCurve)?.Curve is Line)
 				.Select(wall => new { Wall = wall, Distance = ((Line)((LocationCurve)wall.Location).Curve).Project(new XYZ(point.X, point.Y, ((LocationCurve)wall.Location).Curve.GetEndPoint(0).Z))?.Distance ?? double.MaxValue })
-				.Where(candidate => candidate.Distance <= candidate.Wall.Width / 2 + UnitConversion.ToInternalMillimeters(100d))
-				.OrderBy(candidate => candidate.Distance).Select(candidate => candidate.Wall).FirstOrDefault()
-				?? throw new UtilityException("The opening is not in a wall of the model: draw the wall first, then load the opening.");
+				.Where(candidate => candidate.Distance <= candidate.Wall.Width / 2 + margin)
+				.OrderBy(candidate => candidate.Distance).Select(candidate => candidate.Wall).FirstOrDefault();
 		}
 
 		/// <summary>
