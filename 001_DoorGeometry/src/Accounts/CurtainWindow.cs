@@ -434,6 +434,22 @@ internal sealed partial class CurtainWindow:Window
             faceOffsetEdited=!string.IsNullOrWhiteSpace(faceOffsetBox.Text);
          }
       };
+      baseOffsetBox.TextChanged+=(sender, e)=>
+      {
+         double baseOffset;
+         if(!syncing&&(LengthUnits.TryParseLength(baseOffsetBox.Text, out baseOffset)||double.TryParse(baseOffsetBox.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out baseOffset)))
+         {
+            grid.BaseOffset=baseOffset;
+         }
+      };
+      handleHeightBox.TextChanged+=(sender, e)=>
+      {
+         double handleHeight;
+         if(!syncing&&LengthUnits.TryParseLength(handleHeightBox.Text, out handleHeight))
+         {
+            grid.HandleDepth=handleHeight;
+         }
+      };
       columnsBox.TextChanged+=(sender, e)=>ApplyCount(true);
       rowsBox.TextChanged+=(sender, e)=>ApplyCount(false);
       columnWidthsBox.TextChanged+=(sender, e)=>ApplySpans(true);
