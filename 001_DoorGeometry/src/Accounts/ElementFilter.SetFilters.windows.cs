@@ -196,6 +196,7 @@ namespace Accounts
                         CustomColors[group.Description] = group.Overrides = selected.Overrides.Clone();
                     }
                     RefreshChipsFromCustomColors();
+                    RefreshColorEditor();
                 }
             };
             New_Colors.Click += delegate
