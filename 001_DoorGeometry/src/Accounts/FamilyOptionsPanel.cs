@@ -95,6 +95,7 @@ internal sealed class FamilyOptionsPanel
         {
             noteText.Text = message;
             noteText.Foreground = Brushes.DarkOrange;
+            noteText.Visibility = Visibility.Visible;
             return;
         }
 
