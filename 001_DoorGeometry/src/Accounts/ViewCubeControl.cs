@@ -97,6 +97,8 @@ internal sealed class ViewCubeControl : Grid
         this.Background = Brushes.White;
         ClipToBounds = true;
         viewport.Camera = camera;
+        camera.Width = viewWidth;
+        UpdateCamera();
 
         viewport.Children.Add(new ModelVisual3D
         {
