@@ -110,7 +110,7 @@ namespace DoorGeometry
         public static List<FamilySymbol> GetConcreteFramingSymbols(Document document)
         {
             return (from FamilySymbol fs in new FilteredElementCollector(document).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_StructuralFraming)
-                    where fs.Family != null && fs.Family.StructuralMaterialType == StructuralMaterialType.Steel
+                    where fs.Family != null && fs.Family.StructuralMaterialType == StructuralMaterialType.Concrete
                     orderby fs.FamilyName, fs.Name
                     select fs).ToList();
         }
@@ -162,7 +162,7 @@ namespace DoorGeometry
                 isRound = (structuralSectionShape == StructuralSectionShape.RoundWithFlange ||
                        structuralSectionShape == StructuralSectionShape.RoundPipe ||
                        structuralSectionShape == StructuralSectionShape.Oval ||
-                       structuralSectionShape == StructuralSectionShape.Ell);
+                       structuralSectionShape == StructuralSectionShape.Circular);
                 // Steel here means any shape whose enum name does not start with "Concrete" and is
                 // not Circular, so non-steel shapes outside those cases still count as steel.
                 isSteel = (!structuralSectionShape.ToString().StartsWith("Concrete", StringComparison.Ordinal) &&
