@@ -76,7 +76,8 @@ public static partial class RunPanelState
                     if (asked == null || asked.IsReadOnly || !asked.Set(sizes[i]))
                         throw new InvalidOperationException("the size of " + curve.Id.Value + " cannot be set (" + parameters[i] + ")");
                 }
-                tx.Commit();
+                if (tx.Commit() != Autodesk.Revit.DB.TransactionStatus.Committed)
+                    throw new InvalidOperationException("the size of " + curve.Id.Value + " was not committed");
             }
             catch (Exception ex) when (ex is Autodesk.Revit.Exceptions.ApplicationException or InvalidOperationException)
             {
