@@ -125,7 +125,7 @@ internal static class BeamPanelController
     
     public static void ShowMessage(string text)
     {
-        _panel?.SelectFamily(text);
+        _panel?.ShowStatus(text, true);
     }
     
     public static void ShowMessage(string text, bool ok = true)
