@@ -83,7 +83,7 @@ public sealed class PasteTransferWindow : Window
                 e.Cancel = true;
                 // The window stays open after this call, so the cancel handler must end with
                 // ConfirmClose or the window remains on screen.
-                cancelAction();
+                base.Dispatcher.BeginInvoke(cancelAction);
             }
         };
     }
