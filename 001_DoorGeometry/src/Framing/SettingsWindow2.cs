@@ -53,6 +53,7 @@ namespace Framing
         private readonly Dictionary<PropertyInfo, List<FrameworkElement>> rowElements = new Dictionary<PropertyInfo, List<FrameworkElement>>();
         private readonly Dictionary<PropertyInfo, TextBlock> labels = new Dictionary<PropertyInfo, TextBlock>();
         private readonly Dictionary<PropertyInfo, string> shownTexts = new Dictionary<PropertyInfo, string>();
+        private readonly Dictionary<PropertyInfo, object> shownValues = new Dictionary<PropertyInfo, object>();
         private readonly Document document;
         private readonly string originalUnitsMode;
         private bool changingUnits;
@@ -844,9 +845,10 @@ namespace Framing
                 else
                     text = (string)value ?? "";
                 ((TextBox)entry.Value).Text = text;
-                // The text exactly as shown is remembered. ReadValues compares the box with it to
-                // tell an unedited length from one the user typed.
+                // The text exactly as shown is remembered, with the value it came from. ReadValues
+                // compares the box with it to tell an unedited length from one the user typed.
                 shownTexts[entry.Key] = text;
+                shownValues[entry.Key] = value;
             }
             // Visibility is recalculated here because the unit mode may have changed, and with it
             // which of an Mm and Inches pair is shown and which unit the labels name.
@@ -917,12 +919,12 @@ namespace Framing
                 if (factor > 0)
                 {
                     string shown;
-                    // An unedited length keeps its stored value exactly. Parsing the formatted
+                    // An unedited length keeps the value it was shown from exactly. Parsing the formatted
                     // text back could round it, for example to the nearest fraction of an inch in
                     // imperial units.
                     if (shownTexts.TryGetValue(property, out shown) && shown == box.Text)
                     {
-                        values[property] = property.GetValue(settings);
+                        values[property] = shownValues[property];
                     }
                     else
                     {
