@@ -15,7 +15,7 @@ namespace WindowGeometry {
     // How far, in metres, a surface may lie from the run and still be found.
     private const double SurfaceSearchMetres = 20.0;
 
-    public const double FeetPerMillimetre = 0.03280839895013123;
+    public const double FeetPerMillimetre = 1.0 / 304.8;
 
     private static double Mm(double millimetres) { return UnitConversion.ToInternalMillimeters(millimetres); }
 
