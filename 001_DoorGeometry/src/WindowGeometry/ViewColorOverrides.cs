@@ -13,9 +13,9 @@ public static class ViewColorOverrides
 
     private static readonly System.Guid TormeTiaSchemaGuid = new System.Guid("8a4e91ea-1b9b-48c9-987e-e8bdafba463b");
 
-    private static readonly BuiltInParameter[] FamilyParameterIds = { BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM, BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM };
+    private static readonly BuiltInParameter[] FamilyParameterIds = { BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM, BuiltInParameter.ALL_MODEL_FAMILY_NAME };
 
-    private static readonly BuiltInParameter[] TypeParameterIds = { BuiltInParameter.SYMBOL_NAME_PARAM, BuiltInParameter.SYMBOL_NAME_PARAM };
+    private static readonly BuiltInParameter[] TypeParameterIds = { BuiltInParameter.SYMBOL_NAME_PARAM, BuiltInParameter.ALL_MODEL_TYPE_NAME };
 
     /// <summary>Explains why the view's graphics cannot be overridden here, or null if they can.</summary>
     public static string? CheckViewAllowsOverride(Autodesk.Revit.DB.Document document, Autodesk.Revit.DB.View? view, Autodesk.Revit.DB.BuiltInParameter whatTemplateControls, string what)

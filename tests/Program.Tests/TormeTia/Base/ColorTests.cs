@@ -54,6 +54,30 @@ public class ColorTests
     }
 
     [Fact]
+    public void AGroupIsFilteredByTheInstanceFamilyAndTypeNamesWhereTheTypeOnesAreNotFilterable()
+    {
+        Document doc = new Document();
+        View view = doc.AddElement(new ViewPlan { Name = "Plan" });
+        ElementType type = doc.AddElement(new ElementType { Name = "900 x 2100", FamilyName = "Single door" });
+        Element door = doc.AddElement(new Element { Category = Category.GetCategory(doc, BuiltInCategory.OST_Doors) });
+        door.ChangeTypeId(type.Id);
+        door.AddParameter("Family Name", StorageType.String, builtIn: BuiltInParameter.ALL_MODEL_FAMILY_NAME).Set("Single door");
+        door.AddParameter("Type Name", StorageType.String, builtIn: BuiltInParameter.ALL_MODEL_TYPE_NAME).Set("900 x 2100");
+
+        OverrideEntry group = Assert.Single(ViewColorOverrides.GroupElementsByFilterKey(doc, new[] { door }, true));
+        group.Overrides = GraphicOverride.CreateWithColor(0xFF0000);
+        using (Transaction t = new Transaction(doc, "colour"))
+        {
+            t.Start();
+            ViewColorOverrides.ApplyColorFilter(doc, view, group, ViewColorOverrides.FilterNamePrefix + group.DisplayName, new List<string>());
+            t.Commit();
+        }
+
+        Assert.Null(group.Label);
+        Assert.True(((ParameterFilterElement)doc.GetElement(view.GetFilters().Single())).GetElementFilter().PassesFilter(door));
+    }
+
+    [Fact]
     public void AFilterOfAnotherAuthorIsNotOverwritten()
     {
         Document doc = new Document();
