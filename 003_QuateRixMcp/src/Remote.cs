@@ -28,6 +28,7 @@ namespace QuateRix.Mcp
         private const long MaxBody = 10L * 1024 * 1024;
 
         private const uint MB_YESNOCANCEL = 0x00000003;
+        private const uint MB_YESNO = 0x00000004;
         private const uint MB_ICONQUESTION = 0x00000020;
         private const uint MB_SETFOREGROUND = 0x00010000;
         private const uint MB_TOPMOST = 0x00040000;
@@ -56,7 +57,7 @@ namespace QuateRix.Mcp
         /// <summary>
         /// Null when the tool may run; otherwise the reason it may not. Over the
         /// link, a picture is sent only when the user says yes at a Windows prompt
-        /// (Cancel sends every picture until the link stops).
+        /// (Cancel, once confirmed, sends every picture until the link stops).
         /// </summary>
         public static string AllowPicture(string tool)
         {
@@ -71,7 +72,10 @@ namespace QuateRix.Mcp
                 "Yes: send this picture.\nNo: refuse it.\nCancel: send every picture until the internet link stops.",
                 "QuateRix: picture asked",
                 MB_YESNOCANCEL | MB_ICONQUESTION | MB_SETFOREGROUND | MB_TOPMOST);
-            if (answer == IDCANCEL)
+            if (answer == IDCANCEL && MessageBoxW(IntPtr.Zero,
+                    "Send every picture until the internet link stops?",
+                    "QuateRix: picture asked",
+                    MB_YESNO | MB_ICONQUESTION | MB_SETFOREGROUND | MB_TOPMOST) == IDYES)
             {
                 // Cancel lasts for the life of this process, because _allowAll is never reset.
                 _allowAll = true;
