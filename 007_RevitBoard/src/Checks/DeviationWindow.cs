@@ -216,7 +216,7 @@ public partial class DeviationWindow : ToolWindow
     private void MutateSettings(Action<LorreNiaSettings> change)
     {
         LorreNiaSettings settings =
-            LorreNiaSettings.Load().Copy(); // never the session copy itself
+            Current.Copy(); // never the session copy itself
         change(settings);
         if (persist)
             settings.Save();
