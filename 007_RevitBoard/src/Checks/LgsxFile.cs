@@ -64,16 +64,19 @@ namespace RevitBoard.Checks
             s.Seek(jpgStart, SeekOrigin.Begin);
             var image = new System.IO.MemoryStream();
             var chunk = new byte[1 << 20];
-            int previous = -1;
+            int previous = -1, nested = 0;
             do
             {
                 int got = s.Read(chunk, 0, chunk.Length);
                 if (got <= 0) break;
                 for (int i = 0; i < got; i++)
                 {
+                    // An FF D8 after the start marker opens an embedded image (such as a thumbnail),
+                    // whose own FF D9 is skipped.
+                    if (previous == 0xFF && chunk[i] == 0xD8 && image.Length + i > 1) nested++;
                     // The position check skips the FF D9 that would sit in the first two bytes, so
                     // the match cannot fall inside the start marker.
-                    if (previous == 0xFF && chunk[i] == 0xD9 && image.Length + i > 2)
+                    if (previous == 0xFF && chunk[i] == 0xD9 && image.Length + i > 2 && nested-- == 0)
                     {
                         // Copies up to and including the D9 byte; the bytes before it in this
                         // chunk were not written yet.
