@@ -117,7 +117,7 @@ namespace RevitBoard.Storage
 					var baseItems = BoardFile.ItemsFromXml(_baseXml);
 					List<BoardItem> theirs;
 					if (File.Exists(FilePath))
-						theirs = diskBefore ? LoadShared(FilePath, _images).Items : baseItems;
+						theirs = diskBefore || DiskChanged() ? LoadShared(FilePath, _images).Items : baseItems;
 					else
 					{
 						theirs = null;
