@@ -132,4 +132,16 @@ public class SyncServerTests : IDisposable
         a.Scan();
         Assert.Equal("Resolved", a.Get(made.Id).Data.Status);
     }
+
+    [Fact]
+    public void Changes_in_the_outbox_whose_number_does_not_parse_arrive_when_the_copy_connects()
+    {
+        var code = Project();
+        var root = Directory.CreateDirectory(new ViewpointStore(Path.Combine(folder, "A")).Root).FullName;
+        string Line(string req) => new Msg { T = "patch", Req = req, Id = req + "-row", Create = true, Fields = RowCodec.Encode(Vp("Door " + req)) }.ToJson();
+        File.WriteAllLines(Path.Combine(root, ServerMirror.OutboxFile), [Line("old"), Line("1")]);
+        Copy("A", code);
+        var (b, _) = Copy("B", code);
+        Assert.True(Wait(() => { b.Scan(); return b.Get("old-row") != null && b.Get("1-row") != null; }));
+    }
 }

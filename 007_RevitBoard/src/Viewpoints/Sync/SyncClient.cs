@@ -60,7 +60,11 @@ public sealed class SyncClient : IDisposable
     // once, in the order in which the numbers were given out.
     public List<Msg> NotConfirmed() => pending.Values.Concat(outbox.ToArray())
         .Where(m => m.Req != null).GroupBy(m => m.Req!).Select(d => d.First())
-        .OrderBy(m => long.Parse(m.Req!, CultureInfo.InvariantCulture)).ToList();
+        .OrderBy(m => ReqOrder(m.Req!)).ToList();
+
+    // The sort key of a change number; a number that does not parse goes after the others.
+    private static long ReqOrder(string req) =>
+        long.TryParse(req, NumberStyles.Integer, CultureInfo.InvariantCulture, out long n) ? n : long.MaxValue;
 
     // The changes of the old session (the ones that were sent but not confirmed, plus the ones
     // still waiting) come back as they were - in their old order, under their own numbers; new
@@ -225,7 +229,7 @@ public sealed class SyncClient : IDisposable
                         pending.Clear();
                         // Numbers are sorted as longs, not as text, so "10" comes after "9".
                         foreach (Msg w in left.Where(m => m.Req != null).GroupBy(m => m.Req!).Select(d => d.First())
-                            .OrderBy(m => long.Parse(m.Req!, CultureInfo.InvariantCulture)))
+                            .OrderBy(m => ReqOrder(m.Req!)))
                             outbox.Enqueue(w);
                     }
                     // The connection counts as up only once the queue is back in order; before
