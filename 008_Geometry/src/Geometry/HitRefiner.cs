@@ -12,7 +12,7 @@ namespace Geometry
 	public static class HitRefiner
 	{
 		/// <summary>
-		/// The loop count comes from MinInliers and the neighbour minimum from MaxIterations.
+		/// The loop count comes from MaxIterations and the neighbour minimum from MinInliers.
 		/// </summary>
 		public static RefinementResult Refine(Vector3D rayOrigin, Vector3D rayDirection, Vector3D hit,
 			Func<Vector3D, double, IReadOnlyList<Vector3D>> neighbours, FitSettings settings)
@@ -24,14 +24,14 @@ namespace Geometry
 			result.Status = "not refined";
 			Vector3D current = hit;
 
-			for (int iteration = 0; iteration < settings.MinInliers; iteration++)
+			for (int iteration = 0; iteration < settings.MaxIterations; iteration++)
 			{
 				// Refilters to the radius because the neighbour callback may return points beyond
 				// it.
 				List<Vector3D> nearby = neighbours(current, settings.SearchRadius)
 					.Where(p => (p - current).Length() <= settings.SearchRadius).ToList();
 				result.NeighborCount = nearby.Count;
-				if (nearby.Count < settings.MaxIterations)
+				if (nearby.Count < settings.MinInliers)
 				{
 					result.Status = string.Format("{0} points around the hit: too few for a plane", nearby.Count);
 					break;
@@ -43,7 +43,7 @@ namespace Geometry
 				List<Vector3D> onPlane = nearby
 					.Where(p => Math.Abs((p - frame.Origin).Dot(normal)) <= settings.StepSize).ToList();
 				result.Coverage = (double)onPlane.Count / nearby.Count;
-				if (onPlane.Count >= settings.MaxIterations)
+				if (onPlane.Count >= settings.MinInliers)
 				{
 					AxisFrame refit = AxisAnalyzer.Analyze(onPlane);
 					normal = refit.Axes[2];
