@@ -102,7 +102,7 @@ namespace Geometry
 			segment.IsAccepted = true;
 			segment.Start = UnitConverter.ToVector3(fit.Circle.Start, toMetres);
 			segment.End = UnitConverter.ToVector3(fit.Circle.End, toMetres);
-			segment.Width = fit.Circle.Radius * toMetres;
+			segment.Width = 2.0 * fit.Circle.Radius * toMetres;
 			segment.Scale = fit.Circle.RadiusB;
 			return segment;
 		}
