@@ -25,9 +25,9 @@ namespace Measurements
             var firstDirection = first / firstLength;
             var secondDirection = second / secondLength;
             double angle = Vector3D.AngleBetween(firstDirection, secondDirection);
-            // Below one degree the closest-point solution divides by almost zero, so near-parallel
-            // runs are reported as an overlap with only the angle filled in.
-            if (angle < DegreesToRadians)
+            // Within one degree of parallel, in either direction, the closest-point solution divides
+            // by almost zero, so near-parallel runs are reported as an overlap with only the angle filled in.
+            if (angle < DegreesToRadians || angle > Math.PI - DegreesToRadians)
                 return TrimResult.FromAngle(CornerTrimProblem.Overlap, angle);
 
             // The two axes come closest where their common perpendicular crosses both.
