@@ -21,8 +21,8 @@ namespace Measurements
             }
 
             // Reduces the fraction, so 16/32 is shown as 1/2.
-            long divisor = GreatestCommonDivisor(remainder, denominator);
-            string fraction = (remainder / divisor).ToString(CultureInfo.InvariantCulture) + "/" + (denominator / divisor).ToString(CultureInfo.InvariantCulture);
+            long divisor = GreatestCommonDivisor(Math.Abs(remainder), denominator);
+            string fraction = ((whole == 0L ? remainder : Math.Abs(remainder)) / divisor).ToString(CultureInfo.InvariantCulture) + "/" + (denominator / divisor).ToString(CultureInfo.InvariantCulture);
             // The whole part is omitted under one inch, giving 1/2" rather than 0 1/2".
             return (whole == 0L ? "" : whole.ToString(CultureInfo.InvariantCulture) + " ") + fraction + "\"";
         }
