@@ -103,7 +103,7 @@ namespace Measurements
             var axisA = main.Direction; var axisB = branch.Direction;
             result.Angle = Vector3D.AngleBetween(axisA, axisB);
             // Parallel runs are not given any checks, only a message.
-            if (result.Angle < CornerTrimmer.DegreesToRadians)
+            if (result.Angle < CornerTrimmer.DegreesToRadians || result.Angle > Math.PI - CornerTrimmer.DegreesToRadians)
             {
                 result.Message = "The branch is parallel to the main run: no junction (use an offset with two elbows).";
                 return result;
