@@ -31,24 +31,24 @@ namespace RevitBoard.Viewpoints
         private List<PresenceInfo> others = new List<PresenceInfo>();
         private readonly Dictionary<string, (DateTime at, BitmapSource image)> shots = new Dictionary<string, (DateTime, BitmapSource)>();
         private int lastIndex = -1;
-        private Color inkColor = pm[0].Item2;
+        private Color inkColor = markupColors[0].Item2;
         private string column = "View";
         private Dictionary<string, int> knownComments = new Dictionary<string, int>();
 
         public IReadOnlyList<PresenceInfo> Others => others;
 
-        public ViewpointStore Store => py;
+        public ViewpointStore Store => store;
 
         private string ModelFolder
         {
             get
             {
-                ModelContext model = pp;
+                ModelContext model = currentModel;
                 // Unsaved models have no folder. An explicit boards folder takes priority over the
                 // one stored in settings.
                 if (model == null || model.IsUnsaved) return null;
                 if (!string.IsNullOrEmpty(model.BoardsFolder)) return model.BoardsFolder;
-                return pt.Model(model.Key, false)?.Folder;
+                return settings.Model(model.Key, false)?.Folder;
             }
         }
 
@@ -63,12 +63,12 @@ namespace RevitBoard.Viewpoints
         {
             InitializeComponent();
             RevitBoard.Ui.OwnerFocus.Attach(this);
-            pr = persist;
-            if (host != null) pq = host;
-            if (context != null) pp = context;
-            ps = persist ? ViewpointPrefs.Load() : new ViewpointPrefs();
-            pt = BoardSettings.Load();
-            if (persist) po = this;
+            persistent = persist;
+            if (host != null) revitHost = host;
+            if (context != null) currentModel = context;
+            prefs = persist ? ViewpointPrefs.Load() : new ViewpointPrefs();
+            settings = BoardSettings.Load();
+            if (persist) singleWindow = this;
 
             ApplyTheme();
             RevitBoard.Ui.Theme.ToolThemeChanged += ApplyTheme;
@@ -79,18 +79,18 @@ namespace RevitBoard.Viewpoints
             WireUp();
             BuildStatusFilter();
 
-            sm.StrokeCollected += A;
-            sm.StrokeErased += U;
+            sm.StrokeCollected += OnStrokeCollected;
+            sm.StrokeErased += OnStrokeErased;
 
-            Activated += C;
-            Closing += B;
-            Closed += b;
+            Activated += OnWindowActivated;
+            Closing += OnWindowClosing;
+            Closed += OnWindowClosed;
 
-            pu = new DispatcherTimer { Interval = pn };
-            pu.Tick += OnRefreshTick;
-            pv = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
-            pv.Tick += c;
-            Loaded += u;
+            rescanTimer = new DispatcherTimer { Interval = rescanDelay };
+            rescanTimer.Tick += OnRefreshTick;
+            clockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+            clockTimer.Tick += OnClockTick;
+            Loaded += OnWindowLoaded;
         }
 
         private DataGridTemplateColumn TemplateColumn(string resourceKey, string sortPath)
@@ -110,12 +110,12 @@ namespace RevitBoard.Viewpoints
             {
                 case "Check":
                     var check = new DataGridCheckBoxColumn();
-                    check.Binding = new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Converter = new aw() };
+                    check.Binding = new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Converter = new CheckTextConverter() };
                     check.SortMemberPath = path;
                     return check;
                 case "Date":
                     var picker = new FrameworkElementFactory(typeof(DatePicker));
-                    picker.SetBinding(DatePicker.SelectedDateProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Converter = new ax() });
+                    picker.SetBinding(DatePicker.SelectedDateProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Converter = new DateTextConverter() });
                     picker.SetValue(Control.BorderThicknessProperty, new Thickness(0));
                     var dateColumn = new DataGridTemplateColumn();
                     dateColumn.CellTemplate = new DataTemplate { VisualTree = picker };
@@ -139,11 +139,11 @@ namespace RevitBoard.Viewpoints
 
         private void SaveColumns_Click(object sender, RoutedEventArgs e)
         {
-            if (ow == null) return;
+            if (shownTable == null) return;
             CommitGridEdits();
-            if (!ColumnsDialog.Edit(this, ow)) return;
+            if (!ColumnsDialog.Edit(this, shownTable)) return;
             SaveTable();
-            pc = null;
+            columnsBuiltFor = null;
             RebuildColumns();
             RefreshRows();
             Notify("Columns saved for everyone using this table.");
@@ -151,8 +151,8 @@ namespace RevitBoard.Viewpoints
 
         private void ExportExcel_Click(object sender, RoutedEventArgs e)
         {
-            if (ow == null || py == null) return;
-            string name = BoardLibrary.SafeName($"{pp?.Name} - {ow.Name} - {DateTime.Now:yyyy-MM-dd}");
+            if (shownTable == null || store == null) return;
+            string name = BoardLibrary.SafeName($"{currentModel?.Name} - {shownTable.Name} - {DateTime.Now:yyyy-MM-dd}");
             var dialog = new Microsoft.Win32.SaveFileDialog
             {
                 Filter = "Excel workbook (*.xlsx)|*.xlsx",
@@ -165,7 +165,7 @@ namespace RevitBoard.Viewpoints
                 // exported, in the shown order.
                 List<RowVm> list = CollectionViewSource.GetDefaultView(rows).Cast<RowVm>().ToList();
                 ExportExcel(dialog.FileName, list);
-                RevitBoard.Ui.Log.Write($"excel export {list.Count} rows of \"{ow.Name}\" -> {dialog.FileName}");
+                RevitBoard.Ui.Log.Write($"excel export {list.Count} rows of \"{shownTable.Name}\" -> {dialog.FileName}");
                 if (MessageBox.Show(this, $"{list.Count} row(s) saved to\n{dialog.FileName}\n\nOpen it now?", "TormeTia",
                         MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                     Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
@@ -182,12 +182,12 @@ namespace RevitBoard.Viewpoints
             // Columns are taken in the grid's current display order, so the sheet matches what the
             // user sees after dragging columns. Headers that are not HeaderTag are skipped.
             List<ColumnDef> columns = rl.Columns.OrderBy(c => c.DisplayIndex).Select(c => c.Header)
-                .OfType<av>().Select(h => h.A).ToList();
+                .OfType<HeaderTag>().Select(h => h.Column).ToList();
             // If the grid yields no tagged columns, the export falls back to the table's visible
             // column definitions in their stored order.
-            if (columns.Count == 0) columns = ow.Columns.Where(c => c.Visible).ToList();
+            if (columns.Count == 0) columns = shownTable.Columns.Where(c => c.Visible).ToList();
 
-            var sheet = new XlsxSheet { Name = ow.Name };
+            var sheet = new XlsxSheet { Name = shownTable.Name };
             foreach (ColumnDef def in columns)
             {
                 sheet.Headers.Add(def.Title);
@@ -241,7 +241,7 @@ namespace RevitBoard.Viewpoints
                             sheet.Widths[i] = Math.Max(sheet.Widths[i], width + 4);
                         }
                     }
-                    if (!def.Own && def.Key == "Status" && row.Status != null && pf.TryGetValue(row.Status, out string fill))
+                    if (!def.Own && def.Key == "Status" && row.Status != null && statusFills.TryGetValue(row.Status, out string fill))
                         cell.Fill = fill;
                     // An overdue due date is filled light red regardless of its status colour.
                     if (!def.Own && def.Key == "Due" && row.IsOverdue)
@@ -260,10 +260,10 @@ namespace RevitBoard.Viewpoints
 
         private XlsxPicture ViewPicture(ViewpointEntry entry, int maxWidth, int maxHeight)
         {
-            BitmapSource shot = LoadBitmap(py.ReadShot(entry), 0);
+            BitmapSource shot = LoadBitmap(store.ReadShot(entry), 0);
             if (shot == null) return null;
             StrokeCollection strokes = null;
-            byte[] markup = py.ReadMarkup(entry);
+            byte[] markup = store.ReadMarkup(entry);
             if (markup != null)
             {
                 // Markup that cannot be read is ignored, and the picture is exported without
@@ -312,12 +312,12 @@ namespace RevitBoard.Viewpoints
 
         private void WireUp()
         {
-            ph = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
-            ph.Tick += a;
+            focusTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
+            focusTimer.Tick += OnFocusTimerTick;
             PreviewGotKeyboardFocus += OnFocusIn;
             PreviewLostKeyboardFocus += OnFocusOut;
-            rw.SelectionChanged += D;
-            rl.SelectionChanged += d;
+            rw.SelectionChanged += OnListSelectionChanged;
+            rl.SelectionChanged += OnGridSelectionChanged;
             Closing += OnPresenceClosed;   // while open: after Closed, RestoreBounds is empty
         }
 
@@ -328,7 +328,7 @@ namespace RevitBoard.Viewpoints
             if (oldRoot != null) TeamPresence.Leave(oldRoot);
             StopWatching(false);
             others = new List<PresenceInfo>();
-            if (py == null)
+            if (store == null)
             {
                 UpdatePresenceUi();
                 return;
@@ -337,27 +337,27 @@ namespace RevitBoard.Viewpoints
             {
                 // The folder is created first because FileSystemWatcher throws if its path does
                 // not exist.
-                Directory.CreateDirectory(py.Root);
+                Directory.CreateDirectory(store.Root);
                 // The watcher covers subfolders so that changes to presence files and per-entry
                 // files are seen. The larger buffer lowers the chance of overflow when many files
                 // change at once.
-                pg = new FileSystemWatcher(py.Root)
+                folderWatcher = new FileSystemWatcher(store.Root)
                 {
                     IncludeSubdirectories = true,
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite,
                     InternalBufferSize = 65536
                 };
-                pg.Changed += OnFolderChanged;
-                pg.Created += OnFolderChanged;
-                pg.Deleted += OnFolderChanged;
-                pg.Renamed += OnFolderChanged;
-                pg.Error += A;
-                pg.EnableRaisingEvents = true;
+                folderWatcher.Changed += OnFolderChanged;
+                folderWatcher.Created += OnFolderChanged;
+                folderWatcher.Deleted += OnFolderChanged;
+                folderWatcher.Renamed += OnFolderChanged;
+                folderWatcher.Error += OnWatcherError;
+                folderWatcher.EnableRaisingEvents = true;
             }
             catch (Exception ex)
             {
                 RevitBoard.Ui.Log.Write("folder watch not available: " + ex.Message);
-                pg = null;
+                folderWatcher = null;
             }
             // Presence is written even when watching failed, so colleagues still see this user.
             WritePresence(true);
@@ -366,12 +366,12 @@ namespace RevitBoard.Viewpoints
 
         private void StopWatching(bool leave)
         {
-            if (pg != null)
+            if (folderWatcher != null)
             {
-                try { pg.EnableRaisingEvents = false; pg.Dispose(); } catch { }
-                pg = null;
+                try { folderWatcher.EnableRaisingEvents = false; folderWatcher.Dispose(); } catch { }
+                folderWatcher = null;
             }
-            if (leave && py != null) TeamPresence.Leave(py.Root);
+            if (leave && store != null) TeamPresence.Leave(store.Root);
         }
 
         private void OnFolderChanged(object sender, FileSystemEventArgs e)
@@ -390,29 +390,29 @@ namespace RevitBoard.Viewpoints
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (presence) SyncPresence();
-                else { pu.Stop(); pu.Start(); }
+                else { rescanTimer.Stop(); rescanTimer.Start(); }
             }));
         }
 
         private void WritePresence(bool force)
         {
-            if (py == null || qh) return;
+            if (store == null || closing) return;
 
-            string focus = TableVisible ? (rl.SelectedItem as RowVm)?.Id : pz?.Id;
+            string focus = TableVisible ? (rl.SelectedItem as RowVm)?.Id : openEntry?.Id;
             bool editing = IsEditing();
             // Unless forced, the presence file is rewritten only when the focused row or the
             // editing flag changed, which keeps folder traffic down.
-            if (!force && focus == pk && editing == pl) return;
-            pk = focus;
-            pl = editing;
-            TeamPresence.Write(py.Root, pt.EffectiveDisplayName, focus, editing);
+            if (!force && focus == presenceRow && editing == presenceEditing) return;
+            presenceRow = focus;
+            presenceEditing = editing;
+            TeamPresence.Write(store.Root, settings.EffectiveDisplayName, focus, editing);
         }
 
         private bool IsEditing()
         {
             if (TableVisible)
             {
-                if (pa) return true;
+                if (cellEditing) return true;
                 DependencyObject focused = Keyboard.FocusedElement as DependencyObject;
                 // Only text, combo or date editors inside the grid count, so focus on a plain cell
                 // or a button is not reported as editing.
@@ -450,8 +450,8 @@ namespace RevitBoard.Viewpoints
 
         private void SyncPresence()
         {
-            if (py == null) return;
-            others = TeamPresence.Others(py.Root);
+            if (store == null) return;
+            others = TeamPresence.Others(store.Root);
             UpdatePresenceUi();
         }
 
@@ -461,15 +461,15 @@ namespace RevitBoard.Viewpoints
             rd.ToolTip = others.Count == 0 ? null : string.Join("\n", others.Select(x =>
                 (x.Row == null ? x.Name : x.Name + " is on " + KindWord + " " + RowLabel(x.Row)) +
                 (x.Editing ? " and editing it" : "")));
-            foreach (RowVm row in rows) row.a(PresentOn(row.Id));
+            foreach (RowVm row in rows) row.SetEditingBy(PresentOn(row.Id));
             // The presence names of the other users on the open entry are appended after the
             // label, separated by a dot.
-            if (pz != null) sd.Text = PresentOn(pz.Id) is string names ? $"{RowLabel(pz)}   ·   {names}" : RowLabel(pz);
+            if (openEntry != null) sd.Text = PresentOn(openEntry.Id) is string names ? $"{RowLabel(openEntry)}   ·   {names}" : RowLabel(openEntry);
         }
 
         private string RowLabel(string id)
         {
-            ViewpointEntry row = py?.Get(id);
+            ViewpointEntry row = store?.Get(id);
             if (row == null) return "a row";
             // A positive number is padded to three digits (7 gives "#007"). Otherwise the quoted
             // name is used.
@@ -484,15 +484,15 @@ namespace RevitBoard.Viewpoints
 
         public static ViewpointWindow ShowSingle(IntPtr owner, ModelContext context, IViewpointHost host)
         {
-            pq = host;
+            revitHost = host;
             SetModelContext(context);
             // Only one persistent window exists. A later call restores it if minimized and brings
             // it forward instead of opening another.
-            if (po != null)
+            if (singleWindow != null)
             {
-                if (po.WindowState == WindowState.Minimized) po.WindowState = WindowState.Normal;
-                po.Activate();
-                return po;
+                if (singleWindow.WindowState == WindowState.Minimized) singleWindow.WindowState = WindowState.Normal;
+                singleWindow.Activate();
+                return singleWindow;
             }
 
             var window = new ViewpointWindow(true);
@@ -507,34 +507,34 @@ namespace RevitBoard.Viewpoints
         {
             // Setting the same model context again does nothing, so repeated host calls do not
             // rescan.
-            if (ModelContext.Same(pp, context)) return;
-            pp = context;
-            po?.EnsureModeContext();
+            if (ModelContext.Same(currentModel, context)) return;
+            currentModel = context;
+            singleWindow?.EnsureModeContext();
         }
 
         public static void ModelClosing(string key)
         {
-            if (key != null && pp?.Key == key) SetModelContext(null);
+            if (key != null && currentModel?.Key == key) SetModelContext(null);
         }
 
         private void EnsureModeContext()
         {
             SaveCurrent();
-            pt = BoardSettings.Load();
+            settings = BoardSettings.Load();
             string folder = ModelFolder;
             string root = folder == null ? null : Path.Combine(folder, "Viewpoints");
             // The store is rebuilt only when the resolved root changes, compared
             // case-insensitively as Windows paths are. Reloading settings alone keeps the current
             // list and selection.
-            if (py == null || !string.Equals(py.Root, root, StringComparison.OrdinalIgnoreCase))
+            if (store == null || !string.Equals(store.Root, root, StringComparison.OrdinalIgnoreCase))
             {
-                string oldRoot = py?.Root;
-                py = folder == null ? null : new ViewpointStore(folder);
-                py?.Scan();
+                string oldRoot = store?.Root;
+                store = folder == null ? null : new ViewpointStore(folder);
+                store?.Scan();
                 // The comment counts are taken as a baseline right after scanning, so opening a
                 // model does not announce every existing item as new.
                 knownComments = CountComments();
-                pz = null;
+                openEntry = null;
                 FillList();
                 rw.SelectedIndex = rw.Items.Count > 0 ? 0 : -1;
                 // An empty list leaves nothing to select, so the details pane is cleared
@@ -549,13 +549,13 @@ namespace RevitBoard.Viewpoints
 
         private void UpdateHeader()
         {
-            ModelContext model = pp;
+            ModelContext model = currentModel;
             qt.Text = model == null ? "No model" : model.Name;
-            int unread = py == null ? 0 : py.Entries.Sum(ps.Unread);
+            int unread = store == null ? 0 : store.Entries.Sum(prefs.Unread);
             qs.Text = unread > 0 ? $"FastTracker  ({unread} new)" : "FastTracker";
-            qx.IsEnabled = qz.IsEnabled = py != null && pq != null;
-            qx.ToolTip = pq == null ? "Saving a viewpoint needs Revit"
-                : py == null ? "Open a saved model first"
+            newIssueButton.IsEnabled = newRowButton.IsEnabled = store != null && revitHost != null;
+            newIssueButton.ToolTip = revitHost == null ? "Saving a viewpoint needs Revit"
+                : store == null ? "Open a saved model first"
                 : "Save the active 3D view as a viewpoint: camera, section box and a picture of the view";
 
             string message = null;
@@ -564,7 +564,7 @@ namespace RevitBoard.Viewpoints
                 message = "Open a Revit model to see its viewpoints.";
             else if (model.IsUnsaved)
                 message = "Save the model first: its viewpoints are kept in a folder next to it.";
-            else if (py == null)
+            else if (store == null)
             {
                 message = "\"" + model.Name + "\" " +
                     (model.NoFolderReason != null
@@ -573,50 +573,50 @@ namespace RevitBoard.Viewpoints
                     " Choose a folder every team member can reach (the same one as for its boards).";
                 needsFolder = true;
             }
-            else if (py.Entries.Count == 0)
-                message = "No issue yet. Open a 3D view in Revit and press  + New issue.\n\nSaved in\n" + py.Root;
+            else if (store.Entries.Count == 0)
+                message = "No issue yet. Open a 3D view in Revit and press  + New issue.\n\nSaved in\n" + store.Root;
 
             ru.Text = message ?? "";
             rt.Visibility = message == null ? Visibility.Collapsed : Visibility.Visible;
             rv.Visibility = needsFolder ? Visibility.Visible : Visibility.Collapsed;
             // The window switches back to the list only when the folder prompt first appears.
             // Afterwards the user may still open the table.
-            if (needsFolder && !qj && TableVisible) ShowTab("List");
-            qj = needsFolder;
+            if (needsFolder && !folderPromptShown && TableVisible) ShowTab("List");
+            folderPromptShown = needsFolder;
         }
 
         private void ChooseFolder_Click(object sender, RoutedEventArgs e)
         {
-            if (pp?.Key == null) return;
+            if (currentModel?.Key == null) return;
             string picked = RevitBoard.Ui.Dialogs.PickFolder(this, null);
             if (picked == null) return;
             // The store folder sits in a "<model name>.boards" subfolder of the picked folder, and
             // the name is passed through SafeName first.
-            string folder = Path.Combine(picked, BoardLibrary.SafeName(pp.Name) + ".boards");
-            pt = BoardSettings.Load();
-            pt.Model(pp.Key, true).Folder = folder;
-            pt.Save();
-            BoardWindow.SharedFolderChosen(pp.Key, folder);
+            string folder = Path.Combine(picked, BoardLibrary.SafeName(currentModel.Name) + ".boards");
+            settings = BoardSettings.Load();
+            settings.Model(currentModel.Key, true).Folder = folder;
+            settings.Save();
+            BoardWindow.SharedFolderChosen(currentModel.Key, folder);
             // Clearing the store forces EnsureModeContext to rebuild even if the chosen folder
             // resolves to the same root.
-            py = null;
+            store = null;
             EnsureModeContext();
         }
 
         private void Refresh()
         {
-            if (qh) return;
-            if (py == null)
+            if (closing) return;
+            if (store == null)
             {
                 // A cloud model may get a folder later, so the context is re-resolved on each tick
                 // while no store exists.
-                if (pp?.IsCloud ?? false) EnsureModeContext();
+                if (currentModel?.IsCloud ?? false) EnsureModeContext();
                 return;
             }
-            if (ot != null) PullMirror();
+            if (mirror != null) PullMirror();
             WritePresence(true);
             SyncPresence();
-            bool changed = py.Scan();
+            bool changed = store.Scan();
             AfterScan(false, changed);
             // When the scan finds no change, the baseline and the list are left alone and no
             // notifications are raised.
@@ -629,15 +629,15 @@ namespace RevitBoard.Viewpoints
             knownComments = CountComments();
             NotifyNew(before);
             FillList();
-            if (pz != null)
+            if (openEntry != null)
             {
-                ViewpointEntry fresh = py.Get(pz.Id);
+                ViewpointEntry fresh = store.Get(openEntry.Id);
                 // The open entry vanished from the rescanned store, so its details are cleared
                 // rather than shown stale.
                 if (fresh == null)
                 {
-                    Notify("\"" + pz.Data.Name + "\" was deleted by someone else.");
-                    pz = null;
+                    Notify("\"" + openEntry.Data.Name + "\" was deleted by someone else.");
+                    openEntry = null;
                     rw.SelectedIndex = -1;
                     SetDetails(null, false);
                     return;
@@ -648,13 +648,13 @@ namespace RevitBoard.Viewpoints
 
         private Dictionary<string, int> CountComments()
         {
-            if (py != null) return py.Entries.ToDictionary(x => x.Id, x => x.Comments.Count);
+            if (store != null) return store.Entries.ToDictionary(x => x.Id, x => x.Comments.Count);
             return new Dictionary<string, int>();
         }
 
         private void NotifyNew(Dictionary<string, int> before)
         {
-            foreach (ViewpointEntry entry in py.Entries)
+            foreach (ViewpointEntry entry in store.Entries)
             {
                 // An id missing from the previous counts means a new entry. Entries by this user
                 // are not announced.

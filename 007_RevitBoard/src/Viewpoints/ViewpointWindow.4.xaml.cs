@@ -15,123 +15,123 @@ namespace RevitBoard.Viewpoints
 {
     public partial class ViewpointWindow : Window
     {
-        private void D(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void OnListSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             WritePresence(false);
         }
 
-        private void d(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void OnGridSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             WritePresence(false);
         }
 
-        private void a(object s, EventArgs x)
+        private void OnFocusTimerTick(object sender, EventArgs e)
         {
             FocusSettled(true);
             SyncPresence();
         }
 
-        private void A(object x, System.IO.RenamedEventArgs y)
+        private void OnFolderRenamed(object sender, System.IO.RenamedEventArgs e)
         {
-            OnFolderChanged(x, y);
+            OnFolderChanged(sender, e);
         }
 
-        private void A(object x, ErrorEventArgs y)
+        private void OnWatcherError(object sender, ErrorEventArgs e)
         {
-            Dispatcher.BeginInvoke(new System.Action(s));
+            Dispatcher.BeginInvoke(new System.Action(RestartFocusTimer));
         }
 
-        private void s()
+        private void RestartFocusTimer()
         {
-            pi = false;
-            ph.Stop();
-            ph.Start();
+            focusSettled = false;
+            focusTimer.Stop();
+            focusTimer.Start();
         }
 
         /// <summary>Says who a teammate is and which row they are on, if any.</summary>
-        private string A(PresenceInfo x)
+        private string DescribePresence(PresenceInfo presence)
         {
-            return x.Name + (x.Row == null ? ""
-                : (x.Editing ? " is editing " : " is looking at ") + RowLabel(x.Row));
+            return presence.Name + (presence.Row == null ? ""
+                : (presence.Editing ? " is editing " : " is looking at ") + RowLabel(presence.Row));
         }
 
-        private void A(object x, System.Windows.Controls.InkCanvasStrokeCollectedEventArgs y)
+        private void OnStrokeCollected(object sender, System.Windows.Controls.InkCanvasStrokeCollectedEventArgs e)
         {
             SaveMarkup();
         }
 
-        private void U(object x, RoutedEventArgs y)
+        private void OnStrokeErased(object sender, RoutedEventArgs e)
         {
             SaveMarkup();
         }
 
-        private void B(object s, EventArgs x)
+        private void OnWindowClosing(object sender, EventArgs e)
         {
-            if (pz != null && DetailsChanged(pz))
+            if (openEntry != null && DetailsChanged(openEntry))
             {
                 SaveCurrent();
             }
         }
 
-        private void b(object s, EventArgs x)
+        private void OnWindowClosed(object sender, EventArgs e)
         {
             RevitBoard.Ui.Theme.ToolThemeChanged -= ApplyTheme;
-            if (object.ReferenceEquals(po, this))
+            if (object.ReferenceEquals(singleWindow, this))
             {
-                po = null;
+                singleWindow = null;
             }
         }
 
-        private void C(object s, EventArgs x)
+        private void OnWindowActivated(object sender, EventArgs e)
         {
             MarkRead();
         }
 
-        private void c(object s, EventArgs x)
+        private void OnClockTick(object sender, EventArgs e)
         {
-            pv.Stop();
+            clockTimer.Stop();
             UpdateHeader();
         }
 
-        private void u(object x, RoutedEventArgs y)
+        private void OnWindowLoaded(object sender, RoutedEventArgs e)
         {
             EnsureModeContext();
-            if (pr)
+            if (persistent)
             {
-                pu.Start();
+                rescanTimer.Start();
             }
 
-            if (pr && RevitBoard.Storage.LorreNiaSettings.Load().StartTab == "Table")
+            if (persistent && RevitBoard.Storage.LorreNiaSettings.Load().StartTab == "Table")
             {
                 ShowTab("Table");
             }
         }
 
-        private void a(CaptureResult x)
+        private void OnIssueCaptured(CaptureResult result)
         {
-            ViewpointEntry e = StoreRow(x, ow?.Id ?? pd, true);
-            RevitBoard.Ui.Log.Write($"viewpoint saved {e.Id} \"{e.Data.Name}\" view=\"{x.Camera?.SourceViewName}\" persp={x.Camera?.IsPerspective} shot={x.Shot?.Length ?? 0} bytes");
+            ViewpointEntry e = StoreRow(result, shownTable?.Id ?? defaultTableId, true);
+            RevitBoard.Ui.Log.Write($"viewpoint saved {e.Id} \"{e.Data.Name}\" view=\"{result.Camera?.SourceViewName}\" persp={result.Camera?.IsPerspective} shot={result.Shot?.Length ?? 0} bytes");
             Notify("View saved as an issue of this tracker.");
         }
 
-        private void g(string x)
+        private void OnBackDone(string error)
         {
-            qy.IsEnabled = pq.CanGoBack;
-            Notify(x ?? "Previous camera put back.");
-            if (x != null)
+            previousCameraButton.IsEnabled = revitHost.CanGoBack;
+            Notify(error ?? "Previous camera put back.");
+            if (error != null)
             {
-                RevitBoard.Ui.Log.Write("back not done: " + x);
+                RevitBoard.Ui.Log.Write("back not done: " + error);
             }
         }
 
         /// <summary>A column as the picker shows it.</summary>
-        private sealed class av
+        private sealed class HeaderTag
         {
-            public ColumnDef A;
+            public ColumnDef Column;
 
             public override string ToString()
             {
-                return A.Title;
+                return Column.Title;
             }
         }
 
@@ -139,33 +139,33 @@ namespace RevitBoard.Viewpoints
         /// "true" and a checked box are the same thing; null stands for "not set",
         /// which clears the cell back to being empty.
         /// </summary>
-        private sealed class aw : IValueConverter
+        private sealed class CheckTextConverter : IValueConverter
         {
-            public object Convert(object v, Type t, object p, System.Globalization.CultureInfo c)
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
-                return (v as string) == "true";
+                return (value as string) == "true";
             }
 
-            public object ConvertBack(object v, Type t, object p, System.Globalization.CultureInfo c)
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
-                return v is bool && (bool)v ? "true" : (object)null;
+                return value is bool && (bool)value ? "true" : (object)null;
             }
         }
 
         /// <summary>"yyyy-MM-dd" both ways, in the invariant culture.</summary>
-        private sealed class ax : IValueConverter
+        private sealed class DateTextConverter : IValueConverter
         {
-            public object Convert(object v, Type t, object p, System.Globalization.CultureInfo c)
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
-                DateTime d;
-                return DateTime.TryParseExact(v as string, "yyyy-MM-dd",
+                DateTime date;
+                return DateTime.TryParseExact(value as string, "yyyy-MM-dd",
                     System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.None, out d) ? (DateTime?)d : null;
+                    System.Globalization.DateTimeStyles.None, out date) ? (DateTime?)date : null;
             }
 
-            public object ConvertBack(object v, Type t, object p, System.Globalization.CultureInfo c)
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
-                return v is DateTime ? ((DateTime)v).ToString("yyyy-MM-dd",
+                return value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd",
                     System.Globalization.CultureInfo.InvariantCulture) : null;
             }
         }
@@ -213,11 +213,11 @@ namespace RevitBoard.Viewpoints
             private BitmapSource _thumb;
             private List<RowImage> _imageThumbs;
 
-            public RowVm(ViewpointWindow w, ViewpointEntry e, int number,
+            public RowVm(ViewpointWindow window, ViewpointEntry entry, int number,
                          List<string> people)
             {
-                _window = w;
-                Refresh(e, number, people);
+                _window = window;
+                Refresh(entry, number, people);
             }
 
             public event PropertyChangedEventHandler PropertyChanged;
@@ -241,7 +241,7 @@ namespace RevitBoard.Viewpoints
             {
                 Entry = e;
                 Number = number;
-                Sig = A(e);
+                Sig = SignatureOf(e);
                 if (people != null)
                 {
                     _people = people;
@@ -251,9 +251,9 @@ namespace RevitBoard.Viewpoints
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(""));   // everything may have changed
             }
 
-            private void Edit(System.Action<Viewpoint> x)
+            private void Edit(System.Action<Viewpoint> change)
             {
-                _window.EditRow(this, x);
+                _window.EditRow(this, change);
             }
 
             internal string Sig
@@ -266,16 +266,16 @@ namespace RevitBoard.Viewpoints
             /// Everything a stored entry renders, in one string: its own stamp and the
             /// write times of its shot and markup files.
             /// </summary>
-            internal static string A(ViewpointEntry x)
+            internal static string SignatureOf(ViewpointEntry entry)
             {
-                return x.Stamp.Ticks + "|" + x.CommentSig + "|" + WriteTicks(x.ShotPath) + "|" + WriteTicks(x.MarkupPath);
+                return entry.Stamp.Ticks + "|" + entry.CommentSig + "|" + WriteTicks(entry.ShotPath) + "|" + WriteTicks(entry.MarkupPath);
             }
 
-            private static long WriteTicks(string x)
+            private static long WriteTicks(string path)
             {
                 try
                 {
-                    return File.Exists(x) ? File.GetLastWriteTimeUtc(x).Ticks : 0;
+                    return File.Exists(path) ? File.GetLastWriteTimeUtc(path).Ticks : 0;
                 }
                 catch
                 {
@@ -328,14 +328,14 @@ namespace RevitBoard.Viewpoints
                 get { return EditingBy == null ? Visibility.Collapsed : Visibility.Visible; }
             }
 
-            internal void a(string x)
+            internal void SetEditingBy(string name)
             {
-                if (x == EditingBy)
+                if (name == EditingBy)
                 {
                     return;
                 }
 
-                EditingBy = x;
+                EditingBy = name;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("EditingBy"));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("EditingVisibility"));
             }
@@ -352,8 +352,8 @@ namespace RevitBoard.Viewpoints
                 {
                     if (_thumb == null)
                     {
-                        XlsxPicture p = HasView ? _window.ViewPicture(Entry, 192, 120) : null;
-                        _thumb = p == null ? null : ViewpointWindow.LoadBitmap(p.Bytes, 0);
+                        XlsxPicture picture = HasView ? _window.ViewPicture(Entry, 192, 120) : null;
+                        _thumb = picture == null ? null : ViewpointWindow.LoadBitmap(picture.Bytes, 0);
                     }
 
                     return _thumb;
@@ -559,7 +559,7 @@ namespace RevitBoard.Viewpoints
             {
                 get
                 {
-                    int unread = _window.ps.Unread(Entry);
+                    int unread = _window.prefs.Unread(Entry);
                     return (CommentCount == 0 ? "" : "" + CommentCount)
                         + (unread > 0 && CommentCount > 0 ? "  (" + unread + " new)" : "");
                 }
@@ -625,19 +625,19 @@ namespace RevitBoard.Viewpoints
             }
 
             /// <summary>A translucent, frozen brush of the given colour.</summary>
-            private static System.Windows.Media.Brush Tint(string x)
+            private static System.Windows.Media.Brush Tint(string color)
             {
-                System.Windows.Media.SolidColorBrush y = new System.Windows.Media.SolidColorBrush(
-                    (System.Windows.Media.Color)ColorConverter.ConvertFromString(x));
-                y.Opacity = 0.45;
-                y.Freeze();
-                return y;
+                System.Windows.Media.SolidColorBrush brush = new System.Windows.Media.SolidColorBrush(
+                    (System.Windows.Media.Color)ColorConverter.ConvertFromString(color));
+                brush.Opacity = 0.45;
+                brush.Freeze();
+                return brush;
             }
 
             /// <summary>Trimmed, or null for a blank value: clearing the cell means none.</summary>
-            private static string Clean(string x)
+            private static string Clean(string text)
             {
-                return string.IsNullOrWhiteSpace(x) ? null : x.Trim();
+                return string.IsNullOrWhiteSpace(text) ? null : text.Trim();
             }
 
             /// <summary>One of this tracker's own columns, by key.</summary>
@@ -705,10 +705,10 @@ namespace RevitBoard.Viewpoints
             }
 
             /// <summary>Creates a <see cref="RowImage" /> from a file name and decodes a fixed-size preview.</summary>
-            private RowImage LoadImage(string x)
+            private RowImage LoadImage(string fileName)
             {
-                string p = ViewpointStore.ImagePath(Entry, x);
-                return new RowImage { Name = x, Path = p, Source = ViewpointWindow.LoadBitmap(ViewpointWindow.ReadBytes(p), 220) };
+                string path = ViewpointStore.ImagePath(Entry, fileName);
+                return new RowImage { Name = fileName, Path = path, Source = ViewpointWindow.LoadBitmap(ViewpointWindow.ReadBytes(path), 220) };
             }
         }
     }

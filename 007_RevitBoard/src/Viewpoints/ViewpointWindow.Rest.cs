@@ -24,43 +24,43 @@ namespace RevitBoard.Viewpoints
     public partial class ViewpointWindow
     {
         // The one persistent window, the model it shows and the host that talks to Revit.
-        private static ViewpointWindow po;
-        private static ModelContext pp;
-        private static IViewpointHost pq;
+        private static ViewpointWindow singleWindow;
+        private static ModelContext currentModel;
+        private static IViewpointHost revitHost;
         // Markup colours, the folder rescan delay, and the Excel fill of each status.
-        private static readonly (string, Color)[] pm =
+        private static readonly (string, Color)[] markupColors =
         {
             ("Red", Color.FromRgb(0xE5, 0x39, 0x35)), ("Yellow", Color.FromRgb(0xFD, 0xD8, 0x35)),
             ("Blue", Color.FromRgb(0x1E, 0x88, 0xE5)), ("Green", Color.FromRgb(0x43, 0xA0, 0x47)),
         };
-        private static readonly TimeSpan pn = TimeSpan.FromSeconds(2);
-        private static readonly Dictionary<string, string> pf = new Dictionary<string, string>
+        private static readonly TimeSpan rescanDelay = TimeSpan.FromSeconds(2);
+        private static readonly Dictionary<string, string> statusFills = new Dictionary<string, string>
         {
             ["Open"] = "FDE2E2", ["In progress"] = "FDF0D5", ["Resolved"] = "E3F6E8", ["Closed"] = "E6EEF8",
         };
 
-        private bool pr;                    // persistent (the ribbon's window)
-        private ViewpointPrefs ps;
-        private BoardSettings pt;
-        private ViewpointStore py;          // the model's viewpoints, null without a folder
-        private ViewpointEntry pz;          // the one shown in the details pane
-        private FileSystemWatcher pg;
-        private DispatcherTimer ph, pu, pv; // focus settle, folder rescan, clock
-        private string pk;                  // the row and editing flag last written as presence
-        private bool pl;
-        private bool pa;                    // a table cell is being edited
-        private bool pi;
-        private bool qh;                    // closing
-        private bool qj;                    // the folder prompt is showing
-        private ServerMirror ot;
-        private TableDef ow;                // the table shown
-        private string pd = TableStore.DefaultId;
-        private string pc;                  // the store and table the grid columns were built for
+        private bool persistent;            // persistent (the ribbon's window)
+        private ViewpointPrefs prefs;
+        private BoardSettings settings;
+        private ViewpointStore store;       // the model's viewpoints, null without a folder
+        private ViewpointEntry openEntry;   // the one shown in the details pane
+        private FileSystemWatcher folderWatcher;
+        private DispatcherTimer focusTimer, rescanTimer, clockTimer; // focus settle, folder rescan, clock
+        private string presenceRow;         // the row and editing flag last written as presence
+        private bool presenceEditing;
+        private bool cellEditing;           // a table cell is being edited
+        private bool focusSettled;
+        private bool closing;               // closing
+        private bool folderPromptShown;     // the folder prompt is showing
+        private ServerMirror mirror;
+        private TableDef shownTable;        // the table shown
+        private string defaultTableId = TableStore.DefaultId;
+        private string columnsBuiltFor;     // the store and table the grid columns were built for
         private bool filling;
 
-        private Button qx => SaveButton;
-        private Button qy => BackButton;
-        private Button qz => AddRowButton;
+        private Button newIssueButton => SaveButton;
+        private Button previousCameraButton => BackButton;
+        private Button newRowButton => AddRowButton;
 
         /// <summary>The table's rows as shown.</summary>
         public IReadOnlyList<RowVm> Rows => rows;
@@ -69,9 +69,9 @@ namespace RevitBoard.Viewpoints
 
         private string KindWord => TableVisible ? "row" : "issue";
 
-        private sealed partial class cj
+        private sealed partial class EntryRowMatch
         {
-            public ViewpointEntry ya;
+            public ViewpointEntry entry;
         }
 
         // ---------- window life ----------
@@ -99,26 +99,26 @@ namespace RevitBoard.Viewpoints
         /// <summary>The focus has settled (the timer ran out once): where it is now is written as presence.</summary>
         private void FocusSettled(bool force)
         {
-            ph.Stop();
+            focusTimer.Stop();
             WritePresence(force);
         }
 
-        private void OnFocusIn(object sender, KeyboardFocusChangedEventArgs e) => s();
-        private void OnFocusOut(object sender, KeyboardFocusChangedEventArgs e) => s();
+        private void OnFocusIn(object sender, KeyboardFocusChangedEventArgs e) => RestartFocusTimer();
+        private void OnFocusOut(object sender, KeyboardFocusChangedEventArgs e) => RestartFocusTimer();
 
         private void OnPresenceClosed(object sender, EventArgs e)
         {
-            qh = true;
-            pu.Stop(); ph.Stop();
+            closing = true;
+            rescanTimer.Stop(); focusTimer.Stop();
             StopWatching(true);
-            ot?.Dispose();
-            ot = null;
-            if (!pr) return;
-            ps.Maximized = WindowState == WindowState.Maximized;
-            ps.Left = RestoreBounds.Left; ps.Top = RestoreBounds.Top;
-            ps.Width = RestoreBounds.Width; ps.Height = RestoreBounds.Height;
-            ps.Topmost = Topmost;
-            ps.Save();
+            mirror?.Dispose();
+            mirror = null;
+            if (!persistent) return;
+            prefs.Maximized = WindowState == WindowState.Maximized;
+            prefs.Left = RestoreBounds.Left; prefs.Top = RestoreBounds.Top;
+            prefs.Width = RestoreBounds.Width; prefs.Height = RestoreBounds.Height;
+            prefs.Topmost = Topmost;
+            prefs.Save();
         }
 
         private void ApplyTheme()
@@ -133,7 +133,7 @@ namespace RevitBoard.Viewpoints
         private void MarkRead()
         {
             windowActive = true;
-            if (pz != null && ps.MarkSeen(pz)) { if (pr) ps.Save(); UpdateHeader(); }
+            if (openEntry != null && prefs.MarkSeen(openEntry)) { if (persistent) prefs.Save(); UpdateHeader(); }
         }
 
         private void Notify(string message)
@@ -147,8 +147,8 @@ namespace RevitBoard.Viewpoints
         private void BindColumns()
         {
             rl.DataContext = rows;
-            rl.BeginningEdit += (_, _) => pa = true;
-            rl.CellEditEnding += (_, _) => pa = false;
+            rl.BeginningEdit += (_, _) => cellEditing = true;
+            rl.CellEditEnding += (_, _) => cellEditing = false;
             rl.ColumnReordered += (_, _) => SaveColumnOrder();
         }
 
@@ -183,9 +183,9 @@ namespace RevitBoard.Viewpoints
         private void FillList()
         {
             filling = true;
-            string keep = pz?.Id;
-            rw.ItemsSource = py == null ? new List<ViewpointEntry>() : py.Entries;
-            if (keep != null) rw.SelectedItem = py?.Get(keep);
+            string keep = openEntry?.Id;
+            rw.ItemsSource = store == null ? new List<ViewpointEntry>() : store.Entries;
+            if (keep != null) rw.SelectedItem = store?.Get(keep);
             filling = false;
             ApplyFilter();
             RefreshRows();
@@ -202,8 +202,8 @@ namespace RevitBoard.Viewpoints
         /// <summary>Shows one viewpoint in the details pane; keep leaves what is being typed alone.</summary>
         private void SetDetails(ViewpointEntry entry, bool keep)
         {
-            pz = entry;
-            GoButton.IsEnabled = entry?.Data.Camera != null && pq != null;
+            openEntry = entry;
+            GoButton.IsEnabled = entry?.Data.Camera != null && revitHost != null;
             if (entry == null)
             {
                 sd.Text = ""; sc.Text = ""; sr.Text = "";
@@ -214,12 +214,12 @@ namespace RevitBoard.Viewpoints
             sd.Text = RowLabel(entry);
             if (!keep || !sc.IsKeyboardFocusWithin) sc.Text = entry.Data.Name ?? "";
             if (!keep || !sr.IsKeyboardFocusWithin) sr.Text = entry.Data.Note ?? "";
-            BitmapSource shot = LoadBitmap(py.ReadShot(entry), 0);
+            BitmapSource shot = LoadBitmap(store.ReadShot(entry), 0);
             Shot.Source = shot;
             ShotGrid.Width = shot?.PixelWidth ?? double.NaN;
             ShotGrid.Height = shot?.PixelHeight ?? double.NaN;
             StrokeCollection strokes = new StrokeCollection();
-            byte[] markup = py.ReadMarkup(entry);
+            byte[] markup = store.ReadMarkup(entry);
             if (markup != null) try { strokes = new StrokeCollection(new MemoryStream(markup)); } catch { }
             sm.Strokes = strokes;
             CommentList.ItemsSource = entry.Comments.ToList();
@@ -235,9 +235,9 @@ namespace RevitBoard.Viewpoints
         /// <summary>Writes the name and note typed in the details pane.</summary>
         private void SaveCurrent()
         {
-            if (pz == null || py == null || !DetailsChanged(pz)) return;
+            if (openEntry == null || store == null || !DetailsChanged(openEntry)) return;
             string name = sc.Text, note = sr.Text;
-            try { py.Update(pz, v => { v.Name = name; v.Note = note.Length == 0 ? null : note; }, pt.EffectiveDisplayName); }
+            try { store.Update(openEntry, v => { v.Name = name; v.Note = note.Length == 0 ? null : note; }, settings.EffectiveDisplayName); }
             catch (Exception ex) { Notify("Not saved: " + ex.Message); }
         }
 
@@ -250,13 +250,13 @@ namespace RevitBoard.Viewpoints
 
         private void RefreshUnchanged()
         {
-            foreach (RowVm row in rows) row.a(PresentOn(row.Id));
+            foreach (RowVm row in rows) row.SetEditingBy(PresentOn(row.Id));
             UpdateHeader();
         }
 
         private void Select(string id)
         {
-            ViewpointEntry entry = py?.Get(id);
+            ViewpointEntry entry = store?.Get(id);
             if (entry == null) return;
             rw.SelectedItem = entry;
             rw.ScrollIntoView(entry);
@@ -265,11 +265,11 @@ namespace RevitBoard.Viewpoints
         private void AddComment_Click(object sender, RoutedEventArgs e)
         {
             string text = sv.Text.Trim();
-            if (pz == null || text.Length == 0) return;
-            py.AddComment(pz, text, pt.EffectiveDisplayName);
+            if (openEntry == null || text.Length == 0) return;
+            store.AddComment(openEntry, text, settings.EffectiveDisplayName);
             sv.Text = "";
-            knownComments[pz.Id] = pz.Comments.Count;
-            SetDetails(pz, true);
+            knownComments[openEntry.Id] = openEntry.Comments.Count;
+            SetDetails(openEntry, true);
         }
 
         // ---------- markup ----------
@@ -280,7 +280,7 @@ namespace RevitBoard.Viewpoints
             var view = new ToggleButton { Content = "View", Margin = new Thickness(0, 0, 4, 0), Tag = "View" };
             view.Click += (_, _) => SelectColumn("View");
             MarkupBar.Children.Add(view);
-            foreach (var (name, colour) in pm)
+            foreach (var (name, colour) in markupColors)
             {
                 var b = new ToggleButton { Content = name, Tag = name, Margin = new Thickness(0, 0, 4, 0), Foreground = new SolidColorBrush(colour) };
                 b.Click += (_, _) => { inkColor = colour; SelectColumn(name); };
@@ -302,10 +302,10 @@ namespace RevitBoard.Viewpoints
 
         private void SaveMarkup()
         {
-            if (pz == null || py == null) return;
+            if (openEntry == null || store == null) return;
             byte[] isf = null;
             if (sm.Strokes.Count > 0) using (var ms = new MemoryStream()) { sm.Strokes.Save(ms); isf = ms.ToArray(); }
-            py.SaveMarkup(pz, isf, pt.EffectiveDisplayName);
+            store.SaveMarkup(openEntry, isf, settings.EffectiveDisplayName);
             RefreshRows();
         }
 
@@ -327,49 +327,49 @@ namespace RevitBoard.Viewpoints
 
         private void InitTable()
         {
-            ow = null;
+            shownTable = null;
             ShowTab("List");
             // The window opens where it was left.
-            if (!pr || double.IsNaN(ps.Left)) return;
+            if (!persistent || double.IsNaN(prefs.Left)) return;
             WindowStartupLocation = WindowStartupLocation.Manual;
-            Left = ps.Left; Top = ps.Top; Width = ps.Width; Height = ps.Height;
-            Topmost = ps.Topmost;
-            if (ps.Maximized) WindowState = WindowState.Maximized;
+            Left = prefs.Left; Top = prefs.Top; Width = prefs.Width; Height = prefs.Height;
+            Topmost = prefs.Topmost;
+            if (prefs.Maximized) WindowState = WindowState.Maximized;
         }
 
-        private TableStore Tables => py == null ? null : new TableStore(py.Root);
+        private TableStore Tables => store == null ? null : new TableStore(store.Root);
 
         /// <summary>The rows of the table shown, numbered within it, people offered from the authors.</summary>
         private void RefreshRows()
         {
-            if (py == null) { rows.Clear(); return; }
-            ow = Tables.Get(ow?.Id ?? pd) ?? TableStore.Default();
+            if (store == null) { rows.Clear(); return; }
+            shownTable = Tables.Get(shownTable?.Id ?? defaultTableId) ?? TableStore.Default();
             RebuildColumns();
-            var people = py.Entries.Select(e => e.Data.Author).Concat(py.Entries.Select(e => e.Data.AssignedTo))
+            var people = store.Entries.Select(e => e.Data.Author).Concat(store.Entries.Select(e => e.Data.AssignedTo))
                 .Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().OrderBy(n => n).ToList();
-            var entries = py.Entries.Where(e => (e.Data.TableId ?? TableStore.DefaultId) == ow.Id).OrderBy(e => e.Data.Number).ToList();
+            var entries = store.Entries.Where(e => (e.Data.TableId ?? TableStore.DefaultId) == shownTable.Id).OrderBy(e => e.Data.Number).ToList();
             var byId = rows.ToDictionary(r => r.Id);
             rows.Clear();
             foreach (ViewpointEntry e in entries)
             {
                 RowVm row = byId.TryGetValue(e.Id, out RowVm old) ? old : null;
                 if (row == null) row = new RowVm(this, e, e.Data.Number, people);
-                else if (row.Sig != RowVm.A(e) || row.Number != e.Data.Number) row.Refresh(e, e.Data.Number, people);
-                row.a(PresentOn(row.Id));
+                else if (row.Sig != RowVm.SignatureOf(e) || row.Number != e.Data.Number) row.Refresh(e, e.Data.Number, people);
+                row.SetEditingBy(PresentOn(row.Id));
                 rows.Add(row);
             }
         }
 
         private void RebuildColumns()
         {
-            if (ow == null || pc == py?.Root + ow.Id) return;
-            pc = py?.Root + ow.Id;
+            if (shownTable == null || columnsBuiltFor == store?.Root + shownTable.Id) return;
+            columnsBuiltFor = store?.Root + shownTable.Id;
             rl.Columns.Clear();
-            foreach (ColumnDef def in ow.Columns.Where(c => c.Visible))
+            foreach (ColumnDef def in shownTable.Columns.Where(c => c.Visible))
             {
                 DataGridColumn column = def.Own ? MakeColumn(def) : BuiltInColumn(def.Key);
                 if (column == null) continue;
-                column.Header = new av { A = def };
+                column.Header = new HeaderTag { Column = def };
                 column.Width = def.Width > 20 ? def.Width : 120;
                 rl.Columns.Add(column);
             }
@@ -417,15 +417,15 @@ namespace RevitBoard.Viewpoints
 
         private void SaveTable()
         {
-            if (ow != null && py != null) Tables.Save(ow);
+            if (shownTable != null && store != null) Tables.Save(shownTable);
         }
 
         /// <summary>A column dragged to another place keeps it for everyone using the table.</summary>
         private void SaveColumnOrder()
         {
-            if (ow == null) return;
-            var shown = rl.Columns.OrderBy(c => c.DisplayIndex).Select(c => c.Header).OfType<av>().Select(h => h.A).ToList();
-            ow.Columns = shown.Concat(ow.Columns.Where(c => !shown.Any(s => s.Key == c.Key))).ToList();
+            if (shownTable == null) return;
+            var shown = rl.Columns.OrderBy(c => c.DisplayIndex).Select(c => c.Header).OfType<HeaderTag>().Select(h => h.Column).ToList();
+            shownTable.Columns = shown.Concat(shownTable.Columns.Where(c => !shown.Any(s => s.Key == c.Key))).ToList();
             SaveTable();
         }
 
@@ -434,7 +434,7 @@ namespace RevitBoard.Viewpoints
         {
             try
             {
-                py.Update(row.Entry, change, pt.EffectiveDisplayName);
+                store.Update(row.Entry, change, settings.EffectiveDisplayName);
                 row.Refresh(row.Entry, row.Number, null);
             }
             catch (Exception ex) { Notify("Not saved: " + ex.Message); }
@@ -442,13 +442,13 @@ namespace RevitBoard.Viewpoints
 
         private void MoveToTable(ViewpointEntry entry, string tableId)
         {
-            int number = py.NextNumber(tableId);
-            py.Update(entry, v => { v.TableId = tableId == TableStore.DefaultId ? null : tableId; v.Number = number; }, pt.EffectiveDisplayName);
+            int number = store.NextNumber(tableId);
+            store.Update(entry, v => { v.TableId = tableId == TableStore.DefaultId ? null : tableId; v.Number = number; }, settings.EffectiveDisplayName);
         }
 
         private void AddPicture(RowVm row, byte[] picture)
         {
-            py.AddImage(row.Entry, picture, pt.EffectiveDisplayName);
+            store.AddImage(row.Entry, picture, settings.EffectiveDisplayName);
             row.Refresh(row.Entry, row.Number, null);
         }
 
@@ -461,25 +461,25 @@ namespace RevitBoard.Viewpoints
 
         // ---------- capture and views ----------
 
-        private void Save_Click(object sender, RoutedEventArgs e) => Capture(a);
+        private void Save_Click(object sender, RoutedEventArgs e) => Capture(OnIssueCaptured);
 
         private void AddRow_Click(object sender, RoutedEventArgs e) => Capture(x =>
         {
-            ViewpointEntry entry = StoreRow(x, ow?.Id ?? pd, false);
+            ViewpointEntry entry = StoreRow(x, shownTable?.Id ?? defaultTableId, false);
             if (entry != null) Notify($"Row #{entry.Data.Number} added.");
         });
 
         /// <summary>Hides the window while the host takes the view, so the picture shows the model.</summary>
         private void Capture(Action<CaptureResult> done)
         {
-            if (pq == null || py == null) return;
+            if (revitHost == null || store == null) return;
             SaveCurrent();
             Hide();
             var wait = new DispatcherTimer { Interval = CaptureDelay };
             wait.Tick += (_, _) =>
             {
                 wait.Stop();
-                pq.Capture(x =>
+                revitHost.Capture(x =>
                 {
                     Show();
                     if (x.Error != null) { Notify(x.Error); return; }
@@ -491,19 +491,19 @@ namespace RevitBoard.Viewpoints
         }
 
         /// <summary>A new row of the table from what the host captured, with the selection it had.</summary>
-        private ViewpointEntry StoreRow(CaptureResult x, string tableId, bool select)
+        private ViewpointEntry StoreRow(CaptureResult captured, string tableId, bool select)
         {
             tableId ??= TableStore.DefaultId;
             var vp = new Viewpoint
             {
-                Name = x.Camera?.SourceViewName ?? "Row",
-                Author = pt.EffectiveDisplayName, AuthorId = ViewpointStore.MyId, CreatedUtc = DateTime.UtcNow,
-                ModelName = x.ModelName, Camera = x.Camera, TableId = tableId == TableStore.DefaultId ? null : tableId,
-                Number = py.NextNumber(tableId), Status = "Open",
-                Elements = x.Selection?.Elements ?? new List<ElementInfo>(),
-                Level = x.Selection?.Level, Location = x.Selection?.Location,
+                Name = captured.Camera?.SourceViewName ?? "Row",
+                Author = settings.EffectiveDisplayName, AuthorId = ViewpointStore.MyId, CreatedUtc = DateTime.UtcNow,
+                ModelName = captured.ModelName, Camera = captured.Camera, TableId = tableId == TableStore.DefaultId ? null : tableId,
+                Number = store.NextNumber(tableId), Status = "Open",
+                Elements = captured.Selection?.Elements ?? new List<ElementInfo>(),
+                Level = captured.Selection?.Level, Location = captured.Selection?.Location,
             };
-            ViewpointEntry entry = py.Create(vp, x.Shot);
+            ViewpointEntry entry = store.Create(vp, captured.Shot);
             FillList();
             if (select) Select(entry.Id);
             return entry;
@@ -511,7 +511,7 @@ namespace RevitBoard.Viewpoints
 
         private void Go_Click(object sender, RoutedEventArgs e)
         {
-            if (pz != null) GoTo(pz);
+            if (openEntry != null) GoTo(openEntry);
         }
 
         private void ViewCell_Click(object sender, RoutedEventArgs e)
@@ -521,36 +521,36 @@ namespace RevitBoard.Viewpoints
 
         private void GoTo(ViewpointEntry entry)
         {
-            if (pq == null || entry.Data.Camera == null) return;
-            pq.Restore(entry.Data, err =>
+            if (revitHost == null || entry.Data.Camera == null) return;
+            revitHost.Restore(entry.Data, err =>
             {
-                qy.IsEnabled = pq.CanGoBack;
+                previousCameraButton.IsEnabled = revitHost.CanGoBack;
                 Notify(err ?? "View of \"" + entry.Data.Name + "\" shown in Revit.");
             });
         }
 
-        private void Back_Click(object sender, RoutedEventArgs e) => pq?.Back(g);
+        private void Back_Click(object sender, RoutedEventArgs e) => revitHost?.Back(OnBackDone);
 
         // ---------- sync ----------
 
         /// <summary>The model's sync server, when one is set for it: the folder is mirrored with the team.</summary>
         private void ConnectMirror()
         {
-            ot?.Dispose();
-            ot = null;
-            ViewpointPrefs.ModelSync link = ps.ServerOf(pp?.Key);
-            if (py == null || link == null || string.IsNullOrEmpty(link.Server) || string.IsNullOrEmpty(link.Code)) return;
+            mirror?.Dispose();
+            mirror = null;
+            ViewpointPrefs.ModelSync link = prefs.ServerOf(currentModel?.Key);
+            if (store == null || link == null || string.IsNullOrEmpty(link.Server) || string.IsNullOrEmpty(link.Code)) return;
             try
             {
-                ot = new ServerMirror(py, link.Server, link.Code, ViewpointStore.MyId, pt.EffectiveDisplayName);
-                ot.RemoteChanged += () => Dispatcher.BeginInvoke(new Action(() => { pu.Stop(); pu.Start(); }));
+                mirror = new ServerMirror(store, link.Server, link.Code, ViewpointStore.MyId, settings.EffectiveDisplayName);
+                mirror.RemoteChanged += () => Dispatcher.BeginInvoke(new Action(() => { rescanTimer.Stop(); rescanTimer.Start(); }));
             }
             catch (Exception ex) { Notify("Sync not started: " + ex.Message); }
         }
 
         private void PullMirror()
         {
-            rd.ToolTip = ot.Connected ? $"Synced with the team server ({ot.Code}); {ot.Waiting} change(s) waiting."
+            rd.ToolTip = mirror.Connected ? $"Synced with the team server ({mirror.Code}); {mirror.Waiting} change(s) waiting."
                 : "The team server is not reachable; changes are kept and sent later.";
         }
     }

@@ -5,258 +5,258 @@ namespace RevitBoard.Viewpoints
     /// </summary>
     public partial class ViewpointWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
     {
-        private sealed partial class cj
+        private sealed partial class EntryRowMatch
         {
-            internal bool A(RevitBoard.Viewpoints.ViewpointWindow.RowVm row)
+            internal bool Matches(RevitBoard.Viewpoints.ViewpointWindow.RowVm row)
             {
-                return row.Id == ya.Id;
+                return row.Id == entry.Id;
             }
         }
-        private sealed class ck
+        private sealed class TableMove
         {
-            public string yb;
-            public int yc;
-            public ck()
+            public string tableId;
+            public int number;
+            public TableMove()
             {
             }
-            internal void A(RevitBoard.Viewpoints.Viewpoint viewpoint)
+            internal void Apply(RevitBoard.Viewpoints.Viewpoint viewpoint)
             {
-                viewpoint.TableId = yb == "issues" ? null : yb;
-                viewpoint.Number = yc;
+                viewpoint.TableId = tableId == "issues" ? null : tableId;
+                viewpoint.Number = number;
             }
         }
-        private sealed class cl
+        private sealed class EntryMatch
         {
-            public RevitBoard.Viewpoints.ViewpointEntry yd;
-            public cl()
+            public RevitBoard.Viewpoints.ViewpointEntry entry;
+            public EntryMatch()
             {
             }
-            internal bool A(RevitBoard.Viewpoints.ViewpointWindow.RowVm row)
+            internal bool Matches(RevitBoard.Viewpoints.ViewpointWindow.RowVm row)
             {
-                return row.Id == yd.Id;
+                return row.Id == entry.Id;
             }
-            internal bool A(RevitBoard.Viewpoints.ViewpointEntry item)
+            internal bool Matches(RevitBoard.Viewpoints.ViewpointEntry item)
             {
-                return item.Id == yd.Id;
+                return item.Id == entry.Id;
             }
         }
-        private sealed class cm
+        private sealed class RowRefresh
         {
-            public RevitBoard.Viewpoints.ViewpointWindow.RowVm ye;
-            public cm()
+            public RevitBoard.Viewpoints.ViewpointWindow.RowVm row;
+            public RowRefresh()
             {
             }
-            internal void A()
+            internal void Run()
             {
-                ye.Refresh(ye.Entry, ye.Number, null);
+                row.Refresh(row.Entry, row.Number, null);
             }
         }
-        private sealed class cn
+        private sealed class PictureOpener
         {
-            public RevitBoard.Viewpoints.ViewpointWindow.RowImage yf;
-            public RevitBoard.Viewpoints.ViewpointWindow.RowVm yg;
-            public cn()
+            public RevitBoard.Viewpoints.ViewpointWindow.RowImage rowPicture;
+            public RevitBoard.Viewpoints.ViewpointWindow.RowVm ownerRow;
+            public PictureOpener()
             {
             }
-            internal bool A(RevitBoard.Viewpoints.ViewpointWindow.RowVm row)
+            internal bool HasPicture(RevitBoard.Viewpoints.ViewpointWindow.RowVm row)
             {
-                return row.ImageThumbs.Contains(yf);
+                return row.ImageThumbs.Contains(rowPicture);
             }
-            internal RevitBoard.Ui.ViewerImage A(RevitBoard.Viewpoints.ViewpointWindow.RowImage picture)
+            internal RevitBoard.Ui.ViewerImage ToViewerImage(RevitBoard.Viewpoints.ViewpointWindow.RowImage picture)
             {
-                RevitBoard.Viewpoints.ViewpointWindow.co loader = new RevitBoard.Viewpoints.ViewpointWindow.co();
-                loader.yh = picture;
+                RevitBoard.Viewpoints.ViewpointWindow.PictureLoader loader = new RevitBoard.Viewpoints.ViewpointWindow.PictureLoader();
+                loader.picture = picture;
                 RevitBoard.Ui.ViewerImage image = new RevitBoard.Ui.ViewerImage();
-                image.Title = $"#{yg?.Entry.Data.Number:000}  {loader.yh.Name}";
-                image.Load = new System.Func<System.Windows.Media.Imaging.BitmapSource>(loader.A);
+                image.Title = $"#{ownerRow?.Entry.Data.Number:000}  {loader.picture.Name}";
+                image.Load = new System.Func<System.Windows.Media.Imaging.BitmapSource>(loader.Load);
                 return image;
             }
         }
-        private sealed class co
+        private sealed class PictureLoader
         {
-            public RevitBoard.Viewpoints.ViewpointWindow.RowImage yh;
-            public co()
+            public RevitBoard.Viewpoints.ViewpointWindow.RowImage picture;
+            public PictureLoader()
             {
             }
-            internal System.Windows.Media.Imaging.BitmapSource A()
+            internal System.Windows.Media.Imaging.BitmapSource Load()
             {
-                return RevitBoard.Viewpoints.ViewpointWindow.LoadBitmap(RevitBoard.Viewpoints.ViewpointWindow.ReadBytes(yh.Path), 0) ?? yh.Source;
+                return RevitBoard.Viewpoints.ViewpointWindow.LoadBitmap(RevitBoard.Viewpoints.ViewpointWindow.ReadBytes(picture.Path), 0) ?? picture.Source;
             }
         }
-        private sealed class cp
+        private sealed class PictureRowMatch
         {
-            public RevitBoard.Viewpoints.ViewpointWindow.RowImage yi;
-            public cp()
+            public RevitBoard.Viewpoints.ViewpointWindow.RowImage picture;
+            public PictureRowMatch()
             {
             }
-            internal bool A(RevitBoard.Viewpoints.ViewpointWindow.RowVm row)
+            internal bool HasPicture(RevitBoard.Viewpoints.ViewpointWindow.RowVm row)
             {
-                return row.ImageThumbs.Contains(yi);
+                return row.ImageThumbs.Contains(picture);
             }
         }
-        private sealed class cq
+        private sealed class ElementSelected
         {
-            public RevitBoard.Viewpoints.ViewpointWindow yj;
-            public RevitBoard.Viewpoints.ElementInfo yk;
-            public cq()
+            public RevitBoard.Viewpoints.ViewpointWindow window;
+            public RevitBoard.Viewpoints.ElementInfo element;
+            public ElementSelected()
             {
             }
-            internal void A(string message)
+            internal void Done(string message)
             {
-                yj.Notify(message ?? string.Concat("Element ", yk.Id, " selected in Revit."));
+                window.Notify(message ?? string.Concat("Element ", element.Id, " selected in Revit."));
             }
         }
-        private sealed class cr
+        private sealed class RowElementsSelected
         {
-            public RevitBoard.Viewpoints.ViewpointWindow yl;
-            public RevitBoard.Viewpoints.ViewpointWindow.RowVm ym;
-            public cr()
+            public RevitBoard.Viewpoints.ViewpointWindow window;
+            public RevitBoard.Viewpoints.ViewpointWindow.RowVm row;
+            public RowElementsSelected()
             {
             }
-            internal void A(string message)
+            internal void Done(string message)
             {
-                yl.Notify(message ?? $"{ym.Entry.Data.Elements.Count} element(s) of row #{ym.Number} selected in Revit.");
+                window.Notify(message ?? $"{row.Entry.Data.Elements.Count} element(s) of row #{row.Number} selected in Revit.");
             }
         }
-        private sealed class cs
+        private sealed class SelectionTaker
         {
-            public RevitBoard.Viewpoints.ViewpointWindow yn;
-            public RevitBoard.Viewpoints.ViewpointWindow.RowVm yo;
-            public cs()
+            public RevitBoard.Viewpoints.ViewpointWindow window;
+            public RevitBoard.Viewpoints.ViewpointWindow.RowVm row;
+            public SelectionTaker()
             {
             }
-            internal void A(RevitBoard.Viewpoints.SelectionInfo selection)
+            internal void Take(RevitBoard.Viewpoints.SelectionInfo selection)
             {
-                RevitBoard.Viewpoints.ViewpointWindow.V update = new RevitBoard.Viewpoints.ViewpointWindow.V();
-                update.yp = selection;
-                if (update.yp.Error != null)
+                RevitBoard.Viewpoints.ViewpointWindow.SelectionUpdate update = new RevitBoard.Viewpoints.ViewpointWindow.SelectionUpdate();
+                update.selection = selection;
+                if (update.selection.Error != null)
                 {
-                    yn.Notify(update.yp.Error);
+                    window.Notify(update.selection.Error);
                     return;
                 }
-                if (update.yp.Elements.Count == 0)
+                if (update.selection.Elements.Count == 0)
                 {
-                    yn.Notify("Nothing is selected in Revit: select the elements, then press  From selection  again.");
+                    window.Notify("Nothing is selected in Revit: select the elements, then press  From selection  again.");
                     return;
                 }
-                yn.EditRow(yo, new System.Action<RevitBoard.Viewpoints.Viewpoint>(update.A));
-                yn.Notify($"Row #{yo.Number}: {update.yp.Elements.Count} element(s) taken from the Revit selection.");
+                window.EditRow(row, new System.Action<RevitBoard.Viewpoints.Viewpoint>(update.Apply));
+                window.Notify($"Row #{row.Number}: {update.selection.Elements.Count} element(s) taken from the Revit selection.");
             }
         }
-        private sealed class V
+        private sealed class SelectionUpdate
         {
-            public RevitBoard.Viewpoints.SelectionInfo yp;
-            public V()
+            public RevitBoard.Viewpoints.SelectionInfo selection;
+            public SelectionUpdate()
             {
             }
-            internal void A(RevitBoard.Viewpoints.Viewpoint viewpoint)
+            internal void Apply(RevitBoard.Viewpoints.Viewpoint viewpoint)
             {
-                viewpoint.Elements = yp.Elements;
-                if (!string.IsNullOrEmpty(yp.Level))
+                viewpoint.Elements = selection.Elements;
+                if (!string.IsNullOrEmpty(selection.Level))
                 {
-                    viewpoint.Level = yp.Level;
+                    viewpoint.Level = selection.Level;
                 }
-                if (!string.IsNullOrEmpty(yp.Location))
+                if (!string.IsNullOrEmpty(selection.Location))
                 {
-                    viewpoint.Location = yp.Location;
+                    viewpoint.Location = selection.Location;
                 }
             }
         }
-        private sealed class v
+        private sealed class HeaderMatch
         {
-            public RevitBoard.Viewpoints.ViewpointWindow.av yq;
-            public v()
+            public RevitBoard.Viewpoints.ViewpointWindow.HeaderTag header;
+            public HeaderMatch()
             {
             }
-            internal bool A(System.Windows.Controls.DataGridColumn column)
+            internal bool Matches(System.Windows.Controls.DataGridColumn column)
             {
-                return (object) column.Header == (object) yq;
+                return (object) column.Header == (object) header;
             }
         }
-        private sealed class W
+        private sealed class RowMenu
         {
-            public System.Windows.Controls.ContextMenu yr;
-            public RevitBoard.Viewpoints.ViewpointWindow ys;
-            public RevitBoard.Viewpoints.ViewpointWindow.RowVm yt;
-            public System.Func<RevitBoard.Viewpoints.TableDef, bool> yu;
-            public W()
+            public System.Windows.Controls.ContextMenu menu;
+            public RevitBoard.Viewpoints.ViewpointWindow window;
+            public RevitBoard.Viewpoints.ViewpointWindow.RowVm row;
+            public System.Func<RevitBoard.Viewpoints.TableDef, bool> tableFilter;
+            public RowMenu()
             {
             }
-            internal void A(string header, System.Action action, bool enabled = true)
+            internal void AddItem(string header, System.Action action, bool enabled = true)
             {
-                RevitBoard.Viewpoints.ViewpointWindow.w handler = new RevitBoard.Viewpoints.ViewpointWindow.w();
-                handler.yv = action;
+                RevitBoard.Viewpoints.ViewpointWindow.MenuAction handler = new RevitBoard.Viewpoints.ViewpointWindow.MenuAction();
+                handler.action = action;
                 System.Windows.Controls.MenuItem item = new System.Windows.Controls.MenuItem();
                 item.Header = header;
                 item.IsEnabled = enabled;
-                item.Click += new System.Windows.RoutedEventHandler(handler.A);
-                yr.Items.Add(item);
+                item.Click += new System.Windows.RoutedEventHandler(handler.OnClick);
+                menu.Items.Add(item);
             }
-            internal void A()
+            internal void GoToView()
             {
-                ys.GoTo(yt.Entry);
+                window.GoTo(row.Entry);
             }
-            internal void a()
+            internal void PastePicture()
             {
                 byte[] picture = RevitBoard.Viewpoints.ViewpointWindow.ClipboardPicture();
                 if (picture != null)
                 {
-                    ys.AddPicture(yt, picture);
+                    window.AddPicture(row, picture);
                     return;
                 }
-                ys.Notify("No picture on the clipboard.");
+                window.Notify("No picture on the clipboard.");
             }
-            internal void B()
+            internal void ShowInList()
             {
-                ys.ShowTab("List");
-                ys.rn.Text = "";
-                ys.Select(yt.Id);
+                window.ShowTab("List");
+                window.rn.Text = "";
+                window.Select(row.Id);
             }
-            internal bool A(RevitBoard.Viewpoints.TableDef table)
+            internal bool IsOtherTable(RevitBoard.Viewpoints.TableDef table)
             {
-                return table.Id != ys.ow.Id;
+                return table.Id != window.shownTable.Id;
             }
-            internal void b()
+            internal void DeleteRow()
             {
-                if (System.Windows.MessageBox.Show(ys, $"Delete row #{yt.Number} (its viewpoint, pictures and comments) for everyone?\n\nIt is moved to Viewpoints\\.deleted.", "TormeTia", System.Windows.MessageBoxButton.OKCancel, System.Windows.MessageBoxImage.Warning) != System.Windows.MessageBoxResult.OK)
+                if (System.Windows.MessageBox.Show(window, $"Delete row #{row.Number} (its viewpoint, pictures and comments) for everyone?\n\nIt is moved to Viewpoints\\.deleted.", "TormeTia", System.Windows.MessageBoxButton.OKCancel, System.Windows.MessageBoxImage.Warning) != System.Windows.MessageBoxResult.OK)
                 {
                     return;
                 }
                 try
                 {
-                    ys.py.Delete(yt.Entry, ys.pt.EffectiveDisplayName);
-                    ys.knownComments = ys.CountComments();
-                    ys.FillList();
-                    ys.Notify("Row deleted.");
+                    window.store.Delete(row.Entry, window.settings.EffectiveDisplayName);
+                    window.knownComments = window.CountComments();
+                    window.FillList();
+                    window.Notify("Row deleted.");
                 } catch (System.Exception ex)
                 {
-                    ys.Notify(string.Concat("Not deleted: ", ex.Message));
+                    window.Notify(string.Concat("Not deleted: ", ex.Message));
                 }
             }
         }
-        private sealed class w
+        private sealed class MenuAction
         {
-            public System.Action yv;
-            public w()
+            public System.Action action;
+            public MenuAction()
             {
             }
-            internal void A(object sender, System.Windows.RoutedEventArgs e)
+            internal void OnClick(object sender, System.Windows.RoutedEventArgs e)
             {
-                yv.Invoke();
+                action.Invoke();
             }
         }
-        private sealed class X
+        private sealed class MoveToTableItem
         {
-            public RevitBoard.Viewpoints.TableDef yw;
-            public RevitBoard.Viewpoints.ViewpointWindow.W yx;
-            public X()
+            public RevitBoard.Viewpoints.TableDef table;
+            public RevitBoard.Viewpoints.ViewpointWindow.RowMenu menu;
+            public MoveToTableItem()
             {
             }
-            internal void A(object sender, System.Windows.RoutedEventArgs e)
+            internal void OnClick(object sender, System.Windows.RoutedEventArgs e)
             {
-                yx.ys.MoveToTable(yx.yt.Entry, yw.Id);
-                yx.ys.FillList();
-                yx.ys.Notify(string.Concat("Row moved to \"", yw.Name, "\"."));
+                menu.window.MoveToTable(menu.row.Entry, table.Id);
+                menu.window.FillList();
+                menu.window.Notify(string.Concat("Row moved to \"", table.Name, "\"."));
             }
         }
     }
