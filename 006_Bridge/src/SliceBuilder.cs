@@ -119,7 +119,7 @@ internal static class SliceBuilder
                 {
                     continue;
                 }
-                System.Collections.Generic.List<Mesh> list = new System.Collections.Generic.List<Mesh>();
+                System.Collections.Generic.List<Mesh> faceMeshes = new System.Collections.Generic.List<Mesh>();
                 foreach (Face face in solid.Faces)
                 {
                     try
@@ -129,20 +129,20 @@ internal static class SliceBuilder
                         Mesh mesh = face.Triangulate();
                         if (mesh != null)
                         {
-                            list.Add(mesh);
+                            faceMeshes.Add(mesh);
                         }
                     }
                     catch
                     {
                     }
                 }
-                AddMeshes(list, transform, context);
+                AddMeshes(faceMeshes, transform, context);
                 continue;
             }
-            Mesh mesh2;
-            if ((mesh2 = (geometryObject as Mesh)) != null)
+            Mesh geometryMesh;
+            if ((geometryMesh = (geometryObject as Mesh)) != null)
             {
-                AddMeshes(new System.Collections.Generic.List<Mesh> { mesh2 }, transform, context);
+                AddMeshes(new System.Collections.Generic.List<Mesh> { geometryMesh }, transform, context);
                 continue;
             }
             GeometryInstance geometryInstance;
@@ -159,32 +159,32 @@ internal static class SliceBuilder
     {
         // One transform takes mesh vertices straight to the view frame: instance placement first,
         // then frame inverse.
-        Transform other = context.Transform.Multiply(transform);
+        Transform toFrame = context.Transform.Multiply(transform);
         // Edge map is per mesh batch (one solid or mesh), so outline detection never pairs edges
         // across different solids.
-        System.Collections.Generic.Dictionary<System.ValueTuple<PointKey, PointKey>, EdgeRecord> dictionary = context.CollectHidden ? new System.Collections.Generic.Dictionary<System.ValueTuple<PointKey, PointKey>, EdgeRecord>() : null;
+        System.Collections.Generic.Dictionary<System.ValueTuple<PointKey, PointKey>, EdgeRecord> edges = context.CollectHidden ? new System.Collections.Generic.Dictionary<System.ValueTuple<PointKey, PointKey>, EdgeRecord>() : null;
         foreach (Mesh mesh in meshes)
         {
-            XYZ[] array = new XYZ[mesh.Vertices.Count];
-            for (int i = 0; i < array.Length; i++)
+            XYZ[] vertices = new XYZ[mesh.Vertices.Count];
+            for (int i = 0; i < vertices.Length; i++)
             {
-                array[i] = other.OfPoint(mesh.Vertices[i]);
+                vertices[i] = toFrame.OfPoint(mesh.Vertices[i]);
             }
             for (int j = 0; j < mesh.NumTriangles; j++)
             {
                 MeshTriangle meshTriangle = mesh.get_Triangle(j);
-                XYZ p2 = array[(int)meshTriangle.get_Index(0)];
-                XYZ p3 = array[(int)meshTriangle.get_Index(1)];
-                XYZ p4 = array[(int)meshTriangle.get_Index(2)];
-                System.Collections.Generic.List<XYZ> list = new System.Collections.Generic.List<XYZ>(3);
-                AddCrossing(p2, p3, list, 0.0);
-                AddCrossing(p3, p4, list, 0.0);
-                AddCrossing(p4, p2, list, 0.0);
+                XYZ a = vertices[(int)meshTriangle.get_Index(0)];
+                XYZ b = vertices[(int)meshTriangle.get_Index(1)];
+                XYZ c = vertices[(int)meshTriangle.get_Index(2)];
+                System.Collections.Generic.List<XYZ> crossings = new System.Collections.Generic.List<XYZ>(3);
+                AddCrossing(a, b, crossings, 0.0);
+                AddCrossing(b, c, crossings, 0.0);
+                AddCrossing(c, a, crossings, 0.0);
                 // A triangle touching the plane at a vertex can yield fewer than two crossings and
                 // draws nothing.
-                if (list.Count >= 2)
+                if (crossings.Count >= 2)
                 {
-                    context.Picture.Segments.Add(new QuateRix.Core.Segment(Units.ToMillimetres(list[0].X), Units.ToMillimetres(list[0].Y), Units.ToMillimetres(list[1].X), Units.ToMillimetres(list[1].Y), context.ElementId, context.Color, false));
+                    context.Picture.Segments.Add(new QuateRix.Core.Segment(Units.ToMillimetres(crossings[0].X), Units.ToMillimetres(crossings[0].Y), Units.ToMillimetres(crossings[1].X), Units.ToMillimetres(crossings[1].Y), context.ElementId, context.Color, false));
                     context.FrontCount++;
                 }
                 if (context.CollectHidden)
@@ -192,23 +192,23 @@ internal static class SliceBuilder
                     double[] layerPlanes = new double[] { context.MinZ, context.MaxZ };
                     foreach (double planeZ in layerPlanes)
                     {
-                        list.Clear();
-                        AddCrossing(p2, p3, list, planeZ);
-                        AddCrossing(p3, p4, list, planeZ);
-                        AddCrossing(p4, p2, list, planeZ);
-                        if (list.Count >= 2)
+                        crossings.Clear();
+                        AddCrossing(a, b, crossings, planeZ);
+                        AddCrossing(b, c, crossings, planeZ);
+                        AddCrossing(c, a, crossings, planeZ);
+                        if (crossings.Count >= 2)
                         {
-                            context.Picture.Segments.Add(new QuateRix.Core.Segment(Units.ToMillimetres(list[0].X), Units.ToMillimetres(list[0].Y), Units.ToMillimetres(list[1].X), Units.ToMillimetres(list[1].Y), context.ElementId, context.Color, true));
+                            context.Picture.Segments.Add(new QuateRix.Core.Segment(Units.ToMillimetres(crossings[0].X), Units.ToMillimetres(crossings[0].Y), Units.ToMillimetres(crossings[1].X), Units.ToMillimetres(crossings[1].Y), context.ElementId, context.Color, true));
                             context.BackCount++;
                         }
                     }
                     // Sign of the face normal's Z says whether the triangle faces up or down in
                     // the frame; near-vertical triangles get 0.
-                    double z = (p3 - p2).CrossProduct(p4 - p2).Normalize().Z;
+                    double z = (b - a).CrossProduct(c - a).Normalize().Z;
                     int side = (z > 1E-06) ? 1 : ((z < -1E-06) ? -1 : 0);
-                    RecordEdge(dictionary, p2, p3, side);
-                    RecordEdge(dictionary, p3, p4, side);
-                    RecordEdge(dictionary, p4, p2, side);
+                    RecordEdge(edges, a, b, side);
+                    RecordEdge(edges, b, c, side);
+                    RecordEdge(edges, c, a, side);
                 }
             }
         }
@@ -218,25 +218,25 @@ internal static class SliceBuilder
         }
         // An edge used by one triangle is an open border; one shared by triangles facing different
         // ways is a silhouette. Both are drawn as outlines.
-        foreach (EdgeRecord value in dictionary.Values)
+        foreach (EdgeRecord edge in edges.Values)
         {
-            if (value.Count != 1 && !value.Mixed)
+            if (edge.Count != 1 && !edge.Mixed)
             {
                 continue;
             }
-            XYZ p5 = value.Start;
-            XYZ q = value.End;
-            if (!ClipToLayer(ref p5, ref q, context.MinZ, context.MaxZ))
+            XYZ p = edge.Start;
+            XYZ q = edge.End;
+            if (!ClipToLayer(ref p, ref q, context.MinZ, context.MaxZ))
             {
                 continue;
             }
             // Edges that project to a point (vertical edges) would draw as dots, so they are
             // skipped.
-            if (Math.Abs(p5.X - q.X) + Math.Abs(p5.Y - q.Y) < 1E-06)
+            if (Math.Abs(p.X - q.X) + Math.Abs(p.Y - q.Y) < 1E-06)
             {
                 continue;
             }
-            context.Picture.Segments.Add(new QuateRix.Core.Segment(Units.ToMillimetres(p5.X), Units.ToMillimetres(p5.Y), Units.ToMillimetres(q.X), Units.ToMillimetres(q.Y), context.ElementId, context.Color, true));
+            context.Picture.Segments.Add(new QuateRix.Core.Segment(Units.ToMillimetres(p.X), Units.ToMillimetres(p.Y), Units.ToMillimetres(q.X), Units.ToMillimetres(q.Y), context.ElementId, context.Color, true));
             context.BackCount++;
         }
     }

@@ -150,15 +150,15 @@ internal static class ToolDispatcher
     // Anything that goes wrong with the disk copy must not fail a render, so that is best-effort.
     public static PipeImage SaveImage(byte[] bytes, string mime, string name)
     {
-        string text = null;
+        string savedPath = null;
         try
         {
             string folder = Path.Combine(Path.GetTempPath(), "QuateRix", "pictures");
             Directory.CreateDirectory(folder);
             // Timestamp to the second plus name keeps copies apart; any mime other than png is
             // saved as jpg.
-            text = Path.Combine(folder, $"{DateTime.Now:yyyyMMdd-HHmmss}-{name}.{((mime == "image/png") ? "png" : "jpg")}");
-            File.WriteAllBytes(text, bytes);
+            savedPath = Path.Combine(folder, $"{DateTime.Now:yyyyMMdd-HHmmss}-{name}.{((mime == "image/png") ? "png" : "jpg")}");
+            File.WriteAllBytes(savedPath, bytes);
         }
         catch (System.Exception ex)
         {
@@ -168,7 +168,7 @@ internal static class ToolDispatcher
         {
             Mime = mime,
             Base64 = Convert.ToBase64String(bytes),
-            SavedAs = text
+            SavedAs = savedPath
         };
     }
 
@@ -183,7 +183,7 @@ internal static class ToolDispatcher
         internal void OnFailuresProcessing(object sender, FailuresProcessingEventArgs args)
         {
             FailuresAccessor failuresAccessor = args.GetFailuresAccessor();
-            bool flag = false;
+            bool hasError = false;
             foreach (FailureMessageAccessor current in failuresAccessor.GetFailureMessages())
             {
                 string descriptionText = current.GetDescriptionText();
@@ -196,9 +196,9 @@ internal static class ToolDispatcher
                     continue;
                 }
                 this.Errors.Add(descriptionText);
-                flag = true;
+                hasError = true;
             }
-            if (flag)
+            if (hasError)
             {
                 // Any error-level failure rolls back the whole transaction rather than leaving a
                 // partial change.

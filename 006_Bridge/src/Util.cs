@@ -167,14 +167,14 @@ namespace Bridge
             if (enumerable != null)
             {
                 this.buffer.Append('[');
-                bool flag = true;
+                bool first = true;
                 foreach (object value in enumerable)
                 {
-                    if (!flag)
+                    if (!first)
                     {
                         this.buffer.Append(',');
                     }
-                    flag = false;
+                    first = false;
                     this.Append(value);
                 }
                 this.buffer.Append(']');

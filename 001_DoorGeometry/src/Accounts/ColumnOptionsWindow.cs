@@ -331,7 +331,7 @@ namespace Accounts
 					this.ReadInputs();
 				}));
 			}
-			TextBox[] array = new TextBox[]
+			TextBox[] inputBoxes = new TextBox[]
 			{
 				this.tbRound,
 				this.tbTolerance,
@@ -341,21 +341,21 @@ namespace Accounts
 				this.tbSeparator,
 				this.tbUnitSeparator
 			};
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < inputBoxes.Length; i++)
 			{
-				array[i].TextChanged += delegate(object _, TextChangedEventArgs ___)
+				inputBoxes[i].TextChanged += delegate(object _, TextChangedEventArgs ___)
 				{
 					this.ReadInputs();
 				};
 			}
-			foreach (ComboBox combo2 in new ComboBox[]
+			foreach (ComboBox combo in new ComboBox[]
 			{
 				this.cbBase,
 				this.cbTop,
 				this.cbUnit
 			})
 			{
-				combo2.SelectionChanged += delegate(object _, SelectionChangedEventArgs ___)
+				combo.SelectionChanged += delegate(object _, SelectionChangedEventArgs ___)
 				{
 					this.ReadInputs();
 				};
@@ -661,21 +661,21 @@ namespace Accounts
 			// Maps the display entry back to the stored "-" so that IsRound and BuildName see one
 			// value.
 			this.settings.DepthParam = ((amtRaw == NoDepthParam) ? "-" : amtRaw);
-			double mm1;
+			double stepMm;
 			// Text that won't parse, or a negative step, keeps the previous value, so a half-typed
 			// number never clears the setting. 0 means exact sizes.
-			if (LengthUnits.TryParseLength(this.tbRound.Text, out mm1) && mm1 >= 0.0)
+			if (LengthUnits.TryParseLength(this.tbRound.Text, out stepMm) && stepMm >= 0.0)
 			{
 				if (this.settings.UseInches)
 				{
 					// The box is parsed as a length, and the result is divided by 25.4 to store
 					// inches. Typing 1 in gives 25.4, which is stored as 1 inch. The constructor
 					// multiplies by 25.4 before formatting, so the two directions match.
-					this.settings.RoundStepInches = mm1 / 25.4;
+					this.settings.RoundStepInches = stepMm / 25.4;
 				}
 				else
 				{
-					this.settings.RoundStepMm = mm1;
+					this.settings.RoundStepMm = stepMm;
 				}
 			}
 			this.settings.SuggestEnabled = this.chReuse.IsChecked.GetValueOrDefault();

@@ -303,8 +303,8 @@ internal sealed partial class CurtainWindow:Window
       Button innerLinesButton=CreateButton("Inner lines");
       Button borderButton=CreateButton("Border");
       Button allLinesButton=CreateButton("All lines");
-      Button[] array=new Button[]{selectedLinesButton, innerLinesButton, borderButton, allLinesButton};
-      foreach(Button lineButton in array)
+      Button[] lineButtonList=new Button[]{selectedLinesButton, innerLinesButton, borderButton, allLinesButton};
+      foreach(Button lineButton in lineButtonList)
       {
          lineButtons.Children.Add(lineButton);
       }
@@ -462,8 +462,8 @@ internal sealed partial class CurtainWindow:Window
       planToggle.Click+=(sender, e)=>SetPlanMode(true);
       applyAllButton.Click+=(sender, e)=>ApplyKind(Enumerable.Range(0, grid.Cells.Count).ToList(), "all");
       this.profileCombo.SelectionChanged+=(sender, e)=>UpdateSectionPreview();
-      TextBox[] array2=new TextBox[]{this.profileWidthBox, this.profileDepthBox, this.flangeThicknessBox, this.webThicknessBox};
-      foreach(TextBox sizeBox in array2)
+      TextBox[] sizeBoxes=new TextBox[]{this.profileWidthBox, this.profileDepthBox, this.flangeThicknessBox, this.webThicknessBox};
+      foreach(TextBox sizeBox in sizeBoxes)
       {
          sizeBox.TextChanged+=(sender, e)=>UpdateSectionPreview();
       }
@@ -951,37 +951,37 @@ internal sealed partial class CurtainWindow:Window
 
    void OnSelectionChanged()
    {
-      int count=this.planView.SelectedCells.Count;
-      int count2=this.planView.SelectedLines.Count;
+      int cellCount=this.planView.SelectedCells.Count;
+      int lineCount=this.planView.SelectedLines.Count;
       // Shows the distinct kinds among the selected cells that lie inside the grid.
-      this.cellSelectionText.Text=((count==0)?"No cell selected: click cells in the picture.":(count.ToString() + " cell(s) selected: " + string.Join(", ", this.planView.SelectedCells.Where(index=>index<grid.Cells.Count).Select(index=>grid.Cells[index]).Distinct<string>())));
-      this.lineSelectionText.Text=((count2==0)?"No line selected: click lines in the picture.":(count2.ToString() + " line(s) selected: " + string.Join(", ", this.planView.SelectedLines.Select(this.MullionAt).Distinct<string>().Select<string, string>(MullionLabel))));
-      if(count>0)
+      this.cellSelectionText.Text=((cellCount==0)?"No cell selected: click cells in the picture.":(cellCount.ToString() + " cell(s) selected: " + string.Join(", ", this.planView.SelectedCells.Where(index=>index<grid.Cells.Count).Select(index=>grid.Cells[index]).Distinct<string>())));
+      this.lineSelectionText.Text=((lineCount==0)?"No line selected: click lines in the picture.":(lineCount.ToString() + " line(s) selected: " + string.Join(", ", this.planView.SelectedLines.Select(this.MullionAt).Distinct<string>().Select<string, string>(MullionLabel))));
+      if(cellCount>0)
       {
          // When all selected cells share one kind, the kind buttons follow it. The Panel step is
          // then shown.
-         List<string> list=this.planView.SelectedCells.Where(index=>index<grid.Cells.Count).Select(index=>grid.Cells[index]).Distinct().ToList<string>();
-         if(list.Count==1)
+         List<string> kinds=this.planView.SelectedCells.Where(index=>index<grid.Cells.Count).Select(index=>grid.Cells[index]).Distinct().ToList<string>();
+         if(kinds.Count==1)
          {
-            this.SelectKind(list[0]);
+            this.SelectKind(kinds[0]);
          }
          this.ShowStep(2);
       }
       else
       {
-         if(count2>0)
+         if(lineCount>0)
          {
             // ElementAtOrDefault gives null for an out-of-range line, and nulls are dropped. If
             // all selected lines share one real profile, it is added to the list when missing so
             // that it can be selected.
-            List<string> list2=this.planView.SelectedLines.Select(this.MullionAt).Where(code=>code!=null).Distinct().ToList<string>();
-            if(list2.Count==1&&list2[0]!="-")
+            List<string> mullions=this.planView.SelectedLines.Select(this.MullionAt).Where(code=>code!=null).Distinct().ToList<string>();
+            if(mullions.Count==1&&mullions[0]!="-")
             {
-               if(!this.mullionCodes.Contains(list2[0]))
+               if(!this.mullionCodes.Contains(mullions[0]))
                {
-                  this.mullionCodes.Add(list2[0]);
+                  this.mullionCodes.Add(mullions[0]);
                }
-               this.RefreshMullionList(list2[0]);
+               this.RefreshMullionList(mullions[0]);
             }
             this.ShowStep(3);
          }

@@ -115,8 +115,8 @@ namespace Accounts
             List<OverrideEntry> perType = ProposeSetForVisibility(true);
             HintFamily.Text = string.Format("{0} filter(s): every type of a family the same colour", perFamily.Count);
             HintFamilyType.Text = string.Format("{0} filter(s): each family type its own colour", perType.Count);
-            TogFamily = VisibleCheck("Family", "e.g. " + N(perFamily), HintFamily);
-            TogFamilyType = VisibleCheck("Family + Type", "e.g. " + N(perType), HintFamilyType);
+            TogFamily = VisibleCheck("Family", "e.g. " + ExampleName(perFamily), HintFamily);
+            TogFamilyType = VisibleCheck("Family + Type", "e.g. " + ExampleName(perType), HintFamilyType);
 
             var toggles = new StackPanel { Orientation = Orientation.Horizontal };
             toggles.Children.Add(TogFamily);
@@ -201,11 +201,11 @@ namespace Accounts
             };
             New_Colors.Click += delegate
             {
-                for (int num = 0; num < FilterSet.Count; num++)
+                for (int index = 0; index < FilterSet.Count; index++)
                 {
                     // Palette colours go by list position, so the same index gives the same colour
                     // as the first proposal in ApplyFilters.
-                    CustomColors[FilterSet[num].Description] = FilterSet[num].Overrides = this.DefaultColor.WithColor(PaletteColors.GetColor(num));
+                    CustomColors[FilterSet[index].Description] = FilterSet[index].Overrides = this.DefaultColor.WithColor(PaletteColors.GetColor(index));
                 }
                 RefreshChipsFromCustomColors();
                 RefreshColorEditor();
@@ -239,7 +239,7 @@ namespace Accounts
 
         // --- colours ---------------------------------------------------------------------------------------
 
-        private static string N(List<OverrideEntry> filterSet)
+        private static string ExampleName(List<OverrideEntry> filterSet)
         {
             // Shows the first proposed group as an example, or "-" when the set is empty.
             return filterSet.Count == 0 ? "-" : "\"" + filterSet[0].DisplayName + "\"";
@@ -312,11 +312,11 @@ namespace Accounts
             for (var filterNo = 0; filterNo < FilterSet.Count; filterNo++)
             {
                 // Keep each group's colour while switching between the two filter sets, if the names match.
-                GraphicOverride color2;
+                GraphicOverride savedColor;
                 // A colour is looked up by Description, so a group that exists in both the family
                 // and the family-and-type sets keeps the colour picked in either; otherwise it
                 // takes palette colour number filterNo over the default style.
-                FilterSet[filterNo].Overrides = CustomColors.TryGetValue(FilterSet[filterNo].Description, out color2) ? color2 : DefaultColor.WithColor(PaletteColors.GetColor(filterNo));
+                FilterSet[filterNo].Overrides = CustomColors.TryGetValue(FilterSet[filterNo].Description, out savedColor) ? savedColor : DefaultColor.WithColor(PaletteColors.GetColor(filterNo));
                 // Writing the colour back means a later switch or button finds it under the same
                 // key, even when it was only the palette default.
                 CustomColors[FilterSet[filterNo].Description] = FilterSet[filterNo].Overrides;
@@ -490,23 +490,23 @@ namespace Accounts
         {
             // Groups with a Label cannot become a filter, so they are left out of every check
             // below.
-            var list = FilterSet.Where(filter => filter.Label == null).ToList();
-            if (list.Count == 0)
+            var filterable = FilterSet.Where(filter => filter.Label == null).ToList();
+            if (filterable.Count == 0)
             {
                 MessageBox.Show(this, "None of the groups can be coloured by a filter (see the reasons in the list).", Title);
                 return false;
             }
             // An override with nothing ticked would create a filter that changes nothing, so every
             // kept group needs one.
-            if (list.Any(filter => filter.Overrides.IsDefault))
+            if (filterable.Any(filter => filter.Overrides.IsDefault))
             {
                 MessageBox.Show(this, "A group has nothing ticked in its colour: tick at least one row.", Title);
                 return false;
             }
-            var list2 = new List<string>();
+            var problems = new List<string>();
             // Ordinal comparison: names differing only in case count as distinct here.
             var seen = new HashSet<string>(StringComparer.Ordinal);
-            foreach (OverrideEntry group in list)
+            foreach (OverrideEntry group in filterable)
             {
                 // Names are compared after the prefix is added and sanitising is done, so two
                 // Notes that differ only in characters SanitizeName changes still count as
@@ -516,11 +516,11 @@ namespace Accounts
                 // name would say nothing; it is not added to seen.
                 if (string.IsNullOrWhiteSpace(group.Notes))
                 {
-                    list2.Add(group.DisplayName + ": the name is empty");
+                    problems.Add(group.DisplayName + ": the name is empty");
                 }
                 else if (!seen.Add(Name))
                 {
-                    list2.Add("'" + Name + "' is used twice");
+                    problems.Add("'" + Name + "' is used twice");
                 }
                 else
                 {
@@ -533,21 +533,21 @@ namespace Accounts
                     {
                         continue;
                     }
-                    list2.Add("'" + Name + "' is one of your own filters (it is never changed): type another name");
+                    problems.Add("'" + Name + "' is one of your own filters (it is never changed): type another name");
                 }
             }
-            if (list2.Count > 0)
+            if (problems.Count > 0)
             {
-                MessageBox.Show(this, "Check the filter names:\n• " + string.Join("\n• ", list2), Title);
+                MessageBox.Show(this, "Check the filter names:\n• " + string.Join("\n• ", problems), Title);
                 return false;
             }
             // If one of these filters already exists, its rule and colour are just rewritten: say so.
-            var list3 = list.Select(group => ViewColorOverrides.SanitizeName(Prefix_TB.Text + group.Notes))
+            var existing = filterable.Select(group => ViewColorOverrides.SanitizeName(Prefix_TB.Text + group.Notes))
                 .Where(item => CanHide(item).GetValueOrDefault())
                 .ToList();
             // Declining the question keeps the dialog open; GetPendingGroups stays unset, so the
             // caller gets nothing applied.
-            if (list3.Count > 0 && MessageBox.Show(this, $"{((list3.Count == 1) ? "This filter" : "These filters")} already exist(s), made by Color by Filter before: " + string.Join(", ", list3) + ".\n\nIts rule and colour will be updated (in every view that uses it). Continue?", Title, MessageBoxButton.YesNo) != MessageBoxResult.Yes)
+            if (existing.Count > 0 && MessageBox.Show(this, $"{((existing.Count == 1) ? "This filter" : "These filters")} already exist(s), made by Color by Filter before: " + string.Join(", ", existing) + ".\n\nIts rule and colour will be updated (in every view that uses it). Continue?", Title, MessageBoxButton.YesNo) != MessageBoxResult.Yes)
             {
                 return false;
             }

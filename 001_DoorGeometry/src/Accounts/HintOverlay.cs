@@ -50,11 +50,11 @@ internal sealed class HintOverlay : Window
         // A composition target exists only once the window is shown, so the first call uses a
         // scale of 1.
         var from = IsVisible ? PresentationSource.FromVisual(this) : null;
-        var num = from?.CompositionTarget is not null ? from.CompositionTarget.TransformFromDevice.M11 : 1.0;
+        var scale = from?.CompositionTarget is not null ? from.CompositionTarget.TransformFromDevice.M11 : 1.0;
         // Device pixels are converted to WPF units after an 18 px offset. At 150% scaling, M11 is
         // 1/1.5, so x=300 gives Left=(318)/1.5=212.
-        Left = (x + 18) * num;
-        Top = (y + 18) * num;
+        Left = (x + 18) * scale;
+        Top = (y + 18) * scale;
         if (!IsVisible) Show();
     }
 }

@@ -394,12 +394,12 @@ namespace Accounts
                 return 0.0;
             }
             double nearest = double.MaxValue;
-            for (int point2 = 0; point2 + 1 < target.Points.Count; point2++)
+            for (int segment = 0; segment + 1 < target.Points.Count; segment++)
             {
                 double u;
                 // The depth of each span is not used; the depth of the centre stands for the whole
                 // curve.
-                nearest = Math.Min(nearest, DistanceToSegment(point, direction, target.Points[point2], target.Points[point2 + 1], out u) / target.Distance);
+                nearest = Math.Min(nearest, DistanceToSegment(point, direction, target.Points[segment], target.Points[segment + 1], out u) / target.Distance);
             }
             return nearest;
         }

@@ -21,42 +21,42 @@ namespace DoorGeometry
         /// </summary>
         public static List<double> MeasureFaceDistances(FamilyInstance instance, List<XYZ> points)
         {
-            List<Face> list = new List<Face>();
+            List<Face> faces = new List<Face>();
             Options options = new Options
             {
                 DetailLevel = ViewDetailLevel.Fine,
                 ComputeReferences = false
             };
 
-            CollectFaces(instance.get_Geometry(options), list);
+            CollectFaces(instance.get_Geometry(options), faces);
 
-            List<double> list2 = new List<double>();
+            List<double> distances = new List<double>();
             // With no solid faces, every point would stay at MaxValue, so the method returns an
             // empty list at once.
-            if (list.Count == 0)
+            if (faces.Count == 0)
             {
-                return list2;
+                return distances;
             }
 
-            foreach (XYZ item in points)
+            foreach (XYZ point in points)
             {
-                double num = double.MaxValue;
-                foreach (Face item2 in list)
+                double nearest = double.MaxValue;
+                foreach (Face face in faces)
                 {
-                    IntersectionResult intersectionResult = item2.Project(item);
-                    if (intersectionResult != null && intersectionResult.Distance < num)
+                    IntersectionResult intersectionResult = face.Project(point);
+                    if (intersectionResult != null && intersectionResult.Distance < nearest)
                     {
-                        num = intersectionResult.Distance;
+                        nearest = intersectionResult.Distance;
                     }
                 }
 
-                if (num < double.MaxValue)
+                if (nearest < double.MaxValue)
                 {
-                    list2.Add(num);
+                    distances.Add(nearest);
                 }
             }
 
-            return list2;
+            return distances;
         }
 
 

@@ -259,7 +259,7 @@ public static partial class FastSurfaceOperation
 		License.RequireLicense();
 		Document document = uidoc.Document;
 		Element topoSurface = req.Host;
-		string text = req.Kind.ToString().ToLowerInvariant();
+		string kindName = req.Kind.ToString().ToLowerInvariant();
 		FailureHandler failures = new("Fast Surface");
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		// Both edits run inside one transaction group so the whole reshape becomes a single undo
@@ -290,15 +290,15 @@ public static partial class FastSurfaceOperation
 				RollBack(transactionGroup);
 				throw;
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				RollBack(transactionGroup);
-				Log.LogError(ex2, "Fast Surface");
-				throw new UtilityException("Revit could not reshape the " + text + " (" + ex2.Message + "). Nothing was changed.");
+				Log.LogError(ex, "Fast Surface");
+				throw new UtilityException("Revit could not reshape the " + kindName + " (" + ex.Message + "). Nothing was changed.");
 			}
 		}
 		Log.Info(string.Format("Fast Surface timing: apply {0:0} ms", stopwatch.Elapsed.TotalMilliseconds));
-		return string.Format("{0} '{1}' (id {2}) reshaped: {3} corners + {4} points inside, within {5} of the scanned ground", text, SurfaceEditor.GetTypeName(topoSurface), RevitHelpers.GetIdValue(topoSurface.Id), req.Corners.Count, req.InsidePoints.Count, LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(req.Fit.MaxError)), "0"));
+		return string.Format("{0} '{1}' (id {2}) reshaped: {3} corners + {4} points inside, within {5} of the scanned ground", kindName, SurfaceEditor.GetTypeName(topoSurface), RevitHelpers.GetIdValue(topoSurface.Id), req.Corners.Count, req.InsidePoints.Count, LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(req.Fit.MaxError)), "0"));
 	}
 
 	private static void RollBack(TransactionGroup group)

@@ -261,24 +261,24 @@ public static partial class PipeFitPicker
   private static bool IntersectRay(BoundingBoxXYZ box, XYZ origin, XYZ direction, ref double entry, ref double exit)
   {
     Transform transform = box.Transform.Inverse;
-    XYZ xYZ = transform.OfPoint(origin);
-    XYZ xYZ2 = transform.OfVector(direction);
+    XYZ localOrigin = transform.OfPoint(origin);
+    XYZ localDirection = transform.OfVector(direction);
     for (int i = 0; i < 3; i++)
     {
-      double num = box.Min[i];
-      double num2 = box.Max[i];
-      if (Math.Abs(xYZ2[i]) < 1E-12)
+      double min = box.Min[i];
+      double max = box.Max[i];
+      if (Math.Abs(localDirection[i]) < 1E-12)
       {
-        if (xYZ[i] < num || xYZ[i] > num2)
+        if (localOrigin[i] < min || localOrigin[i] > max)
         {
           return false;
         }
         continue;
       }
-      double val = (num - xYZ[i]) / xYZ2[i];
-      double val2 = (num2 - xYZ[i]) / xYZ2[i];
-      entry = Math.Max(entry, Math.Min(val, val2));
-      exit = Math.Min(exit, Math.Max(val, val2));
+      double t1 = (min - localOrigin[i]) / localDirection[i];
+      double t2 = (max - localOrigin[i]) / localDirection[i];
+      entry = Math.Max(entry, Math.Min(t1, t2));
+      exit = Math.Min(exit, Math.Max(t1, t2));
     }
     return entry < exit;
   }
@@ -302,12 +302,12 @@ public static partial class PipeFitPicker
     if (view is View3D { IsPerspective: not false } view3D)
     {
       ViewOrientation3D orientation = view3D.GetOrientation();
-      XYZ xYZ = (point - orientation.EyePosition).Normalize();
-      if (!(xYZ.DotProduct(orientation.ForwardDirection) < 0.0))
+      XYZ eyeToPoint = (point - orientation.EyePosition).Normalize();
+      if (!(eyeToPoint.DotProduct(orientation.ForwardDirection) < 0.0))
       {
-        return xYZ;
+        return eyeToPoint;
       }
-      return xYZ.Negate();
+      return eyeToPoint.Negate();
     }
     return view.ViewDirection.Negate();
   }

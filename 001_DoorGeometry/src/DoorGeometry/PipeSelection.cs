@@ -36,14 +36,14 @@ public sealed class PipeSelection
   /// </summary>
   public static PipeSelection CreateDefault(Document document)
   {
-    IList<PipeTypeEntry> list = PipeTypeCatalog.GetPipeTypes(document);
-    IList<NamedTypeId> list2 = PipeTypeCatalog.GetPipingSystemTypes(document);
-    if (list.Count == 0 || list2.Count == 0)
+    IList<PipeTypeEntry> pipeTypes = PipeTypeCatalog.GetPipeTypes(document);
+    IList<NamedTypeId> systemTypes = PipeTypeCatalog.GetPipingSystemTypes(document);
+    if (pipeTypes.Count == 0 || systemTypes.Count == 0)
     {
       return null;
     }
     ElementId defaultElementTypeId = document.GetDefaultElementTypeId(ElementTypeGroup.PipeType);
-    PipeTypeEntry selectedType = list.FirstOrDefault((PipeTypeEntry entry) => entry.Id() == defaultElementTypeId) ?? list[0];
+    PipeTypeEntry selectedType = pipeTypes.FirstOrDefault((PipeTypeEntry entry) => entry.Id() == defaultElementTypeId) ?? pipeTypes[0];
     NamedTypeId selectedSystem = null;
     // The pipe with the highest id value is taken as the most recently placed one, so its system
     // type becomes the default.
@@ -52,18 +52,18 @@ public sealed class PipeSelection
     if (pipe != null)
     {
       ElementId systemTypeId = pipe.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)?.AsElementId() ?? ElementId.InvalidElementId;
-      selectedSystem = list2.FirstOrDefault((NamedTypeId entry) => entry.TypeId == systemTypeId);
+      selectedSystem = systemTypes.FirstOrDefault((NamedTypeId entry) => entry.TypeId == systemTypeId);
     }
     // Falls back to the first system when there are no pipes or the newest pipe's system is not in
     // the list.
-    selectedSystem = selectedSystem ?? list2[0];
+    selectedSystem = selectedSystem ?? systemTypes[0];
     PipeEndMove lastRun = RunPanelState.GetCurrentRun;
     if (lastRun != null)
     {
       // Each field of the last run overrides only when it is set and still names an existing
       // entry.
-      selectedType = list.FirstOrDefault((PipeTypeEntry entry) => lastRun.Start != null && entry.Id() == lastRun.Start.TypeId) ?? selectedType;
-      selectedSystem = list2.FirstOrDefault((NamedTypeId entry) => lastRun.Finish != null && entry.TypeId == lastRun.Finish.TypeId) ?? selectedSystem;
+      selectedType = pipeTypes.FirstOrDefault((PipeTypeEntry entry) => lastRun.Start != null && entry.Id() == lastRun.Start.TypeId) ?? selectedType;
+      selectedSystem = systemTypes.FirstOrDefault((NamedTypeId entry) => lastRun.Finish != null && entry.TypeId == lastRun.Finish.TypeId) ?? selectedSystem;
     }
     return new PipeSelection(selectedType, selectedSystem);
   }

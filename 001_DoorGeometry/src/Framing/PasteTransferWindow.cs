@@ -49,29 +49,29 @@ public sealed class PasteTransferWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0.0, 10.0, 0.0, 0.0)
         });
-        Button dVar = ButtonStyles.CreateDefaultButton("Done");
-        dVar.Click += delegate
+        Button doneButton = ButtonStyles.CreateDefaultButton("Done");
+        doneButton.Click += delegate
         {
             // Done does not close the window itself either; closing is left to the handler through
             // ConfirmClose.
             onDone();
         };
-        Button dVar2 = ButtonStyles.CreateCancelButton("Cancel");
-        dVar2.Click += delegate
+        Button cancelButton = ButtonStyles.CreateCancelButton("Cancel");
+        cancelButton.Click += delegate
         {
             // Cancel does not close the window itself; the handler is expected to call
             // ConfirmClose once the family has been closed.
             onCancel();
         };
-        StackPanel stackPanel2 = new StackPanel
+        StackPanel buttonRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0.0, 14.0, 0.0, 0.0)
         };
-        StackPanel stp = stackPanel2;
-        stp.Children.Add(dVar);
-        stp.Children.Add(dVar2);
+        StackPanel stp = buttonRow;
+        stp.Children.Add(doneButton);
+        stp.Children.Add(cancelButton);
         s.Children.Add(stp);
         base.Content = s;
         // Closing with the title bar or Alt+F4 is turned into a cancel: the window stays open and

@@ -60,7 +60,7 @@ public sealed class PickToolbarWindow : System.Windows.Window
 		StackPanel row = stackPanel;
 		this.buttonRow = row;
 		StackPanel stp = row;
-		TextBlock text = new TextBlock
+		TextBlock instructionText = new TextBlock
 		{
 			Text = instruction,
 			FontWeight = FontWeights.SemiBold,
@@ -77,22 +77,22 @@ public sealed class PickToolbarWindow : System.Windows.Window
 		};
 		TextBlock textBlock2 = textBlock;
 		this.statusText = textBlock;
-		Button dVar = ButtonStyles.CreateDefaultButton("✓ Finish");
-		dVar.ToolTip = "Stop clicking and choose what to create (or press Esc)";
-		dVar.Click += OnFinishClicked;
+		Button finishButton = ButtonStyles.CreateDefaultButton("✓ Finish");
+		finishButton.ToolTip = "Stop clicking and choose what to create (or press Esc)";
+		finishButton.Click += OnFinishClicked;
 		removeLastButton = ButtonStyles.CreateCancelButton(undoLabel);
 		removeLastButton.Click += OnRemoveLastClicked;
-		Button dVar2 = ButtonStyles.CreateCancelButton("✕ Cancel");
-		dVar2.ToolTip = "Stop without creating anything";
-		dVar2.Click += OnCancelClicked;
+		Button cancelButton = ButtonStyles.CreateCancelButton("✕ Cancel");
+		cancelButton.ToolTip = "Stop without creating anything";
+		cancelButton.Click += OnCancelClicked;
 		if (!compact)
 		{
-			stp.Children.Add(text);
+			stp.Children.Add(instructionText);
 			stp.Children.Add(textBlock2);
 		}
-		stp.Children.Add(dVar);
+		stp.Children.Add(finishButton);
 		stp.Children.Add(removeLastButton);
-		stp.Children.Add(dVar2);
+		stp.Children.Add(cancelButton);
 		base.Content = stp;
 		base.MouseLeftButtonDown += delegate(object? _, MouseButtonEventArgs e)
 		{
@@ -121,12 +121,12 @@ public sealed class PickToolbarWindow : System.Windows.Window
 				// GetWindowRect gives device pixels; this turns them into WPF units. At 150 %
 				// scaling a 1500 px wide window becomes 1000 units.
 				Matrix matrix = ((presentationSource != null) ? presentationSource.CompositionTarget.TransformFromDevice : Matrix.Identity);
-				Point point = matrix.Transform(new Point(lpRect.Left, lpRect.Top));
-				Point point2 = matrix.Transform(new Point(lpRect.Right, lpRect.Bottom));
+				Point topLeft = matrix.Transform(new Point(lpRect.Left, lpRect.Top));
+				Point bottomRight = matrix.Transform(new Point(lpRect.Right, lpRect.Bottom));
 				// Centred horizontally: with Revit from 0 to 1000 and a toolbar 400 wide, Left is
 				// 300. Top is 190 units below Revit's top edge.
-				base.Left = point.X + (point2.X - point.X - base.ActualWidth) / 2.0;
-				base.Top = point.Y + 190.0;
+				base.Left = topLeft.X + (bottomRight.X - topLeft.X - base.ActualWidth) / 2.0;
+				base.Top = topLeft.Y + 190.0;
 			}
 		}
 		catch (Exception ex)
@@ -205,14 +205,14 @@ public sealed class PickToolbarWindow : System.Windows.Window
 	/// <returns>How many key messages were dropped.</returns>
 	public static int DrainKeyMessages()
 	{
-		int num = 0;
+		int dropped = 0;
 		// Removes messages from WM_KEYFIRST to WM_KEYLAST (PM_REMOVE) on this thread's queue; the
 		// cap of 50 keeps the loop bounded.
-		while (num < 50 && PeekMessage(out var _, IntPtr.Zero, 256u, 265u, 1u))
+		while (dropped < 50 && PeekMessage(out var _, IntPtr.Zero, 256u, 265u, 1u))
 		{
-			num++;
+			dropped++;
 		}
-		return num;
+		return dropped;
 	}
 
 	/// <summary>Ends clicking and asks what to create.</summary>

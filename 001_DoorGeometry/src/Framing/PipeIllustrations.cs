@@ -66,7 +66,7 @@ internal static class PipeIllustrations
         {
             DrawPipe(canvas, 14.0, 100.0, 186.0, 100.0);
             DrawPipe(canvas, 14.0, 50.0, 186.0, 50.0);
-            Line element = new Line
+            Line crossLine = new Line
             {
                 X1 = 89.0,
                 Y1 = 64.0,
@@ -77,7 +77,7 @@ internal static class PipeIllustrations
                 StrokeStartLineCap = System.Windows.Media.PenLineCap.Round,
                 StrokeEndLineCap = System.Windows.Media.PenLineCap.Round
             };
-            Line element2 = new Line
+            Line otherCrossLine = new Line
             {
                 X1 = 111.0,
                 Y1 = 64.0,
@@ -88,12 +88,12 @@ internal static class PipeIllustrations
                 StrokeStartLineCap = System.Windows.Media.PenLineCap.Round,
                 StrokeEndLineCap = System.Windows.Media.PenLineCap.Round
             };
-            canvas.Children.Add(element);
-            canvas.Children.Add(element2);
+            canvas.Children.Add(crossLine);
+            canvas.Children.Add(otherCrossLine);
             DrawMarker(canvas, 50.0, 100.0, "1");
             DrawMarker(canvas, 150.0, 50.0, "2");
         }
-        TextBlock element3 = new TextBlock
+        TextBlock verdict = new TextBlock
         {
             Text = (works ? "✔  Works" : "✘  Fails"),
             FontWeight = System.Windows.FontWeights.SemiBold,
@@ -101,7 +101,7 @@ internal static class PipeIllustrations
             Foreground = new System.Windows.Media.SolidColorBrush(works ? WorksColor : FailsColor),
             Margin = new System.Windows.Thickness(0.0, 0.0, 0.0, 4.0)
         };
-        TextBlock element4 = new TextBlock
+        TextBlock explanation = new TextBlock
         {
             Text = (works ? "Click each pipe on the part to keep (1, 2). Both are trimmed to the corner and joined by an elbow; where no elbow fits (a sharp corner), the ends just meet." : ("Parallel pipes never meet: no corner. A kept part shorter than " + LengthUnits.FormatMillimetres(50.0, "0") + ", or a pinned pipe, is refused too.")),
             TextWrapping = System.Windows.TextWrapping.Wrap,
@@ -111,9 +111,9 @@ internal static class PipeIllustrations
             Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0)
         };
         StackPanel stackPanel = new StackPanel();
-        stackPanel.Children.Add(element3);
+        stackPanel.Children.Add(verdict);
         stackPanel.Children.Add(canvas);
-        stackPanel.Children.Add(element4);
+        stackPanel.Children.Add(explanation);
         return new Border
         {
             Child = stackPanel,
@@ -128,7 +128,7 @@ internal static class PipeIllustrations
 
     private static void DrawPipe(Canvas canvas, double x1, double y1, double x2, double y2)
     {
-        Line element = new Line
+        Line edge = new Line
         {
             X1 = x1,
             Y1 = y1,
@@ -139,8 +139,8 @@ internal static class PipeIllustrations
             StrokeStartLineCap = System.Windows.Media.PenLineCap.Flat,
             StrokeEndLineCap = System.Windows.Media.PenLineCap.Flat
         };
-        canvas.Children.Add(element);
-        Line element2 = new Line
+        canvas.Children.Add(edge);
+        Line fill = new Line
         {
             X1 = x1,
             Y1 = y1,
@@ -149,7 +149,7 @@ internal static class PipeIllustrations
             Stroke = new System.Windows.Media.SolidColorBrush(PipeFill),
             StrokeThickness = 7.0
         };
-        canvas.Children.Add(element2);
+        canvas.Children.Add(fill);
     }
 
     private static void DrawDashedPipe(Canvas canvas, double x1, double y1, double x2, double y2)

@@ -35,7 +35,7 @@ public sealed class PointInfoWindow : Window
     private static readonly Brush Muted = new SolidColorBrush(Color.FromRgb(0x5F, 0x67, 0x70));
 
     private readonly Autodesk.Revit.DB.Document _doc;
-    private readonly PointRecord _d;
+    private readonly PointRecord _record;
     private readonly FitSettings _settings;
     private readonly ComboBox _unit;
 
@@ -52,18 +52,18 @@ public sealed class PointInfoWindow : Window
     /// next time, so the reader only has to pick it once.
     /// </summary>
     public static void Show(nint hwndParent, Autodesk.Revit.DB.Document doc,
-        PointRecord d, FitSettings settings)
+        PointRecord record, FitSettings settings)
     {
-        var update = new PointInfoWindow(doc, d, settings);
+        var window = new PointInfoWindow(doc, record, settings);
         // Ties the WPF window to the Revit window handle so the dialog stays above it.
-        new System.Windows.Interop.WindowInteropHelper(update) { Owner = hwndParent };
-        update.ShowDialog();
+        new System.Windows.Interop.WindowInteropHelper(window) { Owner = hwndParent };
+        window.ShowDialog();
     }
 
-    private PointInfoWindow(Autodesk.Revit.DB.Document doc, PointRecord d, FitSettings settings)
+    private PointInfoWindow(Autodesk.Revit.DB.Document doc, PointRecord record, FitSettings settings)
     {
         _doc = doc;
-        _d = d;
+        _record = record;
         _settings = settings;
 
         // Never ends up drawing a blank unit.
@@ -71,7 +71,7 @@ public sealed class PointInfoWindow : Window
         // An unknown or missing saved id gives -1, which falls back to index 0, "Project".
         _unitId = UnitChoiceIds[saved < 0 ? 0 : saved];
 
-        DialogHelpers.ConfigureDialogWindow(this, "Point Info - point " + d.PointNumber, 720);
+        DialogHelpers.ConfigureDialogWindow(this, "Point Info - point " + record.PointNumber, 720);
         Background = Brushes.White;
         FontFamily = new FontFamily("Segoe UI");
         FontSize = 13;
@@ -90,7 +90,7 @@ public sealed class PointInfoWindow : Window
         top.Children.Add(units);
         top.Children.Add(new TextBlock
         {
-            Text = "Point " + d.PointNumber, FontSize = 18, FontWeight = FontWeights.SemiBold,
+            Text = "Point " + record.PointNumber, FontSize = 18, FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         });
         root.Children.Add(top);
@@ -106,10 +106,10 @@ public sealed class PointInfoWindow : Window
         HeaderRow(grid, row++, "", "X  ·  East", "Y  ·  North", "Z  ·  Elevation");
 
         Row(grid, row++, "Real coordinates", "point cloud file, as in ReCap",
-            d.RealCoordinates, HotSlot, true);
-        Row(grid, row++, "Survey", "shared coordinates", d.SurveyCoordinates, null, false);
-        Row(grid, row++, "Project Base Point", null, d.ProjectBasePoint, null, false);
-        Row(grid, row++, "Internal Origin", null, d.InternalOrigin, null, false);
+            record.RealCoordinates, HotSlot, true);
+        Row(grid, row++, "Survey", "shared coordinates", record.SurveyCoordinates, null, false);
+        Row(grid, row++, "Project Base Point", null, record.ProjectBasePoint, null, false);
+        Row(grid, row++, "Internal Origin", null, record.InternalOrigin, null, false);
 
         root.Children.Add(new Border
         {
@@ -125,44 +125,44 @@ public sealed class PointInfoWindow : Window
         });
 
         root.Children.Add(Section("Level"));
-        if (d.LevelBelow != null)
-            root.Children.Add(Line("Level below", () => d.LevelBelow));
-        if (d.HeightAboveLevel.HasValue)
-            root.Children.Add(Line(d.IsUnderLowestLevel
+        if (record.LevelBelow != null)
+            root.Children.Add(Line("Level below", () => record.LevelBelow));
+        if (record.HeightAboveLevel.HasValue)
+            root.Children.Add(Line(record.IsUnderLowestLevel
                 ? "Height (under the lowest level)" : "Height above it",
-                () => string.Concat(d.HeightAboveLevel.Value >= 0 ? "+" : "-",
-                                    Length(Math.Abs(d.HeightAboveLevel.Value)))));
+                () => string.Concat(record.HeightAboveLevel.Value >= 0 ? "+" : "-",
+                                    Length(Math.Abs(record.HeightAboveLevel.Value)))));
         // Placed after the height so that, with no level, the fallback line still follows any
         // height line.
-        if (d.LevelBelow == null)
+        if (record.LevelBelow == null)
             root.Children.Add(Line("Level below", () => "no level in the project"));
 
         root.Children.Add(Section("Point cloud"));
-        root.Children.Add(Line("Name", () => d.CloudName ?? "-"));
+        root.Children.Add(Line("Name", () => record.CloudName ?? "-"));
         // The file path is left out when it repeats the cloud name.
-        if (!string.IsNullOrEmpty(d.FilePath) && d.FilePath != d.CloudName)
-            root.Children.Add(Line("File", () => d.FilePath!));
-        if (!string.IsNullOrEmpty(d.CoordinateSystem))
-            root.Children.Add(Line("Coordinate system", () => d.CoordinateSystem!));
+        if (!string.IsNullOrEmpty(record.FilePath) && record.FilePath != record.CloudName)
+            root.Children.Add(Line("File", () => record.FilePath!));
+        if (!string.IsNullOrEmpty(record.CoordinateSystem))
+            root.Children.Add(Line("Coordinate system", () => record.CoordinateSystem!));
         // The 30 mm radius is turned to internal units first because Length expects feet.
         root.Children.Add(Line("Nearest scanned point",
-            () => d.NearestDistance.HasValue
-                ? string.Concat(Length(d.NearestDistance.Value), " away")
+            () => record.NearestDistance.HasValue
+                ? string.Concat(Length(record.NearestDistance.Value), " away")
                 : "none within " + Length(UnitConversion.ToInternalMillimeters(30)) +
                   " (the point lies on the surface fitted under the cursor)"));
         // The colour belongs to the nearest scanned point, so it is shown only when one was found.
-        if (d.NearestDistance.HasValue)
+        if (record.NearestDistance.HasValue)
         {
             // Red sits in the lowest byte, green in the next and blue in the third; 0x00FF8040
             // reads as 64, 128, 255.
-            var rgb = d.ColorRgb;
+            var rgb = record.ColorRgb;
             var red = rgb & 0xFF;
             var green = (rgb >> 8) & 0xFF;
             var blue = (rgb >> 16) & 0xFF;
             // Line always returns a Grid, so the cast below cannot fail.
-            var row2 = Line("Colour (RGB)", () => string.Format("{0}, {1}, {2}", red, green, blue));
-            ((Grid)row2).Children.Add(SwatchAt(Color.FromRgb((byte)red, (byte)green, (byte)blue)));
-            root.Children.Add(row2);
+            var colourRow = Line("Colour (RGB)", () => string.Format("{0}, {1}, {2}", red, green, blue));
+            ((Grid)colourRow).Children.Add(SwatchAt(Color.FromRgb((byte)red, (byte)green, (byte)blue)));
+            root.Children.Add(colourRow);
         }
 
         var copy = new Button
@@ -392,16 +392,16 @@ public sealed class PointInfoWindow : Window
         // separate spreadsheet cells.
         string P(Autodesk.Revit.DB.XYZ? p) => p == null ? "-" : string.Format("X {0}\tY {1}\tZ {2}", Length(p.X), Length(p.Y), Length(p.Z));
         var text = new System.Text.StringBuilder();
-        text.AppendLine("Point " + _d.PointNumber);
-        text.AppendLine("Real coordinates (point cloud file)\t" + P(_d.RealCoordinates));
-        text.AppendLine("Survey (shared coordinates)\t" + P(_d.SurveyCoordinates));
-        text.AppendLine("Project Base Point\t" + P(_d.ProjectBasePoint));
-        text.AppendLine("Internal Origin\t" + P(_d.InternalOrigin));
+        text.AppendLine("Point " + _record.PointNumber);
+        text.AppendLine("Real coordinates (point cloud file)\t" + P(_record.RealCoordinates));
+        text.AppendLine("Survey (shared coordinates)\t" + P(_record.SurveyCoordinates));
+        text.AppendLine("Project Base Point\t" + P(_record.ProjectBasePoint));
+        text.AppendLine("Internal Origin\t" + P(_record.InternalOrigin));
         // The level line is copied only when both the level and the height are known.
-        if (_d.LevelBelow != null && _d.HeightAboveLevel.HasValue)
-            text.AppendLine(string.Format("Level below\t{0} {1}{2}", _d.LevelBelow, _d.HeightAboveLevel.Value >= 0 ? "+" : "-",
-                Length(Math.Abs(_d.HeightAboveLevel.Value))));
-        text.AppendLine("Point cloud\t" + (_d.CloudName ?? "-"));
+        if (_record.LevelBelow != null && _record.HeightAboveLevel.HasValue)
+            text.AppendLine(string.Format("Level below\t{0} {1}{2}", _record.LevelBelow, _record.HeightAboveLevel.Value >= 0 ? "+" : "-",
+                Length(Math.Abs(_record.HeightAboveLevel.Value))));
+        text.AppendLine("Point cloud\t" + (_record.CloudName ?? "-"));
         // The clipboard can be held by another process, so a failed copy is logged instead of
         // thrown.
         try { Clipboard.SetText(text.ToString()); }

@@ -163,10 +163,10 @@ internal sealed class SectionView : FrameworkElement
 			PlanViewRangeSettings.LevelInfo above = settings.GetAboveLevel();
 			// The level below is the highest one lying more than 0.5 under the current level, so
 			// levels at the same elevation are ignored.
-			PlanViewRangeSettings.LevelInfo below = ((current == null) ? null : (from h in settings.Levels
-				where h.Elevation < current.Elevation - 0.5
-				orderby h.Elevation descending
-				select h).FirstOrDefault());
+			PlanViewRangeSettings.LevelInfo below = ((current == null) ? null : (from level in settings.Levels
+				where level.Elevation < current.Elevation - 0.5
+				orderby level.Elevation descending
+				select level).FirstOrDefault());
 			levelElevation = current?.Elevation ?? 0.0;
 			// The storey height is clamped to the range 2400–8000, falling back to 3000 when there
 			// is no neighbouring level. This keeps the sample geometry below inside sensible
@@ -185,11 +185,11 @@ internal sealed class SectionView : FrameworkElement
 		private void BuildSample()
 		{
 			double num = heightAbove;
-			double num2 = num - 200.0;
+			double floorAboveBottom = num - 200.0;
 			// The ceiling sits at 2700, or lower if the storey is short, so that 450 still remains
 			// for the beam zone under the floor above. For example, with heightAbove 3000 the
 			// ceiling is at min(2700, 2350) = 2350.
-			double num3 = Math.Min(2700.0, num2 - 450.0);
+			double ceilingHeight = Math.Min(2700.0, floorAboveBottom - 450.0);
 			AddItem("Floor of the level below", ElementKind.Floor, 0.0 - heightBelow - 200.0, 0.0 - heightBelow, Box(0.0, 0.0, 10000.0, 4400.0), new double[][] { Span(0.0, 10000.0) });
 			AddItem("Armchair on the level below", ElementKind.Furniture, 0.0 - heightBelow, 0.0 - heightBelow + 800.0, Box(4400.0, 1800.0, 5200.0, 2600.0), new double[][] { Span(4400.0, 5200.0) });
 			AddItem("Raised floor on the level below (150)", ElementKind.Floor, 0.0 - heightBelow, 0.0 - heightBelow + 150.0, Box(4300.0, 2700.0, 5700.0, 3200.0), new double[][] { Span(5300.0, 5700.0) });
@@ -198,36 +198,36 @@ internal sealed class SectionView : FrameworkElement
 				Span(0.0, 4000.0),
 				Span(6000.0, 10000.0)
 			});
-			AddItem("Wall", ElementKind.Wall, 0.0, num2, Group(Box(0.0, 0.0, 200.0, 1400.0), Box(0.0, 3000.0, 200.0, 4400.0)), new double[][] { Span(0.0, 200.0) });
+			AddItem("Wall", ElementKind.Wall, 0.0, floorAboveBottom, Group(Box(0.0, 0.0, 200.0, 1400.0), Box(0.0, 3000.0, 200.0, 4400.0)), new double[][] { Span(0.0, 200.0) });
 			AddItem("Window (sill 900, head 2100)", ElementKind.Window, 900.0, 2100.0, Box(0.0, 1400.0, 200.0, 3000.0), new double[][] { Span(0.0, 200.0) });
 			AddItem("Wall under the window", ElementKind.Wall, 0.0, 900.0, Box(0.0, 1400.0, 200.0, 3000.0));
-			AddItem("Wall over the window", ElementKind.Wall, 2100.0, num2, Box(0.0, 1400.0, 200.0, 3000.0));
-			AddItem("Wall", ElementKind.Wall, 0.0, num2, Box(9800.0, 0.0, 10000.0, 4400.0), new double[][] { Span(9800.0, 10000.0) });
+			AddItem("Wall over the window", ElementKind.Wall, 2100.0, floorAboveBottom, Box(0.0, 1400.0, 200.0, 3000.0));
+			AddItem("Wall", ElementKind.Wall, 0.0, floorAboveBottom, Box(9800.0, 0.0, 10000.0, 4400.0), new double[][] { Span(9800.0, 10000.0) });
 			AddItem("Desk (750 high)", ElementKind.Furniture, 0.0, 750.0, Box(1000.0, 3300.0, 2400.0, 4200.0), new double[][] { Span(1000.0, 2400.0) });
 			AddItem("Low wall (1000 high)", ElementKind.Wall, 0.0, 1000.0, Box(3000.0, 0.0, 3150.0, 2400.0), new double[][] { Span(3000.0, 3150.0) });
-			AddItem("Floor of the level above", ElementKind.Floor, num2, num, Subtract(Box(0.0, 0.0, 10000.0, 4400.0), Box(6900.0, 400.0, 9700.0, 1400.0)), new double[][]
+			AddItem("Floor of the level above", ElementKind.Floor, floorAboveBottom, num, Subtract(Box(0.0, 0.0, 10000.0, 4400.0), Box(6900.0, 400.0, 9700.0, 1400.0)), new double[][]
 			{
 				Span(0.0, 6900.0),
 				Span(9700.0, 10000.0)
 			});
-			AddItem("Beam under the floor above", ElementKind.Beam, num2 - 450.0, num2, Box(5200.0, 0.0, 5500.0, 4400.0), new double[][] { Span(5200.0, 5500.0) });
-			AddItem("Ceiling", ElementKind.Ceiling, num3, num3 + 30.0, Box(200.0, 0.0, 6900.0, 4400.0), new double[][] { Span(200.0, 6900.0) });
-			AddItem("Duct above the ceiling", ElementKind.Duct, num3 + 60.0, Math.Min(num3 + 310.0, num2 - 10.0), Box(3500.0, 0.0, 4100.0, 4400.0), new double[][] { Span(3500.0, 4100.0) });
-			AddItem("Light under the ceiling", ElementKind.Light, num3 - 80.0, num3, Box(1200.0, 1600.0, 1800.0, 2200.0), new double[][] { Span(1200.0, 1800.0) });
+			AddItem("Beam under the floor above", ElementKind.Beam, floorAboveBottom - 450.0, floorAboveBottom, Box(5200.0, 0.0, 5500.0, 4400.0), new double[][] { Span(5200.0, 5500.0) });
+			AddItem("Ceiling", ElementKind.Ceiling, ceilingHeight, ceilingHeight + 30.0, Box(200.0, 0.0, 6900.0, 4400.0), new double[][] { Span(200.0, 6900.0) });
+			AddItem("Duct above the ceiling", ElementKind.Duct, ceilingHeight + 60.0, Math.Min(ceilingHeight + 310.0, floorAboveBottom - 10.0), Box(3500.0, 0.0, 4100.0, 4400.0), new double[][] { Span(3500.0, 4100.0) });
+			AddItem("Light under the ceiling", ElementKind.Light, ceilingHeight - 80.0, ceilingHeight, Box(1200.0, 1600.0, 1800.0, 2200.0), new double[][] { Span(1200.0, 1800.0) });
 			// There are at least 10 risers, each about 180 high. For example, 3000 / 180 ≈ 17
 			// risers of about 176.5, spread over a 2800-long run. The loop adds one step fewer
 			// than the riser count, so the final riser lands at the floor above.
-			int num7 = Math.Max(10, (int)Math.Round(num / 180.0));
-			double num8 = num / (double)num7;
-			double num9 = 2800.0 / (double)num7;
+			int riserCount = Math.Max(10, (int)Math.Round(num / 180.0));
+			double riserHeight = num / (double)riserCount;
+			double treadLength = 2800.0 / (double)riserCount;
 			// All stair steps share one group object, so hovering any single step highlights the
 			// whole stair.
 			object group = new object();
-			for (int i = 1; i < num7; i++)
+			for (int i = 1; i < riserCount; i++)
 			{
-				double num10 = 6900.0 + (double)(i - 1) * num9;
-				double num11 = (double)i * num8;
-				AddItem("Stair to the level above", ElementKind.Stair, num11 - num8, num11, Box(num10, 400.0, num10 + num9, 1400.0), new double[][] { Span(num10, num10 + num9) }).Group = group;
+				double treadStart = 6900.0 + (double)(i - 1) * treadLength;
+				double stepTop = (double)i * riserHeight;
+				AddItem("Stair to the level above", ElementKind.Stair, stepTop - riserHeight, stepTop, Box(treadStart, 400.0, treadStart + treadLength, 1400.0), new double[][] { Span(treadStart, treadStart + treadLength) }).Group = group;
 			}
 		}
 
@@ -250,45 +250,45 @@ internal sealed class SectionView : FrameworkElement
 			return sectionItem;
 		}
 
-		private static double[] Span(double aa, double ab)
+		private static double[] Span(double from, double to)
 		{
-			return new double[2] { aa, ab };
+			return new double[2] { from, to };
 		}
 
-		private static Geometry Box(double aa, double ab, double ac, double ad)
+		private static Geometry Box(double minX, double minY, double maxX, double maxY)
 		{
-			return new RectangleGeometry(new Rect(aa, ab, ac - aa, ad - ab));
+			return new RectangleGeometry(new Rect(minX, minY, maxX - minX, maxY - minY));
 		}
 
-		private static Geometry Subtract(Geometry aa, Geometry ab)
+		private static Geometry Subtract(Geometry shape, Geometry hole)
 		{
-			return new CombinedGeometry(GeometryCombineMode.Exclude, aa, ab);
+			return new CombinedGeometry(GeometryCombineMode.Exclude, shape, hole);
 		}
 
-		private static Geometry Group(Geometry aa, Geometry ab)
+		private static Geometry Group(Geometry first, Geometry second)
 		{
 			GeometryGroup geometryGroup = new GeometryGroup();
-			geometryGroup.Children.Add(aa);
-			geometryGroup.Children.Add(ab);
+			geometryGroup.Children.Add(first);
+			geometryGroup.Children.Add(second);
 			return geometryGroup;
 		}
 
-		private double PlaneHeight(int aa)
+		private double PlaneHeight(int planeIndex)
 		{
-			return settings.GetRangeValue(aa) - levelElevation;
+			return settings.GetRangeValue(planeIndex) - levelElevation;
 		}
 
-		private Visibility2 Classify(SectionItem aa, out string ab)
+		private Visibility2 Classify(SectionItem item, out string reason)
 		{
-			double num = PlaneHeight(0);
-			double num2 = PlaneHeight(1);
-			double num3 = PlaneHeight(2);
-			double num4 = PlaneHeight(3);
+			double top = PlaneHeight(0);
+			double cut = PlaneHeight(1);
+			double bottom = PlaneHeight(2);
+			double depth = PlaneHeight(3);
 			// The 0.5 tolerance means an item whose bottom or top lies on the cut plane, within
 			// half a unit, is not cut; it falls through to the above/below rules instead.
-			if (aa.Bottom < num2 - 0.5 && aa.Top > num2 + 0.5)
+			if (item.Bottom < cut - 0.5 && item.Top > cut + 0.5)
 			{
-				ab = ((aa.Kind == ElementKind.Stair) ? "the cut plane crosses this step: the stair is drawn up to here and ends with the cut mark (break line)." : "the cut plane crosses it: drawn with thick CUT lines (and its cut pattern).");
+				reason = ((item.Kind == ElementKind.Stair) ? "the cut plane crosses this step: the stair is drawn up to here and ends with the cut mark (break line)." : "the cut plane crosses it: drawn with thick CUT lines (and its cut pattern).");
 				return Visibility2.Cut;
 			}
 			// The flag is used here as the looking-up case: when set, only items above the cut
@@ -297,96 +297,96 @@ internal sealed class SectionView : FrameworkElement
 			// picture contradict its labels.
 			if (settings.IsFloorPlanView)
 			{
-				if (aa.Top <= num2 + 0.5)
+				if (item.Top <= cut + 0.5)
 				{
-					ab = "it is under the cut plane, and a ceiling plan looks UP: not drawn.";
+					reason = "it is under the cut plane, and a ceiling plan looks UP: not drawn.";
 					return Visibility2.NotDrawn;
 				}
-				if (aa.Bottom <= num + 0.5)
+				if (item.Bottom <= top + 0.5)
 				{
-					ab = "above the cut plane and under Top: seen looking up, thin lines (unless something lower covers it, as the ceiling covers the duct).";
+					reason = "above the cut plane and under Top: seen looking up, thin lines (unless something lower covers it, as the ceiling covers the duct).";
 					return Visibility2.Seen;
 				}
-				ab = "above Top: not drawn.";
+				reason = "above Top: not drawn.";
 				return Visibility2.NotDrawn;
 			}
 			// From here on the view looks down. Anything starting at or above the cut plane is
 			// hidden, except stair steps that start no higher than Top, which are shown as
 			// overhead.
-			if (aa.Bottom >= num2 - 0.5)
+			if (item.Bottom >= cut - 0.5)
 			{
-				if (aa.Kind == ElementKind.Stair && aa.Bottom <= num + 0.5)
+				if (item.Kind == ElementKind.Stair && item.Bottom <= top + 0.5)
 				{
-					ab = "a stair above the cut plane: Revit draws these steps DASHED (<Overhead> lines) after the cut mark.";
+					reason = "a stair above the cut plane: Revit draws these steps DASHED (<Overhead> lines) after the cut mark.";
 					return Visibility2.Overhead;
 				}
-				ab = "above the cut plane: a floor plan looks DOWN from the cut plane, so it is not drawn.";
+				reason = "above the cut plane: a floor plan looks DOWN from the cut plane, so it is not drawn.";
 				return Visibility2.NotDrawn;
 			}
 			// Seen needs only the top to reach the Bottom plane; the item may extend below it. For
 			// example, with Bottom at 0 the 750 desk top is seen, while a floor whose top is at 0
 			// also counts as seen.
-			if (aa.Top >= num3 - 0.5)
+			if (item.Top >= bottom - 0.5)
 			{
-				ab = "under the cut plane, its top at or above Bottom: seen, thin lines (unless something higher covers it).";
+				reason = "under the cut plane, its top at or above Bottom: seen, thin lines (unless something higher covers it).";
 				return Visibility2.Seen;
 			}
 			// Between Bottom and View depth, only floors and stairs survive, as Beyond; any other
 			// kind is dropped even if it would be visible.
-			if (aa.Top >= num4 - 0.5)
+			if (item.Top >= depth - 0.5)
 			{
-				if (aa.Kind == ElementKind.Floor || aa.Kind == ElementKind.Stair)
+				if (item.Kind == ElementKind.Floor || item.Kind == ElementKind.Stair)
 				{
-					ab = "under Bottom but above View depth: floors, stairs and ramps there get the <Beyond> line style (seen only through openings).";
+					reason = "under Bottom but above View depth: floors, stairs and ramps there get the <Beyond> line style (seen only through openings).";
 					return Visibility2.Beyond;
 				}
-				ab = "under Bottom: not drawn (between Bottom and View depth Revit draws only floors, stairs and ramps).";
+				reason = "under Bottom: not drawn (between Bottom and View depth Revit draws only floors, stairs and ramps).";
 				return Visibility2.NotDrawn;
 			}
-			ab = "under the View depth: not drawn.";
+			reason = "under the View depth: not drawn.";
 			return Visibility2.NotDrawn;
 		}
 
 		private void Layout()
 		{
-			double num = Math.Max(100.0, base.ActualWidth);
-			scaleX = (num - 118.0 - 12.0) / 10000.0;
+			double width = Math.Max(100.0, base.ActualWidth);
+			scaleX = (width - 118.0 - 12.0) / 10000.0;
 			minElevation = 0.0 - heightBelow - 450.0;
 			maxElevation = heightAbove + 300.0;
 			// The margins taken off the height (top title, gap, plan title, info box) must match
 			// the offsets used further down in Layout and DrawInfo. The 120 minimum keeps the
 			// section visible on small controls.
-			double num2 = Math.Max(120.0, base.ActualHeight - 26.0 - 26.0 - 46.0 - 44.0);
+			double sharedHeight = Math.Max(120.0, base.ActualHeight - 26.0 - 26.0 - 46.0 - 44.0);
 			// The plan keeps the sample's 10000:4400 aspect ratio, but never takes more than 40%
 			// of the shared height.
-			double num3 = Math.Min(4400.0 * scaleX, num2 * 0.4);
+			double planHeight = Math.Min(4400.0 * scaleX, sharedHeight * 0.4);
 			sectionTop = 26.0;
-			sectionBottom = sectionTop + num2 - num3;
+			sectionBottom = sectionTop + sharedHeight - planHeight;
 			planTop = sectionBottom + 26.0;
-			planBottom = planTop + num3;
+			planBottom = planTop + planHeight;
 			infoTop = planBottom + 8.0;
 		}
 
-		private double ToX(double aa)
+		private double ToX(double x)
 		{
-			return 118.0 + aa * scaleX;
+			return 118.0 + x * scaleX;
 		}
 
-		private double ToY(double aa)
+		private double ToY(double elevation)
 		{
 			// Maps elevation to screen Y with up pointing up. minElevation maps to sectionBottom
 			// and maxElevation to sectionTop. FromY is its exact inverse.
-			return sectionTop + (sectionBottom - sectionTop) * (1.0 - (aa - minElevation) / (maxElevation - minElevation));
+			return sectionTop + (sectionBottom - sectionTop) * (1.0 - (elevation - minElevation) / (maxElevation - minElevation));
 		}
 
-		private double FromY(double aa)
+		private double FromY(double y)
 		{
-			return minElevation + (1.0 - (aa - sectionTop) / (sectionBottom - sectionTop)) * (maxElevation - minElevation);
+			return minElevation + (1.0 - (y - sectionTop) / (sectionBottom - sectionTop)) * (maxElevation - minElevation);
 		}
 
-		private double Clamp(double aa)
+		private double Clamp(double elevation)
 		{
-			return Math.Max(minElevation, Math.Min(maxElevation, aa));
+			return Math.Max(minElevation, Math.Min(maxElevation, elevation));
 		}
 
 		private Transform PlanTransform()
@@ -394,25 +394,25 @@ internal sealed class SectionView : FrameworkElement
 			return new MatrixTransform(scaleX, 0.0, 0.0, (planBottom - planTop) / 4400.0, 118.0, planTop);
 		}
 
-		private int HitPlane(double aa)
+		private int HitPlane(double y)
 		{
 			Layout();
-			if (aa < sectionTop - 8.0 || aa > sectionBottom + 8.0)
+			if (y < sectionTop - 8.0 || y > sectionBottom + 8.0)
 			{
 				return -1;
 			}
 			int result = -1;
-			double num = 7.0;
+			double nearestDistance = 7.0;
 			for (int i = 0; i < 4; i++)
 			{
 				if (!(settings.Ranges[i].LevelKind == "unlimited"))
 				{
 					// Unlimited planes cannot be grabbed. The rest are hit-tested at their clamped
 					// screen position, within 7 pixels, with the nearest plane winning.
-					double num2 = Math.Abs(ToY(Clamp(PlaneHeight(i))) - aa);
-					if (num2 < num)
+					double distance = Math.Abs(ToY(Clamp(PlaneHeight(i))) - y);
+					if (distance < nearestDistance)
 					{
-						num = num2;
+						nearestDistance = distance;
 						result = i;
 					}
 				}
@@ -420,19 +420,19 @@ internal sealed class SectionView : FrameworkElement
 			return result;
 		}
 
-		private SectionItem HitItem(Point aa)
+		private SectionItem HitItem(Point position)
 		{
 			Layout();
-			if (aa.Y >= sectionTop && aa.Y <= sectionBottom)
+			if (position.Y >= sectionTop && position.Y <= sectionBottom)
 			{
-				Point location = new Point((aa.X - 118.0) / scaleX, FromY(aa.Y));
+				Point location = new Point((position.X - 118.0) / scaleX, FromY(position.Y));
 				// The last matching item in insertion order wins. Items added later, such as the
 				// window over its wall, therefore take the hover.
 				return items.LastOrDefault((SectionItem item) => item.Spans.Any((Rect r) => r.Contains(location)));
 			}
-			if (aa.Y >= planTop && aa.Y <= planBottom)
+			if (position.Y >= planTop && position.Y <= planBottom)
 			{
-				Point point = new Point((aa.X - 118.0) / scaleX, (aa.Y - planTop) / (planBottom - planTop) * 4400.0);
+				Point point = new Point((position.X - 118.0) / scaleX, (position.Y - planTop) / (planBottom - planTop) * 4400.0);
 				// The hit test uses the same order as drawing, and LastOrDefault picks the topmost
 				// painted shape. Not-drawn items are excluded even though their outlines may be
 				// visible.
@@ -441,20 +441,20 @@ internal sealed class SectionView : FrameworkElement
 			return null;
 		}
 
-		private void MovePlane(int aa, double ab, bool ac)
+		private void MovePlane(int planeIndex, double target, bool snap)
 		{
 			// The planes keep their order Top ≥ Cut ≥ Bottom ≥ View depth. The new value is
 			// clamped between the neighbouring planes, so dragging one plane can never push past
 			// another. Plane 0 has no upper limit and plane 3 no lower limit.
-			double num = ((aa == 0) ? double.PositiveInfinity : settings.GetRangeValue(aa - 1));
-			ab = Math.Max((aa == 3) ? double.NegativeInfinity : settings.GetRangeValue(aa + 1), Math.Min(num, ab));
-			PlanViewRangeSettings.PlaneRangeSetting range = settings.Ranges[aa];
+			double upperLimit = ((planeIndex == 0) ? double.PositiveInfinity : settings.GetRangeValue(planeIndex - 1));
+			target = Math.Max((planeIndex == 3) ? double.NegativeInfinity : settings.GetRangeValue(planeIndex + 1), Math.Min(upperLimit, target));
+			PlanViewRangeSettings.PlaneRangeSetting range = settings.Ranges[planeIndex];
 			// Only the offset is stored. The base is recovered as the current absolute value minus
 			// the current offset. For example, with value 3200 and offset 200 the base is 3000, so
 			// a target of 3350 gives an offset of 350.
-			double num2 = ab - (settings.GetRangeValue(aa) - range.Offset);
+			double offset = target - (settings.GetRangeValue(planeIndex) - range.Offset);
 			// Snaps to 10 units unless Shift is held; otherwise it rounds to whole units.
-			range.Offset = (ac ? (Math.Round(num2 / 10.0) * 10.0) : Math.Round(num2));
+			range.Offset = (snap ? (Math.Round(offset / 10.0) * 10.0) : Math.Round(offset));
 			Changed?.Invoke();
 		}
 
@@ -467,23 +467,23 @@ internal sealed class SectionView : FrameworkElement
 			return items.OrderBy(DrawRank).ThenBy(DrawHeight);
 		}
 
-		protected override void OnRender(DrawingContext aa)
+		protected override void OnRender(DrawingContext dc)
 		{
-			aa.DrawRectangle(Background, null, new Rect(0.0, 0.0, base.ActualWidth, base.ActualHeight));
+			dc.DrawRectangle(Background, null, new Rect(0.0, 0.0, base.ActualWidth, base.ActualHeight));
 			// Below this size the layout margins would leave no room, so only the background is
 			// painted.
 			if (!(base.ActualHeight < 260.0 || base.ActualWidth < 300.0))
 			{
 				Layout();
-				DrawSection(aa);
-				DrawPlan(aa);
-				DrawInfo(aa);
+				DrawSection(dc);
+				DrawPlan(dc);
+				DrawInfo(dc);
 			}
 		}
 
-		private static Brush FillFor(Visibility2 aa)
+		private static Brush FillFor(Visibility2 visibility)
 		{
-			switch (aa)
+			switch (visibility)
 			{
 			case Visibility2.Overhead:
 				return OverheadFill;
@@ -498,9 +498,9 @@ internal sealed class SectionView : FrameworkElement
 			}
 		}
 
-		private static Pen PenFor(Visibility2 aa)
+		private static Pen PenFor(Visibility2 visibility)
 		{
-			switch (aa)
+			switch (visibility)
 			{
 			case Visibility2.Overhead:
 				return OverheadPen;
@@ -515,9 +515,9 @@ internal sealed class SectionView : FrameworkElement
 			}
 		}
 
-		private Rect ToScreen(Rect aa)
+		private Rect ToScreen(Rect span)
 		{
-			Rect result = new Rect(new Point(ToX(aa.Left), ToY(Clamp(aa.Bottom))), new Point(ToX(aa.Right), ToY(Clamp(aa.Top))));
+			Rect result = new Rect(new Point(ToX(span.Left), ToY(Clamp(span.Bottom))), new Point(ToX(span.Right), ToY(Clamp(span.Top))));
 			// Very thin spans, such as the 30 ceiling, are widened to 2 pixels centred on their
 			// line so they stay visible and can be hovered.
 			if (!(result.Height < 2.0))
@@ -527,145 +527,145 @@ internal sealed class SectionView : FrameworkElement
 			return new Rect(result.X, result.Y - 1.0, result.Width, 2.0);
 		}
 
-		private void DrawSection(DrawingContext aa)
+		private void DrawSection(DrawingContext dc)
 		{
 			double actualWidth = base.ActualWidth;
-			double num = ToX(0.0);
-			double num2 = ToX(10000.0);
+			double left = ToX(0.0);
+			double right = ToX(10000.0);
 			double top = Clamp(PlaneHeight(0));
 			double cut = Clamp(PlaneHeight(1));
 			double bottom = Clamp(PlaneHeight(2));
 			double depth = Clamp(PlaneHeight(3));
 			Rect RangeRect(double from, double to)
 			{
-				return new Rect(new Point(num, ToY(Math.Max(from, to))), new Point(num2, ToY(Math.Min(from, to))));
+				return new Rect(new Point(left, ToY(Math.Max(from, to))), new Point(right, ToY(Math.Min(from, to))));
 			}
-			DrawText(aa, "SIDE SECTION of a sample storey (not your model), at your levels' heights", 6.0, 4.0, 11.0, Brushes.Black, ag: true);
+			DrawText(dc, "SIDE SECTION of a sample storey (not your model), at your levels' heights", 6.0, 4.0, 11.0, Brushes.Black, bold: true);
 			if (settings.IsFloorPlanView)
 			{
-				aa.DrawRectangle(OutsideBand, null, RangeRect(cut, minElevation));
-				aa.DrawRectangle(DrawnBand, null, RangeRect(top, cut));
-				aa.DrawRectangle(OutsideBand, null, RangeRect(maxElevation, top));
+				dc.DrawRectangle(OutsideBand, null, RangeRect(cut, minElevation));
+				dc.DrawRectangle(DrawnBand, null, RangeRect(top, cut));
+				dc.DrawRectangle(OutsideBand, null, RangeRect(maxElevation, top));
 			}
 			else
 			{
-				aa.DrawRectangle(OutsideBand, null, RangeRect(maxElevation, cut));
-				aa.DrawRectangle(DrawnBand, null, RangeRect(cut, bottom));
-				aa.DrawRectangle(HiddenBand, null, RangeRect(bottom, depth));
-				aa.DrawRectangle(OutsideBand, null, RangeRect(depth, minElevation));
+				dc.DrawRectangle(OutsideBand, null, RangeRect(maxElevation, cut));
+				dc.DrawRectangle(DrawnBand, null, RangeRect(cut, bottom));
+				dc.DrawRectangle(HiddenBand, null, RangeRect(bottom, depth));
+				dc.DrawRectangle(OutsideBand, null, RangeRect(depth, minElevation));
 			}
 			foreach (SectionItem item in items)
 			{
 				Visibility2 visibility = Classify(item, out string _);
 				Rect[] spans = item.Spans;
-				foreach (Rect aa2 in spans)
+				foreach (Rect span in spans)
 				{
-					Rect rect = ToScreen(aa2);
-					aa.DrawRectangle(FillFor(visibility), (visibility == Visibility2.NotDrawn) ? NotDrawnPen : OutlinePen, rect);
+					Rect rect = ToScreen(span);
+					dc.DrawRectangle(FillFor(visibility), (visibility == Visibility2.NotDrawn) ? NotDrawnPen : OutlinePen, rect);
 					if (item.Kind == ElementKind.Window && visibility != Visibility2.NotDrawn)
 					{
-						aa.DrawLine(SeenPen, new Point(rect.Left + rect.Width / 2.0, rect.Top), new Point(rect.Left + rect.Width / 2.0, rect.Bottom));
+						dc.DrawLine(SeenPen, new Point(rect.Left + rect.Width / 2.0, rect.Top), new Point(rect.Left + rect.Width / 2.0, rect.Bottom));
 					}
 				}
 			}
 			if (hovered != null)
 			{
-				foreach (SectionItem item2 in items.Where((SectionItem ee) => IsSameGroup(ee, hovered)))
+				foreach (SectionItem hoveredItem in items.Where((SectionItem candidate) => IsSameGroup(candidate, hovered)))
 				{
-					Rect[] spans = item2.Spans;
+					Rect[] spans = hoveredItem.Spans;
 					foreach (Rect span in spans)
 					{
-						aa.DrawRectangle(null, HighlightPen, ToScreen(span));
+						dc.DrawRectangle(null, HighlightPen, ToScreen(span));
 					}
 				}
 			}
-			(double, string, bool)[] array = new (double, string, bool)[3]
+			(double, string, bool)[] levelLines = new (double, string, bool)[3]
 			{
 				(0.0 - heightBelow, belowName, false),
 				(0.0, settings.GetCurrentLevel()?.Name ?? "?", true),
 				(heightAbove, aboveName, false)
 			};
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < levelLines.Length; i++)
 			{
-				(double, string, bool) tuple = array[i];
-				double item3 = tuple.Item1;
-				string text = tuple.Item2;
-				bool item4 = tuple.Item3;
-				double num3 = ToY(item3);
-				aa.DrawLine(LevelPen, new Point(4.0, num3), new Point(actualWidth - 12.0, num3));
-				DrawText(aa, Truncate(text, 18), 6.0, num3 - 15.0, 11.0, item4 ? Brushes.Black : Brushes.DimGray, item4);
-				DrawText(aa, item4 ? "this view" : LengthUnits.FormatLengthWithUnit(levelElevation + item3), 6.0, num3 + 1.0, 10.0, Brushes.Gray);
+				(double, string, bool) levelLine = levelLines[i];
+				double height = levelLine.Item1;
+				string name = levelLine.Item2;
+				bool isCurrent = levelLine.Item3;
+				double y = ToY(height);
+				dc.DrawLine(LevelPen, new Point(4.0, y), new Point(actualWidth - 12.0, y));
+				DrawText(dc, Truncate(name, 18), 6.0, y - 15.0, 11.0, isCurrent ? Brushes.Black : Brushes.DimGray, isCurrent);
+				DrawText(dc, isCurrent ? "this view" : LengthUnits.FormatLengthWithUnit(levelElevation + height), 6.0, y + 1.0, 10.0, Brushes.Gray);
 			}
 			if (settings.IsFloorPlanView)
 			{
-				DrawZoneLabel(aa, top, cut, "seen looking up");
-				DrawZoneLabel(aa, cut, minElevation, "not drawn");
+				DrawZoneLabel(dc, top, cut, "seen looking up");
+				DrawZoneLabel(dc, cut, minElevation, "not drawn");
 			}
 			else
 			{
-				DrawZoneLabel(aa, maxElevation, cut, "not drawn (above the cut)");
-				DrawZoneLabel(aa, cut, bottom, "drawn: cut + seen");
-				DrawZoneLabel(aa, bottom, depth, "floors / stairs only: <Beyond>");
-				DrawZoneLabel(aa, depth, minElevation, "not drawn");
+				DrawZoneLabel(dc, maxElevation, cut, "not drawn (above the cut)");
+				DrawZoneLabel(dc, cut, bottom, "drawn: cut + seen");
+				DrawZoneLabel(dc, bottom, depth, "floors / stairs only: <Beyond>");
+				DrawZoneLabel(dc, depth, minElevation, "not drawn");
 			}
-			List<double> list = new List<double>();
+			List<double> labelYs = new List<double>();
 			for (int j = 0; j < 4; j++)
 			{
-				bool flag = settings.Ranges[j].LevelKind == "unlimited";
-				double num5 = PlaneHeight(j);
-				double num6 = ToY(Clamp(num5));
-				bool flag2 = !flag && (num5 > maxElevation || num5 < minElevation);
+				bool unlimited = settings.Ranges[j].LevelKind == "unlimited";
+				double planeHeight = PlaneHeight(j);
+				double lineY = ToY(Clamp(planeHeight));
+				bool offPicture = !unlimited && (planeHeight > maxElevation || planeHeight < minElevation);
 				Pen pen = new Pen(new SolidColorBrush(ViewRangeWindow.LayerColors[j]), (j == 1) ? 3.0 : 2.0);
-				pen.DashStyle = ((flag || flag2) ? new DashStyle(new double[2] { 3.0, 3.0 }, 0.0) : null);
+				pen.DashStyle = ((unlimited || offPicture) ? new DashStyle(new double[2] { 3.0, 3.0 }, 0.0) : null);
 				Pen pen2 = pen;
-				aa.DrawLine(pen2, new Point(num - 8.0, num6), new Point(actualWidth - 12.0, num6));
-				string text2 = PlanViewRangeSettings.PlaneNames[j] + "  " + (flag ? "Unlimited" : (Signed(num5) + (flag2 ? ((num5 > maxElevation) ? "  ▲ off the picture" : "  ▼ off the picture") : "")));
+				dc.DrawLine(pen2, new Point(left - 8.0, lineY), new Point(actualWidth - 12.0, lineY));
+				string label = PlanViewRangeSettings.PlaneNames[j] + "  " + (unlimited ? "Unlimited" : (Signed(planeHeight) + (offPicture ? ((planeHeight > maxElevation) ? "  ▲ off the picture" : "  ▼ off the picture") : "")));
 				if (j == 1)
 				{
-					text2 += (settings.IsFloorPlanView ? "   ▲ looking up" : "   ▼ looking down");
+					label += (settings.IsFloorPlanView ? "   ▲ looking up" : "   ▼ looking down");
 				}
-				bool flag3 = j == 2 || j == 3;
+				bool labelBelow = j == 2 || j == 3;
 				// Labels for Bottom and View depth sit below their line; the others sit above it.
 				// Each label is shifted in 15-pixel steps until it no longer overlaps one already
 				// placed.
-				double num7 = num6 + (double)(flag3 ? 3 : (-17));
-				while (list.Any((double ac) => Math.Abs(ac - num7) < 15.0))
+				double labelY = lineY + (double)(labelBelow ? 3 : (-17));
+				while (labelYs.Any((double placedY) => Math.Abs(placedY - labelY) < 15.0))
 				{
-					num7 += (flag3 ? 15 : (-15));
+					labelY += (labelBelow ? 15 : (-15));
 				}
-				list.Add(num7);
-				DrawRightLabel(aa, text2, actualWidth - 12.0 - 4.0, num7, ViewRangeWindow.LayerColors[j]);
+				labelYs.Add(labelY);
+				DrawRightLabel(dc, label, actualWidth - 12.0 - 4.0, labelY, ViewRangeWindow.LayerColors[j]);
 			}
-			aa.DrawRectangle(null, FramePen, new Rect(new Point(num, sectionTop), new Point(num2, sectionBottom)));
+			dc.DrawRectangle(null, FramePen, new Rect(new Point(left, sectionTop), new Point(right, sectionBottom)));
 		}
 
-		private static string Signed(double aa)
+		private static string Signed(double value)
 		{
-			return ((aa >= 0.0) ? "+" : "−") + LengthUnits.FormatLengthWithUnit(Math.Abs(Math.Round(aa)));
+			return ((value >= 0.0) ? "+" : "−") + LengthUnits.FormatLengthWithUnit(Math.Abs(Math.Round(value)));
 		}
 
-		private void DrawZoneLabel(DrawingContext aa, double ab, double ac, string ad)
+		private void DrawZoneLabel(DrawingContext dc, double from, double to, string text)
 		{
-			double ac2 = ToY(Math.Max(ab, ac));
-			double ac3 = ToY(Math.Min(ab, ac));
-			if (!(ac3 - ac2 < 14.0))
+			double topY = ToY(Math.Max(from, to));
+			double bottomY = ToY(Math.Min(from, to));
+			if (!(bottomY - topY < 14.0))
 			{
-				FormattedText formattedText = MakeText(ad, 10.0, Brushes.DimGray, ad: false);
-				aa.DrawRectangle(LabelBackground, null, new Rect(ToX(2650.0) - 3.0, (ac2 + ac3) / 2.0 - 7.0, formattedText.Width + 6.0, formattedText.Height));
-				aa.DrawText(formattedText, new Point(ToX(2650.0), (ac2 + ac3) / 2.0 - 7.0));
+				FormattedText formattedText = MakeText(text, 10.0, Brushes.DimGray, bold: false);
+				dc.DrawRectangle(LabelBackground, null, new Rect(ToX(2650.0) - 3.0, (topY + bottomY) / 2.0 - 7.0, formattedText.Width + 6.0, formattedText.Height));
+				dc.DrawText(formattedText, new Point(ToX(2650.0), (topY + bottomY) / 2.0 - 7.0));
 			}
 		}
 
-		private void DrawPlan(DrawingContext aa)
+		private void DrawPlan(DrawingContext dc)
 		{
-			double num = ToX(0.0);
-			double num2 = ToX(10000.0);
-			DrawText(aa, settings.IsFloorPlanView ? "WHAT THE CEILING PLAN SHOWS (looking up from the cut plane)" : "WHAT THE PLAN SHOWS (looking down from the cut plane)", 6.0, planTop - 20.0, 11.0, Brushes.Black, ag: true);
-			Rect rect = new Rect(new Point(num, planTop), new Point(num2, planBottom));
-			aa.DrawRectangle(Background, FramePen, rect);
+			double left = ToX(0.0);
+			double right = ToX(10000.0);
+			DrawText(dc, settings.IsFloorPlanView ? "WHAT THE CEILING PLAN SHOWS (looking up from the cut plane)" : "WHAT THE PLAN SHOWS (looking down from the cut plane)", 6.0, planTop - 20.0, 11.0, Brushes.Black, bold: true);
+			Rect rect = new Rect(new Point(left, planTop), new Point(right, planBottom));
+			dc.DrawRectangle(Background, FramePen, rect);
 			// Plan shapes can extend past the frame once they are transformed, so drawing is
 			// clipped until the matching Pop below.
-			aa.PushClip(new RectangleGeometry(rect));
+			dc.PushClip(new RectangleGeometry(rect));
 			Transform transform = PlanTransform();
 			foreach (SectionItem item in DrawOrder())
 			{
@@ -679,97 +679,97 @@ internal sealed class SectionView : FrameworkElement
 				switch (visibility)
 				{
 				case Visibility2.Beyond:
-					aa.DrawGeometry(Background, BeyondPen, geometry);
+					dc.DrawGeometry(Background, BeyondPen, geometry);
 					break;
 				case Visibility2.Seen:
-					aa.DrawGeometry(Background, SeenPen, geometry);
+					dc.DrawGeometry(Background, SeenPen, geometry);
 					break;
 				case Visibility2.Overhead:
-					aa.DrawGeometry(null, OverheadPen, geometry);
+					dc.DrawGeometry(null, OverheadPen, geometry);
 					break;
 				case Visibility2.Cut:
 				{
 					if (item.Kind == ElementKind.Stair)
 					{
-						aa.DrawGeometry(Background, SeenPen, geometry);
+						dc.DrawGeometry(Background, SeenPen, geometry);
 						double x = (bounds.Left + bounds.Right) / 2.0;
-						double num3 = bounds.Width * 0.6 + 4.0;
+						double markHalfWidth = bounds.Width * 0.6 + 4.0;
 						double y = (bounds.Top + bounds.Bottom) / 2.0;
 						StreamGeometry streamGeometry = new StreamGeometry();
 						using (StreamGeometryContext streamGeometryContext = streamGeometry.Open())
 						{
-							streamGeometryContext.BeginFigure(new Point(x - num3, bounds.Bottom + 2.0), isFilled: false, isClosed: false);
-							streamGeometryContext.LineTo(new Point(x - num3 / 3.0, y + 4.0), isStroked: true, isSmoothJoin: false);
-							streamGeometryContext.LineTo(new Point(x + num3 / 3.0, y - 4.0), isStroked: true, isSmoothJoin: false);
-							streamGeometryContext.LineTo(new Point(x + num3, bounds.Top - 2.0), isStroked: true, isSmoothJoin: false);
+							streamGeometryContext.BeginFigure(new Point(x - markHalfWidth, bounds.Bottom + 2.0), isFilled: false, isClosed: false);
+							streamGeometryContext.LineTo(new Point(x - markHalfWidth / 3.0, y + 4.0), isStroked: true, isSmoothJoin: false);
+							streamGeometryContext.LineTo(new Point(x + markHalfWidth / 3.0, y - 4.0), isStroked: true, isSmoothJoin: false);
+							streamGeometryContext.LineTo(new Point(x + markHalfWidth, bounds.Top - 2.0), isStroked: true, isSmoothJoin: false);
 						}
-						aa.DrawGeometry(null, BreakPen, streamGeometry);
+						dc.DrawGeometry(null, BreakPen, streamGeometry);
 					}
 					else if (item.Kind == ElementKind.Window)
 					{
-						aa.DrawGeometry(Background, SeenPen, geometry);
-						aa.DrawLine(CutPen, new Point(bounds.Left, bounds.Top), new Point(bounds.Right, bounds.Top));
-						aa.DrawLine(CutPen, new Point(bounds.Left, bounds.Bottom), new Point(bounds.Right, bounds.Bottom));
+						dc.DrawGeometry(Background, SeenPen, geometry);
+						dc.DrawLine(CutPen, new Point(bounds.Left, bounds.Top), new Point(bounds.Right, bounds.Top));
+						dc.DrawLine(CutPen, new Point(bounds.Left, bounds.Bottom), new Point(bounds.Right, bounds.Bottom));
 					}
 					else
 					{
-						aa.DrawGeometry(CutPatternFill, CutPen, geometry);
+						dc.DrawGeometry(CutPatternFill, CutPen, geometry);
 					}
 					break;
 				}
 				}
 				if (item.Kind == ElementKind.Window)
 				{
-					aa.DrawLine((visibility == Visibility2.Beyond) ? BeyondPen : SeenPen, new Point(bounds.Left + bounds.Width / 2.0, bounds.Top), new Point(bounds.Left + bounds.Width / 2.0, bounds.Bottom));
+					dc.DrawLine((visibility == Visibility2.Beyond) ? BeyondPen : SeenPen, new Point(bounds.Left + bounds.Width / 2.0, bounds.Top), new Point(bounds.Left + bounds.Width / 2.0, bounds.Bottom));
 				}
 			}
 			if (showOutlines)
 			{
-				foreach (SectionItem item2 in items.Where(IsNotDrawn))
+				foreach (SectionItem notDrawnItem in items.Where(IsNotDrawn))
 				{
-					aa.DrawGeometry(null, NotDrawnPen, ShapeOnPlan(item2, transform));
+					dc.DrawGeometry(null, NotDrawnPen, ShapeOnPlan(notDrawnItem, transform));
 				}
 			}
 			if (hovered != null)
 			{
-				foreach (SectionItem item3 in items.Where(IsHoveredGroup))
+				foreach (SectionItem hoveredItem in items.Where(IsHoveredGroup))
 				{
-					aa.DrawGeometry(null, HighlightPen, ShapeOnPlan(item3, transform));
+					dc.DrawGeometry(null, HighlightPen, ShapeOnPlan(hoveredItem, transform));
 				}
 			}
-			aa.Pop();
+			dc.Pop();
 		}
 
-		private static Geometry ShapeOnPlan(SectionItem aa, Transform ab)
+		private static Geometry ShapeOnPlan(SectionItem item, Transform transform)
 		{
 			// The clone keeps the shared frozen shape unchanged when its Transform is set.
-			Geometry obj = aa.Shape.Clone();
-			obj.Transform = ab;
-			return obj;
+			Geometry shape = item.Shape.Clone();
+			shape.Transform = transform;
+			return shape;
 		}
 
-		private void DrawInfo(DrawingContext aa)
+		private void DrawInfo(DrawingContext dc)
 		{
-			double num = base.ActualWidth - 12.0 - 6.0;
+			double boxWidth = base.ActualWidth - 12.0 - 6.0;
 			string text;
 			if (hovered != null)
 			{
-				Classify(hovered, out string aa2);
-				text = ((hovered.Kind == ElementKind.Stair) ? ("Stair to the level above (this step at " + Signed(hovered.Top) + ")") : (hovered.Label + " (" + Signed(hovered.Bottom) + " to " + Signed(hovered.Top) + ")")) + ": " + aa2;
+				Classify(hovered, out string reason);
+				text = ((hovered.Kind == ElementKind.Stair) ? ("Stair to the level above (this step at " + Signed(hovered.Top) + ")") : (hovered.Label + " (" + Signed(hovered.Bottom) + " to " + Signed(hovered.Top) + ")")) + ": " + reason;
 			}
 			else
 			{
 				text = "Point at an object (in the section or the plan) to see why it is drawn that way. Drag the coloured lines up and down (Shift: no 10 mm snap).";
 			}
 			FormattedText formattedText = MakeText(text, 11.5, Brushes.Black, hovered != null);
-			formattedText.MaxTextWidth = Math.Max(50.0, num - 12.0);
+			formattedText.MaxTextWidth = Math.Max(50.0, boxWidth - 12.0);
 			formattedText.MaxLineCount = 2;
 			formattedText.Trimming = TextTrimming.CharacterEllipsis;
-			aa.DrawRectangle(InfoBackground, FramePen, new Rect(6.0, infoTop, num, 38.0));
-			aa.DrawText(formattedText, new Point(12.0, infoTop + 3.0));
-			double num2 = 6.0;
-			double num3 = infoTop + 46.0;
-			(Visibility2, string)[] array = new (Visibility2, string)[5]
+			dc.DrawRectangle(InfoBackground, FramePen, new Rect(6.0, infoTop, boxWidth, 38.0));
+			dc.DrawText(formattedText, new Point(12.0, infoTop + 3.0));
+			double x = 6.0;
+			double y = infoTop + 46.0;
+			(Visibility2, string)[] legend = new (Visibility2, string)[5]
 			{
 				(Visibility2.Cut, "Cut: thick lines"),
 				(Visibility2.Seen, "Seen: thin lines"),
@@ -777,85 +777,85 @@ internal sealed class SectionView : FrameworkElement
 				(Visibility2.Overhead, "Overhead: dashed"),
 				(Visibility2.NotDrawn, "Not drawn (dotted only here)")
 			};
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < legend.Length; i++)
 			{
-				(Visibility2, string) tuple = array[i];
-				Visibility2 item = tuple.Item1;
-				FormattedText formattedText2 = MakeText(tuple.Item2, 10.5, Brushes.DimGray, ad: false);
-				if (num2 + 44.0 + formattedText2.Width > base.ActualWidth - 6.0)
+				(Visibility2, string) entry = legend[i];
+				Visibility2 visibility = entry.Item1;
+				FormattedText legendText = MakeText(entry.Item2, 10.5, Brushes.DimGray, bold: false);
+				if (x + 44.0 + legendText.Width > base.ActualWidth - 6.0)
 				{
-					num2 = 6.0;
-					num3 += 18.0;
+					x = 6.0;
+					y += 18.0;
 				}
-				aa.DrawRectangle(FillFor(item), null, new Rect(num2, num3 + 2.0, 10.0, 10.0));
-				aa.DrawLine(PenFor(item), new Point(num2 + 14.0, num3 + 7.0), new Point(num2 + 38.0, num3 + 7.0));
-				aa.DrawText(formattedText2, new Point(num2 + 42.0, num3));
-				num2 += 42.0 + formattedText2.Width + 16.0;
+				dc.DrawRectangle(FillFor(visibility), null, new Rect(x, y + 2.0, 10.0, 10.0));
+				dc.DrawLine(PenFor(visibility), new Point(x + 14.0, y + 7.0), new Point(x + 38.0, y + 7.0));
+				dc.DrawText(legendText, new Point(x + 42.0, y));
+				x += 42.0 + legendText.Width + 16.0;
 			}
 		}
 
-		private static bool IsSameGroup(SectionItem aa, SectionItem ab)
+		private static bool IsSameGroup(SectionItem item, SectionItem other)
 		{
-			if (aa != ab)
+			if (item != other)
 			{
-				object group = aa.Group;
+				object group = item.Group;
 				if (group != null)
 				{
-					return group == ab.Group;
+					return group == other.Group;
 				}
 				return false;
 			}
 			return true;
 		}
 
-		private static string Truncate(string aa, int ab)
+		private static string Truncate(string text, int maxLength)
 		{
-			if (aa.Length > ab)
+			if (text.Length > maxLength)
 			{
-				// The result keeps ab characters in total, counting the ellipsis.
-				return aa.Substring(0, ab - 1) + "…";
+				// The result keeps maxLength characters in total, counting the ellipsis.
+				return text.Substring(0, maxLength - 1) + "…";
 			}
-			return aa;
+			return text;
 		}
 
-		private static void DrawRightLabel(DrawingContext aa, string ab, double ac, double ad, Color ae)
+		private static void DrawRightLabel(DrawingContext dc, string text, double right, double y, Color color)
 		{
-			FormattedText formattedText = MakeText(ab, 11.0, new SolidColorBrush(ae), ad: true);
-			aa.DrawRectangle(LabelBackground, null, new Rect(ac - formattedText.Width - 3.0, ad, formattedText.Width + 6.0, formattedText.Height));
-			aa.DrawText(formattedText, new Point(ac - formattedText.Width, ad));
+			FormattedText formattedText = MakeText(text, 11.0, new SolidColorBrush(color), bold: true);
+			dc.DrawRectangle(LabelBackground, null, new Rect(right - formattedText.Width - 3.0, y, formattedText.Width + 6.0, formattedText.Height));
+			dc.DrawText(formattedText, new Point(right - formattedText.Width, y));
 		}
 
-		private static void DrawText(DrawingContext aa, string ab, double ac, double ad, double ae, Brush af, bool ag = false)
+		private static void DrawText(DrawingContext dc, string text, double x, double y, double size, Brush brush, bool bold = false)
 		{
-			aa.DrawText(MakeText(ab, ae, af, ag), new Point(ac, ad));
+			dc.DrawText(MakeText(text, size, brush, bold), new Point(x, y));
 		}
 
-		private static FormattedText MakeText(string aa, double ab, Brush ac, bool ad)
+		private static FormattedText MakeText(string text, double size, Brush brush, bool bold)
 		{
-			return new FormattedText(aa, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, ad ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal), ab, ac, 1.25);
+			return new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, bold ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal), size, brush, 1.25);
 		}
 
-		private static Brush Frozen(Color aa)
+		private static Brush Frozen(Color color)
 		{
-			SolidColorBrush solidColorBrush = new SolidColorBrush(aa);
+			SolidColorBrush solidColorBrush = new SolidColorBrush(color);
 			solidColorBrush.Freeze();
 			return solidColorBrush;
 		}
 
-		private static Pen MakePen(Brush aa, double ab, double ac = 0.0, double ad = 0.0)
+		private static Pen MakePen(Brush brush, double thickness, double dash = 0.0, double gap = 0.0)
 		{
-			Pen pen = new Pen(aa, ab);
-			if (ac > 0.0)
+			Pen pen = new Pen(brush, thickness);
+			if (dash > 0.0)
 			{
-				pen.DashStyle = new DashStyle(new double[2] { ac, ad }, 0.0);
+				pen.DashStyle = new DashStyle(new double[2] { dash, gap }, 0.0);
 			}
 			pen.Freeze();
 			return pen;
 		}
 
-		private void OnMouseDown(object aa, MouseButtonEventArgs ab)
+		private void OnMouseDown(object sender, MouseButtonEventArgs e)
 		{
-			dragIndex = HitPlane(ab.GetPosition(this).Y);
+			dragIndex = HitPlane(e.GetPosition(this).Y);
 			if (dragIndex >= 0)
 			{
 				// Capturing the mouse keeps move events arriving while the drag leaves the
@@ -864,13 +864,13 @@ internal sealed class SectionView : FrameworkElement
 			}
 		}
 
-		private void OnMouseUp(object aa, MouseButtonEventArgs ab)
+		private void OnMouseUp(object sender, MouseButtonEventArgs e)
 		{
 			dragIndex = -1;
 			ReleaseMouseCapture();
 		}
 
-		private void OnMouseLeave(object aa, MouseEventArgs ab)
+		private void OnMouseLeave(object sender, MouseEventArgs e)
 		{
 			if (hovered != null)
 			{
@@ -879,9 +879,9 @@ internal sealed class SectionView : FrameworkElement
 			}
 		}
 
-		private void OnMouseMove(object aa, MouseEventArgs ab)
+		private void OnMouseMove(object sender, MouseEventArgs e)
 		{
-			Point position = ab.GetPosition(this);
+			Point position = e.GetPosition(this);
 			if (dragIndex >= 0)
 			{
 				// The mouse Y is converted to a height relative to the level, then made absolute
@@ -890,9 +890,9 @@ internal sealed class SectionView : FrameworkElement
 				MovePlane(dragIndex, FromY(position.Y) + levelElevation, (Keyboard.Modifiers & ModifierKeys.Shift) == 0);
 				return;
 			}
-			bool flag = HitPlane(position.Y) >= 0;
-			base.Cursor = (flag ? Cursors.SizeNS : Cursors.Arrow);
-			SectionItem item = (flag ? null : HitItem(position));
+			bool onPlane = HitPlane(position.Y) >= 0;
+			base.Cursor = (onPlane ? Cursors.SizeNS : Cursors.Arrow);
+			SectionItem item = (onPlane ? null : HitItem(position));
 			if (item != hovered)
 			{
 				hovered = item;
@@ -900,14 +900,14 @@ internal sealed class SectionView : FrameworkElement
 			}
 		}
 
-		private bool IsDrawn(SectionItem aa)
+		private bool IsDrawn(SectionItem item)
 		{
-			return Classify(aa, out string _) != Visibility2.NotDrawn;
+			return Classify(item, out string _) != Visibility2.NotDrawn;
 		}
 
-		private static int Rank(Visibility2 aa)
+		private static int Rank(Visibility2 item)
 		{
-			return aa switch
+			return item switch
 			{
 				Visibility2.Beyond => 0, 
 				Visibility2.Seen => 1, 
@@ -917,29 +917,29 @@ internal sealed class SectionView : FrameworkElement
 			};
 		}
 
-		private int DrawRank(SectionItem aa)
+		private int DrawRank(SectionItem item)
 		{
-			return Rank(Classify(aa, out string _));
+			return Rank(Classify(item, out string _));
 		}
 
-		private double DrawHeight(SectionItem aa)
+		private double DrawHeight(SectionItem item)
 		{
 			if (!settings.IsFloorPlanView)
 			{
-				return aa.Top;
+				return item.Top;
 			}
 			// Negated so that, in the looking-up view, items with a lower bottom sort last and end
 			// up on top.
-			return 0.0 - aa.Bottom;
+			return 0.0 - item.Bottom;
 		}
 
-		private bool IsNotDrawn(SectionItem aa)
+		private bool IsNotDrawn(SectionItem item)
 		{
-			return Classify(aa, out string _) == Visibility2.NotDrawn;
+			return Classify(item, out string _) == Visibility2.NotDrawn;
 		}
 
-		private bool IsHoveredGroup(SectionItem aa)
+		private bool IsHoveredGroup(SectionItem item)
 		{
-			return IsSameGroup(aa, hovered);
+			return IsSameGroup(item, hovered);
 		}
 	}

@@ -132,8 +132,8 @@ internal sealed class SteelSelectorPanel : StackPanel
         // Changed listeners redraw.
         crossBarCombo.SelectionChanged += OnCrossBarChanged;
         // Every combo, cross bar included, raises Changed; the array order here does not matter.
-        ComboBox[] array = new ComboBox[8] { rodCombo, crossBarCombo, thinCCombo, strutCombo, angleCombo, uBoltCombo, anchorPlateCombo, basePlateCombo };
-        foreach (ComboBox comboBox in array)
+        ComboBox[] combos = new ComboBox[8] { rodCombo, crossBarCombo, thinCCombo, strutCombo, angleCombo, uBoltCombo, anchorPlateCombo, basePlateCombo };
+        foreach (ComboBox comboBox in combos)
         {
             comboBox.SelectionChanged += OnSelectionChanged;
         }
@@ -198,7 +198,7 @@ internal sealed class SteelSelectorPanel : StackPanel
         bool useAngle = !isRound && (crossBar == 2 || (crossBar == 0 && type.Key == "rect-trapeze"));
         bool useThinC = !isRound && crossBar == 3;
         // Flags indexed like rows; adding a row means adding a flag here in the same position.
-        bool[] array = new bool[8]
+        bool[] rowEnabled = new bool[8]
         {
             isHanging,
             !isRound,
@@ -211,10 +211,10 @@ internal sealed class SteelSelectorPanel : StackPanel
         };
         for (int i = 0; i < rows.Count; i++)
         {
-            rows[i].IsEnabled = array[i];
+            rows[i].IsEnabled = rowEnabled[i];
             // Disabled rows are dimmed but keep their selection, so GetSelection still returns
             // their values.
-            rows[i].Opacity = (array[i] ? 1.0 : 0.4);
+            rows[i].Opacity = (rowEnabled[i] ? 1.0 : 0.4);
         }
     }
 
@@ -225,22 +225,22 @@ internal sealed class SteelSelectorPanel : StackPanel
             Height = 28.0
         };
         double[] array = values;
-        foreach (double obj in array)
+        foreach (double value in array)
         {
             StackPanel stackPanel = new StackPanel
             {
                 Orientation = Orientation.Horizontal
             };
-            stackPanel.Children.Add(new SymbolIcon(iconFor(obj)));
+            stackPanel.Children.Add(new SymbolIcon(iconFor(value)));
             stackPanel.Children.Add(new TextBlock
             {
-                Text = labelFor(obj),
+                Text = labelFor(value),
                 VerticalAlignment = VerticalAlignment.Center
             });
             comboBox.Items.Add(new ComboBoxItem
             {
                 Content = stackPanel,
-                Tag = obj
+                Tag = value
             });
         }
         // Starting on the first item keeps GetValue from falling back to 0 unless the combo has no

@@ -106,16 +106,16 @@ internal sealed class SupportEditDialog : Window
 
     public static SupportDimensions ShowEditor(nint owner, HangerType type, SupportDimensions dimensions, bool includeOptional, bool allowEdit, bool isStandard, string caption)
     {
-        SupportEditDialog obj = new SupportEditDialog(type, dimensions, includeOptional, allowEdit, isStandard, caption);
+        SupportEditDialog dialog = new SupportEditDialog(type, dimensions, includeOptional, allowEdit, isStandard, caption);
         // The owner is a native window handle, so it is set through WindowInteropHelper, which
         // lets CenterOwner place the dialog over it.
-        new WindowInteropHelper(obj).Owner = owner;
+        new WindowInteropHelper(dialog).Owner = owner;
         // A null or false result (Cancel, Escape or closing the window) returns null, so callers
         // must treat null as "no change".
-        if (!obj.ShowDialog().GetValueOrDefault())
+        if (!dialog.ShowDialog().GetValueOrDefault())
         {
             return null;
         }
-        return obj.GetSelection();
+        return dialog.GetSelection();
     }
 }

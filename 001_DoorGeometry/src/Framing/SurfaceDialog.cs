@@ -113,17 +113,17 @@ public sealed class SurfaceDialog : System.Windows.Window
 				Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
 			});
 		}
-		StackPanel stackPanel2 = new StackPanel();
-		stackPanel2.Orientation = Orientation.Horizontal;
-		stackPanel2.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
-		StackPanel item = stackPanel2;
-		SurfaceKind[] array = new SurfaceKind[3]
+		StackPanel kindRow = new StackPanel();
+		kindRow.Orientation = Orientation.Horizontal;
+		kindRow.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
+		StackPanel item = kindRow;
+		SurfaceKind[] kinds = new SurfaceKind[3]
 		{
 			SurfaceKind.Floor,
 			SurfaceKind.Roof,
 			SurfaceKind.Toposolid
 		};
-		foreach (SurfaceKind kind in array)
+		foreach (SurfaceKind kind in kinds)
 		{
 			System.Windows.Controls.RadioButton radioButton = new System.Windows.Controls.RadioButton();
 			radioButton.Content = kind.ToString();
@@ -158,23 +158,23 @@ public sealed class SurfaceDialog : System.Windows.Window
 			Foreground = System.Windows.Media.Brushes.DimGray,
 			Margin = new Thickness(0.0, 10.0, 0.0, 0.0)
 		});
-		Button dVar = ButtonStyles.CreateDefaultButton("Create");
-		dVar.IsDefault = true;
-		dVar.Click += OnCreateClicked;
-		Button dVar2 = ButtonStyles.CreateCancelButton("Pick more");
-		dVar2.Click += OnPickMoreClicked;
-		Button dVar3 = ButtonStyles.CreateCancelButton("Remove last point");
+		Button createButton = ButtonStyles.CreateDefaultButton("Create");
+		createButton.IsDefault = true;
+		createButton.Click += OnCreateClicked;
+		Button pickMoreButton = ButtonStyles.CreateCancelButton("Pick more");
+		pickMoreButton.Click += OnPickMoreClicked;
+		Button removeLastButton = ButtonStyles.CreateCancelButton("Remove last point");
 		// Remove last point is available only when at least one point exists.
-		dVar3.IsEnabled = picks.GetPoints().Count > 0;
-		dVar3.Click += OnRemoveLastClicked;
+		removeLastButton.IsEnabled = picks.GetPoints().Count > 0;
+		removeLastButton.Click += OnRemoveLastClicked;
 		Button cancel = ButtonStyles.CreateCancelButton("Cancel");
 		cancel.IsCancel = true;
-		WrapPanel wrapPanel = new WrapPanel();
-		wrapPanel.HorizontalAlignment = HorizontalAlignment.Right;
-		wrapPanel.Margin = new Thickness(0.0, 16.0, 0.0, 0.0);
-		WrapPanel panel2 = wrapPanel;
-		System.Windows.Controls.Button[] array2 = new System.Windows.Controls.Button[4] { dVar, dVar2, dVar3, cancel };
-		foreach (System.Windows.Controls.Button button in array2)
+		WrapPanel buttonRow = new WrapPanel();
+		buttonRow.HorizontalAlignment = HorizontalAlignment.Right;
+		buttonRow.Margin = new Thickness(0.0, 16.0, 0.0, 0.0);
+		WrapPanel panel2 = buttonRow;
+		System.Windows.Controls.Button[] buttons = new System.Windows.Controls.Button[4] { createButton, pickMoreButton, removeLastButton, cancel };
+		foreach (System.Windows.Controls.Button button in buttons)
 		{
 			button.Margin = new Thickness(8.0, 4.0, 0.0, 0.0);
 			panel2.Children.Add(button);
@@ -249,27 +249,27 @@ public sealed class SurfaceDialog : System.Windows.Window
 			return "No point picked.";
 		}
 		string format = "{0} point(s): {1} on the boundary, {2} inside. Elevations {3} to {4} ({5} apart). Area {6:0.00} m².";
-		object[] array = new object[7];
-		array[0] = picks.GetPoints().Count;
-		array[1] = picks.GetHullPoints().Count;
-		array[2] = picks.GetEdgePoints().Count;
-		array[3] = LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(picks.GetMinZ())), "0");
-		array[4] = LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(picks.GetMaxZ())), "0");
-		array[5] = LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(picks.GetMaxZ() - picks.GetMinZ())), "0");
+		object[] args = new object[7];
+		args[0] = picks.GetPoints().Count;
+		args[1] = picks.GetHullPoints().Count;
+		args[2] = picks.GetEdgePoints().Count;
+		args[3] = LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(picks.GetMinZ())), "0");
+		args[4] = LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(picks.GetMaxZ())), "0");
+		args[5] = LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(picks.GetMaxZ() - picks.GetMinZ())), "0");
 		// Multiplied by the square of metres per internal unit to turn the value into m². With
 		// feet, 0.3048² ≈ 0.0929, so 100 gives about 9.29 m².
-		array[6] = picks.GetTolerance() * Math.Pow(UnitConversion.FromInternalMeters(1.0), 2.0);
-		string text = string.Format(format, array);
+		args[6] = picks.GetTolerance() * Math.Pow(UnitConversion.FromInternalMeters(1.0), 2.0);
+		string summary = string.Format(format, args);
 		if (picks.GetRowCount() > 0)
 		{
-			text += $" {picks.GetRowCount()} click(s) too close to another were left out.";
+			summary += $" {picks.GetRowCount()} click(s) too close to another were left out.";
 		}
 		// Fewer than three boundary points enclose no area, so the text warns about it.
 		if (picks.GetHullPoints().Count < 3)
 		{
-			text += " At least 3 points around an area are needed.";
+			summary += " At least 3 points around an area are needed.";
 		}
-		return text;
+		return summary;
 	}
 
 	/// <summary>Stores the chosen type and closes with Create; warns instead when the kind has no type.</summary>

@@ -136,10 +136,10 @@ internal sealed class TransferViewDialog : System.Windows.Window
         StackPanel bottomPanel = new StackPanel();
         bottomPanel.Children.Add(countText);
         bottomPanel.Children.Add(Heading("3  What to copy"));
-        CheckBox[] array = new CheckBox[4] { categoriesCheck, filtersCheck, linksCheck, displayCheck };
-        foreach (CheckBox uIElement in array)
+        CheckBox[] copyChecks = new CheckBox[4] { categoriesCheck, filtersCheck, linksCheck, displayCheck };
+        foreach (CheckBox check in copyChecks)
         {
-            bottomPanel.Children.Add(uIElement);
+            bottomPanel.Children.Add(check);
         }
         bottomPanel.Children.Add(removeTemplatesCheck);
         bottomPanel.Children.Add(new TextBlock
@@ -149,7 +149,7 @@ internal sealed class TransferViewDialog : System.Windows.Window
             Foreground = System.Windows.Media.Brushes.DimGray,
             Margin = new System.Windows.Thickness(0.0, 8.0, 0.0, 0.0)
         });
-        StackPanel stackPanel3 = new StackPanel
+        StackPanel buttonRow = new StackPanel
         {
             Orientation = System.Windows.Controls.Orientation.Horizontal,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
@@ -174,14 +174,14 @@ internal sealed class TransferViewDialog : System.Windows.Window
                 base.DialogResult = true;
             }
         };
-        stackPanel3.Children.Add(button);
-        stackPanel3.Children.Add(new Button
+        buttonRow.Children.Add(button);
+        buttonRow.Children.Add(new Button
         {
             Content = "Cancel",
             IsCancel = true,
             Padding = new System.Windows.Thickness(14.0, 5.0, 14.0, 5.0)
         });
-        bottomPanel.Children.Add(stackPanel3);
+        bottomPanel.Children.Add(buttonRow);
         DockPanel.SetDock(bottomPanel, System.Windows.Controls.Dock.Bottom);
         dockPanel.Children.Add(bottomPanel);
         var groups = from ViewItem view in views
@@ -196,25 +196,25 @@ internal sealed class TransferViewDialog : System.Windows.Window
                 Margin = new System.Windows.Thickness(0.0, 8.0, 0.0, 2.0)
             };
             viewPanel.Children.Add(checkBox);
-            foreach (ViewItem item2 in group)
+            foreach (ViewItem viewItem in group)
             {
-                CheckBox checkBox2 = new CheckBox
+                CheckBox viewCheck = new CheckBox
                 {
-                    Content = item2.Name + ((item2.TemplateName != null) ? ("   (template: " + item2.TemplateName + ")") : ""),
-                    Tag = item2,
+                    Content = viewItem.Name + ((viewItem.TemplateName != null) ? ("   (template: " + viewItem.TemplateName + ")") : ""),
+                    Tag = viewItem,
                     Margin = new System.Windows.Thickness(20.0, 1.0, 0.0, 1.0)
                 };
-                checkBox2.Checked += delegate
+                viewCheck.Checked += delegate
                 {
                     UpdateCount();
                 };
-                checkBox2.Unchecked += delegate
+                viewCheck.Unchecked += delegate
                 {
                     UpdateCount();
                 };
-                members.Add(checkBox2);
-                viewCheckBoxes.Add(checkBox2);
-                viewPanel.Children.Add(checkBox2);
+                members.Add(viewCheck);
+                viewCheckBoxes.Add(viewCheck);
+                viewPanel.Children.Add(viewCheck);
             }
             checkBox.Checked += delegate
             {
@@ -260,18 +260,18 @@ internal sealed class TransferViewDialog : System.Windows.Window
 
     private void ApplyFilter()
     {
-        string text = (searchBox.Text ?? "").Trim();
+        string query = (searchBox.Text ?? "").Trim();
         foreach (CheckBox item in viewCheckBoxes)
         {
             ViewItem view = (ViewItem)item.Tag;
-            bool flag = text.Length == 0 || (view.Group + " " + view.Name).IndexOf(text, System.StringComparison.OrdinalIgnoreCase) >= 0;
-            item.Visibility = ((flag && view.Id != SelectedSourceId()) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
+            bool matches = query.Length == 0 || (view.Group + " " + view.Name).IndexOf(query, System.StringComparison.OrdinalIgnoreCase) >= 0;
+            item.Visibility = ((matches && view.Id != SelectedSourceId()) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
             item.IsEnabled = view.TemplateName == null || removeTemplatesCheck.IsChecked == true;
             item.Opacity = (item.IsEnabled ? 1.0 : 0.5);
         }
-        foreach (CheckBox item2 in viewPanel.Children.OfType<CheckBox>().Where(IsGroupCheckBox))
+        foreach (CheckBox groupCheck in viewPanel.Children.OfType<CheckBox>().Where(IsGroupCheckBox))
         {
-            item2.Visibility = (((List<CheckBox>)item2.Tag).Any(IsShown) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
+            groupCheck.Visibility = (((List<CheckBox>)groupCheck.Tag).Any(IsShown) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
         }
         UpdateCount();
     }

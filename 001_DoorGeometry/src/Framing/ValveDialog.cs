@@ -120,44 +120,44 @@ internal sealed class ValveDialog : Window
     foreach (string group in ValveLibrary.Categories)
     {
       string categoryName = group;
-      int num = ValveLibrary.Valves.Count(v => v.Path == categoryName);
+      int valveCount = ValveLibrary.Valves.Count(v => v.Path == categoryName);
       this.groupList.Items.Add(new ListBoxItem
       {
-        Content = $"{categoryName}  ({num})",
+        Content = $"{categoryName}  ({valveCount})",
         Tag = categoryName,
         Padding = new Thickness(8.0, 6.0, 8.0, 6.0)
       });
     }
     this.groupList.SelectionChanged += this.OnGroupChanged;
-    Grid grid1 = new Grid();
-    grid1.ColumnDefinitions.Add(new ColumnDefinition
+    Grid browser = new Grid();
+    browser.ColumnDefinitions.Add(new ColumnDefinition
     {
       Width = GridLength.Auto
     });
-    grid1.ColumnDefinitions.Add(new ColumnDefinition());
-    grid1.Children.Add(this.groupList);
+    browser.ColumnDefinitions.Add(new ColumnDefinition());
+    browser.Children.Add(this.groupList);
     ScrollViewer scrollViewer = new ScrollViewer
     {
       Content = this.valvePanel,
       VerticalScrollBarVisibility = ScrollBarVisibility.Auto
     };
     Grid.SetColumn(scrollViewer, 1);
-    grid1.Children.Add(scrollViewer);
-    StackPanel stackPanel1 = new StackPanel();
-    stackPanel1.Children.Add(this.nameText);
-    stackPanel1.Children.Add(this.subtitleText);
-    stackPanel1.Children.Add(this.descriptionText);
-    stackPanel1.Children.Add(ValveDialog.Labeled("End connection", this.endCombo));
-    stackPanel1.Children.Add(ValveDialog.Labeled("Operator", this.operatorCombo));
-    stackPanel1.Children.Add(this.flipCheck);
-    StackPanel stackPanel2 = new StackPanel
+    browser.Children.Add(scrollViewer);
+    StackPanel details = new StackPanel();
+    details.Children.Add(this.nameText);
+    details.Children.Add(this.subtitleText);
+    details.Children.Add(this.descriptionText);
+    details.Children.Add(ValveDialog.Labeled("End connection", this.endCombo));
+    details.Children.Add(ValveDialog.Labeled("Operator", this.operatorCombo));
+    details.Children.Add(this.flipCheck);
+    StackPanel placeButtons = new StackPanel
     {
       Orientation = Orientation.Horizontal,
       Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
     };
-    stackPanel2.Children.Add(this.placeButton);
-    stackPanel2.Children.Add(this.stopButton);
-    stackPanel1.Children.Add(stackPanel2);
+    placeButtons.Children.Add(this.placeButton);
+    placeButtons.Children.Add(this.stopButton);
+    details.Children.Add(placeButtons);
     DockPanel dockPanel = new DockPanel
     {
       Margin = new Thickness(0.0, 10.0, 0.0, 0.0)
@@ -174,13 +174,13 @@ internal sealed class ValveDialog : Window
     };
     DockPanel.SetDock(element, Dock.Left);
     dockPanel.Children.Add(element);
-    dockPanel.Children.Add(stackPanel1);
-    StackPanel stackPanel3 = new StackPanel
+    dockPanel.Children.Add(details);
+    StackPanel systemRow = new StackPanel
     {
       Orientation = Orientation.Horizontal,
       Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
     };
-    stackPanel3.Children.Add(new TextBlock
+    systemRow.Children.Add(new TextBlock
     {
       Text = "System",
       Width = 70.0,
@@ -190,33 +190,33 @@ internal sealed class ValveDialog : Window
     this.metricButton.Content = ValveLibrary.StandardLabel(LabelStyle.Metric);
     this.imperialButton.Content = ValveLibrary.StandardLabel(LabelStyle.Imperial);
     this.imperialButton.Margin = new Thickness(6.0, 0.0, 0.0, 0.0);
-    stackPanel3.Children.Add(this.metricButton);
-    stackPanel3.Children.Add(this.imperialButton);
+    systemRow.Children.Add(this.metricButton);
+    systemRow.Children.Add(this.imperialButton);
     this.metricButton.Click += this.OnMetricClick;
     this.imperialButton.Click += this.OnImperialClick;
-    Grid grid2 = new Grid();
-    grid2.Margin = new Thickness(12.0);
-    grid2.RowDefinitions.Add(new RowDefinition
+    Grid layout = new Grid();
+    layout.Margin = new Thickness(12.0);
+    layout.RowDefinitions.Add(new RowDefinition
     {
       Height = GridLength.Auto
     });
-    grid2.RowDefinitions.Add(new RowDefinition());
-    grid2.RowDefinitions.Add(new RowDefinition
+    layout.RowDefinitions.Add(new RowDefinition());
+    layout.RowDefinitions.Add(new RowDefinition
     {
       Height = GridLength.Auto
     });
-    grid2.RowDefinitions.Add(new RowDefinition
+    layout.RowDefinitions.Add(new RowDefinition
     {
       Height = GridLength.Auto
     });
-    grid2.Children.Add(stackPanel3);
-    Grid.SetRow(grid1, 1);
-    grid2.Children.Add(grid1);
+    layout.Children.Add(systemRow);
+    Grid.SetRow(browser, 1);
+    layout.Children.Add(browser);
     Grid.SetRow(dockPanel, 2);
-    grid2.Children.Add(dockPanel);
+    layout.Children.Add(dockPanel);
     Grid.SetRow(this.statusText, 3);
-    grid2.Children.Add(this.statusText);
-    this.Content = grid2;
+    layout.Children.Add(this.statusText);
+    this.Content = layout;
     this.endCombo.SelectionChanged += this.OnEndChanged;
     this.operatorCombo.SelectionChanged += this.OnOperatorChanged;
     this.placeButton.Click += this.OnPlaceClick;
@@ -500,9 +500,9 @@ internal sealed class ValveDialog : Window
   {
     foreach (KeyValuePair<ExportFormat, Border> keyValuePair in this.valveCards)
     {
-      bool flag = this.SelectedValve != null && keyValuePair.Key == this.SelectedValve.Mode;
-      keyValuePair.Value.BorderBrush = flag ? AccentBrush : BorderLineBrush;
-      keyValuePair.Value.BorderThickness = new Thickness(flag ? 2.5 : 1.0);
+      bool selected = this.SelectedValve != null && keyValuePair.Key == this.SelectedValve.Mode;
+      keyValuePair.Value.BorderBrush = selected ? AccentBrush : BorderLineBrush;
+      keyValuePair.Value.BorderThickness = new Thickness(selected ? 2.5 : 1.0);
     }
   }
 

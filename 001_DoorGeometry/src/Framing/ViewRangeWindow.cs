@@ -83,9 +83,9 @@ internal sealed class ViewRangeWindow : Window
         section.Changed += OnSectionChanged;
         StackPanel stackPanel = new StackPanel();
         stackPanel.Margin = new Thickness(12.0, 12.0, 14.0, 12.0);
-        StackPanel stackPanel2 = stackPanel;
-        stackPanel2.Children.Add(DialogHelpers.CreateHeading("The four planes"));
-        UIElementCollection children = stackPanel2.Children;
+        StackPanel optionsPanel = stackPanel;
+        optionsPanel.Children.Add(DialogHelpers.CreateHeading("The four planes"));
+        UIElementCollection children = optionsPanel.Children;
         TextBlock textBlock = new TextBlock();
         textBlock.Text = ((!settings.IsFloorPlanView) ? "A plan looks DOWN from the cut plane: what the cut plane crosses is cut, what lies below it (down to the view depth) is seen." : "A ceiling plan looks UP from the cut plane to the top.");
         textBlock.TextWrapping = TextWrapping.Wrap;
@@ -150,35 +150,35 @@ internal sealed class ViewRangeWindow : Window
                 Orientation = Orientation.Horizontal
             };
             stackPanel3.VerticalAlignment = VerticalAlignment.Center;
-            StackPanel stackPanel4 = stackPanel3;
-            stackPanel4.Children.Add(new Border
+            StackPanel planeLabel = stackPanel3;
+            planeLabel.Children.Add(new Border
             {
                 Width = 14.0,
                 Height = 4.0,
                 Background = new SolidColorBrush(LayerColors[i]),
                 Margin = new Thickness(0.0, 0.0, 6.0, 0.0)
             });
-            stackPanel4.Children.Add(new TextBlock
+            planeLabel.Children.Add(new TextBlock
             {
                 Text = PlanViewRangeSettings.PlaneNames[i],
                 FontWeight = FontWeights.SemiBold
             });
             Grid.SetColumn(planePickers[i], 1);
             Grid.SetColumn(offsetBoxes[i], 2);
-            grid.Children.Add(stackPanel4);
+            grid.Children.Add(planeLabel);
             grid.Children.Add(planePickers[i]);
             grid.Children.Add(offsetBoxes[i]);
-            stackPanel2.Children.Add(grid);
+            optionsPanel.Children.Add(grid);
         }
-        stackPanel2.Children.Add(new TextBlock
+        optionsPanel.Children.Add(new TextBlock
         {
             Text = "Offsets in " + LengthUnits.UnitDescription() + ". Or drag the coloured lines in the picture (Shift: no 10 mm snap). The picture is a sample storey at your levels' heights: point at an object to see why it is drawn or not.",
             Foreground = Brushes.DimGray,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0.0, 4.0, 0.0, 0.0)
         });
-        stackPanel2.Children.Add(errorText);
-        stackPanel2.Children.Add(DialogHelpers.CreateHeading("Presets"));
+        optionsPanel.Children.Add(errorText);
+        optionsPanel.Children.Add(DialogHelpers.CreateHeading("Presets"));
         foreach (string key in Presets().Keys)
         {
             presetPicker.Items.Add(key);
@@ -186,29 +186,29 @@ internal sealed class ViewRangeWindow : Window
         // No preset is preselected, so opening the dialog never overwrites the current ranges.
         presetPicker.SelectedIndex = -1;
         presetPicker.SelectionChanged += this.OnPresetSelected;
-        stackPanel2.Children.Add(presetPicker);
-        stackPanel2.Children.Add(DialogHelpers.CreateHeading("Set it on"));
-        StackPanel stackPanel5 = new StackPanel();
-        foreach (PlanViewRangeSettings.ViewEntry item2 in settings.Views)
+        optionsPanel.Children.Add(presetPicker);
+        optionsPanel.Children.Add(DialogHelpers.CreateHeading("Set it on"));
+        StackPanel viewList = new StackPanel();
+        foreach (PlanViewRangeSettings.ViewEntry view in settings.Views)
         {
             CheckBox checkBox = new CheckBox();
-            checkBox.Content = item2.LevelName + "  ·  " + item2.Name + ((item2.TemplateName != null) ? $"   (template '{item2.TemplateName}' is changed)" : "");
-            checkBox.Tag = item2;
+            checkBox.Content = view.LevelName + "  ·  " + view.Name + ((view.TemplateName != null) ? $"   (template '{view.TemplateName}' is changed)" : "");
+            checkBox.Tag = view;
             // Only the view the dialog was opened from is ticked at first.
-            checkBox.IsChecked = item2.IsSource;
+            checkBox.IsChecked = view.IsSource;
             checkBox.Margin = new Thickness(0.0, 2.0, 0.0, 2.0);
             CheckBox item = checkBox;
             viewChecks.Add(item);
-            stackPanel5.Children.Add(item);
+            viewList.Children.Add(item);
         }
-        stackPanel2.Children.Add(new Border
+        optionsPanel.Children.Add(new Border
         {
             BorderBrush = Brushes.Gainsboro,
             BorderThickness = new Thickness(1.0),
             Height = 150.0,
             Child = new ScrollViewer
             {
-                Content = stackPanel5,
+                Content = viewList,
                 Padding = new Thickness(6.0)
             }
         });
@@ -217,50 +217,50 @@ internal sealed class ViewRangeWindow : Window
             Orientation = Orientation.Horizontal
         };
         stackPanel6.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
-        StackPanel stackPanel7 = stackPanel6;
+        StackPanel selectionButtons = stackPanel6;
         Button button = new Button();
         button.Content = "All";
         button.Padding = new Thickness(10.0, 2.0, 10.0, 2.0);
         button.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
-        Button button2 = button;
+        Button allButton = button;
         Button button3 = new Button();
         button3.Content = "Only this view";
         button3.Padding = new Thickness(10.0, 2.0, 10.0, 2.0);
-        Button button4 = button3;
-        button2.Click += this.OnAllClicked;
-        button4.Click += this.OnOnlyThisViewClicked;
-        stackPanel7.Children.Add(button2);
-        stackPanel7.Children.Add(button4);
-        stackPanel2.Children.Add(stackPanel7);
+        Button onlyThisViewButton = button3;
+        allButton.Click += this.OnAllClicked;
+        onlyThisViewButton.Click += this.OnOnlyThisViewClicked;
+        selectionButtons.Children.Add(allButton);
+        selectionButtons.Children.Add(onlyThisViewButton);
+        optionsPanel.Children.Add(selectionButtons);
         StackPanel stackPanel8 = new StackPanel
         {
             Orientation = Orientation.Horizontal
         };
         stackPanel8.HorizontalAlignment = HorizontalAlignment.Right;
         stackPanel8.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
-        StackPanel stackPanel9 = stackPanel8;
+        StackPanel dialogButtons = stackPanel8;
         Button button5 = new Button();
         button5.Content = "Cancel";
         button5.MinWidth = 86.0;
         button5.Padding = new Thickness(12.0, 5.0, 12.0, 5.0);
         button5.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
         button5.IsCancel = true;
-        Button button6 = button5;
+        Button cancelButton = button5;
         applyButton.Click += this.OnApplyClicked;
-        stackPanel9.Children.Add(applyButton);
-        stackPanel9.Children.Add(button6);
-        stackPanel2.Children.Add(stackPanel9);
-        Grid grid2 = new Grid();
-        grid2.ColumnDefinitions.Add(new ColumnDefinition
+        dialogButtons.Children.Add(applyButton);
+        dialogButtons.Children.Add(cancelButton);
+        optionsPanel.Children.Add(dialogButtons);
+        Grid layout = new Grid();
+        layout.ColumnDefinitions.Add(new ColumnDefinition
         {
             Width = new GridLength(3.0, GridUnitType.Star),
             MinWidth = 520.0
         });
-        grid2.ColumnDefinitions.Add(new ColumnDefinition
+        layout.ColumnDefinitions.Add(new ColumnDefinition
         {
             Width = GridLength.Auto
         });
-        grid2.ColumnDefinitions.Add(new ColumnDefinition
+        layout.ColumnDefinitions.Add(new ColumnDefinition
         {
             Width = new GridLength(2.0, GridUnitType.Star),
             MinWidth = 380.0
@@ -269,15 +269,15 @@ internal sealed class ViewRangeWindow : Window
         checkBox2.Content = "Show what is not drawn (dotted, in the plan)";
         checkBox2.IsChecked = true;
         checkBox2.Margin = new Thickness(2.0, 0.0, 0.0, 6.0);
-        CheckBox checkBox3 = checkBox2;
-        checkBox3.Click += delegate
+        CheckBox showOutlinesCheck = checkBox2;
+        showOutlinesCheck.Click += delegate
         {
-            section.ShowOutlines = checkBox3.IsChecked == true;
+            section.ShowOutlines = showOutlinesCheck.IsChecked == true;
         };
         DockPanel dockPanel = new DockPanel();
         dockPanel.Margin = new Thickness(12.0);
-        DockPanel.SetDock(checkBox3, Dock.Top);
-        dockPanel.Children.Add(checkBox3);
+        DockPanel.SetDock(showOutlinesCheck, Dock.Top);
+        dockPanel.Children.Add(showOutlinesCheck);
         dockPanel.Children.Add(new Border
         {
             Child = section,
@@ -290,17 +290,17 @@ internal sealed class ViewRangeWindow : Window
         gridSplitter.HorizontalAlignment = HorizontalAlignment.Stretch;
         gridSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndNext;
         gridSplitter.Background = new SolidColorBrush(Color.FromRgb(230, 233, 238));
-        GridSplitter gridSplitter2 = gridSplitter;
+        GridSplitter splitter = gridSplitter;
         ScrollViewer scrollViewer = new ScrollViewer();
-        scrollViewer.Content = stackPanel2;
+        scrollViewer.Content = optionsPanel;
         scrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-        ScrollViewer scrollViewer2 = scrollViewer;
-        Grid.SetColumn(gridSplitter2, 1);
-        Grid.SetColumn(scrollViewer2, 2);
-        grid2.Children.Add(uIElement);
-        grid2.Children.Add(gridSplitter2);
-        grid2.Children.Add(scrollViewer2);
-        base.Content = grid2;
+        ScrollViewer optionsScroller = scrollViewer;
+        Grid.SetColumn(splitter, 1);
+        Grid.SetColumn(optionsScroller, 2);
+        layout.Children.Add(uIElement);
+        layout.Children.Add(splitter);
+        layout.Children.Add(optionsScroller);
+        base.Content = layout;
         // Fills pickers, offsets, error text and Apply state from the current settings. The
         // pickers start with no selection until this runs.
         Refresh();
@@ -360,9 +360,9 @@ internal sealed class ViewRangeWindow : Window
         }
         refreshing = false;
         // Null means the four planes are consistent. Any message disables Apply.
-        string text = settings.ValidateOrder();
-        errorText.Text = text ?? "";
-        applyButton.IsEnabled = text == null;
+        string orderError = settings.ValidateOrder();
+        errorText.Text = orderError ?? "";
+        applyButton.IsEnabled = orderError == null;
         section.InvalidateVisual();
     }
 

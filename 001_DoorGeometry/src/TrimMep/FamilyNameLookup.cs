@@ -202,14 +202,14 @@ public abstract class FamilyNameLookup : global::App.Commands.RevitCommandBase
     /// </summary>
     internal static WallType GetOrCreateWallType(Document doc, WallType baseType, string typeName, double width, out string note)
     {
-        List<WallType> list = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().ToList();
-        double num = global::App.Commands.UnitConversion.ToInternalMillimeters(0.5);
+        List<WallType> wallTypes = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().ToList();
+        double widthTolerance = global::App.Commands.UnitConversion.ToInternalMillimeters(0.5);
         string name = typeName;
         // On a name clash with an unusable type, tries "name (2)", "name (3)" and so on until a
         // free or matching name is found.
-        for (int i = 2; list.FirstOrDefault((WallType wt) => wt.Name == name) is WallType wallType; i++)
+        for (int i = 2; wallTypes.FirstOrDefault((WallType wt) => wt.Name == name) is WallType wallType; i++)
         {
-            if (wallType.Kind == WallKind.Basic && Math.Abs(wallType.Width - width) <= num)
+            if (wallType.Kind == WallKind.Basic && Math.Abs(wallType.Width - width) <= widthTolerance)
             {
                 note = "";
                 return wallType;
@@ -223,31 +223,31 @@ public abstract class FamilyNameLookup : global::App.Commands.RevitCommandBase
         if (baseType.Kind != WallKind.Basic || baseType.GetCompoundStructure() == null)
         {
             global::WindowGeometry.Log.Info("Walls: '" + baseType.Name + "' is not a basic wall; a basic one is copied");
-            baseType = list.FirstOrDefault((WallType wt) => wt.Kind == WallKind.Basic && wt.GetCompoundStructure() != null) ?? throw new global::App.Commands.UtilityException("The project has no Basic Wall type to start from.");
+            baseType = wallTypes.FirstOrDefault((WallType wt) => wt.Kind == WallKind.Basic && wt.GetCompoundStructure() != null) ?? throw new global::App.Commands.UtilityException("The project has no Basic Wall type to start from.");
         }
 
-        WallType wallType2 = (WallType)baseType.Duplicate(name);
-        CompoundStructure compoundStructure = wallType2.GetCompoundStructure();
+        WallType newType = (WallType)baseType.Duplicate(name);
+        CompoundStructure compoundStructure = newType.GetCompoundStructure();
         IList<CompoundStructureLayer> layers = compoundStructure.GetLayers();
         // Picks the structural layer first and the widest among equals; with no structural layer,
         // the widest layer of any function.
         int layerNo = Enumerable.Range(0, layers.Count).OrderByDescending((int i) => ((layers[i].Function == MaterialFunctionAssignment.Structure) ? 1 : 0)).ThenByDescending((int i) => layers[i].Width)
             .First();
-        double num2 = layers.Where((CompoundStructureLayer layer, int i) => i != layerNo).Sum((CompoundStructureLayer layer) => layer.Width);
+        double otherLayersWidth = layers.Where((CompoundStructureLayer layer, int i) => i != layerNo).Sum((CompoundStructureLayer layer) => layer.Width);
         // Example: 200 mm requested with 30 mm of other layers gives a 170 mm core; under 1 mm
         // left, the type becomes a single structural layer of the full width.
-        if (width - num2 >= global::App.Commands.UnitConversion.ToInternalMillimeters(1.0))
+        if (width - otherLayersWidth >= global::App.Commands.UnitConversion.ToInternalMillimeters(1.0))
         {
-            compoundStructure.SetLayerWidth(layerNo, width - num2);
+            compoundStructure.SetLayerWidth(layerNo, width - otherLayersWidth);
         }
         else
         {
             compoundStructure = CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, width, layers[layerNo].MaterialId);
         }
 
-        wallType2.SetCompoundStructure(compoundStructure);
+        newType.SetCompoundStructure(compoundStructure);
         note = " (new, from '" + baseType.Name + "')";
-        return wallType2;
+        return newType;
     }
 
     /// <summary>The cut height of a view - the top of an active section box of a 3D view, or the view

@@ -36,15 +36,15 @@ public class ViewRangeCommand : RevitCommandBase
         Stopwatch stopwatch = Stopwatch.StartNew();
         PlanViewRangeSettings settings = PlanViewRangeSettings.FromViewPlan(document, view);
         string format = "View Range: '{0}' ({1}), {2} levels, {3} other views; read in {4:0} ms; now {5}";
-        ViewRangeWindow o;
+        ViewRangeWindow window;
         string result;
         // Other-view count subtracts one, assuming the settings' view list includes the active
         // view.
         Log.Info(string.Format(format, view.Name, view.ViewType, settings.Levels.Count, settings.Views.Count - 1, stopwatch.Elapsed.TotalMilliseconds, Describe(settings)));
-        o = new ViewRangeWindow(settings);
+        window = new ViewRangeWindow(settings);
         // Owning the window by Revit's main window keeps the dialog above Revit while it is modal.
-        new System.Windows.Interop.WindowInteropHelper(o).Owner = uIApplication.MainWindowHandle;
-        if (!o.ShowDialog().GetValueOrDefault())
+        new System.Windows.Interop.WindowInteropHelper(window).Owner = uIApplication.MainWindowHandle;
+        if (!window.ShowDialog().GetValueOrDefault())
         {
             return Result.Cancelled;
         }
@@ -52,7 +52,7 @@ public class ViewRangeCommand : RevitCommandBase
         using (Transaction transaction = new Transaction(document, "TormeTia: View Range"))
         {
             transaction.Start();
-            result = settings.ApplyToViews(document, o.GetCheckedIds());
+            result = settings.ApplyToViews(document, window.GetCheckedIds());
             transaction.Commit();
         }
         Log.Info("View Range: " + Describe(settings) + " -> " + result);

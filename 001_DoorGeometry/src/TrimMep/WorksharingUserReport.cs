@@ -60,19 +60,19 @@ public class WorksharingUserReport : RevitCommandBase
         Stopwatch stopwatch = Stopwatch.StartNew();
         // Keeps instances of model categories plus views; annotation, analytical and internal
         // elements are skipped. Elements with no category are dropped.
-        List<Element> list = Enumerable.ToList(Enumerable.Where(new FilteredElementCollector(document).WhereElementIsNotElementType().ToElements(), (Element e) => e.Category != null && (e.Category.CategoryType == CategoryType.Model || e is View)));
-        double totalMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
+        List<Element> elements = Enumerable.ToList(Enumerable.Where(new FilteredElementCollector(document).WhereElementIsNotElementType().ToElements(), (Element e) => e.Category != null && (e.Category.CategoryType == CategoryType.Model || e is View)));
+        double collectMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
         // Case-insensitive keys so the same user spelled with different case lands in one tally.
-        Dictionary<string, UserTally> dictionary = new Dictionary<string, UserTally>(StringComparer.OrdinalIgnoreCase);
-        int num = 0;
-        int num2 = 0;
-        int num3 = 0;
+        Dictionary<string, UserTally> tallies = new Dictionary<string, UserTally>(StringComparer.OrdinalIgnoreCase);
+        int elementCount = 0;
+        int viewCount = 0;
+        int failedCount = 0;
         // Only the first failure is kept for the log, so a model with many failing elements still
         // gives a one-line summary.
         string firstFailure = null;
         Dictionary<ViewType, int> viewsByType = new Dictionary<ViewType, int>();
         stopwatch.Restart();
-        foreach (Element item in list)
+        foreach (Element item in elements)
         {
             WorksharingTooltipInfo worksharingTooltipInfo;
             try
@@ -80,17 +80,17 @@ public class WorksharingUserReport : RevitCommandBase
                 // Failing elements are counted and skipped; they add to no user's tally.
                 worksharingTooltipInfo = WorksharingUtils.GetWorksharingTooltipInfo(document, item.Id);
             }
-            catch (Exception ex2)
+            catch (Exception readError)
             {
-                num3++;
+                failedCount++;
                 if (firstFailure == null)
                 {
-                    firstFailure = item.Id?.ToString() + ": " + ex2.GetType().Name + ": " + ex2.Message;
+                    firstFailure = item.Id?.ToString() + ": " + readError.GetType().Name + ": " + readError.Message;
                 }
                 continue;
             }
-            string key = (string.IsNullOrEmpty(worksharingTooltipInfo.Creator) ? "(no name)" : worksharingTooltipInfo.Creator);
-            string key2 = (string.IsNullOrEmpty(worksharingTooltipInfo.LastChangedBy) ? "(no name)" : worksharingTooltipInfo.LastChangedBy);
+            string creator = (string.IsNullOrEmpty(worksharingTooltipInfo.Creator) ? "(no name)" : worksharingTooltipInfo.Creator);
+            string lastChangedBy = (string.IsNullOrEmpty(worksharingTooltipInfo.LastChangedBy) ? "(no name)" : worksharingTooltipInfo.LastChangedBy);
             if (item is View view)
             {
                 // Templates are skipped after the tooltip read, so they count neither as views nor
@@ -99,66 +99,66 @@ public class WorksharingUserReport : RevitCommandBase
                 {
                     continue;
                 }
-                num2++;
+                viewCount++;
                 viewsByType[view.ViewType] = viewsByType.TryGetValue(view.ViewType, out var value) ? (value + 1) : 1;
-                UserTally userTally = GetTally(key, dictionary);
+                UserTally userTally = GetTally(creator, tallies);
                 userTally.ViewsCreated++;
                 if (userTally.ViewNames.Count < 15)
                 {
                     // The last changer is shown only when it differs from the creator, keeping the
                     // list short.
-                    userTally.ViewNames.Add($"'{view.Name}' ({view.ViewType}{((key2 != key) ? (", last changed by " + key2) : "")})");
+                    userTally.ViewNames.Add($"'{view.Name}' ({view.ViewType}{((lastChangedBy != creator) ? (", last changed by " + lastChangedBy) : "")})");
                 }
-                GetTally(key2, dictionary).ViewsLastChanged++;
+                GetTally(lastChangedBy, tallies).ViewsLastChanged++;
             }
             else
             {
-                num++;
-                GetTally(key, dictionary).ElementsCreated++;
-                GetTally(key2, dictionary).ElementsLastChanged++;
+                elementCount++;
+                GetTally(creator, tallies).ElementsCreated++;
+                GetTally(lastChangedBy, tallies).ElementsLastChanged++;
                 // Owner is empty when nobody holds the element, so only borrowed elements add to
                 // an owned count; views never do.
                 if (!string.IsNullOrEmpty(worksharingTooltipInfo.Owner))
                 {
-                    GetTally(worksharingTooltipInfo.Owner, dictionary).ElementsOwned++;
+                    GetTally(worksharingTooltipInfo.Owner, tallies).ElementsOwned++;
                 }
             }
         }
-        double totalMilliseconds2 = stopwatch.Elapsed.TotalMilliseconds;
+        double readMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
         stopwatch.Restart();
-        int num4 = 0;
+        int activeViewCount = 0;
         // Second pass over just the active view's elements, to compare its read time with the
         // whole-model pass; results are discarded and failures ignored.
-        foreach (ElementId item2 in new FilteredElementCollector(document, activeView.Id).WhereElementIsNotElementType().ToElementIds())
+        foreach (ElementId elementId in new FilteredElementCollector(document, activeView.Id).WhereElementIsNotElementType().ToElementIds())
         {
             try
             {
-                WorksharingUtils.GetWorksharingTooltipInfo(document, item2);
-                num4++;
+                WorksharingUtils.GetWorksharingTooltipInfo(document, elementId);
+                activeViewCount++;
             }
             catch (Exception)
             {
             }
         }
-        double totalMilliseconds3 = stopwatch.Elapsed.TotalMilliseconds;
+        double activeViewMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
         // Per-item time divides the loop time by elements plus views, e.g. 2000 ms over 4000 items
         // gives 500.0 µs; the guard avoids dividing by zero when nothing was read. Templates and
         // failed reads still took time inside the loop but are not in the divisor.
-        Log.Info(string.Format("{0}: {1} model element(s) + {2} view(s) read in {3:0} ms ({4:0.0} µs each; collecting {5:0} ms), {6} failed{7}", "User (test)", num, num2, totalMilliseconds2, (num + num2 > 0) ? (totalMilliseconds2 * 1000.0 / (double)(num + num2)) : 0.0, totalMilliseconds, num3, (firstFailure != null) ? (" (first: " + firstFailure + ")") : ""));
-        Log.Info($"{"User (test)"}: active view only: {num4} element(s) read in {totalMilliseconds3:0} ms");
+        Log.Info(string.Format("{0}: {1} model element(s) + {2} view(s) read in {3:0} ms ({4:0.0} µs each; collecting {5:0} ms), {6} failed{7}", "User (test)", elementCount, viewCount, readMilliseconds, (elementCount + viewCount > 0) ? (readMilliseconds * 1000.0 / (double)(elementCount + viewCount)) : 0.0, collectMilliseconds, failedCount, (firstFailure != null) ? (" (first: " + firstFailure + ")") : ""));
+        Log.Info($"{"User (test)"}: active view only: {activeViewCount} element(s) read in {activeViewMilliseconds:0} ms");
         Log.Info("User (test): views by type: " + string.Join(", ", Enumerable.Select(Enumerable.OrderByDescending(viewsByType, (KeyValuePair<ViewType, int> kv) => kv.Value), (KeyValuePair<ViewType, int> kv) => kv.Key.ToString() + " " + kv.Value)));
         // Users ordered by total created, elements plus views.
-        foreach (KeyValuePair<string, UserTally> item3 in Enumerable.OrderByDescending(dictionary, (KeyValuePair<string, UserTally> kv) => kv.Value.ElementsCreated + kv.Value.ViewsCreated))
+        foreach (KeyValuePair<string, UserTally> entry in Enumerable.OrderByDescending(tallies, (KeyValuePair<string, UserTally> kv) => kv.Value.ElementsCreated + kv.Value.ViewsCreated))
         {
-            UserTally value2 = item3.Value;
-            Log.Info(string.Format("{0}: user '{1}': created {2} element(s), last changed {3}, owns {4} now; views created {5}, last changed {6}", "User (test)", item3.Key, value2.ElementsCreated, value2.ElementsLastChanged, value2.ElementsOwned, value2.ViewsCreated, value2.ViewsLastChanged));
-            if (value2.ViewNames.Count > 0)
+            UserTally tally = entry.Value;
+            Log.Info(string.Format("{0}: user '{1}': created {2} element(s), last changed {3}, owns {4} now; views created {5}, last changed {6}", "User (test)", entry.Key, tally.ElementsCreated, tally.ElementsLastChanged, tally.ElementsOwned, tally.ViewsCreated, tally.ViewsLastChanged));
+            if (tally.ViewNames.Count > 0)
             {
-                Log.Info($"{"User (test)"}:   views created by '{item3.Key}' (first {value2.ViewNames.Count}): {string.Join("; ", value2.ViewNames)}");
+                Log.Info($"{"User (test)"}:   views created by '{entry.Key}' (first {tally.ViewNames.Count}): {string.Join("; ", tally.ViewNames)}");
             }
         }
         // The "(no name)" bucket is not counted as a user.
-        TaskDialog.Show("User (test)", $"{Enumerable.Count(dictionary.Keys, (string k) => k != "(no name)")} user name(s) found.\n{num} model elements and {num2} views read in {totalMilliseconds2 / 1000.0:0.0} s; the active view alone in {totalMilliseconds3 / 1000.0:0.00} s.\n\nNothing was changed. Send the log (Log button) to check the names and the timing.");
+        TaskDialog.Show("User (test)", $"{Enumerable.Count(tallies.Keys, (string k) => k != "(no name)")} user name(s) found.\n{elementCount} model elements and {viewCount} views read in {readMilliseconds / 1000.0:0.0} s; the active view alone in {activeViewMilliseconds / 1000.0:0.00} s.\n\nNothing was changed. Send the log (Log button) to check the names and the timing.");
         return Autodesk.Revit.UI.Result.Succeeded;
     }
 

@@ -97,52 +97,52 @@ namespace WindowGeometry
 		/// </summary>
 		private static string DescribeWallOffset(FamilyInstance window, Autodesk.Revit.DB.Wall wall)
 		{
-			string text;
+			string description;
 			try
 			{
 				Line line = (Line)((LocationCurve)wall.Location).Curve;
 				XYZ orientation = wall.Orientation;
-				double num = wall.Width / 2.0;
+				double halfWidth = wall.Width / 2.0;
 				// Both points are flattened to Z 0 so only the in-plan offset across the wall
 				// counts. The projection uses the line's own Z because the line is not flattened.
-				Func<XYZ, double> func = delegate(XYZ point)
+				Func<XYZ, double> acrossWall = delegate(XYZ point)
 				{
-					XYZ xyz = new XYZ(point.X, point.Y, 0.0);
-					XYZ xyz2 = new XYZ(line.Project(new XYZ(point.X, point.Y, line.GetEndPoint(0).Z)).XYZPoint.X, line.Project(new XYZ(point.X, point.Y, line.GetEndPoint(0).Z)).XYZPoint.Y, 0.0);
-					return (xyz - xyz2).DotProduct(orientation);
+					XYZ flat = new XYZ(point.X, point.Y, 0.0);
+					XYZ onLine = new XYZ(line.Project(new XYZ(point.X, point.Y, line.GetEndPoint(0).Z)).XYZPoint.X, line.Project(new XYZ(point.X, point.Y, line.GetEndPoint(0).Z)).XYZPoint.Y, 0.0);
+					return (flat - onLine).DotProduct(orientation);
 				};
 				Transform transform = window.GetTransform();
 				BoundingBoxXYZ boundingBoxXYZ = window.get_BoundingBox(null);
-				List<double> list = new List<double>();
+				List<double> cornerOffsets = new List<double>();
 				if (boundingBoxXYZ != null)
 				{
 					// Only the four plan corners of the world box are used, so the min and max
 					// give the box extent across the wall.
-					foreach (double num2 in new double[] { boundingBoxXYZ.Min.X, boundingBoxXYZ.Max.X })
+					foreach (double x in new double[] { boundingBoxXYZ.Min.X, boundingBoxXYZ.Max.X })
 					{
-						foreach (double num3 in new double[] { boundingBoxXYZ.Min.Y, boundingBoxXYZ.Max.Y })
+						foreach (double y in new double[] { boundingBoxXYZ.Min.Y, boundingBoxXYZ.Max.Y })
 						{
-							list.Add(func(new XYZ(num2, num3, 0.0)));
+							cornerOffsets.Add(acrossWall(new XYZ(x, y, 0.0)));
 						}
 					}
 				}
 				Parameter parameter = wall.get_Parameter(BuiltInParameter.WALL_KEY_REF_PARAM);
-				Func<double, string> func3 = (double value) => UnitConversion.FromInternalMillimeters(value).ToString("0", CultureInfo.InvariantCulture);
-				text = string.Format("across the wall from its location line (normal out): origin {0} mm, model box {1} .. {2} mm, wall half {3} mm, location line {4}, facing . normal {5:0.00}", new object[]
+				Func<double, string> toMillimetres = (double value) => UnitConversion.FromInternalMillimeters(value).ToString("0", CultureInfo.InvariantCulture);
+				description = string.Format("across the wall from its location line (normal out): origin {0} mm, model box {1} .. {2} mm, wall half {3} mm, location line {4}, facing . normal {5:0.00}", new object[]
 				{
-					func3(func(transform.Origin)),
-					(list.Count > 0) ? func3(Enumerable.Min<double>(list)) : "-",
-					(list.Count > 0) ? func3(Enumerable.Max<double>(list)) : "-",
-					func3(num),
+					toMillimetres(acrossWall(transform.Origin)),
+					(cornerOffsets.Count > 0) ? toMillimetres(Enumerable.Min<double>(cornerOffsets)) : "-",
+					(cornerOffsets.Count > 0) ? toMillimetres(Enumerable.Max<double>(cornerOffsets)) : "-",
+					toMillimetres(halfWidth),
 					parameter?.AsValueString() ?? "?",
 					window.FacingOrientation.DotProduct(orientation)
 				});
 			}
 			catch (global::System.Exception ex) when (!(ex is global::System.OutOfMemoryException))
 			{
-				text = "across the wall: " + ex.Message;
+				description = "across the wall: " + ex.Message;
 			}
-			return text;
+			return description;
 		}
 
 		/// <summary>
@@ -154,8 +154,8 @@ namespace WindowGeometry
 		{
 			if (facing != null && window.CanFlipFacing)
 			{
-				XYZ xyz = (sizes.FlipFacing ? facing.Negate() : facing);
-				if (window.FacingOrientation.DotProduct(xyz) < 0.0)
+				XYZ target = (sizes.FlipFacing ? facing.Negate() : facing);
+				if (window.FacingOrientation.DotProduct(target) < 0.0)
 				{
 					window.flipFacing();
 				}
@@ -186,7 +186,7 @@ namespace WindowGeometry
 		public static WindowSizes ReadWindowSizes(FamilyInstance window, out bool hasData)
 		{
 			FamilySymbol familySymbol = window.Symbol;
-			Func<string, BuiltInParameter, double> func = delegate(string name, BuiltInParameter builtInParameter)
+			Func<string, BuiltInParameter, double> readLength = delegate(string name, BuiltInParameter builtInParameter)
 			{
 				Parameter parameter = familySymbol.LookupParameter(name) ?? ((builtInParameter != BuiltInParameter.INVALID) ? familySymbol.get_Parameter(builtInParameter) : null);
 				if (parameter == null || parameter.StorageType != StorageType.Double)
@@ -196,30 +196,30 @@ namespace WindowGeometry
 				}
 				return UnitConversion.FromInternalMillimeters(parameter.AsDouble());
 			};
-			string text = familySymbol.LookupParameter("FastWindow_Data")?.AsString();
-			hasData = !string.IsNullOrEmpty(text);
+			string data = familySymbol.LookupParameter("FastWindow_Data")?.AsString();
+			hasData = !string.IsNullOrEmpty(data);
 			WindowSizes windowSizes = ((!hasData) ? new WindowSizes
 			{
 				Name = familySymbol.Name
-			} : WindowSizes.FromData(text));
+			} : WindowSizes.FromData(data));
 			WindowSizes windowSizes2 = windowSizes;
 			if (!hasData)
 			{
-				windowSizes2.Width = func("Width", BuiltInParameter.FAMILY_WIDTH_PARAM);
-				windowSizes2.Height = func("Height", BuiltInParameter.FAMILY_HEIGHT_PARAM);
+				windowSizes2.Width = readLength("Width", BuiltInParameter.FAMILY_WIDTH_PARAM);
+				windowSizes2.Height = readLength("Height", BuiltInParameter.FAMILY_HEIGHT_PARAM);
 				// Rough size is never smaller than the nominal size, so a missing rough value
 				// falls back to the nominal size.
-				windowSizes2.RoughWidth = global::System.Math.Max(windowSizes2.Width, func("Rough_Width", BuiltInParameter.INVALID));
-				windowSizes2.RoughHeight = global::System.Math.Max(windowSizes2.Height, func("Rough_Height", BuiltInParameter.INVALID));
+				windowSizes2.RoughWidth = global::System.Math.Max(windowSizes2.Width, readLength("Rough_Width", BuiltInParameter.INVALID));
+				windowSizes2.RoughHeight = global::System.Math.Max(windowSizes2.Height, readLength("Rough_Height", BuiltInParameter.INVALID));
 				// The panel gives back the width as the rough width less the frames, so the frames are what lies
 				// between the rough and the nominal sizes (none without rough ones), not the Fast Window defaults.
 				windowSizes2.FrameLeft = windowSizes2.FrameRight = (windowSizes2.RoughWidth - windowSizes2.Width) / 2.0;
 				windowSizes2.FrameTop = windowSizes2.FrameBottom = (windowSizes2.RoughHeight - windowSizes2.Height) / 2.0;
 			}
-			Parameter parameter2 = window.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
-			if (parameter2 != null)
+			Parameter sillParameter = window.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
+			if (sillParameter != null)
 			{
-				windowSizes2.Sill = UnitConversion.FromInternalMillimeters(parameter2.AsDouble());
+				windowSizes2.Sill = UnitConversion.FromInternalMillimeters(sillParameter.AsDouble());
 			}
 			// The facing flip is reset on every read; ApplyFacing compares against the facing
 			// passed to it.
@@ -240,20 +240,20 @@ namespace WindowGeometry
 				transaction.Start();
 				// A type with this name in the same family is reused; otherwise the current type
 				// is copied under that name. Reuse means its existing values get overwritten.
-				FamilySymbol familySymbol2 = Enumerable.FirstOrDefault<FamilySymbol>(Enumerable.ToList<FamilySymbol>(familySymbol.Family.GetFamilySymbolIds().Select(new Func<ElementId, Element>(document.GetElement)).OfType<FamilySymbol>()), (FamilySymbol symbol) => symbol.Name == name) ?? ((FamilySymbol)familySymbol.Duplicate(name));
-				Dictionary<string, double> dictionary = new Dictionary<string, double>
+				FamilySymbol targetType = Enumerable.FirstOrDefault<FamilySymbol>(Enumerable.ToList<FamilySymbol>(familySymbol.Family.GetFamilySymbolIds().Select(new Func<ElementId, Element>(document.GetElement)).OfType<FamilySymbol>()), (FamilySymbol symbol) => symbol.Name == name) ?? ((FamilySymbol)familySymbol.Duplicate(name));
+				Dictionary<string, double> measures = new Dictionary<string, double>
 				{
 					{ "Width", sizes.Width },
 					{ "Height", sizes.Height },
 					{ "Rough_Width", sizes.RoughWidth },
 					{ "Rough_Height", sizes.RoughHeight }
 				};
-				foreach (KeyValuePair<string, double> keyValuePair in dictionary)
+				foreach (KeyValuePair<string, double> keyValuePair in measures)
 				{
-					Parameter parameter = familySymbol2.LookupParameter(keyValuePair.Key) ?? (keyValuePair.Key switch
+					Parameter parameter = targetType.LookupParameter(keyValuePair.Key) ?? (keyValuePair.Key switch
 					{
-						"Width" => familySymbol2.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM), 
-						"Height" => familySymbol2.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM), 
+						"Width" => targetType.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM), 
+						"Height" => targetType.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM), 
 						_ => null
 					});
 					// Zero or negative sizes are skipped, so those values keep what the type
@@ -264,22 +264,22 @@ namespace WindowGeometry
 					}
 				}
 				// A Fast Window type's stored data follows, since ReadWindowSizes reads the sizes from it.
-				familySymbol2.LookupParameter("FastWindow_Data")?.Set(sizes.ToData());
+				targetType.LookupParameter("FastWindow_Data")?.Set(sizes.ToData());
 				// The type's sizes are written before the instance is moved onto it.
-				if (window.Symbol.Id != familySymbol2.Id)
+				if (window.Symbol.Id != targetType.Id)
 				{
-					window.ChangeTypeId(familySymbol2.Id);
+					window.ChangeTypeId(targetType.Id);
 				}
 				// Sill is written after the type change, so the instance keeps the requested
 				// height on its new type.
-				Parameter parameter2 = window.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
-				if (parameter2 != null)
+				Parameter sillParameter = window.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
+				if (sillParameter != null)
 				{
-					parameter2.Set(UnitConversion.ToInternalMillimeters(sizes.Sill));
+					sillParameter.Set(UnitConversion.ToInternalMillimeters(sizes.Sill));
 				}
 				transaction.Commit();
-				Log.Info(string.Format("Fast Window: Edit Window on '{0}': type '{1}' {2}", familySymbol.FamilyName, familySymbol2.Name, sizes));
-				result = familySymbol2;
+				Log.Info(string.Format("Fast Window: Edit Window on '{0}': type '{1}' {2}", familySymbol.FamilyName, targetType.Name, sizes));
+				result = targetType;
 			}
 			return result;
 		}

@@ -71,8 +71,8 @@ namespace WindowGeometry
       LevelInfo level=((range.LevelKind=="current") ? GetCurrentLevel() : ((range.LevelKind=="above") ? GetAboveLevel() : global::System.Linq.Enumerable.FirstOrDefault(Levels, l => l.Id.ToString()==range.LevelKind)));
       // When the named level is missing, or there is no level above, the plane falls back to the
       // associated level's elevation, and to 0 when that is missing too.
-      double num=((level!=null) ? level.Elevation : (GetCurrentLevel()?.Elevation ?? 0.0));
-      return num+range.Offset;
+      double baseElevation=((level!=null) ? level.Elevation : (GetCurrentLevel()?.Elevation ?? 0.0));
+      return baseElevation+range.Offset;
     }
 
     ///<summary>The level a plane is measured from, as shown to the user.</summary>
@@ -100,14 +100,14 @@ namespace WindowGeometry
     {
       // Unlimited planes become ±infinity here, so the order loop accepts them at the ends of the
       // range.
-      double[] array=global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Range(0, 4), GetRangeValue));
+      double[] values=global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Range(0, 4), GetRangeValue));
       for (int i=0; i<3; i++)
       {
-        double num=array[i];
-        double num2=array[i+1];
+        double upper=values[i];
+        double lower=values[i+1];
         // Equal planes pass, and so do planes up to 0.5 mm out of order. Example: Top 2300 with
         // Cut plane 2300.4 passes; with Cut plane 2301 it fails.
-        if (!(num<num2-0.5))
+        if (!(upper<lower-0.5))
         {
           continue;
         }
@@ -126,14 +126,14 @@ namespace WindowGeometry
     {
       // Level elevations and offsets are kept in millimetres throughout this class.
       global::System.Func<double, double> elevationConverter=global::App.Commands.UnitConversion.FromInternalMillimeters;
-      PlanViewRangeSettings r2=new PlanViewRangeSettings{
+      PlanViewRangeSettings settings=new PlanViewRangeSettings{
         ViewName=sourceView.Name,
         IsFloorPlanView=sourceView.ViewType==global::Autodesk.Revit.DB.ViewType.CeilingPlan,
         GenLevelId=global::App.Commands.RevitHelpers.GetIdValue(sourceView.GenLevel?.Id ?? global::Autodesk.Revit.DB.ElementId.InvalidElementId)
       };
       // Levels are sorted lowest first, which GetAboveLevel's lookup does not rely on but
       // DescribeRange lists follow.
-      r2.Levels=global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.OrderBy(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Cast<global::Autodesk.Revit.DB.Level>(new global::Autodesk.Revit.DB.FilteredElementCollector(document).OfClass(typeof(global::Autodesk.Revit.DB.Level))), level => new LevelInfo
+      settings.Levels=global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.OrderBy(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Cast<global::Autodesk.Revit.DB.Level>(new global::Autodesk.Revit.DB.FilteredElementCollector(document).OfClass(typeof(global::Autodesk.Revit.DB.Level))), level => new LevelInfo
       {
         Id=global::App.Commands.RevitHelpers.GetIdValue(level.Id),
         Name=level.Name,
@@ -142,13 +142,13 @@ namespace WindowGeometry
       global::Autodesk.Revit.DB.PlanViewRange viewRange=sourceView.GetViewRange();
       for (int i=0; i<4; i++)
       {
-        r2.Ranges[i]=ReadPlane(viewRange, PlaneOrder[i], sourceView);
+        settings.Ranges[i]=ReadPlane(viewRange, PlaneOrder[i], sourceView);
       }
       // Only non-template views of the same view type with a level are listed. They are sorted by
       // level elevation, then by name. The source view is included and flagged.
       foreach (global::Autodesk.Revit.DB.ViewPlan item in global::System.Linq.Enumerable.ThenBy(global::System.Linq.Enumerable.OrderBy(global::System.Linq.Enumerable.Where(global::System.Linq.Enumerable.Cast<global::Autodesk.Revit.DB.ViewPlan>(new global::Autodesk.Revit.DB.FilteredElementCollector(document).OfClass(typeof(global::Autodesk.Revit.DB.ViewPlan))), plan => !plan.IsTemplate && plan.ViewType==sourceView.ViewType && plan.GenLevel!=null), plan => plan.GenLevel.ProjectElevation), plan => plan.Name))
       {
-        r2.Views.Add(new ViewEntry{
+        settings.Views.Add(new ViewEntry{
           ElementId=global::App.Commands.RevitHelpers.GetIdValue(item.Id),
           Name=item.Name,
           LevelName=item.GenLevel.Name,
@@ -156,31 +156,31 @@ namespace WindowGeometry
           IsSource=item.Id==sourceView.Id
         });
       }
-      return r2;
+      return settings;
     }
 
     ///<summary>One plane as Revit holds it: Unlimited, Level Above, the associated level (also when no level is set) or another level's id, with its offset in millimetres (0 when Unlimited).</summary>
     private static PlaneRangeSetting ReadPlane(global::Autodesk.Revit.DB.PlanViewRange viewRange, global::Autodesk.Revit.DB.PlanViewPlane plane, global::Autodesk.Revit.DB.ViewPlan view)
     {
       global::Autodesk.Revit.DB.ElementId levelId=viewRange.GetLevelId(plane);
-      string text;
+      string levelKind;
       if (levelId==global::Autodesk.Revit.DB.PlanViewRange.Unlimited)
       {
-        text="unlimited";
+        levelKind="unlimited";
       }
       else if (levelId==global::Autodesk.Revit.DB.PlanViewRange.LevelAbove)
       {
-        text="above";
+        levelKind="above";
       }
       else if (levelId==global::Autodesk.Revit.DB.PlanViewRange.Current || ((object)view.GenLevel!=null && levelId==view.GenLevel.Id) || levelId==global::Autodesk.Revit.DB.ElementId.InvalidElementId)
       {
-        text="current";
+        levelKind="current";
       }
       else
       {
-        text=global::App.Commands.RevitHelpers.GetIdValue(levelId).ToString();
+        levelKind=global::App.Commands.RevitHelpers.GetIdValue(levelId).ToString();
       }
-      string text2=text;
+      string text2=levelKind;
       return new PlaneRangeSetting
       {
         LevelKind=text2,
@@ -196,10 +196,10 @@ namespace WindowGeometry
       {
         return null;
       }
-      global::Autodesk.Revit.DB.ElementId item=new global::Autodesk.Revit.DB.ElementId(global::Autodesk.Revit.DB.BuiltInParameter.PLAN_VIEW_RANGE);
+      global::Autodesk.Revit.DB.ElementId viewRangeParameterId=new global::Autodesk.Revit.DB.ElementId(global::Autodesk.Revit.DB.BuiltInParameter.PLAN_VIEW_RANGE);
       // If View Range is in the non-controlled list, the view's own setting applies and the
       // template is ignored.
-      if (!template.GetNonControlledTemplateParameterIds().Contains(item))
+      if (!template.GetNonControlledTemplateParameterIds().Contains(viewRangeParameterId))
       {
         return template;
       }
@@ -209,29 +209,29 @@ namespace WindowGeometry
     ///<summary>Writes the four planes to each plan view, or to its controlling template (each template once). Returns a summary; refusals are counted and logged.</summary>
     public string ApplyToViews(global::Autodesk.Revit.DB.Document document, global::System.Collections.Generic.IEnumerable<long> viewIds)
     {
-      global::System.Collections.Generic.List<string> list=new global::System.Collections.Generic.List<string>();
-      global::System.Collections.Generic.HashSet<long> hashSet=new global::System.Collections.Generic.HashSet<long>();
-      int num=0;
-      foreach (long item2 in viewIds)
+      global::System.Collections.Generic.List<string> written=new global::System.Collections.Generic.List<string>();
+      global::System.Collections.Generic.HashSet<long> writtenTemplateIds=new global::System.Collections.Generic.HashSet<long>();
+      int refusedCount=0;
+      foreach (long viewId in viewIds)
       {
         // Ids that no longer resolve to a plan view are skipped without being counted as refused.
-        if (!(document.GetElement(global::App.Commands.RevitHelpers.ToElementId(item2)) is global::Autodesk.Revit.DB.ViewPlan viewPlan))
+        if (!(document.GetElement(global::App.Commands.RevitHelpers.ToElementId(viewId)) is global::Autodesk.Revit.DB.ViewPlan viewPlan))
         {
           continue;
         }
-        global::Autodesk.Revit.DB.View view=GetEffectiveTemplate(document, viewPlan);
+        global::Autodesk.Revit.DB.View template=GetEffectiveTemplate(document, viewPlan);
         // When a template controls View Range, the write goes to the template, because a value set
         // on the view itself would not take effect.
-        global::Autodesk.Revit.DB.ViewPlan viewPlan2=(view as global::Autodesk.Revit.DB.ViewPlan) ?? viewPlan;
+        global::Autodesk.Revit.DB.ViewPlan target=(template as global::Autodesk.Revit.DB.ViewPlan) ?? viewPlan;
         // Each template is written once, however many selected views share it. Views without a
         // controlling template are never deduplicated.
-        if ((object)view!=null && !hashSet.Add(global::App.Commands.RevitHelpers.GetIdValue(view.Id)))
+        if ((object)template!=null && !writtenTemplateIds.Add(global::App.Commands.RevitHelpers.GetIdValue(template.Id)))
         {
           continue;
         }
         try
         {
-          global::Autodesk.Revit.DB.PlanViewRange viewRange=viewPlan2.GetViewRange();
+          global::Autodesk.Revit.DB.PlanViewRange viewRange=target.GetViewRange();
           for (int i=0; i<4; i++)
           {
             PlaneRangeSetting range=Ranges[i];
@@ -245,20 +245,20 @@ namespace WindowGeometry
             }
           }
           // Changes to the range object reach the view only through this call.
-          viewPlan2.SetViewRange(viewRange);
-          list.Add((view!=null) ? ("template '" + view.Name + "'") : ("'" + viewPlan.Name + "'"));
+          target.SetViewRange(viewRange);
+          written.Add((template!=null) ? ("template '" + template.Name + "'") : ("'" + viewPlan.Name + "'"));
         }
         catch (global::System.Exception ex) when (ex is global::Autodesk.Revit.Exceptions.ApplicationException || ex is global::Autodesk.Revit.Exceptions.ArgumentException)
         {
-          num++;
+          refusedCount++;
           // The name logged is the element written to, which may be the template rather than the
           // selected view.
-          global::WindowGeometry.Log.Info("View Range: '" + viewPlan2.Name + "' refused: " + ex.Message);
+          global::WindowGeometry.Log.Info("View Range: '" + target.Name + "' refused: " + ex.Message);
         }
       }
       // The log lists every view or template written; the returned text gives only the counts.
-      global::WindowGeometry.Log.Info("View Range: set on " + list.Count + " (" + global::System.String.Join(", ", list) + ")" + ((num>0) ? (", " + num + " refused") : ""));
-      return "View Range set on " + list.Count + " view(s) / template(s)" + ((num>0) ? ("; Revit refused " + num + " (see the log).") : ".");
+      global::WindowGeometry.Log.Info("View Range: set on " + written.Count + " (" + global::System.String.Join(", ", written) + ")" + ((refusedCount>0) ? (", " + refusedCount + " refused") : ""));
+      return "View Range set on " + written.Count + " view(s) / template(s)" + ((refusedCount>0) ? ("; Revit refused " + refusedCount + " (see the log).") : ".");
     }
 
     private bool MatchesGenLevel(LevelInfo level)

@@ -30,7 +30,7 @@ internal static class ValveFamilyFactory {
 	/// <summary>
 	/// Converts millimetres to Revit's internal length unit.
 	/// </summary>
-	private static double Ft(double m_) => App.Commands.UnitConversion.ToInternalMillimeters(m_);
+	private static double Ft(double millimetres) => App.Commands.UnitConversion.ToInternalMillimeters(millimetres);
 
 	public static Family GetOrCreateFamily(Document doc, ExportRequest type, LabelStyle sizing, EndConnection dn, OperatorType dimensions, out bool made) {
 		made = false;

@@ -178,7 +178,7 @@ internal static class WindowLayout2
         Dimension rw = Dimension.FromParameter("Rough_Width"), rh = Dimension.FromParameter("Rough_Height");
         Dimension mullion = Dimension.FromParameter("Mullion_Width");
         Dimension centre = Dimension.FromNumber(0);
-        Dimension wt2 = Dimension.FromParameter("Wall_Thickness") / 2;
+        Dimension halfWall = Dimension.FromParameter("Wall_Thickness") / 2;
 
         Dimension[] u = GetStandardTokens();
         // The reveal start goes into s.Left, and the second output, the frame depth, becomes the
@@ -197,7 +197,7 @@ internal static class WindowLayout2
             boxes.Add(new DoorBox("Frame", u[1], rw / 2, frames[2], frames[3], centre, rh));
             boxes.Add(new DoorBox("Frame", u[0], u[1], frames[6], frames[7], centre, u[2]));
             boxes.Add(new DoorBox("Frame", u[0], u[1], frames[4], frames[5], u[3], rh));
-            CollectGridCells(s.Grid, out List<CellRect> items3, out List<CellSpec> rails);
+            CollectGridCells(s.Grid, out List<CellRect> cells, out List<CellSpec> rails);
             foreach (CellSpec r in rails)
             {
                 // A rail with a positive Size gets its own depth centred on the frame. Otherwise
@@ -207,8 +207,8 @@ internal static class WindowLayout2
                     : new DoorBox("Frame", r.LeftSide, r.RightSide, s.Left, s.Right, r.TopSide, r.BottomSide));
             }
 
-            foreach (CellRect g in items3) CellBoxes(boxes, z, g, s.Centre);
-            SillHoodBoxes(boxes, z, rw, rh, s.Right, s.Left, wt2, centre);
+            foreach (CellRect g in cells) CellBoxes(boxes, z, g, s.Centre);
+            SillHoodBoxes(boxes, z, rw, rh, s.Right, s.Left, halfWall, centre);
             return boxes;
         }
 
@@ -231,12 +231,12 @@ internal static class WindowLayout2
 
         foreach (CellRect g in BuildCells(z))
             CellBoxes(boxes, z, g, s.Centre);
-        SillHoodBoxes(boxes, z, rw, rh, s.Right, s.Left, wt2, centre);
+        SillHoodBoxes(boxes, z, rw, rh, s.Right, s.Left, halfWall, centre);
         return boxes;
     }
 
     private static void SillHoodBoxes(List<DoorBox> boxes, WindowSizes z, Dimension rw, Dimension rh, Dimension frameRight, Dimension frameLeft,
-        Dimension wt2, Dimension centre)
+        Dimension halfWall, Dimension centre)
     {
         if (z.SillOut)
         {
@@ -244,20 +244,20 @@ internal static class WindowLayout2
             // The outer sill runs from the frame's +Y face past the wall face by its projection,
             // and its top sits at the base of the opening.
             boxes.Add(new DoorBox("Trim", -(rw / 2) - sillOutExt, rw / 2 + sillOutExt, frameRight,
-                wt2 + Dimension.FromParameter("Sill_Out_Projection"), centre - Dimension.FromParameter("Sill_Out_Thickness"), centre));
+                halfWall + Dimension.FromParameter("Sill_Out_Projection"), centre - Dimension.FromParameter("Sill_Out_Thickness"), centre));
         }
 
         if (z.SillIn)
         {
             Dimension sillInExt = Dimension.FromParameter("Sill_In_Extension");
-            boxes.Add(new DoorBox("Trim", -(rw / 2) - sillInExt, rw / 2 + sillInExt, -wt2 - Dimension.FromParameter("Sill_In_Projection"),
+            boxes.Add(new DoorBox("Trim", -(rw / 2) - sillInExt, rw / 2 + sillInExt, -halfWall - Dimension.FromParameter("Sill_In_Projection"),
                 frameLeft, centre - Dimension.FromParameter("Sill_In_Thickness"), centre));
         }
 
         if (z.Hood)
         {
             Dimension hoodExt = Dimension.FromParameter("Hood_Extension");
-            boxes.Add(new DoorBox("Trim", -(rw / 2) - hoodExt, rw / 2 + hoodExt, wt2, wt2 + Dimension.FromParameter("Hood_Projection"),
+            boxes.Add(new DoorBox("Trim", -(rw / 2) - hoodExt, rw / 2 + hoodExt, halfWall, halfWall + Dimension.FromParameter("Hood_Projection"),
                 rh, rh + Dimension.FromParameter("Hood_Thickness")));
         }
     }

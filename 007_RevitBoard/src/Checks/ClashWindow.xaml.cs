@@ -410,11 +410,11 @@ namespace RevitBoard.Checks
                     };
                     inner.Children.Add(row);
                 }
-                var head2 = new DockPanel();
+                var header = new DockPanel();
                 DockPanel.SetDock(expander, Dock.Left);
-                head2.Children.Add(expander);
-                head2.Children.Add(head);
-                panel.Children.Add(head2);
+                header.Children.Add(expander);
+                header.Children.Add(head);
+                panel.Children.Add(header);
                 panel.Children.Add(inner);
             }
         }

@@ -657,7 +657,7 @@ public partial class DeviationWindow : ToolWindow
             ? " of " + map.PerElement.Count : "") + ") · worst first · click: select it in Revit";
         Elements.ItemsSource = rows.Select(e => new ElementRow
         {
-            E = e,
+            Deviation = e,
             Dot = Mode == DeviationMode.Heat ? Scale(e.MeanMm, settings.DevHeatRangeMm)
                 : e.GoodPercent >= 90 ? insideBrush : e.GoodPercent >= 60 ? waitingBrush : outsideBrush,
         }).ToList();
@@ -750,20 +750,20 @@ public partial class DeviationWindow : ToolWindow
     {
         if (Elements.SelectedItem is not ElementRow row || Host is null)
             return;
-        Host.SelectElements([row.E.UniqueId], error => ShowHint(error ?? $"{row.Label} selected in Revit."));
+        Host.SelectElements([row.Deviation.UniqueId], error => ShowHint(error ?? $"{row.Label} selected in Revit."));
     }
 
     private void ShowHint(string text) => HintLine.Text = text;
     public sealed class ElementRow
     {
-        public ElementDeviation E { get; set; } = new();
-        public string Label => E.Category + " " + E.Id
-            + (string.IsNullOrEmpty(E.Type) ? "" : "  '" + E.Type + "'");
-        public string PointsText => E.Points.ToString("N0");
-        public string GoodText => $"{E.GoodPercent:0} %";
-        public string MeanText => $"{E.MeanMm:+0.0;-0.0;0} mm";
-        public string RangeText => E.Points == 0 ? ""
-            : $"{E.MinMm:+0;-0;0} .. {Math.Max(E.MinMm, E.MaxMm):+0;-0;0} mm";
+        public ElementDeviation Deviation { get; set; } = new();
+        public string Label => Deviation.Category + " " + Deviation.Id
+            + (string.IsNullOrEmpty(Deviation.Type) ? "" : "  '" + Deviation.Type + "'");
+        public string PointsText => Deviation.Points.ToString("N0");
+        public string GoodText => $"{Deviation.GoodPercent:0} %";
+        public string MeanText => $"{Deviation.MeanMm:+0.0;-0.0;0} mm";
+        public string RangeText => Deviation.Points == 0 ? ""
+            : $"{Deviation.MinMm:+0;-0;0} .. {Math.Max(Deviation.MinMm, Deviation.MaxMm):+0;-0;0} mm";
         public Brush? Dot { get; set; }
     }
 
@@ -808,7 +808,7 @@ public partial class DeviationWindow : ToolWindow
 
     private bool IsMine(DeviationSnapshot s) => s.Tab == Mode;
     private bool Worth(DeviationRegion r) => r.Kind == SnapKind;
-    private SnapshotRow Row(DeviationSnapshot s) => new() { S = s, Picture = Load(s) };
+    private SnapshotRow Row(DeviationSnapshot s) => new() { Snapshot = s, Picture = Load(s) };
 
     /// <summary>Take this tab's snapshots: each selected place, shown in the 3D view, then its picture.</summary>
     private void Snap_Click(object? sender, RoutedEventArgs e) => TakeSnapshots();
@@ -927,8 +927,8 @@ public partial class DeviationWindow : ToolWindow
     {
         if (sender is not FrameworkElement { DataContext: SnapshotRow row } || Host is null)
             return;
-        ShowRegion(row.S.Region, null);
-        ShowHint($"Place {row.S.Number} shown in the 3D view, its elements selected.");
+        ShowRegion(row.Snapshot.Region, null);
+        ShowHint($"Place {row.Snapshot.Number} shown in the 3D view, its elements selected.");
     }
 
     /// <summary>Show the deviation view for a place and optionally capture it.
@@ -971,7 +971,7 @@ public partial class DeviationWindow : ToolWindow
         // The viewer pages through the rows in list order, starting at the one clicked.
         IList<SnapshotRow> rows = Sheets.ItemsSource as IList<SnapshotRow> ?? new List<SnapshotRow>();
         List<ViewerImage> all = rows
-            .Select(r => new ViewerImage { Title = $"{r.S.Number}  {r.KindText}  {r.MaxText}", Load = () => r.Picture })
+            .Select(r => new ViewerImage { Title = $"{r.Snapshot.Number}  {r.KindText}  {r.MaxText}", Load = () => r.Picture })
             .ToList();
         RevitBoard.Ui.ImageViewer.Show(this, all, Math.Max(0, rows.IndexOf(row)));
     }
@@ -1032,18 +1032,18 @@ public partial class DeviationWindow : ToolWindow
         sheet.Widths.AddRange([40, 250, 110, 260, 70, 90, 80, 110, 160, 230, 120]);
         foreach (DeviationSnapshot s in Mine)
         {
-            SnapshotRow row = new() { S = s };
+            SnapshotRow row = new() { Snapshot = s };
             XlsxCell cell = new();
-            string? path2 = s.Picture is null ? null : Path.Combine(SnapFolder, s.Picture);
+            string? picturePath = s.Picture is null ? null : Path.Combine(SnapFolder, s.Picture);
             BitmapSource? picture = Load(s);
             // The picture is added only when it loads and the file exists; the height keeps its
             // aspect at 240 wide, e.g. 1200 × 800 gives 160.
-            if (picture is not null && File.Exists(path2))
+            if (picture is not null && File.Exists(picturePath))
             {
                 int width = 240;
                 cell.Pictures.Add(new XlsxPicture
                 {
-                    Bytes = File.ReadAllBytes(path2), Width = width,
+                    Bytes = File.ReadAllBytes(picturePath), Width = width,
                     Height = (int)Math.Round(picture.PixelHeight * width / (double)picture.PixelWidth),
                 });
             }
@@ -1094,19 +1094,19 @@ public partial class DeviationWindow : ToolWindow
 
     public sealed class SnapshotRow
     {
-        public DeviationSnapshot S { get; set; } = null!;
+        public DeviationSnapshot Snapshot { get; set; } = null!;
         public BitmapSource? Picture { get; set; }
-        public string NumberText => S.Number.ToString();
-        public string KindText => RegionViews.KindName(S.Kind);
-        public string PointsText => S.Points.ToString("N0");
-        public string MaxText => S.Kind == RegionKind.Missing ? "" : $"{S.MaxMm:+0;-0;0} mm";
-        public string MeanText => S.Kind == RegionKind.Missing ? "" : $"{S.MeanMm:+0;-0;0} mm";
+        public string NumberText => Snapshot.Number.ToString();
+        public string KindText => RegionViews.KindName(Snapshot.Kind);
+        public string PointsText => Snapshot.Points.ToString("N0");
+        public string MaxText => Snapshot.Kind == RegionKind.Missing ? "" : $"{Snapshot.MaxMm:+0;-0;0} mm";
+        public string MeanText => Snapshot.Kind == RegionKind.Missing ? "" : $"{Snapshot.MeanMm:+0;-0;0} mm";
         /// <summary>
         /// Bounds in feet times 0.3048 give the size in metres.
         /// </summary>
-        public string SizeText => $"{(S.MaxX - S.MinX) * 0.3048:0.0} × {(S.MaxY - S.MinY) * 0.3048:0.0} × {(S.MaxZ - S.MinZ) * 0.3048:0.0}";
-        public string ElementsText => !string.IsNullOrEmpty(S.ElementsText) ? S.ElementsText
-            : S.Kind == RegionKind.Missing ? "(not modelled)" : "";
+        public string SizeText => $"{(Snapshot.MaxX - Snapshot.MinX) * 0.3048:0.0} × {(Snapshot.MaxY - Snapshot.MinY) * 0.3048:0.0} × {(Snapshot.MaxZ - Snapshot.MinZ) * 0.3048:0.0}";
+        public string ElementsText => !string.IsNullOrEmpty(Snapshot.ElementsText) ? Snapshot.ElementsText
+            : Snapshot.Kind == RegionKind.Missing ? "(not modelled)" : "";
     }
 
     private void DebouncedRecolour(object? sender, System.EventArgs e)

@@ -76,10 +76,10 @@ namespace BoxFitting
         /// </summary>
         public Vector3D[] GetCorners(double width, double height, double depth)
         {
-            Vector3D[] array = new Vector3D[8];
+            Vector3D[] corners = new Vector3D[8];
             // Sign pairs for the Origin and Target half-extents, listed so the corners run around
             // the rectangle in order.
-            double[,] array2 = new double[,]
+            double[,] signs = new double[,]
             {
                 { -1.0, 1.0 },
                 {  1.0, 1.0 },
@@ -93,10 +93,10 @@ namespace BoxFitting
                     // Index i * 4 + j keeps each top corner four slots after its matching bottom
                     // corner. Origin and Target are scaled as given, so half-widths are only true
                     // lengths if those axes have unit length.
-                    array[i * 4 + j] = Center + Origin * (array2[j, 0] * width / 2.0) + Target * (array2[j, 1] * height / 2.0) + Vector3D.UnitZ * ((double)i * depth);
+                    corners[i * 4 + j] = Center + Origin * (signs[j, 0] * width / 2.0) + Target * (signs[j, 1] * height / 2.0) + Vector3D.UnitZ * ((double)i * depth);
                 }
             }
-            return array;
+            return corners;
         }
     }
 }

@@ -144,24 +144,24 @@ namespace Geometry
             bool isCorner = false;
             // Only points with reach no greater than cornerMax count; on ties the later point
             // wins, and inner points, checked last, beat corners.
-            double bestIndex = cornerMax;
+            double bestReach = cornerMax;
             BoundaryState live;
             for (int i = 0; i < _live.Corners.Count; i++)
             {
-                double num = reach(_live.Corners[i].Point);
-                if (num <= bestIndex)
+                double distance = reach(_live.Corners[i].Point);
+                if (distance <= bestReach)
                 {
-                    bestIndex = num;
+                    bestReach = distance;
                     index = i;
                     isCorner = true;
                 }
             }
             for (int i = 0; i < _live.InnerPoints.Count; i++)
             {
-                double num = reach(_live.InnerPoints[i].Point);
-                if (num <= bestIndex)
+                double distance = reach(_live.InnerPoints[i].Point);
+                if (distance <= bestReach)
                 {
-                    bestIndex = num;
+                    bestReach = distance;
                     index = i;
                     isCorner = false;
                 }

@@ -30,37 +30,37 @@ namespace Geometry
       // The grid and total are set before the early return, so empty or rejected input still
       // reports its block count.
       blockGrid.SetTotalBlocks(gridX * gridY);
-      // cellSize must be positive and below searchAreaSize, which keeps capPerObs above zero.
+      // cellSize must be positive and below searchAreaSize, which keeps costPerPoint above zero.
       if (pre.Count == 0 || smoothed == null || smoothed.Count == 0 || cellSize <= 0d || cellSize >= searchAreaSize)
       {
         return blockGrid;
       }
       // Counts the raw points per block; these counts set each block's cost against the point
       // budget.
-      int[] index = new int[gridX * gridY];
-      foreach (Vector3D snapshot in pre)
+      int[] pointCounts = new int[gridX * gridY];
+      foreach (Vector3D point in pre)
       {
-        index[blockGrid.CellIndexOf(snapshot.X, snapshot.Y)]++;
+        pointCounts[blockGrid.CellIndexOf(point.X, point.Y)]++;
       }
       // group points by the grid cell they fall in
       // so fitting a plane only examines its own neighbourhood instead of the whole cloud
-      var array = new List<Vector3D>[gridX * gridY];
-      foreach (Vector3D planeCandidate in smoothed)
+      var samplesByBlock = new List<Vector3D>[gridX * gridY];
+      foreach (Vector3D point in smoothed)
       {
-        int key = blockGrid.CellIndexOf(planeCandidate.X, planeCandidate.Y);
+        int key = blockGrid.CellIndexOf(point.X, point.Y);
         if (key >= 0)
         {
-          (array[key] ?? (array[key] = new List<Vector3D>())).Add(planeCandidate);
+          (samplesByBlock[key] ?? (samplesByBlock[key] = new List<Vector3D>())).Add(point);
         }
       }
       // Cost factor per point, e.g. searchAreaSize 1 and cellSize 0.25 give 16 - 1 = 15.
-      double capPerObs = searchAreaSize * searchAreaSize / (cellSize * cellSize) - 1d;
+      double costPerPoint = searchAreaSize * searchAreaSize / (cellSize * cellSize) - 1d;
       double residualLimit = 0.5 * maxDistance;
       var candidates = new List<KeyValuePair<int, double>>();
-      var list2 = new List<double>();
-      var list3 = new List<double>();
-      var list4 = new List<double>();
-      var list5 = new List<double>();
+      var xs = new List<double>();
+      var ys = new List<double>();
+      var zs = new List<double>();
+      var residuals = new List<double>();
       for (int i = 0; i < (gridX * gridY); i++)
       {
         double cellMinX = minX + (double)(i % gridX) * grid;
@@ -68,9 +68,9 @@ namespace Geometry
         // Samples may reach a quarter block past each edge, so the fit sees the strip shared with
         // its neighbours.
         double overlap = 0.25 * grid;
-        list2.Clear();
-        list3.Clear();
-        list4.Clear();
+        xs.Clear();
+        ys.Clear();
+        zs.Clear();
 
         // Only the 3x3 blocks around this one are read, clamped at the grid border; the overlap
         // never reaches further than one block.
@@ -78,21 +78,21 @@ namespace Geometry
         {
           for (int gridIndexX = Math.Max(0, i % gridX - 1), gridNeighborX = Math.Min(gridX - 1, i % gridX + 1); gridIndexX <= gridNeighborX; gridIndexX++)
           {
-            List<Vector3D> list6 = array[gridIndexY * gridX + gridIndexX];
-            if (list6 == null)
+            List<Vector3D> blockSamples = samplesByBlock[gridIndexY * gridX + gridIndexX];
+            if (blockSamples == null)
             {
               continue;
             }
 
-            foreach (Vector3D item in list6)
+            foreach (Vector3D item in blockSamples)
             {
               double deltaX = item.X - cellMinX;
               double deltaY = item.Y - cellMinY;
               if (!(deltaX < -overlap) && !(deltaY < -overlap) && !(deltaX > grid + overlap) && !(deltaY > grid + overlap))
               {
-                list2.Add(deltaX);
-                list3.Add(deltaY);
-                list4.Add(item.Z);
+                xs.Add(deltaX);
+                ys.Add(deltaY);
+                zs.Add(item.Z);
               }
             }
           }
@@ -100,31 +100,31 @@ namespace Geometry
 
         // At least six samples are required before a plane is fitted, above the three FitPlane
         // itself needs.
-        if (list2.Count >= 6)
+        if (xs.Count >= 6)
         {
-          bool[] used = Enumerable.Repeat(true, list2.Count).ToArray();
-          if (FitPlane(list2, list3, list4, used, out double a, out double b, out double c))
+          bool[] used = Enumerable.Repeat(true, xs.Count).ToArray();
+          if (FitPlane(xs, ys, zs, used, out double a, out double b, out double c))
           {
-            list5.Clear();
-            for (int k = 0; k < list2.Count; k++)
+            residuals.Clear();
+            for (int k = 0; k < xs.Count; k++)
             {
-              list5.Add(list4[k] - (a * list2[k] + b * list3[k] + c));
+              residuals.Add(zs[k] - (a * xs[k] + b * ys[k] + c));
             }
             blockGrid.SetBlocksWithGround(blockGrid.BlocksWithGround() + 1);
             // height jumps are only compared between points that lie close together
-            double neighbourRadius = 1.5 * (grid + 2d * overlap) / Math.Sqrt(list2.Count);
+            double neighbourRadius = 1.5 * (grid + 2d * overlap) / Math.Sqrt(xs.Count);
             double largestStep = 0d;
             double secondStep = 0d;
             // Pairwise scan is quadratic in the samples per block.
-            for (int k = 0; k < list2.Count; k++)
+            for (int k = 0; k < xs.Count; k++)
             {
-              for (int m = k + 1; m < list2.Count; m++)
+              for (int m = k + 1; m < xs.Count; m++)
               {
-                double dx = list2[k] - list2[m];
-                double dy = list3[k] - list3[m];
+                double dx = xs[k] - xs[m];
+                double dy = ys[k] - ys[m];
                 if (!(dx * dx + dy * dy > neighbourRadius * neighbourRadius))
                 {
-                  double step = Math.Abs(list5[k] - list5[m]);
+                  double step = Math.Abs(residuals[k] - residuals[m]);
                   // The two largest residual jumps are kept so the roughness check below uses the
                   // second, and one stray pair cannot mark a block rough.
                   if (step > largestStep)
@@ -139,98 +139,98 @@ namespace Geometry
                 }
               }
             }
-            for (int k = 0; k < list5.Count; k++)
+            for (int k = 0; k < residuals.Count; k++)
             {
-              list5[k] = Math.Abs(list5[k]);
+              residuals[k] = Math.Abs(residuals[k]);
             }
-            list5.Sort();
+            residuals.Sort();
             // Roughness is the larger of the 90th percentile absolute residual and half the second
             // largest step; e.g. 10 residuals use sorted index 9.
-            double pivot = Math.Max(list5[(int)(list5.Count * 0.9)], 0.5 * secondStep);
+            double roughness = Math.Max(residuals[(int)(residuals.Count * 0.9)], 0.5 * secondStep);
             // Blocks count as rough only above twice stepThreshold; NaN pivots count as rough.
-            if (!(pivot <= 2d * stepThreshold))
+            if (!(roughness <= 2d * stepThreshold))
             {
               blockGrid.SetRoughBlocks(blockGrid.RoughBlocks() + 1);
               // The stored score is capped at half maxDistance, so very rough blocks tie when
               // ranked.
-              candidates.Add(new KeyValuePair<int, double>(i, Math.Min(pivot, residualLimit)));
+              candidates.Add(new KeyValuePair<int, double>(i, Math.Min(roughness, residualLimit)));
             }
           }
         }
       }
       bool[] seed = blockGrid.FilledCells();
-      var planeIndices = new Dictionary<int, double>();
-      long residualArea = 0L;
+      var chosenScores = new Dictionary<int, double>();
+      long extraPoints = 0L;
       // Roughest blocks are taken first; a block too large for the remaining budget is skipped,
       // yet smaller ones after it can still fit.
       foreach (KeyValuePair<int, double> entry in candidates.OrderByDescending(entry => entry.Value))
       {
         // Cost is truncated to a whole number of points.
-        long indexValid = (long)(index[entry.Key] * capPerObs);
-        if (residualArea + indexValid <= pointBudget)
+        long cost = (long)(pointCounts[entry.Key] * costPerPoint);
+        if (extraPoints + cost <= pointBudget)
         {
-          residualArea += indexValid;
+          extraPoints += cost;
           seed[entry.Key] = true;
-          planeIndices[entry.Key] = entry.Value;
+          chosenScores[entry.Key] = entry.Value;
         }
       }
-      var gateway = new List<KeyValuePair<List<int>, double>>();
+      var runs = new List<KeyValuePair<List<int>, double>>();
       for (int row = 0; row < gridY; row++)
       {
         List<int> run = null;
         // sweep one cell past the end of each row so an unbroken run still closes
         for (int column = 0; column <= gridX; column++)
         {
-          int index2 = row * gridX + column;
-          if (column < gridX && seed[index2])
+          int cellIndex = row * gridX + column;
+          if (column < gridX && seed[cellIndex])
           {
-            (run ?? (run = new List<int>())).Add(index2);
+            (run ?? (run = new List<int>())).Add(cellIndex);
           }
           else if (run != null)
           {
             // Each run's value is the mean capped score of its cells; seed cells from FilledCells
-            // that were not chosen here would have no entry in planeIndices.
-            gateway.Add(new KeyValuePair<List<int>, double>(run, run.Average(cell => planeIndices[cell])));
+            // that were not chosen here would have no entry in chosenScores.
+            runs.Add(new KeyValuePair<List<int>, double>(run, run.Average(cell => chosenScores[cell])));
             run = null;
           }
         }
       }
       // maxPlanes limits the number of runs, not of blocks.
-      if (gateway.Count > maxPlanes)
+      if (runs.Count > maxPlanes)
       {
         // over the cap keep the runs with the highest values
-        foreach (KeyValuePair<List<int>, double> item2 in gateway.OrderBy((KeyValuePair<List<int>, double> plane) => plane.Value).Take(gateway.Count - maxPlanes).ToList())
+        foreach (KeyValuePair<List<int>, double> droppedRun in runs.OrderBy((KeyValuePair<List<int>, double> plane) => plane.Value).Take(runs.Count - maxPlanes).ToList())
         {
-          foreach (int index3 in item2.Key)
+          foreach (int cellIndex in droppedRun.Key)
           {
-            seed[index3] = false;
+            seed[cellIndex] = false;
             // Dropped runs hand their cost back so the extra point count matches only the kept
             // runs.
-            residualArea -= (long)(index[index3] * capPerObs);
+            extraPoints -= (long)(pointCounts[cellIndex] * costPerPoint);
           }
-          gateway.Remove(item2);
+          runs.Remove(droppedRun);
         }
       }
       // Every run lies in a single row, so its box spans one block high, from its first to its
       // last column.
-      foreach (KeyValuePair<List<int>, double> item in gateway)
+      foreach (KeyValuePair<List<int>, double> item in runs)
       {
-        int index4 = item.Key[0];
-        int index5 = item.Key[item.Key.Count - 1];
-        int num5 = index4 / gridX;
+        int firstCell = item.Key[0];
+        int lastCell = item.Key[item.Key.Count - 1];
+        int row = firstCell / gridX;
 
         blockGrid.Boxes().Add(new BoundingBox
         {
-          minX = minX + (double)(index4 % gridX) * grid,
-          maxX = minX + (double)(index5 % gridX + 1) * grid,
-          minY = minY + (double)num5 * grid,
-          maxY = minY + (double)(num5 + 1) * grid,
+          minX = minX + (double)(firstCell % gridX) * grid,
+          maxX = minX + (double)(lastCell % gridX + 1) * grid,
+          minY = minY + (double)row * grid,
+          maxY = minY + (double)(row + 1) * grid,
           padding = item.Value
         });
         blockGrid.SetChosenBlocks(blockGrid.ChosenBlocks() + item.Key.Count);
       }
       // Clamped at zero in case returned costs drove the total negative.
-      blockGrid.SetExtraPoints(Math.Max(0L, residualArea));
+      blockGrid.SetExtraPoints(Math.Max(0L, extraPoints));
       return blockGrid;
     }
 

@@ -64,10 +64,10 @@ namespace Measurements {
 						// Group 5 is set only for a bare fraction such as 3/4", where groups 5 and
 						// 6 hold numerator and denominator and there is no whole part.
 						bool fracFirst = m.Groups[5].Success;
-						int num = (fracFirst ? int.Parse(m.Groups[6].Value, CultureInfo.InvariantCulture)
+						int denominator = (fracFirst ? int.Parse(m.Groups[6].Value, CultureInfo.InvariantCulture)
 							: m.Groups[4].Success ? int.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture)
 							: 0);
-						double group = (fracFirst ? double.Parse(m.Groups[5].Value, CultureInfo.InvariantCulture)
+						double numerator = (fracFirst ? double.Parse(m.Groups[5].Value, CultureInfo.InvariantCulture)
 							: m.Groups[3].Success ? double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)
 							: 0);
 						double whole = (fracFirst
@@ -79,11 +79,11 @@ namespace Measurements {
                      
 						parser.Segments.Add(new UnitSettings {
 						   Precision = m.Index, FractionDenominator = m.Length, Label = m.Value, UnitSystem = "in",
-						   baseScale = whole + (num > 0 ? group / num : 0), unitScale = 25.4, Spacing = decimals,
-						   Rows = num,
+						   baseScale = whole + (denominator > 0 ? numerator / denominator : 0), unitScale = 25.4, Spacing = decimals,
+						   Rows = denominator,
 						   FractionSeparator = m.Groups[2].Success ? m.Groups[2].Value : " ",
 						   Suffix = m.Groups[7].Value, UnitSuffix = m.Groups[8].Value,
-						   Multiplier = num > 0 ? 1d / num : Math.Pow(10, -decimals)
+						   Multiplier = denominator > 0 ? 1d / denominator : Math.Pow(10, -decimals)
 						});
 						protectedRanges.Add((m.Index, m.Index + m.Length));
                      }

@@ -113,12 +113,12 @@ namespace TormeTia.Revit.Infrastructure
                         if (File.Exists(backup))
                         {
                             FitSettings restored;
-                            using (var fs3 = File.OpenRead(backup))
+                            using (var backupStream = File.OpenRead(backup))
                             {
                                 var backupSerializer = new XmlSerializer(typeof(FitSettings));
                                 // The backup is fully read before it is copied over settings.xml,
                                 // so a bad backup never replaces the main file.
-                                restored = (FitSettings)backupSerializer.Deserialize(fs3);
+                                restored = (FitSettings)backupSerializer.Deserialize(backupStream);
                             }
                             // The readable backup becomes the main file, so the next run reads it
                             // directly instead of failing again.
@@ -127,9 +127,9 @@ namespace TormeTia.Revit.Infrastructure
                             return restored;
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception backupError)
                     {
-                        Log.LogError(ex2, "Load settings: settings.xml.bak");
+                        Log.LogError(backupError, "Load settings: settings.xml.bak");
                     }
                     // The original read error is rethrown when there is no backup or the backup
                     // also fails, so Load falls back to a fresh set.
@@ -215,7 +215,7 @@ namespace TormeTia.Revit.Infrastructure
         {
             // These four prefixes must match the property name prefixes exactly, since Set looks
             // properties up by name.
-            foreach (string text in new string[]
+            foreach (string prefix in new string[]
             {
                 "RoundDuct",
                 "RectDuct",
@@ -225,20 +225,20 @@ namespace TormeTia.Revit.Infrastructure
             {
                 // Only rectangular ducts and cable trays inherit the shared StraightenRuns value;
                 // round ducts and conduits always get false here.
-                bool rect = text == "RectDuct" || text == "CableTray";
-                this.Set(text + "FastSeedRadiusMm", FastPipeSeedRadiusMm);
-                this.Set(text + "FastMaxGapMm", FastPipeMaxGapMm);
-                this.Set(text + "FastThinEndPercent", FastPipeThinEndPercent);
-                this.Set(text + "FastMaxLengthMm", FastPipeMaxLengthMm);
-                this.Set(text + "SizeMatchToleranceMm", MepSizeMatchToleranceMm);
-                this.Set(text + "SizeStepMm", MepSizeStepMm);
+                bool rect = prefix == "RectDuct" || prefix == "CableTray";
+                this.Set(prefix + "FastSeedRadiusMm", FastPipeSeedRadiusMm);
+                this.Set(prefix + "FastMaxGapMm", FastPipeMaxGapMm);
+                this.Set(prefix + "FastThinEndPercent", FastPipeThinEndPercent);
+                this.Set(prefix + "FastMaxLengthMm", FastPipeMaxLengthMm);
+                this.Set(prefix + "SizeMatchToleranceMm", MepSizeMatchToleranceMm);
+                this.Set(prefix + "SizeStepMm", MepSizeStepMm);
                 // Straighten is stored as a bool while the other copied values are doubles, so
                 // each property must keep the type of the shared value it receives.
-                this.Set(text + "Straighten", rect && StraightenRuns);
-                this.Set(text + "StraightenLevelDegrees", StraightenLevelDegrees);
-                this.Set(text + "StraightenPlanDegrees", StraightenPlanDegrees);
-                this.Set(text + "StraightenNeighbourMm", StraightenNeighbourMm);
-                this.Set(text + "StraightenMaxShiftMm", StraightenMaxShiftMm);
+                this.Set(prefix + "Straighten", rect && StraightenRuns);
+                this.Set(prefix + "StraightenLevelDegrees", StraightenLevelDegrees);
+                this.Set(prefix + "StraightenPlanDegrees", StraightenPlanDegrees);
+                this.Set(prefix + "StraightenNeighbourMm", StraightenNeighbourMm);
+                this.Set(prefix + "StraightenMaxShiftMm", StraightenMaxShiftMm);
             }
             MepSettingsVersion = 1;
             Log.Info("Settings: the shared duct / tray / conduit settings were copied into each system's own (0.39.0).");
@@ -289,12 +289,12 @@ namespace TormeTia.Revit.Infrastructure
                         break;
                     case int _ when onDefault is int:
                         int i = (int)value;
-                        int d2 = (int)onDefault;
+                        int defaultInt = (int)onDefault;
                         // An int is reset when negative or above 1000 times a positive default,
                         // counted in long so the product cannot overflow; MaxPoints is also held
                         // to 1000..5000000 whatever its default, so 100000 stays and 999 or
                         // 6000000 goes back to 100000.
-                        off = (d2 > 0 && (i < 0 || i > d2 * 1000L)) || (prop.Name == "MaxPoints" && (i < 1000 || i > 5000000));
+                        off = (defaultInt > 0 && (i < 0 || i > defaultInt * 1000L)) || (prop.Name == "MaxPoints" && (i < 1000 || i > 5000000));
                         break;
                     default:
                         if (value is string str)
@@ -326,9 +326,9 @@ namespace TormeTia.Revit.Infrastructure
                 lock (FileSync)
                 {
                     // Write to a temporary file and swap it into place once flushed, so settings.xml is never half-written.
-                    string text = FilePath + ".tmp";
+                    string tempPath = FilePath + ".tmp";
                     // File.Create truncates any .tmp left over from an earlier failed save.
-                    using (FileStream fileStream = File.Create(text))
+                    using (FileStream fileStream = File.Create(tempPath))
                     {
                         serializer.Serialize(fileStream, this);
                         // Flush(true) forces the data to disk before the swap, so a crash cannot
@@ -341,28 +341,28 @@ namespace TormeTia.Revit.Infrastructure
                         {
                             // File.Replace moves the old settings.xml to settings.xml.bak in the
                             // same step, which is the backup ReadFile falls back to.
-                            File.Replace(text, FilePath, FilePath + ".bak", ignoreMetadataErrors: true);
+                            File.Replace(tempPath, FilePath, FilePath + ".bak", ignoreMetadataErrors: true);
                         }
                         catch (IOException ex)
                         {
                             Log.Info("Save settings: swap refused (" + ex.Message + "), copied over");
                             // The fallback copies over settings.xml without making a new backup,
                             // so settings.xml.bak keeps whatever it held before.
-                            File.Copy(text, FilePath, overwrite: true);
-                            File.Delete(text);
+                            File.Copy(tempPath, FilePath, overwrite: true);
+                            File.Delete(tempPath);
                         }
                     }
                     else
                     {
                         // With no existing file there is nothing to back up, so the temporary file
                         // is simply renamed.
-                        File.Move(text, FilePath);
+                        File.Move(tempPath, FilePath);
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Log.LogError(ex2, "Save settings");
+                Log.LogError(ex, "Save settings");
             }
         }
 

@@ -47,8 +47,8 @@ namespace TormeTia.Revit.Services
 		{
 			get
 			{
-				string[] array = (this.RowColumns ?? "").Split(',', global::System.StringSplitOptions.None);
-				return global::System.Linq.Enumerable.ToArray<int>(global::System.Linq.Enumerable.Select<int, int>(global::System.Linq.Enumerable.Range(0, this.Rows), (int index) => (index >= array.Length || !int.TryParse(array[index].Trim(), out int num)) ? 1 : global::System.Math.Max(1, global::System.Math.Min(8, num))));
+				string[] entries = (this.RowColumns ?? "").Split(',', global::System.StringSplitOptions.None);
+				return global::System.Linq.Enumerable.ToArray<int>(global::System.Linq.Enumerable.Select<int, int>(global::System.Linq.Enumerable.Range(0, this.Rows), (int index) => (index >= entries.Length || !int.TryParse(entries[index].Trim(), out int columns)) ? 1 : global::System.Math.Max(1, global::System.Math.Min(8, columns))));
 			}
 		}
 
@@ -60,8 +60,8 @@ namespace TormeTia.Revit.Services
 		{
 			get
 			{
-				string[] arr = global::System.Linq.Enumerable.ToArray<string>(global::System.Linq.Enumerable.Select<string, string>(((this.Cells ?? "").Split(',', global::System.StringSplitOptions.None)), s => s.Trim()));
-				return global::System.Linq.Enumerable.ToArray<string>(global::System.Linq.Enumerable.Select<int, string>(global::System.Linq.Enumerable.Range(0, global::System.Linq.Enumerable.Sum(this.ColumnsOf)), (int index) => (index >= arr.Length || !global::System.Linq.Enumerable.Contains<string>(WindowLayout2.TypeCodes, arr[index])) ? "FIX" : arr[index]));
+				string[] codes = global::System.Linq.Enumerable.ToArray<string>(global::System.Linq.Enumerable.Select<string, string>(((this.Cells ?? "").Split(',', global::System.StringSplitOptions.None)), s => s.Trim()));
+				return global::System.Linq.Enumerable.ToArray<string>(global::System.Linq.Enumerable.Select<int, string>(global::System.Linq.Enumerable.Range(0, global::System.Linq.Enumerable.Sum(this.ColumnsOf)), (int index) => (index >= codes.Length || !global::System.Linq.Enumerable.Contains<string>(WindowLayout2.TypeCodes, codes[index])) ? "FIX" : codes[index]));
 			}
 		}
 
@@ -70,12 +70,12 @@ namespace TormeTia.Revit.Services
 		/// </summary>
 		public string WidthsOf(int row)
 		{
-			string[] array = (this.ColumnWidths ?? "").Split('|', global::System.StringSplitOptions.None);
-			if (row >= array.Length)
+			string[] rows = (this.ColumnWidths ?? "").Split('|', global::System.StringSplitOptions.None);
+			if (row >= rows.Length)
 			{
 				return "";
 			}
-			return array[row];
+			return rows[row];
 		}
 
 		/// <summary>
@@ -118,17 +118,17 @@ namespace TormeTia.Revit.Services
 			WindowSizes windowSizes = new WindowSizes();
 			// Pieces without a name before '=' and unknown field names are ignored. A field whose
 			// value fails to parse keeps its default.
-			foreach (string text in (data ?? "").Split(';', global::System.StringSplitOptions.None))
+			foreach (string piece in (data ?? "").Split(';', global::System.StringSplitOptions.None))
 			{
-				int num = text.IndexOf('=');
-				if (num > 0)
+				int separator = piece.IndexOf('=');
+				if (separator > 0)
 				{
-					global::System.Reflection.FieldInfo field = typeof(WindowSizes).GetField(text.Substring(0, num));
+					global::System.Reflection.FieldInfo field = typeof(WindowSizes).GetField(piece.Substring(0, separator));
 					if (!(field == null))
 					{
 						try
 						{
-							field.SetValue(windowSizes, global::System.Convert.ChangeType(text.Substring(num + 1), field.FieldType, global::System.Globalization.CultureInfo.InvariantCulture));
+							field.SetValue(windowSizes, global::System.Convert.ChangeType(piece.Substring(separator + 1), field.FieldType, global::System.Globalization.CultureInfo.InvariantCulture));
 						}
 						catch (global::System.FormatException)
 						{
