@@ -388,7 +388,7 @@ namespace Accounts
             // share one mesh.
             if (hoverPoint != null)
             {
-                AddMarker(hoverPoint, scale.ScaleAt(hoverPoint) * 5.0, right, up, forward, markerPoints, markerIndices);
+                AddMarker(hoverPoint, scale.ScaleAt(hoverPoint) * MarkerSizePixels, right, up, forward, markerPoints, markerIndices);
             }
             foreach (DimPointServer.Measurement segment in segments)
             {
@@ -406,8 +406,8 @@ namespace Accounts
                     Autodesk.Revit.DB.XYZ offset = side * ((double)(i - 1) * pixel);
                     AddLine(segment.Start + offset, segment.End + offset, DimPointServer.LineColor, lineVertices, lineColors, lineIndices);
                 }
-                AddMarker(segment.Start, scale.ScaleAt(segment.Start) * 5.0, right, up, forward, markerPoints, markerIndices);
-                AddMarker(segment.End, scale.ScaleAt(segment.End) * 5.0, right, up, forward, markerPoints, markerIndices);
+                AddMarker(segment.Start, scale.ScaleAt(segment.Start) * MarkerSizePixels, right, up, forward, markerPoints, markerIndices);
+                AddMarker(segment.End, scale.ScaleAt(segment.End) * MarkerSizePixels, right, up, forward, markerPoints, markerIndices);
                 Autodesk.Revit.DB.XYZ labelOrigin;
                 double labelWidth;
                 double labelHeight;

@@ -334,8 +334,8 @@ namespace Accounts
                     // Side arrows start at the pipe surface (radius) plus 3 px. Extend and retract
                     // start 3 px from the end point itself. Each arrow is 32 px long at its own
                     // depth.
-                    XYZ origin = anchor + axis * ((t ? 0.0 : this.pipeRadius) + 3.0 * scale) + outward;
-                    result.Add(new AdjustmentState { Index = end, Direction = direction, StartPoint = origin, EndPoint = origin + axis * (32.0 * scale), Distance = scale });
+                    XYZ origin = anchor + axis * ((t ? 0.0 : this.pipeRadius) + ArrowGap * scale) + outward;
+                    result.Add(new AdjustmentState { Index = end, Direction = direction, StartPoint = origin, EndPoint = origin + axis * (ArrowLength * scale), Distance = scale });
                 }
             }
             if (withMiddle)
@@ -358,7 +358,7 @@ namespace Accounts
                 {
                     // The two centres stand radius + 6 px to either side, so the circles are 12 px
                     // apart at their nearest points.
-                    XYZ center = bulge + side * ((t ? 1 : -1) * (radius + 6.0 * arcScale));
+                    XYZ center = bulge + side * ((t ? 1 : -1) * (radius + CurveSpacing * arcScale));
                     List<XYZ> polyline = new List<XYZ>();
                     for (int point = 0; point <= 24; point++)
                     {
@@ -558,12 +558,12 @@ namespace Accounts
                 if (target.Points != null)
                 {
                     // Curved arrow: a ribbon along the polyline.
-                    AddCurvedArrow(target, order, 1.5, order * (target.Distance * 2.0), OutlineColor, vertices, colors, result);
+                    AddCurvedArrow(target, order, OutlineWidth, order * (target.Distance * OutlineShift), OutlineColor, vertices, colors, result);
                     AddCurvedArrow(target, order, 0.0, XYZ.Zero, color, vertices, colors, result);
                 }
                 else
                 {
-                    AddStraightArrow(target, order, 1.5, order * (target.Distance * 2.0), OutlineColor, vertices, colors, result);
+                    AddStraightArrow(target, order, OutlineWidth, order * (target.Distance * OutlineShift), OutlineColor, vertices, colors, result);
                     AddStraightArrow(target, order, 0.0, XYZ.Zero, color, vertices, colors, result);
                 }
             }
@@ -652,7 +652,7 @@ namespace Accounts
             // The outline adds the bias to the widths and the ends.
             double radius = (2.25 + bias) * scale;
             double half = (6.5 + bias) * scale;
-            double extent = 11.0 * scale;
+            double extent = HeadLength * scale;
             XYZ origin = target.StartPoint - along * (bias * scale) + offset;
             XYZ otherSide = target.EndPoint - along * extent + offset;
             XYZ tip = target.EndPoint + along * (bias * scale * 2.0) + offset;

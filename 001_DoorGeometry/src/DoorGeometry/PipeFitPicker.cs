@@ -173,7 +173,7 @@ public static partial class PipeFitPicker
   public static XYZ PickPointWithRetries(UIDocument uiDocument, PickSession session, string prompt)
   {
     bool pickedOnPlane;
-    return PickRawPoint(uiDocument, session, prompt, 5, out pickedOnPlane);
+    return PickRawPoint(uiDocument, session, prompt, RetryPickNumber, out pickedOnPlane);
   }
 
   /// <summary>
@@ -206,7 +206,7 @@ public static partial class PipeFitPicker
     SketchPlane sketchPlane = activeView.SketchPlane;
     // A plane is usable when its normal is within about 72.5 degrees of the view direction (|cos|
     // ≥ 0.3). An edge-on plane would project picks badly.
-    if (sketchPlane != null && Math.Abs(sketchPlane.GetPlane().Normal.DotProduct(viewDirection)) >= 0.3)
+    if (sketchPlane != null && Math.Abs(sketchPlane.GetPlane().Normal.DotProduct(viewDirection)) >= MinPlaneAlignment)
     {
       Log.Info($"Point pick: the view's work plane '{sketchPlane.Name}' is used");
       return null;

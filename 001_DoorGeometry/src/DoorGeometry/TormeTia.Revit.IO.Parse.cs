@@ -335,8 +335,8 @@ internal static class DoorFamilyBuilder3
 
                 // Default values match the planes created below: X0 of 1000 from the origin plane
                 // at -1000 puts minX at 0, and DX of 100 puts maxX at 100.
-                familyManager.Set(parameters["X0"], toInternal(1000d));
-                familyManager.Set(parameters["Y0"], toInternal(1000d));
+                familyManager.Set(parameters["X0"], toInternal(OriginOffset));
+                familyManager.Set(parameters["Y0"], toInternal(OriginOffset));
                 familyManager.Set(parameters["DX"], toInternal(100d));
                 familyManager.Set(parameters["DY"], toInternal(100d));
                 familyManager.Set(parameters["Z0"], 0d);
@@ -344,8 +344,8 @@ internal static class DoorFamilyBuilder3
                 // The extrusion end is tied to Z1, so the box height follows DZ and its base
                 // follows Z0.
                 familyManager.SetFormula(parameters["Z1"], "Z0 + DZ");
-                ReferencePlane originX = CreateReferencePlane(familyDocument, planView, true, -1000d);
-                ReferencePlane originY = CreateReferencePlane(familyDocument, planView, false, -1000d);
+                ReferencePlane originX = CreateReferencePlane(familyDocument, planView, true, -OriginOffset);
+                ReferencePlane originY = CreateReferencePlane(familyDocument, planView, false, -OriginOffset);
                 // The origin planes are pinned so that the X0 and Y0 dimensions move the box and
                 // not the origin.
                 originX.Pinned = (originY.Pinned = true);
@@ -527,12 +527,12 @@ internal static class DoorFamilyBuilder3
                         SpecTypeId.Length, true);
                 }
 
-                familyManager.Set(parameters["X0"], toInternal(1000d));
-                familyManager.Set(parameters["Y0"], toInternal(1000d));
+                familyManager.Set(parameters["X0"], toInternal(OriginOffset));
+                familyManager.Set(parameters["Y0"], toInternal(OriginOffset));
                 familyManager.Set(parameters["DX"], toInternal(100d));
                 familyManager.Set(parameters["DY"], toInternal(100d));
-                ReferencePlane originX = CreateReferencePlane(familyDocument, planView, true, -1000d);
-                ReferencePlane originY = CreateReferencePlane(familyDocument, planView, false, -1000d);
+                ReferencePlane originX = CreateReferencePlane(familyDocument, planView, true, -OriginOffset);
+                ReferencePlane originY = CreateReferencePlane(familyDocument, planView, false, -OriginOffset);
                 originX.Pinned = (originY.Pinned = true);
                 ReferencePlane minX = CreateReferencePlane(familyDocument, planView, true, 0d);
                 ReferencePlane maxX = CreateReferencePlane(familyDocument, planView, true, 100d);

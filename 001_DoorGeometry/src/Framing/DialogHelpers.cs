@@ -27,7 +27,7 @@ internal static class DialogHelpers
     {
         Grid grid = new() { Margin = new Thickness(0, 2, 0, 2) };
         // This width matches LabelColumnWidth, so labels in separate rows line up.
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(LabelColumnWidth) });
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         TextBlock labelBlock = new() { Text = label, Foreground = Brushes.DimGray, VerticalAlignment = VerticalAlignment.Center };
         // The label stays in column 0 by default, and the control takes the remaining width.

@@ -190,29 +190,29 @@ internal sealed class SectionView : FrameworkElement
 			// for the beam zone under the floor above. For example, with heightAbove 3000 the
 			// ceiling is at min(2700, 2350) = 2350.
 			double ceilingHeight = Math.Min(2700.0, floorAboveBottom - 450.0);
-			AddItem("Floor of the level below", ElementKind.Floor, 0.0 - heightBelow - 200.0, 0.0 - heightBelow, Box(0.0, 0.0, 10000.0, 4400.0), new double[][] { Span(0.0, 10000.0) });
+			AddItem("Floor of the level below", ElementKind.Floor, 0.0 - heightBelow - 200.0, 0.0 - heightBelow, Box(0.0, 0.0, SampleWidth, SampleDepth), new double[][] { Span(0.0, SampleWidth) });
 			AddItem("Armchair on the level below", ElementKind.Furniture, 0.0 - heightBelow, 0.0 - heightBelow + 800.0, Box(4400.0, 1800.0, 5200.0, 2600.0), new double[][] { Span(4400.0, 5200.0) });
 			AddItem("Raised floor on the level below (150)", ElementKind.Floor, 0.0 - heightBelow, 0.0 - heightBelow + 150.0, Box(4300.0, 2700.0, 5700.0, 3200.0), new double[][] { Span(5300.0, 5700.0) });
-			AddItem("Floor of this level (with an opening)", ElementKind.Floor, -200.0, 0.0, Subtract(Box(0.0, 0.0, 10000.0, 4400.0), Box(4000.0, 1400.0, 6000.0, 3400.0)), new double[][]
+			AddItem("Floor of this level (with an opening)", ElementKind.Floor, -200.0, 0.0, Subtract(Box(0.0, 0.0, SampleWidth, SampleDepth), Box(4000.0, 1400.0, 6000.0, 3400.0)), new double[][]
 			{
 				Span(0.0, 4000.0),
-				Span(6000.0, 10000.0)
+				Span(6000.0, SampleWidth)
 			});
-			AddItem("Wall", ElementKind.Wall, 0.0, floorAboveBottom, Group(Box(0.0, 0.0, 200.0, 1400.0), Box(0.0, 3000.0, 200.0, 4400.0)), new double[][] { Span(0.0, 200.0) });
+			AddItem("Wall", ElementKind.Wall, 0.0, floorAboveBottom, Group(Box(0.0, 0.0, 200.0, 1400.0), Box(0.0, 3000.0, 200.0, SampleDepth)), new double[][] { Span(0.0, 200.0) });
 			AddItem("Window (sill 900, head 2100)", ElementKind.Window, 900.0, 2100.0, Box(0.0, 1400.0, 200.0, 3000.0), new double[][] { Span(0.0, 200.0) });
 			AddItem("Wall under the window", ElementKind.Wall, 0.0, 900.0, Box(0.0, 1400.0, 200.0, 3000.0));
 			AddItem("Wall over the window", ElementKind.Wall, 2100.0, floorAboveBottom, Box(0.0, 1400.0, 200.0, 3000.0));
-			AddItem("Wall", ElementKind.Wall, 0.0, floorAboveBottom, Box(9800.0, 0.0, 10000.0, 4400.0), new double[][] { Span(9800.0, 10000.0) });
+			AddItem("Wall", ElementKind.Wall, 0.0, floorAboveBottom, Box(9800.0, 0.0, SampleWidth, SampleDepth), new double[][] { Span(9800.0, SampleWidth) });
 			AddItem("Desk (750 high)", ElementKind.Furniture, 0.0, 750.0, Box(1000.0, 3300.0, 2400.0, 4200.0), new double[][] { Span(1000.0, 2400.0) });
 			AddItem("Low wall (1000 high)", ElementKind.Wall, 0.0, 1000.0, Box(3000.0, 0.0, 3150.0, 2400.0), new double[][] { Span(3000.0, 3150.0) });
-			AddItem("Floor of the level above", ElementKind.Floor, floorAboveBottom, num, Subtract(Box(0.0, 0.0, 10000.0, 4400.0), Box(6900.0, 400.0, 9700.0, 1400.0)), new double[][]
+			AddItem("Floor of the level above", ElementKind.Floor, floorAboveBottom, num, Subtract(Box(0.0, 0.0, SampleWidth, SampleDepth), Box(6900.0, 400.0, 9700.0, 1400.0)), new double[][]
 			{
 				Span(0.0, 6900.0),
-				Span(9700.0, 10000.0)
+				Span(9700.0, SampleWidth)
 			});
-			AddItem("Beam under the floor above", ElementKind.Beam, floorAboveBottom - 450.0, floorAboveBottom, Box(5200.0, 0.0, 5500.0, 4400.0), new double[][] { Span(5200.0, 5500.0) });
-			AddItem("Ceiling", ElementKind.Ceiling, ceilingHeight, ceilingHeight + 30.0, Box(200.0, 0.0, 6900.0, 4400.0), new double[][] { Span(200.0, 6900.0) });
-			AddItem("Duct above the ceiling", ElementKind.Duct, ceilingHeight + 60.0, Math.Min(ceilingHeight + 310.0, floorAboveBottom - 10.0), Box(3500.0, 0.0, 4100.0, 4400.0), new double[][] { Span(3500.0, 4100.0) });
+			AddItem("Beam under the floor above", ElementKind.Beam, floorAboveBottom - 450.0, floorAboveBottom, Box(5200.0, 0.0, 5500.0, SampleDepth), new double[][] { Span(5200.0, 5500.0) });
+			AddItem("Ceiling", ElementKind.Ceiling, ceilingHeight, ceilingHeight + 30.0, Box(200.0, 0.0, 6900.0, SampleDepth), new double[][] { Span(200.0, 6900.0) });
+			AddItem("Duct above the ceiling", ElementKind.Duct, ceilingHeight + 60.0, Math.Min(ceilingHeight + 310.0, floorAboveBottom - 10.0), Box(3500.0, 0.0, 4100.0, SampleDepth), new double[][] { Span(3500.0, 4100.0) });
 			AddItem("Light under the ceiling", ElementKind.Light, ceilingHeight - 80.0, ceilingHeight, Box(1200.0, 1600.0, 1800.0, 2200.0), new double[][] { Span(1200.0, 1800.0) });
 			// There are at least 10 risers, each about 180 high. For example, 3000 / 180 ≈ 17
 			// risers of about 176.5, spread over a 2800-long run. The loop adds one step fewer
@@ -350,7 +350,7 @@ internal sealed class SectionView : FrameworkElement
 		private void Layout()
 		{
 			double width = Math.Max(100.0, base.ActualWidth);
-			scaleX = (width - 118.0 - 12.0) / 10000.0;
+			scaleX = (width - LeftMargin - RightMargin) / SampleWidth;
 			minElevation = 0.0 - heightBelow - 450.0;
 			maxElevation = heightAbove + 300.0;
 			// The margins taken off the height (top title, gap, plan title, info box) must match
@@ -359,7 +359,7 @@ internal sealed class SectionView : FrameworkElement
 			double sharedHeight = Math.Max(120.0, base.ActualHeight - 26.0 - 26.0 - 46.0 - 44.0);
 			// The plan keeps the sample's 10000:4400 aspect ratio, but never takes more than 40%
 			// of the shared height.
-			double planHeight = Math.Min(4400.0 * scaleX, sharedHeight * 0.4);
+			double planHeight = Math.Min(SampleDepth * scaleX, sharedHeight * 0.4);
 			sectionTop = 26.0;
 			sectionBottom = sectionTop + sharedHeight - planHeight;
 			planTop = sectionBottom + 26.0;
@@ -369,7 +369,7 @@ internal sealed class SectionView : FrameworkElement
 
 		private double ToX(double x)
 		{
-			return 118.0 + x * scaleX;
+			return LeftMargin + x * scaleX;
 		}
 
 		private double ToY(double elevation)
@@ -391,7 +391,7 @@ internal sealed class SectionView : FrameworkElement
 
 		private Transform PlanTransform()
 		{
-			return new MatrixTransform(scaleX, 0.0, 0.0, (planBottom - planTop) / 4400.0, 118.0, planTop);
+			return new MatrixTransform(scaleX, 0.0, 0.0, (planBottom - planTop) / SampleDepth, LeftMargin, planTop);
 		}
 
 		private int HitPlane(double y)
@@ -425,14 +425,14 @@ internal sealed class SectionView : FrameworkElement
 			Layout();
 			if (position.Y >= sectionTop && position.Y <= sectionBottom)
 			{
-				Point location = new Point((position.X - 118.0) / scaleX, FromY(position.Y));
+				Point location = new Point((position.X - LeftMargin) / scaleX, FromY(position.Y));
 				// The last matching item in insertion order wins. Items added later, such as the
 				// window over its wall, therefore take the hover.
 				return items.LastOrDefault((SectionItem item) => item.Spans.Any((Rect r) => r.Contains(location)));
 			}
 			if (position.Y >= planTop && position.Y <= planBottom)
 			{
-				Point point = new Point((position.X - 118.0) / scaleX, (position.Y - planTop) / (planBottom - planTop) * 4400.0);
+				Point point = new Point((position.X - LeftMargin) / scaleX, (position.Y - planTop) / (planBottom - planTop) * SampleDepth);
 				// The hit test uses the same order as drawing, and LastOrDefault picks the topmost
 				// painted shape. Not-drawn items are excluded even though their outlines may be
 				// visible.
@@ -531,7 +531,7 @@ internal sealed class SectionView : FrameworkElement
 		{
 			double actualWidth = base.ActualWidth;
 			double left = ToX(0.0);
-			double right = ToX(10000.0);
+			double right = ToX(SampleWidth);
 			double top = Clamp(PlaneHeight(0));
 			double cut = Clamp(PlaneHeight(1));
 			double bottom = Clamp(PlaneHeight(2));
@@ -592,7 +592,7 @@ internal sealed class SectionView : FrameworkElement
 				string name = levelLine.Item2;
 				bool isCurrent = levelLine.Item3;
 				double y = ToY(height);
-				dc.DrawLine(LevelPen, new Point(4.0, y), new Point(actualWidth - 12.0, y));
+				dc.DrawLine(LevelPen, new Point(4.0, y), new Point(actualWidth - RightMargin, y));
 				DrawText(dc, Truncate(name, 18), 6.0, y - 15.0, 11.0, isCurrent ? Brushes.Black : Brushes.DimGray, isCurrent);
 				DrawText(dc, isCurrent ? "this view" : LengthUnits.FormatLengthWithUnit(levelElevation + height), 6.0, y + 1.0, 10.0, Brushes.Gray);
 			}
@@ -618,7 +618,7 @@ internal sealed class SectionView : FrameworkElement
 				Pen pen = new Pen(new SolidColorBrush(ViewRangeWindow.LayerColors[j]), (j == 1) ? 3.0 : 2.0);
 				pen.DashStyle = ((unlimited || offPicture) ? new DashStyle(new double[2] { 3.0, 3.0 }, 0.0) : null);
 				Pen pen2 = pen;
-				dc.DrawLine(pen2, new Point(left - 8.0, lineY), new Point(actualWidth - 12.0, lineY));
+				dc.DrawLine(pen2, new Point(left - 8.0, lineY), new Point(actualWidth - RightMargin, lineY));
 				string label = PlanViewRangeSettings.PlaneNames[j] + "  " + (unlimited ? "Unlimited" : (Signed(planeHeight) + (offPicture ? ((planeHeight > maxElevation) ? "  ▲ off the picture" : "  ▼ off the picture") : "")));
 				if (j == 1)
 				{
@@ -634,7 +634,7 @@ internal sealed class SectionView : FrameworkElement
 					labelY += (labelBelow ? 15 : (-15));
 				}
 				labelYs.Add(labelY);
-				DrawRightLabel(dc, label, actualWidth - 12.0 - 4.0, labelY, ViewRangeWindow.LayerColors[j]);
+				DrawRightLabel(dc, label, actualWidth - RightMargin - 4.0, labelY, ViewRangeWindow.LayerColors[j]);
 			}
 			dc.DrawRectangle(null, FramePen, new Rect(new Point(left, sectionTop), new Point(right, sectionBottom)));
 		}
@@ -659,7 +659,7 @@ internal sealed class SectionView : FrameworkElement
 		private void DrawPlan(DrawingContext dc)
 		{
 			double left = ToX(0.0);
-			double right = ToX(10000.0);
+			double right = ToX(SampleWidth);
 			DrawText(dc, settings.IsFloorPlanView ? "WHAT THE CEILING PLAN SHOWS (looking up from the cut plane)" : "WHAT THE PLAN SHOWS (looking down from the cut plane)", 6.0, planTop - 20.0, 11.0, Brushes.Black, bold: true);
 			Rect rect = new Rect(new Point(left, planTop), new Point(right, planBottom));
 			dc.DrawRectangle(Background, FramePen, rect);
@@ -750,7 +750,7 @@ internal sealed class SectionView : FrameworkElement
 
 		private void DrawInfo(DrawingContext dc)
 		{
-			double boxWidth = base.ActualWidth - 12.0 - 6.0;
+			double boxWidth = base.ActualWidth - RightMargin - 6.0;
 			string text;
 			if (hovered != null)
 			{

@@ -193,9 +193,8 @@ public sealed class SurfaceDialog : System.Windows.Window
 		base.PreviewKeyDown += delegate(object? _s, KeyEventArgs _e)
 		{
 			// Swallows an Esc within 800 ms of opening, so a key press still waiting from ending
-			// the pick does not cancel the dialog at once. This is the same number as
-			// EscapeGuardMilliseconds.
-			if (_e.Key == Key.Escape && (DateTime.Now - openedAt).TotalMilliseconds < 800.0)
+			// the pick does not cancel the dialog at once.
+			if (_e.Key == Key.Escape && (DateTime.Now - openedAt).TotalMilliseconds < EscapeGuardMilliseconds)
 			{
 				_e.Handled = true;
 				Log.Info("Pick to Surface: an Esc right after the dialog opened was ignored");

@@ -30,8 +30,7 @@ public class WorksharingUserReport : RevitCommandBase
     /// </summary>
     private const string NoName = "(no name)";
     /// <summary>
-    /// Most view names kept per user for the log; the loop compares against the literal 15, not
-    /// this constant.
+    /// Most view names kept per user for the log.
     /// </summary>
     private const int ReviewListSize = 15;
 
@@ -103,7 +102,7 @@ public class WorksharingUserReport : RevitCommandBase
                 viewsByType[view.ViewType] = viewsByType.TryGetValue(view.ViewType, out var value) ? (value + 1) : 1;
                 UserTally userTally = GetTally(creator, tallies);
                 userTally.ViewsCreated++;
-                if (userTally.ViewNames.Count < 15)
+                if (userTally.ViewNames.Count < ReviewListSize)
                 {
                     // The last changer is shown only when it differs from the creator, keeping the
                     // list short.

@@ -75,11 +75,11 @@ namespace RevitBoard.Checks
 
             // Section box extents in feet: half its length capped at 1.2 m, 1.5 m behind, 0.4 m ahead,
             // 1.2 m below and 0.3 m above.
-            double rad = Math.Min(length / 2 + 1.6404199475065615, 3.9370078740157473);
-            const double behind = 4.921259842519684;
-            const double ahead = 1.3123359580052494;
-            const double below = 3.9370078740157473;
-            const double top = 0.9842519685039368;
+            double rad = Math.Min(length / 2 + 0.5 * FeetPerMetre, 1.2 * FeetPerMetre);
+            const double behind = 1.5 * FeetPerMetre;
+            const double ahead = 0.4 * FeetPerMetre;
+            const double below = 1.2 * FeetPerMetre;
+            const double top = 0.3 * FeetPerMetre;
 
             return new Camera
             {
@@ -93,10 +93,10 @@ namespace RevitBoard.Checks
                     BasisX = new Vec(along.X, along.Y, 0), BasisY = new Vec(across.X, across.Y, 0), BasisZ = new Vec(0, 0, 1),
                     Min = new Vec(-rad, -behind, -below), Max = new Vec(rad, ahead, top)
                 },
-                ZoomMin = new Vec(mid.X - along.X * (rad + 1.3123359580052494) - across.X * 1.2 * FeetPerMetre,
-                    mid.Y - along.Y * (rad + 1.3123359580052494) - across.Y * 1.2 * FeetPerMetre, f.Z - FeetPerMetre),
-                ZoomMax = new Vec(mid.X + along.X * (rad + 1.3123359580052494) + across.X * 0.4 * FeetPerMetre,
-                    mid.Y + along.Y * (rad + 1.3123359580052494) + across.Y * 0.4 * FeetPerMetre, f.Z + top),
+                ZoomMin = new Vec(mid.X - along.X * (rad + 0.4 * FeetPerMetre) - across.X * 1.2 * FeetPerMetre,
+                    mid.Y - along.Y * (rad + 0.4 * FeetPerMetre) - across.Y * 1.2 * FeetPerMetre, f.Z - FeetPerMetre),
+                ZoomMax = new Vec(mid.X + along.X * (rad + 0.4 * FeetPerMetre) + across.X * 0.4 * FeetPerMetre,
+                    mid.Y + along.Y * (rad + 0.4 * FeetPerMetre) + across.Y * 0.4 * FeetPerMetre, f.Z + top),
                 DisplayStyle = 4, SourceViewName = "Ceiling gap check"
             };
         }

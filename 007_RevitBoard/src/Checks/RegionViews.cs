@@ -13,7 +13,7 @@ namespace RevitBoard.Checks
     public static class RegionViews
     {
         /// <summary>
-        /// Feet per metre. The distances below are written directly in feet.
+        /// Feet per metre.
         /// </summary>
         const double FeetPerMetre = 3.280839895013123;
 
@@ -22,16 +22,16 @@ namespace RevitBoard.Checks
             // The view and section box are centred on the middle of the region's bounds.
             double cx = (r.MinX + r.MaxX) / 2, cy = (r.MinY + r.MaxY) / 2, cz = (r.MinZ + r.MaxZ) / 2;
             // the box 30 cm larger than the spot on each side, and at least 80 cm across
-            double hx = Math.Max((r.MaxX - r.MinX) / 2 + 0.9842519685039368, 1.3123359580052494);
-            double hy = Math.Max((r.MaxY - r.MinY) / 2 + 0.9842519685039368, 1.3123359580052494);
-            double hz = Math.Max((r.MaxZ - r.MinZ) / 2 + 0.9842519685039368, 1.3123359580052494);
+            double hx = Math.Max((r.MaxX - r.MinX) / 2 + 0.3 * FeetPerMetre, 0.4 * FeetPerMetre);
+            double hy = Math.Max((r.MaxY - r.MinY) / 2 + 0.3 * FeetPerMetre, 0.4 * FeetPerMetre);
+            double hz = Math.Max((r.MaxZ - r.MinZ) / 2 + 0.3 * FeetPerMetre, 0.4 * FeetPerMetre);
             // iso: looking down, down by 1.15 per unit across
             double vx = 1, vy = 1, vz = -1.15, vl = Math.Sqrt(vx * vx + vy * vy + vz * vz);
             vx /= vl; vy /= vl; vz /= vl;
             // up = right × forward, normalised, with cross(forward, worldUp) as right
             double rx = -vz * vx, ry = -vz * vy, rz = 1 - vz * vz, rl = Math.Sqrt(rx * rx + ry * ry + rz * rz);
             // 20 m behind the spot along the view
-            double back = 65.61679790026245;
+            double back = 20 * FeetPerMetre;
             return new Camera
             {
                 IsPerspective = false,
@@ -56,7 +56,7 @@ namespace RevitBoard.Checks
         {
             // Two centimetres in feet, added on every side. A flat region with a zero extent still
             // gets a 4 cm thick box.
-            double halfDepth = 0.06561679790026247;
+            double halfDepth = 0.02 * FeetPerMetre;
             double x = (r.MinX + r.MaxX) / 2, y = (r.MinY + r.MaxY) / 2, z = (r.MinZ + r.MaxZ) / 2;
             return new Box
             {

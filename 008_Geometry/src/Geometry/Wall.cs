@@ -334,7 +334,7 @@ namespace Geometry
                 var varianceX = sumXX / count - meanX * meanX;
                 // When the positions along the axis barely vary the slope is undefined, so it is
                 // set to zero and only the offset is fitted.
-                newSlope = varianceX > 0.01 ? (sumXY / count - meanX * meanY) / varianceX : 0;
+                newSlope = varianceX > MinimumSpread ? (sumXY / count - meanX * meanY) / varianceX : 0;
                 newOffset = meanY - newSlope * meanX;
             }
         }

@@ -71,7 +71,7 @@ namespace Measurements
             // otherwise a default fraction.
             double bite = nearest != null && nearest.Nominal() > 0.0
                 ? (nearest.Nominal() - nearest.Tolerance()) / (2.0 * nearest.Nominal())
-                : 0.05;
+                : DefaultBiteFraction;
             // The bite is capped at 0.45 and floored at 0. With a bite of 0.05, derived 100 gives
             // a tolerance of 90.
             double derivedTolerance = derived * (1.0 - 2.0 * System.Math.Max(0.0, System.Math.Min(0.45, bite)));

@@ -11,7 +11,7 @@ namespace Measurements
         {
             // Rounds to whole 1/denominator inch steps, with halves rounded away from zero; 25.4
             // mm at 32 gives 32 units, shown as 1".
-            long units = (long)Math.Round(millimeters / 25.4 * (double)denominator, MidpointRounding.AwayFromZero);
+            long units = (long)Math.Round(millimeters / MillimetersPerInch * (double)denominator, MidpointRounding.AwayFromZero);
             long whole = units / denominator;
             // For negative input the remainder is negative, following C# truncating division.
             long remainder = units % denominator;
@@ -29,12 +29,12 @@ namespace Measurements
 
         public static string ToFeetAndInches(double millimeters, int denominator = 8)
         {
-            long units = (long)Math.Round(millimeters / 25.4 * (double)denominator, MidpointRounding.AwayFromZero);
+            long units = (long)Math.Round(millimeters / MillimetersPerInch * (double)denominator, MidpointRounding.AwayFromZero);
             long unitsPerFoot = 12L * denominator;
             long feet = units / unitsPerFoot;
             // Converts the leftover units back to millimetres so the inch part is re-rounded on
             // the same grid; 1 foot 6 1/2 inches gives 1'-6 1/2".
-            string inches = ToFractionalInches(units % unitsPerFoot * 25.4 / denominator, denominator);
+            string inches = ToFractionalInches(units % unitsPerFoot * MillimetersPerInch / denominator, denominator);
             return feet.ToString(CultureInfo.InvariantCulture) + "'-" + inches;
         }
 
