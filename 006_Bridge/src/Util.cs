@@ -187,8 +187,7 @@ namespace Bridge
         private void Quote(string p)
         {
             this.buffer.Append('"');
-            string text = p;
-            foreach (char value in text)
+            foreach (char value in p)
             {
                 switch (value)
                 {

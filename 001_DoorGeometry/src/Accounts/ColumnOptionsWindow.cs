@@ -577,20 +577,19 @@ namespace Accounts
 			{
 				sizes = new List<string>();
 			}
-			IList<string> list = sizes;
-			this.cbWidth.ItemsSource = list;
+			this.cbWidth.ItemsSource = sizes;
 			List<string> additional = new List<string>
 			{
 				NoDepthParam
 			};
-			additional.AddRange(list);
+			additional.AddRange(sizes);
 			this.cbDepth.ItemsSource = additional;
 			if (resetParameters && f != null)
 			{
 				// Picks the first name from a preferred list that the family actually has, and
 				// falls back to the first parameter of the family. Families whose Transparent flag
 				// is set try diameter names first.
-				this.settings.WidthParam = (ColumnOptionsWindow.FirstPresent(list, f.Transparent ? new string[]
+				this.settings.WidthParam = (ColumnOptionsWindow.FirstPresent(sizes, f.Transparent ? new string[]
 				{
 					"Diameter",
 					"D",
@@ -604,14 +603,14 @@ namespace Accounts
 					"bf",
 					"B",
 					"Width b"
-				}) ?? list.FirstOrDefault<string>()) ?? "";
+				}) ?? sizes.FirstOrDefault<string>()) ?? "";
 				ColumnFitOptions target = this.settings;
 				string depthParam;
 				if (!f.Transparent)
 				{
 					// The width parameter is left out so that a family with only "d" can't use the
 					// same parameter for both width and depth.
-					depthParam = (ColumnOptionsWindow.FirstPresent(list.Where(new Func<string, bool>(this.IsNotWidthParam)).ToList<string>(), new string[]
+					depthParam = (ColumnOptionsWindow.FirstPresent(sizes.Where(new Func<string, bool>(this.IsNotWidthParam)).ToList<string>(), new string[]
 					{
 						"h",
 						"Depth",

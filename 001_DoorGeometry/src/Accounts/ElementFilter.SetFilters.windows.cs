@@ -525,11 +525,10 @@ namespace Accounts
                 else
                 {
                     var canHide = CanHide(Name);
-                    bool flag = false;
                     // CanHide returns false for a name that belongs to the user's own filters,
                     // true for one made by this dialog before and null for an unknown name; only
                     // false is refused here, the others skip to the next group.
-                    if (!(canHide.GetValueOrDefault() == flag & canHide.HasValue))
+                    if (canHide != false)
                     {
                         continue;
                     }

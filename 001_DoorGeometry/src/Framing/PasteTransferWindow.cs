@@ -29,19 +29,18 @@ public sealed class PasteTransferWindow : Window
         base.Background = Brushes.White;
         base.FontFamily = new FontFamily("Segoe UI");
         base.FontSize = 13.0;
-        StackPanel stackPanel = new StackPanel();
-        stackPanel.Margin = new Thickness(20.0, 16.0, 20.0, 16.0);
-        StackPanel s = stackPanel;
-        s.Children.Add(new TextBlock
+        StackPanel panel = new StackPanel();
+        panel.Margin = new Thickness(20.0, 16.0, 20.0, 16.0);
+        panel.Children.Add(new TextBlock
         {
             Text = "Paste into '" + familyName + "'",
             FontSize = 15.0,
             FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
         });
-        s.Children.Add(Step("1", "Modify  ›  Paste ▾  ›  Aligned to Current View"));
-        s.Children.Add(Step("2", "Done"));
-        s.Children.Add(new TextBlock
+        panel.Children.Add(Step("1", "Modify  ›  Paste ▾  ›  Aligned to Current View"));
+        panel.Children.Add(Step("2", "Done"));
+        panel.Children.Add(new TextBlock
         {
             Text = "Cancel closes this family without saving.",
             Foreground = Brushes.Gray,
@@ -69,11 +68,10 @@ public sealed class PasteTransferWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0.0, 14.0, 0.0, 0.0)
         };
-        StackPanel stp = buttonRow;
-        stp.Children.Add(doneButton);
-        stp.Children.Add(cancelButton);
-        s.Children.Add(stp);
-        base.Content = s;
+        buttonRow.Children.Add(doneButton);
+        buttonRow.Children.Add(cancelButton);
+        panel.Children.Add(buttonRow);
+        base.Content = panel;
         // Closing with the title bar or Alt+F4 is turned into a cancel: the window stays open and
         // the caller decides, and only ConfirmClose lets it actually close.
         base.Closing += delegate(object? _, System.ComponentModel.CancelEventArgs e)

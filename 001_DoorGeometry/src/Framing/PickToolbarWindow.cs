@@ -54,12 +54,10 @@ public sealed class PickToolbarWindow : System.Windows.Window
 		base.BorderThickness = new Thickness(1.5);
 		base.FontFamily = new FontFamily("Segoe UI");
 		base.FontSize = 13.0;
-		StackPanel stackPanel = new StackPanel();
-		stackPanel.Orientation = Orientation.Horizontal;
-		stackPanel.Margin = new Thickness(10.0, 6.0, 8.0, 6.0);
-		StackPanel row = stackPanel;
+		StackPanel row = new StackPanel();
+		row.Orientation = Orientation.Horizontal;
+		row.Margin = new Thickness(10.0, 6.0, 8.0, 6.0);
 		this.buttonRow = row;
-		StackPanel stp = row;
 		TextBlock instructionText = new TextBlock
 		{
 			Text = instruction,
@@ -75,7 +73,6 @@ public sealed class PickToolbarWindow : System.Windows.Window
 			MinWidth = 150.0,
 			Margin = new Thickness(0.0, 0.0, 8.0, 0.0)
 		};
-		TextBlock textBlock2 = textBlock;
 		this.statusText = textBlock;
 		Button finishButton = ButtonStyles.CreateDefaultButton("✓ Finish");
 		finishButton.ToolTip = "Stop clicking and choose what to create (or press Esc)";
@@ -87,13 +84,13 @@ public sealed class PickToolbarWindow : System.Windows.Window
 		cancelButton.Click += OnCancelClicked;
 		if (!compact)
 		{
-			stp.Children.Add(instructionText);
-			stp.Children.Add(textBlock2);
+			row.Children.Add(instructionText);
+			row.Children.Add(textBlock);
 		}
-		stp.Children.Add(finishButton);
-		stp.Children.Add(removeLastButton);
-		stp.Children.Add(cancelButton);
-		base.Content = stp;
+		row.Children.Add(finishButton);
+		row.Children.Add(removeLastButton);
+		row.Children.Add(cancelButton);
+		base.Content = row;
 		base.MouseLeftButtonDown += delegate(object? _, MouseButtonEventArgs e)
 		{
 			// Dragging starts only on the background, panels and text, so clicks on the buttons

@@ -184,8 +184,7 @@ internal sealed class SectionView : FrameworkElement
 
 		private void BuildSample()
 		{
-			double num = heightAbove;
-			double floorAboveBottom = num - 200.0;
+			double floorAboveBottom = heightAbove - 200.0;
 			// The ceiling sits at 2700, or lower if the storey is short, so that 450 still remains
 			// for the beam zone under the floor above. For example, with heightAbove 3000 the
 			// ceiling is at min(2700, 2350) = 2350.
@@ -205,7 +204,7 @@ internal sealed class SectionView : FrameworkElement
 			AddItem("Wall", ElementKind.Wall, 0.0, floorAboveBottom, Box(9800.0, 0.0, SampleWidth, SampleDepth), new double[][] { Span(9800.0, SampleWidth) });
 			AddItem("Desk (750 high)", ElementKind.Furniture, 0.0, 750.0, Box(1000.0, 3300.0, 2400.0, 4200.0), new double[][] { Span(1000.0, 2400.0) });
 			AddItem("Low wall (1000 high)", ElementKind.Wall, 0.0, 1000.0, Box(3000.0, 0.0, 3150.0, 2400.0), new double[][] { Span(3000.0, 3150.0) });
-			AddItem("Floor of the level above", ElementKind.Floor, floorAboveBottom, num, Subtract(Box(0.0, 0.0, SampleWidth, SampleDepth), Box(6900.0, 400.0, 9700.0, 1400.0)), new double[][]
+			AddItem("Floor of the level above", ElementKind.Floor, floorAboveBottom, heightAbove, Subtract(Box(0.0, 0.0, SampleWidth, SampleDepth), Box(6900.0, 400.0, 9700.0, 1400.0)), new double[][]
 			{
 				Span(0.0, 6900.0),
 				Span(9700.0, SampleWidth)
@@ -217,16 +216,16 @@ internal sealed class SectionView : FrameworkElement
 			// There are at least 10 risers, each about 180 high. For example, 3000 / 180 ≈ 17
 			// risers of about 176.5, spread over a 2800-long run. The loop adds one step fewer
 			// than the riser count, so the final riser lands at the floor above.
-			int riserCount = Math.Max(10, (int)Math.Round(num / 180.0));
-			double riserHeight = num / (double)riserCount;
-			double treadLength = 2800.0 / (double)riserCount;
+			int riserCount = Math.Max(10, (int)Math.Round(heightAbove / 180.0));
+			double riserHeight = heightAbove / riserCount;
+			double treadLength = 2800.0 / riserCount;
 			// All stair steps share one group object, so hovering any single step highlights the
 			// whole stair.
 			object group = new object();
 			for (int i = 1; i < riserCount; i++)
 			{
-				double treadStart = 6900.0 + (double)(i - 1) * treadLength;
-				double stepTop = (double)i * riserHeight;
+				double treadStart = 6900.0 + (i - 1) * treadLength;
+				double stepTop = i * riserHeight;
 				AddItem("Stair to the level above", ElementKind.Stair, stepTop - riserHeight, stepTop, Box(treadStart, 400.0, treadStart + treadLength, 1400.0), new double[][] { Span(treadStart, treadStart + treadLength) }).Group = group;
 			}
 		}
@@ -245,9 +244,8 @@ internal sealed class SectionView : FrameworkElement
 			// elevation. Items given no spans appear only in the plan, not in the section.
 			item.Spans = (from s in section
 				select new Rect(s[0], bottom, s[1] - s[0], top - bottom)).ToArray();
-			SectionItem sectionItem = item;
-			items.Add(sectionItem);
-			return sectionItem;
+			items.Add(item);
+			return item;
 		}
 
 		private static double[] Span(double from, double to)
@@ -617,8 +615,7 @@ internal sealed class SectionView : FrameworkElement
 				bool offPicture = !unlimited && (planeHeight > maxElevation || planeHeight < minElevation);
 				Pen pen = new Pen(new SolidColorBrush(ViewRangeWindow.LayerColors[j]), (j == 1) ? 3.0 : 2.0);
 				pen.DashStyle = ((unlimited || offPicture) ? new DashStyle(new double[2] { 3.0, 3.0 }, 0.0) : null);
-				Pen pen2 = pen;
-				dc.DrawLine(pen2, new Point(left - 8.0, lineY), new Point(actualWidth - RightMargin, lineY));
+				dc.DrawLine(pen, new Point(left - 8.0, lineY), new Point(actualWidth - RightMargin, lineY));
 				string label = PlanViewRangeSettings.PlaneNames[j] + "  " + (unlimited ? "Unlimited" : (Signed(planeHeight) + (offPicture ? ((planeHeight > maxElevation) ? "  ▲ off the picture" : "  ▼ off the picture") : "")));
 				if (j == 1)
 				{
@@ -628,7 +625,7 @@ internal sealed class SectionView : FrameworkElement
 				// Labels for Bottom and View depth sit below their line; the others sit above it.
 				// Each label is shifted in 15-pixel steps until it no longer overlaps one already
 				// placed.
-				double labelY = lineY + (double)(labelBelow ? 3 : (-17));
+				double labelY = lineY + (labelBelow ? 3 : (-17));
 				while (labelYs.Any((double placedY) => Math.Abs(placedY - labelY) < 15.0))
 				{
 					labelY += (labelBelow ? 15 : (-15));

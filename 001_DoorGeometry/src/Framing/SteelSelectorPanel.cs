@@ -25,12 +25,11 @@ internal sealed class SteelSelectorPanel : StackPanel
     /// </summary>
     private readonly ComboBox crossBarCombo = CreateCombo(SupportDimensions.StrutSpacings, static (double value) => (int)value, delegate(double value)
     {
-        double num = value;
-        if (num == 1.0)
+        if (value == 1.0)
         {
             return "Strut channel";
         }
-        return (num == 2.0) ? "Angle" : ((num == 3.0) ? "Thin C (lipped)" : "By the type");
+        return (value == 2.0) ? "Angle" : ((value == 3.0) ? "Thin C (lipped)" : "By the type");
     });
     private readonly ComboBox thinCCombo = CreateCombo(SupportDimensions.SpanSizes, static (double value) => 3, (double value) => new SupportDimensions
     {
@@ -224,8 +223,7 @@ internal sealed class SteelSelectorPanel : StackPanel
         {
             Height = 28.0
         };
-        double[] array = values;
-        foreach (double value in array)
+        foreach (double value in values)
         {
             StackPanel stackPanel = new StackPanel
             {

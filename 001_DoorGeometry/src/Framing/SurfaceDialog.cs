@@ -86,9 +86,8 @@ public sealed class SurfaceDialog : System.Windows.Window
 		base.Background = System.Windows.Media.Brushes.White;
 		base.FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
 		base.FontSize = 13.0;
-		StackPanel stackPanel = new StackPanel();
-		stackPanel.Margin = new Thickness(20.0, 16.0, 20.0, 18.0);
-		StackPanel panel = stackPanel;
+		StackPanel panel = new StackPanel();
+		panel.Margin = new Thickness(20.0, 16.0, 20.0, 18.0);
 		panel.Children.Add(new System.Windows.Controls.TextBlock
 		{
 			Text = "Create from the picked points",
@@ -116,7 +115,6 @@ public sealed class SurfaceDialog : System.Windows.Window
 		StackPanel kindRow = new StackPanel();
 		kindRow.Orientation = Orientation.Horizontal;
 		kindRow.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
-		StackPanel item = kindRow;
 		SurfaceKind[] kinds = new SurfaceKind[3]
 		{
 			SurfaceKind.Floor,
@@ -137,9 +135,9 @@ public sealed class SurfaceDialog : System.Windows.Window
 				ShowTypesOf(kind);
 			};
 			kindButtons[kind] = radioButton;
-			item.Children.Add(radioButton);
+			kindRow.Children.Add(radioButton);
 		}
-		panel.Children.Add(item);
+		panel.Children.Add(kindRow);
 		panel.Children.Add(new System.Windows.Controls.TextBlock
 		{
 			Text = "Type",
@@ -172,14 +170,13 @@ public sealed class SurfaceDialog : System.Windows.Window
 		WrapPanel buttonRow = new WrapPanel();
 		buttonRow.HorizontalAlignment = HorizontalAlignment.Right;
 		buttonRow.Margin = new Thickness(0.0, 16.0, 0.0, 0.0);
-		WrapPanel panel2 = buttonRow;
 		System.Windows.Controls.Button[] buttons = new System.Windows.Controls.Button[4] { createButton, pickMoreButton, removeLastButton, cancel };
 		foreach (System.Windows.Controls.Button button in buttons)
 		{
 			button.Margin = new Thickness(8.0, 4.0, 0.0, 0.0);
-			panel2.Children.Add(button);
+			buttonRow.Children.Add(button);
 		}
-		panel.Children.Add(panel2);
+		panel.Children.Add(buttonRow);
 		base.Content = panel;
 		// Checked only after typeCombo exists, because the Checked handler fills that list.
 		kindButtons[selected].IsChecked = true;

@@ -53,17 +53,15 @@ internal sealed class ViewRangeWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Height = 36.0
         };
-        ComboBox comboBox = new ComboBox();
-        comboBox.Height = 26.0;
-        presetPicker = comboBox;
+        presetPicker = new ComboBox();
+        presetPicker.Height = 26.0;
         viewChecks = new List<CheckBox>();
-        Button okButton = new Button();
-        okButton.Content = "Apply";
-        okButton.MinWidth = 96.0;
-        okButton.Padding = new Thickness(12.0, 5.0, 12.0, 5.0);
-        okButton.FontWeight = FontWeights.SemiBold;
-        okButton.IsDefault = true;
-        applyButton = okButton;
+        applyButton = new Button();
+        applyButton.Content = "Apply";
+        applyButton.MinWidth = 96.0;
+        applyButton.Padding = new Thickness(12.0, 5.0, 12.0, 5.0);
+        applyButton.FontWeight = FontWeights.SemiBold;
+        applyButton.IsDefault = true;
         this.settings = settings;
         // The ceiling-plan suffix and the look-up text below are chosen when IsFloorPlanView is
         // true.
@@ -81,17 +79,15 @@ internal sealed class ViewRangeWindow : Window
         // Dragging a line in the picture changes settings directly. This callback re-syncs the
         // fields, error text and Apply button.
         section.Changed += OnSectionChanged;
-        StackPanel stackPanel = new StackPanel();
-        stackPanel.Margin = new Thickness(12.0, 12.0, 14.0, 12.0);
-        StackPanel optionsPanel = stackPanel;
+        StackPanel optionsPanel = new StackPanel();
+        optionsPanel.Margin = new Thickness(12.0, 12.0, 14.0, 12.0);
         optionsPanel.Children.Add(DialogHelpers.CreateHeading("The four planes"));
-        UIElementCollection children = optionsPanel.Children;
         TextBlock textBlock = new TextBlock();
         textBlock.Text = ((!settings.IsFloorPlanView) ? "A plan looks DOWN from the cut plane: what the cut plane crosses is cut, what lies below it (down to the view depth) is seen." : "A ceiling plan looks UP from the cut plane to the top.");
         textBlock.TextWrapping = TextWrapping.Wrap;
         textBlock.Foreground = Brushes.DimGray;
         textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
-        children.Add(textBlock);
+        optionsPanel.Children.Add(textBlock);
         for (int i = 0; i < 4; i++)
         {
             // Copy of the loop variable for the handlers below, so each row reports its own plane
@@ -145,12 +141,11 @@ internal sealed class ViewRangeWindow : Window
             {
                 Width = GridLength.Auto
             });
-            StackPanel stackPanel3 = new StackPanel
+            StackPanel planeLabel = new StackPanel
             {
                 Orientation = Orientation.Horizontal
             };
-            stackPanel3.VerticalAlignment = VerticalAlignment.Center;
-            StackPanel planeLabel = stackPanel3;
+            planeLabel.VerticalAlignment = VerticalAlignment.Center;
             planeLabel.Children.Add(new Border
             {
                 Width = 14.0,
@@ -197,9 +192,8 @@ internal sealed class ViewRangeWindow : Window
             // Only the view the dialog was opened from is ticked at first.
             checkBox.IsChecked = view.IsSource;
             checkBox.Margin = new Thickness(0.0, 2.0, 0.0, 2.0);
-            CheckBox item = checkBox;
-            viewChecks.Add(item);
-            viewList.Children.Add(item);
+            viewChecks.Add(checkBox);
+            viewList.Children.Add(checkBox);
         }
         optionsPanel.Children.Add(new Border
         {
@@ -212,40 +206,35 @@ internal sealed class ViewRangeWindow : Window
                 Padding = new Thickness(6.0)
             }
         });
-        StackPanel stackPanel6 = new StackPanel
+        StackPanel selectionButtons = new StackPanel
         {
             Orientation = Orientation.Horizontal
         };
-        stackPanel6.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
-        StackPanel selectionButtons = stackPanel6;
-        Button button = new Button();
-        button.Content = "All";
-        button.Padding = new Thickness(10.0, 2.0, 10.0, 2.0);
-        button.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
-        Button allButton = button;
-        Button button3 = new Button();
-        button3.Content = "Only this view";
-        button3.Padding = new Thickness(10.0, 2.0, 10.0, 2.0);
-        Button onlyThisViewButton = button3;
+        selectionButtons.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
+        Button allButton = new Button();
+        allButton.Content = "All";
+        allButton.Padding = new Thickness(10.0, 2.0, 10.0, 2.0);
+        allButton.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+        Button onlyThisViewButton = new Button();
+        onlyThisViewButton.Content = "Only this view";
+        onlyThisViewButton.Padding = new Thickness(10.0, 2.0, 10.0, 2.0);
         allButton.Click += this.OnAllClicked;
         onlyThisViewButton.Click += this.OnOnlyThisViewClicked;
         selectionButtons.Children.Add(allButton);
         selectionButtons.Children.Add(onlyThisViewButton);
         optionsPanel.Children.Add(selectionButtons);
-        StackPanel stackPanel8 = new StackPanel
+        StackPanel dialogButtons = new StackPanel
         {
             Orientation = Orientation.Horizontal
         };
-        stackPanel8.HorizontalAlignment = HorizontalAlignment.Right;
-        stackPanel8.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
-        StackPanel dialogButtons = stackPanel8;
-        Button button5 = new Button();
-        button5.Content = "Cancel";
-        button5.MinWidth = 86.0;
-        button5.Padding = new Thickness(12.0, 5.0, 12.0, 5.0);
-        button5.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-        button5.IsCancel = true;
-        Button cancelButton = button5;
+        dialogButtons.HorizontalAlignment = HorizontalAlignment.Right;
+        dialogButtons.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
+        Button cancelButton = new Button();
+        cancelButton.Content = "Cancel";
+        cancelButton.MinWidth = 86.0;
+        cancelButton.Padding = new Thickness(12.0, 5.0, 12.0, 5.0);
+        cancelButton.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
+        cancelButton.IsCancel = true;
         applyButton.Click += this.OnApplyClicked;
         dialogButtons.Children.Add(applyButton);
         dialogButtons.Children.Add(cancelButton);
@@ -265,11 +254,10 @@ internal sealed class ViewRangeWindow : Window
             Width = new GridLength(2.0, GridUnitType.Star),
             MinWidth = 380.0
         });
-        CheckBox checkBox2 = new CheckBox();
-        checkBox2.Content = "Show what is not drawn (dotted, in the plan)";
-        checkBox2.IsChecked = true;
-        checkBox2.Margin = new Thickness(2.0, 0.0, 0.0, 6.0);
-        CheckBox showOutlinesCheck = checkBox2;
+        CheckBox showOutlinesCheck = new CheckBox();
+        showOutlinesCheck.Content = "Show what is not drawn (dotted, in the plan)";
+        showOutlinesCheck.IsChecked = true;
+        showOutlinesCheck.Margin = new Thickness(2.0, 0.0, 0.0, 6.0);
         showOutlinesCheck.Click += delegate
         {
             section.ShowOutlines = showOutlinesCheck.IsChecked == true;
@@ -284,20 +272,17 @@ internal sealed class ViewRangeWindow : Window
             BorderBrush = Brushes.Gainsboro,
             BorderThickness = new Thickness(1.0)
         });
-        UIElement uIElement = dockPanel;
-        GridSplitter gridSplitter = new GridSplitter();
-        gridSplitter.Width = 6.0;
-        gridSplitter.HorizontalAlignment = HorizontalAlignment.Stretch;
-        gridSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndNext;
-        gridSplitter.Background = new SolidColorBrush(Color.FromRgb(230, 233, 238));
-        GridSplitter splitter = gridSplitter;
-        ScrollViewer scrollViewer = new ScrollViewer();
-        scrollViewer.Content = optionsPanel;
-        scrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-        ScrollViewer optionsScroller = scrollViewer;
+        GridSplitter splitter = new GridSplitter();
+        splitter.Width = 6.0;
+        splitter.HorizontalAlignment = HorizontalAlignment.Stretch;
+        splitter.ResizeBehavior = GridResizeBehavior.PreviousAndNext;
+        splitter.Background = new SolidColorBrush(Color.FromRgb(230, 233, 238));
+        ScrollViewer optionsScroller = new ScrollViewer();
+        optionsScroller.Content = optionsPanel;
+        optionsScroller.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         Grid.SetColumn(splitter, 1);
         Grid.SetColumn(optionsScroller, 2);
-        layout.Children.Add(uIElement);
+        layout.Children.Add(dockPanel);
         layout.Children.Add(splitter);
         layout.Children.Add(optionsScroller);
         base.Content = layout;

@@ -143,7 +143,7 @@ public class WorksharingUserReport : RevitCommandBase
         // Per-item time divides the loop time by elements plus views, e.g. 2000 ms over 4000 items
         // gives 500.0 µs; the guard avoids dividing by zero when nothing was read. Templates and
         // failed reads still took time inside the loop but are not in the divisor.
-        Log.Info(string.Format("{0}: {1} model element(s) + {2} view(s) read in {3:0} ms ({4:0.0} µs each; collecting {5:0} ms), {6} failed{7}", "User (test)", elementCount, viewCount, readMilliseconds, (elementCount + viewCount > 0) ? (readMilliseconds * 1000.0 / (double)(elementCount + viewCount)) : 0.0, collectMilliseconds, failedCount, (firstFailure != null) ? (" (first: " + firstFailure + ")") : ""));
+        Log.Info(string.Format("{0}: {1} model element(s) + {2} view(s) read in {3:0} ms ({4:0.0} µs each; collecting {5:0} ms), {6} failed{7}", "User (test)", elementCount, viewCount, readMilliseconds, (elementCount + viewCount > 0) ? (readMilliseconds * 1000.0 / (elementCount + viewCount)) : 0.0, collectMilliseconds, failedCount, (firstFailure != null) ? (" (first: " + firstFailure + ")") : ""));
         Log.Info($"{"User (test)"}: active view only: {activeViewCount} element(s) read in {activeViewMilliseconds:0} ms");
         Log.Info("User (test): views by type: " + string.Join(", ", Enumerable.Select(Enumerable.OrderByDescending(viewsByType, (KeyValuePair<ViewType, int> kv) => kv.Value), (KeyValuePair<ViewType, int> kv) => kv.Key.ToString() + " " + kv.Value)));
         // Users ordered by total created, elements plus views.

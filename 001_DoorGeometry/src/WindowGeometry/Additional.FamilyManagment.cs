@@ -202,30 +202,29 @@ namespace WindowGeometry
 			{
 				Name = familySymbol.Name
 			} : WindowSizes.FromData(data));
-			WindowSizes windowSizes2 = windowSizes;
 			if (!hasData)
 			{
-				windowSizes2.Width = readLength("Width", BuiltInParameter.FAMILY_WIDTH_PARAM);
-				windowSizes2.Height = readLength("Height", BuiltInParameter.FAMILY_HEIGHT_PARAM);
+				windowSizes.Width = readLength("Width", BuiltInParameter.FAMILY_WIDTH_PARAM);
+				windowSizes.Height = readLength("Height", BuiltInParameter.FAMILY_HEIGHT_PARAM);
 				// Rough size is never smaller than the nominal size, so a missing rough value
 				// falls back to the nominal size.
-				windowSizes2.RoughWidth = global::System.Math.Max(windowSizes2.Width, readLength("Rough_Width", BuiltInParameter.INVALID));
-				windowSizes2.RoughHeight = global::System.Math.Max(windowSizes2.Height, readLength("Rough_Height", BuiltInParameter.INVALID));
+				windowSizes.RoughWidth = global::System.Math.Max(windowSizes.Width, readLength("Rough_Width", BuiltInParameter.INVALID));
+				windowSizes.RoughHeight = global::System.Math.Max(windowSizes.Height, readLength("Rough_Height", BuiltInParameter.INVALID));
 				// The panel gives back the width as the rough width less the frames, so the frames are what lies
 				// between the rough and the nominal sizes (none without rough ones), not the Fast Window defaults.
-				windowSizes2.FrameLeft = windowSizes2.FrameRight = (windowSizes2.RoughWidth - windowSizes2.Width) / 2.0;
-				windowSizes2.FrameTop = windowSizes2.FrameBottom = (windowSizes2.RoughHeight - windowSizes2.Height) / 2.0;
+				windowSizes.FrameLeft = windowSizes.FrameRight = (windowSizes.RoughWidth - windowSizes.Width) / 2.0;
+				windowSizes.FrameTop = windowSizes.FrameBottom = (windowSizes.RoughHeight - windowSizes.Height) / 2.0;
 			}
 			Parameter sillParameter = window.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
 			if (sillParameter != null)
 			{
-				windowSizes2.Sill = UnitConversion.FromInternalMillimeters(sillParameter.AsDouble());
+				windowSizes.Sill = UnitConversion.FromInternalMillimeters(sillParameter.AsDouble());
 			}
 			// The facing flip is reset on every read; ApplyFacing compares against the facing
 			// passed to it.
-			windowSizes2.FlipFacing = false;
-			windowSizes2.FlipHand = window.HandFlipped;
-			return windowSizes2;
+			windowSizes.FlipFacing = false;
+			windowSizes.FlipHand = window.HandFlipped;
+			return windowSizes;
 		}
 
 		public static FamilySymbol ApplyWindowSizes(Document document, FamilyInstance window, WindowSizes sizes)

@@ -78,7 +78,6 @@ namespace WindowGeometry
     ///<summary>The level a plane is measured from, as shown to the user.</summary>
     public string DescribeRange(PlaneRangeSetting edge)
     {
-      string text;
       if (!(edge.LevelKind=="current"))
       {
         if (!(edge.LevelKind=="above"))
@@ -91,8 +90,7 @@ namespace WindowGeometry
         }
         return "Level above" + ((GetAboveLevel() != null) ? (" (" + GetAboveLevel().Name + ")") : "");
       }
-      text="Associated level (" + GetCurrentLevel()?.Name + ")";
-      return text;
+      return "Associated level (" + GetCurrentLevel()?.Name + ")";
     }
 
     ///<summary>Null when the planes are in order (Top ≥ Cut plane ≥ Bottom ≥ View depth) and only Top or View depth is Unlimited; otherwise the reason.</summary>
@@ -180,11 +178,10 @@ namespace WindowGeometry
       {
         levelKind=global::App.Commands.RevitHelpers.GetIdValue(levelId).ToString();
       }
-      string text2=levelKind;
       return new PlaneRangeSetting
       {
-        LevelKind=text2,
-        Offset=((text2=="unlimited") ? 0.0 : global::App.Commands.UnitConversion.FromInternalMillimeters(viewRange.GetOffset(plane)))
+        LevelKind=levelKind,
+        Offset=((levelKind=="unlimited") ? 0.0 : global::App.Commands.UnitConversion.FromInternalMillimeters(viewRange.GetOffset(plane)))
       };
     }
 

@@ -63,8 +63,8 @@ namespace Geometry
       var residuals = new List<double>();
       for (int i = 0; i < (gridX * gridY); i++)
       {
-        double cellMinX = minX + (double)(i % gridX) * grid;
-        double cellMinY = minY + (double)(i / gridX) * grid;
+        double cellMinX = minX + (i % gridX) * grid;
+        double cellMinY = minY + (i / gridX) * grid;
         // Samples may reach a quarter block past each edge, so the fit sees the strip shared with
         // its neighbours.
         double overlap = 0.25 * grid;
@@ -221,10 +221,10 @@ namespace Geometry
 
         blockGrid.Boxes().Add(new BoundingBox
         {
-          minX = minX + (double)(firstCell % gridX) * grid,
-          maxX = minX + (double)(lastCell % gridX + 1) * grid,
-          minY = minY + (double)row * grid,
-          maxY = minY + (double)(row + 1) * grid,
+          minX = minX + (firstCell % gridX) * grid,
+          maxX = minX + (lastCell % gridX + 1) * grid,
+          minY = minY + row * grid,
+          maxY = minY + (row + 1) * grid,
           padding = item.Value
         });
         blockGrid.SetChosenBlocks(blockGrid.ChosenBlocks() + item.Key.Count);

@@ -281,11 +281,10 @@ namespace TormeTia.Revit.Infrastructure
                     // double and int properties are range-checked; bools, lists and other types
                     // fall through untouched.
                     case double number when onDefault is double defaultNumber:
-                        double d = defaultNumber;
                         // The range test only applies when the default is above zero, so a default
                         // of 0 or below leaves any finite number alone; with a default of 50, a
                         // value of -1 or 50001 is reset but 50000 is kept.
-                        off = double.IsNaN(number) || double.IsInfinity(number) || (d > 0.0 && (number < 0.0 || number > d * 1000.0));
+                        off = double.IsNaN(number) || double.IsInfinity(number) || (defaultNumber > 0.0 && (number < 0.0 || number > defaultNumber * 1000.0));
                         break;
                     case int _ when onDefault is int:
                         int i = (int)value;
