@@ -289,11 +289,9 @@ internal sealed class SectionView : FrameworkElement
 				reason = ((item.Kind == ElementKind.Stair) ? "the cut plane crosses this step: the stair is drawn up to here and ends with the cut mark (break line)." : "the cut plane crosses it: drawn with thick CUT lines (and its cut pattern).");
 				return Visibility2.Cut;
 			}
-			// The flag is used here as the looking-up case: when set, only items above the cut
-			// plane and reaching no higher than Top are drawn. Every string and layout branch in
-			// this class treats it the same way, so flipping one place alone would make the
-			// picture contradict its labels.
-			if (settings.IsFloorPlanView)
+			// A ceiling plan looks up: only items above the cut plane and reaching no higher than
+			// Top are drawn.
+			if (settings.IsCeilingPlanView)
 			{
 				if (item.Top <= cut + 0.5)
 				{
@@ -539,7 +537,7 @@ internal sealed class SectionView : FrameworkElement
 				return new Rect(new Point(left, ToY(Math.Max(from, to))), new Point(right, ToY(Math.Min(from, to))));
 			}
 			DrawText(dc, "SIDE SECTION of a sample storey (not your model), at your levels' heights", 6.0, 4.0, 11.0, Brushes.Black, bold: true);
-			if (settings.IsFloorPlanView)
+			if (settings.IsCeilingPlanView)
 			{
 				dc.DrawRectangle(OutsideBand, null, RangeRect(cut, minElevation));
 				dc.DrawRectangle(DrawnBand, null, RangeRect(top, cut));
@@ -594,7 +592,7 @@ internal sealed class SectionView : FrameworkElement
 				DrawText(dc, Truncate(name, 18), 6.0, y - 15.0, 11.0, isCurrent ? Brushes.Black : Brushes.DimGray, isCurrent);
 				DrawText(dc, isCurrent ? "this view" : LengthUnits.FormatLengthWithUnit(levelElevation + height), 6.0, y + 1.0, 10.0, Brushes.Gray);
 			}
-			if (settings.IsFloorPlanView)
+			if (settings.IsCeilingPlanView)
 			{
 				DrawZoneLabel(dc, top, cut, "seen looking up");
 				DrawZoneLabel(dc, cut, minElevation, "not drawn");
@@ -619,7 +617,7 @@ internal sealed class SectionView : FrameworkElement
 				string label = PlanViewRangeSettings.PlaneNames[j] + "  " + (unlimited ? "Unlimited" : (Signed(planeHeight) + (offPicture ? ((planeHeight > maxElevation) ? "  ▲ off the picture" : "  ▼ off the picture") : "")));
 				if (j == 1)
 				{
-					label += (settings.IsFloorPlanView ? "   ▲ looking up" : "   ▼ looking down");
+					label += (settings.IsCeilingPlanView ? "   ▲ looking up" : "   ▼ looking down");
 				}
 				bool labelBelow = j == 2 || j == 3;
 				// Labels for Bottom and View depth sit below their line; the others sit above it.
@@ -657,7 +655,7 @@ internal sealed class SectionView : FrameworkElement
 		{
 			double left = ToX(0.0);
 			double right = ToX(SampleWidth);
-			DrawText(dc, settings.IsFloorPlanView ? "WHAT THE CEILING PLAN SHOWS (looking up from the cut plane)" : "WHAT THE PLAN SHOWS (looking down from the cut plane)", 6.0, planTop - 20.0, 11.0, Brushes.Black, bold: true);
+			DrawText(dc, settings.IsCeilingPlanView ? "WHAT THE CEILING PLAN SHOWS (looking up from the cut plane)" : "WHAT THE PLAN SHOWS (looking down from the cut plane)", 6.0, planTop - 20.0, 11.0, Brushes.Black, bold: true);
 			Rect rect = new Rect(new Point(left, planTop), new Point(right, planBottom));
 			dc.DrawRectangle(Background, FramePen, rect);
 			// Plan shapes can extend past the frame once they are transformed, so drawing is
@@ -921,7 +919,7 @@ internal sealed class SectionView : FrameworkElement
 
 		private double DrawHeight(SectionItem item)
 		{
-			if (!settings.IsFloorPlanView)
+			if (!settings.IsCeilingPlanView)
 			{
 				return item.Top;
 			}

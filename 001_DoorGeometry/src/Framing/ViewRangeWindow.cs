@@ -63,9 +63,9 @@ internal sealed class ViewRangeWindow : Window
         applyButton.FontWeight = FontWeights.SemiBold;
         applyButton.IsDefault = true;
         this.settings = settings;
-        // The ceiling-plan suffix and the look-up text below are chosen when IsFloorPlanView is
+        // The ceiling-plan suffix and the look-up text below are chosen when IsCeilingPlanView is
         // true.
-        base.Title = "View Range · " + settings.ViewName + ((!settings.IsFloorPlanView) ? "" : " (ceiling plan: looking up)");
+        base.Title = "View Range · " + settings.ViewName + ((!settings.IsCeilingPlanView) ? "" : " (ceiling plan: looking up)");
         base.Width = 1180.0;
         base.Height = 820.0;
         base.MinWidth = 860.0;
@@ -83,7 +83,7 @@ internal sealed class ViewRangeWindow : Window
         optionsPanel.Margin = new Thickness(12.0, 12.0, 14.0, 12.0);
         optionsPanel.Children.Add(DialogHelpers.CreateHeading("The four planes"));
         TextBlock textBlock = new TextBlock();
-        textBlock.Text = ((!settings.IsFloorPlanView) ? "A plan looks DOWN from the cut plane: what the cut plane crosses is cut, what lies below it (down to the view depth) is seen." : "A ceiling plan looks UP from the cut plane to the top.");
+        textBlock.Text = ((!settings.IsCeilingPlanView) ? "A plan looks DOWN from the cut plane: what the cut plane crosses is cut, what lies below it (down to the view depth) is seen." : "A ceiling plan looks UP from the cut plane to the top.");
         textBlock.TextWrapping = TextWrapping.Wrap;
         textBlock.Foreground = Brushes.DimGray;
         textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
@@ -442,7 +442,7 @@ internal sealed class ViewRangeWindow : Window
                 Offset = depthOffset
             };
         };
-        if (settings.IsFloorPlanView)
+        if (settings.IsCeilingPlanView)
         {
             return new Dictionary<string, Action>
             {

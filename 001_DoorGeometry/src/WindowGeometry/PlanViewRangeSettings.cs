@@ -29,7 +29,7 @@ namespace WindowGeometry
       global::Autodesk.Revit.DB.PlanViewPlane.ViewDepthPlane
     };
     public string ViewName;
-    public bool IsFloorPlanView;
+    public bool IsCeilingPlanView;
     public long GenLevelId;
 
     ///<summary>The view's associated level.</summary>
@@ -126,7 +126,7 @@ namespace WindowGeometry
       global::System.Func<double, double> elevationConverter=global::App.Commands.UnitConversion.FromInternalMillimeters;
       PlanViewRangeSettings settings=new PlanViewRangeSettings{
         ViewName=sourceView.Name,
-        IsFloorPlanView=sourceView.ViewType==global::Autodesk.Revit.DB.ViewType.CeilingPlan,
+        IsCeilingPlanView=sourceView.ViewType==global::Autodesk.Revit.DB.ViewType.CeilingPlan,
         GenLevelId=global::App.Commands.RevitHelpers.GetIdValue(sourceView.GenLevel?.Id ?? global::Autodesk.Revit.DB.ElementId.InvalidElementId)
       };
       // Levels are sorted lowest first, which GetAboveLevel's lookup does not rely on but

@@ -62,6 +62,6 @@ public class ViewSettingsTests
         settings.ApplyToViews(doc, new[] { other.Id.Value });
 
         Assert.Equal(1500 / 304.8, other.GetViewRange().GetOffset(PlanViewPlane.CutPlane), 9);
-        Assert.False(PlanViewRangeSettings.FromViewPlan(doc, other).IsFloorPlanView);
+        Assert.False(PlanViewRangeSettings.FromViewPlan(doc, other).IsCeilingPlanView);
     }
 }
