@@ -158,7 +158,7 @@ namespace DoorGeometry
     /// </summary>
     private static void Plan(Document doc, RunOrder order, PipeOutcome outcome)
     {
-      // Insulation is the run's thickness in metres per order, wired to the
+      // Insulation is the run's thickness in feet per order, wired to the
       // project's duct insulation type. Skipped wholesale when the plan asks
       // for none; counted and reported otherwise.
       if (order.Runs.Any(delegate (RunLine r) { return r.Insulation > 0; }))

@@ -139,7 +139,7 @@ namespace DoorGeometry
     /// </summary>
     private static void Plan(Document doc, PipeOrder order, PipeOutcome outcome, ElementId insulationType)
     {
-      // Insulation is the pipe's thickness in metres per order, wired to the
+      // Insulation is the pipe's thickness in feet per order, wired to the
       // given pipe insulation type. Skipped wholesale when the plan asks for
       // none; counted and reported otherwise.
       if (order.Pipes.Any(delegate (PipeLine p) { return p.Insulation > 0; }))
