@@ -142,9 +142,9 @@ public class FastSupportCommand : RevitCommandBase
                 }
 
                 var other = SupportBuilder.BuildRun(document, carrier, first.Origin);
-                // StartPoint is used as a direction here; with unit vectors the dot product is the
+                // With unit directions the dot product is the
                 // cosine of the angle between the runs.
-                if (Math.Abs(other.StartPoint.DotProduct(first.StartPoint)) < MeasureMaxAngleCosine)
+                if (Math.Abs(other.Direction.DotProduct(first.Direction)) < MeasureMaxAngleCosine)
                 {
                     return $"The runs of a bundle must be parallel (within 5°): {FastSupportRouteNoun(other)} {RevitHelpers.GetIdValue(carrier.Id)} is not.";
                 }
@@ -160,7 +160,7 @@ public class FastSupportCommand : RevitCommandBase
         var assembly = SupportBuilder.BuildSupportAssembly(
             family, alignedRoutes, options.IsUBoltChecked(), options.IsTopPlateChecked(), options.GetSteelKind());
         var ray = alignedRoutes[0];
-        // Each knot is a pair: [0] is the distance along the run's direction (EndPoint), [1] is
+        // Each knot is a pair: [0] is the distance across the run (Across), [1] is
         // the vertical offset from the run origin.
         var knots = hangsFromAbove ? assembly.RodLengths : assembly.PostHeights;
         var knotNames = hangsFromAbove ? assembly.GetRodLengthLabels() : assembly.GetPostHeightLabels();
@@ -171,7 +171,7 @@ public class FastSupportCommand : RevitCommandBase
         for (var knotIndex = 0; knotIndex < knots.Count; knotIndex++)
         {
             var knot = knots[knotIndex];
-            var along = ray.Origin + (ray.EndPoint * knot[0]);
+            var along = ray.Origin + (ray.Across * knot[0]);
             var verticalProbe = new XYZ(along.X, along.Y, ray.Origin.Z + knot[1]);
             var ceiling = SupportBuilder.FindSurfaceHeight(
                 document, view3D, verticalProbe, hangsFromAbove, clouds, UnitConversion.ToInternalMillimeters(60), out var surface);
@@ -236,7 +236,7 @@ public class FastSupportCommand : RevitCommandBase
 
         // Anything that is not a pipe is named by insulation; this is only a word for messages and
         // does not affect the support.
-        return route.IsInsulated ? "duct" : "cable tray";
+        return route.IsDuct ? "duct" : "cable tray";
     }
 
     /// <summary>

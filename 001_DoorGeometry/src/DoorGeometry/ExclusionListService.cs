@@ -261,9 +261,9 @@ namespace DoorGeometry
 
         public XYZ Origin;
 
-        public XYZ StartPoint;
+        public XYZ Direction;
 
-        public XYZ EndPoint;
+        public XYZ Across;
 
         public double HalfWidth;
 
@@ -271,11 +271,11 @@ namespace DoorGeometry
 
         public bool IsRound;
 
-        public bool IsInsulated;
+        public bool IsDuct;
 
-        public bool IsHidden;
+        public bool IsPipe;
 
-        public double Rotation;
+        public double InsulationThickness;
 
         /// <summary>
         /// Origin is the centreline, so bottom and top are offset by half the height.

@@ -147,7 +147,7 @@ internal sealed class SteelSelectorPanel : StackPanel
         return new SupportDimensions
         {
             BaseOffset = GetValue(rodCombo),
-            PlateThickness = GetValue(crossBarCombo),
+            ChannelKind = GetValue(crossBarCombo),
             RunWidth = GetValue(thinCCombo),
             ChannelHeight = GetValue(strutCombo),
             ClearHeight = GetValue(angleCombo),
@@ -164,7 +164,7 @@ internal sealed class SteelSelectorPanel : StackPanel
     public void SetSelection(SupportDimensions dimensions)
     {
         SelectNearest(rodCombo, dimensions.BaseOffset);
-        SelectNearest(crossBarCombo, dimensions.PlateThickness);
+        SelectNearest(crossBarCombo, dimensions.ChannelKind);
         SelectNearest(thinCCombo, dimensions.RunWidth);
         SelectNearest(strutCombo, dimensions.ChannelHeight);
         SelectNearest(angleCombo, dimensions.ClearHeight);

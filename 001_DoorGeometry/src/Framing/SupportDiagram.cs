@@ -57,18 +57,18 @@ namespace Framing
         }
 
         /// <summary>
-        /// Section kind: with no sizing or a PlateThickness that is not positive, a rect-trapeze in
+        /// Section kind: with no sizing or a ChannelKind that is not positive, a rect-trapeze in
         /// single-run layout gives 2 and all else gives 1. Otherwise the thickness is truncated to
         /// int, so 3.7 gives kind 3.
         /// </summary>
         internal static int GetKind(HangerType hanger, SupportDimensions sizing, bool frameLayout)
         {
             // The negated comparison also sends NaN to the default branch.
-            if (sizing == null || !(sizing.PlateThickness > 0)) {
+            if (sizing == null || !(sizing.ChannelKind > 0)) {
                 return hanger.Key == "rect-trapeze" && !frameLayout ? 2 : 1;
             }
 
-            return (int)sizing.PlateThickness;
+            return (int)sizing.ChannelKind;
         }
 
         /// <summary>

@@ -227,7 +227,7 @@ namespace WindowGeometry
             elevation?.Set(offset);
             // The turn about Z from the Y axis to the start point, measured in plan; under 1e-9
             // radians no rotation is made.
-            double angle = XYZ.BasisY.AngleOnPlaneTo(curve.StartPoint, XYZ.BasisZ);
+            double angle = XYZ.BasisY.AngleOnPlaneTo(curve.Direction, XYZ.BasisZ);
             if (Math.Abs(angle) > 1e-9)
                 ElementTransformUtils.RotateElement(doc, instance.Id, Line.CreateBound(new XYZ(curve.Origin.X, curve.Origin.Y, 0), new XYZ(curve.Origin.X, curve.Origin.Y, 1)), angle);
             // Names the family lacks are skipped silently.

@@ -34,16 +34,15 @@ namespace WindowGeometry {
       // The run's direction, flattened: the support's vertical is always up.
       XYZ horizontal = new XYZ(direction.X, direction.Y, 0).Normalize();
 
-      // StartPoint holds the flattened run direction and EndPoint the horizontal across it. Row
-      // offsets and keys are measured along EndPoint. IsInsulated is true for ducts and IsHidden
-      // for pipes, and the name text and clearances read these flags that way.
+      // Direction holds the flattened run direction and Across the horizontal across it. Row
+      // offsets and keys are measured along Across.
       SizedMepCurve run = new SizedMepCurve {
         Curve = curve,
         Origin = pickPoint == null ? line.Evaluate(0.5, true) : line.Project(pickPoint).XYZPoint,
-        StartPoint = horizontal,
-        EndPoint = XYZ.BasisZ.CrossProduct(horizontal).Normalize(),
-        IsInsulated = curve is Duct,
-        IsHidden = curve is Pipe
+        Direction = horizontal,
+        Across = XYZ.BasisZ.CrossProduct(horizontal).Normalize(),
+        IsDuct = curve is Duct,
+        IsPipe = curve is Pipe
       };
 
       if(curve is not Pipe && curve is not Duct && curve is not CableTray)
@@ -66,12 +65,12 @@ namespace WindowGeometry {
       if(curve is Pipe || curve is Duct)
         foreach(ElementId insulationId in InsulationLiningBase.GetInsulationIds(document, curve.Id))
           if(document.GetElement(insulationId) is InsulationLiningBase insulation)
-            run.Rotation = Math.Max(run.Rotation, insulation.Thickness);
+            run.InsulationThickness = Math.Max(run.InsulationThickness, insulation.Thickness);
       // Insulation is added after the bare size is set, and the largest thickness is added once to
-      // each half. Rotation keeps that thickness so that ChooseStrutSize and the key can recover
+      // each half. InsulationThickness keeps it so that ChooseStrutSize and the key can recover
       // the bare size.
-      run.HalfWidth += run.Rotation;
-      run.HalfHeight += run.Rotation;
+      run.HalfWidth += run.InsulationThickness;
+      run.HalfHeight += run.InsulationThickness;
 
       return run;
     }
@@ -147,11 +146,11 @@ namespace WindowGeometry {
     }
 
     public static double ChooseStrutSize(SizedMepCurve run) {
-      bool roundPipe = !run.IsInsulated && run.Profile == ClampStyle.Round;
+      bool roundPipe = !run.IsDuct && run.Profile == ClampStyle.Round;
       // Round pipes are sized on their bare diameter: insulation was added to HalfWidth in
       // BuildRun, so it is taken off again here. A 100 mm pipe with 30 mm insulation has HalfWidth
       // 80 mm, so 160 - 60 = 100 mm, and this returns 10.
-      double width = UnitConversion.FromInternalMillimeters(roundPipe ? run.HalfWidth * 2 - run.Rotation * 2 : run.HalfWidth * 2);
+      double width = UnitConversion.FromInternalMillimeters(roundPipe ? run.HalfWidth * 2 - run.InsulationThickness * 2 : run.HalfWidth * 2);
       if(roundPipe)
         return width <= 60 ? 8 : width <= 160 ? 10 : width <= 320 ? 12 : 16;
       return width <= 600 ? 10 : width <= 1200 ? 12 : 16;
@@ -174,15 +173,15 @@ namespace WindowGeometry {
         ? string.Format("bundle {0} runs {1:0} mm {2:x6}",
             runs.Count, UnitConversion.FromInternalMillimeters(rows.Max(r => r[0] + r[2]) - rows.Min(r => r[0] - r[2])), Fingerprint(rows))
         : context.Run.GetSizeLabel() + " mm";
-      string kindText = bundle ? "" : context.Run.IsHidden ? "Pipe " : context.Run.IsInsulated ? "Duct " : "Tray ";
+      string kindText = bundle ? "" : context.Run.IsPipe ? "Pipe " : context.Run.IsDuct ? "Duct " : "Tray ";
       bool hanging = hanger.Style == BundleKind.Hanging;
       // A clevis or ring hanger has no channel, so none shows in the name.
       bool noChannel = hanger.Key == "round-clevis" || hanger.Key == "round-ring";
-      // A positive PlateThickness picks the channel kind directly, with its fraction dropped: 2.7
+      // A positive ChannelKind picks the channel kind directly, with its fraction dropped: 2.7
       // gives kind 2. Kinds other than 2 and 3 build and name the plain 41 mm channel.
-      int channelKind = context.Parameters.PlateThickness > 0
-        ? (int)context.Parameters.PlateThickness
-        : (hanger.Key == "rect-trapeze" && context.Run.IsInsulated && !bundle ? 2 : 1);
+      int channelKind = context.Parameters.ChannelKind > 0
+        ? (int)context.Parameters.ChannelKind
+        : (hanger.Key == "rect-trapeze" && context.Run.IsDuct && !bundle ? 2 : 1);
       context.Outline = BuildOutline(channelKind, context.Parameters, out double channelWidth, out context.ProfileHeight);
       string channelText;
       switch(channelKind) {
@@ -226,7 +225,7 @@ namespace WindowGeometry {
       context.PlateThickness = Mm(context.Parameters.BarLength);
       // Ducts get 50 mm of clearance at each side of the outermost run, and pipes, trays and
       // bundles get 60 mm.
-      double clearance = context.Run.IsInsulated && !bundle ? Mm(50) : Mm(60);
+      double clearance = context.Run.IsDuct && !bundle ? Mm(50) : Mm(60);
       double left = rows.Min(r => r[0] - r[2]) - clearance;
       double right = rows.Max(r => r[0] + r[2]) + clearance;
       double middle = (left + right) / 2;
@@ -243,7 +242,7 @@ namespace WindowGeometry {
         }
         if(uBolt)
           for(int i = 0; i < runs.Count; i++)
-            if(runs[i].IsRound && !runs[i].IsInsulated)
+            if(runs[i].IsRound && !runs[i].IsDuct)
               context.AddUBolt(rows[i][0], rows[i][1], rows[i][2]);
         return context.Assembly;
       }
@@ -263,7 +262,7 @@ namespace WindowGeometry {
           break;
         }
         case "round-ring": {
-          bool duct = context.Run.IsInsulated;
+          bool duct = context.Run.IsDuct;
           // The ring is built from two half bands. Ducts get a 2 mm band and other runs a 3 mm
           // band.
           context.Solids.AddRange(CreateBand(XYZ.Zero, context.AxisX, context.AxisZ, context.AxisY, halfWidth + Mm(1), Mm(duct ? 2 : 3), Mm(25), 0, Math.PI));
@@ -301,11 +300,11 @@ namespace WindowGeometry {
     private static string BuildKey(HangerType hanger, List<SizedMepCurve> runs, bool withUBolt, bool withPlate, SupportDimensions dimensions) {
       SizedMepCurve reference = runs[0];
       string runText = string.Join("|", runs.Select(r => string.Join(",", new string[] {
-        FormatNumber((r.Origin - reference.Origin).DotProduct(reference.EndPoint)),
+        FormatNumber((r.Origin - reference.Origin).DotProduct(reference.Across)),
         FormatNumber(r.Origin.Z - reference.Origin.Z),
         FormatNumber(r.HalfWidth), FormatNumber(r.HalfHeight),
-        r.IsRound ? "1" : "0", r.IsInsulated ? "1" : "0", r.IsHidden ? "1" : "0",
-        FormatNumber(r.Rotation) })));
+        r.IsRound ? "1" : "0", r.IsDuct ? "1" : "0", r.IsPipe ? "1" : "0",
+        FormatNumber(r.InsulationThickness) })));
       // The key layout is version;hanger;U-bolt flag;plate flag;runs;parameters. Runs are joined
       // by '|' and their fields by ','. Numbers use round-trip invariant text, so parsing gives
       // back the same doubles in any culture.
@@ -323,18 +322,18 @@ namespace WindowGeometry {
       foreach(string runText in parts[4].Split('|')) {
         string[] fields = runText.Split(',');
         bool round = fields[4] == "1";
-        // Rebuilt runs lie along Y with EndPoint on X. The stored offset then comes back unchanged
+        // Rebuilt runs lie along Y with Across on X. The stored offset then comes back unchanged
         // through ToSampleRow's dot product. Each run needs all eight fields.
         runs.Add(new SizedMepCurve {
           Origin = new XYZ(ParseNumber(fields[0]), 0, ParseNumber(fields[1])),
-          StartPoint = XYZ.BasisY,
-          EndPoint = XYZ.BasisX,
+          Direction = XYZ.BasisY,
+          Across = XYZ.BasisX,
           HalfWidth = ParseNumber(fields[2]),
           HalfHeight = ParseNumber(fields[3]),
           IsRound = round,
-          IsInsulated = fields[5] == "1",
-          IsHidden = fields[6] == "1",
-          Rotation = ParseNumber(fields[7]),
+          IsDuct = fields[5] == "1",
+          IsPipe = fields[6] == "1",
+          InsulationThickness = ParseNumber(fields[7]),
           Profile = round ? ClampStyle.Round : ClampStyle.Rectangular
         });
       }
@@ -516,7 +515,7 @@ namespace WindowGeometry {
       public List<Solid> Solids;
 
       internal double[] ToSampleRow(SizedMepCurve run) {
-        return new double[] { (run.Origin - Run.Origin).DotProduct(Run.EndPoint), run.Origin.Z - Run.Origin.Z, run.HalfWidth, run.HalfHeight };
+        return new double[] { (run.Origin - Run.Origin).DotProduct(Run.Across), run.Origin.Z - Run.Origin.Z, run.HalfWidth, run.HalfHeight };
       }
 
       internal double[] InsetRow(double[] point) {

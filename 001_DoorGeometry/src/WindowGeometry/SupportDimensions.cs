@@ -12,7 +12,7 @@ namespace WindowGeometry
     public sealed class SupportDimensions
     {
         public double BaseOffset;
-        public double StrutSpacing, PlateThickness;
+        public double StrutSpacing, ChannelKind;
         public double ChannelHeight = 41.0, ClearHeight = 40, PostWidth = 10, BarLength = 80, RunWidth = 100;
 
         public static readonly double[] RodSizes = { 0, 8, 10, 12, 16, 20 };
@@ -41,7 +41,7 @@ namespace WindowGeometry
         /// </summary>
         public double BoltCount() => ClearHeight >= 63 ? 6 : ClearHeight >= 50 ? 5 : ClearHeight >= 40 ? 4 : 3;
         public override string ToString() => string.Join(",",
-            new[] { BaseOffset, ChannelHeight, ClearHeight, PostWidth, BarLength, StrutSpacing, PlateThickness, RunWidth }
+            new[] { BaseOffset, ChannelHeight, ClearHeight, PostWidth, BarLength, StrutSpacing, ChannelKind, RunWidth }
             .Select(value => value.ToString("0.###", CultureInfo.InvariantCulture)));
 
         public static SupportDimensions Parse(string text)
@@ -59,8 +59,8 @@ namespace WindowGeometry
             result.PostWidth = Math.Max(6, Value(3, 10));
             result.BarLength = Math.Max(50, Value(4, 80));
             result.StrutSpacing = Value(5, 0);
-            // Math.Min caps the plate thickness at 3, unlike the floors above.
-            result.PlateThickness = Math.Min(3, Value(6, 0));
+            // Math.Min caps the channel kind at 3, unlike the floors above.
+            result.ChannelKind = Math.Min(3, Value(6, 0));
             result.RunWidth = Math.Max(80, Value(7, 100));
             return result;
         }

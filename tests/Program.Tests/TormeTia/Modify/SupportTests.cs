@@ -27,7 +27,7 @@ public class SupportTests
         SizedMepCurve run = SupportBuilder.BuildRun(doc, pipe, At(2, 0.3, 2.4));
         SupportBuilder.SupportAssembly assembly = SupportBuilder.BuildSupportAssembly(HangerCatalog.FindByKey("round-clevis"), new List<SizedMepCurve> { run }, false, true, new SupportDimensions());
         double[] rod = assembly.RodLengths.Single();
-        XYZ probe = new XYZ(run.Origin.X, run.Origin.Y, run.Origin.Z + rod[1]) + run.EndPoint * rod[0];
+        XYZ probe = new XYZ(run.Origin.X, run.Origin.Y, run.Origin.Z + rod[1]) + run.Across * rod[0];
         double? ceiling = SupportBuilder.FindSurfaceHeight(doc, view, probe, true, clouds, UnitConversion.ToInternalMillimeters(60), out string source);
         FamilySymbol symbol = RevitFamilyBuilder.GetOrCreateFamilySymbol(doc, assembly, out bool created);
         FamilyInstance support;
