@@ -69,20 +69,20 @@ public partial class FastBeamCommand
       using (var transaction = new Transaction(document, "TormeTia: " + CommandName))
       {
         transaction.Start();
-        beam = Framing.FramingHelpers.CreateBeam(document, best.Template.Key, level, PipeFitPicker.ToModel(bestFit.Center), PipeFitPicker.ToModel(bestFit.Target),
-          bestFit.IsConverged ? Math.PI / 2 : 0, Framing.BeamPanelController.GetDisallowJoin);
+        beam = Framing.FramingHelpers.CreateBeam(document, best.Template.Key, level, PipeFitPicker.ToModel(bestFit.Start), PipeFitPicker.ToModel(bestFit.End),
+          bestFit.IsRolled ? Math.PI / 2 : 0, Framing.BeamPanelController.GetDisallowJoin);
         if (transaction.Commit() != TransactionStatus.Committed)
         {
           throw new UtilityException("Revit did not accept the beam.");
         }
       }
       Framing.BeamPanelController.ShowMessage("✓ Beam " + RevitHelpers.GetIdValue(beam.Id) + ": " + Framing.BeamPanelController.GetTypeLabel(best.Template.Key)
-        + (bestFit.Defaults == BeamPlacement.SectionMode.Estimated ? " (estimated)" : ""), true);
+        + (bestFit.Mode == BeamPlacement.SectionMode.Estimated ? " (estimated)" : ""), true);
     }
 
     /// <summary>
-    /// Of the types tried, the one whose section the points between the clicks follow best (SectionFitter's score in
-    /// Rms: higher is better), and its fit; the placer's guess where the section is not seen (score 0) does not count.
+    /// Of the types tried, the one whose section the points between the clicks follow best (SectionFitter's
+    /// Candidate.Score: higher is better), and its fit; the placer's guess where the section is not seen (score 0) does not count.
     /// </summary>
     internal static (BeamCandidate, BeamPlacement.FitResult) FitBestType(List<BeamCandidate> tried, Vector3D first, Vector3D second, IReadOnlyList<Vector3D> points)
     {
@@ -92,7 +92,7 @@ public partial class FastBeamCommand
       {
         var fit = BeamPlacement.BeamPlacer.PlaceBeamBetweenClicks(first, second, points, candidate.Outline());
         WindowGeometry.Log.Info(CommandName + ": '" + Framing.BeamPanelController.GetTypeLabel(candidate.Template.Key) + "': " + string.Join(" | ", fit.EstimateLog) + (fit.IsFitted ? "" : " | " + fit.Status));
-        if (fit.IsFitted && fit.Settings.Rms > 0 && (bestFit == null || fit.Settings.Rms > bestFit.Settings.Rms))
+        if (fit.IsFitted && fit.Placed.Score > 0 && (bestFit == null || fit.Placed.Score > bestFit.Placed.Score))
         {
           best = candidate;
           bestFit = fit;

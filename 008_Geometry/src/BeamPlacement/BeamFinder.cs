@@ -20,7 +20,7 @@ namespace BeamPlacement {
         /// The beam's direction at the click: the horizontal direction across which the points round the click spread least
         /// (the beam's width), turned 90 degrees; a 1-degree sweep, then 0.1 degree round the best.
         /// </summary>
-        public static Vector3D FindSectionCenter(List<Vector3D> seeds, Vector3D click, Tuning tuning, List<string> log) {
+        public static Vector3D FindDirection(List<Vector3D> seeds, Vector3D click, Tuning tuning, List<string> log) {
             double bestAngle = 0, bestSpread = double.MaxValue;
             void Score(double angle) {
                 double radians = angle * Math.PI / 180;

@@ -19,13 +19,13 @@ namespace BeamPlacement {
                 result.Status = "No points around the click: is the beam inside the Section Box, and the point cloud visible?";
                 return result;
             }
-            Vector3D direction = BeamFinder.FindSectionCenter(seeds, click, tuning, result.EstimateLog);
+            Vector3D direction = BeamFinder.FindDirection(seeds, click, tuning, result.EstimateLog);
             if (seeds.Count < 300) {
                 result.MarkEstimated("few points around the click: its direction may be off");
             }
-            // ShapeWeight is used as the half-length of the segment fitted around the click,
-            // giving a local fit of twice that length.
-            double reach = defaults.ShapeWeight;
+            // LocalReach is the half-length of the segment fitted around the click, giving a
+            // local fit of twice that length.
+            double reach = defaults.LocalReach;
             Vector3D start = click - direction * reach;
             Vector3D end = click + direction * reach;
             MeasureOptions options = new MeasureOptions() { AllowRolled = true, Anchor = direction, MaxAspect = 1 };
@@ -39,7 +39,7 @@ namespace BeamPlacement {
             // Slides the start back onto the plane through the click and square to the axis, so
             // back and ahead from MeasureBeamRun are counted from the click itself.
             runStart += frame.AlongAxis * (click - runStart).Dot(frame.AlongAxis);
-            WebMeasurement web = new WebMeasurement() { WebCentre = 0, Underside = 0, Width = span.HeightBand, TopFlangeUnderside = span.WidthExtent };
+            WebMeasurement web = new WebMeasurement() { WebCentre = 0, Underside = 0, Width = span.Width, TopFlangeUnderside = span.Height };
             BeamFinder.MeasureBeamRun(runStart, frame.AlongAxis, frame.AcrossAxis, frame.UpAxis, web, sampler, tuning, result.EstimateLog, out double back, out double ahead);
             if (back + ahead < defaults.Margin) {
                 result.MarkEstimated(string.Format("its ends were not found in the points ({0:0} mm seen): made {1:0.0} m each way from the click", (back + ahead) * 1000, defaults.Scale));
@@ -49,9 +49,9 @@ namespace BeamPlacement {
             }
             Vector3D beamStart = click - frame.AlongAxis * back;
             Vector3D beamEnd = click + frame.AlongAxis * ahead;
-            // Only a run at least MaxRatio long is worth a second fit over its whole length;
+            // Only a run at least MinRefitLength long is worth a second fit over its whole length;
             // shorter runs keep the local placement.
-            if (back + ahead >= defaults.MaxRatio) {
+            if (back + ahead >= defaults.MinRefitLength) {
                 // The whole-run refit is skipped when the ends were not found, since back and
                 // ahead are then the default reach and not measured.
                 if (!result.Warnings.Exists(warning => warning.StartsWith("its ends"))) {
@@ -65,7 +65,7 @@ namespace BeamPlacement {
                     runOptions.AllowMirrored = true;
                     runOptions.HeightTolerance = 0.05;
                     SectionFit runFit = SectionFitter.FitBeamSection(runPoints, beamStart, beamEnd, new[] { outline }, runOptions, null);
-                    Candidate better = runFit.IsFlipped ? runFit.Candidates[0] : null;
+                    Candidate better = runFit.TypeFits ? runFit.Candidates[0] : null;
                     if (better != null) {
                         AlignToUnderside(better, runFit, result.EstimateLog);
                     }
@@ -74,7 +74,7 @@ namespace BeamPlacement {
                         // sees no more than five points of share less of the outline than the
                         // local one; a small drop is accepted because the whole run is the longer
                         // base.
-                        if (!localFit.IsFlipped || better.SeenShare >= localFit.Candidates[0].SeenShare - 0.05) {
+                        if (!localFit.TypeFits || better.SeenShare >= localFit.Candidates[0].SeenShare - 0.05) {
                             runFit.GetEndpoints(better, out Vector3D fitStart, out Vector3D fitEnd);
                             result.EstimateLog.Add(string.Format("placed again on the whole run ({0:0.000} m): {1}", (beamEnd - beamStart).Length(), better));
                             result.EstimateLog.AddRange(runFit.Labels.Where(line => line.Contains("end third")).Select(line => "  " + line));
@@ -83,10 +83,10 @@ namespace BeamPlacement {
                             // to Normal only if no other warning is left.
                             result.Warnings.RemoveAll(warning => warning.StartsWith("little of the type"));
                             if (result.Warnings.Count == 0) {
-                                result.Defaults = SectionMode.Normal;
+                                result.Mode = SectionMode.Normal;
                             }
                             Apply(result, better, fitStart, fitEnd, SectionFitter.PointsNearOutline(runFit, better, 0.02));
-                            result.EstimateLog.Add(string.Format("beam: {0:0.000} m, {1}, {2:0} ms", result.Distance(), result.Defaults, watch.Elapsed.TotalMilliseconds));
+                            result.EstimateLog.Add(string.Format("beam: {0:0.000} m, {1}, {2:0} ms", result.Distance(), result.Mode, watch.Elapsed.TotalMilliseconds));
                             return result;
                         }
                     }
@@ -99,7 +99,7 @@ namespace BeamPlacement {
             // The start and end are projected onto the axis through the section origin, so the
             // beam runs along its fitted line and not through the click, which may sit off centre.
             Apply(result, placed, origin + frame.AlongAxis * startOffset, origin + frame.AlongAxis * endOffset, frame.CollectPlacements(localFit, placed));
-            result.EstimateLog.Add(string.Format("beam: {0:0.000} m, {1}, {2:0} ms", result.Distance(), result.Defaults, watch.Elapsed.TotalMilliseconds));
+            result.EstimateLog.Add(string.Format("beam: {0:0.000} m, {1}, {2:0} ms", result.Distance(), result.Mode, watch.Elapsed.TotalMilliseconds));
             return result;
         }
 
@@ -153,18 +153,18 @@ namespace BeamPlacement {
             result.EstimateLog.AddRange(fit.Labels);
             // When the fit between both clicks fails, each click is tried alone over a span of the
             // same reach; the first attempt that succeeds replaces the fit and stops the loop.
-            for (int attempt = 0; attempt < 2 && !fit.IsFlipped && reach >= defaults.Margin; attempt++) {
+            for (int attempt = 0; attempt < 2 && !fit.TypeFits && reach >= defaults.Margin; attempt++) {
                 Vector3D from = attempt == 0 ? first : second - direction * reach;
                 Vector3D to = attempt == 0 ? first + direction * reach : second;
                 SectionFit retry = SectionFitter.FitBeamSection(points, from, to, new[] { outline }, options, null);
                 string outcome;
-                if (!retry.IsFlipped) {
+                if (!retry.TypeFits) {
                     outcome = retry.Label ?? "not placed";
                 } else {
                     outcome = "placed";
                 }
                 result.EstimateLog.Add(string.Format("through click {0} only: {1}", attempt + 1, outcome));
-                if (retry.IsFlipped) {
+                if (retry.TypeFits) {
                     result.EstimateLog.AddRange(retry.Labels.Select(line => "  " + line));
                     fit = retry;
                 }
@@ -176,14 +176,14 @@ namespace BeamPlacement {
             Vector3D beamEnd;
             // The fit's own endpoints are used only when the candidate has a fixed origin and no
             // warning lowered the mode; otherwise the clicks are projected onto the fitted axis.
-            if (placed.HasFixedOrigin && result.Defaults == SectionMode.Normal) {
+            if (placed.HasFixedOrigin && result.Mode == SectionMode.Normal) {
                 fit.GetEndpoints(placed, out beamStart, out beamEnd);
             } else {
                 beamStart = origin + frame.AlongAxis * (first - origin).Dot(frame.AlongAxis);
                 beamEnd = origin + frame.AlongAxis * (second - origin).Dot(frame.AlongAxis);
             }
             Apply(result, placed, beamStart, beamEnd, frame.CollectPlacements(fit, placed));
-            result.EstimateLog.Add(string.Format("beam: {0:0.000} m between the clicks, {1}", result.Distance(), result.Defaults));
+            result.EstimateLog.Add(string.Format("beam: {0:0.000} m between the clicks, {1}", result.Distance(), result.Mode));
             return result;
         }
 
@@ -193,11 +193,11 @@ namespace BeamPlacement {
         /// the result estimated in that case.
         /// </summary>
         private static Candidate ChooseCandidate(FitResult result, SectionFit fit, BeamFrame frame, Outline outline, Vector2D center, FitDefaults defaults) {
-            Candidate best = fit.IsFlipped ? fit.Candidates[0] : null;
+            Candidate best = fit.TypeFits ? fit.Candidates[0] : null;
             if (best != null) {
                 AlignToUnderside(best, fit, result.EstimateLog);
                 if (!IsWellSeen(best, fit, defaults)) {
-                    result.MarkEstimated(string.Format("little of the type is seen in the points ({0:0} % of its outline; underside seen {1:0} mm wide)", best.SeenShare * 100, fit.Spacing * 1000));
+                    result.MarkEstimated(string.Format("little of the type is seen in the points ({0:0} % of its outline; underside seen {1:0} mm wide)", best.SeenShare * 100, fit.UndersideWidth * 1000));
                 }
                 return best;
             }
@@ -223,7 +223,7 @@ namespace BeamPlacement {
                     across = (low + high) / 2;
                 }
             }
-            result.MarkEstimated(fit.Label != null && fit.Candidates.Count == 0 && fit.LeftPoint.Length() < 0.5 ? "too few points: the type's underside is put on the click" : "the type does not fit the points through the click: its underside is put on the click" + (across != center.X ? ", centred on the strip of points there" : ""));
+            result.MarkEstimated(fit.Label != null && fit.Candidates.Count == 0 && fit.AlongAxis.Length() < 0.5 ? "too few points: the type's underside is put on the click" : "the type does not fit the points through the click: its underside is put on the click" + (across != center.X ? ", centred on the strip of points there" : ""));
             // Shifts the outline so that the middle of its underside lands on the chosen across
             // position and its lowest corner lands on the click height.
             return new Candidate() { Outline = outline, Origin = new Vector2D(across - undersideMiddle, center.Y - bottom) };
@@ -235,10 +235,10 @@ namespace BeamPlacement {
         /// type's width and has both edges within 15 mm of the type's edges.
         /// </summary>
         private static bool IsWellSeen(Candidate candidate, SectionFit fit, FitDefaults defaults) {
-            if (candidate.SeenShare >= defaults.EdgeRatio) {
+            if (candidate.SeenShare >= defaults.MinSeenShare) {
                 return true;
             }
-            if (candidate.PointShare < defaults.Threshold || !MeasureUndersideStrip(candidate, fit, out double typeLeft, out double typeRight, out double seenLeft, out double seenRight)) {
+            if (candidate.PointShare < defaults.MinPointShare || !MeasureUndersideStrip(candidate, fit, out double typeLeft, out double typeRight, out double seenLeft, out double seenRight)) {
                 return false;
             }
             return seenRight - seenLeft >= defaults.Coverage * (typeRight - typeLeft) && Math.Abs(seenLeft - typeLeft) <= 0.015 && Math.Abs(seenRight - typeRight) <= 0.015;
@@ -248,7 +248,7 @@ namespace BeamPlacement {
             // The vertical snap applies only when the fit has an axis of usable length and its
             // offset is no more than the default minimum web height, that is when mostly an
             // underside was scanned.
-            if (fit.LeftPoint.Length() > 0.5 && fit.Offset <= new MeasureOptions().MinWebHeight) {
+            if (fit.AlongAxis.Length() > 0.5 && fit.PointsHeight <= new MeasureOptions().MinWebHeight) {
                 List<Vector2D> corners = SectionFitter.OutlineToPolygons(candidate).SelectMany(polygon => polygon).ToList();
                 double bottom = corners.Min(corner => corner.Y);
                 double left = corners.Min(corner => corner.X) - 0.03;
@@ -256,8 +256,8 @@ namespace BeamPlacement {
                 List<double> heights = new List<double>();
                 foreach (Vector3D point in fit.Points) {
                     Vector3D offset = point - fit.BaseOrigin;
-                    double x = offset.Dot(fit.RightPoint);
-                    double y = offset.Dot(fit.Pivot);
+                    double x = offset.Dot(fit.AcrossAxis);
+                    double y = offset.Dot(fit.UpAxis);
                     // Takes points within the type's width plus 30 mm each side and within 30 mm
                     // of its bottom; their median height becomes the new bottom.
                     if (x >= left && x <= right && Math.Abs(y - bottom) <= 0.03) {
@@ -274,8 +274,8 @@ namespace BeamPlacement {
                         // Fixed endpoints are moved by the same shift so they stay consistent with
                         // the origin.
                         if (candidate.HasFixedOrigin) {
-                            candidate.FixedStart = candidate.FixedStart + fit.Pivot * shift;
-                            candidate.FixedEnd = candidate.FixedEnd + fit.Pivot * shift;
+                            candidate.FixedStart = candidate.FixedStart + fit.UpAxis * shift;
+                            candidate.FixedEnd = candidate.FixedEnd + fit.UpAxis * shift;
                         }
                         log.Add(string.Format("only an underside seen: the type's underside put on it ({0:+0.0;-0.0} mm up)", shift * 1000));
                     }
@@ -296,15 +296,15 @@ namespace BeamPlacement {
             }
             candidate.Origin = new Vector2D(candidate.Origin.X + shiftAcross, candidate.Origin.Y);
             if (candidate.HasFixedOrigin) {
-                candidate.FixedStart = candidate.FixedStart + fit.RightPoint * shiftAcross;
-                candidate.FixedEnd = candidate.FixedEnd + fit.RightPoint * shiftAcross;
+                candidate.FixedStart = candidate.FixedStart + fit.AcrossAxis * shiftAcross;
+                candidate.FixedEnd = candidate.FixedEnd + fit.AcrossAxis * shiftAcross;
             }
             log.Add(string.Format("moved {0:+0.0;-0.0} mm across onto the middle of its underside strip", shiftAcross * 1000));
         }
 
         private static bool MeasureUndersideStrip(Candidate candidate, SectionFit fit, out double typeLeft, out double typeRight, out double seenLeft, out double seenRight) {
             typeLeft = typeRight = seenLeft = seenRight = 0;
-            if (fit.LeftPoint.Length() < 0.5) {
+            if (fit.AlongAxis.Length() < 0.5) {
                 return false;
             }
             List<Vector2D> corners = SectionFitter.OutlineToPolygons(candidate).SelectMany(polygon => polygon).ToList();
@@ -315,10 +315,10 @@ namespace BeamPlacement {
             List<double> seen = new List<double>();
             foreach (Vector3D point in fit.Points) {
                 Vector3D offset = point - fit.BaseOrigin;
-                double x = offset.Dot(fit.RightPoint);
+                double x = offset.Dot(fit.AcrossAxis);
                 // A tight 6 mm band about the bottom keeps web or flange-side points out of the
                 // underside strip.
-                if (Math.Abs(offset.Dot(fit.Pivot) - bottom) <= 0.006 && x >= typeLeft - 0.03 && x <= typeRight + 0.03) {
+                if (Math.Abs(offset.Dot(fit.UpAxis) - bottom) <= 0.006 && x >= typeLeft - 0.03 && x <= typeRight + 0.03) {
                     seen.Add(x);
                 }
             }
@@ -348,13 +348,11 @@ namespace BeamPlacement {
         }
 
         private static void Apply(FitResult result, Candidate candidate, Vector3D start, Vector3D end, List<Vector3D> points) {
-            result.Settings = candidate;
-            // Mirrored and rolled flags are carried into the result's IsValid and IsConverged
-            // fields.
-            result.IsValid = candidate.IsMirrored;
-            result.IsConverged = candidate.IsRolled;
-            result.Center = start;
-            result.Target = end;
+            result.Placed = candidate;
+            result.IsMirrored = candidate.IsMirrored;
+            result.IsRolled = candidate.IsRolled;
+            result.Start = start;
+            result.End = end;
             result.Points = points;
             result.IsFitted = true;
         }
@@ -370,12 +368,12 @@ namespace BeamPlacement {
                 // The fit's own basis is used when its along axis has a usable length. Otherwise a
                 // frame is built from the given direction: across is horizontal and square to it,
                 // and up completes the frame, so a vertical direction would give no across axis.
-                if (fit.LeftPoint.Length() > 0.5) {
+                if (fit.AlongAxis.Length() > 0.5) {
                     return new BeamFrame() {
                         Origin = fit.BaseOrigin,
-                        AlongAxis = fit.LeftPoint,
-                        AcrossAxis = fit.RightPoint,
-                        UpAxis = fit.Pivot,
+                        AlongAxis = fit.AlongAxis,
+                        AcrossAxis = fit.AcrossAxis,
+                        UpAxis = fit.UpAxis,
                         HasBasis = true
                     };
                 }
@@ -417,8 +415,8 @@ namespace BeamPlacement {
         private struct BeamSpan {
             public double StartX;
             public double StartY;
-            public double HeightBand;
-            public double WidthExtent;
+            public double Width;
+            public double Height;
 
             public static BeamSpan Measure(Candidate candidate) {
                 Outline shape = new Outline() { Segments = SectionFitter.OutlineToPolygons(candidate) };
@@ -433,8 +431,8 @@ namespace BeamPlacement {
                 return new BeamSpan() {
                     StartX = startX,
                     StartY = startY,
-                    HeightBand = band,
-                    WidthExtent = Math.Max(0.05, Math.Min(height, corners.Max(corner => corner.Y) - startY))
+                    Width = band,
+                    Height = Math.Max(0.05, Math.Min(height, corners.Max(corner => corner.Y) - startY))
                 };
             }
         }

@@ -9,13 +9,13 @@ namespace BeamPlacement
     /// </summary>
     public sealed class FitDefaults
     {
-        public double ShapeWeight = 0.6;
-        public double EdgeRatio = 0.3;
+        public double LocalReach = 0.6;
+        public double MinSeenShare = 0.3;
         public double Coverage = 0.85;
-        public double Threshold = 0.5;
+        public double MinPointShare = 0.5;
         public double Scale = 1.0;
         public double Margin = 0.3;
-        public double MaxRatio = 1.5;
+        public double MinRefitLength = 1.5;
     }
 
 
@@ -23,21 +23,21 @@ namespace BeamPlacement
     {
         public bool IsFitted;
         public string Status;
-        public SectionMode Defaults;
-        public Vector3D Center;
-        public Vector3D Target;
-        public bool IsValid = false;
-        public bool IsConverged;
+        public SectionMode Mode;
+        public Vector3D Start;
+        public Vector3D End;
+        public bool IsMirrored = false;
+        public bool IsRolled;
         public List<string> Warnings = new List<string>();
         public List<Vector3D> Points = new List<Vector3D>();
         public List<string> EstimateLog = new List<string>();
-        public Candidate Settings;
+        public Candidate Placed;
 
         /// <summary>
-        /// This is the straight-line distance between Center and Target. It is zero when both are
+        /// This is the straight-line distance between Start and End. It is zero when both are
         /// left at their default value.
         /// </summary>
-        public double Distance() => (this.Target - this.Center).Length();
+        public double Distance() => (this.End - this.Start).Length();
 
         /// <summary>
         /// Marks the result as estimated and records the note twice: raw in Warnings and with an
@@ -45,7 +45,7 @@ namespace BeamPlacement
         /// </summary>
         public void MarkEstimated(string note)
         {
-            this.Defaults = SectionMode.Estimated;
+            this.Mode = SectionMode.Estimated;
 
             this.Warnings.Add(note);
             this.EstimateLog.Add("estimated: " + note);

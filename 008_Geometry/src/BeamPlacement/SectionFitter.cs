@@ -32,15 +32,15 @@ namespace BeamPlacement {
             }
             Vector3D across = (Math.Abs(along.Z) < 0.9 ? Vector3D.UnitZ : Vector3D.UnitX()).Cross(along).Normalized();
             fit.BaseOrigin = start;
-            fit.LeftPoint = along;
-            fit.RightPoint = across;
-            fit.Pivot = along.Cross(across).Normalized();
+            fit.AlongAxis = along;
+            fit.AcrossAxis = across;
+            fit.UpAxis = along.Cross(across).Normalized();
             fit.Length = length;
             fit.Points = kept;
             int stride = Math.Max(1, kept.Count / 4000);
             List<Vector2D> section = kept.Where((point, index) => index % stride == 0).Select(point => ToSection(fit, point)).ToList();
             double[] heights = section.Select(point => point.Y).ToArray();
-            fit.Offset = Stats.Percentile(heights, heights.Length, 98) - Stats.Percentile(heights, heights.Length, 2);
+            fit.PointsHeight = Stats.Percentile(heights, heights.Length, 98) - Stats.Percentile(heights, heights.Length, 2);
             // Cells within two cells (10 mm) of a point count as seen.
             HashSet<long> near = new HashSet<long>();
             foreach (Vector2D point in section) {
@@ -79,15 +79,15 @@ namespace BeamPlacement {
                     }
                 }
             }
-            fit.Candidates.Sort((a, b) => b.Rms.CompareTo(a.Rms));
+            fit.Candidates.Sort((a, b) => b.Score.CompareTo(a.Score));
             Candidate chosen = fit.Candidates[0];
-            fit.IsFlipped = fit.IsValid = chosen.PointShare >= 0.5 && chosen.SeenShare >= 0.1;
+            fit.TypeFits = fit.IsValid = chosen.PointShare >= 0.5 && chosen.SeenShare >= 0.1;
             double bottom = OutlineToPolygons(chosen).SelectMany(polygon => polygon).Min(corner => corner.Y);
             double[] underside = section.Where(point => Math.Abs(point.Y - bottom) <= 0.006).Select(point => point.X).ToArray();
-            fit.Spacing = underside.Length >= 2 ? Stats.Percentile(underside, underside.Length, 98) - Stats.Percentile(underside, underside.Length, 2) : 0;
-            fit.Labels.Add(string.Format("section: {0} points over {1:0.000} m, {2:0} mm high", kept.Count, length, fit.Offset * 1000));
+            fit.UndersideWidth = underside.Length >= 2 ? Stats.Percentile(underside, underside.Length, 98) - Stats.Percentile(underside, underside.Length, 2) : 0;
+            fit.Labels.Add(string.Format("section: {0} points over {1:0.000} m, {2:0} mm high", kept.Count, length, fit.PointsHeight * 1000));
             fit.Labels.Add(chosen.ToString());
-            if (!fit.IsFlipped) {
+            if (!fit.TypeFits) {
                 fit.Label = string.Format("the type does not fit the points ({0:0} % on it, {1:0} % of it seen)", chosen.PointShare * 100, chosen.SeenShare * 100);
                 fit.Labels.Add(fit.Label);
             }
@@ -145,7 +145,7 @@ namespace BeamPlacement {
 
         private static Vector2D ToSection(SectionFit fit, Vector3D point) {
             Vector3D offset = point - fit.BaseOrigin;
-            return new Vector2D(offset.Dot(fit.RightPoint), offset.Dot(fit.Pivot));
+            return new Vector2D(offset.Dot(fit.AcrossAxis), offset.Dot(fit.UpAxis));
         }
 
         private static long Key(long x, long y) => (x << 32) ^ (y & 0xffffffffL);
@@ -220,9 +220,8 @@ namespace BeamPlacement {
             List<Vector2D> samples = Sample(shape);
             candidate.PointShare = (double)on / section.Count;
             candidate.SeenShare = (double)samples.Count(sample => section.Any(point => (point - sample).Length <= tolerance)) / samples.Count;
-            // Candidate.ToString prints ViewWidth as the rms (in mm) and Rms as the score, so they carry those.
-            candidate.ViewWidth = on > 0 ? Math.Sqrt(sum / on) : double.NaN;
-            candidate.Rms = candidate.PointShare + candidate.SeenShare;
+            candidate.RmsMetres = on > 0 ? Math.Sqrt(sum / on) : double.NaN;
+            candidate.Score = candidate.PointShare + candidate.SeenShare;
             List<Vector3D> ring = shape[0].Select(p => new Vector3D(p.X, p.Y, 0)).ToList();
             candidate.InsideShare = (double)section.Count(point => ring.Count > 2 && PolygonGeometry.ContainsPoint(ring, new Vector3D(point.X, point.Y, 0)) && Distance(shape, point) > tolerance) / section.Count;
         }

@@ -177,8 +177,8 @@ namespace BeamPlacement
         public Vector2D Origin;
         public double PointShare;
         public double SeenShare;
-        public double ViewWidth;
-        public double Rms;
+        public double RmsMetres;
+        public double Score;
         public double InsideShare;
         public double WidthError;
         public bool HasWidthError;
@@ -189,24 +189,24 @@ namespace BeamPlacement
 
         public override string ToString() => string.Format("{0}{1}{2}: {3:0} % of the points on it, {4:0} % of it seen, {9:0.0} % inside it, width {10}, inner height {11}, rms {5:0.0} mm, score {6:0.000}, origin ({7:0}, {8:0}) mm",
             Outline.Source, IsMirrored ? " mirrored" : "", IsRolled ? " rolled 180" : "",
-            PointShare * 100, SeenShare * 100, ViewWidth * 1000, Rms, Origin.X * 1000, Origin.Y * 1000, InsideShare * 100,
+            PointShare * 100, SeenShare * 100, RmsMetres * 1000, Score, Origin.X * 1000, Origin.Y * 1000, InsideShare * 100,
             HasWidthError ? string.Format("{0:+0;-0} mm", WidthError * 1000) : "-",
             double.IsNaN(HeightError) ? "-" : string.Format("{0:+0;-0} mm", HeightError * 1000));
     }
 
     public sealed class SectionFit
     {
-        public bool IsFlipped;
+        public bool TypeFits;
         public string Label;
         public Vector3D BaseOrigin;
-        public Vector3D LeftPoint;
-        public Vector3D RightPoint;
-        public Vector3D Pivot;
+        public Vector3D AlongAxis;
+        public Vector3D AcrossAxis;
+        public Vector3D UpAxis;
         public double Length;
         public bool IsValid;
         public WebMeasurement Measurement;
-        public double Spacing;
-        public double Offset;
+        public double UndersideWidth;
+        public double PointsHeight;
         public List<Vector3D> Points = new List<Vector3D>();
         public List<Candidate> Candidates = new List<Candidate>();
         public List<string> Labels = new List<string>();
@@ -219,12 +219,12 @@ namespace BeamPlacement
                 end = candidate.FixedEnd;
                 return;
             }
-            // The candidate's 2D origin is applied as offsets along RightPoint and Pivot. For
-            // example, Origin (0.01, 0.02) gives BaseOrigin + 0.01·RightPoint + 0.02·Pivot.
-            var origin = BaseOrigin + RightPoint * candidate.Origin.X + Pivot * candidate.Origin.Y;
+            // The candidate's 2D origin is applied as offsets along AcrossAxis and UpAxis. For
+            // example, Origin (0.01, 0.02) gives BaseOrigin + 0.01·AcrossAxis + 0.02·UpAxis.
+            var origin = BaseOrigin + AcrossAxis * candidate.Origin.X + UpAxis * candidate.Origin.Y;
             start = origin;
-            // The end runs Length along LeftPoint from the start.
-            end = origin + LeftPoint * Length;
+            // The end runs Length along AlongAxis from the start.
+            end = origin + AlongAxis * Length;
         }
     }
 }

@@ -23,8 +23,8 @@ public class TracingTests
 	{
 		var result = BeamPlacer.PlaceBeamAtClick(new Vector3D(4, 0.02, 2.7), Sampler(Beam()), IbeamOutline());
 		Assert.True(result.IsFitted, result.Status);
-		Assert.Equal(SectionMode.Normal, result.Defaults);
-		var ends = new[] { result.Center, result.Target }.OrderBy(p => p.X).ToArray();
+		Assert.Equal(SectionMode.Normal, result.Mode);
+		var ends = new[] { result.Start, result.End }.OrderBy(p => p.X).ToArray();
 		Near(new Vector3D(1, 0, 3), ends[0], 0.06);
 		Near(new Vector3D(7, 0, 3), ends[1], 0.06);
 		Assert.NotEmpty(result.Points);
@@ -35,8 +35,8 @@ public class TracingTests
 	{
 		var result = BeamPlacer.PlaceBeamBetweenClicks(new Vector3D(1.5, 0.02, 2.7), new Vector3D(6.5, -0.01, 2.7), Beam(), IbeamOutline());
 		Assert.True(result.IsFitted, result.Status);
-		Near(new Vector3D(1.5, 0, 3), result.Center, 0.005);
-		Near(new Vector3D(6.5, 0, 3), result.Target, 0.005);
+		Near(new Vector3D(1.5, 0, 3), result.Start, 0.005);
+		Near(new Vector3D(6.5, 0, 3), result.End, 0.005);
 		Assert.Contains(result.EstimateLog, line => line.Contains("made level"));
 	}
 
@@ -49,7 +49,7 @@ public class TracingTests
 		Assert.StartsWith("The two clicks are one above", BeamPlacer.PlaceBeamBetweenClicks(new Vector3D(1.5, 0, 1), new Vector3D(1.5, 0, 3), Beam(), outline).Status);
 		// Nothing where the clicks are: the type is put on them and the result marked estimated.
 		var guessed = BeamPlacer.PlaceBeamBetweenClicks(new Vector3D(1, 5, 2.7), new Vector3D(6, 5, 2.7), Beam(), outline);
-		Assert.Equal(SectionMode.Estimated, guessed.Defaults);
+		Assert.Equal(SectionMode.Estimated, guessed.Mode);
 	}
 
 	[Fact]

@@ -162,7 +162,7 @@ public class WallColumnTests
         Document doc = BeamProject(0.3, 2.4, out Vector3D first, out Vector3D second, out IReadOnlyList<Vector3D> points);
         (RevitCommands.FastBeamCommand.BeamCandidate best, BeamPlacement.FitResult fit) = RevitCommands.FastBeamCommand.FitBestType(RevitCommands.FastBeamCommand.CollectCandidates(doc), first, second, points);
 
-        FamilyInstance beam = Framing.FramingHelpers.CreateBeam(doc, best.Template.Key, LevelFinder.FindLevelByElevation(doc, 2.4 / Ft), PipeFitPicker.ToModel(fit.Center), PipeFitPicker.ToModel(fit.Target), 0, true);
+        FamilyInstance beam = Framing.FramingHelpers.CreateBeam(doc, best.Template.Key, LevelFinder.FindLevelByElevation(doc, 2.4 / Ft), PipeFitPicker.ToModel(fit.Start), PipeFitPicker.ToModel(fit.End), 0, true);
 
         // The line runs through the middle of the 600 deep section (2.4 to 3 m): z Justification Center (1), not
         // Origin (2), which puts the family's origin (the top of a framing family) on it, the beam 300 mm low.
