@@ -248,17 +248,17 @@ public sealed class SurfaceDialog : System.Windows.Window
 		object[] args = new object[7];
 		args[0] = picks.GetPoints().Count;
 		args[1] = picks.GetHullPoints().Count;
-		args[2] = picks.GetEdgePoints().Count;
+		args[2] = picks.GetInsidePoints().Count;
 		args[3] = LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(picks.GetMinZ())), "0");
 		args[4] = LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(picks.GetMaxZ())), "0");
 		args[5] = LengthUnits.FormatMillimetres(Math.Round(UnitConversion.FromInternalMillimeters(picks.GetMaxZ() - picks.GetMinZ())), "0");
 		// Multiplied by the square of metres per internal unit to turn the value into m². With
 		// feet, 0.3048² ≈ 0.0929, so 100 gives about 9.29 m².
-		args[6] = picks.GetTolerance() * Math.Pow(UnitConversion.FromInternalMeters(1.0), 2.0);
+		args[6] = picks.GetArea() * Math.Pow(UnitConversion.FromInternalMeters(1.0), 2.0);
 		string summary = string.Format(format, args);
-		if (picks.GetRowCount() > 0)
+		if (picks.GetDuplicateCount() > 0)
 		{
-			summary += $" {picks.GetRowCount()} click(s) too close to another were left out.";
+			summary += $" {picks.GetDuplicateCount()} click(s) too close to another were left out.";
 		}
 		// Fewer than three boundary points enclose no area, so the text warns about it.
 		if (picks.GetHullPoints().Count < 3)

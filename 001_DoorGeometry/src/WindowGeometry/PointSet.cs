@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 namespace WindowGeometry
 {
     /// <summary>
-    ///     A set of points with hull and edge subsets, grid counts and a tolerance.
+    ///     A set of points with hull and inside subsets, counts of the points left out and an area.
     /// </summary>
     public sealed class PointSet
     {
@@ -19,28 +19,27 @@ namespace WindowGeometry
         /// </summary>
         private readonly List<XYZ> hullPoints;
         /// <summary>
-        ///     Points on the edges.
+        ///     Points inside the hull.
         /// </summary>
-        private readonly List<XYZ> edgePoints;
+        private readonly List<XYZ> insidePoints;
         /// <summary>
-        ///     Number of rows.
+        ///     Number of duplicate points left out.
         /// </summary>
-        private readonly int rowCount;
+        private readonly int duplicateCount;
         /// <summary>
-        ///     Number of columns.
+        ///     Number of inside points left out near the edge.
         /// </summary>
-        private readonly int columnCount;
+        private readonly int nearEdgeCount;
         /// <summary>
-        ///     Tolerance.
+        ///     Area of the hull seen from above.
         /// </summary>
-        private readonly double tolerance;
+        private readonly double area;
         #endregion
         #region Constructors
         /// <summary>
         ///     Points of a surface: its boundary in order around it and the points inside. A
-        ///     point within 1 mm (in plan) of one already taken is a duplicate (row count); an
-        ///     inside point within 20 mm of the boundary is left out (column count). The
-        ///     tolerance is the boundary's area seen from above.
+        ///     point within 1 mm (in plan) of one already taken is a duplicate; an inside point
+        ///     within 20 mm of the boundary is left out.
         /// </summary>
         public PointSet(IList<XYZ> boundary, IList<XYZ> inside)
         {
@@ -49,18 +48,18 @@ namespace WindowGeometry
             hullPoints = new List<XYZ>();
             foreach (XYZ point in boundary)
             {
-                if (hullPoints.Any(taken => Plan(taken, point) <= duplicate)) rowCount++;
+                if (hullPoints.Any(taken => Plan(taken, point) <= duplicate)) duplicateCount++;
                 else hullPoints.Add(point);
             }
-            edgePoints = new List<XYZ>();
+            insidePoints = new List<XYZ>();
             foreach (XYZ point in inside)
             {
-                if (hullPoints.Concat(edgePoints).Any(taken => Plan(taken, point) <= duplicate)) rowCount++;
-                else if (DistanceToOutline(hullPoints, point) <= edge) columnCount++;
-                else edgePoints.Add(point);
+                if (hullPoints.Concat(insidePoints).Any(taken => Plan(taken, point) <= duplicate)) duplicateCount++;
+                else if (DistanceToOutline(hullPoints, point) <= edge) nearEdgeCount++;
+                else insidePoints.Add(point);
             }
-            points = hullPoints.Concat(edgePoints).ToList();
-            tolerance = Area(hullPoints);
+            points = hullPoints.Concat(insidePoints).ToList();
+            area = Area(hullPoints);
         }
         /// <summary>
         ///     Clicked points in any order: the ones within mergeMm of an earlier click are
@@ -74,18 +73,18 @@ namespace WindowGeometry
             List<XYZ> kept = new List<XYZ>();
             foreach (XYZ point in clicks)
             {
-                if (kept.Any(taken => Plan(taken, point) <= merge)) rowCount++;
+                if (kept.Any(taken => Plan(taken, point) <= merge)) duplicateCount++;
                 else kept.Add(point);
             }
             hullPoints = ConvexHull(kept);
-            edgePoints = new List<XYZ>();
+            insidePoints = new List<XYZ>();
             foreach (XYZ point in kept.Where(point => !hullPoints.Contains(point)))
             {
-                if (DistanceToOutline(hullPoints, point) <= edge) columnCount++;
-                else edgePoints.Add(point);
+                if (DistanceToOutline(hullPoints, point) <= edge) nearEdgeCount++;
+                else insidePoints.Add(point);
             }
-            points = hullPoints.Concat(edgePoints).ToList();
-            tolerance = Area(hullPoints);
+            points = hullPoints.Concat(insidePoints).ToList();
+            area = Area(hullPoints);
         }
         static double Plan(XYZ a, XYZ b) => System.Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
         static double Area(List<XYZ> ring)
@@ -147,32 +146,32 @@ namespace WindowGeometry
             return hullPoints;
         }
         /// <summary>
-        ///     Returns the edge points.
+        ///     Returns the inside points.
         /// </summary>
-        public List<XYZ> GetEdgePoints()
+        public List<XYZ> GetInsidePoints()
         {
-            return edgePoints;
+            return insidePoints;
         }
         /// <summary>
-        ///     Returns the number of rows.
+        ///     Returns the number of duplicate points left out.
         /// </summary>
-        public int GetRowCount()
+        public int GetDuplicateCount()
         {
-            return rowCount;
+            return duplicateCount;
         }
         /// <summary>
-        ///     Returns the number of columns.
+        ///     Returns the number of inside points left out near the edge.
         /// </summary>
-        public int GetColumnCount()
+        public int GetNearEdgeCount()
         {
-            return columnCount;
+            return nearEdgeCount;
         }
         /// <summary>
-        ///     Returns the tolerance.
+        ///     Returns the area of the hull seen from above.
         /// </summary>
-        public double GetTolerance()
+        public double GetArea()
         {
-            return tolerance;
+            return area;
         }
         /// <summary>
         ///     Returns the lowest Z of all points.

@@ -21,7 +21,7 @@ public static class SlabConverter
         PointSet points = new PointSet(outline.Boundary(), outline.Interior());
         // Fewer than three hull points or no positive tolerance means the outline encloses no
         // area, so nothing is started.
-        if (points.GetHullPoints().Count < 3 || points.GetTolerance() <= 0)
+        if (points.GetHullPoints().Count < 3 || points.GetArea() <= 0)
         {
             throw new UtilityException("Its outline does not span an area.");
         }
@@ -56,7 +56,7 @@ public static class SlabConverter
                 // transaction, so a failed commit leaves it in place.
                 document.Delete(sourceId);
                 createdId = created.Id;
-                Log.Info($"Convert: {source.GetType().Name} id {RevitHelpers.GetIdValue(sourceId)} -> {kindName} '{symbol.Name()}' id {RevitHelpers.GetIdValue(createdId)} on level '{level.Name}': {points.GetHullPoints().Count} on the boundary, {points.GetEdgePoints().Count} inside, {outline.Openings().Count} opening(s), {copiedCount} parameter(s) copied{(notes.Count > 0 ? "; " + string.Join(" ", notes) : "")}");
+                Log.Info($"Convert: {source.GetType().Name} id {RevitHelpers.GetIdValue(sourceId)} -> {kindName} '{symbol.Name()}' id {RevitHelpers.GetIdValue(createdId)} on level '{level.Name}': {points.GetHullPoints().Count} on the boundary, {points.GetInsidePoints().Count} inside, {outline.Openings().Count} opening(s), {copiedCount} parameter(s) copied{(notes.Count > 0 ? "; " + string.Join(" ", notes) : "")}");
                 // A commit that Revit refuses does not throw, so its status is checked and the
                 // last recorded failure reported.
                 if (transaction.Commit() != TransactionStatus.Committed)

@@ -59,10 +59,10 @@ namespace WindowGeometry
         {
             License.RequireLicense();
             Document doc = uidoc.Document;
-            // The tolerance is compared against 100 mm squared, so whatever GetTolerance returns
+            // The area is compared against 100 mm squared, so whatever GetArea returns
             // must be in squared internal units. A plan with fewer than three boundary points, or
             // smaller than that threshold, is refused before any transaction opens.
-            if (plan.GetHullPoints().Count < 3 || plan.GetTolerance() < UnitConversion.ToInternalMillimeters(100) * UnitConversion.ToInternalMillimeters(100))
+            if (plan.GetHullPoints().Count < 3 || plan.GetArea() < UnitConversion.ToInternalMillimeters(100) * UnitConversion.ToInternalMillimeters(100))
                 throw new UtilityException("The points do not span an area (seen from above). Click points around the surface.");
 
             FailureHandler diag = new FailureHandler("Pick to Surface");
@@ -100,7 +100,7 @@ namespace WindowGeometry
                     Log.Info(string.Format(
                         "Pick to Surface: {0} created, id {1}, type '{2}', level '{3}', {4} points ({5} on the boundary, {6} inside, {7} duplicate click(s) left out)",
                         kind, RevitHelpers.GetIdValue(createdId), type.Name(), level.Name, plan.GetPoints().Count,
-                        plan.GetHullPoints().Count, plan.GetEdgePoints().Count, plan.GetRowCount()));
+                        plan.GetHullPoints().Count, plan.GetInsidePoints().Count, plan.GetDuplicateCount()));
                     // Commit can still return a status other than Committed when Revit rejects the
                     // element at commit time. Failures are collected by the attached handler, and
                     // LastError supplies the reason in the message.
@@ -133,7 +133,7 @@ namespace WindowGeometry
             // square metres by squaring the metre factor.
             return string.Format("{0} '{1}', {2} points, {3:0.0} m²",
                 kind.ToString().ToLowerInvariant(), type.Name(), plan.GetPoints().Count,
-                plan.GetTolerance() * Math.Pow(UnitConversion.FromInternalMeters(1d), 2));
+                plan.GetArea() * Math.Pow(UnitConversion.FromInternalMeters(1d), 2));
         }
 
         // The element with its boundary at the level, lifted to the clicked height and then shaped.
@@ -215,11 +215,11 @@ namespace WindowGeometry
 
             // Inner points first, added flat.
             List<SlabShapeVertex> addedVertices = new List<SlabShapeVertex>();
-            if (plan.GetEdgePoints().Count > 0)
+            if (plan.GetInsidePoints().Count > 0)
             {
                 // Inner points are added at the flat height first and then raised, because
                 // ModifySubElement takes an offset from that height.
-                List<XYZ> flat = plan.GetEdgePoints().Select(p => new XYZ(p.X, p.Y, elevation)).ToList();
+                List<XYZ> flat = plan.GetInsidePoints().Select(p => new XYZ(p.X, p.Y, elevation)).ToList();
                 try { addedVertices.AddRange(editor.AddPoints(flat) ?? new List<SlabShapeVertex>()); }
                 catch (global::Autodesk.Revit.Exceptions.ApplicationException ex)
                 {
@@ -237,7 +237,7 @@ namespace WindowGeometry
                     throw new UtilityException(string.Format(
                         "Revit took only {0} of the {1} inner points. Nothing was created.", addedVertices.Count, flat.Count));
                 }
-                PointGridIndex candidates = new PointGridIndex(plan.GetEdgePoints());
+                PointGridIndex candidates = new PointGridIndex(plan.GetInsidePoints());
                 foreach (SlabShapeVertex v in addedVertices)
                 {
                     // Match the clicked point in XY and move the reported vertex in height only.

@@ -76,7 +76,7 @@ public static partial class SurfaceEditor
         {
             var set = new PointSet(topographySurface.GetPoints(), 1, 0);
             outline.Boundary().AddRange(set.GetHullPoints());
-            outline.Interior().AddRange(set.GetEdgePoints());
+            outline.Interior().AddRange(set.GetInsidePoints());
             return outline;
         }
 
@@ -90,7 +90,7 @@ public static partial class SurfaceEditor
         var isCurved = false;
         var loops = sketch.Profile.Cast<CurveArray>().Select(curves => GetLoopPoints(curves.Cast<Curve>().ToList(), ref isCurved)).ToList();
         // the loop that encloses the most area is the boundary, the others are openings
-        var boundary = loops.OrderByDescending(loop => new PointSet(loop, new List<XYZ>()).GetTolerance()).First();
+        var boundary = loops.OrderByDescending(loop => new PointSet(loop, new List<XYZ>()).GetArea()).First();
         var faces = SurfaceBuilder.GetTopFaces(element);
         var centre = boundary.Aggregate(XYZ.Zero, (sum, point) => sum + point) / boundary.Count;
         XYZ AtTop(XYZ point)
@@ -130,7 +130,7 @@ public static partial class SurfaceEditor
         var sketch = (Sketch)document.GetElement(sketchId);
         var loops = sketch.Profile.Cast<CurveArray>().Select(curves => curves.Cast<Curve>().ToList()).ToList();
         var isCurved = false;
-        var outer = loops.OrderByDescending(loop => new PointSet(GetLoopPoints(loop, ref isCurved), new List<XYZ>()).GetTolerance()).First();
+        var outer = loops.OrderByDescending(loop => new PointSet(GetLoopPoints(loop, ref isCurved), new List<XYZ>()).GetArea()).First();
         var plane = sketch.SketchPlane;
         var height = plane.GetPlane().Origin.Z;
         using var editScope = new SketchEditScope(document, "TormeTia: Edit Surface boundary");
@@ -319,7 +319,7 @@ public static partial class SurfaceEditor
         var kindName = kind.ToString().ToLowerInvariant(); // the kind, as the messages name it
         // At least three hull points and 100 mm × 100 mm of area are needed; anything less is
         // refused before any transaction starts.
-        if (points.GetHullPoints().Count < 3 || points.GetTolerance() < UnitConversion.ToInternalMillimeters(100) * UnitConversion.ToInternalMillimeters(100))
+        if (points.GetHullPoints().Count < 3 || points.GetArea() < UnitConversion.ToInternalMillimeters(100) * UnitConversion.ToInternalMillimeters(100))
         {
             throw new UtilityException("The points do not span an area (seen from above). Click points around the surface.");
         }
@@ -368,7 +368,7 @@ public static partial class SurfaceEditor
 
         Log.Info(string.Format("Edit Surface timing: {0:0} ms in all", stopwatch.Elapsed.TotalMilliseconds));
         return string.Format("{0} '{1}' (id {2}) {3}, {4} points, {5:0.0} m2", kindName,
-            GetTypeName(document.GetElement(elementId)), RevitHelpers.GetIdValue(elementId), outcome, points.GetPoints().Count, points.GetTolerance() * Math.Pow(UnitConversion.FromInternalMeters(1), 2));
+            GetTypeName(document.GetElement(elementId)), RevitHelpers.GetIdValue(elementId), outcome, points.GetPoints().Count, points.GetArea() * Math.Pow(UnitConversion.FromInternalMeters(1), 2));
     }
 
     /// <summary>
@@ -475,7 +475,7 @@ public static partial class SurfaceEditor
             SurfaceBuilder.VerifyTopFace(element, points, kind, fitSettings);
             Log.Info(string.Format(
                 "Edit Surface: {0} id {1} reshaped, {2} points ({3} on the boundary, {4} inside, {5} duplicate click(s), {6} too close to the edge left out)",
-                kind, RevitHelpers.GetIdValue(element.Id), points.GetPoints().Count, points.GetHullPoints().Count, points.GetEdgePoints().Count, points.GetRowCount(), points.GetColumnCount()));
+                kind, RevitHelpers.GetIdValue(element.Id), points.GetPoints().Count, points.GetHullPoints().Count, points.GetInsidePoints().Count, points.GetDuplicateCount(), points.GetNearEdgeCount()));
             CommitOrThrow(shapeTransaction, failureHandler, kind, "shaping it");
         }
 

@@ -190,9 +190,9 @@ public class SurfaceTests
         Element solid = SurfaceBuilder.CreateToposolidFlat(doc, symbol, plan, level);
 
         Assert.Equal(4, plan.GetHullPoints().Count);
-        Assert.True(At(3, 2, 1.5).IsAlmostEqualTo(Assert.Single(plan.GetEdgePoints())));
-        Assert.Equal((1, 1), (plan.GetRowCount(), plan.GetColumnCount()));
-        Assert.Equal(24, plan.GetTolerance() * Ft * Ft, 6);
+        Assert.True(At(3, 2, 1.5).IsAlmostEqualTo(Assert.Single(plan.GetInsidePoints())));
+        Assert.Equal((1, 1), (plan.GetDuplicateCount(), plan.GetNearEdgeCount()));
+        Assert.Equal(24, plan.GetArea() * Ft * Ft, 6);
         Assert.IsType<Toposolid>(solid);
         IList<SlabShapeVertex> shape = ((Toposolid)solid).GetSlabShapeEditor().SlabShapeVertices;
         Assert.All(plan.GetPoints(), point => Assert.Contains(shape, vertex => vertex.Position.IsAlmostEqualTo(point)));
