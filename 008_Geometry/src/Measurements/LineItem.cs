@@ -29,23 +29,23 @@ namespace Measurements
 
         public const string FixedMode = "Fixed";
 
-        public int Precision;
+        public int Start;
 
-        public int FractionDenominator;
+        public int Length;
 
-        public double baseScale;
+        public double number;
 
-        public int Spacing;
+        public int Decimals;
 
-        public int Rows;
+        public int Denominator;
 
         public string Label = "";
 
         public char DecimalSeparator = '.';
 
-        public string Prefix = "";
+        public string Unit = "";
 
-        public string Suffix = "";
+        public string SpaceBeforeUnit = "";
 
         public double unitScale = 1;
 
@@ -62,7 +62,7 @@ namespace Measurements
 
         public string FractionSeparator = " ";
 
-        public double Multiplier = 1;
+        public double Step = 1;
 
         public bool IsImperial()
         {
@@ -77,11 +77,11 @@ namespace Measurements
             return !this.Mode.StartsWith("Layer:", System.StringComparison.Ordinal) || !int.TryParse(this.Mode.Substring(6), out layer) ? -1 : layer;
         }
 
-        public double EffectiveScale()
+        public double Millimetres()
         {
-            // Product of baseScale and unitScale; baseScale defaults to 0, so the result is 0
+            // Product of number and unitScale; number defaults to 0, so the result is 0
             // until it is set.
-            return this.baseScale * this.unitScale;
+            return this.number * this.unitScale;
         }
     }
 }

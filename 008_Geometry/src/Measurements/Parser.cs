@@ -9,7 +9,7 @@ namespace Measurements {
     
     public sealed class MeasurementText {
          public ItemGroup Source;
-         public bool PreferMetric;
+         public bool AlsoTryInches;
          public string Text = "";
          public List<UnitSettings> Segments = new List<UnitSettings>();
          public int SelectedLayer = -1;
@@ -18,11 +18,11 @@ namespace Measurements {
          private static readonly Regex FtInMatches = new Regex(@"(?<![\d.,])(\d+)'(?:(\s?-?\s?)(\d+(?:\.\d+)?)?(?:([ -])(\d+)/(\d+))?\s?(?:""|''))?", RegexOptions.Compiled);
          private static readonly Regex InMatches = new Regex(@"(?<![\d.,/'])(?:(\d+(?:\.\d+)?)(?:([ -])(\d+)/(\d+))?|(\d+)/(\d+))(\s?)(""|''|in(?![A-Za-z]))", RegexOptions.Compiled);
 
-         public static MeasurementText Parse(ItemGroup context, double xTolerancePx = 0.6, bool alsoTryMm = false) {
+         public static MeasurementText Parse(ItemGroup context, double xTolerancePx = 0.6, bool alsoTryInches = false) {
              var parser = new MeasurementText {
                  Text = context.Title ?? "",
                  Source = context,
-                 PreferMetric = alsoTryMm
+                 AlsoTryInches = alsoTryInches
              };
              var matches = FtInMatches.Matches(parser.Text).Cast<Match>()
 					 .ToList();
@@ -42,12 +42,12 @@ namespace Measurements {
 						int decimals = m.Groups[3].Value.Contains('.') ? m.Groups[3].Value.Length - m.Groups[3].Value.IndexOf('.') - 1 : 0;
                          
                          parser.Segments.Add(new UnitSettings {
-                             Precision = m.Index, FractionDenominator = m.Length, Label = m.Value, UnitSystem = "ftin",
-                             baseScale = (double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) * 12) + wholeIn + fIn,
-                             unitScale = 25.4, Spacing = decimals, Rows = den,
+                             Start = m.Index, Length = m.Length, Label = m.Value, UnitSystem = "ftin",
+                             number = (double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) * 12) + wholeIn + fIn,
+                             unitScale = 25.4, Decimals = decimals, Denominator = den,
                              FeetSeparator = m.Groups[2].Success && m.Groups[3].Success ? m.Groups[2].Value : "-",
                              FractionSeparator = m.Groups[4].Success ? m.Groups[4].Value : " ",
-                             Multiplier = den > 0 ? 1d / den : Math.Pow(10, -decimals),
+                             Step = den > 0 ? 1d / den : Math.Pow(10, -decimals),
                          });
                          protectedRanges.Add((m.Index, m.Index + m.Length)); // protect text from further processing like matching individual inches from match on [inch] component
                      }
@@ -78,12 +78,12 @@ namespace Measurements {
 							: 0);
                      
 						parser.Segments.Add(new UnitSettings {
-						   Precision = m.Index, FractionDenominator = m.Length, Label = m.Value, UnitSystem = "in",
-						   baseScale = whole + (denominator > 0 ? numerator / denominator : 0), unitScale = 25.4, Spacing = decimals,
-						   Rows = denominator,
+						   Start = m.Index, Length = m.Length, Label = m.Value, UnitSystem = "in",
+						   number = whole + (denominator > 0 ? numerator / denominator : 0), unitScale = 25.4, Decimals = decimals,
+						   Denominator = denominator,
 						   FractionSeparator = m.Groups[2].Success ? m.Groups[2].Value : " ",
-						   Suffix = m.Groups[7].Value, UnitSuffix = m.Groups[8].Value,
-						   Multiplier = denominator > 0 ? 1d / denominator : Math.Pow(10, -decimals)
+						   SpaceBeforeUnit = m.Groups[7].Value, UnitSuffix = m.Groups[8].Value,
+						   Step = denominator > 0 ? 1d / denominator : Math.Pow(10, -decimals)
 						});
 						protectedRanges.Add((m.Index, m.Index + m.Length));
                      }
@@ -105,45 +105,45 @@ namespace Measurements {
 					var decimalIndex = numberText.IndexOfAny(new[] { '.', ',' });
 
 					var token = new UnitSettings {
-						Precision = m.Index,
-						FractionDenominator = m.Length,
+						Start = m.Index,
+						Length = m.Length,
 						Label = m.Value,
 						DecimalSeparator = separatorChar,
-						Spacing = decimalIndex < 0 ? 0 : (numberText.Length - decimalIndex) - 1,
-						baseScale = double.Parse(numberText.Replace(',', '.'), CultureInfo.InvariantCulture),
-						Prefix = m.Groups[3].Value,
-						Suffix = m.Groups[3].Success ? m.Groups[2].Value : ""
+						Decimals = decimalIndex < 0 ? 0 : (numberText.Length - decimalIndex) - 1,
+						number = double.Parse(numberText.Replace(',', '.'), CultureInfo.InvariantCulture),
+						Unit = m.Groups[3].Value,
+						SpaceBeforeUnit = m.Groups[3].Success ? m.Groups[2].Value : ""
 					};
 					if (!m.Groups[3].Success && m.Groups[2].Value.Length > 0) {
 						// When no unit follows the number, the captured optional space is dropped
 						// from the length so the trailing space stays in the surrounding text
 						// instead of being replaced.
-						token.FractionDenominator = token.FractionDenominator - m.Groups[2].Length;
+						token.Length = token.Length - m.Groups[2].Length;
 					}
 
-					token.Label = parser.Text.Substring(token.Precision, token.FractionDenominator);
-						token.unitScale = token.Prefix == "cm" ? 10 : token.Prefix == "m" ? 1000 : 1;
-						token.Multiplier = Math.Pow(10, -token.Spacing);
+					token.Label = parser.Text.Substring(token.Start, token.Length);
+						token.unitScale = token.Unit == "cm" ? 10 : token.Unit == "m" ? 1000 : 1;
+						token.Step = Math.Pow(10, -token.Decimals);
 					parser.Segments.Add(token);
 				}
 			}
 
 			// Rendering and TryMatch walk the segments from left to right and copy the text
 			// between them, so segments must be sorted by start position and must not overlap.
-			parser.Segments.Sort((a, b) => a.Precision.CompareTo(b.Precision));
+			parser.Segments.Sort((a, b) => a.Start.CompareTo(b.Start));
 
 			Func<UnitSettings, double, double?> matchScale = (segment, target) => {
 				// A label with an explicit unit or an imperial label has exactly one factor. A
-				// bare number is tried as mm, cm and m, and as inches first when alsoTryMm is set.
-				var factors = segment.IsImperial() || segment.Prefix != ""
+				// bare number is tried as mm, cm and m, and as inches first when alsoTryInches is set.
+				var factors = segment.IsImperial() || segment.Unit != ""
 					? new[] { segment.unitScale }
-					: alsoTryMm ? new[] { 25.4, 1d, 10d, 1000d } : new[] { 1d, 10d, 1000d };
+					: alsoTryInches ? new[] { 25.4, 1d, 10d, 1000d } : new[] { 1d, 10d, 1000d };
 				foreach (double factor in factors) {
 					// The tolerance is the larger of the pixel tolerance and half the label's last
 					// shown step after scaling, plus a tiny epsilon, so a rounded label still
 					// matches. Example: "12.5" read as cm has step 0.1, giving a tolerance of at
 					// least 10 × 0.1 / 2 = 0.5 mm.
-					if (Math.Abs(segment.baseScale * factor - target) <= Math.Max(xTolerancePx, factor * segment.Multiplier / 2d + 1e-09)) {
+					if (Math.Abs(segment.number * factor - target) <= Math.Max(xTolerancePx, factor * segment.Step / 2d + 1e-09)) {
 						return factor;
 					}
 				}
@@ -154,8 +154,8 @@ namespace Measurements {
 			// is closest to the subtotal wins. Only one segment is ever marked Total.
 			var total = parser.Segments
 				.Where(s => matchScale(s, context.Subtotal).HasValue)
-				.OrderByDescending(s => s.Prefix != "")
-				.ThenBy(s => Math.Abs(s.baseScale - context.Subtotal))
+				.OrderByDescending(s => s.Unit != "")
+				.ThenBy(s => Math.Abs(s.number - context.Subtotal))
 				.FirstOrDefault();
 			if (total != null) {
 				// The factor that matched is stored so later rendering divides by the same unit.
@@ -233,9 +233,9 @@ namespace Measurements {
                     // A bare metric number gets the unit that brings its value nearest to the
                     // target thickness. Labels with an explicit unit or imperial labels keep their
                     // scale.
-                    if (!double.IsNaN(customMetricMm) && item.Prefix == "" && !item.IsImperial() && item.baseScale > 0d) {
-                        item.unitScale = (PreferMetric ? new[] { 25.4, 1d, 10d, 1000d } : new[] { 1d, 10d, 1000d })
-                            .OrderBy((double factor) => Math.Abs((item.baseScale * factor) - customMetricMm))
+                    if (!double.IsNaN(customMetricMm) && item.Unit == "" && !item.IsImperial() && item.number > 0d) {
+                        item.unitScale = (AlsoTryInches ? new[] { 25.4, 1d, 10d, 1000d } : new[] { 1d, 10d, 1000d })
+                            .OrderBy((double factor) => Math.Abs((item.number * factor) - customMetricMm))
                             .First();
                     }
                  }
@@ -255,14 +255,14 @@ namespace Measurements {
              var builder = new StringBuilder();
              int position = 0;
              foreach (UnitSettings segment in Segments) {
-                 builder.Append(Text, position, segment.Precision - position);
+                 builder.Append(Text, position, segment.Start - position);
                  builder.Append(segment.Mode == "Fixed"
                      ? segment.Label
                      : "{" + (segment.Mode == "Total" ? "thickness" : "layer " + (segment.LayerNumber() + 1)) + "}"
-                       + (segment.UnitSystem == "in" ? segment.Suffix + segment.UnitSuffix
+                       + (segment.UnitSystem == "in" ? segment.SpaceBeforeUnit + segment.UnitSuffix
                           : segment.UnitSystem == "ftin" ? ""
-                          : segment.Suffix + segment.Prefix));
-                 position = segment.Precision + segment.FractionDenominator;
+                          : segment.SpaceBeforeUnit + segment.Unit));
+                 position = segment.Start + segment.Length;
              }
              builder.Append(Text.Substring(position));
              return builder.ToString();
@@ -272,7 +272,7 @@ namespace Measurements {
              var builder = new StringBuilder();
              int position = 0;
              foreach (UnitSettings segment in Segments) {
-                 builder.Append(Text, position, segment.Precision - position);
+                 builder.Append(Text, position, segment.Start - position);
                  // Only Total and the selected layer are replaced. Segments of other layers keep
                  // their original label.
                  double? value = segment.Mode == "Total"
@@ -284,8 +284,8 @@ namespace Measurements {
                      ? segment.Label
                      : segment.IsImperial()
                      ? FormatSegment(value.Value, segment)
-                     : FormatNumber(value.Value / segment.unitScale, segment) + segment.Suffix + segment.Prefix);
-                 position = segment.Precision + segment.FractionDenominator;
+                     : FormatNumber(value.Value / segment.unitScale, segment) + segment.SpaceBeforeUnit + segment.Unit);
+                 position = segment.Start + segment.Length;
              }
              builder.Append(Text.Substring(position));
              return builder.ToString();
@@ -294,8 +294,8 @@ namespace Measurements {
          public static string FormatSegment(double mm, UnitSettings segment) {
              double inches = mm / 25.4;
              Func<double, string> format = value => {
-                 if (segment.Spacing > 0) {
-                     return value.ToString("F" + segment.Spacing, CultureInfo.InvariantCulture);
+                 if (segment.Decimals > 0) {
+                     return value.ToString("F" + segment.Decimals, CultureInfo.InvariantCulture);
                  }
                  // Values without decimals are rounded to the nearest 1/16 and the fraction is
                  // reduced. Example: 0.375 becomes 6/16, then 3/8.
@@ -315,9 +315,9 @@ namespace Measurements {
                  return whole.ToString(CultureInfo.InvariantCulture);
              };
              if (segment.UnitSystem == "in") {
-                 return format(inches) + segment.Suffix + segment.UnitSuffix;
+                 return format(inches) + segment.SpaceBeforeUnit + segment.UnitSuffix;
              }
-             double step = segment.Spacing > 0 ? Math.Pow(10d, -segment.Spacing) : 0.0625;
+             double step = segment.Decimals > 0 ? Math.Pow(10d, -segment.Decimals) : 0.0625;
              // Rounding happens before the split into feet, so 11.97" does not become 0'-12".
              double rounded = Math.Round(inches / step) * step;
              // The epsilon keeps an exact multiple of 12 that lands just below it from losing a
@@ -346,7 +346,7 @@ namespace Measurements {
          }
 
          private static string FormatNumber(double value, UnitSettings segment) {
-             int decimals = segment.Spacing;
+             int decimals = segment.Decimals;
              // Whole-number labels gain one or two decimals only when the new value is not a whole
              // number.
              if (decimals == 0 && Math.Abs(value - Math.Round(value)) > 1e-06) {
@@ -368,20 +368,20 @@ namespace Measurements {
              foreach (UnitSettings segment in Segments) {
                  // The pattern is the template with the fixed text escaped and one capture group
                  // for each non-fixed segment. The numbers in captured match the group order.
-                 pattern.Append(Regex.Escape(Text.Substring(position, segment.Precision - position)));
+                 pattern.Append(Regex.Escape(Text.Substring(position, segment.Start - position)));
                  if (segment.Mode == "Fixed") {
                      pattern.Append(Regex.Escape(segment.Label));
                  } else if (segment.UnitSystem == "in") {
-                     pattern.Append(@"(\d+(?:\.\d+)?(?:[ -]\d+/\d+)?|\d+/\d+)").Append(Regex.Escape(segment.Suffix + segment.UnitSuffix));
+                     pattern.Append(@"(\d+(?:\.\d+)?(?:[ -]\d+/\d+)?|\d+/\d+)").Append(Regex.Escape(segment.SpaceBeforeUnit + segment.UnitSuffix));
                      captured.Add((++groupIndex, segment));
                  } else if (segment.UnitSystem == "ftin") {
                      pattern.Append(@"(\d+'\s?-?\s?(?:\d+(?:\.\d+)?)?(?:[ -]\d+/\d+)?\s?(?:""|''))");
                      captured.Add((++groupIndex, segment));
                  } else {
-                     pattern.Append(@"(\d+(?:[.,]\d+)?)").Append(Regex.Escape(segment.Suffix + segment.Prefix));
+                     pattern.Append(@"(\d+(?:[.,]\d+)?)").Append(Regex.Escape(segment.SpaceBeforeUnit + segment.Unit));
                      captured.Add((++groupIndex, segment));
                  }
-                 position = segment.Precision + segment.FractionDenominator;
+                 position = segment.Start + segment.Length;
              }
              // An optional trailing " (n)" suffix is accepted at the end.
              pattern.Append(Regex.Escape(Text.Substring(position))).Append(@"(?: \(\d+\))?$");
