@@ -11,9 +11,9 @@ namespace Accounts
     internal sealed partial class SurfacePreview
     {
         /// <summary>The corners and the fifth click (none when null) as points, the edges as one line.</summary>
-        public void Update(IList<XYZ> eyeline, XYZ[] guideB, XYZ? guide5)
+        public void Update(IList<XYZ> edges, XYZ[] corners, XYZ? fifthClick)
         {
-            SetPoints(guide5 == null ? guideB.ToList() : guideB.Append(guide5).ToList(), eyeline.ToList());
+            SetPoints(fifthClick == null ? corners.ToList() : corners.Append(fifthClick).ToList(), edges.ToList());
         }
 
         /// <summary>The circle at the clicked face, then the one at the other end, as one line.</summary>

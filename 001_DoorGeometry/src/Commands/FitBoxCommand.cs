@@ -54,9 +54,9 @@ public class FitBoxCommand : RevitCommandBase
                         corners[i] = PipeFitPicker.PickFitPoint(uidoc, clouds, settings, Caption + "  ·  " + Prompts[i] + " (Esc to stop)", i + 1, session);
                         UpdatePreview(pb, uidoc, corners.Take(i + 1).ToList(), corners.Take(i + 1).ToArray(), null);
                     }
-                    XYZ guide5 = PipeFitPicker.PickFitPoint(uidoc, clouds, settings, Caption + "  ·  Click the box's other side, or the wall it stands on (Esc to stop)", 5, session);
-                    BoxShape box = Measure(corners, guide5, sampler, settings, step);
-                    UpdatePreview(pb, uidoc, box.Outline, corners, guide5);
+                    XYZ fifthClick = PipeFitPicker.PickFitPoint(uidoc, clouds, settings, Caption + "  ·  Click the box's other side, or the wall it stands on (Esc to stop)", 5, session);
+                    BoxShape box = Measure(corners, fifthClick, sampler, settings, step);
+                    UpdatePreview(pb, uidoc, box.Outline, corners, fifthClick);
                     // The dialog: W, D, H, the family and its own category and name; Cancel skips this box.
                     BoxSizeDialog dialog = new BoxSizeDialog(doc, settings, family, box.Width, box.Depth, box.Height);
                     new System.Windows.Interop.WindowInteropHelper(dialog).Owner = app.MainWindowHandle;
@@ -113,7 +113,7 @@ public class FitBoxCommand : RevitCommandBase
     /// are rounded to the step (0 keeps them). A side face gives W (its level edge), H and D; a top
     /// or underside W, D and H along its normal.
     /// </summary>
-    internal static BoxShape Measure(XYZ[] corners, XYZ guide5, PointSampler sampler, FitSettings settings, double step)
+    internal static BoxShape Measure(XYZ[] corners, XYZ fifthClick, PointSampler sampler, FitSettings settings, double step)
     {
         XYZ centre = (corners[0] + corners[1] + corners[2] + corners[3]) / 4.0;
         // The corners are put in order around the centre, in the plane of the first corner and the
@@ -127,7 +127,7 @@ public class FitBoxCommand : RevitCommandBase
         XYZ edge2 = ((o[3] - o[0]) + (o[2] - o[1])) / 2.0;
         double size1 = edge1.GetLength();
         double size2 = edge2.GetLength();
-        double third = (guide5 - centre).DotProduct(normal);
+        double third = (fifthClick - centre).DotProduct(normal);
         if (third < 0)
         {
             normal = normal.Negate();
@@ -249,10 +249,10 @@ public class FitBoxCommand : RevitCommandBase
     /// <summary>
     /// Does nothing when no preview exists; otherwise updates it and then refreshes the view.
     /// </summary>
-    private static void UpdatePreview(SurfacePreview? pb, UIDocument uidoc, IList<XYZ> eyeline, XYZ[] guideB, XYZ? guide5)
+    private static void UpdatePreview(SurfacePreview? pb, UIDocument uidoc, IList<XYZ> edges, XYZ[] corners, XYZ? fifthClick)
     {
         if (pb == null) return;
-        pb.Update(eyeline, guideB, guide5);
+        pb.Update(edges, corners, fifthClick);
         SurfacePreview.Refresh(uidoc);
     }
 
