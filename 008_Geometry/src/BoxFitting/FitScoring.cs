@@ -59,17 +59,17 @@ namespace BoxFitting
 			double Arc_Range = Config.ArcCoverageSoftMin - Config.ArcCoverageHardMin;
 			// Arc coverage scores 0 at the hard minimum and 1 at the soft minimum. When the two
 			// are equal or inverted, it becomes a pass or fail step.
-			double Arc_Above = Result.Tolerance - Config.ArcCoverageHardMin;
+			double Arc_Above = Result.ArcCoverage - Config.ArcCoverageHardMin;
 
 			return new FitScores
 			{
-				InlierRatio = Stats.Clamp01(Result.CenterX),
-				Rms = Falloff(Result.CenterY, Config.MaxRms),
-				Circularity = Result.EndAngle.HasValue ? Stats.Clamp01(Result.EndAngle.Value) : Neutral_Score,
-				RadiusStability = Result.StartAngle.HasValue ? Falloff(Result.StartAngle.Value, Config.MaxRadiusSpread) : Neutral_Score,
+				InlierRatio = Stats.Clamp01(Result.InlierRatio),
+				Rms = Falloff(Result.Rms, Config.MaxRms),
+				Circularity = Result.Circularity.HasValue ? Stats.Clamp01(Result.Circularity.Value) : Neutral_Score,
+				RadiusStability = Result.RadiusSpread.HasValue ? Falloff(Result.RadiusSpread.Value, Config.MaxRadiusSpread) : Neutral_Score,
 				ArcCoverage = Arc_Range > 0 ? Stats.Clamp01(Arc_Above / Arc_Range) : (Arc_Above >= 0 ? 1d : 0d),
-				Axis = Falloff(Result.Rms, Config.AxisMaxAngle),
-				PointCount = Enough_Points > 0 ? Stats.Clamp01(Result.SampleCount / Enough_Points) : 1d
+				Axis = Falloff(Result.AxisAngle, Config.AxisMaxAngle),
+				PointCount = Enough_Points > 0 ? Stats.Clamp01(Result.InlierCount / Enough_Points) : 1d
 			};
 		}
 
@@ -126,22 +126,22 @@ namespace BoxFitting
 		{
 			// The count, ratio and RMS are read from the same fields that BuildQualityScores
 			// scores.
-			List<string> Result = CollectFitFailures(Value.SampleCount, Value.CenterX, Value.CenterY, Config);
+			List<string> Result = CollectFitFailures(Value.InlierCount, Value.InlierRatio, Value.Rms, Config);
 
-			if (Value.Rms > Config.AxisMaxAngle) { Result.Add("AXIS_MISMATCH"); }
+			if (Value.AxisAngle > Config.AxisMaxAngle) { Result.Add("AXIS_MISMATCH"); }
 
-			if (Value.SweepAngle < Config.MinRadius) { Result.Add("RADIUS_TOO_SMALL"); }
+			if (Value.Radius < Config.MinRadius) { Result.Add("RADIUS_TOO_SMALL"); }
 
-			if (Value.SweepAngle > Config.MaxRadius) { Result.Add("RADIUS_TOO_LARGE"); }
+			if (Value.Radius > Config.MaxRadius) { Result.Add("RADIUS_TOO_LARGE"); }
 
-			if (Value.Radius < Config.MinLength) { Result.Add("PIPE_TOO_SHORT"); }
+			if (Value.Length < Config.MinLength) { Result.Add("PIPE_TOO_SHORT"); }
 
-			if (Value.Tolerance < Config.ArcCoverageHardMin) { Result.Add("ARC_COVERAGE_TOO_LOW"); }
+			if (Value.ArcCoverage < Config.ArcCoverageHardMin) { Result.Add("ARC_COVERAGE_TOO_LOW"); }
 
 			// Aspects that were not measured (null) never fail, just as they score neutral.
-			if (Value.StartAngle.HasValue && Value.StartAngle.Value > Config.MaxRadiusSpread) { Result.Add("RADIUS_UNSTABLE"); }
+			if (Value.RadiusSpread.HasValue && Value.RadiusSpread.Value > Config.MaxRadiusSpread) { Result.Add("RADIUS_UNSTABLE"); }
 
-			if (Value.EndAngle.HasValue && Value.EndAngle.Value < Config.MinCircularity) { Result.Add("NON_CIRCULAR_PROFILE"); }
+			if (Value.Circularity.HasValue && Value.Circularity.Value < Config.MinCircularity) { Result.Add("NON_CIRCULAR_PROFILE"); }
 
 			if (Confidence < Config.MinConfidence) { Result.Add("LOW_CONFIDENCE"); }
 

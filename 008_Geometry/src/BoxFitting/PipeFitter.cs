@@ -139,17 +139,17 @@ namespace BoxFitting
 
             var scores = new FitResult
             {
-                IterationCount = cleaned.Length,
-                InlierCount = fit.OuterCount,
-                SampleCount = fit.InlierCount,
-                CenterX = fit.InlierRatio(),
-                CenterY = fit.Rms,
-                SweepAngle = model.Radius,
-                Radius = envelope.HasValue ? envelope.Value.Span : 0.0,
-                Rms = CircleFitting.AngleBetween(fittedAxis, axisDirection),
-                Tolerance = radialSpread,
-                StartAngle = sectors.SpreadEstimate,
-                EndAngle = circularity.Concentration
+                CleanedPointCount = cleaned.Length,
+                CandidateCount = fit.OuterCount,
+                InlierCount = fit.InlierCount,
+                InlierRatio = fit.InlierRatio(),
+                Rms = fit.Rms,
+                Radius = model.Radius,
+                Length = envelope.HasValue ? envelope.Value.Span : 0.0,
+                AxisAngle = CircleFitting.AngleBetween(fittedAxis, axisDirection),
+                ArcCoverage = radialSpread,
+                RadiusSpread = sectors.SpreadEstimate,
+                Circularity = circularity.Concentration
             };
             mark("measurements");
             FitScores quality = FitScoring.BuildQualityScores(scores, config);
@@ -158,10 +158,10 @@ namespace BoxFitting
 
             diag.FittedAxis = Vec(fittedAxis);
             diag.AxisSource = fit.Label;
-            diag.AxisAngleDegrees = scores.Rms;
-            diag.Radius = scores.SweepAngle;
-            diag.Diameter = 2.0 * scores.SweepAngle;
-            diag.Length = scores.Radius;
+            diag.AxisAngleDegrees = scores.AxisAngle;
+            diag.Radius = scores.Radius;
+            diag.Diameter = 2.0 * scores.Radius;
+            diag.Length = scores.Length;
             if (envelope.HasValue)
             {
                 diag.RawStart = Vec(envelope.Value.Minimum + startClick);
@@ -169,13 +169,13 @@ namespace BoxFitting
                 diag.FinalStart = Vec(envelope.Value.LowerBound + startClick);
                 diag.FinalEnd = Vec(envelope.Value.Tuning + startClick);
             }
-            diag.CandidatePointCount = scores.InlierCount;
-            diag.InlierCount = scores.SampleCount;
-            diag.InlierRatio = scores.CenterX;
+            diag.CandidatePointCount = scores.CandidateCount;
+            diag.InlierCount = scores.InlierCount;
+            diag.InlierRatio = scores.InlierRatio;
             // An infinite RMS is reported as null rather than as a number.
-            diag.Rms = double.IsInfinity(scores.CenterY) ? (double?)null : scores.CenterY;
-            diag.ArcCoverageDegrees = scores.Tolerance;
-            diag.RadiusSpread = scores.StartAngle;
+            diag.Rms = double.IsInfinity(scores.Rms) ? (double?)null : scores.Rms;
+            diag.ArcCoverageDegrees = scores.ArcCoverage;
+            diag.RadiusSpread = scores.RadiusSpread;
             diag.RadiusSliceCount = sectors.SectorCount;
             diag.CircularityScore = circularity.Concentration;
             diag.AngularBinCount = circularity.ClusterSize;
@@ -198,8 +198,8 @@ namespace BoxFitting
                     Category = "pipe",
                     Start = diag.FinalStart,
                     End = diag.FinalEnd,
-                    Radius = scores.SweepAngle,
-                    Diameter = 2.0 * scores.SweepAngle,
+                    Radius = scores.Radius,
+                    Diameter = 2.0 * scores.Radius,
                     Confidence = confidence
                 },
                 Diagnostics = diag

@@ -3,12 +3,12 @@ using Geometry;
 
 namespace BoxFitting
 {
-	/// <summary>The measurements of a pipe fit that FitScoring grades; fields are used by role, as PipeFitter fills them.</summary>
+	/// <summary>The measurements of a pipe fit that FitScoring grades.</summary>
 	internal sealed class FitResult
 	{
-		public int IterationCount, InlierCount, SampleCount;
-		public double CenterX, CenterY, SweepAngle, Radius, Rms, Tolerance;
-		public double? StartAngle, EndAngle;
+		public int CleanedPointCount, CandidateCount, InlierCount;
+		public double InlierRatio, Rms, Radius, Length, AxisAngle, ArcCoverage;
+		public double? RadiusSpread, Circularity;
 	}
 
 	/// <summary>A circle fitted in plan: centre and radius.</summary>
