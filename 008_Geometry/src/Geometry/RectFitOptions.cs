@@ -31,7 +31,7 @@ namespace Geometry {
         public double HeightTolerance = 0.08;
         public double LengthRatio = 1.2;
         public double ConfidenceFloor = 0.2;
-        public int MaxIterations = 100;
+        public int MinPoints = 100;
         public double RollTolerance = 0.05;
         public double CoverageRatio = 0.6;
         public double MinFaceArea = 0.006;

@@ -103,8 +103,7 @@ namespace Geometry {
             Vector3D pickDirection = (end - start) / length;
             Vector3D[] corridor = SelectCorridor(points, start, end, options.MinWidthRatio, options.SpacingJitter);
             diagnostics.CorridorPoints = corridor.Length;
-            // options.MaxIterations serves as the minimum point count throughout this file.
-            if (corridor.Length < options.MaxIterations) {
+            if (corridor.Length < options.MinPoints) {
                 return Reject(diagnostics, new[] {"TOO_FEW_POINTS"});
             }
             Vector3D[] voxeled = PointCloudFilters.VoxelDownsample(corridor, options.AxisTolerance);
@@ -112,7 +111,7 @@ namespace Geometry {
             // The index cell is at least twice the voxel size.
             Vector3D[] cleaned = PointCloudFilters.FilterByMeanDistance(voxeled, options.MinClusterSize, options.SearchRadius, new SpatialIndex(voxeled, Math.Max(options.LevelTolerance, options.AxisTolerance * 2)));
             diagnostics.AfterOutlier = cleaned.Length;
-            if (cleaned.Length < options.MaxIterations) {
+            if (cleaned.Length < options.MinPoints) {
                 return Reject(diagnostics, new[] {"TOO_FEW_POINTS"});
             }
             mark("corridor+voxel+outliers");
@@ -131,7 +130,7 @@ namespace Geometry {
             Vector3D[] focusNormals = Select(normals, focusMask);
             // Falling back to the whole corridor keeps the fit going when clustering isolates too
             // few points.
-            if (focusPoints.Length < options.MaxIterations) {
+            if (focusPoints.Length < options.MinPoints) {
                 focusPoints = cleaned;
                 focusNormals = normals;
                 diagnostics.Notes.Add("no object near the picks; all points in the corridor used");
@@ -465,7 +464,7 @@ namespace Geometry {
             if (faceShare < options.FocusRatio | curved) {
                 reasons.Add("NOT_RECTANGULAR");
             }
-            if (inlierCount < options.MaxIterations) {
+            if (inlierCount < options.MinPoints) {
                 reasons.Add("TOO_FEW_POINTS");
             }
             if (inlierRatio < options.CoverageRatio) {
@@ -528,7 +527,7 @@ namespace Geometry {
         }
 
         private static Vector3D EstimateAxis(Vector3D[] points, Vector3D[] normals, Vector3D pickDirection, RectFitOptions options, out string source) {
-            if (normals.Length >= options.MaxIterations) {
+            if (normals.Length >= options.MinPoints) {
                 // Each normal is added together with its negation, so the set is symmetric about
                 // the origin and the sign of a normal cannot bias the principal directions.
                 Vector3D[] mirrored = new Vector3D[normals.Length * 2];
@@ -1263,7 +1262,7 @@ namespace Geometry {
                     }
                 }
             }
-            if (xs.Count < options.MaxIterations) {
+            if (xs.Count < options.MinPoints) {
                 return false;
             }
             double[] x = xs.ToArray();
@@ -1333,7 +1332,7 @@ namespace Geometry {
                 + FaceWeight * Stats.Clamp01((faceShare - FaceShareFloor) / 0.5)
                 + SpreadWeight * (spread.HasValue ? Falloff(spread.Value, options.DecimateStep) : NeutralScore)
                 + AxisWeight * Falloff(axisAngle, options.MaxTiltDeg)
-                + CountWeight * Stats.Clamp01(inlierCount / (CountFactor * options.MaxIterations))
+                + CountWeight * Stats.Clamp01(inlierCount / (CountFactor * options.MinPoints))
                 + EdgeWeight * faceEdges / 4.0;
             double total = 1;
             return Stats.Clamp01(score / total);

@@ -228,11 +228,11 @@ namespace Geometry
             var candidates = new List<KeyValuePair<string, Vector3D>>();
             // Too few points, either before or after downsampling, gives an empty list rather than
             // unsteady directions.
-            if (points.Count < options.MaxIterations) return candidates;
+            if (points.Count < options.MinPoints) return candidates;
             var centered = new Vector3D[points.Count];
             for (var i = 0; i < centered.Length; i++) centered[i] = points[i] - center;
             centered = PointCloudFilters.VoxelDownsample(centered, options.AxisTolerance);
-            if (centered.Length < options.MaxIterations) return candidates;
+            if (centered.Length < options.MinPoints) return candidates;
             var index = new SpatialIndex(centered, Math.Max(options.LevelTolerance, options.AxisTolerance * 2));
             var normals = PointCloudFilters.EstimatePlaneNormals(centered, options.LevelTolerance, index);
             // Each normal is added with its opposite so the analysis does not depend on which way
