@@ -196,9 +196,9 @@ public static partial class MepHelpers
 			// Trays are open profiles whose rails may be missing: their height then falls back to the set one.
 			RectFitOptions options = kind == MepKind.CableTray ? RectFitOptions.CreateDefault() : RectFitOptions.Create();
 			if (kind == MepKind.CableTray)
-				options.BaseScale = settings.CableTrayAssumedHeightMm / 1000.0;
+				options.AssumedHeight = settings.CableTrayAssumedHeightMm / 1000.0;
 			if (radius > 0)
-				options.MinWidthRatio = radius;
+				options.ReadRadius = radius;
 			var result = RectFitter.FitRectangle(r => sampler(a, b, r), a, b, options);
 			if (result.IsOk)
 				return new MeasuredRun

@@ -73,13 +73,13 @@ namespace Geometry
 		}
 
 		/// <summary>
-		/// Round kinds give CorridorRadius, every other kind gives MinWidthRatio, which throws for
+		/// Round kinds give CorridorRadius, every other kind gives ReadRadius, which throws for
 		/// kinds that are neither.
 		/// </summary>
 		public static double GetNominalSize(MepKind kind)
 		{
 			if (!IsRound(kind))
-				return GetRectangularSpec(kind).MinWidthRatio;
+				return GetRectangularSpec(kind).ReadRadius;
 			return GetRoundSpec(kind).CorridorRadius;
 		}
 

@@ -61,20 +61,20 @@ namespace Geometry {
             RectFitOptions options,
             IList<string> log = null)
         {
-            RectFitResult result = FitRectangleCore(loadPoints(options.MinWidthRatio), start, end, options, log);
+            RectFitResult result = FitRectangleCore(loadPoints(options.ReadRadius), start, end, options, log);
             // The wider read is tried only for a rejection that lists PROFILE_CUT, and only when a
             // wider radius is configured. The second result is returned whatever it is.
-            if (result.IsOk || !result.Reasons.Contains("PROFILE_CUT") || options.MaxWidthRatio <= options.MinWidthRatio) {
+            if (result.IsOk || !result.Reasons.Contains("PROFILE_CUT") || options.WiderReadRadius <= options.ReadRadius) {
                 return result;
             }
             // A clone is used so the caller's options keep the narrow read radius.
             RectFitOptions wider = options.Clone();
-            wider.MinWidthRatio = options.MaxWidthRatio;
+            wider.ReadRadius = options.WiderReadRadius;
             if (log != null) {
-                log.Add(string.Format("section cut at {0:0.00} m: read again at {1:0.00} m", options.MinWidthRatio, wider.MinWidthRatio));
+                log.Add(string.Format("section cut at {0:0.00} m: read again at {1:0.00} m", options.ReadRadius, wider.ReadRadius));
             }
-            result = FitRectangleCore(loadPoints(wider.MinWidthRatio), start, end, wider, log);
-            result.Diagnostics.Notes.Add(string.Format("read again {0:0.00} m around the picks: the section reached the edge at {1:0.00} m", wider.MinWidthRatio, options.MinWidthRatio));
+            result = FitRectangleCore(loadPoints(wider.ReadRadius), start, end, wider, log);
+            result.Diagnostics.Notes.Add(string.Format("read again {0:0.00} m around the picks: the section reached the edge at {1:0.00} m", wider.ReadRadius, options.ReadRadius));
             return result;
         }
 
@@ -101,26 +101,26 @@ namespace Geometry {
                 return Reject(diagnostics, new[] {"ZERO_LENGTH_INPUT"});
             }
             Vector3D pickDirection = (end - start) / length;
-            Vector3D[] corridor = SelectCorridor(points, start, end, options.MinWidthRatio, options.SpacingJitter);
+            Vector3D[] corridor = SelectCorridor(points, start, end, options.ReadRadius, options.EndExtension);
             diagnostics.CorridorPoints = corridor.Length;
             if (corridor.Length < options.MinPoints) {
                 return Reject(diagnostics, new[] {"TOO_FEW_POINTS"});
             }
-            Vector3D[] voxeled = PointCloudFilters.VoxelDownsample(corridor, options.AxisTolerance);
+            Vector3D[] voxeled = PointCloudFilters.VoxelDownsample(corridor, options.VoxelSize);
             diagnostics.AfterVoxel = voxeled.Length;
             // The index cell is at least twice the voxel size.
-            Vector3D[] cleaned = PointCloudFilters.FilterByMeanDistance(voxeled, options.MinClusterSize, options.SearchRadius, new SpatialIndex(voxeled, Math.Max(options.LevelTolerance, options.AxisTolerance * 2)));
+            Vector3D[] cleaned = PointCloudFilters.FilterByMeanDistance(voxeled, options.OutlierNeighbors, options.OutlierStdRatio, new SpatialIndex(voxeled, Math.Max(options.NormalRadius, options.VoxelSize * 2)));
             diagnostics.AfterOutlier = cleaned.Length;
             if (cleaned.Length < options.MinPoints) {
                 return Reject(diagnostics, new[] {"TOO_FEW_POINTS"});
             }
             mark("corridor+voxel+outliers");
-            double spacing = EstimateSpacing(cleaned, options.AxisTolerance);
+            double spacing = EstimateSpacing(cleaned, options.VoxelSize);
             diagnostics.Notes.Add(string.Format("point spacing {0:0.0} mm", spacing * 1000));
             // The cluster radius is at least 2.5 times the measured spacing, so sparse scans still
             // link into one cluster.
-            double clusterRadius = Math.Max(options.NeighborCount * options.AxisTolerance, ClusterSpacingFactor * spacing);
-            double normalRadius = Math.Max(options.LevelTolerance, NormalSpacingFactor * spacing);
+            double clusterRadius = Math.Max(options.ClusterRadiusFactor * options.VoxelSize, ClusterSpacingFactor * spacing);
+            double normalRadius = Math.Max(options.NormalRadius, NormalSpacingFactor * spacing);
             SpatialIndex index = new SpatialIndex(cleaned, Math.Max(normalRadius, clusterRadius));
             Vector3D[] normals = PointCloudFilters.EstimatePlaneNormals(cleaned, normalRadius, index);
             mark("normals");
@@ -185,12 +185,12 @@ namespace Geometry {
             double faceFraction = inPlaneCount > 0 ? (double) alignedCount / inPlaneCount : 0;
             diagnostics.FaceFraction = faceFraction;
             double runLength = span.Dot(axis);
-            // Cells span the picked run plus SpacingJitter at each side, with ShrinkRatio as the
+            // Cells span the picked run plus EndExtension at each side, with AlongCellSize as the
             // target cell length.
-            BinAlong(along, -options.SpacingJitter, runLength + options.SpacingJitter, options.ShrinkRatio, out int[] cellOf, out int cellCount, out int filledCells);
+            BinAlong(along, -options.EndExtension, runLength + options.EndExtension, options.AlongCellSize, out int[] cellOf, out int cellCount, out int filledCells);
             // The projection uses the full corridor, not just the focus points, so extents also
             // see points that clustering dropped.
-            Projection projection = new Projection(corridor, widthAxis, heightAxis, axis, -options.SpacingJitter, runLength + options.SpacingJitter, cellCount);
+            Projection projection = new Projection(corridor, widthAxis, heightAxis, axis, -options.EndExtension, runLength + options.EndExtension, cellCount);
             List<Face> sideFaces = FindFaces(across, strictSide, cellOf, cellCount, filledCells, options, "side", diagnostics.Notes);
             List<Face> levelFaces = FindFaces(up, strictLevel, cellOf, cellCount, filledCells, options, "level", diagnostics.Notes);
             foreach (var face in sideFaces) {
@@ -198,8 +198,8 @@ namespace Geometry {
             }
             // Side faces are checked against the largest height and level faces against the
             // largest width, the same limits used in the size checks below.
-            DropWideFaces(sideFaces, up, options.LengthRatio + SmallMargin, "side", diagnostics.Notes);
-            DropWideFaces(levelFaces, across, options.WidthScale + SmallMargin, "level", diagnostics.Notes);
+            DropWideFaces(sideFaces, up, options.MaxHeight + SmallMargin, "side", diagnostics.Notes);
+            DropWideFaces(levelFaces, across, options.MaxWidth + SmallMargin, "level", diagnostics.Notes);
             double[] distanceToLine = new double[count];
             Vector3D lineDirection = span / length;
             for (int i = 0; i < count; i++) {
@@ -214,11 +214,11 @@ namespace Geometry {
             Face picked = FindFaceNearPicks(allFaces, new[] {Vector3D.Zero(), span}, widthAxis, heightAxis, options.EdgeTolerance);
             var faces = picked != null ? CollectConnected(picked, allFaces, EdgeGapFactor * options.EdgeTolerance) : new List<Face>();
             // A face is treated as running past the read edge when its 99.5th percentile distance
-            // from the pick line comes within SampleSpacing of the read radius.
-            double edgeLimit = options.MinWidthRatio - options.SampleSpacing;
+            // from the pick line comes within EdgeMargin of the read radius.
+            double edgeLimit = options.ReadRadius - options.EdgeMargin;
             // Once the widest radius has been read, a face reaching the edge is taken as a wall or
             // slab beside the object. It is dropped instead of rejecting the fit.
-            bool widestRead = options.MinWidthRatio >= options.MaxWidthRatio - 1e-09;
+            bool widestRead = options.ReadRadius >= options.WiderReadRadius - 1e-09;
             // FindAll returns a new list, so removing from faces inside this loop is allowed.
             foreach (var face in faces.FindAll(f => f.EdgeSpan >= edgeLimit)) {
                 if (!widestRead) {
@@ -298,9 +298,9 @@ namespace Geometry {
                     maxUp = extentHigh;
                     edges[3] = "extent";
                     // An extent below the bottom face by more than EdgeTolerance, but within
-                    // OutlierRatio, is taken as a real lower edge. Otherwise the bottom face
+                    // MaxBelowBottom, is taken as a real lower edge. Otherwise the bottom face
                     // position is used.
-                    bool belowBottom = bottom != null && extentLow < bottom.Position - options.EdgeTolerance && extentLow >= bottom.Position - options.OutlierRatio;
+                    bool belowBottom = bottom != null && extentLow < bottom.Position - options.EdgeTolerance && extentLow >= bottom.Position - options.MaxBelowBottom;
                     minUp = bottom != null && !belowBottom ? bottom.Position : extentLow;
                     edges[2] = bottom != null && !belowBottom ? "face" : "extent";
                 }
@@ -308,14 +308,14 @@ namespace Geometry {
 
             if (options.ProfileKind == RectProfileKind.Hollow) {
                 if (!minUp.HasValue || !maxUp.HasValue) {
-                    // Height falls back to BaseScale above the bottom face only when the width was
+                    // Height falls back to AssumedHeight above the bottom face only when the width was
                     // measured. The top edge is then marked "assumed".
-                    if (options.BaseScale > 0 && bottom != null && minAcross.HasValue && maxAcross.HasValue && maxAcross.Value > minAcross.Value) {
+                    if (options.AssumedHeight > 0 && bottom != null && minAcross.HasValue && maxAcross.HasValue && maxAcross.Value > minAcross.Value) {
                         minUp = bottom.Position;
-                        maxUp = minUp + options.BaseScale;
+                        maxUp = minUp + options.AssumedHeight;
                         edges[2] = "face";
                         edges[3] = "assumed";
-                        diagnostics.Notes.Add(string.Format("{0} {1:0} mm: the rails were not scanned", HeightAssumedLabel, options.BaseScale * 1000));
+                        diagnostics.Notes.Add(string.Format("{0} {1:0} mm: the rails were not scanned", HeightAssumedLabel, options.AssumedHeight * 1000));
                     }
                 }
             }
@@ -345,7 +345,7 @@ namespace Geometry {
             if (reasons.Contains("WIDTH_NOT_MEASURED") || reasons.Contains("HEIGHT_NOT_MEASURED")) {
                 // When the size could not be measured and few in-plane normals line up with the
                 // section axes, NOT_RECTANGULAR is put first as the likely cause.
-                if (faceFraction < options.FocusRatio) {
+                if (faceFraction < options.MinFaceShare) {
                     reasons.Insert(0, "NOT_RECTANGULAR");
                 }
                 return Reject(diagnostics, reasons.ToArray());
@@ -372,10 +372,10 @@ namespace Geometry {
                     continue;
                 }
                 double distance = hollow ? DistanceToOpenProfile(dx, dy, width / 2, height / 2) : DistanceToBox(dx, dy, width / 2, height / 2);
-                // Points farther than RollTolerance from the profile are not candidates. Among the
+                // Points farther than CandidateTolerance from the profile are not candidates. Among the
                 // candidates, only those within EdgeTolerance are inliers, so inlierRatio measures
                 // how tightly the nearby points follow the profile.
-                if (distance > options.RollTolerance) {
+                if (distance > options.CandidateTolerance) {
                     continue;
                 }
                 candidates += 1;
@@ -428,10 +428,10 @@ namespace Geometry {
                 double[] sortedAlong = inlierAlong.ToArray();
                 Array.Sort(sortedAlong);
                 // The 1st and 99th percentiles of inlier positions trim stray points. The run is
-                // clamped to the picked span plus SpacingJitter at each end, and runEnd never
+                // clamped to the picked span plus EndExtension at each end, and runEnd never
                 // falls below runStart, so the run is never negative.
-                runStart = Math.Max(Stats.PercentileSorted(sortedAlong, sortedAlong.Length, RunStartPercentile), -options.SpacingJitter);
-                runEnd = Math.Min(Stats.PercentileSorted(sortedAlong, sortedAlong.Length, UpperPercentile), runLength + options.SpacingJitter);
+                runStart = Math.Max(Stats.PercentileSorted(sortedAlong, sortedAlong.Length, RunStartPercentile), -options.EndExtension);
+                runEnd = Math.Min(Stats.PercentileSorted(sortedAlong, sortedAlong.Length, UpperPercentile), runLength + options.EndExtension);
                 runEnd = Math.Max(runEnd, runStart);
             }
             double run = runEnd - runStart;
@@ -461,41 +461,41 @@ namespace Geometry {
             double confidence = ComputeConfidence(inlierRatio, rms, faceShare, spread, axisAngle, inlierCount, faceEdges, options);
             diagnostics.Confidence = confidence;
 
-            if (faceShare < options.FocusRatio | curved) {
+            if (faceShare < options.MinFaceShare | curved) {
                 reasons.Add("NOT_RECTANGULAR");
             }
             if (inlierCount < options.MinPoints) {
                 reasons.Add("TOO_FEW_POINTS");
             }
-            if (inlierRatio < options.CoverageRatio) {
+            if (inlierRatio < options.MinInlierRatio) {
                 reasons.Add("LOW_INLIER_RATIO");
             }
             // The test is negated, so an infinite rms, meaning no inliers, also rejects.
-            if (!(rms <= options.MinFaceArea)) {
+            if (!(rms <= options.MaxRms)) {
                 reasons.Add("RMS_TOO_HIGH");
             }
-            if (width < options.RmsLimit) {
+            if (width < options.MinWidth) {
                 reasons.Add("WIDTH_TOO_SMALL");
             }
-            if (width > options.WidthScale) {
+            if (width > options.MaxWidth) {
                 reasons.Add("WIDTH_TOO_LARGE");
             }
-            if (height < options.HeightTolerance) {
+            if (height < options.MinHeight) {
                 reasons.Add("HEIGHT_TOO_SMALL");
             }
-            if (height > options.LengthRatio) {
+            if (height > options.MaxHeight) {
                 reasons.Add("HEIGHT_TOO_LARGE");
             }
-            if (reach > options.MinWidthRatio - options.SampleSpacing) {
+            if (reach > options.ReadRadius - options.EdgeMargin) {
                 reasons.Add("PROFILE_CUT");
             }
-            if (run < options.ConfidenceFloor) {
+            if (run < options.MinRunLength) {
                 reasons.Add("RUN_TOO_SHORT");
             }
-            if (spread.HasValue && spread.Value > options.DecimateStep) {
+            if (spread.HasValue && spread.Value > options.MaxSpread) {
                 reasons.Add("FACES_NOT_PARALLEL");
             }
-            if (confidence < options.ConfidenceWeight) {
+            if (confidence < options.MinConfidence) {
                 reasons.Add("LOW_CONFIDENCE");
             }
             if (reasons.Count > 0) {
@@ -613,9 +613,9 @@ namespace Geometry {
                     levelNormal[i] = Math.Abs(normals[i].Dot(heightAxis)) >= cosRoll;
                 }
                 double runLength = span.Dot(axis);
-                BinAlong(along, -options.SpacingJitter, runLength + options.SpacingJitter, options.ShrinkRatio, out int[] cellOf, out int cellCount, out int filledCells);
+                BinAlong(along, -options.EndExtension, runLength + options.EndExtension, options.AlongCellSize, out int[] cellOf, out int cellCount, out int filledCells);
                 // This cell length matches the one used inside BinAlong.
-                double cellLength = (runLength + 2 * options.SpacingJitter) / cellCount;
+                double cellLength = (runLength + 2 * options.EndExtension) / cellCount;
                 List<Face> sideFaces = FindFaces(across, sideNormal, cellOf, cellCount, filledCells, options, "side", new List<string>());
                 List<Face> levelFaces = FindFaces(up, levelNormal, cellOf, cellCount, filledCells, options, "level", new List<string>());
                 double slopeSumAcross = 0;
@@ -809,9 +809,9 @@ namespace Geometry {
             // 40 and 400 degrees, which is the same direction, and give a roll of 10 degrees.
             double rotation = Math.Atan2(sinSum, cosSum) / 4;
             rollDeg = rotation * 180 / Math.PI;
-            // A roll within OutlierSigma degrees is snapped to zero, which keeps the width axis
+            // A roll within RollSnapDeg degrees is snapped to zero, which keeps the width axis
             // level.
-            snapped = Math.Abs(rollDeg) <= options.OutlierSigma;
+            snapped = Math.Abs(rollDeg) <= options.RollSnapDeg;
             if (snapped) {
                 rotation = 0;
                 rollDeg = 0;
@@ -864,7 +864,7 @@ namespace Geometry {
             Array.Sort(sorted, order);
             double min = sorted[0];
             double max = sorted[sorted.Length - 1];
-            double binSize = options.SpreadLimit;
+            double binSize = options.FaceBinSize;
             int binCount = (int) Math.Ceiling((max - min) / binSize) + 1;
             int[] histogram = new int[binCount];
             foreach (double value in sorted) {
@@ -933,12 +933,12 @@ namespace Geometry {
                 // Coverage is the share of filled cells where the face has at least 3 points. For
                 // example, 15 of 20 cells gives 0.75.
                 face.Coverage = (double) coveredCells / filledCells;
-                if (face.Coverage >= options.InlierRatio) {
+                if (face.Coverage >= options.MinFaceCoverage) {
                     faces.Add(face);
                 }
                 // Notes are written only for peaks with 40 points or more.
                 if (last - first >= 40) {
-                    notes.Add(string.Format("{0} face at {1:0} mm: {2} points, along {3:P0} of the run{4}", label, peak * 1000, last - first, face.Coverage, face.Coverage >= options.InlierRatio ? "" : ": too short, left out"));
+                    notes.Add(string.Format("{0} face at {1:0} mm: {2} points, along {3:P0} of the run{4}", label, peak * 1000, last - first, face.Coverage, face.Coverage >= options.MinFaceCoverage ? "" : ": too short, left out"));
                 }
             }
             return faces;
@@ -1171,11 +1171,11 @@ namespace Geometry {
             // over the interquartile core, and never below one cell.
             double threshold = Math.Max(1, CoreDensityShare * Stats.MedianOfValues(core));
             int center = StepOf(Stats.PercentileSorted(sorted, sorted.Length, 50), min, step, stepCount);
-            int maxGap = Math.Max(1, (int) Math.Ceiling(options.FaceSpread / step));
+            int maxGap = Math.Max(1, (int) Math.Ceiling(options.MaxExtentGap / step));
             int top = center;
             int bottom = center;
             // The walk starts from the median step and accepts dense steps. It stops after more
-            // than maxGap steps without one, so gaps up to FaceSpread are bridged.
+            // than maxGap steps without one, so gaps up to MaxExtentGap are bridged.
             for (int s = center + 1; s < stepCount && s - top <= maxGap; s++) {
                 if (cellsPerStep[s] >= threshold) {
                     top = s;
@@ -1254,7 +1254,7 @@ namespace Geometry {
                 bool inside = Math.Abs(dx) < width / 2 && Math.Abs(dy) < height / 2;
                 // Points inside the rectangle are kept even when far from its edges, so a round
                 // section inside the box still votes for the circle.
-                if (!(distance > options.RollTolerance) || inside) {
+                if (!(distance > options.CandidateTolerance) || inside) {
                     xs.Add(dx);
                     ys.Add(dy);
                     if (distance <= options.EdgeTolerance) {
@@ -1274,7 +1274,7 @@ namespace Geometry {
                 options.EdgeTolerance,
                 new RandomSampler(options.RandomSeed),
                 null,
-                options.MinWidthRatio
+                options.ReadRadius
             );
             int onCircle = 0;
             for (int k = 0; k < x.Length; k++) {
@@ -1328,9 +1328,9 @@ namespace Geometry {
             // and 0.9 to 1. The count term reaches full at five times the minimum, and a missing
             // spread scores 0.5.
             double score = InlierWeight * Stats.Clamp01(inlierRatio)
-                + RmsWeight * Falloff(rms, options.MinFaceArea)
+                + RmsWeight * Falloff(rms, options.MaxRms)
                 + FaceWeight * Stats.Clamp01((faceShare - FaceShareFloor) / 0.5)
-                + SpreadWeight * (spread.HasValue ? Falloff(spread.Value, options.DecimateStep) : NeutralScore)
+                + SpreadWeight * (spread.HasValue ? Falloff(spread.Value, options.MaxSpread) : NeutralScore)
                 + AxisWeight * Falloff(axisAngle, options.MaxTiltDeg)
                 + CountWeight * Stats.Clamp01(inlierCount / (CountFactor * options.MinPoints))
                 + EdgeWeight * faceEdges / 4.0;
@@ -1428,7 +1428,7 @@ namespace Geometry {
                 }
             }
             if (options.SnapToLevel && chosen.Count > 0 && span.Length() > 1e-09) {
-                GrowClusters(points, labels, chosen, span / span.Length(), radius, Math.Max(options.WidthScale, options.LengthRatio) + SmallMargin);
+                GrowClusters(points, labels, chosen, span / span.Length(), radius, Math.Max(options.MaxWidth, options.MaxHeight) + SmallMargin);
             }
             for (int k = 0; k < points.Length; k++) {
                 selected[k] = labels[k] >= 0 && chosen.Contains(labels[k]);

@@ -231,10 +231,10 @@ namespace Geometry
             if (points.Count < options.MinPoints) return candidates;
             var centered = new Vector3D[points.Count];
             for (var i = 0; i < centered.Length; i++) centered[i] = points[i] - center;
-            centered = PointCloudFilters.VoxelDownsample(centered, options.AxisTolerance);
+            centered = PointCloudFilters.VoxelDownsample(centered, options.VoxelSize);
             if (centered.Length < options.MinPoints) return candidates;
-            var index = new SpatialIndex(centered, Math.Max(options.LevelTolerance, options.AxisTolerance * 2));
-            var normals = PointCloudFilters.EstimatePlaneNormals(centered, options.LevelTolerance, index);
+            var index = new SpatialIndex(centered, Math.Max(options.NormalRadius, options.VoxelSize * 2));
+            var normals = PointCloudFilters.EstimatePlaneNormals(centered, options.NormalRadius, index);
             // Each normal is added with its opposite so the analysis does not depend on which way
             // the normals point.
             var mirrored = new Vector3D[normals.Length * 2];
