@@ -29,7 +29,7 @@ namespace BeamPlacement {
             Vector3D start = click - direction * reach;
             Vector3D end = click + direction * reach;
             MeasureOptions options = new MeasureOptions() { AllowRolled = true, Anchor = direction, MaxAspect = 1 };
-            SectionFit localFit = SectionFitter.FitBeamSection(sampler.Invoke(start, end, options.MinCoverage), start, end, new[] { outline }, options, null);
+            SectionFit localFit = SectionFitter.FitBeamSection(sampler.Invoke(start, end, options.SampleRadius), start, end, new[] { outline }, options, null);
             result.EstimateLog.Add("placed near the click:");
             result.EstimateLog.AddRange(localFit.Labels.Select(line => "  " + line));
             BeamFrame frame = BeamFrame.FromFit(localFit, start, direction);
@@ -57,7 +57,7 @@ namespace BeamPlacement {
                 if (!result.Warnings.Exists(warning => warning.StartsWith("its ends"))) {
                     // Caps the whole-run cloud at 30000 points so the second fit's cost does not
                     // grow with beam length.
-                    IReadOnlyList<Vector3D> runPoints = Thin(sampler.Invoke(beamStart, beamEnd, options.MinCoverage), 30000);
+                    IReadOnlyList<Vector3D> runPoints = Thin(sampler.Invoke(beamStart, beamEnd, options.SampleRadius), 30000);
                     MeasureOptions runOptions = new MeasureOptions();
                     runOptions.AllowRolled = true;
                     runOptions.Anchor = options.Anchor;

@@ -17,8 +17,8 @@ namespace BeamPlacement {
             SectionFit fit = new SectionFit();
             Vector3D along = options.Anchor.Length() > 0.5 ? options.Anchor.Normalized() : (end - start).Normalized();
             double length = (end - start).Dot(along);
-            // Only the points between the ends and within MinCoverage × ScaleFactor of the line (the radius the placer reads) count.
-            double reach = options.MinCoverage * options.ScaleFactor;
+            // Only the points between the ends and within SampleRadius × ScaleFactor of the line count.
+            double reach = options.SampleRadius * options.ScaleFactor;
             List<Vector3D> kept = points.Where(point => {
                 Vector3D offset = point - start;
                 double at = offset.Dot(along);

@@ -126,7 +126,7 @@ namespace BeamPlacement
         public Vector3D Anchor;
         public bool AllowMirrored;
         public bool AllowRolled;
-        public double MinCoverage = 0.6;
+        public double SampleRadius = 0.6;
         public double MaxGapRatio = 0.05;
         public double MaxRmsError = 0.005;
         public double MaxAspect = 4;
