@@ -84,15 +84,15 @@ namespace WindowGeometry
 
     internal sealed class ViewBounds
     {
-        public double MinX;
-        public double MaxX;
-        public double MinY;
-        public double MaxY;
-        public double MinZ;
-        public double MaxZ;
-        public double OffsetX;
-        public double OffsetY;
+        public double Length;
+        public double Height;
+        public double Width;
+        public double FlangeDiameter;
+        public double FlangeThickness;
+        public double BodyDiameter;
+        public double Depth;
+        public double PadSize;
         public string Label;
-        public bool IsVisible;
+        public bool IsEstimated;
     }
 }

@@ -1419,28 +1419,25 @@ namespace WindowGeometry
 	        SizeTable table = GetTable(valve.Mode, standard, connection);
 	        bool imperial = standard == LabelStyle.Imperial;
 	        ViewBounds result = new ViewBounds();
-	        // These field names do not match what they hold: MinX is the face-to-face length, MaxX
-	        // the height, MinY the width (handwheel, lever or actuator), MaxZ the body diameter,
-	        // OffsetX the depth, MaxY the flange diameter and MinZ the flange thickness.
-	        // BuildShapes and AddExtraShapes read them with these meanings.
-	        result.MinX = table.Lengths[index];
-	        result.MaxX = table.Heights[index];
+	        // Length is face to face; Width is the handwheel, lever or actuator width.
+	        result.Length = table.Lengths[index];
+	        result.Height = table.Heights[index];
 	        // A null column reads as 0. For example, DualCheck tables have no widths, so width is
 	        // 0 and any shape sized from it collapses to its Math.Max floor.
-	        result.MinY = ((table.Widths != null) ? table.Widths[index] : 0.0);
-	        result.MaxZ = ((table.BodyDiameters != null) ? table.BodyDiameters[index] : 0.0);
-	        result.OffsetX = ((table.Depths != null) ? table.Depths[index] : 0.0);
-	        result.MaxY = (imperial ? ImperialFlangeDiameters[index] : MetricFlangeDiameters[index]);
-	        result.MinZ = (imperial ? ImperialFlangeThicknesses[index] : MetricFlangeThicknesses[index]);
-	        // OffsetY is a fixed pad size: 83 up to index 11 (DN200) and 121 for DN250 and DN300.
+	        result.Width = ((table.Widths != null) ? table.Widths[index] : 0.0);
+	        result.BodyDiameter = ((table.BodyDiameters != null) ? table.BodyDiameters[index] : 0.0);
+	        result.Depth = ((table.Depths != null) ? table.Depths[index] : 0.0);
+	        result.FlangeDiameter = (imperial ? ImperialFlangeDiameters[index] : MetricFlangeDiameters[index]);
+	        result.FlangeThickness = (imperial ? ImperialFlangeThicknesses[index] : MetricFlangeThicknesses[index]);
+	        // PadSize is fixed: 83 up to index 11 (DN200) and 121 for DN250 and DN300.
 	        // The butterfly body uses it as the side of its square top pad.
-	        result.OffsetY = ((index <= 11) ? 83 : 121);
-	        // IsVisible carries the "estimated" flag: true when the index lies outside
+	        result.PadSize = ((index <= 11) ? 83 : 121);
+	        // IsEstimated is true when the index lies outside
 	        // FirstVerified..LastVerified. Tables built with 99 and -1 have an empty range, so
 	        // every size they hold is flagged as estimated. StrainerMetric, built with 0 and 13,
 	        // flags no size.
-	        result.IsVisible = index < table.FirstVerified || index > table.LastVerified;
-	        result.Label = table.Source + (result.IsVisible ? " (size estimated)" : "");
+	        result.IsEstimated = index < table.FirstVerified || index > table.LastVerified;
+	        result.Label = table.Source + (result.IsEstimated ? " (size estimated)" : "");
 	        return result;
 	    }
 	
@@ -1457,10 +1454,10 @@ namespace WindowGeometry
 	        // shapes get NaN extents.
 	        ViewBounds dims = GetDimensions(valve, standard, connection, size);
 	        List<Orientation> shapes = new List<Orientation>();
-	        double length = dims.MinX;
-	        double height = dims.MaxX;
-	        double width = dims.MinY;
-	        double flangeDiameter = dims.MaxY;
+	        double length = dims.Length;
+	        double height = dims.Height;
+	        double width = dims.Width;
+	        double flangeDiameter = dims.FlangeDiameter;
 	        double diameter = size.Number;
 	        // The hex size grows with the nominal size. Example: DN25 gives (25 * 1.25 + 14) /
 	        // sqrt(3) = 45.25 / 1.732, about 26.1.
@@ -1470,7 +1467,7 @@ namespace WindowGeometry
 	        double endLength = 0.0;
 	        if (flanged)
 	        {
-	            endLength = dims.MinZ;
+	            endLength = dims.FlangeThickness;
 	            shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Copper, -length / 2.0, endLength, flangeDiameter / 2.0));
 	            shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Copper, length / 2.0 - endLength, endLength, flangeDiameter / 2.0));
 	        }
@@ -1597,9 +1594,9 @@ namespace WindowGeometry
 	                }
 	            case ExportFormat.ButterflyValve:
 	                {
-	                    // dims.MaxZ is the body diameter, read from the butterfly tables; other
+	                    // dims.BodyDiameter is read from the butterfly tables; other
 	                    // kinds leave it 0.
-	                    double bodyRadius = dims.MaxZ / 2.0;
+	                    double bodyRadius = dims.BodyDiameter / 2.0;
 	                    if (flanged)
 	                    {
 	                        shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, bodyStart, bodyLength, Math.Min(bodyRadius, flangeDiameter * 0.45)));
@@ -1616,18 +1613,18 @@ namespace WindowGeometry
 	                    {
 	                        shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, -length / 2.0, length, bodyRadius));
 	                    }
-	                    double neckRadius = Math.Max(12.0, dims.MaxZ * 0.09);
+	                    double neckRadius = Math.Max(12.0, dims.BodyDiameter * 0.09);
 	                    double padThickness = Math.Max(8.0, height * 0.05);
 	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, bodyRadius * 0.9, height - padThickness, neckRadius));
-	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -dims.OffsetY / 2.0, dims.OffsetY / 2.0, -dims.OffsetY / 2.0, dims.OffsetY / 2.0, height - padThickness, height));
-	                    // The lower trunnion runs from depth (OffsetX) below the centre up into
+	                    shapes.Add(new Orientation(ShapeKind.Solder, Axis.Component, -dims.PadSize / 2.0, dims.PadSize / 2.0, -dims.PadSize / 2.0, dims.PadSize / 2.0, height - padThickness, height));
+	                    // The lower trunnion runs from Depth below the centre up into
 	                    // the body.
-	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, -dims.OffsetX, -bodyRadius * 0.9, neckRadius * 0.8));
+	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, -dims.Depth, -bodyRadius * 0.9, neckRadius * 0.8));
 	                    if (operatorType == OperatorType.Gear)
 	                    {
 	                        // The gear box sits directly on the top pad: boxBase is given, so
 	                        // AddGearOperator draws no shaft of its own.
-	                        AddGearOperator(shapes, height - bodyRadius, height + Math.Max(70.0, dims.MaxZ * 0.4), dims.MaxZ * 1.1, stemRadius, height);
+	                        AddGearOperator(shapes, height - bodyRadius, height + Math.Max(70.0, dims.BodyDiameter * 0.4), dims.BodyDiameter * 1.1, stemRadius, height);
 	                        break;
 	                    }
 	                    double leverThickness = Math.Max(6.0, width * 0.03);
@@ -1663,10 +1660,10 @@ namespace WindowGeometry
 	
 	    private static void AddExtraShapes(List<Orientation> shapes, ExportRequest valve, ViewBounds dims, bool threaded, double bodyStart, double bodyLength, double hexAcross, double stemRadius, OperatorType operatorType, int sizeIndex, EndConnection connection)
 	    {
-	        double length = dims.MinX;
-	        double height = dims.MaxX;
-	        double width = dims.MinY;
-	        double flangeDiameter = dims.MaxY;
+	        double length = dims.Length;
+	        double height = dims.Height;
+	        double width = dims.Width;
+	        double flangeDiameter = dims.FlangeDiameter;
 	        // The default body size for extra kinds matches the globe body used for the globe flow
 	        // arrow: 1.25 times the hex when threaded, 42% of the flange diameter when flanged.
 	        double bodyRadius = (threaded ? (hexAcross * 1.25) : (flangeDiameter * 0.42));
@@ -1715,7 +1712,7 @@ namespace WindowGeometry
 	                {
 	                    // Dual checks have no heights or widths, so everything is sized from the
 	                    // body diameter and length.
-	                    double discRadius = dims.MaxZ / 2.0;
+	                    double discRadius = dims.BodyDiameter / 2.0;
 	                    shapes.Add(new Orientation(ShapeKind.Resistor, Axis.Component, -length / 2.0, length, discRadius));
 	                    shapes.Add(new Orientation(ShapeKind.Hole, Axis.Component, discRadius * 0.9, discRadius + 8.0, Math.Max(6.0, length * 0.12)));
 	                    // From index 10 (DN150) up, a lifting eye is added on top.
