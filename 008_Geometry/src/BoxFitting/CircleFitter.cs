@@ -12,8 +12,7 @@ namespace BoxFitting {
 		/// <summary>
 		/// Robust circle through a cross-section's points: random three-point circles scored by a
 		/// truncated squared residual (band), then refined a few times on the points within band.
-		/// The result holds the centre (MinX, MinY), the radius (MaxX) and the RMS residual of the
-		/// points within band (MaxY).
+		/// The result holds the centre, the radius and the RMS residual of the points within band.
 		/// </summary>
 		public static Bounds2D FitCircle (double[] xs, double[] zs, int n, double band, RandomSampler sampler, double? minimumRadius = null, double? maximumRadius = null) {
 			// Three points are the fewest that fix a circle, and the three-point draws below need
@@ -137,8 +136,8 @@ namespace BoxFitting {
 					within++;
 				}
 			}
-			return new Bounds2D { MinX = centreX, MinY = centreZ, MaxX = radius,
-				MaxY = within > 0 ? Math.Sqrt (sum / within) : double.PositiveInfinity };
+			return new Bounds2D { CenterX = centreX, CenterY = centreZ, Radius = radius,
+				RmsError = within > 0 ? Math.Sqrt (sum / within) : double.PositiveInfinity };
 		}
 
 		// The number of three-point draws that gives a gaEliteFraction chance of one all-inlier draw, with a safety factor.

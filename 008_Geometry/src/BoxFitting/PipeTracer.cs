@@ -83,7 +83,7 @@ namespace BoxFitting
 			}
 			surfacePoints = 0;
 			foreach (ArcSample sample in trace.Accepted)
-				if (sample.ArcStart <= trace.EndY) surfacePoints += sample.SegmentCount;
+				if (sample.Start <= trace.EndY) surfacePoints += sample.PointCount;
 			return trace;
 		}
 	}

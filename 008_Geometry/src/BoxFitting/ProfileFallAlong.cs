@@ -26,19 +26,19 @@ namespace BoxFitting {
 			fall.StartY = to;
 			for (var i = 0; i < accumulators.Length; ++i) {
 				// low is the far edge of bin i and high is its near edge, which becomes the
-				// sample's ArcStart.
+				// sample's Start.
 				var low = from + (i + 1) * sensor.BinWidth;
 				var high = from + i * sensor.BinWidth;
 				if (active[i]) {
 					var values = accumulators[i].ToArray ();
 					var line = new ArcSample {
-						ArcStart = high,
-						SegmentCount = values.Length,
-						ArcEnd = Stats.Percentile (values, values.Length, BooleanSimplicity)
+						Start = high,
+						PointCount = values.Length,
+						Reached = Stats.Percentile (values, values.Length, BooleanSimplicity)
 					};
 					// A bin that directly follows the last accepted bin, with nothing pending, is
 					// accepted at once.
-					if ((fall.Accepted.Count == 0 || high - (fall.Accepted[fall.Accepted.Count - 1].ArcStart
+					if ((fall.Accepted.Count == 0 || high - (fall.Accepted[fall.Accepted.Count - 1].Start
 						+ sensor.BinWidth) < 0.5 * sensor.BinWidth) && fall.Pending.Count == 0)
 						AddLine (fall, line);
 					else {
@@ -74,7 +74,7 @@ namespace BoxFitting {
 
 		static void AddLine (ScanTrace fall, ArcSample line) {
 			fall.Accepted.Add (line);
-			fall.EndY = Math.Max (fall.EndY, line.ArcEnd);
+			fall.EndY = Math.Max (fall.EndY, line.Reached);
 		}
 
 		/// <summary>
@@ -86,15 +86,15 @@ namespace BoxFitting {
 			var lines = fall.Accepted;
 			if (lines.Count == 0)
 				return;
-			var repairCut = lines[lines.Count - 1].ArcStart - sensor.SmoothingRadius;
+			var repairCut = lines[lines.Count - 1].Start - sensor.SmoothingRadius;
 			double solidPipe = 0;
 			var roots = new int[sensor.SeedPasses];
 			// A median window of SeedPasses bins, taken only over bins within SmoothingRadius of
 			// the last one.
 			for (var i = roots.Length - 1; i < lines.Count; ++i) {
-				if (!(lines[i].ArcStart < repairCut)) {
+				if (!(lines[i].Start < repairCut)) {
 					for (var j = 0; j < roots.Length; ++j)
-						roots[j] = lines[i - j].SegmentCount;
+						roots[j] = lines[i - j].PointCount;
 					Array.Sort (roots);
 					solidPipe = Math.Max (solidPipe, (double) roots[roots.Length / 2]);
 				}
@@ -102,13 +102,13 @@ namespace BoxFitting {
 			var bpi = lines.Count - 1;
 			// Walks back from the end past bins below the RefitTolerance share; the first bin is
 			// never dropped.
-			while (bpi > 0 && lines[bpi].SegmentCount < sensor.RefitTolerance * solidPipe)
+			while (bpi > 0 && lines[bpi].PointCount < sensor.RefitTolerance * solidPipe)
 				--bpi;
 			if (bpi == lines.Count - 1)
 				return;
 			var savedTo = fall.EndY;
 			// Only EndY moves back; the tail bins stay in Accepted.
-			fall.EndY = lines[bpi].ArcEnd;
+			fall.EndY = lines[bpi].Reached;
 			fall.Note += string.Format ("; thin tail cut: {0:0.000} -> {1:0.000} m (bins under {2:0} points, solid pipe {3:0})",
 				savedTo, fall.EndY, sensor.RefitTolerance * solidPipe, solidPipe);
 		}

@@ -353,9 +353,8 @@ namespace BoxFitting
             }
 
             Bounds2D fit = CircleFitter.FitCircle(u, v, points.Length, threshold, sampler, maxAngle, maxShift);
-            // The fitted 2-D center is read from MinX/MinY and the radius from MaxX, then mapped
-            // back into 3-D through the same centroid and basis used for projecting.
-            return new SmallCircle(centroid + axisU * fit.MinX + axisV * fit.MinY, normal, fit.MaxX);
+            // The fitted 2-D center is mapped back into 3-D through the same centroid and basis used for projecting.
+            return new SmallCircle(centroid + axisU * fit.CenterX + axisV * fit.CenterY, normal, fit.Radius);
         }
 
         /// <summary>

@@ -28,18 +28,17 @@ namespace BoxFitting
 		public double RmsError;
 	}
 
-	/// <summary>A circle fit's result packed as bounds: centre (MinX, MinY), radius (MaxX), rms (MaxY).</summary>
+	/// <summary>A circle fit's result: centre, radius and rms.</summary>
 	public struct Bounds2D
 	{
-		public double MinX, MinY, MaxX, MaxY;
-		public double Radius => MaxX;
+		public double CenterX, CenterY, Radius, RmsError;
 	}
 
 	/// <summary>One bin of a profile along a pipe: where it starts, the value it reached and how many samples it held.</summary>
 	public sealed class ArcSample
 	{
-		public double ArcStart, ArcEnd;
-		public int SegmentCount;
+		public double Start, Reached;
+		public int PointCount;
 	}
 
 	/// <summary>Whether a column's section is rectangular (Standard) or round (Alternate).</summary>

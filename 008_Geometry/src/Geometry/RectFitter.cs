@@ -1278,16 +1278,15 @@ namespace Geometry {
             );
             int onCircle = 0;
             for (int k = 0; k < x.Length; k++) {
-                double dx = x[k] - circle.MinX;
-                double dy = y[k] - circle.MinY;
-                // The circle result's MinX and MinY are used as its centre and MaxX as its radius.
-                if (Math.Abs(Math.Sqrt(dx * dx + dy * dy) - circle.MaxX) <= options.EdgeTolerance) {
+                double dx = x[k] - circle.CenterX;
+                double dy = y[k] - circle.CenterY;
+                if (Math.Abs(Math.Sqrt(dx * dx + dy * dy) - circle.Radius) <= options.EdgeTolerance) {
                     onCircle++;
                 }
             }
             double circleShare = (double) onCircle / x.Length;
             double sectionShare = (double) onSection / x.Length;
-            notes.Add(string.Format("on the section {0:P0}, on the best circle (r {1:0} mm) {2:P0}", sectionShare, circle.MaxX * 1000, circleShare));
+            notes.Add(string.Format("on the section {0:P0}, on the best circle (r {1:0} mm) {2:P0}", sectionShare, circle.Radius * 1000, circleShare));
             // A circle must explain at least 70% of the points and more than the rectangle does.
             // Otherwise the section is treated as rectangular.
             return circleShare >= MinCircleShare && circleShare > sectionShare;
