@@ -422,14 +422,13 @@ namespace Measurements
     /// <summary>The limits used when routing between run ends.</summary>
     public sealed class RouteTolerances
     {
-        /// <summary>The shortest leg left between two fittings, in diameters.</summary>
-        public double MinLegFactor = 2;
+        public double VerticalLevelLimitDegrees = 2;
 
-        public double ClearanceRatio = 1, BendFactor = 1;
+        public double AxisTurnLimitDegrees = 1, NeighbourAngleLimitDegrees = 1;
 
-        public double SnapLength = 0.05;
+        public double AxisOffsetLimit = 0.05;
 
-        public double ProjectionFactor = 3, PlaneTolerance = 0.05;
+        public double EndReachLimit = 3, EndMoveLimit = 0.05;
     }
 
     /// <summary>One connection between runs, with its points and flags.</summary>

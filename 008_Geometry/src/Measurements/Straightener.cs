@@ -18,17 +18,11 @@ namespace Measurements
     ///      both ends at their mean height. A level line that runs nearly along
     ///      the model's X or Y axis is also turned onto it about its midpoint.
     ///
-    /// When the straightening would move either end farther than the plane
-    /// tolerance, the line is kept as measured.
+    /// When the straightening would move either end farther than the end-move
+    /// limit, the line is kept as measured.
     /// </summary>
     public static class Straightener
     {
-        /// <summary>
-        /// Tolerances are read by role, not by name: BendFactor is the neighbour angle limit in
-        /// degrees, SnapLength the axis offset limit, ProjectionFactor the end reach, MinLegFactor
-        /// the vertical/level limit in degrees, ClearanceRatio the axis turn limit in degrees and
-        /// PlaneTolerance the largest end move allowed.
-        /// </summary>
         public static RouteConnection Straighten(
             Vector3D start, Vector3D end, Vector3D modelDirection,
             IList<(Vector3D, Vector3D)> neighbours, RouteTolerances g)
@@ -63,7 +57,7 @@ namespace Measurements
                     var nd = (n1 - n0) / nlen;
 
                     // Both the same way along its own line, within the angle limit.
-                    if (Vector3D.AngleBetween(direction, nd) * 180.0 / Math.PI > g.BendFactor) continue;
+                    if (Vector3D.AngleBetween(direction, nd) * 180.0 / Math.PI > g.NeighbourAngleLimitDegrees) continue;
 
                     // The nearest pair of ends, and the farthest either end of the
                     // line stands off the neighbour's axis.
@@ -74,7 +68,7 @@ namespace Measurements
                     double off = Math.Max(DevFromLine(start, n0, nd), DevFromLine(end, n0, nd));
 
                     // Too far off the axis or out of reach: not a continuation.
-                    if (off > g.SnapLength || neighbourReach > g.ProjectionFactor) continue;
+                    if (off > g.AxisOffsetLimit || neighbourReach > g.EndReachLimit) continue;
 
                     if (off < best)
                     {
@@ -93,7 +87,7 @@ namespace Measurements
                     // only by the lateral offset.
                     var sS = n0 + nd * (start - n0).Dot(nd);
                     var sE = n0 + nd * (end - n0).Dot(nd);
-                    // A followed neighbour skips the plane-tolerance check below, so SnapLength
+                    // A followed neighbour skips the end-move check below, so AxisOffsetLimit
                     // alone bounds how far its ends move.
                     result.IsLocked = true;
                     result.Weight = best;
@@ -111,7 +105,7 @@ namespace Measurements
             // With a 2 degree limit, a line at 88.5 degrees is vertical and one at 1.5 degrees is
             // level; a limit of 45 or more would make the vertical test win for every line it
             // covers.
-            if (90.0 - inclination < g.MinLegFactor)
+            if (90.0 - inclination < g.VerticalLevelLimitDegrees)
             {
                 // Nearly vertical: both ends are put straight above each other
                 // about the midpoint, keeping the length.
@@ -124,7 +118,7 @@ namespace Measurements
                 result.IsBlocked = true;
                 notes.Add($"vertical ({(90.0 - inclination):0.00} deg off)");
             }
-            else if (inclination < g.MinLegFactor)
+            else if (inclination < g.VerticalLevelLimitDegrees)
             {
                 // Nearly level: both ends are set to their mean height.
                 var h = (start.Z + end.Z) / 2.0;
@@ -147,7 +141,7 @@ namespace Measurements
                 var rounded = Math.Round(angle / 90.0) * 90.0;
                 // The lower bound skips a line already on the axis, so it is not marked as turned
                 // for a change of nothing.
-                if (Math.Abs(angle - rounded) < g.ClearanceRatio
+                if (Math.Abs(angle - rounded) < g.AxisTurnLimitDegrees
                     && Math.Abs(angle - rounded) > 1e-9)
                 {
                     var mid = (A + B) / 2.0;
@@ -162,18 +156,18 @@ namespace Measurements
                 }
             }
 
-            // The largest end move: above the plane tolerance the straightening
+            // The largest end move: above EndMoveLimit the straightening
             // is dropped and the line kept as measured.
             result.Weight = Math.Max(DevFromLine(start, A, (B - A).Normalized()),
                                      DevFromLine(end, A, (B - A).Normalized()));
             // The move is measured off the new line, not between old and new end points, so
             // sliding along the line is not counted.
-            if (result.Weight > g.PlaneTolerance)
+            if (result.Weight > g.EndMoveLimit)
             {
                 // All shape flags are cleared so a rejected line is not reported as vertical,
                 // level or turned.
                 result.IsFixed = result.IsBlocked = result.IsHidden = false;
-                result.Label = $"kept as measured: straightening would move an end {result.Weight:0.###} (more than {g.PlaneTolerance:0.###})";
+                result.Label = $"kept as measured: straightening would move an end {result.Weight:0.###} (more than {g.EndMoveLimit:0.###})";
                 result.Weight = 0.0;
                 return Finish(result, start, end, modelDirection);
             }
