@@ -129,24 +129,24 @@ public abstract class FamilyNameLookup : global::App.Commands.RevitCommandBase
             global::App.Commands.UnitConversion.FromInternalMillimeters(line.A.DistanceTo(line.B)), report.isFlagged ? ", one face scanned: default thickness" : "", context.ReadTimeMs));
     }
 
-    /// <summary>The Wall settings (mm) as the wall fitter's thresholds (m), each by its role.</summary>
+    /// <summary>The Wall settings (mm) as the wall fitter's thresholds (m).</summary>
     private static Geometry.Tolerances ToTolerances(FitSettings settings)
     {
         return new Geometry.Tolerances
         {
-            angleTolerance = settings.FastWallFaceToleranceMm / 1000.0,
-            planeTolerance = settings.FastWallMinThicknessMm / 1000.0,
-            scaleFactor = settings.FastWallMaxThicknessMm / 1000.0,
-            minCoverage = settings.FastWallDefaultThicknessMm / 1000.0,
-            maxPlaneDistance = settings.FastWallMaxGapMm / 1000.0,
-            maxViewAngle = settings.FastWallMaxLengthMm / 1000.0,
-            extentLimit = settings.FastWallMaxTiltDegrees,
-            convergence = settings.FastWallGapReadDepthMm / 1000.0,
-            stopThreshold = settings.FastWallClickClearanceMm / 1000.0,
-            maxIterations = settings.FastWallFaceMinPoints,
-            weight = settings.FastWallSeedRadiusMm / 1000.0,
-            smoothing = settings.FastWallVerticalGapMm / 1000.0,
-            damping = settings.FastWallMinFaceHeightMm / 1000.0
+            faceTolerance = settings.FastWallFaceToleranceMm / 1000.0,
+            minThickness = settings.FastWallMinThicknessMm / 1000.0,
+            maxThickness = settings.FastWallMaxThicknessMm / 1000.0,
+            defaultThickness = settings.FastWallDefaultThicknessMm / 1000.0,
+            maxGap = settings.FastWallMaxGapMm / 1000.0,
+            maxLength = settings.FastWallMaxLengthMm / 1000.0,
+            maxTiltDegrees = settings.FastWallMaxTiltDegrees,
+            gapReadDepth = settings.FastWallGapReadDepthMm / 1000.0,
+            clickClearance = settings.FastWallClickClearanceMm / 1000.0,
+            faceMinPoints = settings.FastWallFaceMinPoints,
+            seedRadius = settings.FastWallSeedRadiusMm / 1000.0,
+            verticalGap = settings.FastWallVerticalGapMm / 1000.0,
+            minFaceHeight = settings.FastWallMinFaceHeightMm / 1000.0
         };
     }
 

@@ -23,12 +23,12 @@ namespace Geometry
             Vector3D up = Vector3D.UnitZ;
             // Reads a slab 1.6 m tall (0.8 m either side of the click), at least 0.9 m wide, so
             // the face and the layer behind it both fall inside one read.
-            IReadOnlyList<Vector3D> points = sampler.Invoke(click - up * 0.8, click + up * 0.8, Math.Max(settings.scaleFactor + 0.2, 0.9));
+            IReadOnlyList<Vector3D> points = sampler.Invoke(click - up * 0.8, click + up * 0.8, Math.Max(settings.maxThickness + 0.2, 0.9));
             report.count += points.Count;
-            // The seed is the ball of radius settings.weight around the click. Only the seed is
+            // The seed is the ball of radius settings.seedRadius around the click. Only the seed is
             // searched for the plane, so nearby objects and other walls don't take part.
-            List<Vector3D> seed = points.Where(p => (p - click).Length() <= settings.weight).ToList();
-            report.messages.Add(string.Format("seed: {0} points read, {1} within {2:0} mm of the click", points.Count, seed.Count, settings.weight * 1000));
+            List<Vector3D> seed = points.Where(p => (p - click).Length() <= settings.seedRadius).ToList();
+            report.messages.Add(string.Format("seed: {0} points read, {1} within {2:0} mm of the click", points.Count, seed.Count, settings.seedRadius * 1000));
             // FindVerticalPlaneNormal samples three points at a time and needs at least 30
             // inliers. With fewer seed points it can't succeed, so this fails early.
             if (seed.Count < 30)
@@ -39,9 +39,9 @@ namespace Geometry
                 return Fail(report, "No vertical surface at the click: this does not look like a wall.");
             Vector3D normal = found.Value;
 
-            // The axes are refitted on every read point within twice angleTolerance of the plane,
+            // The axes are refitted on every read point within twice faceTolerance of the plane,
             // not just the seed. The shortest axis is then the direction across the face.
-            AxisFrame frame = AxisAnalyzer.Analyze(points.Where(p => Math.Abs((p - click).Dot(normal)) <= settings.angleTolerance * 2).ToList());
+            AxisFrame frame = AxisAnalyzer.Analyze(points.Where(p => Math.Abs((p - click).Dot(normal)) <= settings.faceTolerance * 2).ToList());
             int thinnest = Array.IndexOf(frame.Lengths, frame.Lengths.Min());
             Vector3D fitted = frame.Axes[thinnest];
             // The angle between the fitted normal and the horizontal, from |Z| = sin(tilt); for
@@ -50,7 +50,7 @@ namespace Geometry
             double tilt = Math.Asin(Math.Min(1, Math.Abs(fitted.Z))) * 180 / Math.PI;
             // The fitted normal is used only when it is near level. Otherwise the sampled plane's
             // normal is kept.
-            if (tilt <= settings.extentLimit)
+            if (tilt <= settings.maxTiltDegrees)
                 normal = fitted;
             // Walls are taken as vertical: Z is dropped and the normal is rescaled to unit length
             // in plan.
@@ -63,7 +63,7 @@ namespace Geometry
             // normal.
             Vector3D tangent = up.Cross(normal).Normalized();
 
-            List<Vector3D> face = points.Where(p => Math.Abs((p - click).Dot(normal)) <= settings.angleTolerance * 2).ToList();
+            List<Vector3D> face = points.Where(p => Math.Abs((p - click).Dot(normal)) <= settings.faceTolerance * 2).ToList();
             // The median of the face points' offsets is the face position, so a few stray points
             // in the band don't move it.
             double nearFace = Median(face.Select(p => p.Dot(normal)));
@@ -77,7 +77,7 @@ namespace Geometry
             List<Vector3D> column = points.Where(p => Math.Abs((p - click).Dot(tangent)) <= 0.5).ToList();
             // The near face's point count scales the density the far layer must reach in
             // FindFarFace: at least 10 % of it.
-            int nearCount = column.Count(p => Math.Abs(p.Dot(normal) - nearFace) <= settings.angleTolerance);
+            int nearCount = column.Count(p => Math.Abs(p.Dot(normal) - nearFace) <= settings.faceTolerance);
             double thickness;
             if (FindFarFace(column, normal, nearFace, nearCount, settings, out thickness, report.messages))
             {
@@ -86,9 +86,9 @@ namespace Geometry
             else
             {
                 // Only one face was seen. The wall is flagged one-sided and takes the default
-                // thickness from settings.minCoverage.
+                // thickness from settings.defaultThickness.
                 report.isFlagged = true;
-                report.threshold = settings.minCoverage;
+                report.threshold = settings.defaultThickness;
             }
             // The far face lies behind the near face along the normal, so its offset is smaller by
             // the thickness.
@@ -104,16 +104,16 @@ namespace Geometry
         {
             FitReport report = new FitReport();
             Vector3D up = Vector3D.UnitZ;
-            double radius = settings.scaleFactor + 0.1;
-            // A thin slab from settings.convergence below the click up to 20 mm below it. The view
+            double radius = settings.maxThickness + 0.1;
+            // A thin slab from settings.gapReadDepth below the click up to 20 mm below it. The view
             // is cut at the click's height, so the points just under the cut are the walls'
             // cross-sections.
-            IReadOnlyList<Vector3D> points = sampler.Invoke(click - up * settings.convergence, click - up * 0.02, radius);
+            IReadOnlyList<Vector3D> points = sampler.Invoke(click - up * settings.gapReadDepth, click - up * 0.02, radius);
             report.count += points.Count;
             // Distance is measured in plan, so the slab's height doesn't shrink the radius.
             List<Vector3D> near = points.Where(p => Flatten(p - click).Length() <= radius).ToList();
             report.messages.Add(string.Format("gap seed: {0} points read, {1} within {2:0} mm of the click (seen from above), {3:0.000} .. {4:0.000} m high",
-                points.Count, near.Count, radius * 1000, click.Z - settings.convergence, click.Z - 0.02));
+                points.Count, near.Count, radius * 1000, click.Z - settings.gapReadDepth, click.Z - 0.02));
             if (near.Count < 30)
                 return Fail(report, "Too few points around the click: click between the two layers of points of a wall, in a view from above cut through the walls.");
 
@@ -146,11 +146,11 @@ namespace Geometry
                     // A pair counts only when its gap is a plausible wall thickness. The +100000
                     // score makes any two-face candidate beat every one-face candidate, whose
                     // score is just a point count.
-                    if (width >= settings.planeTolerance && width <= settings.scaleFactor)
+                    if (width >= settings.minThickness && width <= settings.maxThickness)
                         candidate = new FaceCandidate { Normal = normal, Offset = front, Thickness = back, Score = Math.Min(frontCount, backCount) + 100000 };
                     else
                         rejection = rejection ?? string.Format("the two layers around the click are {0:0} mm apart: not a wall ({1:0}-{2:0} mm)",
-                            width * 1000, settings.planeTolerance * 1000, settings.scaleFactor * 1000);
+                            width * 1000, settings.minThickness * 1000, settings.maxThickness * 1000);
                 }
                 else if (hasFront || hasBack)
                 {
@@ -179,7 +179,7 @@ namespace Geometry
             if (double.IsNaN(best.Thickness))
             {
                 report.isFlagged = true;
-                report.threshold = settings.minCoverage;
+                report.threshold = settings.defaultThickness;
                 // With one face the default thickness goes from the face back across the click, so
                 // the wall covers the gap that was clicked.
                 farFace = nearFace - report.threshold;
@@ -222,7 +222,7 @@ namespace Geometry
                         continue;
                     direction = direction.Normalized();
                     Vector3D across = new Vector3D(-direction.Y, direction.X, 0);
-                    int count = remaining.Count(p => Math.Abs((p - anchor).Dot(across)) <= settings.angleTolerance);
+                    int count = remaining.Count(p => Math.Abs((p - anchor).Dot(across)) <= settings.faceTolerance);
                     if (count > bestCount)
                     {
                         bestCount = count;
@@ -246,9 +246,9 @@ namespace Geometry
         {
             Vector3D across = new Vector3D(-direction.Y, direction.X, 0);
             Dictionary<int, int> counts = new Dictionary<int, int>();
-            // Bins across the line are twice angleTolerance wide, so a face a single tolerance
+            // Bins across the line are twice faceTolerance wide, so a face a single tolerance
             // thick falls in about one or two bins.
-            double binSize = settings.angleTolerance * 2;
+            double binSize = settings.faceTolerance * 2;
             foreach (Vector3D point in points)
             {
                 int bin = (int)Math.Floor(point.Dot(across) / binSize);
@@ -272,16 +272,16 @@ namespace Geometry
         {
             offset = 0;
             count = 0;
-            // 5 mm bins from 0 up to scaleFactor (the widest wall allowed). The extra bin keeps
-            // distance == scaleFactor inside the array.
-            int binCount = (int)Math.Ceiling(settings.scaleFactor / 0.005) + 1;
+            // 5 mm bins from 0 up to maxThickness. The extra bin keeps
+            // distance == maxThickness inside the array.
+            int binCount = (int)Math.Ceiling(settings.maxThickness / 0.005) + 1;
             int[] bins = new int[binCount];
             foreach (Vector3D point in points)
             {
                 double distance = sign * (point - origin).Dot(normal);
-                // Points nearer than stopThreshold are ignored, so stray points in the gap right
+                // Points nearer than clickClearance are ignored, so stray points in the gap right
                 // at the click aren't taken as a face.
-                if (distance > settings.stopThreshold && distance <= settings.scaleFactor)
+                if (distance > settings.clickClearance && distance <= settings.maxThickness)
                     bins[(int)(distance / 0.005)]++;
             }
             Vector3D along = Vector3D.UnitZ.Cross(normal).Normalized();
@@ -304,7 +304,7 @@ namespace Geometry
                 // A face must have enough points, stand tall enough and cover at least five 100 mm
                 // columns along the wall; otherwise it is taken as an object. Skipping past the
                 // peak stops the same layer from being tested again.
-                if (layer.Count < settings.maxIterations || height < settings.damping || columns < 5)
+                if (layer.Count < settings.faceMinPoints || height < settings.minFaceHeight || columns < 5)
                 {
                     // The loop's i++ then resumes three bins past the peak.
                     i = peak + 2;
@@ -409,7 +409,7 @@ namespace Geometry
                 return Fail(report, "The two clicks are under 200 mm apart: click the wall's two ends.");
             Vector3D direction = span / length;
             double baseHeight = firstClick.Z - 0.3;
-            List<Vector3D> points = CollectCorridor(firstClick, direction, length, firstClick.Z - settings.convergence, firstClick.Z - 0.02, settings.scaleFactor + 0.1, sampler, report);
+            List<Vector3D> points = CollectCorridor(firstClick, direction, length, firstClick.Z - settings.gapReadDepth, firstClick.Z - 0.02, settings.maxThickness + 0.1, sampler, report);
             report.messages.Add(string.Format("between the clicks: {0:0.000} m, {1} points just under the cut", length, points.Count));
             if (points.Count < 60)
                 return Fail(report, "Too few points between the clicks: click in the gap at the wall's two ends, in a view from above cut through the walls.");
@@ -439,12 +439,12 @@ namespace Geometry
             // in the gap between them.
             double firstFace = firstClick.Dot(normal) + front;
             double secondFace = firstClick.Dot(normal) - back;
-            if (firstFace - secondFace < settings.planeTolerance || firstFace - secondFace > settings.scaleFactor)
+            if (firstFace - secondFace < settings.minThickness || firstFace - secondFace > settings.maxThickness)
                 return Fail(report, string.Format("The two layers between the clicks are {0:0} mm apart: not a wall ({1:0}-{2:0} mm).",
-                    (firstFace - secondFace) * 1000, settings.planeTolerance * 1000, settings.scaleFactor * 1000));
+                    (firstFace - secondFace) * 1000, settings.minThickness * 1000, settings.maxThickness * 1000));
 
-            List<Vector3D> firstPoints = points.Where(p => Math.Abs(p.Dot(normal) - firstFace) <= settings.angleTolerance * 1.5).ToList();
-            List<Vector3D> secondPoints = points.Where(p => Math.Abs(p.Dot(normal) - secondFace) <= settings.angleTolerance * 1.5).ToList();
+            List<Vector3D> firstPoints = points.Where(p => Math.Abs(p.Dot(normal) - firstFace) <= settings.faceTolerance * 1.5).ToList();
+            List<Vector3D> secondPoints = points.Where(p => Math.Abs(p.Dot(normal) - secondFace) <= settings.faceTolerance * 1.5).ToList();
             RefitFaces(firstPoints, secondPoints, ref along, ref normal, ref firstFace, ref secondFace, report.messages);
             report.threshold = firstFace - secondFace;
             // The second click is projected onto the refitted direction, so the length follows the
@@ -550,7 +550,7 @@ namespace Geometry
                     {
                         // The wider 3× tolerance collects points for the full-height refit. The
                         // height search below uses IsOnFace's narrower 1.5× band.
-                        if (Math.Abs(offset - firstFace) <= settings.angleTolerance * 3 || twoSided && Math.Abs(offset - secondFace) <= settings.angleTolerance * 3)
+                        if (Math.Abs(offset - firstFace) <= settings.faceTolerance * 3 || twoSided && Math.Abs(offset - secondFace) <= settings.faceTolerance * 3)
                             facePoints.Add(point);
                     }
                 }
@@ -561,9 +561,9 @@ namespace Geometry
                     .ToList();
                 double low, high;
                 // The height run is the one around the point nearest the base level, and it breaks
-                // at gaps over settings.smoothing. Separate floors or objects above a gap are then
+                // at gaps over settings.verticalGap. Separate floors or objects above a gap are then
                 // left out.
-                bool found = FindContinuousRange(heights, level, settings.smoothing, out low, out high);
+                bool found = FindContinuousRange(heights, level, settings.verticalGap, out low, out high);
                 if (found)
                 {
                     lows.Add(low);
@@ -617,8 +617,8 @@ namespace Geometry
         /// <summary>Refits direction and faces on the face points of the full height, in three passes that narrow to each face's own spread.</summary>
         private static void FitFullHeight(FitReport report, List<Vector3D> points, ref Vector3D direction, ref Vector3D normal, ref double firstFace, ref double secondFace, bool twoSided, Tolerances settings)
         {
-            double firstTolerance = settings.angleTolerance * 3;
-            double secondTolerance = settings.angleTolerance * 3;
+            double firstTolerance = settings.faceTolerance * 3;
+            double secondTolerance = settings.faceTolerance * 3;
             Vector3D fitDirection = direction;
             Vector3D fitNormal = normal;
             double fitFirst = firstFace;
@@ -653,10 +653,10 @@ namespace Geometry
                 if (twoSided)
                     fitSecond = Median(secondPoints.Select(p => p.Dot(fitNormal)));
                 // 4.4478 × median absolute deviation is about 3σ for normal noise (1.4826 × 3).
-                // The band never gets narrower than angleTolerance.
-                firstTolerance = Math.Max(settings.angleTolerance, 4.4478 * Median(firstPoints.Select(p => Math.Abs(p.Dot(fitNormal) - fitFirst))));
+                // The band never gets narrower than faceTolerance.
+                firstTolerance = Math.Max(settings.faceTolerance, 4.4478 * Median(firstPoints.Select(p => Math.Abs(p.Dot(fitNormal) - fitFirst))));
                 if (twoSided)
-                    secondTolerance = Math.Max(settings.angleTolerance, 4.4478 * Median(secondPoints.Select(p => Math.Abs(p.Dot(fitNormal) - fitSecond))));
+                    secondTolerance = Math.Max(settings.faceTolerance, 4.4478 * Median(secondPoints.Select(p => Math.Abs(p.Dot(fitNormal) - fitSecond))));
             }
 
             double turned = Vector3D.AngleBetween(direction, fitDirection) * 180 / Math.PI;
@@ -674,8 +674,8 @@ namespace Geometry
             double faceShift = Math.Abs(fitFirst - firstFace);
             // The refit is used only when it stays close to the walk's fit: at most 2° of turn and
             // 20 mm of thickness change. For one-sided walls the face may shift by at most
-            // angleTolerance.
-            bool accepted = turned <= 2 && thicknessChange <= 0.02 && (twoSided || faceShift <= settings.angleTolerance);
+            // faceTolerance.
+            bool accepted = turned <= 2 && thicknessChange <= 0.02 && (twoSided || faceShift <= settings.faceTolerance);
             report.messages.Add(string.Format("full-height fit on {0} + {1} face points: turned {2:0.000} deg, {3}, faces' spread {4:0.0} / {5:0.0} mm, near face leans {6:0.00} deg{7}",
                 firstPoints.Count, secondPoints.Count, turned,
                 twoSided
@@ -716,9 +716,8 @@ namespace Geometry
         {
             // A fixed seed keeps results repeatable for the same click.
             Random random = new Random(1);
-            // A horizontal plane has |Z| = 0; extentLimit is the largest tilt in degrees allowed
-            // for the plane, here as the sine of it.
-            double maxTilt = Math.Sin(settings.extentLimit * Math.PI / 180);
+            // A horizontal plane has |Z| = 0; maxTiltDegrees is applied here as its sine.
+            double maxTilt = Math.Sin(settings.maxTiltDegrees * Math.PI / 180);
             Vector3D? best = null;
             int bestCount = 0;
             for (int trial = 0; trial < 400; trial++)
@@ -737,7 +736,7 @@ namespace Geometry
                 // points would be taken as the wall under the click.
                 if (Math.Abs((click - origin).Dot(candidate)) > 0.03)
                     continue;
-                int count = points.Count(p => Math.Abs((p - origin).Dot(candidate)) <= settings.angleTolerance);
+                int count = points.Count(p => Math.Abs((p - origin).Dot(candidate)) <= settings.faceTolerance);
                 if (count > bestCount)
                 {
                     bestCount = count;
@@ -754,15 +753,15 @@ namespace Geometry
         private static bool FindFarFace(List<Vector3D> points, Vector3D normal, double nearFace, int nearCount, Tolerances settings, out double thickness, List<string> messages)
         {
             thickness = 0;
-            // Bins start at planeTolerance (the thinnest wall allowed), so depth is shifted by it
+            // Bins start at minThickness, so depth is shifted by it
             // before binning.
-            int binCount = (int)Math.Ceiling((settings.scaleFactor - settings.planeTolerance) / 0.005) + 1;
+            int binCount = (int)Math.Ceiling((settings.maxThickness - settings.minThickness) / 0.005) + 1;
             int[] bins = new int[binCount];
             foreach (Vector3D point in points)
             {
                 double depth = nearFace - point.Dot(normal);
-                if (depth >= settings.planeTolerance && depth <= settings.scaleFactor)
-                    bins[(int)((depth - settings.planeTolerance) / 0.005)]++;
+                if (depth >= settings.minThickness && depth <= settings.maxThickness)
+                    bins[(int)((depth - settings.minThickness) / 0.005)]++;
             }
             // The far layer must be at least 10 % as dense as the near face, and never under 25
             // points. For example, 600 near points give 60.
@@ -775,12 +774,12 @@ namespace Geometry
                 for (int j = i + 1; j < Math.Min(binCount, i + 6); j++)
                     if (bins[j] > bins[peak])
                         peak = j;
-                double level = settings.planeTolerance + (peak + 0.5) * 0.005;
+                double level = settings.minThickness + (peak + 0.5) * 0.005;
                 List<Vector3D> layer = points.Where(p => Math.Abs(nearFace - p.Dot(normal) - level) <= 0.01).ToList();
                 double height = layer.Count > 0 ? layer.Max(p => p.Z) - layer.Min(p => p.Z) : 0;
                 // A layer that doesn't stand tall enough is taken for an object in front of the
                 // wall's far side, and the search moves on past it.
-                if (height < settings.damping)
+                if (height < settings.minFaceHeight)
                 {
                     messages.Add(string.Format("far face: a layer {0:0} mm behind only {1:0} mm tall (an object, skipped)", level * 1000, height * 1000));
                     i = peak + 2;
@@ -790,7 +789,7 @@ namespace Geometry
                 messages.Add(string.Format("far face: {0} points {1:0.0} mm behind ({2:0} mm tall; near face {3} points)", layer.Count, thickness * 1000, height * 1000, nearCount));
                 return true;
             }
-            messages.Add(string.Format("far face: none within {0:0}-{1:0} mm behind (one face scanned)", settings.planeTolerance * 1000, settings.scaleFactor * 1000));
+            messages.Add(string.Format("far face: none within {0:0}-{1:0} mm behind (one face scanned)", settings.minThickness * 1000, settings.maxThickness * 1000));
             return false;
         }
 
@@ -810,16 +809,16 @@ namespace Geometry
             double from = 0;
             while (true)
             {
-                // The walk stops at maxViewAngle, which here is a distance limit in metres.
-                if (from >= settings.maxViewAngle)
+                // The walk stops at maxLength.
+                if (from >= settings.maxLength)
                 {
-                    reason = string.Format("{0:0} m limit", settings.maxViewAngle);
+                    reason = string.Format("{0:0} m limit", settings.maxLength);
                     return reach;
                 }
-                IReadOnlyList<Vector3D> points = sampler.Invoke(start + direction * from, start + direction * (from + settings.minScale), width);
+                IReadOnlyList<Vector3D> points = sampler.Invoke(start + direction * from, start + direction * (from + settings.readLength), width);
                 report.count += points.Count;
-                // Each read of length minScale is split into bins margin long.
-                int binCount = (int)Math.Round(settings.minScale / settings.margin);
+                // Each read of length readLength is split into bins binLength long.
+                int binCount = (int)Math.Round(settings.readLength / settings.binLength);
                 List<Vector3D>[] wall = new List<Vector3D>[binCount];
                 List<Vector3D>[] near = new List<Vector3D>[binCount];
                 List<Vector3D>[] far = new List<Vector3D>[binCount];
@@ -836,16 +835,16 @@ namespace Geometry
                 foreach (Vector3D point in points)
                 {
                     double along = (point - start).Dot(direction) - from;
-                    if (along < 0 || along >= settings.minScale)
+                    if (along < 0 || along >= settings.readLength)
                         continue;
-                    int bin = Math.Min(binCount - 1, (int)(along / settings.margin));
+                    int bin = Math.Min(binCount - 1, (int)(along / settings.binLength));
                     double depth = nearFace - point.Dot(normal);
                     if (IsOnFace(point, normal, nearFace, farFace, twoSided, settings))
                     {
                         wall[bin].Add(point);
                         // In two-sided mode, points within the far face's band go to far. All
                         // other face points, including one-sided walls, count as near.
-                        if (twoSided && Math.Abs(point.Dot(normal) - farFace) <= settings.angleTolerance * 1.5)
+                        if (twoSided && Math.Abs(point.Dot(normal) - farFace) <= settings.faceTolerance * 1.5)
                             far[bin].Add(point);
                         else
                             near[bin].Add(point);
@@ -861,7 +860,7 @@ namespace Geometry
                 }
                 for (int bin = 0; bin < binCount; bin++)
                 {
-                    double binEnd = from + (bin + 1) * settings.margin;
+                    double binEnd = from + (bin + 1) * settings.binLength;
                     foreach (bool inFront in new[] { true, false })
                     {
                         List<Vector3D> across = inFront ? front[bin] : behind[bin];
@@ -878,8 +877,8 @@ namespace Geometry
                             // the crossing side, 1/2 on the other) or lose their height.
                             int sideTypical = sideCounts.Count == 0 ? 0 : sideCounts.OrderBy(c => c).ElementAt(sideCounts.Count / 2);
                             int otherTypical = otherCounts.Count == 0 ? 0 : otherCounts.OrderBy(c => c).ElementAt(otherCounts.Count / 2);
-                            bool sideContinues = sideTypical > 0 && sideFace.Count >= Math.Max(10, sideTypical / 3) && SpansHeight(sideFace, settings.damping);
-                            bool otherContinues = otherTypical > 0 && otherFace.Count >= Math.Max(10, otherTypical / 2) && SpansHeight(otherFace, settings.damping);
+                            bool sideContinues = sideTypical > 0 && sideFace.Count >= Math.Max(10, sideTypical / 3) && SpansHeight(sideFace, settings.minFaceHeight);
+                            bool otherContinues = otherTypical > 0 && otherFace.Count >= Math.Max(10, otherTypical / 2) && SpansHeight(otherFace, settings.minFaceHeight);
                             if (!sideContinues && !otherContinues)
                             {
                                 // The corner is placed at the median position of the crossing
@@ -890,7 +889,7 @@ namespace Geometry
                             }
                         }
                     }
-                    if (SpansHeight(wall[bin], settings.damping) && wall[bin].Count >= 10)
+                    if (SpansHeight(wall[bin], settings.minFaceHeight) && wall[bin].Count >= 10)
                     {
                         lastWall = binEnd;
                         reach = Math.Max(reach, wall[bin].Max(p => (p - start).Dot(direction)));
@@ -902,21 +901,21 @@ namespace Geometry
                         nearPoints.AddRange(near[bin]);
                         farPoints.AddRange(far[bin]);
                     }
-                    // The walk ends after maxPlaneDistance of bins without a tall enough wall bin.
-                    if (binEnd - lastWall > settings.maxPlaneDistance)
+                    // The walk ends after maxGap of bins without a tall enough wall bin.
+                    if (binEnd - lastWall > settings.maxGap)
                     {
-                        reason = string.Format("no wall points for {0:0.0} m after {1:0.00} m", settings.maxPlaneDistance, lastWall);
+                        reason = string.Format("no wall points for {0:0.0} m after {1:0.00} m", settings.maxGap, lastWall);
                         return reach;
                     }
                 }
-                from += settings.minScale;
+                from += settings.readLength;
             }
         }
 
         private static bool IsOnFace(Vector3D point, Vector3D normal, double nearFace, double farFace, bool twoSided, Tolerances settings)
         {
             double offset = point.Dot(normal);
-            return Math.Abs(offset - nearFace) <= settings.angleTolerance * 1.5 || twoSided && Math.Abs(offset - farFace) <= settings.angleTolerance * 1.5;
+            return Math.Abs(offset - nearFace) <= settings.faceTolerance * 1.5 || twoSided && Math.Abs(offset - farFace) <= settings.faceTolerance * 1.5;
         }
 
         private static bool SpansHeight(List<Vector3D> points, double minHeight)

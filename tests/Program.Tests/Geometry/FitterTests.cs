@@ -92,7 +92,7 @@ public class FitterTests
 	public void WallFitter_OneFaceTakesTheDefaultAndBetweenClicksRefusesIt()
 	{
 		var sampler = Sampler(Wall(0.02, oneFace: true));
-		var settings = new Tolerances { minCoverage = 0.25 };
+		var settings = new Tolerances { defaultThickness = 0.25 };
 		var report = WallFitter.FitWallAtClick(new Vector3D(2, 0, 1.2), new Vector3D(0, 1, 0), sampler, settings);
 		Assert.True(report.isFlagged);
 		Assert.Equal(0.25, report.threshold);
