@@ -418,8 +418,8 @@ namespace Geometry
             // line through the two clicks. Its sign is turned to point toward the second click.
             // With no such line, the clicks' own direction is used.
             Vector3D along = FindLineDirections(points, settings, report.messages)
-                .Where(d => Vector3D.AngleBetween(d, direction) <= 0.2617993877991494)
                 .Select(d => d.Dot(direction) < 0 ? -d : d)
+                .Where(d => Vector3D.AngleBetween(d, direction) <= 0.2617993877991494)
                 .DefaultIfEmpty(direction)
                 .First();
             Vector3D normal = Vector3D.UnitZ.Cross(along).Normalized();

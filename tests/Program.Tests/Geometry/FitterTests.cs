@@ -79,6 +79,8 @@ public class FitterTests
 			WallFitter.FitWallAtClick(new Vector3D(2, 0, 1.2), new Vector3D(0, 1, 0), sampler, settings),
 			WallFitter.FitWallInGap(new Vector3D(2, 0.1, 1.5), sampler, settings),
 			WallFitter.FitWallBetweenClicks(new Vector3D(0.5, 0.1, 1.5), new Vector3D(3.5, 0.1, 1.5), sampler, settings),
+			// From the far end back, a few degrees off the wall: the line found there points the other way.
+			WallFitter.FitWallBetweenClicks(new Vector3D(3, 0.16, 1.5), new Vector3D(1, 0.04, 1.5), sampler, settings),
 		})
 		{
 			Assert.False(report.isFlagged, string.Join("\n", report.messages));
