@@ -957,7 +957,7 @@ public sealed partial class DoorSizeDialog : System.Windows.Window
     {
         if (e.Key == System.Windows.Input.Key.Enter)
         {
-            ActionRequested?.Invoke(DoorAction.Finish);
+            OnAcceptClick(sender, e);
         }
     }
 

@@ -27,7 +27,7 @@ namespace Commands
 		/// <summary>
 		/// Runs the door panel's request: Pick scans a door (or, editing, picks the door to edit),
 		/// Apply makes the door of the panel's sizes in the scanned wall (or, editing, gives the door
-		/// a type of those sizes), FlipFacing / FlipHand flip the last door, Finish (Done, Enter) forgets it.
+		/// a type of those sizes), FlipFacing / FlipHand flip the last door, Finish (Done) forgets it.
 		/// </summary>
 		protected override Result ExecuteCore(UIApplication app)
 		{
