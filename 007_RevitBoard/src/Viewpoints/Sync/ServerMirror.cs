@@ -347,12 +347,18 @@ namespace RevitBoard.Viewpoints.Sync
 			}
 		}
 
-		// Saves the change number caught up to, never past a change that could not be written.
+		// Saves the change number caught up to, never past a change that could not be written
+		// nor past a picture still to be fetched (the downloads waiting are not saved).
 		private void Synced(long f)
 		{
 			if (_cut > 0)
 			{
 				f = Math.Min(f, _cut - 1);
+			}
+
+			foreach (var d in _pictures)
+			{
+				f = Math.Min(f, d.Item4 - 1);
 			}
 
 			if (f <= _synced)
