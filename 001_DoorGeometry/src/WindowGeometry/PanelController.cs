@@ -54,8 +54,7 @@ internal static partial class PanelController {
             OpeningWindow window = panelWindow = OpeningWindow.OpenWindow(uiApp.MainWindowHandle, editMode);
             // The delegate is cached so every panel registers the same handler instance.
             window.ActionRequested += PanelCallbacks.Handler ??= OnPanelAction;
-            // Registered after the main handler, so it runs second and clears the choice that was
-            // just stored.
+            // The panel's Stop button: the choice waiting is dropped and a pick in progress ends.
             window.FlipLengthwiseOrdered += () => {
                 pendingAction = DoorAction.None;
                 if (pickAction != DoorAction.None)
