@@ -134,6 +134,34 @@ public class SyncServerTests : IDisposable
     }
 
     [Fact]
+    public void An_edit_in_the_outbox_of_a_row_deleted_meanwhile_by_another_copy_does_not_bring_it_back()
+    {
+        var code = Project();
+        var (a, ma) = Copy("A", code);
+        var (b, mb) = Copy("B", code);
+        var made = a.Create(Vp("Door 12"), null);
+        Assert.True(Wait(() => { b.Scan(); return b.Get(made.Id) != null; }));
+        server.Stop();
+        Assert.True(Wait(() => !ma.Connected));
+        a.Update(a.Get(made.Id), v => v.Status = "Resolved", "A");
+        ma.Dispose();
+        mirrors.Remove(ma);
+        server.Start();
+        Assert.True(Wait(() => mb.Connected && mb.CaughtUp, 40));
+        b.Delete(b.Get(made.Id), "B");
+        Assert.True(Wait(() => mb.Waiting == 0));
+        var again = new ServerMirror(a, server.Url, code, "a", "A");
+        mirrors.Add(again);
+        Assert.True(Wait(() => again.CaughtUp && again.Waiting == 0, 40));
+        // A row made after it reaches B after anything the edit brought.
+        var after = a.Create(Vp("After"), null);
+        Assert.True(Wait(() => { b.Scan(); return b.Get(after.Id) != null; }));
+        Assert.Null(b.Get(made.Id));
+        a.Scan();
+        Assert.Null(a.Get(made.Id));
+    }
+
+    [Fact]
     public void Changes_in_the_outbox_whose_number_does_not_parse_arrive_when_the_copy_connects()
     {
         var code = Project();

@@ -153,15 +153,16 @@ namespace RevitBoard.Viewpoints.Sync
 
 		// ---- from the folder to the server ----
 
-		// Changed fields are sent and remembered until the server confirms them.
-		private void Sent(string row, Dictionary<string, string> changed, bool ignore)
+		// Changed fields are sent and remembered until the server confirms them; only a new row
+		// asks the server to create it.
+		private void Sent(string row, Dictionary<string, string> changed, bool create)
 		{
 			if (changed.Count == 0)
 			{
 				return;
 			}
 
-			Msg i = new Msg { T = "patch", Id = row, Fields = changed, Create = true };
+			Msg i = new Msg { T = "patch", Id = row, Fields = changed, Create = create };
 			_links.Send(i);
 			Keep(i);
 			Outbox();
