@@ -188,6 +188,12 @@ namespace Geometry
             else
             {
                 farFace = click.Dot(best.Normal) - best.Thickness;
+                // The line's direction is only as good as the best pair of points, so it is refitted
+                // on both faces' points, as between two clicks; the walk then stays on a long wall.
+                Vector3D along = up.Cross(best.Normal).Normalized();
+                RefitFaces(near.Where(p => Math.Abs(p.Dot(best.Normal) - nearFace) <= settings.faceTolerance * 1.5).ToList(),
+                    near.Where(p => Math.Abs(p.Dot(best.Normal) - farFace) <= settings.faceTolerance * 1.5).ToList(),
+                    ref along, ref best.Normal, ref nearFace, ref farFace, report.messages);
                 report.threshold = nearFace - farFace;
             }
             double middle = (nearFace + farFace) / 2;

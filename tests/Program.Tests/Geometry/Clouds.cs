@@ -49,11 +49,11 @@ static class Clouds
 	}
 
 	/// <summary>A wall 4 m long (X), 2.7 m high, faces at Y = 0 and Y = 0.2 (the second left out when oneFace), with a hole, 1 cm grid.</summary>
-	public static List<Vector3D> Wall(double step, bool oneFace = false, double holeX0 = 9, double holeX1 = 9, double holeZ0 = 9, double holeZ1 = 9, Random? random = null)
+	public static List<Vector3D> Wall(double step, bool oneFace = false, double holeX0 = 9, double holeX1 = 9, double holeZ0 = 9, double holeZ1 = 9, Random? random = null, double length = 4)
 	{
 		random ??= Seeded();
 		var points = new List<Vector3D>();
-		for (double x = 0; x <= 4; x += step)
+		for (double x = 0; x <= length; x += step)
 			for (double z = 0; z <= 2.7; z += step)
 			{
 				if (x > holeX0 && x < holeX1 && z > holeZ0 && z < holeZ1) continue;

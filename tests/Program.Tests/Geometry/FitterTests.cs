@@ -88,6 +88,8 @@ public class FitterTests
 			Near(2.68, report.Span, 0.05);
 		}
 		Near(3.98, WallFitter.FitWallAtClick(new Vector3D(2, 0, 1.2), new Vector3D(0, 1, 0), sampler, settings).Length, 0.05);
+		// A long wall read from the gap near one end: the walk follows it to the far end.
+		Near(11.985, WallFitter.FitWallInGap(new Vector3D(1, 0.1, 1.5), Sampler(Wall(0.015, length: 12)), settings).Length, 0.05);
 	}
 
 	[Fact]
