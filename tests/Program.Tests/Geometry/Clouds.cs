@@ -48,7 +48,7 @@ static class Clouds
 		return points;
 	}
 
-	/// <summary>A wall 4 m long (X), 2.7 m high, faces at Y = 0 and Y = 0.2 (the second left out when oneFace), with a hole, 1 cm grid.</summary>
+	/// <summary>A wall length m long (X, 4 m unless given), 2.7 m high, faces at Y = 0 and Y = 0.2 (the second left out when oneFace), with a hole, 1 cm grid.</summary>
 	public static List<Vector3D> Wall(double step, bool oneFace = false, double holeX0 = 9, double holeX1 = 9, double holeZ0 = 9, double holeZ1 = 9, Random? random = null, double length = 4)
 	{
 		random ??= Seeded();
